@@ -1,0 +1,55 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace LINQPad;
+
+internal static class ExtensionsCore
+{
+	/// <summary>
+	/// Accepts null on either side; two nulls compare equal.
+	/// </summary>
+	public static bool EqualsNoCaseOrdinal(this string s1, string s2)
+	{
+		return string.Equals(s1, s2, StringComparison.OrdinalIgnoreCase);
+	}
+
+	//////
+
+	// Strings
+	public static bool StartsWithOrdinal(this string s, string value, bool ignoreCase = false)
+	{
+		// Throws on a null receiver, unlike EqualsNoCaseOrdinal.
+		return s.StartsWith(value, ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
+	}
+
+	public static bool EndsWithOrdinal(this string s, string value, bool ignoreCase = false)
+	{
+		return s.EndsWith(value, ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
+	}
+
+	//////
+
+	public static Func<object> ToFunc(this Action a)
+	{
+		// Lets Action-based callers reuse the Func-based retry code; the wrapped result is always
+		// null.
+		return () => 
+		{
+			a();
+			return null;
+		};
+	}
+
+	//////
+
+	// https://devblogs.microsoft.com/dotnet/configureawait-faq/
+	public static System.Runtime.CompilerServices.ConfiguredTaskAwaitable CAF(this Task task) => task.ConfigureAwait(false);
+	/// <summary>
+	/// Every CAF overload resumes after await without returning to the captured context.
+	/// </summary>
+	public static System.Runtime.CompilerServices.ConfiguredTaskAwaitable<T> CAF<T>(this Task<T> task) =>	task.ConfigureAwait(false);
+
+	public static System.Runtime.CompilerServices.ConfiguredValueTaskAwaitable CAF(this ValueTask task) => task.ConfigureAwait(false);
+	public static System.Runtime.CompilerServices.ConfiguredValueTaskAwaitable<T> CAF<T>(this ValueTask<T> task) =>	task.ConfigureAwait(false);
+
+	public static System.Runtime.CompilerServices.ConfiguredCancelableAsyncEnumerable<T> CAF<T>(this IAsyncEnumerable<T> source) => source.ConfigureAwait(false);
+}

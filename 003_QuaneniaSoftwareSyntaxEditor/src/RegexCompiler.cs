@@ -1,0 +1,302 @@
+namespace QuaneniaSoftware.SyntaxEditor {
+
+  // Compiles a regular expression tree into equivalent opcodes for execution
+  internal class RegexCompiler {
+
+    // Compiles a regular expression tree into equivalent opcodes for execution
+    internal RegexCode Compile(RegexNode rootNode, bool isRightToLeft) {
+
+      // Prepare
+      rightToLeft = isRightToLeft;
+      // The root is wrapped in an alternation op whose fallback target is patched after the body
+      // is emitted, and points to the final op.
+      PushInt(0);
+      EmitOp(16, 0);
+
+      // Emit code for the root node
+      EmitNode(rootNode);
+
+      // Complete code
+      codes[PopInt() + 1] = codePosition;
+      EmitOp(29);
+
+      // Create the RegEx code
+      int[] codeArray = new int[codes.Count];
+      string[] stringArray = new string[stringTable.Count];
+      codes.CopyTo(codeArray);
+      stringTable.CopyTo(stringArray);
+      // Uses the compiler's direction field, which lookaround handling resets to false after a
+      // lookaround closes.
+      RegexCode code = new RegexCode(codeArray, stringArray, this.rightToLeft, captureCount);
+
+      // Clean-up
+      if (codes.Count > 0)
+        codes.Clear();
+      if (intStack.Count > 0)
+        intStack.Clear();
+      if (stringHash.Count > 0)
+        stringHash.Clear();
+      if (stringTable.Count > 0)
+        stringTable.Clear();
+      captureCount = 0;
+
+      // Return the RegEx code
+      return code;
+
+    }
+
+    // Emits the program code for a regular expression node
+    private void EmitNode(RegexNode node) {
+
+      // Handle the node and, if it has children, its children
+      if (!node.HasChildren)
+        EmitNodeForType(node.NodeType, node, 0);
+      else if (rightToLeft && node.NodeType != 16)
+        for (int index = node.Children.Count - 1; index >= 0; index--) {
+          EmitNodeForType(node.NodeType | BeforeChild, node, index);
+          EmitNode(node.Children[index]);
+          EmitNodeForType(node.NodeType | AfterChild, node, index);
+        }
+      else
+        for (int index = 0; index < node.Children.Count; index++) {
+          EmitNodeForType(node.NodeType | BeforeChild, node, index);
+          EmitNode(node.Children[index]);
+          EmitNodeForType(node.NodeType | AfterChild, node, index);
+        }
+    }
+
+    // Emits program code for a regular expression node and the specific portion of the node being visited
+    private void EmitNodeForType(int nodeType, RegexNode node, int childIndex) {
+      switch (nodeType) {
+        case 4:
+          switch (node.CaseSensitivity) {
+            case CaseSensitivity.Insensitive:
+              EmitOp(node.NodeType | RegexCode.Insensitive, EmitString(node.StringData));
+              break;
+            case CaseSensitivity.AutoCorrect:
+              EmitOp(node.NodeType | RegexCode.AutoCorrect, EmitString(node.StringData));
+              break;
+            default:
+              EmitOp(node.NodeType, EmitString(node.StringData));
+              break;
+          }
+          break;
+        case 1:
+        case 2:
+          switch (node.CaseSensitivity) {
+            case CaseSensitivity.Insensitive:
+              EmitOp(node.NodeType | RegexCode.Insensitive, node.StringData[0]);
+              break;
+            case CaseSensitivity.AutoCorrect:
+              EmitOp(node.NodeType | RegexCode.AutoCorrect, node.StringData[0]);
+              break;
+            default:
+              EmitOp(node.NodeType, node.StringData[0]);
+              break;
+          }
+          break;
+        case 3:
+          EmitOp(node.NodeType, EmitString(node.StringData));
+          break;
+        case 27 | BeforeChild:
+          // Bounded or minimum-above-one loops need the counting ops 18, 19 and 20; plain star and
+          // plus use the cheaper 21, 22 and 17.
+          if ((node.Maximum < int.MaxValue) || (node.Minimum > 1)) {
+            if (node.Minimum == 0)
+              EmitOp(18, 0);
+            else
+              EmitOp(19, (1 - node.Minimum));
+          }
+          else
+            EmitOp((node.Minimum == 0 ? 21 : 22));
+          if (node.Minimum == 0) {
+            // For a zero-minimum loop a jump over the body is emitted and patched to reach the
+            // loop test, so the body may be skipped.
+            PushInt(codePosition);
+            EmitOp(28, 0);
+          }
+          PushInt(codePosition);
+          break;
+        case 27 | AfterChild: {
+            int position = codePosition;
+            if ((node.Maximum < int.MaxValue) || (node.Minimum > 1))
+              EmitOp(20, PopInt(), (node.Maximum == int.MaxValue ? int.MaxValue : (node.Maximum - node.Minimum)));
+            else
+              EmitOp(17, PopInt());
+            if (node.Minimum == 0)
+              codes[PopInt() + 1] = position;
+            break;
+          }
+        case 16 | BeforeChild:
+          // Every alternative but the last gets an op 16 whose fallback is patched to the next
+          // alternative's start.
+          if ((childIndex < (node.Children.Count - 1))) {
+            PushInt(codePosition);
+            EmitOp(16, 0);
+          }
+          break;
+        case 16 | AfterChild:
+          if ((childIndex < (node.Children.Count - 1))) {
+            // Patches the previous branch point to here and records a jump to be patched to the
+            // end of the whole alternation.
+            int invertedConditionNextPosition = PopInt();
+            PushInt(codePosition);
+            EmitOp(28, 0);
+            codes[invertedConditionNextPosition + 1] = codePosition;
+          }
+          else
+            for (int index = 0; index < childIndex; index++)
+              codes[PopInt() + 1] = codePosition;
+          break;
+        case 18 | BeforeChild:
+          EmitOp(22);
+          // Minimum is reused to store the capture slot index for the matching AfterChild.
+          node.Minimum = captureCount++;
+          break;
+        case 18 | AfterChild:
+          EmitOp(23, node.Minimum);
+          break;
+        case 21 | BeforeChild:
+          EmitOp(25);
+          EmitOp(22);
+          break;
+        case 21 | AfterChild:
+          EmitOp(24);
+          EmitOp(27);
+          break;
+        case 23 | BeforeChild:
+          EmitOp(25);
+          EmitOp(31);
+          EmitOp(22);
+          rightToLeft = true;
+          break;
+        case 23 | AfterChild:
+          EmitOp(24);
+          EmitOp(30);
+          EmitOp(27);
+          rightToLeft = false;
+          break;
+        case 22 | BeforeChild:
+          EmitOp(25);
+          PushInt(codePosition);
+          EmitOp(16, 0);
+          break;
+        case 22 | AfterChild:
+          EmitOp(26);
+          codes[PopInt() + 1] = codePosition;
+          EmitOp(27);
+          break;
+        case 24 | BeforeChild:
+          EmitOp(25);
+          PushInt(codePosition);
+          EmitOp(31);
+          EmitOp(16, 0);
+          rightToLeft = true;
+          break;
+        case 24 | AfterChild:
+          EmitOp(26);
+          // +2 skips op 31, which has no argument, to reach the fallback argument of the following
+          // op 16.
+          codes[PopInt() + 2] = codePosition;
+          EmitOp(30);
+          EmitOp(27);
+          rightToLeft = false;
+          break;
+        case 5:
+        case 6:
+        case 7:
+        case 8:
+        case 9:
+        case 10:
+        case 32:
+        case 33:
+        case 34:
+        case 35:
+        case 36:
+        case 37:
+        case 38:
+        case 39:
+        case 40:
+        case 41:
+        case 42:
+        case 43:
+        case 44:
+        case 45:
+        case 46:
+        case 47:
+          EmitOp(node.NodeType);
+          break;
+        default:
+          throw new InvalidRegexPatternException(string.Format(System.Globalization.CultureInfo.CurrentCulture, "The regular expression encountered an unhandled node type '{0}'.", nodeType));
+        // These node types emit nothing; their children alone produce code.
+        case 20:
+        case 17 | BeforeChild:
+        case 19 | BeforeChild:
+        case 17 | AfterChild:
+        case 19 | AfterChild:
+          break;
+      }
+    }
+
+    // Emits an operation
+    private void EmitOp(int opCode) {
+      codes.Add(opCode);
+      codePosition = codes.Count;
+    }
+
+    // Emits an operation
+    private void EmitOp(int opCode, int arg) {
+      codes.Add(opCode);
+      codes.Add(arg);
+      codePosition = codes.Count;
+    }
+
+    // Emits an operation
+    private void EmitOp(int opCode, int arg1, int arg2) {
+      codes.Add(opCode);
+      codes.Add(arg1);
+      codes.Add(arg2);
+      codePosition = codes.Count;
+    }
+
+    // Emits a string
+    private int EmitString(string data) {
+      // A null string is stored as an empty string so the table never holds null.
+      if (data == null)
+        data = string.Empty;
+      // Identical strings share one table entry.
+      if (stringHash.ContainsKey(data))
+        return stringHash[data];
+      int index = stringTable.Count;
+      stringTable.Add(data);
+      stringHash[data] = index;
+      return index;
+    }
+
+    // Pops the top element off the integer stack
+    private int PopInt() {
+      return intStack.Pop();
+    }
+
+    // Pushes an element onto the integer stack
+    private void PushInt(int value) {
+      intStack.Push(value);
+    }
+
+    // Fields
+    private int captureCount;
+    private int codePosition;
+    private System.Collections.Generic.List<int> codes = new System.Collections.Generic.List<int>();
+    private System.Collections.Generic.Stack<int> intStack = new System.Collections.Generic.Stack<int>();
+    private System.Collections.Generic.Dictionary<string, int> stringHash = new System.Collections.Generic.Dictionary<string, int>();
+    private System.Collections.Generic.List<string> stringTable = new System.Collections.Generic.List<string>();
+    private bool rightToLeft;
+
+    // Bit flag values
+    const int
+      BeforeChild = 0x40,
+      AfterChild = 0x80;
+
+  }
+
+}

@@ -1,0 +1,10 @@
+namespace LINQPad.UI.AI;
+
+/// <summary>
+/// Protocol family of a model, tracked apart from the CommsProtocol wire protocol.
+/// </summary>
+enum ModelProtocol
+{
+	OpenAI,
+	Anthropic,
+}

@@ -1,0 +1,60 @@
+using System;
+using System.Windows;
+using Microsoft.Win32;
+using System.Windows.Input;
+using QuaneniaSoftware.Windows;
+using System.Windows.Threading;
+
+// ReSharper disable once CheckNamespace
+
+namespace LINQPad.UI
+{
+	internal static class GuiExtensions
+	{
+		/// <summary>
+		/// Returns the chosen file name, or null when the dialog is cancelled or closed.
+		/// </summary>
+		public static string? ShowDialogEx(this SaveFileDialog d, Window owner)
+		{
+		    if (d.ShowDialog(owner) == true)
+		        return d.FileName;
+		    return null;
+		}
+
+		public static T EnableGlobalCommands<T>(this T window) where T : Window
+		{
+			window.KeyDown += (s, e) =>
+		    {
+		        var mods = KeyboardManager.Modifiers;
+		        var key = e.RealKey();
+		        // Leaves accelerator-modifier keys, cursor movement and non-hotkeys to the window
+		        // itself; only other gestures are looked up as main-window commands.
+		        if (mods != XPConfig.AcceleratorModifiers &&
+		            !key.IsCursorMover() &&
+		            key.IsPotentialHotKey(mods))
+		        {
+		            var cmd = KeyboardManager.FindNonEditorCommand(e, MainForm.Instance);
+		            if (cmd != null)
+		            {
+		                // The window closes before the command runs, because ExecuteInMainWindow
+		                // yields first.
+		                ExecuteInMainWindow<T>(cmd);
+		                window.Close();
+		            }
+		        }
+		    };
+
+		    return window;
+		}
+
+	    internal static async void ExecuteInMainWindow<T>(RoutedUICommand cmd) where T : Window
+		{
+			// Yields so the calling window can finish closing before the command executes.
+			await DispatcherExtensions.YieldBackground();
+		    // Execute with a null target routes from the focused element, so focus goes to the
+		    // query editor first.
+		    MainForm.Instance?.CurrentQueryControl?.FocusQuery(false);
+		    cmd.Execute(null, null);
+		}
+	}
+}

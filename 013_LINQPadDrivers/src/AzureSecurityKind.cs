@@ -1,0 +1,13 @@
+/*
+ * Lists the sign-in options for Azure SQL connections.
+ */
+namespace LINQPad.Drivers
+{
+	internal enum AzureSecurityKind
+	{
+		ActiveDirectoryIntegrated,
+		ActiveDirectoryPassword,
+		Universal,
+		SQL
+	}
+}

@@ -1,0 +1,6 @@
+namespace LINQPad;
+
+class CopilotResolverException (string message, bool packageRestorationRequired) : ApplicationException (message)
+{
+	public readonly bool RestorationRequired = packageRestorationRequired;
+}

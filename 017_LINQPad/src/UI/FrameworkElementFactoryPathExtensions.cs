@@ -1,0 +1,17 @@
+/*
+ * Sets the Geometry a Path draws, for factories typed exactly as Path; its outline and fill come
+ * from the Shape setters.
+ */
+using System.Windows.Media;
+using System.Windows.Shapes;
+
+namespace LINQPad.UI;
+
+static class FrameworkElementFactoryPathExtensions
+{
+    public static FrameworkElementFactory<Path> WithData(this FrameworkElementFactory<Path> factory, Geometry data)
+    {
+        factory.AddSetter(Path.DataProperty, data);
+        return factory;
+    }
+}

@@ -1,0 +1,13 @@
+/*
+ * Holds a link's text and its click handler, which receives the owner window.
+ */
+using System;
+using System.Runtime.CompilerServices;
+using System.Windows;
+using LINQPad.Controls;
+using Microsoft.Win32;
+
+namespace LINQPad.UI
+{
+    record MessageBoxLink(string Text, Func<Window, int?> OnClick);
+}
