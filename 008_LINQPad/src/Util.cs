@@ -218,31 +218,6 @@ namespace LINQPad
 
 	#endregion
 
-	#region Memoizer
-
-	public class Memoizer
-	{
-		public static Func <TKey, TValue> Memoize <TKey, TValue> (Func <TKey, TValue> getValueFunc)
-		{
-			var cache = new Dictionary <TKey, TValue>();
-
-			return key => {
-				// The value is computed while the lock is held, so concurrent callers never
-				// compute the same key twice. A slow getValueFunc blocks every other key
-				// meanwhile. If getValueFunc throws, nothing is cached and the next call retries.
-				lock (cache)
-				{
-					if (cache.TryGetValue (key, out TValue existingValue)) return existingValue;
-
-					cache [key] = existingValue = getValueFunc (key);
-					return existingValue;
-				}
-			};
-		}
-	}
-
-	#endregion
-
 	#region ReferenceManager
 
 	public static class ReferenceManager
@@ -387,57 +362,6 @@ namespace LINQPad
 		}
 	}
 	
-	#endregion
-	
-	#region SourceDiagnostic
-
-	public class SourceDiagnostic
-	{
-		public readonly int Line;
-		public readonly int Column;
-		public readonly int? Length;
-		public readonly bool IsWarning;
-		public readonly string ID;
-		public readonly bool IsBindingError, IsUnusedSymbol;
-
-		public readonly string InvariantMessage, LocalizedMessage, CmdLineMessage;
-
-		public bool IsError => ! IsWarning;
-
-		/// <summary>
-		/// A location-free diagnostic: line, column and length are all 0.
-		/// </summary>
-		public SourceDiagnostic (bool isWarning, string invariantMessage) : 
-			this (0, 0, 0, isWarning, null, false, false, () => invariantMessage) {}
-		
-		public SourceDiagnostic (SourceDiagnostic other, string newInvariantMessage) : 
-			this (other.Line, other.Column, other.Length, other.IsWarning, other.ID, other.IsBindingError, other.IsUnusedSymbol, () => newInvariantMessage) {}
-		
-		public SourceDiagnostic (int line, int column, int? length, bool isWarning, string id, bool isBindingError, bool isUnusedSymbol, 
-			Func <string> invariantMessage, Func <string> localizedMessage = null, Func <string> cmdLineMessage = null)
-		{
-			Line = line;
-			Column = column;
-			Length = length;
-			IsWarning = isWarning;
-			ID = id;
-			IsBindingError = isBindingError;
-			IsUnusedSymbol = isUnusedSymbol;
-			// The message delegates are evaluated immediately in the constructor, not on first
-			// access.
-			InvariantMessage = invariantMessage();
-			// A missing localized message falls back to the invariant one. A missing command-line
-			// message falls back to the localized one, so ToString always has text.
-			LocalizedMessage = localizedMessage == null ? InvariantMessage : localizedMessage();
-			CmdLineMessage = cmdLineMessage == null ? LocalizedMessage : cmdLineMessage();
-		}
-		
-		public override string ToString()
-		{
-			return CmdLineMessage;
-		}
-	}
-	 
 	#endregion
 	
 	#region LinqExtensions

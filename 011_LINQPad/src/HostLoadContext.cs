@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Runtime.Loader;
+using LINQPad.Loader;
 
 namespace LINQPad;
 
@@ -12,6 +13,9 @@ class HostLoadContext : AssemblyLoadContext
 
 	public static AssemblyLoadContext Instance { get; set; } = null!;
 
+	/// <summary>Milliseconds spent in Load, in all host contexts; null before the first load.</summary>
+	public static double? TimeSpentLoadingAssemblies { get; private set; }
+
 	public HostLoadContext ()
 	{
 		Instance = this;
@@ -20,6 +24,13 @@ class HostLoadContext : AssemblyLoadContext
 	protected override IntPtr LoadUnmanagedDll (string name) => RuntimeAssemblyResolver.ResolveUnmanaged(name);
 
 	protected override Assembly? Load (AssemblyName assemblyName)
+	{
+		var sw = System.Diagnostics.Stopwatch.StartNew();
+		try { return LoadCore(assemblyName); }
+		finally { TimeSpentLoadingAssemblies = (TimeSpentLoadingAssemblies ?? 0) + sw.Elapsed.TotalMilliseconds; }
+	}
+
+	Assembly? LoadCore (AssemblyName assemblyName)
 	{
 		var name = assemblyName.Name!;
 

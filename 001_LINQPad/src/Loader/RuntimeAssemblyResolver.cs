@@ -34,6 +34,9 @@ internal static class RuntimeAssemblyResolver
 	const bool LoadAllAssembliesHere = false;
 
 	static Assembly _linqPadRuntimeAssembly, _linqpadGuiAssembly;
+
+	/// <summary>The load context that hosts the runtime (set by HostLoadContext).</summary>
+	public static AssemblyLoadContext RuntimeLoadContext { get; set; }
 	static HashSet<string> _runtimeAssemblies;
 
 	public static void Configure(Assembly linqPadRuntimeAssembly, Assembly linqpadGuiAssembly = null)

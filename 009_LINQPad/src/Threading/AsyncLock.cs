@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.Remoting.Messaging;
 using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
@@ -15,10 +14,10 @@ namespace LINQPad.Threading {
 	/// </summary>
 	internal class AsyncLock {
 		/// <summary>
-		/// Key for this lock's slot in the logical call context, so the held token flows across
+		/// This lock's slot in the logical call context, so the held token flows across
 		/// awaits and separate locks never share a slot.
 		/// </summary>
-		readonly string _id = Guid.NewGuid().ToString();
+		readonly AsyncLocal<LockToken> _current = new AsyncLocal<LockToken>();
 
 		/// <summary>
 		/// Entry order: the head is the owner and the rest wait their turn. Every access is under
@@ -61,25 +60,25 @@ namespace LINQPad.Threading {
 				// tokens just mark themselves disposed.
 				if (_shouldRelease) {
 					AsyncLock.Release(this);
-					CallContext.LogicalSetData(AsyncLock._id, null);
+					AsyncLock._current.Value = null;
 				}
 			}
 		}
 
-		public bool HaveLock => CallContext.LogicalGetData(_id) is LockToken token && token.AsyncLock == this;
+		public bool HaveLock => _current.Value is LockToken token && token.AsyncLock == this;
 
 		public Task<IDisposable> EnterAsync() {
-			var token = CallContext.LogicalGetData(_id) as LockToken;
+			var token = _current.Value;
 			// Re-entry on the same logical flow gets a non-releasing token at once instead of
 			// queueing behind itself.
 			if (token != null)
-				return TaskEx.FromResult((IDisposable)new LockToken(this, false));
+				return Task.FromResult((IDisposable)new LockToken(this, false));
 
 			token = new LockToken(this, true);
 			// Add to queue
 			EnqueueToken(token);
 
-			CallContext.LogicalSetData(_id, token);
+			_current.Value = token;
 			return token.CompletionSource.Task;
 		}
 
@@ -150,7 +149,7 @@ namespace LINQPad.Threading {
 		}
 
 		LockToken GetLockTokenAndValidate(string operationName) {
-			var token = CallContext.LogicalGetData(_id) as LockToken;
+			var token = _current.Value;
 			if (token == null)
 				throw new InvalidOperationException("Cannot " + operationName + " outside lock");
 			if (token.IsDisposed)

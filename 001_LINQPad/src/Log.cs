@@ -1,0 +1,9 @@
+namespace LINQPad;
+
+/// <summary>
+/// The program's log: LogCore's file, with exceptions written in full.
+/// </summary>
+internal class Log : LogCore
+{
+	public static void Write(Exception ex, string context = null) => Write((context == null ? "" : context + ": ") + ex);
+}
