@@ -3,8 +3,8 @@ using System.Security;
 
 using Microsoft.Identity.Client;
 
-using Util.ActiveDirectory;
-using Util.MSAL;
+using static LINQPad.Util;
+using static LINQPad.Util.MSAL;
 
 namespace LINQPad;
 
@@ -25,12 +25,12 @@ static class MSALBridge
 	static DateTime _lastDialogCloseTime;
 	static int _consecutiveDialogCount;
 
-	record ClientApplicationWrapper (IPublicClientApplication ClientApp)
+	internal record ClientApplicationWrapper (IPublicClientApplication ClientApp)
 	{
 		public IAccount? Account;
 	}
 
-	static ClientApplicationWrapper GetClientApplication (string clientID, string authority, bool refreshCache, out bool fromCache)
+	static ClientApplicationWrapper GetClientApplication (string clientID, string authority, string? redirectUri, bool refreshCache, out bool fromCache)
 	{
 		lock (_clientApps)
 		{
@@ -42,11 +42,9 @@ static class MSALBridge
 
 			fromCache = false;
 			// A rebuilt app replaces the cached one and loses its remembered account.
+			var builder = PublicClientApplicationBuilder.Create(clientID).WithAuthority(authority, true);
 			return _clientApps[(clientID, authority)] = new ClientApplicationWrapper(
-					PublicClientApplicationBuilder.Create(clientID)
-										.WithAuthority(authority, true)
-										.WithDefaultRedirectUri()
-										.Build()
+					(redirectUri == null ? builder.WithDefaultRedirectUri() : builder.WithRedirectUri(redirectUri)).Build()
 				);
 		}
 	}
@@ -61,11 +59,11 @@ static class MSALBridge
 		_ => Microsoft.Identity.Client.Prompt.NoPrompt,
 	};
 
-	public static async Task<IAuthenticationToken?> GetAccessTokenAsync (string authority, string[] scopes, string userID, string password, string clientID, Prompt prompt, bool refreshToken, CancellationToken cancelToken)
+	public static async Task<IAuthenticationToken?> GetAccessTokenAsync (string authority, string[] scopes, string userID, string password, string clientID, Prompt prompt, bool refreshToken, string? promptTitle, string? redirectUri, bool useExternalBrowser, CancellationToken cancelToken)
 	{
 		// refreshToken also rebuilds the app, so fromCache is false and a forced refresh always
 		// goes interactive.
-		var app = GetClientApplication(clientID, authority, refreshToken, out var fromCache);
+		var app = GetClientApplication(clientID, authority, redirectUri, refreshToken, out var fromCache);
 
 		// The most common path, such as when running a query from the query window. The cached account and clientID are unchanged.
 		// https://learn.microsoft.com/en-us/entra/msal/dotnet/acquiring-tokens/desktop-mobile/acquiretokensilent#usage
@@ -144,7 +142,8 @@ static class MSALBridge
 					b = b.WithParentActivityOrWindow(LPUtil.HostWindowHandle);
 
 				return b
-					.WithUseEmbeddedWebView(true)
+					.WithUseEmbeddedWebView(!useExternalBrowser)
+					.WithEmbeddedWebViewOptions(new EmbeddedWebViewOptions { Title = promptTitle })
 					.WithLoginHint(userID)
 					.WithPrompt(GetPrompt(prompt))
 					.ExecuteAsync(cancelToken);
@@ -152,6 +151,7 @@ static class MSALBridge
 		}
 
 		AuthenticationResult? result;
+		var sw = System.Diagnostics.Stopwatch.StartNew();
 
 		try
 		{
@@ -193,6 +193,7 @@ static class MSALBridge
 		{
 			AccessToken = result.AccessToken,
 			ExpiresOn = result.ExpiresOn,
+			UILatency = sw.Elapsed,
 		};
 	}
 }

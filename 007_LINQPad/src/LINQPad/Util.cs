@@ -44,6 +44,40 @@ namespace LINQPad
 				return ex;
 			}
 		}
+
+		/// <summary>
+		/// A sign-in token for a database or service connection.
+		/// </summary>
+		public interface IAuthenticationToken
+		{
+			string AccessToken { get; }
+			DateTimeOffset ExpiresOn { get; }
+			/// <summary>How long getting the token took, sign-in UI included.</summary>
+			TimeSpan UILatency { get; }
+		}
+
+		/// <summary>
+		/// Sign-in through MSAL (see MSALBridge).
+		/// </summary>
+		public static class MSAL
+		{
+			public enum Prompt { Default, Consent, Create, ForceLogin, NoPromptUnlessNecessary, SelectAccount }
+
+			public class AuthenticationResult : IAuthenticationToken
+			{
+				public string AccessToken { get; init; }
+				public DateTimeOffset ExpiresOn { get; init; }
+				public TimeSpan UILatency { get; init; }
+			}
+		}
+
+		/// <summary>
+		/// Sign-in through the older Active Directory library.
+		/// </summary>
+		public static class ActiveDirectory
+		{
+			public enum PromptBehavior { Auto, Always, RefreshSession }
+		}
 	}
 
 }

@@ -1,0 +1,24 @@
+namespace LINQPad;
+
+/// <summary>
+/// The program that hosts the runtime: the GUI, or a command-line or query process.
+/// </summary>
+abstract class AppHost
+{
+	public static AppHost Instance { get; set; }
+}
+
+/// <summary>
+/// The GUI as host.
+/// </summary>
+class GuiAppHost : AppHost
+{
+	/// <summary>Runs an action on the GUI thread.</summary>
+	public Action<Action> PostToUIThread { get; set; }
+}
+
+static class LPUtil
+{
+	/// <summary>The GUI's main window handle, for parenting dialogs.</summary>
+	public static IntPtr HostWindowHandle { get; set; }
+}
