@@ -1,0 +1,7 @@
+namespace LINQPad.Extensibility.DataContext.DbSchema
+{
+	public enum DbObjectKind
+	{
+		Table, View, TableFunction, ScalarFunction, StoredProc
+	}
+}

@@ -1,0 +1,232 @@
+using System.Data.Common;
+using System.Reflection;
+using System.Reflection.Metadata;
+using System.Xml.Linq;
+using LINQPad.Extensibility.DataContext;
+
+namespace LINQPad
+{
+	/// <summary>
+	/// A connection in the schema explorer: the driver that serves it, the database details, the
+	/// driver's settings (DriverData) and the naming options. It is the IConnectionInfo that drivers get.
+	/// </summary>
+	public class Repository : IConnectionInfo
+	{
+		public DataContextDriver Driver { get; set; }
+
+		public DatabaseInfo DatabaseInfo { get; private set; } = new DatabaseInfo ();
+		public CustomTypeInfo CustomTypeInfo { get; private set; } = new CustomTypeInfo ();
+		public DynamicSchemaOptions DynamicSchemaOptions { get; private set; } = new DynamicSchemaOptions ();
+		public XElement DriverData { get; set; } = new XElement ("DriverData");
+		public string AppConfigPath { get; set; }
+		public string DisplayName { get; set; }
+		public bool IsProduction { get; set; }
+		public bool Persist { get; set; }
+		/// <summary>True when SQL Server connections use Microsoft.Data.SqlClient rather than System.Data.SqlClient.</summary>
+		public bool UseMicrosoftDataSqlClient { get; set; } = true;
+
+		/// <summary>Called when a driver saves a changed password (DataContextDriver.SaveNewPassword).</summary>
+		public Action<IConnectionInfo> PasswordSaved { get; set; }
+
+		/// <summary>Clones that share compilations reuse this connection's compiled typed data context.</summary>
+		public Repository CompilationSource { get; private set; }
+
+		IDatabaseInfo IConnectionInfo.DatabaseInfo => DatabaseInfo;
+		ICustomTypeInfo IConnectionInfo.CustomTypeInfo => CustomTypeInfo;
+		IDynamicSchemaOptions IConnectionInfo.DynamicSchemaOptions => DynamicSchemaOptions;
+
+		public Repository () { }
+
+		public Repository (DataContextDriver driver) => Driver = driver;
+
+		/// <summary>A deep copy; with shareCompilations the copy keeps using this connection's compilations.</summary>
+		public Repository Clone (bool shareCompilations = false)
+		{
+			var r = (Repository)MemberwiseClone ();
+			r.DatabaseInfo = DatabaseInfo.Clone ();
+			r.CustomTypeInfo = CustomTypeInfo.Clone ();
+			r.DynamicSchemaOptions = DynamicSchemaOptions.Clone ();
+			r.DriverData = new XElement (DriverData);
+			r.CompilationSource = shareCompilations ? (CompilationSource ?? this) : null;
+			return r;
+		}
+
+		public IConnectionInfo CreateCopy () => Clone ();
+
+		public string GetFriendlyName () => !string.IsNullOrEmpty (DisplayName) ? DisplayName : Driver?.GetConnectionDescription (this) ?? DatabaseInfo.Server;
+
+		public override string ToString () => GetFriendlyName ();
+	}
+
+	[Serializable]
+	public class DatabaseInfo : IDatabaseInfo
+	{
+		public string Provider { get; set; } = "";
+		public string Server { get; set; } = "";
+		public string Database { get; set; } = "";
+		public string UserName { get; set; } = "";
+		public string Password { get; set; } = "";
+		public bool SqlSecurity { get; set; }
+		public bool AttachFile { get; set; }
+		public string AttachFileName { get; set; } = "";
+		public string CustomCxString { get; set; } = "";
+		public bool EncryptCustomCxString { get; set; }
+		public bool EncryptTraffic { get; set; }
+		public string TenantID { get; set; }
+		public bool UniversalAuthentication { get; set; }
+		public bool ActiveDirectoryAuthentication { get; set; }
+		public bool AuthenticateWithExternalBrowser { get; set; }
+
+		public bool IsSqlCE => (Provider ?? "").StartsWith ("System.Data.SqlServerCe", StringComparison.OrdinalIgnoreCase);
+
+		static readonly string[] _azureHostSuffixes = [".database.windows.net", ".database.chinacloudapi.cn", ".database.usgovcloudapi.net", ".database.cloudapi.de", ".sql.azuresynapse.net", ".datawarehouse.fabric.microsoft.com"];
+
+		public bool IsAzure
+		{
+			get
+			{
+				var host = (Server ?? "").Trim ();
+				if (host.StartsWith ("tcp:", StringComparison.OrdinalIgnoreCase)) host = host.Substring (4);
+				host = host.Split (',')[0];
+				return _azureHostSuffixes.Any (s => host.EndsWith (s, StringComparison.OrdinalIgnoreCase));
+			}
+		}
+
+		public bool IsSqlServerOrAzure => string.IsNullOrEmpty (Provider) || Provider.Equals ("System.Data.SqlClient", StringComparison.OrdinalIgnoreCase)
+			|| Provider.Equals ("Microsoft.Data.SqlClient", StringComparison.OrdinalIgnoreCase);
+
+		public string GetCxString () => GetCxString (() => Password);
+
+		/// <summary>
+		/// CustomCxString when set; else a SQL Server connection string from the server, database (or
+		/// attached file) and security settings. Null when password() returns null (cancelled).
+		/// </summary>
+		public string GetCxString (Func<string> password)
+		{
+			if (!string.IsNullOrWhiteSpace (CustomCxString)) return CustomCxString;
+			if (string.IsNullOrWhiteSpace (Server) && !IsSqlCE) return "";
+
+			var b = new DbConnectionStringBuilder ();
+			if (IsSqlCE)
+			{
+				b["Data Source"] = AttachFileName;
+				if (!string.IsNullOrEmpty (Password)) b["Password"] = Password;
+				return b.ConnectionString;
+			}
+			b["Data Source"] = Server.Trim ();
+			if (AttachFile && !string.IsNullOrWhiteSpace (AttachFileName))
+				b["AttachDbFilename"] = AttachFileName.Trim ();
+			else if (!string.IsNullOrWhiteSpace (Database))
+				b["Initial Catalog"] = Database.Trim ();
+
+			if (UniversalAuthentication || ActiveDirectoryAuthentication)
+			{
+				if (!string.IsNullOrWhiteSpace (UserName)) b["User ID"] = UserName.Trim ();
+			}
+			else if (SqlSecurity)
+			{
+				var pw = password ();
+				if (pw == null) return null;
+				b["User ID"] = (UserName ?? "").Trim ();
+				b["Password"] = pw;
+			}
+			else
+				b["Integrated Security"] = "SSPI";
+
+			b["Encrypt"] = EncryptTraffic ? "true" : "false";
+			return b.ConnectionString;
+		}
+
+		public DatabaseInfo Clone () => (DatabaseInfo)MemberwiseClone ();
+	}
+
+	[Serializable]
+	public class CustomTypeInfo : ICustomTypeInfo
+	{
+		public string CustomAssemblyPath { get; set; } = "";
+		public string CustomTypeName { get; set; } = "";
+		public string CustomMetadataPath { get; set; } = "";
+		public bool TargetsAspNet { get; set; }
+
+		/// <summary>Folder that relative assembly paths are relative to (the folder of the saved connection).</summary>
+		public string BaseFolder { get; set; }
+
+		public string GetAbsoluteCustomAssemblyPath ()
+		{
+			if (string.IsNullOrWhiteSpace (CustomAssemblyPath)) return null;
+			var path = Environment.ExpandEnvironmentVariables (CustomAssemblyPath.Trim ());
+			return Path.IsPathRooted (path) ? path : Path.GetFullPath (Path.Combine (BaseFolder ?? Environment.CurrentDirectory, path));
+		}
+
+		public bool IsEquivalent (ICustomTypeInfo other) =>
+			other != null
+			&& string.Equals (GetAbsoluteCustomAssemblyPath (), other.GetAbsoluteCustomAssemblyPath (), StringComparison.OrdinalIgnoreCase)
+			&& CustomTypeName == other.CustomTypeName
+			&& string.Equals (CustomMetadataPath ?? "", other.CustomMetadataPath ?? "", StringComparison.OrdinalIgnoreCase)
+			&& TargetsAspNet == other.TargetsAspNet;
+
+		/// <summary>
+		/// Reads the custom assembly's metadata (without loading it) and returns the full names of its
+		/// public classes whose base-type chain within the assembly reaches baseTypeName.
+		/// </summary>
+		public Task<string[]> GetCustomTypesInAssemblyAsync (string baseTypeName, CancellationToken cancelToken = default) => Task.Run (() =>
+		{
+			var path = GetAbsoluteCustomAssemblyPath ();
+			if (path == null || !File.Exists (path)) return Array.Empty<string> ();
+			using var stream = File.OpenRead (path);
+			using var pe = new System.Reflection.PortableExecutable.PEReader (stream);
+			var md = pe.GetMetadataReader ();
+
+			var bases = new Dictionary<string, string> ();
+			var publicTypes = new List<string> ();
+			foreach (var h in md.TypeDefinitions)
+			{
+				cancelToken.ThrowIfCancellationRequested ();
+				var td = md.GetTypeDefinition (h);
+				var name = FullName (md.GetString (td.Namespace), md.GetString (td.Name));
+				bases[name] = td.BaseType.IsNil ? null : BaseName (md, td.BaseType);
+				if ((td.Attributes & TypeAttributes.VisibilityMask) == TypeAttributes.Public && (td.Attributes & TypeAttributes.Abstract) == 0 && (td.Attributes & TypeAttributes.Interface) == 0)
+					publicTypes.Add (name);
+			}
+			return publicTypes.Where (t => DerivesFrom (t)).OrderBy (t => t).ToArray ();
+
+			bool DerivesFrom (string type)
+			{
+				for (var b = bases.GetValueOrDefault (type); b != null; b = bases.GetValueOrDefault (b))
+					if (b == baseTypeName || b.Split ('.').Last () == baseTypeName) return true;
+				return false;
+			}
+		}, cancelToken);
+
+		static string FullName (string ns, string name) => string.IsNullOrEmpty (ns) ? name : ns + "." + name;
+
+		static string BaseName (System.Reflection.Metadata.MetadataReader md, System.Reflection.Metadata.EntityHandle h)
+		{
+			switch (h.Kind)
+			{
+				case System.Reflection.Metadata.HandleKind.TypeDefinition:
+					var td = md.GetTypeDefinition ((System.Reflection.Metadata.TypeDefinitionHandle)h);
+					return FullName (md.GetString (td.Namespace), md.GetString (td.Name));
+				case System.Reflection.Metadata.HandleKind.TypeReference:
+					var tr = md.GetTypeReference ((System.Reflection.Metadata.TypeReferenceHandle)h);
+					return FullName (md.GetString (tr.Namespace), md.GetString (tr.Name));
+				case System.Reflection.Metadata.HandleKind.TypeSpecification:
+					// A generic base such as IdentityDbContext<TUser>: its generic type's name.
+					var ts = md.GetTypeSpecification ((System.Reflection.Metadata.TypeSpecificationHandle)h);
+					var reader = md.GetBlobReader (ts.Signature);
+					if (reader.ReadSignatureTypeCode () == System.Reflection.Metadata.SignatureTypeCode.GenericTypeInstance)
+					{
+						reader.ReadSignatureTypeCode ();
+						var name = BaseName (md, reader.ReadTypeHandle ());
+						var tick = name.IndexOf ('`');
+						return tick < 0 ? name : name.Substring (0, tick);
+					}
+					return null;
+				default:
+					return null;
+			}
+		}
+
+		public CustomTypeInfo Clone () => (CustomTypeInfo)MemberwiseClone ();
+	}
+}
