@@ -52,4 +52,7 @@ internal static class ExtensionsCore
 	public static System.Runtime.CompilerServices.ConfiguredValueTaskAwaitable<T> CAF<T>(this ValueTask<T> task) =>	task.ConfigureAwait(false);
 
 	public static System.Runtime.CompilerServices.ConfiguredCancelableAsyncEnumerable<T> CAF<T>(this IAsyncEnumerable<T> source) => source.ConfigureAwait(false);
+
+	/// <summary>True for null or "".</summary>
+	public static bool IsEmpty(this string s) => string.IsNullOrEmpty(s);
 }

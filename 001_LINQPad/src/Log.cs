@@ -6,4 +6,5 @@ namespace LINQPad;
 internal class Log : LogCore
 {
 	public static void Write(Exception ex, string context = null) => Write((context == null ? "" : context + ": ") + ex);
+	public static void Write(Exception ex, string context, string customLogFile) => Write((context == null ? "" : context + ": ") + ex, customLogFile);
 }

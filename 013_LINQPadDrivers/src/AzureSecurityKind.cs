@@ -8,6 +8,8 @@ namespace LINQPad.Drivers
 		ActiveDirectoryIntegrated,
 		ActiveDirectoryPassword,
 		Universal,
-		SQL
+		SQL,
+		ActiveDirectory,
+		None
 	}
 }

@@ -3,7 +3,7 @@ using System.Runtime.Loader;
 
 namespace LINQPad
 {
-	class Util
+	public class Util
 	{
 		/// <summary>
 		/// Runs func and maps any exception to a fallback value; dumpException is accepted but
@@ -69,6 +69,29 @@ namespace LINQPad
 				public DateTimeOffset ExpiresOn { get; init; }
 				public TimeSpan UILatency { get; init; }
 			}
+
+			/// <summary>What an interactive sign-in asks for: the authority (endpoint + tenant) and scope.</summary>
+			public class InteractiveAuthenticationOptions
+			{
+				public readonly string Authority;
+				public readonly string[] Scopes;
+				public string UserID { get; set; }
+				public Prompt Prompt { get; set; } = Prompt.NoPromptUnlessNecessary;
+				public string PromptTitle { get; set; }
+				public bool UseExternalBrowser { get; set; }
+				public string ClientID { get; set; } = Interop.MsalUtil.DefaultClientID;
+
+				public InteractiveAuthenticationOptions (string authority, params string[] scopes)
+				{
+					Authority = authority;
+					Scopes = scopes;
+				}
+			}
+
+			/// <summary>A token for the options' scopes: from MSAL's cache when it can, else by signing in.</summary>
+			public static Task<IAuthenticationToken> AcquireTokenAsync (InteractiveAuthenticationOptions options, CancellationToken cancelToken = default) =>
+				MSALBridge.GetAccessTokenAsync (options.Authority, options.Scopes, options.UserID, null, options.ClientID, options.Prompt,
+					false, options.PromptTitle, null, options.UseExternalBrowser, cancelToken);
 		}
 
 		/// <summary>
@@ -78,6 +101,57 @@ namespace LINQPad
 		{
 			public enum PromptBehavior { Auto, Always, RefreshSession }
 		}
+
+		/// <summary>
+		/// An Azure cloud: where its users sign in and the host suffix and token scope of its SQL databases.
+		/// </summary>
+		public class AzureCloud
+		{
+			public readonly string Name;
+			public readonly string AuthenticationEndpoint;
+			public readonly string AzureSqlEndpoint;
+
+			public string AzureSqlDefaultScope => "https://" + AzureSqlEndpoint.TrimStart ('.') + "/.default";
+
+			AzureCloud (string name, string authenticationEndpoint, string azureSqlEndpoint)
+			{
+				Name = name;
+				AuthenticationEndpoint = authenticationEndpoint;
+				AzureSqlEndpoint = azureSqlEndpoint;
+			}
+
+			public static readonly AzureCloud PublicCloud = new ("Azure", "https://login.microsoftonline.com/", ".database.windows.net");
+			public static readonly AzureCloud ChinaCloud = new ("Azure China", "https://login.chinacloudapi.cn/", ".database.chinacloudapi.cn");
+			public static readonly AzureCloud USGovernmentCloud = new ("Azure US Government", "https://login.microsoftonline.us/", ".database.usgovcloudapi.net");
+
+			public static readonly AzureCloud[] All = [PublicCloud, ChinaCloud, USGovernmentCloud];
+
+			/// <summary>The cloud whose SQL host suffix the server (host name or URI, maybe with tcp: and ,port) ends with; null if none.</summary>
+			public static AzureCloud FindBySqlHostOrUri (string hostOrUri)
+			{
+				if (string.IsNullOrWhiteSpace (hostOrUri)) return null;
+				var host = hostOrUri.Trim ();
+				if (Uri.TryCreate (host, UriKind.Absolute, out var uri) && !string.IsNullOrEmpty (uri.Host) && uri.Scheme != "tcp") host = uri.Host;
+				if (host.StartsWith ("tcp:", StringComparison.OrdinalIgnoreCase)) host = host.Substring (4);
+				host = host.Split (',')[0].TrimEnd ('.');
+				return All.FirstOrDefault (c => host.EndsWith (c.AzureSqlEndpoint, StringComparison.OrdinalIgnoreCase));
+			}
+		}
+
+		/// <summary>The connection string of the query's connection (set by the host before a query runs).</summary>
+		public static string CurrentCxString { get; set; }
+
+		/// <summary>The typed data context of the running query, if any.</summary>
+		public static object CurrentDataContext { get; set; }
+
+		/// <summary>The program's password store: name → password, or null (set by the host).</summary>
+		public static Func<string, string> PasswordStore { get; set; }
+
+		/// <summary>The password saved under name in the program's password store; null if none.</summary>
+		public static string GetPassword (string name) => PasswordStore?.Invoke (name);
+
+		/// <summary>Wraps data so that it dumps highlighted.</summary>
+		public static object Highlight (object data) => Hyperlinq.H.span (a => a.style ("background:#ffff40"), data);
 	}
 
 }

@@ -6,15 +6,17 @@ using System.Text;
 using LINQPad.Extensibility.DataContext;
 using System.Xml.Linq;
 
-namespace LINQPad.Drivers.SqlClient;
+using LINQPad.Drivers;
 
-internal class SqlProps
+namespace LINQPad.Internal;
+
+internal class SqlServerProps
 {
 	readonly IConnectionInfo _cxInfo;
 	readonly XElement _driverData;
 	LinkedDatabase[]? _linkedDatabases;
 
-	public SqlProps (IConnectionInfo cxInfo)
+	public SqlServerProps (IConnectionInfo cxInfo)
 	{
 		_cxInfo = cxInfo;
 		_driverData = cxInfo.DriverData;
@@ -74,7 +76,7 @@ internal class SqlProps
 			{
 				var newCxInfo = _cxInfo.CreateCopy();
 
-				var newProps = new SqlProps(newCxInfo);
+				var newProps = new SqlServerProps(newCxInfo);
 
 				// set up this new cx info using this target, and don't use any linked repositories
 				newProps.LinkedDatabases = new LinkedDatabase[0];

@@ -32,7 +32,7 @@ namespace System.Runtime.CompilerServices { class IsExternalInit {} }
 
 namespace LINQPad.Drivers
 {
-	using Util;
+	using static LINQPad.Util;
 	using DbSchema = LINQPad.Extensibility.DataContext.DbSchema;
 
 	class DbTypeMap
@@ -309,6 +309,7 @@ ByName.TryGetValue(dbTypeName, out var x) ? x : null;
 	static class Log
 	{
 		public static bool DevMachine => LINQPad.Internal.Diagnostics.IsDev;
+		public static void Write (Exception ex, string message) => LINQPad.Log.Write(ex, message);
 	}
 
 	public static class SqlCxHelper
@@ -581,7 +582,7 @@ ByName.TryGetValue(dbTypeName, out var x) ? x : null;
 
 				var opts = new Util.MSAL.InteractiveAuthenticationOptions (cloud.AuthenticationEndpoint + domain, cloud.AzureSqlDefaultScope) {
 					UserID = username,
-					Prompt = forceLogin ? Util.MSAL.Prompt.NoPromptSelectAccount : Util.MSAL.Prompt.IfNecessary,
+					Prompt = forceLogin ? Util.MSAL.Prompt.SelectAccount : Util.MSAL.Prompt.NoPromptUnlessNecessary,
 					PromptTitle = "Authentication for " + cxInfo,
 					UseExternalBrowser = cxInfo.DatabaseInfo.AuthenticateWithExternalBrowser,
 				};

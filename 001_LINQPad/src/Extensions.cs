@@ -1,0 +1,13 @@
+namespace LINQPad;
+
+/// <summary>
+/// Dump writes an object to the query's output (the process's standard output) and returns it.
+/// </summary>
+public static class Extensions
+{
+	public static T Dump<T> (this T o)
+	{
+		Console.Out.WriteLine (o is null ? "null" : o.ToString ());
+		return o;
+	}
+}
