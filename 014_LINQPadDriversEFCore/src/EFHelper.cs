@@ -74,8 +74,8 @@ namespace LINQPad.Drivers.EFCore
 		{
 			// With inverse set, the other end of the relationship is tested; a navigation with no
 			// inverse is tested itself.
-			if(inverse)	nav = nav.FindInverse() ?? nav;
-			return nav.IsCollection();
+			if(inverse)	nav = nav.Inverse ?? nav;
+			return nav.IsCollection;
 		}
 		static bool IsCollectionNew(object nav, bool inverse)
 		{
@@ -99,7 +99,7 @@ namespace LINQPad.Drivers.EFCore
 		static IEntityType FindMatchingEntityTypeLegacy(INavigation f) {
 			// The target is the inverse's declaring type; with no inverse, the foreign key's
 			// declaring type is used.
-			return ((dynamic)f.FindInverse())?.DeclaringEntityType ?? f.ForeignKey.DeclaringEntityType;
+			return ((dynamic)f.Inverse)?.DeclaringEntityType ?? f.ForeignKey.DeclaringEntityType;
 		}
 		static IEntityType FindMatchingEntityTypeNew(object nav) {
 			string typeName = nav.GetType().GetInterface("INavigation") != null ? "INavigation" : "ISkipNavigation";
@@ -261,7 +261,7 @@ namespace LINQPad.Drivers.EFCore
 			}
 		}
 
-		public static IEntityType FindEntityType (DbContext context, Type baseType)
+		public static IEntityType FindEntityType (this DbContext context, Type baseType)
 		{
 			int efVersion = typeof(DbContext).Assembly.GetName().Version.Major;
 			
@@ -317,7 +317,7 @@ namespace LINQPad.Drivers.EFCore
 				}
 				else if (toTest == parent || elementType.IsAssignableFrom(toTest.GetType()))
 				{
-					var entry = Util.Try(() => context.Entry(toTest), null, false);
+					var entry = Util.Try(() => context.Entry(toTest), (EntityEntry)null, false);
 					// Entities must be tracked by this same context; detached or foreign entities
 					// are rejected.
 					if (entry == null || entry.State == EntityState.Detached || entry.Context != context)
@@ -325,7 +325,7 @@ namespace LINQPad.Drivers.EFCore
 				}
 				else if (elementSample != null)
 				{
-					var entry = Util.Try(() => context.Entry(elementSample), null, false);
+					var entry = Util.Try(() => context.Entry(elementSample), (EntityEntry)null, false);
 					if (entry == null || entry.State == EntityState.Detached || entry.Context != context)
 						return null;
 				}
@@ -349,5 +349,11 @@ namespace LINQPad.Drivers.EFCore
 				item = descendFunc(item);
 			}
 		}
+
+		/// <summary>True when a SQLite error says the database file could not be opened (it doesn't exist).</summary>
+		internal static bool IsSqliteFileMissing(KnownDatabase database, string errorMessage) =>
+			database == KnownDatabase.SQLite && errorMessage != null && errorMessage.Contains("unable to open database file", StringComparison.OrdinalIgnoreCase);
+
+		internal static string SqliteFileMissingMessage(string path) => $"The SQLite database file '{path}' does not exist.";
 	}
 }

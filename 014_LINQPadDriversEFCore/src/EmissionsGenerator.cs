@@ -98,20 +98,19 @@ namespace LINQPad.Drivers.EFCore
 			// because the builder is already configured.
 			type.DefineConstructor ("public", ": base(options)", true, null, new ParameterBuilder ((Identifier) "options", $"MeFcOrE.DbContextOptions<{type.Name}>", null));
 
-			// The spatial and hierarchy options share one lambda passed to the provider call; with
-			// neither enabled, nothing is appended. Example: both enabled gives ", x =>
-			// x.UseNetTopologySuite().UseHierarchyId()".
-			string optionsPost = (enableSpatial || enableHierarchyID ? ", x => x" : "");
-			if (enableSpatial) optionsPost += ".UseNetTopologySuite()";
-			if (enableHierarchyID) optionsPost += ".UseHierarchyId()";
+			// The spatial and hierarchy options join the provider's own options in one lambda passed to
+			// the provider call; with none, nothing is appended. Example: both enabled gives ", o =>
+			// o.UseNetTopologySuite().UseHierarchyId()".
+			var providerOptions = new List<string>();
+			if (enableSpatial) providerOptions.Add("UseNetTopologySuite()");
+			if (enableHierarchyID) providerOptions.Add("UseHierarchyId()");
 
 			string txIsoView = enableTxIsolation ? "optionsBuilder.AddInterceptors (new LINQPad.Drivers.EFCore.TxIsolationConnectionInterceptor());\r\n" : "";
 
 	var efprov = cxInfo.EFProvider (true);
-			// The provider's template is a format string whose placeholder receives the
-			// connection-string field plus any provider option lambda.
+			// The provider's statement receives the connection-string field plus any provider options.
 			type.DefineMethod ((Identifier) "OnConfiguring", "protected override", "void", null, true,
-					"if (optionsBuilder.IsConfigured) return;\r\n\r\noptionsBuilder.UseLazyLoadingProxies();\r\noptionsBuilder.EnableSensitiveDataLogging();\r\n" + txIsoView + string.Format (efprov.OptionsBuilderCodeInjection (efprov, database), "_cxString" + optionsPost), new ParameterBuilder ((Identifier) "optionsBuilder", "DbContextOptionsBuilder", null))
+					"if (optionsBuilder.IsConfigured) return;\r\n\r\noptionsBuilder.UseLazyLoadingProxies();\r\noptionsBuilder.EnableSensitiveDataLogging();\r\n" + txIsoView + efprov.OptionsBuilderCodeInjection (efprov, database).ToCSharp ("optionsBuilder", "_cxString", providerOptions), new ParameterBuilder ((Identifier) "optionsBuilder", "DbContextOptionsBuilder", null))
 				;
 
 			type.DefineMethod ((Identifier) "SubmitChanges", "[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)] protected", "void", null, false, "=> this.SaveChanges();");

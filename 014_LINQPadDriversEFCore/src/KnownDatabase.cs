@@ -1,7 +1,7 @@
 /*
- * Names five database kinds; SQLServer is the zero default.
+ * Names six database kinds; SQLServer is the zero default.
  */
 namespace LINQPad.Drivers.EFCore
 {
-	enum KnownDatabase { SQLServer, MySQL, SQLite, Oracle, Postgres }
+	enum KnownDatabase { SQLServer, MySQL, SQLite, Oracle, Postgres, Firebird }
 }

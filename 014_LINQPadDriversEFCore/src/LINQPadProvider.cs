@@ -26,6 +26,7 @@ using LINQPad.Drivers.EFCore.MySql;
 using LINQPad.Drivers.EFCore.Oracle;
 using LINQPad.Drivers.EFCore.Postgres;
 using LINQPad.Drivers.EFCore.Sqlite;
+using DbSchema = LINQPad.Extensibility.DataContext.DbSchema;
 
 namespace LINQPad.Drivers.EFCore;
 

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore.Design;
 using Microsoft.Extensions.DependencyInjection;
+using Inflector = Humanizer.InflectorExtensions;
 
 
 namespace LINQPad.Drivers.EFCore

@@ -131,7 +131,7 @@ public class StaticDriver : StaticDataContextDriver
 					{
 						if (asyncRetryDelay != null)
 							Task.Delay(asyncRetryDelay.Value).ContinueWith(_ => 
-								Util.Try(() => SaveInCache(getValueFunc(key)), default!, false));
+								Util.Try(() => SaveInCache(getValueFunc(key)), (TValue)default!, false));
 						throw;
 					}
 
@@ -286,11 +286,15 @@ public class StaticDriver : StaticDataContextDriver
 
 	public override bool ShowConnectionDialog(IConnectionInfo cxInfo, ConnectionDialogOptions dialogOptions)
 	{
+#if RUNTIME_UI
 		var win = new DbContextWindow(this, cxInfo);
 		// Setting Owner through the interop helper parents the WPF dialog on the host's native
 		// window handle.
 		new WindowInteropHelper(win) { Owner = dialogOptions.Owner };
 		return win.ShowDialog() == true;
+#else
+		throw new NotSupportedException("The static EF Core connection dialog needs LINQPad.Runtime.UI.");
+#endif
 	}
 
 	public override void PreprocessObjectToWrite(ref object objectToWrite, ObjectGraphInfo info)

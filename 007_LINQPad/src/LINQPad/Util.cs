@@ -150,6 +150,29 @@ namespace LINQPad
 		/// <summary>The password saved under name in the program's password store; null if none.</summary>
 		public static string GetPassword (string name) => PasswordStore?.Invoke (name);
 
+		/// <summary>The load context that the query's assemblies load into.</summary>
+		public static AssemblyLoadContext AssemblyLoadContext => AssemblyLoadContext.GetLoadContext (typeof (Util).Assembly) ?? AssemblyLoadContext.Default;
+
+		/// <summary>A value that is worked out only when it is first shown or read (e.g. a lazily loaded navigation property).</summary>
+		public static OnDemandValue<T> OnDemand<T> (string description, Func<T> func) => new OnDemandValue<T> (description, func);
+
+		public class OnDemandValue<T>
+		{
+			readonly Lazy<T> _value;
+			public string Description { get; }
+			public OnDemandValue (string description, Func<T> func)
+			{
+				Description = description;
+				_value = new Lazy<T> (func);
+			}
+			public bool IsValueCreated => _value.IsValueCreated;
+			public T Value => _value.Value;
+			public override string ToString () => Description;
+		}
+
+		/// <summary>Text that dumps in grey italics, as a note rather than data.</summary>
+		public static object Metatext (string text) => Hyperlinq.H.span (a => a.style ("color:gray;font-style:italic"), text);
+
 		/// <summary>Wraps data so that it dumps highlighted.</summary>
 		public static object Highlight (object data) => Hyperlinq.H.span (a => a.style ("background:#ffff40"), data);
 	}

@@ -1,0 +1,26 @@
+namespace LINQPad;
+
+/// <summary>
+/// A place in the query's output whose content can be replaced after it has been dumped.
+/// </summary>
+public class DumpContainer
+{
+	object _content;
+
+	public DumpContainer () { }
+	public DumpContainer (object initialContent) => _content = initialContent;
+
+	public object Content
+	{
+		get => _content;
+		set
+		{
+			_content = value;
+			ContentChanged?.Invoke (this, EventArgs.Empty);
+		}
+	}
+
+	public event EventHandler ContentChanged;
+
+	public override string ToString () => _content?.ToString () ?? "";
+}
