@@ -237,7 +237,8 @@ namespace LINQPad.Drivers.Sqlite
 				ColumnID = ordinal,
 				ColumnOrdinal = ordinal,
 				ColumnName = tableReader.GetName(ordinal),
-				IsNullable = !ci.NotNull,
+				// An INTEGER PRIMARY KEY is the rowid, which never holds NULL even without NOT NULL.
+				IsNullable = !ci.NotNull && !isAutoGen,
 				IsAutoGen = isAutoGen,
 				IsKey = ci.Pk != 0,
 			};
