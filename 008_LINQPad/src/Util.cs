@@ -412,8 +412,8 @@ namespace LINQPad
 		/// </summary>
 		public static IEnumerable <T> Descend <T> (this IEnumerable <T> items, Func <T, IEnumerable <T>> descendFunc) where T : class
 		{
-			// The sequence is enumerated twice, once for Concat and once for SelectMany.
-			return items.Concat (items.SelectMany (x => Descend (x, descendFunc)));
+			// Each level is yielded before the next one, which is the children of all its items.
+			return items.Any() ? items.Concat (items.SelectMany (descendFunc).Descend (descendFunc)) : items;
 		}
 		
 		public static IEnumerable <T> Distinct <T, TKey> (this IEnumerable <T> items, Func <T, TKey> distinctFunc)
@@ -484,7 +484,7 @@ namespace LINQPad
 				index++;
 			}
 			
-			return -1;
+			return null;
 		}
 
 		/// <returns>

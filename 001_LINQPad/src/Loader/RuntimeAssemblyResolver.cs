@@ -9,7 +9,6 @@ using System.Runtime.Loader;
 using System.Runtime.Versioning;
 
 using LINQPad.Reflection;
-using LINQPad.UI;
 
 #nullable disable
 

@@ -3,7 +3,9 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
+#if WINDOWS
 using System.Windows.Forms;
+#endif
 using LINQPad.Loader;
 
 namespace LINQPad.ProcessServer;
@@ -57,6 +59,7 @@ class ProcessServerProgram
 
     #endregion
 
+#if WINDOWS
 	static void InitWindows()
 	{
 		Application.EnableVisualStyles();
@@ -70,6 +73,9 @@ class ProcessServerProgram
 	/// </summary>
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	static bool SetHighDpi() => Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#else
+	static void InitWindows() {}
+#endif
 
 	static bool? _devMachine;
 

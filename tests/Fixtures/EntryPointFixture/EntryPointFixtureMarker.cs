@@ -1,0 +1,4 @@
+namespace LINQPad.Runtime.Tests;
+
+/// <summary>Lets a test find this assembly.</summary>
+public class EntryPointFixtureMarker { }
