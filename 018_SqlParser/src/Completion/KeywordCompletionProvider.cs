@@ -4,8 +4,6 @@
  * is given to a grammar-based keyword suggester for the dialect, with the current clause cleared
  * so no clause-based filtering applies. Keyword results never count as schema-enriched.
  */
-using SqlParser.Tools;
-
 namespace SqlParser.Completion;
 
 /// <summary>

@@ -81,7 +81,7 @@ internal class SqlStatementDetector
         // A result of -1 means no boundary, so the search starts at 0. The index comes from the
         // stripped prefix but is applied to the stripped full text, so it is clamped to that
         // text's length.
-        var statementStartActual = statementStart >= 0 ? statementStart : 0;
+        var statementStartActual = statementStart >= 0 ? statementStart + 1 : 0;
         if (statementStartActual > strippedSql.Length)
             statementStartActual = strippedSql.Length;
 

@@ -52,18 +52,18 @@ internal class TSqlContextVisitor : Core.ContextVisitorBase
         if (tree == null)
         {
             // Fallback: String-based detection when parser failed completely
-            var statementType = TSqlTextBasedStatementDetector.Detect(Sql, Position);
+            var fallbackStatementType = TSqlTextBasedStatementDetector.Detect(Sql, Position);
 
             // Fallback: String-based clause detection when tree is null
             var currentClause = TSqlClauseDetector.Instance.DetectFromText(Sql, Position);
 
             // Detect EXECUTE context for SQL templates
-            var executeContext = TSqlExecuteContextExtractor.Extract(Sql, Position, statementType);
+            var executeContext = TSqlExecuteContextExtractor.Extract(Sql, Position, fallbackStatementType);
 
             // With no tree, AvailableTables holds only the trigger pseudo-tables, and only when
             // the cursor is inside a trigger body; columns and variables are not set on this path.
-            TriggerContext? triggerContext = TSqlTriggerContextExtractor.Extract(Sql, Position);
-            IReadOnlyList<TableReference> availableTables = GetTriggerPseudoTables(triggerContext);
+            TriggerContext? fallbackTriggerContext = TSqlTriggerContextExtractor.Extract(Sql, Position);
+            IReadOnlyList<TableReference> availableTables = GetTriggerPseudoTables(fallbackTriggerContext);
 
             // The function-call detector takes the clause detected just above, so clause detection
             // has to come first.
@@ -73,11 +73,11 @@ internal class TSqlContextVisitor : Core.ContextVisitorBase
             return new ParserContext
             {
                 Position = Position,
-                StatementType = statementType,
+                StatementType = fallbackStatementType,
                 CurrentClause = currentClause,
                 ExecuteContext = executeContext,
                 FunctionCallContext = functionCallContext,
-                TriggerContext = triggerContext,
+                TriggerContext = fallbackTriggerContext,
                 AvailableTables = availableTables
             };
         }
@@ -109,7 +109,7 @@ internal class TSqlContextVisitor : Core.ContextVisitorBase
             // Detailed logging for variables
             foreach (var varRef in variables)
             {
-                Log($"[TSqlContextVisitor.Visit] Variable: Name={varRef.Name}, TableType={varRef.TableTypeName ?? "null"}");
+                Log($"[TSqlContextVisitor.Visit] Variable: Name={varRef.Name}, TableType={varRef.DataType ?? "null"}");
             }
         }
         else

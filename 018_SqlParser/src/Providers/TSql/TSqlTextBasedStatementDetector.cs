@@ -61,7 +61,7 @@ internal class TSqlTextBasedStatementDetector : SqlStatementDetector
         int pos = Math.Max(0, Math.Min(position, sql.Length));
         // pos is clamped to the text so the slice sql[..pos] below cannot go out of range; current
         // is the statement containing the cursor.
-        string current = textAnalyzer.GetCurrentStatement(sql, pos).Statement;
+        string current = textAnalyzer.GetCurrentStatement(sql, pos).statementText;
 
         // Build a clean version of the SQL where all comments are replaced with whitespace.
         // This prevents commented-out parameter lines from triggering implicit exec detection.
@@ -73,7 +73,7 @@ internal class TSqlTextBasedStatementDetector : SqlStatementDetector
         // The boundary found in the stripped prefix is used as an index into cleanSql, which holds
         // only because stripping keeps each character at its original position; with no boundary
         // the context starts at 0.
-        int start = lastBoundary >= 0 ? lastBoundary : 0;
+        int start = lastBoundary >= 0 ? lastBoundary + 1 : 0;
         if (start > cleanSql.Length) start = cleanSql.Length;
         // statementContext runs from the boundary to the end of the text, so it also sees lines
         // after the cursor, such as parameters typed below the procedure name.
