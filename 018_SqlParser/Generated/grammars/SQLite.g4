@@ -17,7 +17,7 @@ sql_stmt_list
 
 sql_stmt
     : (EXPLAIN (QUERY PLAN)?)?
-      ( select_stmt
+      ( factored_select_stmt
       | insert_stmt
       | update_stmt
       | delete_stmt
@@ -26,6 +26,12 @@ sql_stmt
       | create_trigger_stmt
       | drop_stmt
       )
+    ;
+
+// A statement on its own; select_stmt is the same query nested in another (subquery, CTE body,
+// INSERT ... SELECT), so the visitor can count nesting by Select_stmt.
+factored_select_stmt
+    : common_table_stmt? select_core (compound_operator select_core)* order_by_stmt? limit_stmt?
     ;
 
 select_stmt

@@ -58,29 +58,31 @@ public partial class SQLiteParser : Parser {
 		LT2=123, GT2=124, AMP=125, PIPE=126, LT=127, LT_EQ=128, GT=129, GT_EQ=130, 
 		EQ=131, NOT_EQ1=132, NOT_EQ2=133, UNEXPECTED_CHAR=134;
 	public const int
-		RULE_parse = 0, RULE_sql_stmt_list = 1, RULE_sql_stmt = 2, RULE_select_stmt = 3, 
-		RULE_common_table_stmt = 4, RULE_common_table_expression = 5, RULE_cte_table_name = 6, 
-		RULE_compound_operator = 7, RULE_select_core = 8, RULE_result_column = 9, 
-		RULE_join_clause = 10, RULE_join_operator = 11, RULE_join_constraint = 12, 
-		RULE_table_or_subquery = 13, RULE_order_by_stmt = 14, RULE_ordering_term = 15, 
-		RULE_limit_stmt = 16, RULE_insert_stmt = 17, RULE_update_stmt = 18, RULE_delete_stmt = 19, 
-		RULE_returning_clause = 20, RULE_qualified_table_name = 21, RULE_create_table_stmt = 22, 
-		RULE_column_def = 23, RULE_type_name = 24, RULE_signed_number = 25, RULE_column_constraint = 26, 
-		RULE_table_constraint = 27, RULE_create_view_stmt = 28, RULE_create_trigger_stmt = 29, 
-		RULE_drop_stmt = 30, RULE_expr = 31, RULE_over_clause = 32, RULE_literal_value = 33, 
-		RULE_function_name = 34, RULE_schema_name = 35, RULE_table_name = 36, 
-		RULE_column_name = 37, RULE_column_alias = 38, RULE_table_alias = 39, 
-		RULE_any_name = 40, RULE_keyword = 41;
+		RULE_parse = 0, RULE_sql_stmt_list = 1, RULE_sql_stmt = 2, RULE_factored_select_stmt = 3, 
+		RULE_select_stmt = 4, RULE_common_table_stmt = 5, RULE_common_table_expression = 6, 
+		RULE_cte_table_name = 7, RULE_compound_operator = 8, RULE_select_core = 9, 
+		RULE_result_column = 10, RULE_join_clause = 11, RULE_join_operator = 12, 
+		RULE_join_constraint = 13, RULE_table_or_subquery = 14, RULE_order_by_stmt = 15, 
+		RULE_ordering_term = 16, RULE_limit_stmt = 17, RULE_insert_stmt = 18, 
+		RULE_update_stmt = 19, RULE_delete_stmt = 20, RULE_returning_clause = 21, 
+		RULE_qualified_table_name = 22, RULE_create_table_stmt = 23, RULE_column_def = 24, 
+		RULE_type_name = 25, RULE_signed_number = 26, RULE_column_constraint = 27, 
+		RULE_table_constraint = 28, RULE_create_view_stmt = 29, RULE_create_trigger_stmt = 30, 
+		RULE_drop_stmt = 31, RULE_expr = 32, RULE_over_clause = 33, RULE_literal_value = 34, 
+		RULE_function_name = 35, RULE_schema_name = 36, RULE_table_name = 37, 
+		RULE_column_name = 38, RULE_column_alias = 39, RULE_table_alias = 40, 
+		RULE_any_name = 41, RULE_keyword = 42;
 	public static readonly string[] ruleNames = {
-		"parse", "sql_stmt_list", "sql_stmt", "select_stmt", "common_table_stmt", 
-		"common_table_expression", "cte_table_name", "compound_operator", "select_core", 
-		"result_column", "join_clause", "join_operator", "join_constraint", "table_or_subquery", 
-		"order_by_stmt", "ordering_term", "limit_stmt", "insert_stmt", "update_stmt", 
-		"delete_stmt", "returning_clause", "qualified_table_name", "create_table_stmt", 
-		"column_def", "type_name", "signed_number", "column_constraint", "table_constraint", 
-		"create_view_stmt", "create_trigger_stmt", "drop_stmt", "expr", "over_clause", 
-		"literal_value", "function_name", "schema_name", "table_name", "column_name", 
-		"column_alias", "table_alias", "any_name", "keyword"
+		"parse", "sql_stmt_list", "sql_stmt", "factored_select_stmt", "select_stmt", 
+		"common_table_stmt", "common_table_expression", "cte_table_name", "compound_operator", 
+		"select_core", "result_column", "join_clause", "join_operator", "join_constraint", 
+		"table_or_subquery", "order_by_stmt", "ordering_term", "limit_stmt", "insert_stmt", 
+		"update_stmt", "delete_stmt", "returning_clause", "qualified_table_name", 
+		"create_table_stmt", "column_def", "type_name", "signed_number", "column_constraint", 
+		"table_constraint", "create_view_stmt", "create_trigger_stmt", "drop_stmt", 
+		"expr", "over_clause", "literal_value", "function_name", "schema_name", 
+		"table_name", "column_name", "column_alias", "table_alias", "any_name", 
+		"keyword"
 	};
 
 	private static readonly string[] _LiteralNames = {
@@ -176,17 +178,17 @@ public partial class SQLiteParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 85;
+			State = 87;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if ((((_la) & ~0x3f) == 0 && ((1L << _la) & 140739673653248L) != 0) || ((((_la - 80)) & ~0x3f) == 0 && ((1L << (_la - 80)) & 1074872337L) != 0)) {
 				{
-				State = 84;
+				State = 86;
 				sql_stmt_list();
 				}
 			}
 
-			State = 87;
+			State = 89;
 			Match(Eof);
 			}
 		}
@@ -228,63 +230,63 @@ public partial class SQLiteParser : Parser {
 			int _alt;
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 92;
+			State = 94;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			while (_la==SCOL) {
 				{
 				{
-				State = 89;
+				State = 91;
 				Match(SCOL);
 				}
 				}
-				State = 94;
+				State = 96;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 			}
-			State = 95;
+			State = 97;
 			sql_stmt();
-			State = 104;
+			State = 106;
 			ErrorHandler.Sync(this);
 			_alt = Interpreter.AdaptivePredict(TokenStream,3,Context);
 			while ( _alt!=2 && _alt!=global::Antlr4.Runtime.Atn.ATN.INVALID_ALT_NUMBER ) {
 				if ( _alt==1 ) {
 					{
 					{
-					State = 97;
+					State = 99;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 					do {
 						{
 						{
-						State = 96;
+						State = 98;
 						Match(SCOL);
 						}
 						}
-						State = 99;
+						State = 101;
 						ErrorHandler.Sync(this);
 						_la = TokenStream.LA(1);
 					} while ( _la==SCOL );
-					State = 101;
+					State = 103;
 					sql_stmt();
 					}
 					} 
 				}
-				State = 106;
+				State = 108;
 				ErrorHandler.Sync(this);
 				_alt = Interpreter.AdaptivePredict(TokenStream,3,Context);
 			}
-			State = 110;
+			State = 112;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			while (_la==SCOL) {
 				{
 				{
-				State = 107;
+				State = 109;
 				Match(SCOL);
 				}
 				}
-				State = 112;
+				State = 114;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 			}
@@ -302,8 +304,8 @@ public partial class SQLiteParser : Parser {
 	}
 
 	public partial class Sql_stmtContext : ParserRuleContext {
-		[System.Diagnostics.DebuggerNonUserCode] public Select_stmtContext select_stmt() {
-			return GetRuleContext<Select_stmtContext>(0);
+		[System.Diagnostics.DebuggerNonUserCode] public Factored_select_stmtContext factored_select_stmt() {
+			return GetRuleContext<Factored_select_stmtContext>(0);
 		}
 		[System.Diagnostics.DebuggerNonUserCode] public Insert_stmtContext insert_stmt() {
 			return GetRuleContext<Insert_stmtContext>(0);
@@ -344,21 +346,21 @@ public partial class SQLiteParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 118;
+			State = 120;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==EXPLAIN) {
 				{
-				State = 113;
+				State = 115;
 				Match(EXPLAIN);
-				State = 116;
+				State = 118;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==QUERY) {
 					{
-					State = 114;
+					State = 116;
 					Match(QUERY);
-					State = 115;
+					State = 117;
 					Match(PLAN);
 					}
 				}
@@ -366,58 +368,156 @@ public partial class SQLiteParser : Parser {
 				}
 			}
 
-			State = 128;
+			State = 130;
 			ErrorHandler.Sync(this);
 			switch ( Interpreter.AdaptivePredict(TokenStream,7,Context) ) {
 			case 1:
 				{
-				State = 120;
-				select_stmt();
+				State = 122;
+				factored_select_stmt();
 				}
 				break;
 			case 2:
 				{
-				State = 121;
+				State = 123;
 				insert_stmt();
 				}
 				break;
 			case 3:
 				{
-				State = 122;
+				State = 124;
 				update_stmt();
 				}
 				break;
 			case 4:
 				{
-				State = 123;
+				State = 125;
 				delete_stmt();
 				}
 				break;
 			case 5:
 				{
-				State = 124;
+				State = 126;
 				create_table_stmt();
 				}
 				break;
 			case 6:
 				{
-				State = 125;
+				State = 127;
 				create_view_stmt();
 				}
 				break;
 			case 7:
 				{
-				State = 126;
+				State = 128;
 				create_trigger_stmt();
 				}
 				break;
 			case 8:
 				{
-				State = 127;
+				State = 129;
 				drop_stmt();
 				}
 				break;
 			}
+			}
+		}
+		catch (RecognitionException re) {
+			_localctx.exception = re;
+			ErrorHandler.ReportError(this, re);
+			ErrorHandler.Recover(this, re);
+		}
+		finally {
+			ExitRule();
+		}
+		return _localctx;
+	}
+
+	public partial class Factored_select_stmtContext : ParserRuleContext {
+		[System.Diagnostics.DebuggerNonUserCode] public Select_coreContext[] select_core() {
+			return GetRuleContexts<Select_coreContext>();
+		}
+		[System.Diagnostics.DebuggerNonUserCode] public Select_coreContext select_core(int i) {
+			return GetRuleContext<Select_coreContext>(i);
+		}
+		[System.Diagnostics.DebuggerNonUserCode] public Common_table_stmtContext common_table_stmt() {
+			return GetRuleContext<Common_table_stmtContext>(0);
+		}
+		[System.Diagnostics.DebuggerNonUserCode] public Compound_operatorContext[] compound_operator() {
+			return GetRuleContexts<Compound_operatorContext>();
+		}
+		[System.Diagnostics.DebuggerNonUserCode] public Compound_operatorContext compound_operator(int i) {
+			return GetRuleContext<Compound_operatorContext>(i);
+		}
+		[System.Diagnostics.DebuggerNonUserCode] public Order_by_stmtContext order_by_stmt() {
+			return GetRuleContext<Order_by_stmtContext>(0);
+		}
+		[System.Diagnostics.DebuggerNonUserCode] public Limit_stmtContext limit_stmt() {
+			return GetRuleContext<Limit_stmtContext>(0);
+		}
+		public Factored_select_stmtContext(ParserRuleContext parent, int invokingState)
+			: base(parent, invokingState)
+		{
+		}
+		public override int RuleIndex { get { return RULE_factored_select_stmt; } }
+	}
+
+	[RuleVersion(0)]
+	public Factored_select_stmtContext factored_select_stmt() {
+		Factored_select_stmtContext _localctx = new Factored_select_stmtContext(Context, State);
+		EnterRule(_localctx, 6, RULE_factored_select_stmt);
+		int _la;
+		try {
+			EnterOuterAlt(_localctx, 1);
+			{
+			State = 133;
+			ErrorHandler.Sync(this);
+			_la = TokenStream.LA(1);
+			if (_la==WITH) {
+				{
+				State = 132;
+				common_table_stmt();
+				}
+			}
+
+			State = 135;
+			select_core();
+			State = 141;
+			ErrorHandler.Sync(this);
+			_la = TokenStream.LA(1);
+			while (((((_la - 29)) & ~0x3f) == 0 && ((1L << (_la - 29)) & -9223372036853727231L) != 0)) {
+				{
+				{
+				State = 136;
+				compound_operator();
+				State = 137;
+				select_core();
+				}
+				}
+				State = 143;
+				ErrorHandler.Sync(this);
+				_la = TokenStream.LA(1);
+			}
+			State = 145;
+			ErrorHandler.Sync(this);
+			_la = TokenStream.LA(1);
+			if (_la==ORDER) {
+				{
+				State = 144;
+				order_by_stmt();
+				}
+			}
+
+			State = 148;
+			ErrorHandler.Sync(this);
+			_la = TokenStream.LA(1);
+			if (_la==LIMIT) {
+				{
+				State = 147;
+				limit_stmt();
+				}
+			}
+
 			}
 		}
 		catch (RecognitionException re) {
@@ -463,55 +563,55 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Select_stmtContext select_stmt() {
 		Select_stmtContext _localctx = new Select_stmtContext(Context, State);
-		EnterRule(_localctx, 6, RULE_select_stmt);
+		EnterRule(_localctx, 8, RULE_select_stmt);
 		int _la;
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 131;
+			State = 151;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==WITH) {
 				{
-				State = 130;
+				State = 150;
 				common_table_stmt();
 				}
 			}
 
-			State = 133;
+			State = 153;
 			select_core();
-			State = 139;
+			State = 159;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			while (((((_la - 29)) & ~0x3f) == 0 && ((1L << (_la - 29)) & -9223372036853727231L) != 0)) {
 				{
 				{
-				State = 134;
+				State = 154;
 				compound_operator();
-				State = 135;
+				State = 155;
 				select_core();
 				}
 				}
-				State = 141;
+				State = 161;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 			}
-			State = 143;
+			State = 163;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==ORDER) {
 				{
-				State = 142;
+				State = 162;
 				order_by_stmt();
 				}
 			}
 
-			State = 146;
+			State = 166;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==LIMIT) {
 				{
-				State = 145;
+				State = 165;
 				limit_stmt();
 				}
 			}
@@ -552,38 +652,38 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Common_table_stmtContext common_table_stmt() {
 		Common_table_stmtContext _localctx = new Common_table_stmtContext(Context, State);
-		EnterRule(_localctx, 8, RULE_common_table_stmt);
+		EnterRule(_localctx, 10, RULE_common_table_stmt);
 		int _la;
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 148;
+			State = 168;
 			Match(WITH);
-			State = 150;
+			State = 170;
 			ErrorHandler.Sync(this);
-			switch ( Interpreter.AdaptivePredict(TokenStream,12,Context) ) {
+			switch ( Interpreter.AdaptivePredict(TokenStream,16,Context) ) {
 			case 1:
 				{
-				State = 149;
+				State = 169;
 				Match(RECURSIVE);
 				}
 				break;
 			}
-			State = 152;
+			State = 172;
 			common_table_expression();
-			State = 157;
+			State = 177;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			while (_la==COMMA) {
 				{
 				{
-				State = 153;
+				State = 173;
 				Match(COMMA);
-				State = 154;
+				State = 174;
 				common_table_expression();
 				}
 				}
-				State = 159;
+				State = 179;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 			}
@@ -622,40 +722,40 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Common_table_expressionContext common_table_expression() {
 		Common_table_expressionContext _localctx = new Common_table_expressionContext(Context, State);
-		EnterRule(_localctx, 10, RULE_common_table_expression);
+		EnterRule(_localctx, 12, RULE_common_table_expression);
 		int _la;
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 160;
+			State = 180;
 			cte_table_name();
-			State = 161;
+			State = 181;
 			Match(AS);
-			State = 166;
+			State = 186;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==MATERIALIZED || _la==NOT) {
 				{
-				State = 163;
+				State = 183;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==NOT) {
 					{
-					State = 162;
+					State = 182;
 					Match(NOT);
 					}
 				}
 
-				State = 165;
+				State = 185;
 				Match(MATERIALIZED);
 				}
 			}
 
-			State = 168;
+			State = 188;
 			Match(OPEN_PAR);
-			State = 169;
+			State = 189;
 			select_stmt();
-			State = 170;
+			State = 190;
 			Match(CLOSE_PAR);
 			}
 		}
@@ -696,39 +796,39 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Cte_table_nameContext cte_table_name() {
 		Cte_table_nameContext _localctx = new Cte_table_nameContext(Context, State);
-		EnterRule(_localctx, 12, RULE_cte_table_name);
+		EnterRule(_localctx, 14, RULE_cte_table_name);
 		int _la;
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 172;
+			State = 192;
 			table_name();
-			State = 184;
+			State = 204;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==OPEN_PAR) {
 				{
-				State = 173;
+				State = 193;
 				Match(OPEN_PAR);
-				State = 174;
+				State = 194;
 				column_name();
-				State = 179;
+				State = 199;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				while (_la==COMMA) {
 					{
 					{
-					State = 175;
+					State = 195;
 					Match(COMMA);
-					State = 176;
+					State = 196;
 					column_name();
 					}
 					}
-					State = 181;
+					State = 201;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 				}
-				State = 182;
+				State = 202;
 				Match(CLOSE_PAR);
 				}
 			}
@@ -761,23 +861,23 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Compound_operatorContext compound_operator() {
 		Compound_operatorContext _localctx = new Compound_operatorContext(Context, State);
-		EnterRule(_localctx, 14, RULE_compound_operator);
+		EnterRule(_localctx, 16, RULE_compound_operator);
 		int _la;
 		try {
-			State = 192;
+			State = 212;
 			ErrorHandler.Sync(this);
 			switch (TokenStream.LA(1)) {
 			case UNION:
 				EnterOuterAlt(_localctx, 1);
 				{
-				State = 186;
+				State = 206;
 				Match(UNION);
-				State = 188;
+				State = 208;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==ALL) {
 					{
-					State = 187;
+					State = 207;
 					Match(ALL);
 					}
 				}
@@ -787,14 +887,14 @@ public partial class SQLiteParser : Parser {
 			case INTERSECT:
 				EnterOuterAlt(_localctx, 2);
 				{
-				State = 190;
+				State = 210;
 				Match(INTERSECT);
 				}
 				break;
 			case EXCEPT:
 				EnterOuterAlt(_localctx, 3);
 				{
-				State = 191;
+				State = 211;
 				Match(EXCEPT);
 				}
 				break;
@@ -866,23 +966,23 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Select_coreContext select_core() {
 		Select_coreContext _localctx = new Select_coreContext(Context, State);
-		EnterRule(_localctx, 16, RULE_select_core);
+		EnterRule(_localctx, 18, RULE_select_core);
 		int _la;
 		try {
-			State = 268;
+			State = 288;
 			ErrorHandler.Sync(this);
 			switch (TokenStream.LA(1)) {
 			case SELECT:
 				EnterOuterAlt(_localctx, 1);
 				{
-				State = 194;
+				State = 214;
 				Match(SELECT);
-				State = 196;
+				State = 216;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==ALL || _la==DISTINCT) {
 					{
-					State = 195;
+					State = 215;
 					_la = TokenStream.LA(1);
 					if ( !(_la==ALL || _la==DISTINCT) ) {
 					ErrorHandler.RecoverInline(this);
@@ -894,57 +994,57 @@ public partial class SQLiteParser : Parser {
 					}
 				}
 
-				State = 198;
+				State = 218;
 				result_column();
-				State = 203;
+				State = 223;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				while (_la==COMMA) {
 					{
 					{
-					State = 199;
+					State = 219;
 					Match(COMMA);
-					State = 200;
+					State = 220;
 					result_column();
 					}
 					}
-					State = 205;
+					State = 225;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 				}
-				State = 218;
+				State = 238;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==FROM) {
 					{
-					State = 206;
+					State = 226;
 					Match(FROM);
-					State = 216;
+					State = 236;
 					ErrorHandler.Sync(this);
-					switch ( Interpreter.AdaptivePredict(TokenStream,23,Context) ) {
+					switch ( Interpreter.AdaptivePredict(TokenStream,27,Context) ) {
 					case 1:
 						{
-						State = 207;
+						State = 227;
 						join_clause();
 						}
 						break;
 					case 2:
 						{
-						State = 208;
+						State = 228;
 						table_or_subquery();
-						State = 213;
+						State = 233;
 						ErrorHandler.Sync(this);
 						_la = TokenStream.LA(1);
 						while (_la==COMMA) {
 							{
 							{
-							State = 209;
+							State = 229;
 							Match(COMMA);
-							State = 210;
+							State = 230;
 							table_or_subquery();
 							}
 							}
-							State = 215;
+							State = 235;
 							ErrorHandler.Sync(this);
 							_la = TokenStream.LA(1);
 						}
@@ -954,53 +1054,53 @@ public partial class SQLiteParser : Parser {
 					}
 				}
 
-				State = 222;
+				State = 242;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==WHERE) {
 					{
-					State = 220;
+					State = 240;
 					Match(WHERE);
-					State = 221;
+					State = 241;
 					expr(0);
 					}
 				}
 
-				State = 238;
+				State = 258;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==GROUP) {
 					{
-					State = 224;
+					State = 244;
 					Match(GROUP);
-					State = 225;
+					State = 245;
 					Match(BY);
-					State = 226;
+					State = 246;
 					expr(0);
-					State = 231;
+					State = 251;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 					while (_la==COMMA) {
 						{
 						{
-						State = 227;
+						State = 247;
 						Match(COMMA);
-						State = 228;
+						State = 248;
 						expr(0);
 						}
 						}
-						State = 233;
+						State = 253;
 						ErrorHandler.Sync(this);
 						_la = TokenStream.LA(1);
 					}
-					State = 236;
+					State = 256;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 					if (_la==HAVING) {
 						{
-						State = 234;
+						State = 254;
 						Match(HAVING);
-						State = 235;
+						State = 255;
 						expr(0);
 						}
 					}
@@ -1013,63 +1113,63 @@ public partial class SQLiteParser : Parser {
 			case VALUES:
 				EnterOuterAlt(_localctx, 2);
 				{
-				State = 240;
+				State = 260;
 				Match(VALUES);
-				State = 241;
+				State = 261;
 				Match(OPEN_PAR);
-				State = 242;
+				State = 262;
 				expr(0);
-				State = 247;
+				State = 267;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				while (_la==COMMA) {
 					{
 					{
-					State = 243;
+					State = 263;
 					Match(COMMA);
-					State = 244;
+					State = 264;
 					expr(0);
 					}
 					}
-					State = 249;
+					State = 269;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 				}
-				State = 250;
+				State = 270;
 				Match(CLOSE_PAR);
-				State = 265;
+				State = 285;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				while (_la==COMMA) {
 					{
 					{
-					State = 251;
+					State = 271;
 					Match(COMMA);
-					State = 252;
+					State = 272;
 					Match(OPEN_PAR);
-					State = 253;
+					State = 273;
 					expr(0);
-					State = 258;
+					State = 278;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 					while (_la==COMMA) {
 						{
 						{
-						State = 254;
+						State = 274;
 						Match(COMMA);
-						State = 255;
+						State = 275;
 						expr(0);
 						}
 						}
-						State = 260;
+						State = 280;
 						ErrorHandler.Sync(this);
 						_la = TokenStream.LA(1);
 					}
-					State = 261;
+					State = 281;
 					Match(CLOSE_PAR);
 					}
 					}
-					State = 267;
+					State = 287;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 				}
@@ -1113,51 +1213,51 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Result_columnContext result_column() {
 		Result_columnContext _localctx = new Result_columnContext(Context, State);
-		EnterRule(_localctx, 18, RULE_result_column);
+		EnterRule(_localctx, 20, RULE_result_column);
 		int _la;
 		try {
-			State = 282;
+			State = 302;
 			ErrorHandler.Sync(this);
-			switch ( Interpreter.AdaptivePredict(TokenStream,35,Context) ) {
+			switch ( Interpreter.AdaptivePredict(TokenStream,39,Context) ) {
 			case 1:
 				EnterOuterAlt(_localctx, 1);
 				{
-				State = 270;
+				State = 290;
 				Match(STAR);
 				}
 				break;
 			case 2:
 				EnterOuterAlt(_localctx, 2);
 				{
-				State = 271;
+				State = 291;
 				table_name();
-				State = 272;
+				State = 292;
 				Match(DOT);
-				State = 273;
+				State = 293;
 				Match(STAR);
 				}
 				break;
 			case 3:
 				EnterOuterAlt(_localctx, 3);
 				{
-				State = 275;
+				State = 295;
 				expr(0);
-				State = 280;
+				State = 300;
 				ErrorHandler.Sync(this);
-				switch ( Interpreter.AdaptivePredict(TokenStream,34,Context) ) {
+				switch ( Interpreter.AdaptivePredict(TokenStream,38,Context) ) {
 				case 1:
 					{
-					State = 277;
+					State = 297;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 					if (_la==AS) {
 						{
-						State = 276;
+						State = 296;
 						Match(AS);
 						}
 					}
 
-					State = 279;
+					State = 299;
 					column_alias();
 					}
 					break;
@@ -1206,36 +1306,36 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Join_clauseContext join_clause() {
 		Join_clauseContext _localctx = new Join_clauseContext(Context, State);
-		EnterRule(_localctx, 20, RULE_join_clause);
+		EnterRule(_localctx, 22, RULE_join_clause);
 		int _la;
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 284;
+			State = 304;
 			table_or_subquery();
-			State = 292;
+			State = 312;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			while ((((_la) & ~0x3f) == 0 && ((1L << _la) & 2386978171250671616L) != 0) || _la==COMMA) {
 				{
 				{
-				State = 285;
+				State = 305;
 				join_operator();
-				State = 286;
+				State = 306;
 				table_or_subquery();
-				State = 288;
+				State = 308;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==ON || _la==USING) {
 					{
-					State = 287;
+					State = 307;
 					join_constraint();
 					}
 				}
 
 				}
 				}
-				State = 294;
+				State = 314;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 			}
@@ -1270,16 +1370,16 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Join_operatorContext join_operator() {
 		Join_operatorContext _localctx = new Join_operatorContext(Context, State);
-		EnterRule(_localctx, 22, RULE_join_operator);
+		EnterRule(_localctx, 24, RULE_join_operator);
 		int _la;
 		try {
-			State = 308;
+			State = 328;
 			ErrorHandler.Sync(this);
 			switch (TokenStream.LA(1)) {
 			case COMMA:
 				EnterOuterAlt(_localctx, 1);
 				{
-				State = 295;
+				State = 315;
 				Match(COMMA);
 				}
 				break;
@@ -1290,29 +1390,29 @@ public partial class SQLiteParser : Parser {
 			case NATURAL:
 				EnterOuterAlt(_localctx, 2);
 				{
-				State = 297;
+				State = 317;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==NATURAL) {
 					{
-					State = 296;
+					State = 316;
 					Match(NATURAL);
 					}
 				}
 
-				State = 305;
+				State = 325;
 				ErrorHandler.Sync(this);
 				switch (TokenStream.LA(1)) {
 				case LEFT:
 					{
-					State = 299;
+					State = 319;
 					Match(LEFT);
-					State = 301;
+					State = 321;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 					if (_la==OUTER) {
 						{
-						State = 300;
+						State = 320;
 						Match(OUTER);
 						}
 					}
@@ -1321,13 +1421,13 @@ public partial class SQLiteParser : Parser {
 					break;
 				case INNER:
 					{
-					State = 303;
+					State = 323;
 					Match(INNER);
 					}
 					break;
 				case CROSS:
 					{
-					State = 304;
+					State = 324;
 					Match(CROSS);
 					}
 					break;
@@ -1336,7 +1436,7 @@ public partial class SQLiteParser : Parser {
 				default:
 					break;
 				}
-				State = 307;
+				State = 327;
 				Match(JOIN);
 				}
 				break;
@@ -1383,47 +1483,47 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Join_constraintContext join_constraint() {
 		Join_constraintContext _localctx = new Join_constraintContext(Context, State);
-		EnterRule(_localctx, 24, RULE_join_constraint);
+		EnterRule(_localctx, 26, RULE_join_constraint);
 		int _la;
 		try {
-			State = 324;
+			State = 344;
 			ErrorHandler.Sync(this);
 			switch (TokenStream.LA(1)) {
 			case ON:
 				EnterOuterAlt(_localctx, 1);
 				{
-				State = 310;
+				State = 330;
 				Match(ON);
-				State = 311;
+				State = 331;
 				expr(0);
 				}
 				break;
 			case USING:
 				EnterOuterAlt(_localctx, 2);
 				{
-				State = 312;
+				State = 332;
 				Match(USING);
-				State = 313;
+				State = 333;
 				Match(OPEN_PAR);
-				State = 314;
+				State = 334;
 				column_name();
-				State = 319;
+				State = 339;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				while (_la==COMMA) {
 					{
 					{
-					State = 315;
+					State = 335;
 					Match(COMMA);
-					State = 316;
+					State = 336;
 					column_name();
 					}
 					}
-					State = 321;
+					State = 341;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 				}
-				State = 322;
+				State = 342;
 				Match(CLOSE_PAR);
 				}
 				break;
@@ -1488,67 +1588,67 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Table_or_subqueryContext table_or_subquery() {
 		Table_or_subqueryContext _localctx = new Table_or_subqueryContext(Context, State);
-		EnterRule(_localctx, 26, RULE_table_or_subquery);
+		EnterRule(_localctx, 28, RULE_table_or_subquery);
 		int _la;
 		try {
-			State = 380;
+			State = 400;
 			ErrorHandler.Sync(this);
-			switch ( Interpreter.AdaptivePredict(TokenStream,54,Context) ) {
+			switch ( Interpreter.AdaptivePredict(TokenStream,58,Context) ) {
 			case 1:
 				EnterOuterAlt(_localctx, 1);
 				{
-				State = 329;
+				State = 349;
 				ErrorHandler.Sync(this);
-				switch ( Interpreter.AdaptivePredict(TokenStream,44,Context) ) {
+				switch ( Interpreter.AdaptivePredict(TokenStream,48,Context) ) {
 				case 1:
 					{
-					State = 326;
+					State = 346;
 					schema_name();
-					State = 327;
+					State = 347;
 					Match(DOT);
 					}
 					break;
 				}
-				State = 331;
+				State = 351;
 				table_name();
-				State = 336;
+				State = 356;
 				ErrorHandler.Sync(this);
-				switch ( Interpreter.AdaptivePredict(TokenStream,46,Context) ) {
+				switch ( Interpreter.AdaptivePredict(TokenStream,50,Context) ) {
 				case 1:
 					{
-					State = 333;
+					State = 353;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 					if (_la==AS) {
 						{
-						State = 332;
+						State = 352;
 						Match(AS);
 						}
 					}
 
-					State = 335;
+					State = 355;
 					table_alias();
 					}
 					break;
 				}
-				State = 343;
+				State = 363;
 				ErrorHandler.Sync(this);
 				switch (TokenStream.LA(1)) {
 				case INDEXED:
 					{
-					State = 338;
+					State = 358;
 					Match(INDEXED);
-					State = 339;
+					State = 359;
 					Match(BY);
-					State = 340;
+					State = 360;
 					any_name();
 					}
 					break;
 				case NOT:
 					{
-					State = 341;
+					State = 361;
 					Match(NOT);
-					State = 342;
+					State = 362;
 					Match(INDEXED);
 					}
 					break;
@@ -1580,58 +1680,58 @@ public partial class SQLiteParser : Parser {
 			case 2:
 				EnterOuterAlt(_localctx, 2);
 				{
-				State = 348;
+				State = 368;
 				ErrorHandler.Sync(this);
-				switch ( Interpreter.AdaptivePredict(TokenStream,48,Context) ) {
+				switch ( Interpreter.AdaptivePredict(TokenStream,52,Context) ) {
 				case 1:
 					{
-					State = 345;
+					State = 365;
 					schema_name();
-					State = 346;
+					State = 366;
 					Match(DOT);
 					}
 					break;
 				}
-				State = 350;
+				State = 370;
 				any_name();
-				State = 351;
+				State = 371;
 				Match(OPEN_PAR);
-				State = 352;
+				State = 372;
 				expr(0);
-				State = 357;
+				State = 377;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				while (_la==COMMA) {
 					{
 					{
-					State = 353;
+					State = 373;
 					Match(COMMA);
-					State = 354;
+					State = 374;
 					expr(0);
 					}
 					}
-					State = 359;
+					State = 379;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 				}
-				State = 360;
+				State = 380;
 				Match(CLOSE_PAR);
-				State = 365;
+				State = 385;
 				ErrorHandler.Sync(this);
-				switch ( Interpreter.AdaptivePredict(TokenStream,51,Context) ) {
+				switch ( Interpreter.AdaptivePredict(TokenStream,55,Context) ) {
 				case 1:
 					{
-					State = 362;
+					State = 382;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 					if (_la==AS) {
 						{
-						State = 361;
+						State = 381;
 						Match(AS);
 						}
 					}
 
-					State = 364;
+					State = 384;
 					table_alias();
 					}
 					break;
@@ -1641,28 +1741,28 @@ public partial class SQLiteParser : Parser {
 			case 3:
 				EnterOuterAlt(_localctx, 3);
 				{
-				State = 367;
+				State = 387;
 				Match(OPEN_PAR);
-				State = 368;
+				State = 388;
 				select_stmt();
-				State = 369;
+				State = 389;
 				Match(CLOSE_PAR);
-				State = 374;
+				State = 394;
 				ErrorHandler.Sync(this);
-				switch ( Interpreter.AdaptivePredict(TokenStream,53,Context) ) {
+				switch ( Interpreter.AdaptivePredict(TokenStream,57,Context) ) {
 				case 1:
 					{
-					State = 371;
+					State = 391;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 					if (_la==AS) {
 						{
-						State = 370;
+						State = 390;
 						Match(AS);
 						}
 					}
 
-					State = 373;
+					State = 393;
 					table_alias();
 					}
 					break;
@@ -1672,11 +1772,11 @@ public partial class SQLiteParser : Parser {
 			case 4:
 				EnterOuterAlt(_localctx, 4);
 				{
-				State = 376;
+				State = 396;
 				Match(OPEN_PAR);
-				State = 377;
+				State = 397;
 				join_clause();
-				State = 378;
+				State = 398;
 				Match(CLOSE_PAR);
 				}
 				break;
@@ -1716,30 +1816,30 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Order_by_stmtContext order_by_stmt() {
 		Order_by_stmtContext _localctx = new Order_by_stmtContext(Context, State);
-		EnterRule(_localctx, 28, RULE_order_by_stmt);
+		EnterRule(_localctx, 30, RULE_order_by_stmt);
 		int _la;
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 382;
+			State = 402;
 			Match(ORDER);
-			State = 383;
+			State = 403;
 			Match(BY);
-			State = 384;
+			State = 404;
 			ordering_term();
-			State = 389;
+			State = 409;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			while (_la==COMMA) {
 				{
 				{
-				State = 385;
+				State = 405;
 				Match(COMMA);
-				State = 386;
+				State = 406;
 				ordering_term();
 				}
 				}
-				State = 391;
+				State = 411;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 			}
@@ -1775,19 +1875,19 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Ordering_termContext ordering_term() {
 		Ordering_termContext _localctx = new Ordering_termContext(Context, State);
-		EnterRule(_localctx, 30, RULE_ordering_term);
+		EnterRule(_localctx, 32, RULE_ordering_term);
 		int _la;
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 392;
+			State = 412;
 			expr(0);
-			State = 394;
+			State = 414;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==ASC || _la==DESC) {
 				{
-				State = 393;
+				State = 413;
 				_la = TokenStream.LA(1);
 				if ( !(_la==ASC || _la==DESC) ) {
 				ErrorHandler.RecoverInline(this);
@@ -1799,14 +1899,14 @@ public partial class SQLiteParser : Parser {
 				}
 			}
 
-			State = 398;
+			State = 418;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==NULLS) {
 				{
-				State = 396;
+				State = 416;
 				Match(NULLS);
-				State = 397;
+				State = 417;
 				_la = TokenStream.LA(1);
 				if ( !(_la==FIRST || _la==LAST) ) {
 				ErrorHandler.RecoverInline(this);
@@ -1851,21 +1951,21 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Limit_stmtContext limit_stmt() {
 		Limit_stmtContext _localctx = new Limit_stmtContext(Context, State);
-		EnterRule(_localctx, 32, RULE_limit_stmt);
+		EnterRule(_localctx, 34, RULE_limit_stmt);
 		int _la;
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 400;
+			State = 420;
 			Match(LIMIT);
-			State = 401;
+			State = 421;
 			expr(0);
-			State = 404;
+			State = 424;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==OFFSET || _la==COMMA) {
 				{
-				State = 402;
+				State = 422;
 				_la = TokenStream.LA(1);
 				if ( !(_la==OFFSET || _la==COMMA) ) {
 				ErrorHandler.RecoverInline(this);
@@ -1874,7 +1974,7 @@ public partial class SQLiteParser : Parser {
 					ErrorHandler.ReportMatch(this);
 				    Consume();
 				}
-				State = 403;
+				State = 423;
 				expr(0);
 				}
 			}
@@ -1957,36 +2057,36 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Insert_stmtContext insert_stmt() {
 		Insert_stmtContext _localctx = new Insert_stmtContext(Context, State);
-		EnterRule(_localctx, 34, RULE_insert_stmt);
+		EnterRule(_localctx, 36, RULE_insert_stmt);
 		int _la;
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 407;
+			State = 427;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==WITH) {
 				{
-				State = 406;
+				State = 426;
 				common_table_stmt();
 				}
 			}
 
-			State = 415;
+			State = 435;
 			ErrorHandler.Sync(this);
 			switch (TokenStream.LA(1)) {
 			case INSERT:
 				{
-				State = 409;
+				State = 429;
 				Match(INSERT);
-				State = 412;
+				State = 432;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==OR) {
 					{
-					State = 410;
+					State = 430;
 					Match(OR);
-					State = 411;
+					State = 431;
 					_la = TokenStream.LA(1);
 					if ( !((((_la) & ~0x3f) == 0 && ((1L << _la) & 4402341478402L) != 0) || _la==REPLACE || _la==ROLLBACK) ) {
 					ErrorHandler.RecoverInline(this);
@@ -2002,133 +2102,133 @@ public partial class SQLiteParser : Parser {
 				break;
 			case REPLACE:
 				{
-				State = 414;
+				State = 434;
 				Match(REPLACE);
 				}
 				break;
 			default:
 				throw new NoViableAltException(this);
 			}
-			State = 417;
+			State = 437;
 			Match(INTO);
-			State = 421;
+			State = 441;
 			ErrorHandler.Sync(this);
-			switch ( Interpreter.AdaptivePredict(TokenStream,62,Context) ) {
+			switch ( Interpreter.AdaptivePredict(TokenStream,66,Context) ) {
 			case 1:
 				{
-				State = 418;
+				State = 438;
 				schema_name();
-				State = 419;
+				State = 439;
 				Match(DOT);
 				}
 				break;
 			}
-			State = 423;
+			State = 443;
 			table_name();
-			State = 426;
+			State = 446;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==AS) {
 				{
-				State = 424;
+				State = 444;
 				Match(AS);
-				State = 425;
+				State = 445;
 				table_alias();
 				}
 			}
 
-			State = 439;
+			State = 459;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==OPEN_PAR) {
 				{
-				State = 428;
+				State = 448;
 				Match(OPEN_PAR);
-				State = 429;
+				State = 449;
 				column_name();
-				State = 434;
+				State = 454;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				while (_la==COMMA) {
 					{
 					{
-					State = 430;
+					State = 450;
 					Match(COMMA);
-					State = 431;
+					State = 451;
 					column_name();
 					}
 					}
-					State = 436;
+					State = 456;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 				}
-				State = 437;
+				State = 457;
 				Match(CLOSE_PAR);
 				}
 			}
 
-			State = 472;
+			State = 492;
 			ErrorHandler.Sync(this);
-			switch ( Interpreter.AdaptivePredict(TokenStream,69,Context) ) {
+			switch ( Interpreter.AdaptivePredict(TokenStream,73,Context) ) {
 			case 1:
 				{
-				State = 441;
+				State = 461;
 				Match(VALUES);
-				State = 442;
+				State = 462;
 				Match(OPEN_PAR);
-				State = 443;
+				State = 463;
 				expr(0);
-				State = 448;
+				State = 468;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				while (_la==COMMA) {
 					{
 					{
-					State = 444;
+					State = 464;
 					Match(COMMA);
-					State = 445;
+					State = 465;
 					expr(0);
 					}
 					}
-					State = 450;
+					State = 470;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 				}
-				State = 451;
+				State = 471;
 				Match(CLOSE_PAR);
-				State = 466;
+				State = 486;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				while (_la==COMMA) {
 					{
 					{
-					State = 452;
+					State = 472;
 					Match(COMMA);
-					State = 453;
+					State = 473;
 					Match(OPEN_PAR);
-					State = 454;
+					State = 474;
 					expr(0);
-					State = 459;
+					State = 479;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 					while (_la==COMMA) {
 						{
 						{
-						State = 455;
+						State = 475;
 						Match(COMMA);
-						State = 456;
+						State = 476;
 						expr(0);
 						}
 						}
-						State = 461;
+						State = 481;
 						ErrorHandler.Sync(this);
 						_la = TokenStream.LA(1);
 					}
-					State = 462;
+					State = 482;
 					Match(CLOSE_PAR);
 					}
 					}
-					State = 468;
+					State = 488;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 				}
@@ -2136,25 +2236,25 @@ public partial class SQLiteParser : Parser {
 				break;
 			case 2:
 				{
-				State = 469;
+				State = 489;
 				select_stmt();
 				}
 				break;
 			case 3:
 				{
-				State = 470;
+				State = 490;
 				Match(DEFAULT);
-				State = 471;
+				State = 491;
 				Match(VALUES);
 				}
 				break;
 			}
-			State = 475;
+			State = 495;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==RETURNING) {
 				{
-				State = 474;
+				State = 494;
 				returning_clause();
 				}
 			}
@@ -2231,31 +2331,31 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Update_stmtContext update_stmt() {
 		Update_stmtContext _localctx = new Update_stmtContext(Context, State);
-		EnterRule(_localctx, 36, RULE_update_stmt);
+		EnterRule(_localctx, 38, RULE_update_stmt);
 		int _la;
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 478;
+			State = 498;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==WITH) {
 				{
-				State = 477;
+				State = 497;
 				common_table_stmt();
 				}
 			}
 
-			State = 480;
+			State = 500;
 			Match(UPDATE);
-			State = 483;
+			State = 503;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==OR) {
 				{
-				State = 481;
+				State = 501;
 				Match(OR);
-				State = 482;
+				State = 502;
 				_la = TokenStream.LA(1);
 				if ( !((((_la) & ~0x3f) == 0 && ((1L << _la) & 4402341478402L) != 0) || _la==REPLACE || _la==ROLLBACK) ) {
 				ErrorHandler.RecoverInline(this);
@@ -2267,69 +2367,69 @@ public partial class SQLiteParser : Parser {
 				}
 			}
 
-			State = 485;
+			State = 505;
 			qualified_table_name();
-			State = 486;
+			State = 506;
 			Match(SET);
-			State = 487;
+			State = 507;
 			column_name();
-			State = 488;
+			State = 508;
 			Match(ASSIGN);
-			State = 489;
+			State = 509;
 			expr(0);
-			State = 497;
+			State = 517;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			while (_la==COMMA) {
 				{
 				{
-				State = 490;
+				State = 510;
 				Match(COMMA);
-				State = 491;
+				State = 511;
 				column_name();
-				State = 492;
+				State = 512;
 				Match(ASSIGN);
-				State = 493;
+				State = 513;
 				expr(0);
 				}
 				}
-				State = 499;
+				State = 519;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 			}
-			State = 512;
+			State = 532;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==FROM) {
 				{
-				State = 500;
+				State = 520;
 				Match(FROM);
-				State = 510;
+				State = 530;
 				ErrorHandler.Sync(this);
-				switch ( Interpreter.AdaptivePredict(TokenStream,75,Context) ) {
+				switch ( Interpreter.AdaptivePredict(TokenStream,79,Context) ) {
 				case 1:
 					{
-					State = 501;
+					State = 521;
 					join_clause();
 					}
 					break;
 				case 2:
 					{
-					State = 502;
+					State = 522;
 					table_or_subquery();
-					State = 507;
+					State = 527;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 					while (_la==COMMA) {
 						{
 						{
-						State = 503;
+						State = 523;
 						Match(COMMA);
-						State = 504;
+						State = 524;
 						table_or_subquery();
 						}
 						}
-						State = 509;
+						State = 529;
 						ErrorHandler.Sync(this);
 						_la = TokenStream.LA(1);
 					}
@@ -2339,24 +2439,24 @@ public partial class SQLiteParser : Parser {
 				}
 			}
 
-			State = 516;
+			State = 536;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==WHERE) {
 				{
-				State = 514;
+				State = 534;
 				Match(WHERE);
-				State = 515;
+				State = 535;
 				expr(0);
 				}
 			}
 
-			State = 519;
+			State = 539;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==RETURNING) {
 				{
-				State = 518;
+				State = 538;
 				returning_clause();
 				}
 			}
@@ -2400,45 +2500,45 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Delete_stmtContext delete_stmt() {
 		Delete_stmtContext _localctx = new Delete_stmtContext(Context, State);
-		EnterRule(_localctx, 38, RULE_delete_stmt);
+		EnterRule(_localctx, 40, RULE_delete_stmt);
 		int _la;
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 522;
+			State = 542;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==WITH) {
 				{
-				State = 521;
+				State = 541;
 				common_table_stmt();
 				}
 			}
 
-			State = 524;
+			State = 544;
 			Match(DELETE);
-			State = 525;
+			State = 545;
 			Match(FROM);
-			State = 526;
+			State = 546;
 			qualified_table_name();
-			State = 529;
+			State = 549;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==WHERE) {
 				{
-				State = 527;
+				State = 547;
 				Match(WHERE);
-				State = 528;
+				State = 548;
 				expr(0);
 				}
 			}
 
-			State = 532;
+			State = 552;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==RETURNING) {
 				{
-				State = 531;
+				State = 551;
 				returning_clause();
 				}
 			}
@@ -2478,28 +2578,28 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Returning_clauseContext returning_clause() {
 		Returning_clauseContext _localctx = new Returning_clauseContext(Context, State);
-		EnterRule(_localctx, 40, RULE_returning_clause);
+		EnterRule(_localctx, 42, RULE_returning_clause);
 		int _la;
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 534;
+			State = 554;
 			Match(RETURNING);
-			State = 535;
+			State = 555;
 			result_column();
-			State = 540;
+			State = 560;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			while (_la==COMMA) {
 				{
 				{
-				State = 536;
+				State = 556;
 				Match(COMMA);
-				State = 537;
+				State = 557;
 				result_column();
 				}
 				}
-				State = 542;
+				State = 562;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 			}
@@ -2544,55 +2644,55 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Qualified_table_nameContext qualified_table_name() {
 		Qualified_table_nameContext _localctx = new Qualified_table_nameContext(Context, State);
-		EnterRule(_localctx, 42, RULE_qualified_table_name);
+		EnterRule(_localctx, 44, RULE_qualified_table_name);
 		int _la;
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 546;
+			State = 566;
 			ErrorHandler.Sync(this);
-			switch ( Interpreter.AdaptivePredict(TokenStream,83,Context) ) {
+			switch ( Interpreter.AdaptivePredict(TokenStream,87,Context) ) {
 			case 1:
 				{
-				State = 543;
+				State = 563;
 				schema_name();
-				State = 544;
+				State = 564;
 				Match(DOT);
 				}
 				break;
 			}
-			State = 548;
+			State = 568;
 			table_name();
-			State = 551;
+			State = 571;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==AS) {
 				{
-				State = 549;
+				State = 569;
 				Match(AS);
-				State = 550;
+				State = 570;
 				table_alias();
 				}
 			}
 
-			State = 558;
+			State = 578;
 			ErrorHandler.Sync(this);
 			switch (TokenStream.LA(1)) {
 			case INDEXED:
 				{
-				State = 553;
+				State = 573;
 				Match(INDEXED);
-				State = 554;
+				State = 574;
 				Match(BY);
-				State = 555;
+				State = 575;
 				any_name();
 				}
 				break;
 			case NOT:
 				{
-				State = 556;
+				State = 576;
 				Match(NOT);
-				State = 557;
+				State = 577;
 				Match(INDEXED);
 				}
 				break;
@@ -2669,20 +2769,20 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Create_table_stmtContext create_table_stmt() {
 		Create_table_stmtContext _localctx = new Create_table_stmtContext(Context, State);
-		EnterRule(_localctx, 44, RULE_create_table_stmt);
+		EnterRule(_localctx, 46, RULE_create_table_stmt);
 		int _la;
 		try {
 			int _alt;
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 560;
+			State = 580;
 			Match(CREATE);
-			State = 562;
+			State = 582;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==TEMP || _la==TEMPORARY) {
 				{
-				State = 561;
+				State = 581;
 				_la = TokenStream.LA(1);
 				if ( !(_la==TEMP || _la==TEMPORARY) ) {
 				ErrorHandler.RecoverInline(this);
@@ -2694,89 +2794,89 @@ public partial class SQLiteParser : Parser {
 				}
 			}
 
-			State = 564;
+			State = 584;
 			Match(TABLE);
-			State = 568;
+			State = 588;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==IF) {
 				{
-				State = 565;
+				State = 585;
 				Match(IF);
-				State = 566;
+				State = 586;
 				Match(NOT);
-				State = 567;
+				State = 587;
 				Match(EXISTS);
 				}
 			}
 
-			State = 573;
+			State = 593;
 			ErrorHandler.Sync(this);
-			switch ( Interpreter.AdaptivePredict(TokenStream,88,Context) ) {
+			switch ( Interpreter.AdaptivePredict(TokenStream,92,Context) ) {
 			case 1:
 				{
-				State = 570;
+				State = 590;
 				schema_name();
-				State = 571;
+				State = 591;
 				Match(DOT);
 				}
 				break;
 			}
-			State = 575;
+			State = 595;
 			table_name();
-			State = 599;
+			State = 619;
 			ErrorHandler.Sync(this);
 			switch (TokenStream.LA(1)) {
 			case OPEN_PAR:
 				{
-				State = 576;
+				State = 596;
 				Match(OPEN_PAR);
-				State = 577;
+				State = 597;
 				column_def();
-				State = 582;
+				State = 602;
 				ErrorHandler.Sync(this);
-				_alt = Interpreter.AdaptivePredict(TokenStream,89,Context);
+				_alt = Interpreter.AdaptivePredict(TokenStream,93,Context);
 				while ( _alt!=2 && _alt!=global::Antlr4.Runtime.Atn.ATN.INVALID_ALT_NUMBER ) {
 					if ( _alt==1 ) {
 						{
 						{
-						State = 578;
+						State = 598;
 						Match(COMMA);
-						State = 579;
+						State = 599;
 						column_def();
 						}
 						} 
 					}
-					State = 584;
+					State = 604;
 					ErrorHandler.Sync(this);
-					_alt = Interpreter.AdaptivePredict(TokenStream,89,Context);
+					_alt = Interpreter.AdaptivePredict(TokenStream,93,Context);
 				}
-				State = 589;
+				State = 609;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				while (_la==COMMA) {
 					{
 					{
-					State = 585;
+					State = 605;
 					Match(COMMA);
-					State = 586;
+					State = 606;
 					table_constraint();
 					}
 					}
-					State = 591;
+					State = 611;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 				}
-				State = 592;
+				State = 612;
 				Match(CLOSE_PAR);
-				State = 595;
+				State = 615;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==WITHOUT) {
 					{
-					State = 593;
+					State = 613;
 					Match(WITHOUT);
-					State = 594;
+					State = 614;
 					any_name();
 					}
 				}
@@ -2785,9 +2885,9 @@ public partial class SQLiteParser : Parser {
 				break;
 			case AS:
 				{
-				State = 597;
+				State = 617;
 				Match(AS);
-				State = 598;
+				State = 618;
 				select_stmt();
 				}
 				break;
@@ -2830,34 +2930,34 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Column_defContext column_def() {
 		Column_defContext _localctx = new Column_defContext(Context, State);
-		EnterRule(_localctx, 46, RULE_column_def);
+		EnterRule(_localctx, 48, RULE_column_def);
 		int _la;
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 601;
+			State = 621;
 			column_name();
-			State = 603;
+			State = 623;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if ((((_la) & ~0x3f) == 0 && ((1L << _la) & 1783465331277169030L) != 0) || ((((_la - 65)) & ~0x3f) == 0 && ((1L << (_la - 65)) & 210466495363L) != 0)) {
 				{
-				State = 602;
+				State = 622;
 				type_name();
 				}
 			}
 
-			State = 608;
+			State = 628;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			while ((((_la) & ~0x3f) == 0 && ((1L << _la) & 4611686018429534208L) != 0) || ((((_la - 64)) & ~0x3f) == 0 && ((1L << (_la - 64)) & 536889345L) != 0)) {
 				{
 				{
-				State = 605;
+				State = 625;
 				column_constraint();
 				}
 				}
-				State = 610;
+				State = 630;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 			}
@@ -2900,47 +3000,47 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Type_nameContext type_name() {
 		Type_nameContext _localctx = new Type_nameContext(Context, State);
-		EnterRule(_localctx, 48, RULE_type_name);
+		EnterRule(_localctx, 50, RULE_type_name);
 		int _la;
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 612;
+			State = 632;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			do {
 				{
 				{
-				State = 611;
+				State = 631;
 				any_name();
 				}
 				}
-				State = 614;
+				State = 634;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 			} while ( (((_la) & ~0x3f) == 0 && ((1L << _la) & 1783465331277169030L) != 0) || ((((_la - 65)) & ~0x3f) == 0 && ((1L << (_la - 65)) & 210466495363L) != 0) );
-			State = 624;
+			State = 644;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==OPEN_PAR) {
 				{
-				State = 616;
+				State = 636;
 				Match(OPEN_PAR);
-				State = 617;
+				State = 637;
 				signed_number();
-				State = 620;
+				State = 640;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==COMMA) {
 					{
-					State = 618;
+					State = 638;
 					Match(COMMA);
-					State = 619;
+					State = 639;
 					signed_number();
 					}
 				}
 
-				State = 622;
+				State = 642;
 				Match(CLOSE_PAR);
 				}
 			}
@@ -2972,17 +3072,17 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Signed_numberContext signed_number() {
 		Signed_numberContext _localctx = new Signed_numberContext(Context, State);
-		EnterRule(_localctx, 50, RULE_signed_number);
+		EnterRule(_localctx, 52, RULE_signed_number);
 		int _la;
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 627;
+			State = 647;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==PLUS || _la==MINUS) {
 				{
-				State = 626;
+				State = 646;
 				_la = TokenStream.LA(1);
 				if ( !(_la==PLUS || _la==MINUS) ) {
 				ErrorHandler.RecoverInline(this);
@@ -2994,7 +3094,7 @@ public partial class SQLiteParser : Parser {
 				}
 			}
 
-			State = 629;
+			State = 649;
 			Match(NUMERIC_LITERAL);
 			}
 		}
@@ -3059,25 +3159,25 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Column_constraintContext column_constraint() {
 		Column_constraintContext _localctx = new Column_constraintContext(Context, State);
-		EnterRule(_localctx, 52, RULE_column_constraint);
+		EnterRule(_localctx, 54, RULE_column_constraint);
 		int _la;
 		try {
-			State = 675;
+			State = 695;
 			ErrorHandler.Sync(this);
 			switch (TokenStream.LA(1)) {
 			case PRIMARY:
 				EnterOuterAlt(_localctx, 1);
 				{
-				State = 631;
+				State = 651;
 				Match(PRIMARY);
-				State = 632;
+				State = 652;
 				Match(KEY);
-				State = 634;
+				State = 654;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==ASC || _la==DESC) {
 					{
-					State = 633;
+					State = 653;
 					_la = TokenStream.LA(1);
 					if ( !(_la==ASC || _la==DESC) ) {
 					ErrorHandler.RecoverInline(this);
@@ -3089,12 +3189,12 @@ public partial class SQLiteParser : Parser {
 					}
 				}
 
-				State = 637;
+				State = 657;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==AUTOINCREMENT) {
 					{
-					State = 636;
+					State = 656;
 					Match(AUTOINCREMENT);
 					}
 				}
@@ -3105,54 +3205,54 @@ public partial class SQLiteParser : Parser {
 			case NULL:
 				EnterOuterAlt(_localctx, 2);
 				{
-				State = 640;
+				State = 660;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==NOT) {
 					{
-					State = 639;
+					State = 659;
 					Match(NOT);
 					}
 				}
 
-				State = 642;
+				State = 662;
 				Match(NULL);
 				}
 				break;
 			case UNIQUE:
 				EnterOuterAlt(_localctx, 3);
 				{
-				State = 643;
+				State = 663;
 				Match(UNIQUE);
 				}
 				break;
 			case DEFAULT:
 				EnterOuterAlt(_localctx, 4);
 				{
-				State = 644;
+				State = 664;
 				Match(DEFAULT);
-				State = 651;
+				State = 671;
 				ErrorHandler.Sync(this);
-				switch ( Interpreter.AdaptivePredict(TokenStream,102,Context) ) {
+				switch ( Interpreter.AdaptivePredict(TokenStream,106,Context) ) {
 				case 1:
 					{
-					State = 645;
+					State = 665;
 					signed_number();
 					}
 					break;
 				case 2:
 					{
-					State = 646;
+					State = 666;
 					literal_value();
 					}
 					break;
 				case 3:
 					{
-					State = 647;
+					State = 667;
 					Match(OPEN_PAR);
-					State = 648;
+					State = 668;
 					expr(0);
-					State = 649;
+					State = 669;
 					Match(CLOSE_PAR);
 					}
 					break;
@@ -3162,36 +3262,36 @@ public partial class SQLiteParser : Parser {
 			case REFERENCES:
 				EnterOuterAlt(_localctx, 5);
 				{
-				State = 653;
+				State = 673;
 				Match(REFERENCES);
-				State = 654;
+				State = 674;
 				table_name();
-				State = 666;
+				State = 686;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==OPEN_PAR) {
 					{
-					State = 655;
+					State = 675;
 					Match(OPEN_PAR);
-					State = 656;
+					State = 676;
 					column_name();
-					State = 661;
+					State = 681;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 					while (_la==COMMA) {
 						{
 						{
-						State = 657;
+						State = 677;
 						Match(COMMA);
-						State = 658;
+						State = 678;
 						column_name();
 						}
 						}
-						State = 663;
+						State = 683;
 						ErrorHandler.Sync(this);
 						_la = TokenStream.LA(1);
 					}
-					State = 664;
+					State = 684;
 					Match(CLOSE_PAR);
 					}
 				}
@@ -3201,22 +3301,22 @@ public partial class SQLiteParser : Parser {
 			case CHECK:
 				EnterOuterAlt(_localctx, 6);
 				{
-				State = 668;
+				State = 688;
 				Match(CHECK);
-				State = 669;
+				State = 689;
 				Match(OPEN_PAR);
-				State = 670;
+				State = 690;
 				expr(0);
-				State = 671;
+				State = 691;
 				Match(CLOSE_PAR);
 				}
 				break;
 			case COLLATE:
 				EnterOuterAlt(_localctx, 7);
 				{
-				State = 673;
+				State = 693;
 				Match(COLLATE);
-				State = 674;
+				State = 694;
 				any_name();
 				}
 				break;
@@ -3276,119 +3376,119 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Table_constraintContext table_constraint() {
 		Table_constraintContext _localctx = new Table_constraintContext(Context, State);
-		EnterRule(_localctx, 54, RULE_table_constraint);
+		EnterRule(_localctx, 56, RULE_table_constraint);
 		int _la;
 		try {
-			State = 725;
+			State = 745;
 			ErrorHandler.Sync(this);
 			switch (TokenStream.LA(1)) {
 			case PRIMARY:
 			case UNIQUE:
 				EnterOuterAlt(_localctx, 1);
 				{
-				State = 680;
+				State = 700;
 				ErrorHandler.Sync(this);
 				switch (TokenStream.LA(1)) {
 				case PRIMARY:
 					{
-					State = 677;
+					State = 697;
 					Match(PRIMARY);
-					State = 678;
+					State = 698;
 					Match(KEY);
 					}
 					break;
 				case UNIQUE:
 					{
-					State = 679;
+					State = 699;
 					Match(UNIQUE);
 					}
 					break;
 				default:
 					throw new NoViableAltException(this);
 				}
-				State = 682;
+				State = 702;
 				Match(OPEN_PAR);
-				State = 683;
+				State = 703;
 				column_name();
-				State = 688;
+				State = 708;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				while (_la==COMMA) {
 					{
 					{
-					State = 684;
+					State = 704;
 					Match(COMMA);
-					State = 685;
+					State = 705;
 					column_name();
 					}
 					}
-					State = 690;
+					State = 710;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 				}
-				State = 691;
+				State = 711;
 				Match(CLOSE_PAR);
 				}
 				break;
 			case FOREIGN:
 				EnterOuterAlt(_localctx, 2);
 				{
-				State = 693;
+				State = 713;
 				Match(FOREIGN);
-				State = 694;
+				State = 714;
 				Match(KEY);
-				State = 695;
+				State = 715;
 				Match(OPEN_PAR);
-				State = 696;
+				State = 716;
 				column_name();
-				State = 701;
+				State = 721;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				while (_la==COMMA) {
 					{
 					{
-					State = 697;
+					State = 717;
 					Match(COMMA);
-					State = 698;
+					State = 718;
 					column_name();
 					}
 					}
-					State = 703;
+					State = 723;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 				}
-				State = 704;
+				State = 724;
 				Match(CLOSE_PAR);
-				State = 705;
+				State = 725;
 				Match(REFERENCES);
-				State = 706;
+				State = 726;
 				table_name();
-				State = 718;
+				State = 738;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==OPEN_PAR) {
 					{
-					State = 707;
+					State = 727;
 					Match(OPEN_PAR);
-					State = 708;
+					State = 728;
 					column_name();
-					State = 713;
+					State = 733;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 					while (_la==COMMA) {
 						{
 						{
-						State = 709;
+						State = 729;
 						Match(COMMA);
-						State = 710;
+						State = 730;
 						column_name();
 						}
 						}
-						State = 715;
+						State = 735;
 						ErrorHandler.Sync(this);
 						_la = TokenStream.LA(1);
 					}
-					State = 716;
+					State = 736;
 					Match(CLOSE_PAR);
 					}
 				}
@@ -3398,13 +3498,13 @@ public partial class SQLiteParser : Parser {
 			case CHECK:
 				EnterOuterAlt(_localctx, 3);
 				{
-				State = 720;
+				State = 740;
 				Match(CHECK);
-				State = 721;
+				State = 741;
 				Match(OPEN_PAR);
-				State = 722;
+				State = 742;
 				expr(0);
-				State = 723;
+				State = 743;
 				Match(CLOSE_PAR);
 				}
 				break;
@@ -3452,19 +3552,19 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Create_view_stmtContext create_view_stmt() {
 		Create_view_stmtContext _localctx = new Create_view_stmtContext(Context, State);
-		EnterRule(_localctx, 56, RULE_create_view_stmt);
+		EnterRule(_localctx, 58, RULE_create_view_stmt);
 		int _la;
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 727;
+			State = 747;
 			Match(CREATE);
-			State = 729;
+			State = 749;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==TEMP || _la==TEMPORARY) {
 				{
-				State = 728;
+				State = 748;
 				_la = TokenStream.LA(1);
 				if ( !(_la==TEMP || _la==TEMPORARY) ) {
 				ErrorHandler.RecoverInline(this);
@@ -3476,39 +3576,39 @@ public partial class SQLiteParser : Parser {
 				}
 			}
 
-			State = 731;
+			State = 751;
 			Match(VIEW);
-			State = 735;
+			State = 755;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==IF) {
 				{
-				State = 732;
+				State = 752;
 				Match(IF);
-				State = 733;
+				State = 753;
 				Match(NOT);
-				State = 734;
+				State = 754;
 				Match(EXISTS);
 				}
 			}
 
-			State = 740;
+			State = 760;
 			ErrorHandler.Sync(this);
-			switch ( Interpreter.AdaptivePredict(TokenStream,114,Context) ) {
+			switch ( Interpreter.AdaptivePredict(TokenStream,118,Context) ) {
 			case 1:
 				{
-				State = 737;
+				State = 757;
 				schema_name();
-				State = 738;
+				State = 758;
 				Match(DOT);
 				}
 				break;
 			}
-			State = 742;
+			State = 762;
 			any_name();
-			State = 743;
+			State = 763;
 			Match(AS);
-			State = 744;
+			State = 764;
 			select_stmt();
 			}
 		}
@@ -3609,19 +3709,19 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Create_trigger_stmtContext create_trigger_stmt() {
 		Create_trigger_stmtContext _localctx = new Create_trigger_stmtContext(Context, State);
-		EnterRule(_localctx, 58, RULE_create_trigger_stmt);
+		EnterRule(_localctx, 60, RULE_create_trigger_stmt);
 		int _la;
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 746;
+			State = 766;
 			Match(CREATE);
-			State = 748;
+			State = 768;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==TEMP || _la==TEMPORARY) {
 				{
-				State = 747;
+				State = 767;
 				_la = TokenStream.LA(1);
 				if ( !(_la==TEMP || _la==TEMPORARY) ) {
 				ErrorHandler.RecoverInline(this);
@@ -3633,56 +3733,56 @@ public partial class SQLiteParser : Parser {
 				}
 			}
 
-			State = 750;
+			State = 770;
 			Match(TRIGGER);
-			State = 754;
+			State = 774;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==IF) {
 				{
-				State = 751;
+				State = 771;
 				Match(IF);
-				State = 752;
+				State = 772;
 				Match(NOT);
-				State = 753;
+				State = 773;
 				Match(EXISTS);
 				}
 			}
 
-			State = 759;
+			State = 779;
 			ErrorHandler.Sync(this);
-			switch ( Interpreter.AdaptivePredict(TokenStream,117,Context) ) {
+			switch ( Interpreter.AdaptivePredict(TokenStream,121,Context) ) {
 			case 1:
 				{
-				State = 756;
+				State = 776;
 				schema_name();
-				State = 757;
+				State = 777;
 				Match(DOT);
 				}
 				break;
 			}
-			State = 761;
+			State = 781;
 			any_name();
-			State = 766;
+			State = 786;
 			ErrorHandler.Sync(this);
 			switch (TokenStream.LA(1)) {
 			case BEFORE:
 				{
-				State = 762;
+				State = 782;
 				Match(BEFORE);
 				}
 				break;
 			case AFTER:
 				{
-				State = 763;
+				State = 783;
 				Match(AFTER);
 				}
 				break;
 			case INSTEAD:
 				{
-				State = 764;
+				State = 784;
 				Match(INSTEAD);
-				State = 765;
+				State = 785;
 				Match(OF);
 				}
 				break;
@@ -3693,47 +3793,47 @@ public partial class SQLiteParser : Parser {
 			default:
 				break;
 			}
-			State = 782;
+			State = 802;
 			ErrorHandler.Sync(this);
 			switch (TokenStream.LA(1)) {
 			case DELETE:
 				{
-				State = 768;
+				State = 788;
 				Match(DELETE);
 				}
 				break;
 			case INSERT:
 				{
-				State = 769;
+				State = 789;
 				Match(INSERT);
 				}
 				break;
 			case UPDATE:
 				{
-				State = 770;
+				State = 790;
 				Match(UPDATE);
-				State = 780;
+				State = 800;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==OF) {
 					{
-					State = 771;
+					State = 791;
 					Match(OF);
-					State = 772;
+					State = 792;
 					column_name();
-					State = 777;
+					State = 797;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 					while (_la==COMMA) {
 						{
 						{
-						State = 773;
+						State = 793;
 						Match(COMMA);
-						State = 774;
+						State = 794;
 						column_name();
 						}
 						}
-						State = 779;
+						State = 799;
 						ErrorHandler.Sync(this);
 						_la = TokenStream.LA(1);
 					}
@@ -3745,81 +3845,81 @@ public partial class SQLiteParser : Parser {
 			default:
 				throw new NoViableAltException(this);
 			}
-			State = 784;
+			State = 804;
 			Match(ON);
-			State = 785;
+			State = 805;
 			table_name();
-			State = 789;
+			State = 809;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==FOR) {
 				{
-				State = 786;
+				State = 806;
 				Match(FOR);
-				State = 787;
+				State = 807;
 				Match(EACH);
-				State = 788;
+				State = 808;
 				Match(ROW);
 				}
 			}
 
-			State = 793;
+			State = 813;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==WHEN) {
 				{
-				State = 791;
+				State = 811;
 				Match(WHEN);
-				State = 792;
+				State = 812;
 				expr(0);
 				}
 			}
 
-			State = 795;
+			State = 815;
 			Match(BEGIN);
-			State = 804;
+			State = 824;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			do {
 				{
 				{
-				State = 800;
+				State = 820;
 				ErrorHandler.Sync(this);
-				switch ( Interpreter.AdaptivePredict(TokenStream,124,Context) ) {
+				switch ( Interpreter.AdaptivePredict(TokenStream,128,Context) ) {
 				case 1:
 					{
-					State = 796;
+					State = 816;
 					update_stmt();
 					}
 					break;
 				case 2:
 					{
-					State = 797;
+					State = 817;
 					insert_stmt();
 					}
 					break;
 				case 3:
 					{
-					State = 798;
+					State = 818;
 					delete_stmt();
 					}
 					break;
 				case 4:
 					{
-					State = 799;
+					State = 819;
 					select_stmt();
 					}
 					break;
 				}
-				State = 802;
+				State = 822;
 				Match(SCOL);
 				}
 				}
-				State = 806;
+				State = 826;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 			} while ( _la==DELETE || _la==INSERT || ((((_la - 80)) & ~0x3f) == 0 && ((1L << (_la - 80)) & 1130513L) != 0) );
-			State = 808;
+			State = 828;
 			Match(END);
 			}
 		}
@@ -3859,14 +3959,14 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Drop_stmtContext drop_stmt() {
 		Drop_stmtContext _localctx = new Drop_stmtContext(Context, State);
-		EnterRule(_localctx, 60, RULE_drop_stmt);
+		EnterRule(_localctx, 62, RULE_drop_stmt);
 		int _la;
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 810;
+			State = 830;
 			Match(DROP);
-			State = 811;
+			State = 831;
 			_la = TokenStream.LA(1);
 			if ( !(((((_la - 44)) & ~0x3f) == 0 && ((1L << (_la - 44)) & 9081966045429761L) != 0)) ) {
 			ErrorHandler.RecoverInline(this);
@@ -3875,31 +3975,31 @@ public partial class SQLiteParser : Parser {
 				ErrorHandler.ReportMatch(this);
 			    Consume();
 			}
-			State = 814;
+			State = 834;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==IF) {
 				{
-				State = 812;
+				State = 832;
 				Match(IF);
-				State = 813;
+				State = 833;
 				Match(EXISTS);
 				}
 			}
 
-			State = 819;
+			State = 839;
 			ErrorHandler.Sync(this);
-			switch ( Interpreter.AdaptivePredict(TokenStream,127,Context) ) {
+			switch ( Interpreter.AdaptivePredict(TokenStream,131,Context) ) {
 			case 1:
 				{
-				State = 816;
+				State = 836;
 				schema_name();
-				State = 817;
+				State = 837;
 				Match(DOT);
 				}
 				break;
 			}
-			State = 821;
+			State = 841;
 			any_name();
 			}
 		}
@@ -4024,61 +4124,61 @@ public partial class SQLiteParser : Parser {
 		int _parentState = State;
 		ExprContext _localctx = new ExprContext(Context, _parentState);
 		ExprContext _prevctx = _localctx;
-		int _startState = 62;
-		EnterRecursionRule(_localctx, 62, RULE_expr, _p);
+		int _startState = 64;
+		EnterRecursionRule(_localctx, 64, RULE_expr, _p);
 		int _la;
 		try {
 			int _alt;
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 906;
+			State = 926;
 			ErrorHandler.Sync(this);
-			switch ( Interpreter.AdaptivePredict(TokenStream,140,Context) ) {
+			switch ( Interpreter.AdaptivePredict(TokenStream,144,Context) ) {
 			case 1:
 				{
-				State = 824;
+				State = 844;
 				literal_value();
 				}
 				break;
 			case 2:
 				{
-				State = 825;
+				State = 845;
 				Match(BIND_PARAMETER);
 				}
 				break;
 			case 3:
 				{
-				State = 834;
+				State = 854;
 				ErrorHandler.Sync(this);
-				switch ( Interpreter.AdaptivePredict(TokenStream,129,Context) ) {
+				switch ( Interpreter.AdaptivePredict(TokenStream,133,Context) ) {
 				case 1:
 					{
-					State = 829;
+					State = 849;
 					ErrorHandler.Sync(this);
-					switch ( Interpreter.AdaptivePredict(TokenStream,128,Context) ) {
+					switch ( Interpreter.AdaptivePredict(TokenStream,132,Context) ) {
 					case 1:
 						{
-						State = 826;
+						State = 846;
 						schema_name();
-						State = 827;
+						State = 847;
 						Match(DOT);
 						}
 						break;
 					}
-					State = 831;
+					State = 851;
 					table_name();
-					State = 832;
+					State = 852;
 					Match(DOT);
 					}
 					break;
 				}
-				State = 836;
+				State = 856;
 				column_name();
 				}
 				break;
 			case 4:
 				{
-				State = 837;
+				State = 857;
 				_la = TokenStream.LA(1);
 				if ( !(((((_la - 62)) & ~0x3f) == 0 && ((1L << (_la - 62)) & 252201579132747777L) != 0)) ) {
 				ErrorHandler.RecoverInline(this);
@@ -4087,17 +4187,17 @@ public partial class SQLiteParser : Parser {
 					ErrorHandler.ReportMatch(this);
 				    Consume();
 				}
-				State = 838;
+				State = 858;
 				expr(18);
 				}
 				break;
 			case 5:
 				{
-				State = 839;
+				State = 859;
 				function_name();
-				State = 840;
+				State = 860;
 				Match(OPEN_PAR);
-				State = 853;
+				State = 873;
 				ErrorHandler.Sync(this);
 				switch (TokenStream.LA(1)) {
 				case ABORT:
@@ -4152,31 +4252,31 @@ public partial class SQLiteParser : Parser {
 				case TILDE:
 					{
 					{
-					State = 842;
+					State = 862;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 					if (_la==DISTINCT) {
 						{
-						State = 841;
+						State = 861;
 						Match(DISTINCT);
 						}
 					}
 
-					State = 844;
+					State = 864;
 					expr(0);
-					State = 849;
+					State = 869;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 					while (_la==COMMA) {
 						{
 						{
-						State = 845;
+						State = 865;
 						Match(COMMA);
-						State = 846;
+						State = 866;
 						expr(0);
 						}
 						}
-						State = 851;
+						State = 871;
 						ErrorHandler.Sync(this);
 						_la = TokenStream.LA(1);
 					}
@@ -4185,7 +4285,7 @@ public partial class SQLiteParser : Parser {
 					break;
 				case STAR:
 					{
-					State = 852;
+					State = 872;
 					Match(STAR);
 					}
 					break;
@@ -4194,14 +4294,14 @@ public partial class SQLiteParser : Parser {
 				default:
 					break;
 				}
-				State = 855;
+				State = 875;
 				Match(CLOSE_PAR);
-				State = 857;
+				State = 877;
 				ErrorHandler.Sync(this);
-				switch ( Interpreter.AdaptivePredict(TokenStream,133,Context) ) {
+				switch ( Interpreter.AdaptivePredict(TokenStream,137,Context) ) {
 				case 1:
 					{
-					State = 856;
+					State = 876;
 					over_clause();
 					}
 					break;
@@ -4210,149 +4310,149 @@ public partial class SQLiteParser : Parser {
 				break;
 			case 6:
 				{
-				State = 859;
+				State = 879;
 				Match(OPEN_PAR);
-				State = 860;
+				State = 880;
 				expr(0);
-				State = 865;
+				State = 885;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				while (_la==COMMA) {
 					{
 					{
-					State = 861;
+					State = 881;
 					Match(COMMA);
-					State = 862;
+					State = 882;
 					expr(0);
 					}
 					}
-					State = 867;
+					State = 887;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 				}
-				State = 868;
+				State = 888;
 				Match(CLOSE_PAR);
 				}
 				break;
 			case 7:
 				{
-				State = 870;
+				State = 890;
 				Match(CAST);
-				State = 871;
+				State = 891;
 				Match(OPEN_PAR);
-				State = 872;
+				State = 892;
 				expr(0);
-				State = 873;
+				State = 893;
 				Match(AS);
-				State = 874;
+				State = 894;
 				type_name();
-				State = 875;
+				State = 895;
 				Match(CLOSE_PAR);
 				}
 				break;
 			case 8:
 				{
-				State = 881;
+				State = 901;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==EXISTS || _la==NOT) {
 					{
-					State = 878;
+					State = 898;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 					if (_la==NOT) {
 						{
-						State = 877;
+						State = 897;
 						Match(NOT);
 						}
 					}
 
-					State = 880;
+					State = 900;
 					Match(EXISTS);
 					}
 				}
 
-				State = 883;
+				State = 903;
 				Match(OPEN_PAR);
-				State = 884;
+				State = 904;
 				select_stmt();
-				State = 885;
+				State = 905;
 				Match(CLOSE_PAR);
 				}
 				break;
 			case 9:
 				{
-				State = 887;
+				State = 907;
 				Match(CASE);
-				State = 889;
+				State = 909;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if ((((_la) & ~0x3f) == 0 && ((1L << _la) & 6395151359370080646L) != 0) || ((((_la - 64)) & ~0x3f) == 0 && ((1L << (_la - 64)) & 63340537164314375L) != 0)) {
 					{
-					State = 888;
+					State = 908;
 					expr(0);
 					}
 				}
 
-				State = 896;
+				State = 916;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				do {
 					{
 					{
-					State = 891;
+					State = 911;
 					Match(WHEN);
-					State = 892;
+					State = 912;
 					expr(0);
-					State = 893;
+					State = 913;
 					Match(THEN);
-					State = 894;
+					State = 914;
 					expr(0);
 					}
 					}
-					State = 898;
+					State = 918;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 				} while ( _la==WHEN );
-				State = 902;
+				State = 922;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==ELSE) {
 					{
-					State = 900;
+					State = 920;
 					Match(ELSE);
-					State = 901;
+					State = 921;
 					expr(0);
 					}
 				}
 
-				State = 904;
+				State = 924;
 				Match(END);
 				}
 				break;
 			}
 			Context.Stop = TokenStream.LT(-1);
-			State = 1000;
+			State = 1020;
 			ErrorHandler.Sync(this);
-			_alt = Interpreter.AdaptivePredict(TokenStream,154,Context);
+			_alt = Interpreter.AdaptivePredict(TokenStream,158,Context);
 			while ( _alt!=2 && _alt!=global::Antlr4.Runtime.Atn.ATN.INVALID_ALT_NUMBER ) {
 				if ( _alt==1 ) {
 					if ( ParseListeners!=null )
 						TriggerExitRuleEvent();
 					_prevctx = _localctx;
 					{
-					State = 998;
+					State = 1018;
 					ErrorHandler.Sync(this);
-					switch ( Interpreter.AdaptivePredict(TokenStream,153,Context) ) {
+					switch ( Interpreter.AdaptivePredict(TokenStream,157,Context) ) {
 					case 1:
 						{
 						_localctx = new ExprContext(_parentctx, _parentState);
 						PushNewRecursionContext(_localctx, _startState, RULE_expr);
-						State = 908;
+						State = 928;
 						if (!(Precpred(Context, 17))) throw new FailedPredicateException(this, "Precpred(Context, 17)");
-						State = 909;
+						State = 929;
 						Match(PIPE2);
-						State = 910;
+						State = 930;
 						expr(18);
 						}
 						break;
@@ -4360,9 +4460,9 @@ public partial class SQLiteParser : Parser {
 						{
 						_localctx = new ExprContext(_parentctx, _parentState);
 						PushNewRecursionContext(_localctx, _startState, RULE_expr);
-						State = 911;
+						State = 931;
 						if (!(Precpred(Context, 16))) throw new FailedPredicateException(this, "Precpred(Context, 16)");
-						State = 912;
+						State = 932;
 						_la = TokenStream.LA(1);
 						if ( !(((((_la - 116)) & ~0x3f) == 0 && ((1L << (_la - 116)) & 97L) != 0)) ) {
 						ErrorHandler.RecoverInline(this);
@@ -4371,7 +4471,7 @@ public partial class SQLiteParser : Parser {
 							ErrorHandler.ReportMatch(this);
 						    Consume();
 						}
-						State = 913;
+						State = 933;
 						expr(17);
 						}
 						break;
@@ -4379,9 +4479,9 @@ public partial class SQLiteParser : Parser {
 						{
 						_localctx = new ExprContext(_parentctx, _parentState);
 						PushNewRecursionContext(_localctx, _startState, RULE_expr);
-						State = 914;
+						State = 934;
 						if (!(Precpred(Context, 15))) throw new FailedPredicateException(this, "Precpred(Context, 15)");
-						State = 915;
+						State = 935;
 						_la = TokenStream.LA(1);
 						if ( !(_la==PLUS || _la==MINUS) ) {
 						ErrorHandler.RecoverInline(this);
@@ -4390,7 +4490,7 @@ public partial class SQLiteParser : Parser {
 							ErrorHandler.ReportMatch(this);
 						    Consume();
 						}
-						State = 916;
+						State = 936;
 						expr(16);
 						}
 						break;
@@ -4398,9 +4498,9 @@ public partial class SQLiteParser : Parser {
 						{
 						_localctx = new ExprContext(_parentctx, _parentState);
 						PushNewRecursionContext(_localctx, _startState, RULE_expr);
-						State = 917;
+						State = 937;
 						if (!(Precpred(Context, 14))) throw new FailedPredicateException(this, "Precpred(Context, 14)");
-						State = 918;
+						State = 938;
 						_la = TokenStream.LA(1);
 						if ( !(((((_la - 123)) & ~0x3f) == 0 && ((1L << (_la - 123)) & 15L) != 0)) ) {
 						ErrorHandler.RecoverInline(this);
@@ -4409,7 +4509,7 @@ public partial class SQLiteParser : Parser {
 							ErrorHandler.ReportMatch(this);
 						    Consume();
 						}
-						State = 919;
+						State = 939;
 						expr(15);
 						}
 						break;
@@ -4417,9 +4517,9 @@ public partial class SQLiteParser : Parser {
 						{
 						_localctx = new ExprContext(_parentctx, _parentState);
 						PushNewRecursionContext(_localctx, _startState, RULE_expr);
-						State = 920;
+						State = 940;
 						if (!(Precpred(Context, 13))) throw new FailedPredicateException(this, "Precpred(Context, 13)");
-						State = 921;
+						State = 941;
 						_la = TokenStream.LA(1);
 						if ( !(((((_la - 127)) & ~0x3f) == 0 && ((1L << (_la - 127)) & 15L) != 0)) ) {
 						ErrorHandler.RecoverInline(this);
@@ -4428,7 +4528,7 @@ public partial class SQLiteParser : Parser {
 							ErrorHandler.ReportMatch(this);
 						    Consume();
 						}
-						State = 922;
+						State = 942;
 						expr(14);
 						}
 						break;
@@ -4436,45 +4536,45 @@ public partial class SQLiteParser : Parser {
 						{
 						_localctx = new ExprContext(_parentctx, _parentState);
 						PushNewRecursionContext(_localctx, _startState, RULE_expr);
-						State = 923;
+						State = 943;
 						if (!(Precpred(Context, 12))) throw new FailedPredicateException(this, "Precpred(Context, 12)");
-						State = 952;
+						State = 972;
 						ErrorHandler.Sync(this);
-						switch ( Interpreter.AdaptivePredict(TokenStream,147,Context) ) {
+						switch ( Interpreter.AdaptivePredict(TokenStream,151,Context) ) {
 						case 1:
 							{
-							State = 924;
+							State = 944;
 							Match(ASSIGN);
 							}
 							break;
 						case 2:
 							{
-							State = 925;
+							State = 945;
 							Match(EQ);
 							}
 							break;
 						case 3:
 							{
-							State = 926;
+							State = 946;
 							Match(NOT_EQ1);
 							}
 							break;
 						case 4:
 							{
-							State = 927;
+							State = 947;
 							Match(NOT_EQ2);
 							}
 							break;
 						case 5:
 							{
-							State = 928;
+							State = 948;
 							Match(IS);
-							State = 930;
+							State = 950;
 							ErrorHandler.Sync(this);
-							switch ( Interpreter.AdaptivePredict(TokenStream,141,Context) ) {
+							switch ( Interpreter.AdaptivePredict(TokenStream,145,Context) ) {
 							case 1:
 								{
-								State = 929;
+								State = 949;
 								Match(NOT);
 								}
 								break;
@@ -4483,86 +4583,86 @@ public partial class SQLiteParser : Parser {
 							break;
 						case 6:
 							{
-							State = 933;
+							State = 953;
 							ErrorHandler.Sync(this);
 							_la = TokenStream.LA(1);
 							if (_la==NOT) {
 								{
-								State = 932;
+								State = 952;
 								Match(NOT);
 								}
 							}
 
-							State = 935;
+							State = 955;
 							Match(IN);
 							}
 							break;
 						case 7:
 							{
-							State = 937;
+							State = 957;
 							ErrorHandler.Sync(this);
 							_la = TokenStream.LA(1);
 							if (_la==NOT) {
 								{
-								State = 936;
+								State = 956;
 								Match(NOT);
 								}
 							}
 
-							State = 939;
+							State = 959;
 							Match(LIKE);
 							}
 							break;
 						case 8:
 							{
-							State = 941;
+							State = 961;
 							ErrorHandler.Sync(this);
 							_la = TokenStream.LA(1);
 							if (_la==NOT) {
 								{
-								State = 940;
+								State = 960;
 								Match(NOT);
 								}
 							}
 
-							State = 943;
+							State = 963;
 							Match(GLOB);
 							}
 							break;
 						case 9:
 							{
-							State = 945;
+							State = 965;
 							ErrorHandler.Sync(this);
 							_la = TokenStream.LA(1);
 							if (_la==NOT) {
 								{
-								State = 944;
+								State = 964;
 								Match(NOT);
 								}
 							}
 
-							State = 947;
+							State = 967;
 							Match(REGEXP);
 							}
 							break;
 						case 10:
 							{
-							State = 949;
+							State = 969;
 							ErrorHandler.Sync(this);
 							_la = TokenStream.LA(1);
 							if (_la==NOT) {
 								{
-								State = 948;
+								State = 968;
 								Match(NOT);
 								}
 							}
 
-							State = 951;
+							State = 971;
 							Match(MATCH);
 							}
 							break;
 						}
-						State = 954;
+						State = 974;
 						expr(13);
 						}
 						break;
@@ -4570,25 +4670,25 @@ public partial class SQLiteParser : Parser {
 						{
 						_localctx = new ExprContext(_parentctx, _parentState);
 						PushNewRecursionContext(_localctx, _startState, RULE_expr);
-						State = 955;
+						State = 975;
 						if (!(Precpred(Context, 10))) throw new FailedPredicateException(this, "Precpred(Context, 10)");
-						State = 957;
+						State = 977;
 						ErrorHandler.Sync(this);
 						_la = TokenStream.LA(1);
 						if (_la==NOT) {
 							{
-							State = 956;
+							State = 976;
 							Match(NOT);
 							}
 						}
 
-						State = 959;
+						State = 979;
 						Match(BETWEEN);
-						State = 960;
+						State = 980;
 						expr(0);
-						State = 961;
+						State = 981;
 						Match(AND);
-						State = 962;
+						State = 982;
 						expr(11);
 						}
 						break;
@@ -4596,11 +4696,11 @@ public partial class SQLiteParser : Parser {
 						{
 						_localctx = new ExprContext(_parentctx, _parentState);
 						PushNewRecursionContext(_localctx, _startState, RULE_expr);
-						State = 964;
+						State = 984;
 						if (!(Precpred(Context, 8))) throw new FailedPredicateException(this, "Precpred(Context, 8)");
-						State = 965;
+						State = 985;
 						Match(AND);
-						State = 966;
+						State = 986;
 						expr(9);
 						}
 						break;
@@ -4608,11 +4708,11 @@ public partial class SQLiteParser : Parser {
 						{
 						_localctx = new ExprContext(_parentctx, _parentState);
 						PushNewRecursionContext(_localctx, _startState, RULE_expr);
-						State = 967;
+						State = 987;
 						if (!(Precpred(Context, 7))) throw new FailedPredicateException(this, "Precpred(Context, 7)");
-						State = 968;
+						State = 988;
 						Match(OR);
-						State = 969;
+						State = 989;
 						expr(8);
 						}
 						break;
@@ -4620,30 +4720,30 @@ public partial class SQLiteParser : Parser {
 						{
 						_localctx = new ExprContext(_parentctx, _parentState);
 						PushNewRecursionContext(_localctx, _startState, RULE_expr);
-						State = 970;
+						State = 990;
 						if (!(Precpred(Context, 11))) throw new FailedPredicateException(this, "Precpred(Context, 11)");
-						State = 972;
+						State = 992;
 						ErrorHandler.Sync(this);
 						_la = TokenStream.LA(1);
 						if (_la==NOT) {
 							{
-							State = 971;
+							State = 991;
 							Match(NOT);
 							}
 						}
 
-						State = 974;
+						State = 994;
 						Match(IN);
-						State = 975;
+						State = 995;
 						Match(OPEN_PAR);
-						State = 985;
+						State = 1005;
 						ErrorHandler.Sync(this);
 						switch (TokenStream.LA(1)) {
 						case SELECT:
 						case VALUES:
 						case WITH:
 							{
-							State = 976;
+							State = 996;
 							select_stmt();
 							}
 							break;
@@ -4697,21 +4797,21 @@ public partial class SQLiteParser : Parser {
 						case MINUS:
 						case TILDE:
 							{
-							State = 977;
+							State = 997;
 							expr(0);
-							State = 982;
+							State = 1002;
 							ErrorHandler.Sync(this);
 							_la = TokenStream.LA(1);
 							while (_la==COMMA) {
 								{
 								{
-								State = 978;
+								State = 998;
 								Match(COMMA);
-								State = 979;
+								State = 999;
 								expr(0);
 								}
 								}
-								State = 984;
+								State = 1004;
 								ErrorHandler.Sync(this);
 								_la = TokenStream.LA(1);
 							}
@@ -4722,7 +4822,7 @@ public partial class SQLiteParser : Parser {
 						default:
 							break;
 						}
-						State = 987;
+						State = 1007;
 						Match(CLOSE_PAR);
 						}
 						break;
@@ -4730,28 +4830,28 @@ public partial class SQLiteParser : Parser {
 						{
 						_localctx = new ExprContext(_parentctx, _parentState);
 						PushNewRecursionContext(_localctx, _startState, RULE_expr);
-						State = 988;
+						State = 1008;
 						if (!(Precpred(Context, 9))) throw new FailedPredicateException(this, "Precpred(Context, 9)");
-						State = 993;
+						State = 1013;
 						ErrorHandler.Sync(this);
 						switch (TokenStream.LA(1)) {
 						case ISNULL:
 							{
-							State = 989;
+							State = 1009;
 							Match(ISNULL);
 							}
 							break;
 						case NOTNULL:
 							{
-							State = 990;
+							State = 1010;
 							Match(NOTNULL);
 							}
 							break;
 						case NOT:
 							{
-							State = 991;
+							State = 1011;
 							Match(NOT);
-							State = 992;
+							State = 1012;
 							Match(NULL);
 							}
 							break;
@@ -4764,20 +4864,20 @@ public partial class SQLiteParser : Parser {
 						{
 						_localctx = new ExprContext(_parentctx, _parentState);
 						PushNewRecursionContext(_localctx, _startState, RULE_expr);
-						State = 995;
+						State = 1015;
 						if (!(Precpred(Context, 1))) throw new FailedPredicateException(this, "Precpred(Context, 1)");
-						State = 996;
+						State = 1016;
 						Match(COLLATE);
-						State = 997;
+						State = 1017;
 						any_name();
 						}
 						break;
 					}
 					} 
 				}
-				State = 1002;
+				State = 1022;
 				ErrorHandler.Sync(this);
-				_alt = Interpreter.AdaptivePredict(TokenStream,154,Context);
+				_alt = Interpreter.AdaptivePredict(TokenStream,158,Context);
 			}
 			}
 		}
@@ -4828,76 +4928,76 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Over_clauseContext over_clause() {
 		Over_clauseContext _localctx = new Over_clauseContext(Context, State);
-		EnterRule(_localctx, 64, RULE_over_clause);
+		EnterRule(_localctx, 66, RULE_over_clause);
 		int _la;
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 1003;
+			State = 1023;
 			Match(OVER);
-			State = 1004;
+			State = 1024;
 			Match(OPEN_PAR);
-			State = 1015;
+			State = 1035;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==PARTITION) {
 				{
-				State = 1005;
+				State = 1025;
 				Match(PARTITION);
-				State = 1006;
+				State = 1026;
 				Match(BY);
-				State = 1007;
+				State = 1027;
 				expr(0);
-				State = 1012;
+				State = 1032;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				while (_la==COMMA) {
 					{
 					{
-					State = 1008;
+					State = 1028;
 					Match(COMMA);
-					State = 1009;
+					State = 1029;
 					expr(0);
 					}
 					}
-					State = 1014;
+					State = 1034;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 				}
 				}
 			}
 
-			State = 1027;
+			State = 1047;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==ORDER) {
 				{
-				State = 1017;
+				State = 1037;
 				Match(ORDER);
-				State = 1018;
+				State = 1038;
 				Match(BY);
-				State = 1019;
+				State = 1039;
 				ordering_term();
-				State = 1024;
+				State = 1044;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				while (_la==COMMA) {
 					{
 					{
-					State = 1020;
+					State = 1040;
 					Match(COMMA);
-					State = 1021;
+					State = 1041;
 					ordering_term();
 					}
 					}
-					State = 1026;
+					State = 1046;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 				}
 				}
 			}
 
-			State = 1029;
+			State = 1049;
 			Match(CLOSE_PAR);
 			}
 		}
@@ -4932,12 +5032,12 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Literal_valueContext literal_value() {
 		Literal_valueContext _localctx = new Literal_valueContext(Context, State);
-		EnterRule(_localctx, 66, RULE_literal_value);
+		EnterRule(_localctx, 68, RULE_literal_value);
 		int _la;
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 1031;
+			State = 1051;
 			_la = TokenStream.LA(1);
 			if ( !((((_la) & ~0x3f) == 0 && ((1L << _la) & 8591769600L) != 0) || ((((_la - 64)) & ~0x3f) == 0 && ((1L << (_la - 64)) & 7146959798273L) != 0)) ) {
 			ErrorHandler.RecoverInline(this);
@@ -4973,11 +5073,11 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Function_nameContext function_name() {
 		Function_nameContext _localctx = new Function_nameContext(Context, State);
-		EnterRule(_localctx, 68, RULE_function_name);
+		EnterRule(_localctx, 70, RULE_function_name);
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 1033;
+			State = 1053;
 			any_name();
 			}
 		}
@@ -5006,11 +5106,11 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Schema_nameContext schema_name() {
 		Schema_nameContext _localctx = new Schema_nameContext(Context, State);
-		EnterRule(_localctx, 70, RULE_schema_name);
+		EnterRule(_localctx, 72, RULE_schema_name);
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 1035;
+			State = 1055;
 			any_name();
 			}
 		}
@@ -5039,11 +5139,11 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Table_nameContext table_name() {
 		Table_nameContext _localctx = new Table_nameContext(Context, State);
-		EnterRule(_localctx, 72, RULE_table_name);
+		EnterRule(_localctx, 74, RULE_table_name);
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 1037;
+			State = 1057;
 			any_name();
 			}
 		}
@@ -5072,11 +5172,11 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Column_nameContext column_name() {
 		Column_nameContext _localctx = new Column_nameContext(Context, State);
-		EnterRule(_localctx, 74, RULE_column_name);
+		EnterRule(_localctx, 76, RULE_column_name);
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 1039;
+			State = 1059;
 			any_name();
 			}
 		}
@@ -5106,9 +5206,9 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Column_aliasContext column_alias() {
 		Column_aliasContext _localctx = new Column_aliasContext(Context, State);
-		EnterRule(_localctx, 76, RULE_column_alias);
+		EnterRule(_localctx, 78, RULE_column_alias);
 		try {
-			State = 1043;
+			State = 1063;
 			ErrorHandler.Sync(this);
 			switch (TokenStream.LA(1)) {
 			case ABORT:
@@ -5144,14 +5244,14 @@ public partial class SQLiteParser : Parser {
 			case IDENTIFIER:
 				EnterOuterAlt(_localctx, 1);
 				{
-				State = 1041;
+				State = 1061;
 				any_name();
 				}
 				break;
 			case STRING_LITERAL:
 				EnterOuterAlt(_localctx, 2);
 				{
-				State = 1042;
+				State = 1062;
 				Match(STRING_LITERAL);
 				}
 				break;
@@ -5184,11 +5284,11 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Table_aliasContext table_alias() {
 		Table_aliasContext _localctx = new Table_aliasContext(Context, State);
-		EnterRule(_localctx, 78, RULE_table_alias);
+		EnterRule(_localctx, 80, RULE_table_alias);
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 1045;
+			State = 1065;
 			any_name();
 			}
 		}
@@ -5218,15 +5318,15 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public Any_nameContext any_name() {
 		Any_nameContext _localctx = new Any_nameContext(Context, State);
-		EnterRule(_localctx, 80, RULE_any_name);
+		EnterRule(_localctx, 82, RULE_any_name);
 		try {
-			State = 1049;
+			State = 1069;
 			ErrorHandler.Sync(this);
 			switch (TokenStream.LA(1)) {
 			case IDENTIFIER:
 				EnterOuterAlt(_localctx, 1);
 				{
-				State = 1047;
+				State = 1067;
 				Match(IDENTIFIER);
 				}
 				break;
@@ -5262,7 +5362,7 @@ public partial class SQLiteParser : Parser {
 			case WITHOUT:
 				EnterOuterAlt(_localctx, 2);
 				{
-				State = 1048;
+				State = 1068;
 				keyword();
 				}
 				break;
@@ -5322,12 +5422,12 @@ public partial class SQLiteParser : Parser {
 	[RuleVersion(0)]
 	public KeywordContext keyword() {
 		KeywordContext _localctx = new KeywordContext(Context, State);
-		EnterRule(_localctx, 82, RULE_keyword);
+		EnterRule(_localctx, 84, RULE_keyword);
 		int _la;
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 1051;
+			State = 1071;
 			_la = TokenStream.LA(1);
 			if ( !((((_la) & ~0x3f) == 0 && ((1L << _la) & 1783465331277169030L) != 0) || ((((_la - 65)) & ~0x3f) == 0 && ((1L << (_la - 65)) & 73027541891L) != 0)) ) {
 			ErrorHandler.RecoverInline(this);
@@ -5351,7 +5451,7 @@ public partial class SQLiteParser : Parser {
 
 	public override bool Sempred(RuleContext _localctx, int ruleIndex, int predIndex) {
 		switch (ruleIndex) {
-		case 31: return expr_sempred((ExprContext)_localctx, predIndex);
+		case 32: return expr_sempred((ExprContext)_localctx, predIndex);
 		}
 		return true;
 	}
@@ -5374,393 +5474,402 @@ public partial class SQLiteParser : Parser {
 	}
 
 	private static int[] _serializedATN = {
-		4,1,134,1054,2,0,7,0,2,1,7,1,2,2,7,2,2,3,7,3,2,4,7,4,2,5,7,5,2,6,7,6,2,
+		4,1,134,1074,2,0,7,0,2,1,7,1,2,2,7,2,2,3,7,3,2,4,7,4,2,5,7,5,2,6,7,6,2,
 		7,7,7,2,8,7,8,2,9,7,9,2,10,7,10,2,11,7,11,2,12,7,12,2,13,7,13,2,14,7,14,
 		2,15,7,15,2,16,7,16,2,17,7,17,2,18,7,18,2,19,7,19,2,20,7,20,2,21,7,21,
 		2,22,7,22,2,23,7,23,2,24,7,24,2,25,7,25,2,26,7,26,2,27,7,27,2,28,7,28,
 		2,29,7,29,2,30,7,30,2,31,7,31,2,32,7,32,2,33,7,33,2,34,7,34,2,35,7,35,
-		2,36,7,36,2,37,7,37,2,38,7,38,2,39,7,39,2,40,7,40,2,41,7,41,1,0,3,0,86,
-		8,0,1,0,1,0,1,1,5,1,91,8,1,10,1,12,1,94,9,1,1,1,1,1,4,1,98,8,1,11,1,12,
-		1,99,1,1,5,1,103,8,1,10,1,12,1,106,9,1,1,1,5,1,109,8,1,10,1,12,1,112,9,
-		1,1,2,1,2,1,2,3,2,117,8,2,3,2,119,8,2,1,2,1,2,1,2,1,2,1,2,1,2,1,2,1,2,
-		3,2,129,8,2,1,3,3,3,132,8,3,1,3,1,3,1,3,1,3,5,3,138,8,3,10,3,12,3,141,
-		9,3,1,3,3,3,144,8,3,1,3,3,3,147,8,3,1,4,1,4,3,4,151,8,4,1,4,1,4,1,4,5,
-		4,156,8,4,10,4,12,4,159,9,4,1,5,1,5,1,5,3,5,164,8,5,1,5,3,5,167,8,5,1,
-		5,1,5,1,5,1,5,1,6,1,6,1,6,1,6,1,6,5,6,178,8,6,10,6,12,6,181,9,6,1,6,1,
-		6,3,6,185,8,6,1,7,1,7,3,7,189,8,7,1,7,1,7,3,7,193,8,7,1,8,1,8,3,8,197,
-		8,8,1,8,1,8,1,8,5,8,202,8,8,10,8,12,8,205,9,8,1,8,1,8,1,8,1,8,1,8,5,8,
-		212,8,8,10,8,12,8,215,9,8,3,8,217,8,8,3,8,219,8,8,1,8,1,8,3,8,223,8,8,
-		1,8,1,8,1,8,1,8,1,8,5,8,230,8,8,10,8,12,8,233,9,8,1,8,1,8,3,8,237,8,8,
-		3,8,239,8,8,1,8,1,8,1,8,1,8,1,8,5,8,246,8,8,10,8,12,8,249,9,8,1,8,1,8,
-		1,8,1,8,1,8,1,8,5,8,257,8,8,10,8,12,8,260,9,8,1,8,1,8,5,8,264,8,8,10,8,
-		12,8,267,9,8,3,8,269,8,8,1,9,1,9,1,9,1,9,1,9,1,9,1,9,3,9,278,8,9,1,9,3,
-		9,281,8,9,3,9,283,8,9,1,10,1,10,1,10,1,10,3,10,289,8,10,5,10,291,8,10,
-		10,10,12,10,294,9,10,1,11,1,11,3,11,298,8,11,1,11,1,11,3,11,302,8,11,1,
-		11,1,11,3,11,306,8,11,1,11,3,11,309,8,11,1,12,1,12,1,12,1,12,1,12,1,12,
-		1,12,5,12,318,8,12,10,12,12,12,321,9,12,1,12,1,12,3,12,325,8,12,1,13,1,
-		13,1,13,3,13,330,8,13,1,13,1,13,3,13,334,8,13,1,13,3,13,337,8,13,1,13,
-		1,13,1,13,1,13,1,13,3,13,344,8,13,1,13,1,13,1,13,3,13,349,8,13,1,13,1,
-		13,1,13,1,13,1,13,5,13,356,8,13,10,13,12,13,359,9,13,1,13,1,13,3,13,363,
-		8,13,1,13,3,13,366,8,13,1,13,1,13,1,13,1,13,3,13,372,8,13,1,13,3,13,375,
-		8,13,1,13,1,13,1,13,1,13,3,13,381,8,13,1,14,1,14,1,14,1,14,1,14,5,14,388,
-		8,14,10,14,12,14,391,9,14,1,15,1,15,3,15,395,8,15,1,15,1,15,3,15,399,8,
-		15,1,16,1,16,1,16,1,16,3,16,405,8,16,1,17,3,17,408,8,17,1,17,1,17,1,17,
-		3,17,413,8,17,1,17,3,17,416,8,17,1,17,1,17,1,17,1,17,3,17,422,8,17,1,17,
-		1,17,1,17,3,17,427,8,17,1,17,1,17,1,17,1,17,5,17,433,8,17,10,17,12,17,
-		436,9,17,1,17,1,17,3,17,440,8,17,1,17,1,17,1,17,1,17,1,17,5,17,447,8,17,
-		10,17,12,17,450,9,17,1,17,1,17,1,17,1,17,1,17,1,17,5,17,458,8,17,10,17,
-		12,17,461,9,17,1,17,1,17,5,17,465,8,17,10,17,12,17,468,9,17,1,17,1,17,
-		1,17,3,17,473,8,17,1,17,3,17,476,8,17,1,18,3,18,479,8,18,1,18,1,18,1,18,
-		3,18,484,8,18,1,18,1,18,1,18,1,18,1,18,1,18,1,18,1,18,1,18,1,18,5,18,496,
-		8,18,10,18,12,18,499,9,18,1,18,1,18,1,18,1,18,1,18,5,18,506,8,18,10,18,
-		12,18,509,9,18,3,18,511,8,18,3,18,513,8,18,1,18,1,18,3,18,517,8,18,1,18,
-		3,18,520,8,18,1,19,3,19,523,8,19,1,19,1,19,1,19,1,19,1,19,3,19,530,8,19,
-		1,19,3,19,533,8,19,1,20,1,20,1,20,1,20,5,20,539,8,20,10,20,12,20,542,9,
-		20,1,21,1,21,1,21,3,21,547,8,21,1,21,1,21,1,21,3,21,552,8,21,1,21,1,21,
-		1,21,1,21,1,21,3,21,559,8,21,1,22,1,22,3,22,563,8,22,1,22,1,22,1,22,1,
-		22,3,22,569,8,22,1,22,1,22,1,22,3,22,574,8,22,1,22,1,22,1,22,1,22,1,22,
-		5,22,581,8,22,10,22,12,22,584,9,22,1,22,1,22,5,22,588,8,22,10,22,12,22,
-		591,9,22,1,22,1,22,1,22,3,22,596,8,22,1,22,1,22,3,22,600,8,22,1,23,1,23,
-		3,23,604,8,23,1,23,5,23,607,8,23,10,23,12,23,610,9,23,1,24,4,24,613,8,
-		24,11,24,12,24,614,1,24,1,24,1,24,1,24,3,24,621,8,24,1,24,1,24,3,24,625,
-		8,24,1,25,3,25,628,8,25,1,25,1,25,1,26,1,26,1,26,3,26,635,8,26,1,26,3,
-		26,638,8,26,1,26,3,26,641,8,26,1,26,1,26,1,26,1,26,1,26,1,26,1,26,1,26,
-		1,26,3,26,652,8,26,1,26,1,26,1,26,1,26,1,26,1,26,5,26,660,8,26,10,26,12,
-		26,663,9,26,1,26,1,26,3,26,667,8,26,1,26,1,26,1,26,1,26,1,26,1,26,1,26,
-		3,26,676,8,26,1,27,1,27,1,27,3,27,681,8,27,1,27,1,27,1,27,1,27,5,27,687,
-		8,27,10,27,12,27,690,9,27,1,27,1,27,1,27,1,27,1,27,1,27,1,27,1,27,5,27,
-		700,8,27,10,27,12,27,703,9,27,1,27,1,27,1,27,1,27,1,27,1,27,1,27,5,27,
-		712,8,27,10,27,12,27,715,9,27,1,27,1,27,3,27,719,8,27,1,27,1,27,1,27,1,
-		27,1,27,3,27,726,8,27,1,28,1,28,3,28,730,8,28,1,28,1,28,1,28,1,28,3,28,
-		736,8,28,1,28,1,28,1,28,3,28,741,8,28,1,28,1,28,1,28,1,28,1,29,1,29,3,
-		29,749,8,29,1,29,1,29,1,29,1,29,3,29,755,8,29,1,29,1,29,1,29,3,29,760,
-		8,29,1,29,1,29,1,29,1,29,1,29,3,29,767,8,29,1,29,1,29,1,29,1,29,1,29,1,
-		29,1,29,5,29,776,8,29,10,29,12,29,779,9,29,3,29,781,8,29,3,29,783,8,29,
-		1,29,1,29,1,29,1,29,1,29,3,29,790,8,29,1,29,1,29,3,29,794,8,29,1,29,1,
-		29,1,29,1,29,1,29,3,29,801,8,29,1,29,1,29,4,29,805,8,29,11,29,12,29,806,
-		1,29,1,29,1,30,1,30,1,30,1,30,3,30,815,8,30,1,30,1,30,1,30,3,30,820,8,
-		30,1,30,1,30,1,31,1,31,1,31,1,31,1,31,1,31,3,31,830,8,31,1,31,1,31,1,31,
-		3,31,835,8,31,1,31,1,31,1,31,1,31,1,31,1,31,3,31,843,8,31,1,31,1,31,1,
-		31,5,31,848,8,31,10,31,12,31,851,9,31,1,31,3,31,854,8,31,1,31,1,31,3,31,
-		858,8,31,1,31,1,31,1,31,1,31,5,31,864,8,31,10,31,12,31,867,9,31,1,31,1,
-		31,1,31,1,31,1,31,1,31,1,31,1,31,1,31,1,31,3,31,879,8,31,1,31,3,31,882,
-		8,31,1,31,1,31,1,31,1,31,1,31,1,31,3,31,890,8,31,1,31,1,31,1,31,1,31,1,
-		31,4,31,897,8,31,11,31,12,31,898,1,31,1,31,3,31,903,8,31,1,31,1,31,3,31,
-		907,8,31,1,31,1,31,1,31,1,31,1,31,1,31,1,31,1,31,1,31,1,31,1,31,1,31,1,
-		31,1,31,1,31,1,31,1,31,1,31,1,31,1,31,1,31,1,31,3,31,931,8,31,1,31,3,31,
-		934,8,31,1,31,1,31,3,31,938,8,31,1,31,1,31,3,31,942,8,31,1,31,1,31,3,31,
-		946,8,31,1,31,1,31,3,31,950,8,31,1,31,3,31,953,8,31,1,31,1,31,1,31,3,31,
-		958,8,31,1,31,1,31,1,31,1,31,1,31,1,31,1,31,1,31,1,31,1,31,1,31,1,31,1,
-		31,3,31,973,8,31,1,31,1,31,1,31,1,31,1,31,1,31,5,31,981,8,31,10,31,12,
-		31,984,9,31,3,31,986,8,31,1,31,1,31,1,31,1,31,1,31,1,31,3,31,994,8,31,
-		1,31,1,31,1,31,5,31,999,8,31,10,31,12,31,1002,9,31,1,32,1,32,1,32,1,32,
-		1,32,1,32,1,32,5,32,1011,8,32,10,32,12,32,1014,9,32,3,32,1016,8,32,1,32,
-		1,32,1,32,1,32,1,32,5,32,1023,8,32,10,32,12,32,1026,9,32,3,32,1028,8,32,
-		1,32,1,32,1,33,1,33,1,34,1,34,1,35,1,35,1,36,1,36,1,37,1,37,1,38,1,38,
-		3,38,1044,8,38,1,39,1,39,1,40,1,40,3,40,1050,8,40,1,41,1,41,1,41,0,1,62,
-		42,0,2,4,6,8,10,12,14,16,18,20,22,24,26,28,30,32,34,36,38,40,42,44,46,
-		48,50,52,54,56,58,60,62,64,66,68,70,72,74,76,78,80,82,0,14,2,0,3,3,24,
+		2,36,7,36,2,37,7,37,2,38,7,38,2,39,7,39,2,40,7,40,2,41,7,41,2,42,7,42,
+		1,0,3,0,88,8,0,1,0,1,0,1,1,5,1,93,8,1,10,1,12,1,96,9,1,1,1,1,1,4,1,100,
+		8,1,11,1,12,1,101,1,1,5,1,105,8,1,10,1,12,1,108,9,1,1,1,5,1,111,8,1,10,
+		1,12,1,114,9,1,1,2,1,2,1,2,3,2,119,8,2,3,2,121,8,2,1,2,1,2,1,2,1,2,1,2,
+		1,2,1,2,1,2,3,2,131,8,2,1,3,3,3,134,8,3,1,3,1,3,1,3,1,3,5,3,140,8,3,10,
+		3,12,3,143,9,3,1,3,3,3,146,8,3,1,3,3,3,149,8,3,1,4,3,4,152,8,4,1,4,1,4,
+		1,4,1,4,5,4,158,8,4,10,4,12,4,161,9,4,1,4,3,4,164,8,4,1,4,3,4,167,8,4,
+		1,5,1,5,3,5,171,8,5,1,5,1,5,1,5,5,5,176,8,5,10,5,12,5,179,9,5,1,6,1,6,
+		1,6,3,6,184,8,6,1,6,3,6,187,8,6,1,6,1,6,1,6,1,6,1,7,1,7,1,7,1,7,1,7,5,
+		7,198,8,7,10,7,12,7,201,9,7,1,7,1,7,3,7,205,8,7,1,8,1,8,3,8,209,8,8,1,
+		8,1,8,3,8,213,8,8,1,9,1,9,3,9,217,8,9,1,9,1,9,1,9,5,9,222,8,9,10,9,12,
+		9,225,9,9,1,9,1,9,1,9,1,9,1,9,5,9,232,8,9,10,9,12,9,235,9,9,3,9,237,8,
+		9,3,9,239,8,9,1,9,1,9,3,9,243,8,9,1,9,1,9,1,9,1,9,1,9,5,9,250,8,9,10,9,
+		12,9,253,9,9,1,9,1,9,3,9,257,8,9,3,9,259,8,9,1,9,1,9,1,9,1,9,1,9,5,9,266,
+		8,9,10,9,12,9,269,9,9,1,9,1,9,1,9,1,9,1,9,1,9,5,9,277,8,9,10,9,12,9,280,
+		9,9,1,9,1,9,5,9,284,8,9,10,9,12,9,287,9,9,3,9,289,8,9,1,10,1,10,1,10,1,
+		10,1,10,1,10,1,10,3,10,298,8,10,1,10,3,10,301,8,10,3,10,303,8,10,1,11,
+		1,11,1,11,1,11,3,11,309,8,11,5,11,311,8,11,10,11,12,11,314,9,11,1,12,1,
+		12,3,12,318,8,12,1,12,1,12,3,12,322,8,12,1,12,1,12,3,12,326,8,12,1,12,
+		3,12,329,8,12,1,13,1,13,1,13,1,13,1,13,1,13,1,13,5,13,338,8,13,10,13,12,
+		13,341,9,13,1,13,1,13,3,13,345,8,13,1,14,1,14,1,14,3,14,350,8,14,1,14,
+		1,14,3,14,354,8,14,1,14,3,14,357,8,14,1,14,1,14,1,14,1,14,1,14,3,14,364,
+		8,14,1,14,1,14,1,14,3,14,369,8,14,1,14,1,14,1,14,1,14,1,14,5,14,376,8,
+		14,10,14,12,14,379,9,14,1,14,1,14,3,14,383,8,14,1,14,3,14,386,8,14,1,14,
+		1,14,1,14,1,14,3,14,392,8,14,1,14,3,14,395,8,14,1,14,1,14,1,14,1,14,3,
+		14,401,8,14,1,15,1,15,1,15,1,15,1,15,5,15,408,8,15,10,15,12,15,411,9,15,
+		1,16,1,16,3,16,415,8,16,1,16,1,16,3,16,419,8,16,1,17,1,17,1,17,1,17,3,
+		17,425,8,17,1,18,3,18,428,8,18,1,18,1,18,1,18,3,18,433,8,18,1,18,3,18,
+		436,8,18,1,18,1,18,1,18,1,18,3,18,442,8,18,1,18,1,18,1,18,3,18,447,8,18,
+		1,18,1,18,1,18,1,18,5,18,453,8,18,10,18,12,18,456,9,18,1,18,1,18,3,18,
+		460,8,18,1,18,1,18,1,18,1,18,1,18,5,18,467,8,18,10,18,12,18,470,9,18,1,
+		18,1,18,1,18,1,18,1,18,1,18,5,18,478,8,18,10,18,12,18,481,9,18,1,18,1,
+		18,5,18,485,8,18,10,18,12,18,488,9,18,1,18,1,18,1,18,3,18,493,8,18,1,18,
+		3,18,496,8,18,1,19,3,19,499,8,19,1,19,1,19,1,19,3,19,504,8,19,1,19,1,19,
+		1,19,1,19,1,19,1,19,1,19,1,19,1,19,1,19,5,19,516,8,19,10,19,12,19,519,
+		9,19,1,19,1,19,1,19,1,19,1,19,5,19,526,8,19,10,19,12,19,529,9,19,3,19,
+		531,8,19,3,19,533,8,19,1,19,1,19,3,19,537,8,19,1,19,3,19,540,8,19,1,20,
+		3,20,543,8,20,1,20,1,20,1,20,1,20,1,20,3,20,550,8,20,1,20,3,20,553,8,20,
+		1,21,1,21,1,21,1,21,5,21,559,8,21,10,21,12,21,562,9,21,1,22,1,22,1,22,
+		3,22,567,8,22,1,22,1,22,1,22,3,22,572,8,22,1,22,1,22,1,22,1,22,1,22,3,
+		22,579,8,22,1,23,1,23,3,23,583,8,23,1,23,1,23,1,23,1,23,3,23,589,8,23,
+		1,23,1,23,1,23,3,23,594,8,23,1,23,1,23,1,23,1,23,1,23,5,23,601,8,23,10,
+		23,12,23,604,9,23,1,23,1,23,5,23,608,8,23,10,23,12,23,611,9,23,1,23,1,
+		23,1,23,3,23,616,8,23,1,23,1,23,3,23,620,8,23,1,24,1,24,3,24,624,8,24,
+		1,24,5,24,627,8,24,10,24,12,24,630,9,24,1,25,4,25,633,8,25,11,25,12,25,
+		634,1,25,1,25,1,25,1,25,3,25,641,8,25,1,25,1,25,3,25,645,8,25,1,26,3,26,
+		648,8,26,1,26,1,26,1,27,1,27,1,27,3,27,655,8,27,1,27,3,27,658,8,27,1,27,
+		3,27,661,8,27,1,27,1,27,1,27,1,27,1,27,1,27,1,27,1,27,1,27,3,27,672,8,
+		27,1,27,1,27,1,27,1,27,1,27,1,27,5,27,680,8,27,10,27,12,27,683,9,27,1,
+		27,1,27,3,27,687,8,27,1,27,1,27,1,27,1,27,1,27,1,27,1,27,3,27,696,8,27,
+		1,28,1,28,1,28,3,28,701,8,28,1,28,1,28,1,28,1,28,5,28,707,8,28,10,28,12,
+		28,710,9,28,1,28,1,28,1,28,1,28,1,28,1,28,1,28,1,28,5,28,720,8,28,10,28,
+		12,28,723,9,28,1,28,1,28,1,28,1,28,1,28,1,28,1,28,5,28,732,8,28,10,28,
+		12,28,735,9,28,1,28,1,28,3,28,739,8,28,1,28,1,28,1,28,1,28,1,28,3,28,746,
+		8,28,1,29,1,29,3,29,750,8,29,1,29,1,29,1,29,1,29,3,29,756,8,29,1,29,1,
+		29,1,29,3,29,761,8,29,1,29,1,29,1,29,1,29,1,30,1,30,3,30,769,8,30,1,30,
+		1,30,1,30,1,30,3,30,775,8,30,1,30,1,30,1,30,3,30,780,8,30,1,30,1,30,1,
+		30,1,30,1,30,3,30,787,8,30,1,30,1,30,1,30,1,30,1,30,1,30,1,30,5,30,796,
+		8,30,10,30,12,30,799,9,30,3,30,801,8,30,3,30,803,8,30,1,30,1,30,1,30,1,
+		30,1,30,3,30,810,8,30,1,30,1,30,3,30,814,8,30,1,30,1,30,1,30,1,30,1,30,
+		3,30,821,8,30,1,30,1,30,4,30,825,8,30,11,30,12,30,826,1,30,1,30,1,31,1,
+		31,1,31,1,31,3,31,835,8,31,1,31,1,31,1,31,3,31,840,8,31,1,31,1,31,1,32,
+		1,32,1,32,1,32,1,32,1,32,3,32,850,8,32,1,32,1,32,1,32,3,32,855,8,32,1,
+		32,1,32,1,32,1,32,1,32,1,32,3,32,863,8,32,1,32,1,32,1,32,5,32,868,8,32,
+		10,32,12,32,871,9,32,1,32,3,32,874,8,32,1,32,1,32,3,32,878,8,32,1,32,1,
+		32,1,32,1,32,5,32,884,8,32,10,32,12,32,887,9,32,1,32,1,32,1,32,1,32,1,
+		32,1,32,1,32,1,32,1,32,1,32,3,32,899,8,32,1,32,3,32,902,8,32,1,32,1,32,
+		1,32,1,32,1,32,1,32,3,32,910,8,32,1,32,1,32,1,32,1,32,1,32,4,32,917,8,
+		32,11,32,12,32,918,1,32,1,32,3,32,923,8,32,1,32,1,32,3,32,927,8,32,1,32,
+		1,32,1,32,1,32,1,32,1,32,1,32,1,32,1,32,1,32,1,32,1,32,1,32,1,32,1,32,
+		1,32,1,32,1,32,1,32,1,32,1,32,1,32,3,32,951,8,32,1,32,3,32,954,8,32,1,
+		32,1,32,3,32,958,8,32,1,32,1,32,3,32,962,8,32,1,32,1,32,3,32,966,8,32,
+		1,32,1,32,3,32,970,8,32,1,32,3,32,973,8,32,1,32,1,32,1,32,3,32,978,8,32,
+		1,32,1,32,1,32,1,32,1,32,1,32,1,32,1,32,1,32,1,32,1,32,1,32,1,32,3,32,
+		993,8,32,1,32,1,32,1,32,1,32,1,32,1,32,5,32,1001,8,32,10,32,12,32,1004,
+		9,32,3,32,1006,8,32,1,32,1,32,1,32,1,32,1,32,1,32,3,32,1014,8,32,1,32,
+		1,32,1,32,5,32,1019,8,32,10,32,12,32,1022,9,32,1,33,1,33,1,33,1,33,1,33,
+		1,33,1,33,5,33,1031,8,33,10,33,12,33,1034,9,33,3,33,1036,8,33,1,33,1,33,
+		1,33,1,33,1,33,5,33,1043,8,33,10,33,12,33,1046,9,33,3,33,1048,8,33,1,33,
+		1,33,1,34,1,34,1,35,1,35,1,36,1,36,1,37,1,37,1,38,1,38,1,39,1,39,3,39,
+		1064,8,39,1,40,1,40,1,41,1,41,3,41,1070,8,41,1,42,1,42,1,42,0,1,64,43,
+		0,2,4,6,8,10,12,14,16,18,20,22,24,26,28,30,32,34,36,38,40,42,44,46,48,
+		50,52,54,56,58,60,62,64,66,68,70,72,74,76,78,80,82,84,0,14,2,0,3,3,24,
 		24,2,0,6,6,23,23,2,0,34,34,55,55,2,0,67,67,114,114,5,0,1,1,32,32,42,42,
 		80,80,82,82,1,0,87,88,1,0,117,118,4,0,44,44,86,86,90,90,97,97,2,0,62,62,
 		117,119,2,0,116,116,121,122,1,0,123,126,1,0,127,130,6,0,18,20,33,33,64,
 		64,91,91,103,103,105,106,17,0,1,2,7,8,26,26,32,32,34,34,38,38,42,42,45,
-		45,54,55,59,60,65,66,72,74,76,77,79,83,87,88,97,97,101,101,1227,0,85,1,
-		0,0,0,2,92,1,0,0,0,4,118,1,0,0,0,6,131,1,0,0,0,8,148,1,0,0,0,10,160,1,
-		0,0,0,12,172,1,0,0,0,14,192,1,0,0,0,16,268,1,0,0,0,18,282,1,0,0,0,20,284,
-		1,0,0,0,22,308,1,0,0,0,24,324,1,0,0,0,26,380,1,0,0,0,28,382,1,0,0,0,30,
-		392,1,0,0,0,32,400,1,0,0,0,34,407,1,0,0,0,36,478,1,0,0,0,38,522,1,0,0,
-		0,40,534,1,0,0,0,42,546,1,0,0,0,44,560,1,0,0,0,46,601,1,0,0,0,48,612,1,
-		0,0,0,50,627,1,0,0,0,52,675,1,0,0,0,54,725,1,0,0,0,56,727,1,0,0,0,58,746,
-		1,0,0,0,60,810,1,0,0,0,62,906,1,0,0,0,64,1003,1,0,0,0,66,1031,1,0,0,0,
-		68,1033,1,0,0,0,70,1035,1,0,0,0,72,1037,1,0,0,0,74,1039,1,0,0,0,76,1043,
-		1,0,0,0,78,1045,1,0,0,0,80,1049,1,0,0,0,82,1051,1,0,0,0,84,86,3,2,1,0,
-		85,84,1,0,0,0,85,86,1,0,0,0,86,87,1,0,0,0,87,88,5,0,0,1,88,1,1,0,0,0,89,
-		91,5,110,0,0,90,89,1,0,0,0,91,94,1,0,0,0,92,90,1,0,0,0,92,93,1,0,0,0,93,
-		95,1,0,0,0,94,92,1,0,0,0,95,104,3,4,2,0,96,98,5,110,0,0,97,96,1,0,0,0,
-		98,99,1,0,0,0,99,97,1,0,0,0,99,100,1,0,0,0,100,101,1,0,0,0,101,103,3,4,
-		2,0,102,97,1,0,0,0,103,106,1,0,0,0,104,102,1,0,0,0,104,105,1,0,0,0,105,
-		110,1,0,0,0,106,104,1,0,0,0,107,109,5,110,0,0,108,107,1,0,0,0,109,112,
-		1,0,0,0,110,108,1,0,0,0,110,111,1,0,0,0,111,3,1,0,0,0,112,110,1,0,0,0,
-		113,116,5,31,0,0,114,115,5,76,0,0,115,117,5,74,0,0,116,114,1,0,0,0,116,
-		117,1,0,0,0,117,119,1,0,0,0,118,113,1,0,0,0,118,119,1,0,0,0,119,128,1,
-		0,0,0,120,129,3,6,3,0,121,129,3,34,17,0,122,129,3,36,18,0,123,129,3,38,
-		19,0,124,129,3,44,22,0,125,129,3,56,28,0,126,129,3,58,29,0,127,129,3,60,
-		30,0,128,120,1,0,0,0,128,121,1,0,0,0,128,122,1,0,0,0,128,123,1,0,0,0,128,
-		124,1,0,0,0,128,125,1,0,0,0,128,126,1,0,0,0,128,127,1,0,0,0,129,5,1,0,
-		0,0,130,132,3,8,4,0,131,130,1,0,0,0,131,132,1,0,0,0,132,133,1,0,0,0,133,
-		139,3,16,8,0,134,135,3,14,7,0,135,136,3,16,8,0,136,138,1,0,0,0,137,134,
-		1,0,0,0,138,141,1,0,0,0,139,137,1,0,0,0,139,140,1,0,0,0,140,143,1,0,0,
-		0,141,139,1,0,0,0,142,144,3,28,14,0,143,142,1,0,0,0,143,144,1,0,0,0,144,
-		146,1,0,0,0,145,147,3,32,16,0,146,145,1,0,0,0,146,147,1,0,0,0,147,7,1,
-		0,0,0,148,150,5,100,0,0,149,151,5,77,0,0,150,149,1,0,0,0,150,151,1,0,0,
-		0,151,152,1,0,0,0,152,157,3,10,5,0,153,154,5,114,0,0,154,156,3,10,5,0,
-		155,153,1,0,0,0,156,159,1,0,0,0,157,155,1,0,0,0,157,158,1,0,0,0,158,9,
-		1,0,0,0,159,157,1,0,0,0,160,161,3,12,6,0,161,166,5,5,0,0,162,164,5,62,
-		0,0,163,162,1,0,0,0,163,164,1,0,0,0,164,165,1,0,0,0,165,167,5,60,0,0,166,
-		163,1,0,0,0,166,167,1,0,0,0,167,168,1,0,0,0,168,169,5,112,0,0,169,170,
-		3,6,3,0,170,171,5,113,0,0,171,11,1,0,0,0,172,184,3,72,36,0,173,174,5,112,
-		0,0,174,179,3,74,37,0,175,176,5,114,0,0,176,178,3,74,37,0,177,175,1,0,
-		0,0,178,181,1,0,0,0,179,177,1,0,0,0,179,180,1,0,0,0,180,182,1,0,0,0,181,
-		179,1,0,0,0,182,183,5,113,0,0,183,185,1,0,0,0,184,173,1,0,0,0,184,185,
-		1,0,0,0,185,13,1,0,0,0,186,188,5,92,0,0,187,189,5,3,0,0,188,187,1,0,0,
-		0,188,189,1,0,0,0,189,193,1,0,0,0,190,193,5,49,0,0,191,193,5,29,0,0,192,
-		186,1,0,0,0,192,190,1,0,0,0,192,191,1,0,0,0,193,15,1,0,0,0,194,196,5,84,
-		0,0,195,197,7,0,0,0,196,195,1,0,0,0,196,197,1,0,0,0,197,198,1,0,0,0,198,
-		203,3,18,9,0,199,200,5,114,0,0,200,202,3,18,9,0,201,199,1,0,0,0,202,205,
-		1,0,0,0,203,201,1,0,0,0,203,204,1,0,0,0,204,218,1,0,0,0,205,203,1,0,0,
-		0,206,216,5,37,0,0,207,217,3,20,10,0,208,213,3,26,13,0,209,210,5,114,0,
-		0,210,212,3,26,13,0,211,209,1,0,0,0,212,215,1,0,0,0,213,211,1,0,0,0,213,
-		214,1,0,0,0,214,217,1,0,0,0,215,213,1,0,0,0,216,207,1,0,0,0,216,208,1,
-		0,0,0,217,219,1,0,0,0,218,206,1,0,0,0,218,219,1,0,0,0,219,222,1,0,0,0,
-		220,221,5,99,0,0,221,223,3,62,31,0,222,220,1,0,0,0,222,223,1,0,0,0,223,
-		238,1,0,0,0,224,225,5,39,0,0,225,226,5,11,0,0,226,231,3,62,31,0,227,228,
-		5,114,0,0,228,230,3,62,31,0,229,227,1,0,0,0,230,233,1,0,0,0,231,229,1,
-		0,0,0,231,232,1,0,0,0,232,236,1,0,0,0,233,231,1,0,0,0,234,235,5,40,0,0,
-		235,237,3,62,31,0,236,234,1,0,0,0,236,237,1,0,0,0,237,239,1,0,0,0,238,
-		224,1,0,0,0,238,239,1,0,0,0,239,269,1,0,0,0,240,241,5,96,0,0,241,242,5,
-		112,0,0,242,247,3,62,31,0,243,244,5,114,0,0,244,246,3,62,31,0,245,243,
-		1,0,0,0,246,249,1,0,0,0,247,245,1,0,0,0,247,248,1,0,0,0,248,250,1,0,0,
-		0,249,247,1,0,0,0,250,265,5,113,0,0,251,252,5,114,0,0,252,253,5,112,0,
-		0,253,258,3,62,31,0,254,255,5,114,0,0,255,257,3,62,31,0,256,254,1,0,0,
-		0,257,260,1,0,0,0,258,256,1,0,0,0,258,259,1,0,0,0,259,261,1,0,0,0,260,
-		258,1,0,0,0,261,262,5,113,0,0,262,264,1,0,0,0,263,251,1,0,0,0,264,267,
-		1,0,0,0,265,263,1,0,0,0,265,266,1,0,0,0,266,269,1,0,0,0,267,265,1,0,0,
-		0,268,194,1,0,0,0,268,240,1,0,0,0,269,17,1,0,0,0,270,283,5,116,0,0,271,
-		272,3,72,36,0,272,273,5,111,0,0,273,274,5,116,0,0,274,283,1,0,0,0,275,
-		280,3,62,31,0,276,278,5,5,0,0,277,276,1,0,0,0,277,278,1,0,0,0,278,279,
-		1,0,0,0,279,281,3,76,38,0,280,277,1,0,0,0,280,281,1,0,0,0,281,283,1,0,
-		0,0,282,270,1,0,0,0,282,271,1,0,0,0,282,275,1,0,0,0,283,19,1,0,0,0,284,
-		292,3,26,13,0,285,286,3,22,11,0,286,288,3,26,13,0,287,289,3,24,12,0,288,
-		287,1,0,0,0,288,289,1,0,0,0,289,291,1,0,0,0,290,285,1,0,0,0,291,294,1,
-		0,0,0,292,290,1,0,0,0,292,293,1,0,0,0,293,21,1,0,0,0,294,292,1,0,0,0,295,
-		309,5,114,0,0,296,298,5,61,0,0,297,296,1,0,0,0,297,298,1,0,0,0,298,305,
-		1,0,0,0,299,301,5,56,0,0,300,302,5,71,0,0,301,300,1,0,0,0,301,302,1,0,
-		0,0,302,306,1,0,0,0,303,306,5,46,0,0,304,306,5,17,0,0,305,299,1,0,0,0,
-		305,303,1,0,0,0,305,304,1,0,0,0,305,306,1,0,0,0,306,307,1,0,0,0,307,309,
-		5,53,0,0,308,295,1,0,0,0,308,297,1,0,0,0,309,23,1,0,0,0,310,311,5,68,0,
-		0,311,325,3,62,31,0,312,313,5,95,0,0,313,314,5,112,0,0,314,319,3,74,37,
-		0,315,316,5,114,0,0,316,318,3,74,37,0,317,315,1,0,0,0,318,321,1,0,0,0,
-		319,317,1,0,0,0,319,320,1,0,0,0,320,322,1,0,0,0,321,319,1,0,0,0,322,323,
-		5,113,0,0,323,325,1,0,0,0,324,310,1,0,0,0,324,312,1,0,0,0,325,25,1,0,0,
-		0,326,327,3,70,35,0,327,328,5,111,0,0,328,330,1,0,0,0,329,326,1,0,0,0,
-		329,330,1,0,0,0,330,331,1,0,0,0,331,336,3,72,36,0,332,334,5,5,0,0,333,
-		332,1,0,0,0,333,334,1,0,0,0,334,335,1,0,0,0,335,337,3,78,39,0,336,333,
-		1,0,0,0,336,337,1,0,0,0,337,343,1,0,0,0,338,339,5,45,0,0,339,340,5,11,
-		0,0,340,344,3,80,40,0,341,342,5,62,0,0,342,344,5,45,0,0,343,338,1,0,0,
-		0,343,341,1,0,0,0,343,344,1,0,0,0,344,381,1,0,0,0,345,346,3,70,35,0,346,
-		347,5,111,0,0,347,349,1,0,0,0,348,345,1,0,0,0,348,349,1,0,0,0,349,350,
-		1,0,0,0,350,351,3,80,40,0,351,352,5,112,0,0,352,357,3,62,31,0,353,354,
-		5,114,0,0,354,356,3,62,31,0,355,353,1,0,0,0,356,359,1,0,0,0,357,355,1,
-		0,0,0,357,358,1,0,0,0,358,360,1,0,0,0,359,357,1,0,0,0,360,365,5,113,0,
-		0,361,363,5,5,0,0,362,361,1,0,0,0,362,363,1,0,0,0,363,364,1,0,0,0,364,
-		366,3,78,39,0,365,362,1,0,0,0,365,366,1,0,0,0,366,381,1,0,0,0,367,368,
-		5,112,0,0,368,369,3,6,3,0,369,374,5,113,0,0,370,372,5,5,0,0,371,370,1,
-		0,0,0,371,372,1,0,0,0,372,373,1,0,0,0,373,375,3,78,39,0,374,371,1,0,0,
-		0,374,375,1,0,0,0,375,381,1,0,0,0,376,377,5,112,0,0,377,378,3,20,10,0,
-		378,379,5,113,0,0,379,381,1,0,0,0,380,329,1,0,0,0,380,348,1,0,0,0,380,
-		367,1,0,0,0,380,376,1,0,0,0,381,27,1,0,0,0,382,383,5,70,0,0,383,384,5,
-		11,0,0,384,389,3,30,15,0,385,386,5,114,0,0,386,388,3,30,15,0,387,385,1,
-		0,0,0,388,391,1,0,0,0,389,387,1,0,0,0,389,390,1,0,0,0,390,29,1,0,0,0,391,
-		389,1,0,0,0,392,394,3,62,31,0,393,395,7,1,0,0,394,393,1,0,0,0,394,395,
-		1,0,0,0,395,398,1,0,0,0,396,397,5,65,0,0,397,399,7,2,0,0,398,396,1,0,0,
-		0,398,399,1,0,0,0,399,31,1,0,0,0,400,401,5,58,0,0,401,404,3,62,31,0,402,
-		403,7,3,0,0,403,405,3,62,31,0,404,402,1,0,0,0,404,405,1,0,0,0,405,33,1,
-		0,0,0,406,408,3,8,4,0,407,406,1,0,0,0,407,408,1,0,0,0,408,415,1,0,0,0,
-		409,412,5,47,0,0,410,411,5,69,0,0,411,413,7,4,0,0,412,410,1,0,0,0,412,
-		413,1,0,0,0,413,416,1,0,0,0,414,416,5,80,0,0,415,409,1,0,0,0,415,414,1,
-		0,0,0,416,417,1,0,0,0,417,421,5,50,0,0,418,419,3,70,35,0,419,420,5,111,
-		0,0,420,422,1,0,0,0,421,418,1,0,0,0,421,422,1,0,0,0,422,423,1,0,0,0,423,
-		426,3,72,36,0,424,425,5,5,0,0,425,427,3,78,39,0,426,424,1,0,0,0,426,427,
-		1,0,0,0,427,439,1,0,0,0,428,429,5,112,0,0,429,434,3,74,37,0,430,431,5,
-		114,0,0,431,433,3,74,37,0,432,430,1,0,0,0,433,436,1,0,0,0,434,432,1,0,
-		0,0,434,435,1,0,0,0,435,437,1,0,0,0,436,434,1,0,0,0,437,438,5,113,0,0,
-		438,440,1,0,0,0,439,428,1,0,0,0,439,440,1,0,0,0,440,472,1,0,0,0,441,442,
-		5,96,0,0,442,443,5,112,0,0,443,448,3,62,31,0,444,445,5,114,0,0,445,447,
-		3,62,31,0,446,444,1,0,0,0,447,450,1,0,0,0,448,446,1,0,0,0,448,449,1,0,
-		0,0,449,451,1,0,0,0,450,448,1,0,0,0,451,466,5,113,0,0,452,453,5,114,0,
-		0,453,454,5,112,0,0,454,459,3,62,31,0,455,456,5,114,0,0,456,458,3,62,31,
-		0,457,455,1,0,0,0,458,461,1,0,0,0,459,457,1,0,0,0,459,460,1,0,0,0,460,
-		462,1,0,0,0,461,459,1,0,0,0,462,463,5,113,0,0,463,465,1,0,0,0,464,452,
-		1,0,0,0,465,468,1,0,0,0,466,464,1,0,0,0,466,467,1,0,0,0,467,473,1,0,0,
-		0,468,466,1,0,0,0,469,473,3,6,3,0,470,471,5,21,0,0,471,473,5,96,0,0,472,
-		441,1,0,0,0,472,469,1,0,0,0,472,470,1,0,0,0,473,475,1,0,0,0,474,476,3,
-		40,20,0,475,474,1,0,0,0,475,476,1,0,0,0,476,35,1,0,0,0,477,479,3,8,4,0,
-		478,477,1,0,0,0,478,479,1,0,0,0,479,480,1,0,0,0,480,483,5,94,0,0,481,482,
-		5,69,0,0,482,484,7,4,0,0,483,481,1,0,0,0,483,484,1,0,0,0,484,485,1,0,0,
-		0,485,486,3,42,21,0,486,487,5,85,0,0,487,488,3,74,37,0,488,489,5,115,0,
-		0,489,497,3,62,31,0,490,491,5,114,0,0,491,492,3,74,37,0,492,493,5,115,
-		0,0,493,494,3,62,31,0,494,496,1,0,0,0,495,490,1,0,0,0,496,499,1,0,0,0,
-		497,495,1,0,0,0,497,498,1,0,0,0,498,512,1,0,0,0,499,497,1,0,0,0,500,510,
-		5,37,0,0,501,511,3,20,10,0,502,507,3,26,13,0,503,504,5,114,0,0,504,506,
-		3,26,13,0,505,503,1,0,0,0,506,509,1,0,0,0,507,505,1,0,0,0,507,508,1,0,
-		0,0,508,511,1,0,0,0,509,507,1,0,0,0,510,501,1,0,0,0,510,502,1,0,0,0,511,
-		513,1,0,0,0,512,500,1,0,0,0,512,513,1,0,0,0,513,516,1,0,0,0,514,515,5,
-		99,0,0,515,517,3,62,31,0,516,514,1,0,0,0,516,517,1,0,0,0,517,519,1,0,0,
-		0,518,520,3,40,20,0,519,518,1,0,0,0,519,520,1,0,0,0,520,37,1,0,0,0,521,
-		523,3,8,4,0,522,521,1,0,0,0,522,523,1,0,0,0,523,524,1,0,0,0,524,525,5,
-		22,0,0,525,526,5,37,0,0,526,529,3,42,21,0,527,528,5,99,0,0,528,530,3,62,
-		31,0,529,527,1,0,0,0,529,530,1,0,0,0,530,532,1,0,0,0,531,533,3,40,20,0,
-		532,531,1,0,0,0,532,533,1,0,0,0,533,39,1,0,0,0,534,535,5,81,0,0,535,540,
-		3,18,9,0,536,537,5,114,0,0,537,539,3,18,9,0,538,536,1,0,0,0,539,542,1,
-		0,0,0,540,538,1,0,0,0,540,541,1,0,0,0,541,41,1,0,0,0,542,540,1,0,0,0,543,
-		544,3,70,35,0,544,545,5,111,0,0,545,547,1,0,0,0,546,543,1,0,0,0,546,547,
-		1,0,0,0,547,548,1,0,0,0,548,551,3,72,36,0,549,550,5,5,0,0,550,552,3,78,
-		39,0,551,549,1,0,0,0,551,552,1,0,0,0,552,558,1,0,0,0,553,554,5,45,0,0,
-		554,555,5,11,0,0,555,559,3,80,40,0,556,557,5,62,0,0,557,559,5,45,0,0,558,
-		553,1,0,0,0,558,556,1,0,0,0,558,559,1,0,0,0,559,43,1,0,0,0,560,562,5,16,
-		0,0,561,563,7,5,0,0,562,561,1,0,0,0,562,563,1,0,0,0,563,564,1,0,0,0,564,
-		568,5,86,0,0,565,566,5,41,0,0,566,567,5,62,0,0,567,569,5,30,0,0,568,565,
-		1,0,0,0,568,569,1,0,0,0,569,573,1,0,0,0,570,571,3,70,35,0,571,572,5,111,
-		0,0,572,574,1,0,0,0,573,570,1,0,0,0,573,574,1,0,0,0,574,575,1,0,0,0,575,
-		599,3,72,36,0,576,577,5,112,0,0,577,582,3,46,23,0,578,579,5,114,0,0,579,
-		581,3,46,23,0,580,578,1,0,0,0,581,584,1,0,0,0,582,580,1,0,0,0,582,583,
-		1,0,0,0,583,589,1,0,0,0,584,582,1,0,0,0,585,586,5,114,0,0,586,588,3,54,
-		27,0,587,585,1,0,0,0,588,591,1,0,0,0,589,587,1,0,0,0,589,590,1,0,0,0,590,
-		592,1,0,0,0,591,589,1,0,0,0,592,595,5,113,0,0,593,594,5,101,0,0,594,596,
-		3,80,40,0,595,593,1,0,0,0,595,596,1,0,0,0,596,600,1,0,0,0,597,598,5,5,
-		0,0,598,600,3,6,3,0,599,576,1,0,0,0,599,597,1,0,0,0,600,45,1,0,0,0,601,
-		603,3,74,37,0,602,604,3,48,24,0,603,602,1,0,0,0,603,604,1,0,0,0,604,608,
-		1,0,0,0,605,607,3,52,26,0,606,605,1,0,0,0,607,610,1,0,0,0,608,606,1,0,
-		0,0,608,609,1,0,0,0,609,47,1,0,0,0,610,608,1,0,0,0,611,613,3,80,40,0,612,
-		611,1,0,0,0,613,614,1,0,0,0,614,612,1,0,0,0,614,615,1,0,0,0,615,624,1,
-		0,0,0,616,617,5,112,0,0,617,620,3,50,25,0,618,619,5,114,0,0,619,621,3,
-		50,25,0,620,618,1,0,0,0,620,621,1,0,0,0,621,622,1,0,0,0,622,623,5,113,
-		0,0,623,625,1,0,0,0,624,616,1,0,0,0,624,625,1,0,0,0,625,49,1,0,0,0,626,
-		628,7,6,0,0,627,626,1,0,0,0,627,628,1,0,0,0,628,629,1,0,0,0,629,630,5,
-		103,0,0,630,51,1,0,0,0,631,632,5,75,0,0,632,634,5,54,0,0,633,635,7,1,0,
-		0,634,633,1,0,0,0,634,635,1,0,0,0,635,637,1,0,0,0,636,638,5,7,0,0,637,
-		636,1,0,0,0,637,638,1,0,0,0,638,676,1,0,0,0,639,641,5,62,0,0,640,639,1,
-		0,0,0,640,641,1,0,0,0,641,642,1,0,0,0,642,676,5,64,0,0,643,676,5,93,0,
-		0,644,651,5,21,0,0,645,652,3,50,25,0,646,652,3,66,33,0,647,648,5,112,0,
-		0,648,649,3,62,31,0,649,650,5,113,0,0,650,652,1,0,0,0,651,645,1,0,0,0,
-		651,646,1,0,0,0,651,647,1,0,0,0,652,676,1,0,0,0,653,654,5,78,0,0,654,666,
-		3,72,36,0,655,656,5,112,0,0,656,661,3,74,37,0,657,658,5,114,0,0,658,660,
-		3,74,37,0,659,657,1,0,0,0,660,663,1,0,0,0,661,659,1,0,0,0,661,662,1,0,
-		0,0,662,664,1,0,0,0,663,661,1,0,0,0,664,665,5,113,0,0,665,667,1,0,0,0,
-		666,655,1,0,0,0,666,667,1,0,0,0,667,676,1,0,0,0,668,669,5,14,0,0,669,670,
-		5,112,0,0,670,671,3,62,31,0,671,672,5,113,0,0,672,676,1,0,0,0,673,674,
-		5,15,0,0,674,676,3,80,40,0,675,631,1,0,0,0,675,640,1,0,0,0,675,643,1,0,
-		0,0,675,644,1,0,0,0,675,653,1,0,0,0,675,668,1,0,0,0,675,673,1,0,0,0,676,
-		53,1,0,0,0,677,678,5,75,0,0,678,681,5,54,0,0,679,681,5,93,0,0,680,677,
-		1,0,0,0,680,679,1,0,0,0,681,682,1,0,0,0,682,683,5,112,0,0,683,688,3,74,
-		37,0,684,685,5,114,0,0,685,687,3,74,37,0,686,684,1,0,0,0,687,690,1,0,0,
-		0,688,686,1,0,0,0,688,689,1,0,0,0,689,691,1,0,0,0,690,688,1,0,0,0,691,
-		692,5,113,0,0,692,726,1,0,0,0,693,694,5,36,0,0,694,695,5,54,0,0,695,696,
-		5,112,0,0,696,701,3,74,37,0,697,698,5,114,0,0,698,700,3,74,37,0,699,697,
-		1,0,0,0,700,703,1,0,0,0,701,699,1,0,0,0,701,702,1,0,0,0,702,704,1,0,0,
-		0,703,701,1,0,0,0,704,705,5,113,0,0,705,706,5,78,0,0,706,718,3,72,36,0,
-		707,708,5,112,0,0,708,713,3,74,37,0,709,710,5,114,0,0,710,712,3,74,37,
-		0,711,709,1,0,0,0,712,715,1,0,0,0,713,711,1,0,0,0,713,714,1,0,0,0,714,
-		716,1,0,0,0,715,713,1,0,0,0,716,717,5,113,0,0,717,719,1,0,0,0,718,707,
-		1,0,0,0,718,719,1,0,0,0,719,726,1,0,0,0,720,721,5,14,0,0,721,722,5,112,
-		0,0,722,723,3,62,31,0,723,724,5,113,0,0,724,726,1,0,0,0,725,680,1,0,0,
-		0,725,693,1,0,0,0,725,720,1,0,0,0,726,55,1,0,0,0,727,729,5,16,0,0,728,
-		730,7,5,0,0,729,728,1,0,0,0,729,730,1,0,0,0,730,731,1,0,0,0,731,735,5,
-		97,0,0,732,733,5,41,0,0,733,734,5,62,0,0,734,736,5,30,0,0,735,732,1,0,
-		0,0,735,736,1,0,0,0,736,740,1,0,0,0,737,738,3,70,35,0,738,739,5,111,0,
-		0,739,741,1,0,0,0,740,737,1,0,0,0,740,741,1,0,0,0,741,742,1,0,0,0,742,
-		743,3,80,40,0,743,744,5,5,0,0,744,745,3,6,3,0,745,57,1,0,0,0,746,748,5,
-		16,0,0,747,749,7,5,0,0,748,747,1,0,0,0,748,749,1,0,0,0,749,750,1,0,0,0,
-		750,754,5,90,0,0,751,752,5,41,0,0,752,753,5,62,0,0,753,755,5,30,0,0,754,
-		751,1,0,0,0,754,755,1,0,0,0,755,759,1,0,0,0,756,757,3,70,35,0,757,758,
-		5,111,0,0,758,760,1,0,0,0,759,756,1,0,0,0,759,760,1,0,0,0,760,761,1,0,
-		0,0,761,766,3,80,40,0,762,767,5,8,0,0,763,767,5,2,0,0,764,765,5,48,0,0,
-		765,767,5,66,0,0,766,762,1,0,0,0,766,763,1,0,0,0,766,764,1,0,0,0,766,767,
-		1,0,0,0,767,782,1,0,0,0,768,783,5,22,0,0,769,783,5,47,0,0,770,780,5,94,
-		0,0,771,772,5,66,0,0,772,777,3,74,37,0,773,774,5,114,0,0,774,776,3,74,
-		37,0,775,773,1,0,0,0,776,779,1,0,0,0,777,775,1,0,0,0,777,778,1,0,0,0,778,
-		781,1,0,0,0,779,777,1,0,0,0,780,771,1,0,0,0,780,781,1,0,0,0,781,783,1,
-		0,0,0,782,768,1,0,0,0,782,769,1,0,0,0,782,770,1,0,0,0,783,784,1,0,0,0,
-		784,785,5,68,0,0,785,789,3,72,36,0,786,787,5,35,0,0,787,788,5,26,0,0,788,
-		790,5,83,0,0,789,786,1,0,0,0,789,790,1,0,0,0,790,793,1,0,0,0,791,792,5,
-		98,0,0,792,794,3,62,31,0,793,791,1,0,0,0,793,794,1,0,0,0,794,795,1,0,0,
-		0,795,804,5,9,0,0,796,801,3,36,18,0,797,801,3,34,17,0,798,801,3,38,19,
-		0,799,801,3,6,3,0,800,796,1,0,0,0,800,797,1,0,0,0,800,798,1,0,0,0,800,
-		799,1,0,0,0,801,802,1,0,0,0,802,803,5,110,0,0,803,805,1,0,0,0,804,800,
-		1,0,0,0,805,806,1,0,0,0,806,804,1,0,0,0,806,807,1,0,0,0,807,808,1,0,0,
-		0,808,809,5,28,0,0,809,59,1,0,0,0,810,811,5,25,0,0,811,814,7,7,0,0,812,
-		813,5,41,0,0,813,815,5,30,0,0,814,812,1,0,0,0,814,815,1,0,0,0,815,819,
-		1,0,0,0,816,817,3,70,35,0,817,818,5,111,0,0,818,820,1,0,0,0,819,816,1,
-		0,0,0,819,820,1,0,0,0,820,821,1,0,0,0,821,822,3,80,40,0,822,61,1,0,0,0,
-		823,824,6,31,-1,0,824,907,3,66,33,0,825,907,5,104,0,0,826,827,3,70,35,
-		0,827,828,5,111,0,0,828,830,1,0,0,0,829,826,1,0,0,0,829,830,1,0,0,0,830,
-		831,1,0,0,0,831,832,3,72,36,0,832,833,5,111,0,0,833,835,1,0,0,0,834,829,
-		1,0,0,0,834,835,1,0,0,0,835,836,1,0,0,0,836,907,3,74,37,0,837,838,7,8,
-		0,0,838,907,3,62,31,18,839,840,3,68,34,0,840,853,5,112,0,0,841,843,5,24,
-		0,0,842,841,1,0,0,0,842,843,1,0,0,0,843,844,1,0,0,0,844,849,3,62,31,0,
-		845,846,5,114,0,0,846,848,3,62,31,0,847,845,1,0,0,0,848,851,1,0,0,0,849,
-		847,1,0,0,0,849,850,1,0,0,0,850,854,1,0,0,0,851,849,1,0,0,0,852,854,5,
-		116,0,0,853,842,1,0,0,0,853,852,1,0,0,0,853,854,1,0,0,0,854,855,1,0,0,
-		0,855,857,5,113,0,0,856,858,3,64,32,0,857,856,1,0,0,0,857,858,1,0,0,0,
-		858,907,1,0,0,0,859,860,5,112,0,0,860,865,3,62,31,0,861,862,5,114,0,0,
-		862,864,3,62,31,0,863,861,1,0,0,0,864,867,1,0,0,0,865,863,1,0,0,0,865,
-		866,1,0,0,0,866,868,1,0,0,0,867,865,1,0,0,0,868,869,5,113,0,0,869,907,
-		1,0,0,0,870,871,5,13,0,0,871,872,5,112,0,0,872,873,3,62,31,0,873,874,5,
-		5,0,0,874,875,3,48,24,0,875,876,5,113,0,0,876,907,1,0,0,0,877,879,5,62,
-		0,0,878,877,1,0,0,0,878,879,1,0,0,0,879,880,1,0,0,0,880,882,5,30,0,0,881,
-		878,1,0,0,0,881,882,1,0,0,0,882,883,1,0,0,0,883,884,5,112,0,0,884,885,
-		3,6,3,0,885,886,5,113,0,0,886,907,1,0,0,0,887,889,5,12,0,0,888,890,3,62,
-		31,0,889,888,1,0,0,0,889,890,1,0,0,0,890,896,1,0,0,0,891,892,5,98,0,0,
-		892,893,3,62,31,0,893,894,5,89,0,0,894,895,3,62,31,0,895,897,1,0,0,0,896,
-		891,1,0,0,0,897,898,1,0,0,0,898,896,1,0,0,0,898,899,1,0,0,0,899,902,1,
-		0,0,0,900,901,5,27,0,0,901,903,3,62,31,0,902,900,1,0,0,0,902,903,1,0,0,
-		0,903,904,1,0,0,0,904,905,5,28,0,0,905,907,1,0,0,0,906,823,1,0,0,0,906,
-		825,1,0,0,0,906,834,1,0,0,0,906,837,1,0,0,0,906,839,1,0,0,0,906,859,1,
-		0,0,0,906,870,1,0,0,0,906,881,1,0,0,0,906,887,1,0,0,0,907,1000,1,0,0,0,
-		908,909,10,17,0,0,909,910,5,120,0,0,910,999,3,62,31,18,911,912,10,16,0,
-		0,912,913,7,9,0,0,913,999,3,62,31,17,914,915,10,15,0,0,915,916,7,6,0,0,
-		916,999,3,62,31,16,917,918,10,14,0,0,918,919,7,10,0,0,919,999,3,62,31,
-		15,920,921,10,13,0,0,921,922,7,11,0,0,922,999,3,62,31,14,923,952,10,12,
-		0,0,924,953,5,115,0,0,925,953,5,131,0,0,926,953,5,132,0,0,927,953,5,133,
-		0,0,928,930,5,51,0,0,929,931,5,62,0,0,930,929,1,0,0,0,930,931,1,0,0,0,
-		931,953,1,0,0,0,932,934,5,62,0,0,933,932,1,0,0,0,933,934,1,0,0,0,934,935,
-		1,0,0,0,935,953,5,43,0,0,936,938,5,62,0,0,937,936,1,0,0,0,937,938,1,0,
-		0,0,938,939,1,0,0,0,939,953,5,57,0,0,940,942,5,62,0,0,941,940,1,0,0,0,
-		941,942,1,0,0,0,942,943,1,0,0,0,943,953,5,38,0,0,944,946,5,62,0,0,945,
-		944,1,0,0,0,945,946,1,0,0,0,946,947,1,0,0,0,947,953,5,79,0,0,948,950,5,
-		62,0,0,949,948,1,0,0,0,949,950,1,0,0,0,950,951,1,0,0,0,951,953,5,59,0,
-		0,952,924,1,0,0,0,952,925,1,0,0,0,952,926,1,0,0,0,952,927,1,0,0,0,952,
-		928,1,0,0,0,952,933,1,0,0,0,952,937,1,0,0,0,952,941,1,0,0,0,952,945,1,
-		0,0,0,952,949,1,0,0,0,953,954,1,0,0,0,954,999,3,62,31,13,955,957,10,10,
-		0,0,956,958,5,62,0,0,957,956,1,0,0,0,957,958,1,0,0,0,958,959,1,0,0,0,959,
-		960,5,10,0,0,960,961,3,62,31,0,961,962,5,4,0,0,962,963,3,62,31,11,963,
-		999,1,0,0,0,964,965,10,8,0,0,965,966,5,4,0,0,966,999,3,62,31,9,967,968,
-		10,7,0,0,968,969,5,69,0,0,969,999,3,62,31,8,970,972,10,11,0,0,971,973,
-		5,62,0,0,972,971,1,0,0,0,972,973,1,0,0,0,973,974,1,0,0,0,974,975,5,43,
-		0,0,975,985,5,112,0,0,976,986,3,6,3,0,977,982,3,62,31,0,978,979,5,114,
-		0,0,979,981,3,62,31,0,980,978,1,0,0,0,981,984,1,0,0,0,982,980,1,0,0,0,
-		982,983,1,0,0,0,983,986,1,0,0,0,984,982,1,0,0,0,985,976,1,0,0,0,985,977,
-		1,0,0,0,985,986,1,0,0,0,986,987,1,0,0,0,987,999,5,113,0,0,988,993,10,9,
-		0,0,989,994,5,52,0,0,990,994,5,63,0,0,991,992,5,62,0,0,992,994,5,64,0,
-		0,993,989,1,0,0,0,993,990,1,0,0,0,993,991,1,0,0,0,994,999,1,0,0,0,995,
-		996,10,1,0,0,996,997,5,15,0,0,997,999,3,80,40,0,998,908,1,0,0,0,998,911,
-		1,0,0,0,998,914,1,0,0,0,998,917,1,0,0,0,998,920,1,0,0,0,998,923,1,0,0,
-		0,998,955,1,0,0,0,998,964,1,0,0,0,998,967,1,0,0,0,998,970,1,0,0,0,998,
-		988,1,0,0,0,998,995,1,0,0,0,999,1002,1,0,0,0,1000,998,1,0,0,0,1000,1001,
-		1,0,0,0,1001,63,1,0,0,0,1002,1000,1,0,0,0,1003,1004,5,72,0,0,1004,1015,
-		5,112,0,0,1005,1006,5,73,0,0,1006,1007,5,11,0,0,1007,1012,3,62,31,0,1008,
-		1009,5,114,0,0,1009,1011,3,62,31,0,1010,1008,1,0,0,0,1011,1014,1,0,0,0,
-		1012,1010,1,0,0,0,1012,1013,1,0,0,0,1013,1016,1,0,0,0,1014,1012,1,0,0,
-		0,1015,1005,1,0,0,0,1015,1016,1,0,0,0,1016,1027,1,0,0,0,1017,1018,5,70,
-		0,0,1018,1019,5,11,0,0,1019,1024,3,30,15,0,1020,1021,5,114,0,0,1021,1023,
-		3,30,15,0,1022,1020,1,0,0,0,1023,1026,1,0,0,0,1024,1022,1,0,0,0,1024,1025,
-		1,0,0,0,1025,1028,1,0,0,0,1026,1024,1,0,0,0,1027,1017,1,0,0,0,1027,1028,
-		1,0,0,0,1028,1029,1,0,0,0,1029,1030,5,113,0,0,1030,65,1,0,0,0,1031,1032,
-		7,12,0,0,1032,67,1,0,0,0,1033,1034,3,80,40,0,1034,69,1,0,0,0,1035,1036,
-		3,80,40,0,1036,71,1,0,0,0,1037,1038,3,80,40,0,1038,73,1,0,0,0,1039,1040,
-		3,80,40,0,1040,75,1,0,0,0,1041,1044,3,80,40,0,1042,1044,5,105,0,0,1043,
-		1041,1,0,0,0,1043,1042,1,0,0,0,1044,77,1,0,0,0,1045,1046,3,80,40,0,1046,
-		79,1,0,0,0,1047,1050,5,102,0,0,1048,1050,3,82,41,0,1049,1047,1,0,0,0,1049,
-		1048,1,0,0,0,1050,81,1,0,0,0,1051,1052,7,13,0,0,1052,83,1,0,0,0,161,85,
-		92,99,104,110,116,118,128,131,139,143,146,150,157,163,166,179,184,188,
-		192,196,203,213,216,218,222,231,236,238,247,258,265,268,277,280,282,288,
-		292,297,301,305,308,319,324,329,333,336,343,348,357,362,365,371,374,380,
-		389,394,398,404,407,412,415,421,426,434,439,448,459,466,472,475,478,483,
-		497,507,510,512,516,519,522,529,532,540,546,551,558,562,568,573,582,589,
-		595,599,603,608,614,620,624,627,634,637,640,651,661,666,675,680,688,701,
-		713,718,725,729,735,740,748,754,759,766,777,780,782,789,793,800,806,814,
-		819,829,834,842,849,853,857,865,878,881,889,898,902,906,930,933,937,941,
-		945,949,952,957,972,982,985,993,998,1000,1012,1015,1024,1027,1043,1049
+		45,54,55,59,60,65,66,72,74,76,77,79,83,87,88,97,97,101,101,1250,0,87,1,
+		0,0,0,2,94,1,0,0,0,4,120,1,0,0,0,6,133,1,0,0,0,8,151,1,0,0,0,10,168,1,
+		0,0,0,12,180,1,0,0,0,14,192,1,0,0,0,16,212,1,0,0,0,18,288,1,0,0,0,20,302,
+		1,0,0,0,22,304,1,0,0,0,24,328,1,0,0,0,26,344,1,0,0,0,28,400,1,0,0,0,30,
+		402,1,0,0,0,32,412,1,0,0,0,34,420,1,0,0,0,36,427,1,0,0,0,38,498,1,0,0,
+		0,40,542,1,0,0,0,42,554,1,0,0,0,44,566,1,0,0,0,46,580,1,0,0,0,48,621,1,
+		0,0,0,50,632,1,0,0,0,52,647,1,0,0,0,54,695,1,0,0,0,56,745,1,0,0,0,58,747,
+		1,0,0,0,60,766,1,0,0,0,62,830,1,0,0,0,64,926,1,0,0,0,66,1023,1,0,0,0,68,
+		1051,1,0,0,0,70,1053,1,0,0,0,72,1055,1,0,0,0,74,1057,1,0,0,0,76,1059,1,
+		0,0,0,78,1063,1,0,0,0,80,1065,1,0,0,0,82,1069,1,0,0,0,84,1071,1,0,0,0,
+		86,88,3,2,1,0,87,86,1,0,0,0,87,88,1,0,0,0,88,89,1,0,0,0,89,90,5,0,0,1,
+		90,1,1,0,0,0,91,93,5,110,0,0,92,91,1,0,0,0,93,96,1,0,0,0,94,92,1,0,0,0,
+		94,95,1,0,0,0,95,97,1,0,0,0,96,94,1,0,0,0,97,106,3,4,2,0,98,100,5,110,
+		0,0,99,98,1,0,0,0,100,101,1,0,0,0,101,99,1,0,0,0,101,102,1,0,0,0,102,103,
+		1,0,0,0,103,105,3,4,2,0,104,99,1,0,0,0,105,108,1,0,0,0,106,104,1,0,0,0,
+		106,107,1,0,0,0,107,112,1,0,0,0,108,106,1,0,0,0,109,111,5,110,0,0,110,
+		109,1,0,0,0,111,114,1,0,0,0,112,110,1,0,0,0,112,113,1,0,0,0,113,3,1,0,
+		0,0,114,112,1,0,0,0,115,118,5,31,0,0,116,117,5,76,0,0,117,119,5,74,0,0,
+		118,116,1,0,0,0,118,119,1,0,0,0,119,121,1,0,0,0,120,115,1,0,0,0,120,121,
+		1,0,0,0,121,130,1,0,0,0,122,131,3,6,3,0,123,131,3,36,18,0,124,131,3,38,
+		19,0,125,131,3,40,20,0,126,131,3,46,23,0,127,131,3,58,29,0,128,131,3,60,
+		30,0,129,131,3,62,31,0,130,122,1,0,0,0,130,123,1,0,0,0,130,124,1,0,0,0,
+		130,125,1,0,0,0,130,126,1,0,0,0,130,127,1,0,0,0,130,128,1,0,0,0,130,129,
+		1,0,0,0,131,5,1,0,0,0,132,134,3,10,5,0,133,132,1,0,0,0,133,134,1,0,0,0,
+		134,135,1,0,0,0,135,141,3,18,9,0,136,137,3,16,8,0,137,138,3,18,9,0,138,
+		140,1,0,0,0,139,136,1,0,0,0,140,143,1,0,0,0,141,139,1,0,0,0,141,142,1,
+		0,0,0,142,145,1,0,0,0,143,141,1,0,0,0,144,146,3,30,15,0,145,144,1,0,0,
+		0,145,146,1,0,0,0,146,148,1,0,0,0,147,149,3,34,17,0,148,147,1,0,0,0,148,
+		149,1,0,0,0,149,7,1,0,0,0,150,152,3,10,5,0,151,150,1,0,0,0,151,152,1,0,
+		0,0,152,153,1,0,0,0,153,159,3,18,9,0,154,155,3,16,8,0,155,156,3,18,9,0,
+		156,158,1,0,0,0,157,154,1,0,0,0,158,161,1,0,0,0,159,157,1,0,0,0,159,160,
+		1,0,0,0,160,163,1,0,0,0,161,159,1,0,0,0,162,164,3,30,15,0,163,162,1,0,
+		0,0,163,164,1,0,0,0,164,166,1,0,0,0,165,167,3,34,17,0,166,165,1,0,0,0,
+		166,167,1,0,0,0,167,9,1,0,0,0,168,170,5,100,0,0,169,171,5,77,0,0,170,169,
+		1,0,0,0,170,171,1,0,0,0,171,172,1,0,0,0,172,177,3,12,6,0,173,174,5,114,
+		0,0,174,176,3,12,6,0,175,173,1,0,0,0,176,179,1,0,0,0,177,175,1,0,0,0,177,
+		178,1,0,0,0,178,11,1,0,0,0,179,177,1,0,0,0,180,181,3,14,7,0,181,186,5,
+		5,0,0,182,184,5,62,0,0,183,182,1,0,0,0,183,184,1,0,0,0,184,185,1,0,0,0,
+		185,187,5,60,0,0,186,183,1,0,0,0,186,187,1,0,0,0,187,188,1,0,0,0,188,189,
+		5,112,0,0,189,190,3,8,4,0,190,191,5,113,0,0,191,13,1,0,0,0,192,204,3,74,
+		37,0,193,194,5,112,0,0,194,199,3,76,38,0,195,196,5,114,0,0,196,198,3,76,
+		38,0,197,195,1,0,0,0,198,201,1,0,0,0,199,197,1,0,0,0,199,200,1,0,0,0,200,
+		202,1,0,0,0,201,199,1,0,0,0,202,203,5,113,0,0,203,205,1,0,0,0,204,193,
+		1,0,0,0,204,205,1,0,0,0,205,15,1,0,0,0,206,208,5,92,0,0,207,209,5,3,0,
+		0,208,207,1,0,0,0,208,209,1,0,0,0,209,213,1,0,0,0,210,213,5,49,0,0,211,
+		213,5,29,0,0,212,206,1,0,0,0,212,210,1,0,0,0,212,211,1,0,0,0,213,17,1,
+		0,0,0,214,216,5,84,0,0,215,217,7,0,0,0,216,215,1,0,0,0,216,217,1,0,0,0,
+		217,218,1,0,0,0,218,223,3,20,10,0,219,220,5,114,0,0,220,222,3,20,10,0,
+		221,219,1,0,0,0,222,225,1,0,0,0,223,221,1,0,0,0,223,224,1,0,0,0,224,238,
+		1,0,0,0,225,223,1,0,0,0,226,236,5,37,0,0,227,237,3,22,11,0,228,233,3,28,
+		14,0,229,230,5,114,0,0,230,232,3,28,14,0,231,229,1,0,0,0,232,235,1,0,0,
+		0,233,231,1,0,0,0,233,234,1,0,0,0,234,237,1,0,0,0,235,233,1,0,0,0,236,
+		227,1,0,0,0,236,228,1,0,0,0,237,239,1,0,0,0,238,226,1,0,0,0,238,239,1,
+		0,0,0,239,242,1,0,0,0,240,241,5,99,0,0,241,243,3,64,32,0,242,240,1,0,0,
+		0,242,243,1,0,0,0,243,258,1,0,0,0,244,245,5,39,0,0,245,246,5,11,0,0,246,
+		251,3,64,32,0,247,248,5,114,0,0,248,250,3,64,32,0,249,247,1,0,0,0,250,
+		253,1,0,0,0,251,249,1,0,0,0,251,252,1,0,0,0,252,256,1,0,0,0,253,251,1,
+		0,0,0,254,255,5,40,0,0,255,257,3,64,32,0,256,254,1,0,0,0,256,257,1,0,0,
+		0,257,259,1,0,0,0,258,244,1,0,0,0,258,259,1,0,0,0,259,289,1,0,0,0,260,
+		261,5,96,0,0,261,262,5,112,0,0,262,267,3,64,32,0,263,264,5,114,0,0,264,
+		266,3,64,32,0,265,263,1,0,0,0,266,269,1,0,0,0,267,265,1,0,0,0,267,268,
+		1,0,0,0,268,270,1,0,0,0,269,267,1,0,0,0,270,285,5,113,0,0,271,272,5,114,
+		0,0,272,273,5,112,0,0,273,278,3,64,32,0,274,275,5,114,0,0,275,277,3,64,
+		32,0,276,274,1,0,0,0,277,280,1,0,0,0,278,276,1,0,0,0,278,279,1,0,0,0,279,
+		281,1,0,0,0,280,278,1,0,0,0,281,282,5,113,0,0,282,284,1,0,0,0,283,271,
+		1,0,0,0,284,287,1,0,0,0,285,283,1,0,0,0,285,286,1,0,0,0,286,289,1,0,0,
+		0,287,285,1,0,0,0,288,214,1,0,0,0,288,260,1,0,0,0,289,19,1,0,0,0,290,303,
+		5,116,0,0,291,292,3,74,37,0,292,293,5,111,0,0,293,294,5,116,0,0,294,303,
+		1,0,0,0,295,300,3,64,32,0,296,298,5,5,0,0,297,296,1,0,0,0,297,298,1,0,
+		0,0,298,299,1,0,0,0,299,301,3,78,39,0,300,297,1,0,0,0,300,301,1,0,0,0,
+		301,303,1,0,0,0,302,290,1,0,0,0,302,291,1,0,0,0,302,295,1,0,0,0,303,21,
+		1,0,0,0,304,312,3,28,14,0,305,306,3,24,12,0,306,308,3,28,14,0,307,309,
+		3,26,13,0,308,307,1,0,0,0,308,309,1,0,0,0,309,311,1,0,0,0,310,305,1,0,
+		0,0,311,314,1,0,0,0,312,310,1,0,0,0,312,313,1,0,0,0,313,23,1,0,0,0,314,
+		312,1,0,0,0,315,329,5,114,0,0,316,318,5,61,0,0,317,316,1,0,0,0,317,318,
+		1,0,0,0,318,325,1,0,0,0,319,321,5,56,0,0,320,322,5,71,0,0,321,320,1,0,
+		0,0,321,322,1,0,0,0,322,326,1,0,0,0,323,326,5,46,0,0,324,326,5,17,0,0,
+		325,319,1,0,0,0,325,323,1,0,0,0,325,324,1,0,0,0,325,326,1,0,0,0,326,327,
+		1,0,0,0,327,329,5,53,0,0,328,315,1,0,0,0,328,317,1,0,0,0,329,25,1,0,0,
+		0,330,331,5,68,0,0,331,345,3,64,32,0,332,333,5,95,0,0,333,334,5,112,0,
+		0,334,339,3,76,38,0,335,336,5,114,0,0,336,338,3,76,38,0,337,335,1,0,0,
+		0,338,341,1,0,0,0,339,337,1,0,0,0,339,340,1,0,0,0,340,342,1,0,0,0,341,
+		339,1,0,0,0,342,343,5,113,0,0,343,345,1,0,0,0,344,330,1,0,0,0,344,332,
+		1,0,0,0,345,27,1,0,0,0,346,347,3,72,36,0,347,348,5,111,0,0,348,350,1,0,
+		0,0,349,346,1,0,0,0,349,350,1,0,0,0,350,351,1,0,0,0,351,356,3,74,37,0,
+		352,354,5,5,0,0,353,352,1,0,0,0,353,354,1,0,0,0,354,355,1,0,0,0,355,357,
+		3,80,40,0,356,353,1,0,0,0,356,357,1,0,0,0,357,363,1,0,0,0,358,359,5,45,
+		0,0,359,360,5,11,0,0,360,364,3,82,41,0,361,362,5,62,0,0,362,364,5,45,0,
+		0,363,358,1,0,0,0,363,361,1,0,0,0,363,364,1,0,0,0,364,401,1,0,0,0,365,
+		366,3,72,36,0,366,367,5,111,0,0,367,369,1,0,0,0,368,365,1,0,0,0,368,369,
+		1,0,0,0,369,370,1,0,0,0,370,371,3,82,41,0,371,372,5,112,0,0,372,377,3,
+		64,32,0,373,374,5,114,0,0,374,376,3,64,32,0,375,373,1,0,0,0,376,379,1,
+		0,0,0,377,375,1,0,0,0,377,378,1,0,0,0,378,380,1,0,0,0,379,377,1,0,0,0,
+		380,385,5,113,0,0,381,383,5,5,0,0,382,381,1,0,0,0,382,383,1,0,0,0,383,
+		384,1,0,0,0,384,386,3,80,40,0,385,382,1,0,0,0,385,386,1,0,0,0,386,401,
+		1,0,0,0,387,388,5,112,0,0,388,389,3,8,4,0,389,394,5,113,0,0,390,392,5,
+		5,0,0,391,390,1,0,0,0,391,392,1,0,0,0,392,393,1,0,0,0,393,395,3,80,40,
+		0,394,391,1,0,0,0,394,395,1,0,0,0,395,401,1,0,0,0,396,397,5,112,0,0,397,
+		398,3,22,11,0,398,399,5,113,0,0,399,401,1,0,0,0,400,349,1,0,0,0,400,368,
+		1,0,0,0,400,387,1,0,0,0,400,396,1,0,0,0,401,29,1,0,0,0,402,403,5,70,0,
+		0,403,404,5,11,0,0,404,409,3,32,16,0,405,406,5,114,0,0,406,408,3,32,16,
+		0,407,405,1,0,0,0,408,411,1,0,0,0,409,407,1,0,0,0,409,410,1,0,0,0,410,
+		31,1,0,0,0,411,409,1,0,0,0,412,414,3,64,32,0,413,415,7,1,0,0,414,413,1,
+		0,0,0,414,415,1,0,0,0,415,418,1,0,0,0,416,417,5,65,0,0,417,419,7,2,0,0,
+		418,416,1,0,0,0,418,419,1,0,0,0,419,33,1,0,0,0,420,421,5,58,0,0,421,424,
+		3,64,32,0,422,423,7,3,0,0,423,425,3,64,32,0,424,422,1,0,0,0,424,425,1,
+		0,0,0,425,35,1,0,0,0,426,428,3,10,5,0,427,426,1,0,0,0,427,428,1,0,0,0,
+		428,435,1,0,0,0,429,432,5,47,0,0,430,431,5,69,0,0,431,433,7,4,0,0,432,
+		430,1,0,0,0,432,433,1,0,0,0,433,436,1,0,0,0,434,436,5,80,0,0,435,429,1,
+		0,0,0,435,434,1,0,0,0,436,437,1,0,0,0,437,441,5,50,0,0,438,439,3,72,36,
+		0,439,440,5,111,0,0,440,442,1,0,0,0,441,438,1,0,0,0,441,442,1,0,0,0,442,
+		443,1,0,0,0,443,446,3,74,37,0,444,445,5,5,0,0,445,447,3,80,40,0,446,444,
+		1,0,0,0,446,447,1,0,0,0,447,459,1,0,0,0,448,449,5,112,0,0,449,454,3,76,
+		38,0,450,451,5,114,0,0,451,453,3,76,38,0,452,450,1,0,0,0,453,456,1,0,0,
+		0,454,452,1,0,0,0,454,455,1,0,0,0,455,457,1,0,0,0,456,454,1,0,0,0,457,
+		458,5,113,0,0,458,460,1,0,0,0,459,448,1,0,0,0,459,460,1,0,0,0,460,492,
+		1,0,0,0,461,462,5,96,0,0,462,463,5,112,0,0,463,468,3,64,32,0,464,465,5,
+		114,0,0,465,467,3,64,32,0,466,464,1,0,0,0,467,470,1,0,0,0,468,466,1,0,
+		0,0,468,469,1,0,0,0,469,471,1,0,0,0,470,468,1,0,0,0,471,486,5,113,0,0,
+		472,473,5,114,0,0,473,474,5,112,0,0,474,479,3,64,32,0,475,476,5,114,0,
+		0,476,478,3,64,32,0,477,475,1,0,0,0,478,481,1,0,0,0,479,477,1,0,0,0,479,
+		480,1,0,0,0,480,482,1,0,0,0,481,479,1,0,0,0,482,483,5,113,0,0,483,485,
+		1,0,0,0,484,472,1,0,0,0,485,488,1,0,0,0,486,484,1,0,0,0,486,487,1,0,0,
+		0,487,493,1,0,0,0,488,486,1,0,0,0,489,493,3,8,4,0,490,491,5,21,0,0,491,
+		493,5,96,0,0,492,461,1,0,0,0,492,489,1,0,0,0,492,490,1,0,0,0,493,495,1,
+		0,0,0,494,496,3,42,21,0,495,494,1,0,0,0,495,496,1,0,0,0,496,37,1,0,0,0,
+		497,499,3,10,5,0,498,497,1,0,0,0,498,499,1,0,0,0,499,500,1,0,0,0,500,503,
+		5,94,0,0,501,502,5,69,0,0,502,504,7,4,0,0,503,501,1,0,0,0,503,504,1,0,
+		0,0,504,505,1,0,0,0,505,506,3,44,22,0,506,507,5,85,0,0,507,508,3,76,38,
+		0,508,509,5,115,0,0,509,517,3,64,32,0,510,511,5,114,0,0,511,512,3,76,38,
+		0,512,513,5,115,0,0,513,514,3,64,32,0,514,516,1,0,0,0,515,510,1,0,0,0,
+		516,519,1,0,0,0,517,515,1,0,0,0,517,518,1,0,0,0,518,532,1,0,0,0,519,517,
+		1,0,0,0,520,530,5,37,0,0,521,531,3,22,11,0,522,527,3,28,14,0,523,524,5,
+		114,0,0,524,526,3,28,14,0,525,523,1,0,0,0,526,529,1,0,0,0,527,525,1,0,
+		0,0,527,528,1,0,0,0,528,531,1,0,0,0,529,527,1,0,0,0,530,521,1,0,0,0,530,
+		522,1,0,0,0,531,533,1,0,0,0,532,520,1,0,0,0,532,533,1,0,0,0,533,536,1,
+		0,0,0,534,535,5,99,0,0,535,537,3,64,32,0,536,534,1,0,0,0,536,537,1,0,0,
+		0,537,539,1,0,0,0,538,540,3,42,21,0,539,538,1,0,0,0,539,540,1,0,0,0,540,
+		39,1,0,0,0,541,543,3,10,5,0,542,541,1,0,0,0,542,543,1,0,0,0,543,544,1,
+		0,0,0,544,545,5,22,0,0,545,546,5,37,0,0,546,549,3,44,22,0,547,548,5,99,
+		0,0,548,550,3,64,32,0,549,547,1,0,0,0,549,550,1,0,0,0,550,552,1,0,0,0,
+		551,553,3,42,21,0,552,551,1,0,0,0,552,553,1,0,0,0,553,41,1,0,0,0,554,555,
+		5,81,0,0,555,560,3,20,10,0,556,557,5,114,0,0,557,559,3,20,10,0,558,556,
+		1,0,0,0,559,562,1,0,0,0,560,558,1,0,0,0,560,561,1,0,0,0,561,43,1,0,0,0,
+		562,560,1,0,0,0,563,564,3,72,36,0,564,565,5,111,0,0,565,567,1,0,0,0,566,
+		563,1,0,0,0,566,567,1,0,0,0,567,568,1,0,0,0,568,571,3,74,37,0,569,570,
+		5,5,0,0,570,572,3,80,40,0,571,569,1,0,0,0,571,572,1,0,0,0,572,578,1,0,
+		0,0,573,574,5,45,0,0,574,575,5,11,0,0,575,579,3,82,41,0,576,577,5,62,0,
+		0,577,579,5,45,0,0,578,573,1,0,0,0,578,576,1,0,0,0,578,579,1,0,0,0,579,
+		45,1,0,0,0,580,582,5,16,0,0,581,583,7,5,0,0,582,581,1,0,0,0,582,583,1,
+		0,0,0,583,584,1,0,0,0,584,588,5,86,0,0,585,586,5,41,0,0,586,587,5,62,0,
+		0,587,589,5,30,0,0,588,585,1,0,0,0,588,589,1,0,0,0,589,593,1,0,0,0,590,
+		591,3,72,36,0,591,592,5,111,0,0,592,594,1,0,0,0,593,590,1,0,0,0,593,594,
+		1,0,0,0,594,595,1,0,0,0,595,619,3,74,37,0,596,597,5,112,0,0,597,602,3,
+		48,24,0,598,599,5,114,0,0,599,601,3,48,24,0,600,598,1,0,0,0,601,604,1,
+		0,0,0,602,600,1,0,0,0,602,603,1,0,0,0,603,609,1,0,0,0,604,602,1,0,0,0,
+		605,606,5,114,0,0,606,608,3,56,28,0,607,605,1,0,0,0,608,611,1,0,0,0,609,
+		607,1,0,0,0,609,610,1,0,0,0,610,612,1,0,0,0,611,609,1,0,0,0,612,615,5,
+		113,0,0,613,614,5,101,0,0,614,616,3,82,41,0,615,613,1,0,0,0,615,616,1,
+		0,0,0,616,620,1,0,0,0,617,618,5,5,0,0,618,620,3,8,4,0,619,596,1,0,0,0,
+		619,617,1,0,0,0,620,47,1,0,0,0,621,623,3,76,38,0,622,624,3,50,25,0,623,
+		622,1,0,0,0,623,624,1,0,0,0,624,628,1,0,0,0,625,627,3,54,27,0,626,625,
+		1,0,0,0,627,630,1,0,0,0,628,626,1,0,0,0,628,629,1,0,0,0,629,49,1,0,0,0,
+		630,628,1,0,0,0,631,633,3,82,41,0,632,631,1,0,0,0,633,634,1,0,0,0,634,
+		632,1,0,0,0,634,635,1,0,0,0,635,644,1,0,0,0,636,637,5,112,0,0,637,640,
+		3,52,26,0,638,639,5,114,0,0,639,641,3,52,26,0,640,638,1,0,0,0,640,641,
+		1,0,0,0,641,642,1,0,0,0,642,643,5,113,0,0,643,645,1,0,0,0,644,636,1,0,
+		0,0,644,645,1,0,0,0,645,51,1,0,0,0,646,648,7,6,0,0,647,646,1,0,0,0,647,
+		648,1,0,0,0,648,649,1,0,0,0,649,650,5,103,0,0,650,53,1,0,0,0,651,652,5,
+		75,0,0,652,654,5,54,0,0,653,655,7,1,0,0,654,653,1,0,0,0,654,655,1,0,0,
+		0,655,657,1,0,0,0,656,658,5,7,0,0,657,656,1,0,0,0,657,658,1,0,0,0,658,
+		696,1,0,0,0,659,661,5,62,0,0,660,659,1,0,0,0,660,661,1,0,0,0,661,662,1,
+		0,0,0,662,696,5,64,0,0,663,696,5,93,0,0,664,671,5,21,0,0,665,672,3,52,
+		26,0,666,672,3,68,34,0,667,668,5,112,0,0,668,669,3,64,32,0,669,670,5,113,
+		0,0,670,672,1,0,0,0,671,665,1,0,0,0,671,666,1,0,0,0,671,667,1,0,0,0,672,
+		696,1,0,0,0,673,674,5,78,0,0,674,686,3,74,37,0,675,676,5,112,0,0,676,681,
+		3,76,38,0,677,678,5,114,0,0,678,680,3,76,38,0,679,677,1,0,0,0,680,683,
+		1,0,0,0,681,679,1,0,0,0,681,682,1,0,0,0,682,684,1,0,0,0,683,681,1,0,0,
+		0,684,685,5,113,0,0,685,687,1,0,0,0,686,675,1,0,0,0,686,687,1,0,0,0,687,
+		696,1,0,0,0,688,689,5,14,0,0,689,690,5,112,0,0,690,691,3,64,32,0,691,692,
+		5,113,0,0,692,696,1,0,0,0,693,694,5,15,0,0,694,696,3,82,41,0,695,651,1,
+		0,0,0,695,660,1,0,0,0,695,663,1,0,0,0,695,664,1,0,0,0,695,673,1,0,0,0,
+		695,688,1,0,0,0,695,693,1,0,0,0,696,55,1,0,0,0,697,698,5,75,0,0,698,701,
+		5,54,0,0,699,701,5,93,0,0,700,697,1,0,0,0,700,699,1,0,0,0,701,702,1,0,
+		0,0,702,703,5,112,0,0,703,708,3,76,38,0,704,705,5,114,0,0,705,707,3,76,
+		38,0,706,704,1,0,0,0,707,710,1,0,0,0,708,706,1,0,0,0,708,709,1,0,0,0,709,
+		711,1,0,0,0,710,708,1,0,0,0,711,712,5,113,0,0,712,746,1,0,0,0,713,714,
+		5,36,0,0,714,715,5,54,0,0,715,716,5,112,0,0,716,721,3,76,38,0,717,718,
+		5,114,0,0,718,720,3,76,38,0,719,717,1,0,0,0,720,723,1,0,0,0,721,719,1,
+		0,0,0,721,722,1,0,0,0,722,724,1,0,0,0,723,721,1,0,0,0,724,725,5,113,0,
+		0,725,726,5,78,0,0,726,738,3,74,37,0,727,728,5,112,0,0,728,733,3,76,38,
+		0,729,730,5,114,0,0,730,732,3,76,38,0,731,729,1,0,0,0,732,735,1,0,0,0,
+		733,731,1,0,0,0,733,734,1,0,0,0,734,736,1,0,0,0,735,733,1,0,0,0,736,737,
+		5,113,0,0,737,739,1,0,0,0,738,727,1,0,0,0,738,739,1,0,0,0,739,746,1,0,
+		0,0,740,741,5,14,0,0,741,742,5,112,0,0,742,743,3,64,32,0,743,744,5,113,
+		0,0,744,746,1,0,0,0,745,700,1,0,0,0,745,713,1,0,0,0,745,740,1,0,0,0,746,
+		57,1,0,0,0,747,749,5,16,0,0,748,750,7,5,0,0,749,748,1,0,0,0,749,750,1,
+		0,0,0,750,751,1,0,0,0,751,755,5,97,0,0,752,753,5,41,0,0,753,754,5,62,0,
+		0,754,756,5,30,0,0,755,752,1,0,0,0,755,756,1,0,0,0,756,760,1,0,0,0,757,
+		758,3,72,36,0,758,759,5,111,0,0,759,761,1,0,0,0,760,757,1,0,0,0,760,761,
+		1,0,0,0,761,762,1,0,0,0,762,763,3,82,41,0,763,764,5,5,0,0,764,765,3,8,
+		4,0,765,59,1,0,0,0,766,768,5,16,0,0,767,769,7,5,0,0,768,767,1,0,0,0,768,
+		769,1,0,0,0,769,770,1,0,0,0,770,774,5,90,0,0,771,772,5,41,0,0,772,773,
+		5,62,0,0,773,775,5,30,0,0,774,771,1,0,0,0,774,775,1,0,0,0,775,779,1,0,
+		0,0,776,777,3,72,36,0,777,778,5,111,0,0,778,780,1,0,0,0,779,776,1,0,0,
+		0,779,780,1,0,0,0,780,781,1,0,0,0,781,786,3,82,41,0,782,787,5,8,0,0,783,
+		787,5,2,0,0,784,785,5,48,0,0,785,787,5,66,0,0,786,782,1,0,0,0,786,783,
+		1,0,0,0,786,784,1,0,0,0,786,787,1,0,0,0,787,802,1,0,0,0,788,803,5,22,0,
+		0,789,803,5,47,0,0,790,800,5,94,0,0,791,792,5,66,0,0,792,797,3,76,38,0,
+		793,794,5,114,0,0,794,796,3,76,38,0,795,793,1,0,0,0,796,799,1,0,0,0,797,
+		795,1,0,0,0,797,798,1,0,0,0,798,801,1,0,0,0,799,797,1,0,0,0,800,791,1,
+		0,0,0,800,801,1,0,0,0,801,803,1,0,0,0,802,788,1,0,0,0,802,789,1,0,0,0,
+		802,790,1,0,0,0,803,804,1,0,0,0,804,805,5,68,0,0,805,809,3,74,37,0,806,
+		807,5,35,0,0,807,808,5,26,0,0,808,810,5,83,0,0,809,806,1,0,0,0,809,810,
+		1,0,0,0,810,813,1,0,0,0,811,812,5,98,0,0,812,814,3,64,32,0,813,811,1,0,
+		0,0,813,814,1,0,0,0,814,815,1,0,0,0,815,824,5,9,0,0,816,821,3,38,19,0,
+		817,821,3,36,18,0,818,821,3,40,20,0,819,821,3,8,4,0,820,816,1,0,0,0,820,
+		817,1,0,0,0,820,818,1,0,0,0,820,819,1,0,0,0,821,822,1,0,0,0,822,823,5,
+		110,0,0,823,825,1,0,0,0,824,820,1,0,0,0,825,826,1,0,0,0,826,824,1,0,0,
+		0,826,827,1,0,0,0,827,828,1,0,0,0,828,829,5,28,0,0,829,61,1,0,0,0,830,
+		831,5,25,0,0,831,834,7,7,0,0,832,833,5,41,0,0,833,835,5,30,0,0,834,832,
+		1,0,0,0,834,835,1,0,0,0,835,839,1,0,0,0,836,837,3,72,36,0,837,838,5,111,
+		0,0,838,840,1,0,0,0,839,836,1,0,0,0,839,840,1,0,0,0,840,841,1,0,0,0,841,
+		842,3,82,41,0,842,63,1,0,0,0,843,844,6,32,-1,0,844,927,3,68,34,0,845,927,
+		5,104,0,0,846,847,3,72,36,0,847,848,5,111,0,0,848,850,1,0,0,0,849,846,
+		1,0,0,0,849,850,1,0,0,0,850,851,1,0,0,0,851,852,3,74,37,0,852,853,5,111,
+		0,0,853,855,1,0,0,0,854,849,1,0,0,0,854,855,1,0,0,0,855,856,1,0,0,0,856,
+		927,3,76,38,0,857,858,7,8,0,0,858,927,3,64,32,18,859,860,3,70,35,0,860,
+		873,5,112,0,0,861,863,5,24,0,0,862,861,1,0,0,0,862,863,1,0,0,0,863,864,
+		1,0,0,0,864,869,3,64,32,0,865,866,5,114,0,0,866,868,3,64,32,0,867,865,
+		1,0,0,0,868,871,1,0,0,0,869,867,1,0,0,0,869,870,1,0,0,0,870,874,1,0,0,
+		0,871,869,1,0,0,0,872,874,5,116,0,0,873,862,1,0,0,0,873,872,1,0,0,0,873,
+		874,1,0,0,0,874,875,1,0,0,0,875,877,5,113,0,0,876,878,3,66,33,0,877,876,
+		1,0,0,0,877,878,1,0,0,0,878,927,1,0,0,0,879,880,5,112,0,0,880,885,3,64,
+		32,0,881,882,5,114,0,0,882,884,3,64,32,0,883,881,1,0,0,0,884,887,1,0,0,
+		0,885,883,1,0,0,0,885,886,1,0,0,0,886,888,1,0,0,0,887,885,1,0,0,0,888,
+		889,5,113,0,0,889,927,1,0,0,0,890,891,5,13,0,0,891,892,5,112,0,0,892,893,
+		3,64,32,0,893,894,5,5,0,0,894,895,3,50,25,0,895,896,5,113,0,0,896,927,
+		1,0,0,0,897,899,5,62,0,0,898,897,1,0,0,0,898,899,1,0,0,0,899,900,1,0,0,
+		0,900,902,5,30,0,0,901,898,1,0,0,0,901,902,1,0,0,0,902,903,1,0,0,0,903,
+		904,5,112,0,0,904,905,3,8,4,0,905,906,5,113,0,0,906,927,1,0,0,0,907,909,
+		5,12,0,0,908,910,3,64,32,0,909,908,1,0,0,0,909,910,1,0,0,0,910,916,1,0,
+		0,0,911,912,5,98,0,0,912,913,3,64,32,0,913,914,5,89,0,0,914,915,3,64,32,
+		0,915,917,1,0,0,0,916,911,1,0,0,0,917,918,1,0,0,0,918,916,1,0,0,0,918,
+		919,1,0,0,0,919,922,1,0,0,0,920,921,5,27,0,0,921,923,3,64,32,0,922,920,
+		1,0,0,0,922,923,1,0,0,0,923,924,1,0,0,0,924,925,5,28,0,0,925,927,1,0,0,
+		0,926,843,1,0,0,0,926,845,1,0,0,0,926,854,1,0,0,0,926,857,1,0,0,0,926,
+		859,1,0,0,0,926,879,1,0,0,0,926,890,1,0,0,0,926,901,1,0,0,0,926,907,1,
+		0,0,0,927,1020,1,0,0,0,928,929,10,17,0,0,929,930,5,120,0,0,930,1019,3,
+		64,32,18,931,932,10,16,0,0,932,933,7,9,0,0,933,1019,3,64,32,17,934,935,
+		10,15,0,0,935,936,7,6,0,0,936,1019,3,64,32,16,937,938,10,14,0,0,938,939,
+		7,10,0,0,939,1019,3,64,32,15,940,941,10,13,0,0,941,942,7,11,0,0,942,1019,
+		3,64,32,14,943,972,10,12,0,0,944,973,5,115,0,0,945,973,5,131,0,0,946,973,
+		5,132,0,0,947,973,5,133,0,0,948,950,5,51,0,0,949,951,5,62,0,0,950,949,
+		1,0,0,0,950,951,1,0,0,0,951,973,1,0,0,0,952,954,5,62,0,0,953,952,1,0,0,
+		0,953,954,1,0,0,0,954,955,1,0,0,0,955,973,5,43,0,0,956,958,5,62,0,0,957,
+		956,1,0,0,0,957,958,1,0,0,0,958,959,1,0,0,0,959,973,5,57,0,0,960,962,5,
+		62,0,0,961,960,1,0,0,0,961,962,1,0,0,0,962,963,1,0,0,0,963,973,5,38,0,
+		0,964,966,5,62,0,0,965,964,1,0,0,0,965,966,1,0,0,0,966,967,1,0,0,0,967,
+		973,5,79,0,0,968,970,5,62,0,0,969,968,1,0,0,0,969,970,1,0,0,0,970,971,
+		1,0,0,0,971,973,5,59,0,0,972,944,1,0,0,0,972,945,1,0,0,0,972,946,1,0,0,
+		0,972,947,1,0,0,0,972,948,1,0,0,0,972,953,1,0,0,0,972,957,1,0,0,0,972,
+		961,1,0,0,0,972,965,1,0,0,0,972,969,1,0,0,0,973,974,1,0,0,0,974,1019,3,
+		64,32,13,975,977,10,10,0,0,976,978,5,62,0,0,977,976,1,0,0,0,977,978,1,
+		0,0,0,978,979,1,0,0,0,979,980,5,10,0,0,980,981,3,64,32,0,981,982,5,4,0,
+		0,982,983,3,64,32,11,983,1019,1,0,0,0,984,985,10,8,0,0,985,986,5,4,0,0,
+		986,1019,3,64,32,9,987,988,10,7,0,0,988,989,5,69,0,0,989,1019,3,64,32,
+		8,990,992,10,11,0,0,991,993,5,62,0,0,992,991,1,0,0,0,992,993,1,0,0,0,993,
+		994,1,0,0,0,994,995,5,43,0,0,995,1005,5,112,0,0,996,1006,3,8,4,0,997,1002,
+		3,64,32,0,998,999,5,114,0,0,999,1001,3,64,32,0,1000,998,1,0,0,0,1001,1004,
+		1,0,0,0,1002,1000,1,0,0,0,1002,1003,1,0,0,0,1003,1006,1,0,0,0,1004,1002,
+		1,0,0,0,1005,996,1,0,0,0,1005,997,1,0,0,0,1005,1006,1,0,0,0,1006,1007,
+		1,0,0,0,1007,1019,5,113,0,0,1008,1013,10,9,0,0,1009,1014,5,52,0,0,1010,
+		1014,5,63,0,0,1011,1012,5,62,0,0,1012,1014,5,64,0,0,1013,1009,1,0,0,0,
+		1013,1010,1,0,0,0,1013,1011,1,0,0,0,1014,1019,1,0,0,0,1015,1016,10,1,0,
+		0,1016,1017,5,15,0,0,1017,1019,3,82,41,0,1018,928,1,0,0,0,1018,931,1,0,
+		0,0,1018,934,1,0,0,0,1018,937,1,0,0,0,1018,940,1,0,0,0,1018,943,1,0,0,
+		0,1018,975,1,0,0,0,1018,984,1,0,0,0,1018,987,1,0,0,0,1018,990,1,0,0,0,
+		1018,1008,1,0,0,0,1018,1015,1,0,0,0,1019,1022,1,0,0,0,1020,1018,1,0,0,
+		0,1020,1021,1,0,0,0,1021,65,1,0,0,0,1022,1020,1,0,0,0,1023,1024,5,72,0,
+		0,1024,1035,5,112,0,0,1025,1026,5,73,0,0,1026,1027,5,11,0,0,1027,1032,
+		3,64,32,0,1028,1029,5,114,0,0,1029,1031,3,64,32,0,1030,1028,1,0,0,0,1031,
+		1034,1,0,0,0,1032,1030,1,0,0,0,1032,1033,1,0,0,0,1033,1036,1,0,0,0,1034,
+		1032,1,0,0,0,1035,1025,1,0,0,0,1035,1036,1,0,0,0,1036,1047,1,0,0,0,1037,
+		1038,5,70,0,0,1038,1039,5,11,0,0,1039,1044,3,32,16,0,1040,1041,5,114,0,
+		0,1041,1043,3,32,16,0,1042,1040,1,0,0,0,1043,1046,1,0,0,0,1044,1042,1,
+		0,0,0,1044,1045,1,0,0,0,1045,1048,1,0,0,0,1046,1044,1,0,0,0,1047,1037,
+		1,0,0,0,1047,1048,1,0,0,0,1048,1049,1,0,0,0,1049,1050,5,113,0,0,1050,67,
+		1,0,0,0,1051,1052,7,12,0,0,1052,69,1,0,0,0,1053,1054,3,82,41,0,1054,71,
+		1,0,0,0,1055,1056,3,82,41,0,1056,73,1,0,0,0,1057,1058,3,82,41,0,1058,75,
+		1,0,0,0,1059,1060,3,82,41,0,1060,77,1,0,0,0,1061,1064,3,82,41,0,1062,1064,
+		5,105,0,0,1063,1061,1,0,0,0,1063,1062,1,0,0,0,1064,79,1,0,0,0,1065,1066,
+		3,82,41,0,1066,81,1,0,0,0,1067,1070,5,102,0,0,1068,1070,3,84,42,0,1069,
+		1067,1,0,0,0,1069,1068,1,0,0,0,1070,83,1,0,0,0,1071,1072,7,13,0,0,1072,
+		85,1,0,0,0,165,87,94,101,106,112,118,120,130,133,141,145,148,151,159,163,
+		166,170,177,183,186,199,204,208,212,216,223,233,236,238,242,251,256,258,
+		267,278,285,288,297,300,302,308,312,317,321,325,328,339,344,349,353,356,
+		363,368,377,382,385,391,394,400,409,414,418,424,427,432,435,441,446,454,
+		459,468,479,486,492,495,498,503,517,527,530,532,536,539,542,549,552,560,
+		566,571,578,582,588,593,602,609,615,619,623,628,634,640,644,647,654,657,
+		660,671,681,686,695,700,708,721,733,738,745,749,755,760,768,774,779,786,
+		797,800,802,809,813,820,826,834,839,849,854,862,869,873,877,885,898,901,
+		909,918,922,926,950,953,957,961,965,969,972,977,992,1002,1005,1013,1018,
+		1020,1032,1035,1044,1047,1063,1069
 	};
 
 	public static readonly ATN _ATN =

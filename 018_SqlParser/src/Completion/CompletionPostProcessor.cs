@@ -1,6 +1,7 @@
 /*
  * Last pass over the collected completion items. Items with the same label and kind are merged
- * (the first, which comes from the earlier source, stays). Items are then ranked: labels that
+ * (the first, which comes from the earlier source, stays), and parsed "columns" that are really
+ * expressions are dropped. Items are then ranked: labels that
  * start with the word being typed come first, then labels that contain it, then the rest; within
  * each rank the source order (variables, aliases, tables, columns, functions, keywords) is kept.
  * The options may drop non-matching items, and the list is cut at the maximum count.
@@ -19,6 +20,11 @@ internal sealed class CompletionPostProcessor
 		foreach (var item in items)
 		{
 			if (string.IsNullOrEmpty(item.Label) || !seen.Add((item.Label.ToUpperInvariant(), item.Kind)))
+				continue;
+
+			// A column read from the parse tree may be a whole expression ("COUNT(*)", "*"); only
+			// names are offered.
+			if (item.Kind == CompletionItemKind.Column && item.Label.IndexOfAny(['(', ')', ',', '*']) >= 0)
 				continue;
 
 			var rank = Rank(item.Label, prefix);

@@ -27,7 +27,7 @@ internal abstract class SqlLanguageParserBase : ISqlParser
 	public virtual ParseResult Parse(string sql)
 	{
 		sql ??= string.Empty;
-		var errors = new ErrorCollector();
+		var errors = new ErrorCollector(sql.TrimEnd().Length - 1);
 		var tree = ParseTree(CharStreams.fromString(sql), errors);
 
 		return new ParseResult
@@ -90,7 +90,7 @@ internal abstract class SqlLanguageParserBase : ISqlParser
 	}
 
 	/// <summary>Collects syntax errors of the lexer and the parser.</summary>
-	protected internal sealed class ErrorCollector : IAntlrErrorListener<int>, IAntlrErrorListener<IToken>
+	protected internal sealed class ErrorCollector(int lastSignificantIndex) : IAntlrErrorListener<int>, IAntlrErrorListener<IToken>
 	{
 		public List<ParseError> Errors { get; } = [];
 
@@ -101,14 +101,15 @@ internal abstract class SqlLanguageParserBase : ISqlParser
 
 		public void SyntaxError(TextWriter output, IRecognizer recognizer, IToken offendingSymbol, int line, int charPositionInLine, string msg, RecognitionException e)
 		{
-			var atEnd = offendingSymbol?.Type == TokenConstants.EOF;
+			// An error on the end of input, or on the last token typed, means the text stops early.
+			var atEnd = offendingSymbol == null || offendingSymbol.Type == TokenConstants.EOF || offendingSymbol.StopIndex >= lastSignificantIndex;
 			HitEndOfInput |= atEnd;
 			Errors.Add(new ParseError
 			{
 				Message = msg,
 				Line = line,
 				Column = charPositionInLine,
-				OffendingSymbol = atEnd ? "<EOF>" : offendingSymbol?.Text,
+				OffendingSymbol = offendingSymbol?.Type == TokenConstants.EOF ? "<EOF>" : offendingSymbol?.Text,
 				Severity = atEnd ? ErrorSeverity.Warning : ErrorSeverity.Error
 			});
 		}

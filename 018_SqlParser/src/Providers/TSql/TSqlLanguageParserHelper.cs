@@ -3,7 +3,7 @@
  * turns each CTE into a CTE reference (TSqlCteExtractor), each FROM/JOIN/APPLY item into a table,
  * table-valued function, table variable or derived table (TSqlDerivedTableAnalyzer), and each
  * INSERT/UPDATE/DELETE target into a table. Plain names that match a CTE become references to it,
- * and the text-pattern extractor adds what an unfinished statement kept out of the tree.
+ * and when the tree gives no table, the text-pattern extractor reads them from the text.
  * Variables, columns and the clause come from their own extractors.
  */
 using Antlr4.Runtime;
@@ -50,9 +50,9 @@ internal static class TSqlLanguageParserHelper
 			}
 		}
 
-		// Unfinished statements leave parts out of the tree; the text scan finds them again.
+		// An unfinished statement can leave its tables out of the tree; the text scan then finds them.
 		var sql = GetFullText(context);
-		if (!string.IsNullOrEmpty(sql))
+		if (!string.IsNullOrEmpty(sql) && tables.All(t => t.SourceType == TableSourceType.CommonTableExpression))
 		{
 			foreach (var textTable in TSqlTextPatternTableExtractor.ExtractTablesFromSqlText(sql))
 			{

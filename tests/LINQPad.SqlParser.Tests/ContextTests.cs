@@ -1,0 +1,109 @@
+using SqlParser;
+using Xunit;
+using static LINQPad.SqlParser.Tests.TestSchema;
+
+namespace LINQPad.SqlParser.Tests;
+
+public class ContextTests
+{
+	static ParserContext ContextAt(DatabaseProvider dialect, string marked)
+	{
+		var (sql, caret) = At(marked);
+		return SqlParserFactory.Create(dialect).GetContextAtPosition(sql, caret);
+	}
+
+	static string Describe(TableReference t) => t.FullyQualifiedName + (t.Alias != null ? " " + t.Alias : "") + ":" + t.SourceType;
+
+	[Fact]
+	public void TSql_context_reads_tables_ctes_variables_and_clause()
+	{
+		var ctx = ContextAt(DatabaseProvider.TSql,
+			"DECLARE @min money = 10;\nWITH c (a, b) AS (SELECT Id, Total FROM dbo.Orders)\n" +
+			"SELECT * FROM dbo.Orders o JOIN [Sales].[dbo].[Items] AS i ON i.OrderId = o.Id, c CROSS APPLY dbo.fn(o.Id) f\n" +
+			"WHERE o.Total > @min AND o.^");
+		Assert.Equal(StatementType.Select, ctx.StatementType);
+		Assert.Equal(SqlClause.Where, ctx.CurrentClause);
+		Assert.Equal("o", ctx.TableQualifier);
+		Assert.Equal(
+			["c:CommonTableExpression", "dbo.Orders:Table", "dbo.Orders o:Table", "Sales.dbo.Items i:Table", "dbo.fn f:TableValuedFunction"],
+			ctx.AvailableTables.Select(Describe));
+		Assert.Equal(["a", "b"], ctx.AvailableTables[0].ExposedColumns);
+		Assert.Equal("@min", Assert.Single(ctx.AvailableVariables).Name);
+
+		var derived = ContextAt(DatabaseProvider.TSql, "SELECT d.^ FROM (SELECT Id, Name AS CustomerName FROM Customers) d");
+		var table = derived.AvailableTables.Single(t => t.Alias == "d");
+		Assert.Equal(TableSourceType.DerivedTable, table.SourceType);
+		Assert.Equal(["Id", "CustomerName"], table.ExposedColumns);
+	}
+
+	[Fact]
+	public void TSql_context_reads_exec_trigger_and_function_call()
+	{
+		var exec = ContextAt(DatabaseProvider.TSql, "EXEC @rc = dbo.GetOrders @id = 1, ^");
+		Assert.Equal(StatementType.Execute, exec.StatementType);
+		Assert.Equal("GetOrders", exec.ExecuteContext!.ProcedureName);
+		Assert.Equal("dbo", exec.ExecuteContext.Schema);
+		Assert.True(exec.ExecuteContext.IsExpectingParameters);
+
+		var trigger = ContextAt(DatabaseProvider.TSql, "CREATE TRIGGER dbo.trg ON dbo.Orders AFTER INSERT, UPDATE AS\nSELECT * FROM ^");
+		Assert.True(trigger.IsInTriggerBody);
+		Assert.Equal("trg", trigger.TriggerContext!.TriggerName);
+		Assert.Equal(["inserted:TriggerPseudoTable", "deleted:TriggerPseudoTable"], trigger.AvailableTables.Select(Describe));
+
+		var call = ContextAt(DatabaseProvider.TSql, "SELECT SUBSTRING(Name, 1, ^) FROM Customers");
+		Assert.Equal("SUBSTRING", call.FunctionCallContext!.FunctionName);
+		Assert.Equal(2, call.FunctionCallContext.ParameterIndex);
+
+		var proc = ContextAt(DatabaseProvider.TSql, "CREATE PROCEDURE dbo.p @a int, @b varchar(10) AS\nBEGIN\n  SELECT * FROM Orders WHERE Id = ^\nEND");
+		Assert.Equal(["@a:int", "@b:varchar(10)"], proc.AvailableVariables.Select(v => v.Name + ":" + v.DataType));
+	}
+
+	[Fact]
+	public void SQLite_and_PostgreSQL_contexts_read_ctes_derived_tables_and_joins()
+	{
+		var sqlite = ContextAt(DatabaseProvider.SQLite, "WITH c(x) AS (SELECT 1) SELECT o.Id FROM main.Orders o JOIN c ON 1 = 1 WHERE o.^");
+		Assert.Equal(SqlClause.Where, sqlite.CurrentClause);
+		Assert.Equal(["c:CommonTableExpression", "main.Orders o:Table"], sqlite.AvailableTables.Select(Describe));
+		Assert.False(sqlite.IsInSubquery);
+
+		var sqliteSub = ContextAt(DatabaseProvider.SQLite, "SELECT * FROM Orders WHERE CustomerId IN (SELECT Id FROM Customers WHERE ^)");
+		Assert.True(sqliteSub.IsInSubquery);
+
+		var pg = ContextAt(DatabaseProvider.PostgreSQL, "SELECT d.n, o.total FROM (SELECT id, name AS n FROM customers) d JOIN public.orders AS o ON o.customer_id = d.id WHERE d.^");
+		Assert.Equal(StatementType.Select, pg.StatementType);
+		Assert.Equal("d", pg.TableQualifier);
+		Assert.Contains(pg.AvailableTables, t => t.Alias == "d" && t.SourceType == TableSourceType.DerivedTable && t.ExposedColumns!.SequenceEqual(["id", "n"]));
+		Assert.Contains(pg.AvailableTables, t => t.Name == "orders" && t.Schema == "public" && t.Alias == "o");
+
+		var pgCte = ContextAt(DatabaseProvider.PostgreSQL, "WITH big (k, v) AS (SELECT id, total FROM orders) UPDATE orders SET total = 0 WHERE ^id IN (SELECT k FROM big)");
+		Assert.Equal(StatementType.Update, pgCte.StatementType);
+		Assert.Contains(pgCte.AvailableTables, t => t.Name == "big" && t.ExposedColumns!.SequenceEqual(["k", "v"]));
+	}
+
+	[Theory]
+	[InlineData(DatabaseProvider.TSql, "SELECT * FROM Orders WHERE", true)]
+	[InlineData(DatabaseProvider.TSql, "SELECT * FROM Orders WHERE Id = = 1", false)]
+	[InlineData(DatabaseProvider.SQLite, "SELECT * FROM", true)]
+	[InlineData(DatabaseProvider.SQLite, "SELECT FROM WHERE x", false)]
+	[InlineData(DatabaseProvider.PostgreSQL, "DELETE FROM orders WHERE id = 1 AND", true)]
+	[InlineData(DatabaseProvider.PostgreSQL, "SELECT * FROM orders ORDER total DESC", false)]
+	public void Syntax_errors_come_back_as_parse_errors(DatabaseProvider dialect, string sql, bool incomplete)
+	{
+		var result = SqlParserFactory.Create(dialect).Parse(sql);
+		Assert.False(result.IsSuccess);
+		Assert.NotEmpty(result.Errors);
+		Assert.Equal(incomplete, result.IsIncomplete);
+		Assert.All(result.Errors, e => Assert.Equal(1, e.Line));
+	}
+
+	[Theory]
+	[InlineData(DatabaseProvider.TSql, "SELECT o.Id, c.Name FROM dbo.Orders o LEFT JOIN Customers c ON c.Id = o.CustomerId WHERE o.Total > 10 ORDER BY c.Name;\nUPDATE Orders SET Total = 0 WHERE Id = 1")]
+	[InlineData(DatabaseProvider.SQLite, "INSERT INTO log (msg) SELECT name FROM customers WHERE id > 3; DELETE FROM log WHERE msg LIKE 'x%'")]
+	[InlineData(DatabaseProvider.PostgreSQL, "SELECT c.name, count(*) FROM customers c JOIN orders o ON o.customer_id = c.id GROUP BY c.name HAVING count(*) > 1; INSERT INTO t (a) VALUES (1) RETURNING a")]
+	public void Complete_statements_parse_without_errors(DatabaseProvider dialect, string sql)
+	{
+		var result = SqlParserFactory.Create(dialect).Parse(sql);
+		Assert.True(result.IsSuccess, string.Join("; ", result.Errors.Select(e => e.Message)));
+		Assert.NotNull(result.SyntaxTree);
+	}
+}

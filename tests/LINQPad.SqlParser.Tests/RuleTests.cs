@@ -1,0 +1,46 @@
+using SqlParser;
+using SqlParser.Core;
+using SqlParser.Providers.TSql;
+using Xunit;
+
+namespace LINQPad.SqlParser.Tests;
+
+public class RuleTests
+{
+	[Theory]
+	[InlineData("SELECT 1 -- FROM t;\nFROM x", "SELECT 1           \nFROM x")]
+	[InlineData("SELECT /* a /* b */ c */ 1", "SELECT                   1")]
+	[InlineData("SELECT '--no' AS [x--y] /* open", "SELECT '--no' AS [x--y]        ")]
+	public void Comment_stripper_blanks_comments_and_keeps_offsets(string sql, string expected)
+	{
+		var stripped = SqlCommentStripper.Strip(sql);
+		Assert.Equal(expected, stripped);
+		Assert.Equal(sql.Length, stripped.Length);
+	}
+
+	[Theory]
+	[InlineData("IF @x = 1 SELECT 1 ELSE ^dbo.GetUser 5", StatementType.Execute)]
+	[InlineData("SELECT 1;\nGO\n^dbo.GetUser @id = 1", StatementType.Execute)]
+	[InlineData("DECLARE @x int; SET @x = 1; UPD^", StatementType.Execute)]
+	[InlineData("INSERT INTO t SELECT a^", StatementType.Insert)]
+	public void Statement_detection_starts_after_the_boundary(string marked, StatementType expected)
+	{
+		var (sql, caret) = TestSchema.At(marked);
+		Assert.Equal(expected, TSqlTextBasedStatementDetector.Detect(sql, caret));
+	}
+
+	[Theory]
+	[InlineData("[Sales].[dbo].[Order Items]", new[] { "Sales", "dbo", "Order Items" })]
+	[InlineData("db..Orders", new[] { "db", "Orders" })]
+	[InlineData("\"my.schema\".t", new[] { "my.schema", "t" })]
+	public void Full_table_names_split_outside_quotes(string name, string[] parts)
+		=> Assert.Equal(parts, TSqlParseTreeUtilities.ParseFullTableName(name));
+
+	[Theory]
+	[InlineData("SELECT a FROM t WHERE b", SqlClause.Where)]
+	[InlineData("SELECT a FROM t WHERE b IN (SELECT c FROM u ORDER BY ", SqlClause.OrderBy)]
+	[InlineData("SELECT ROW_NUMBER() OVER (PARTITION BY ", SqlClause.Partition)]
+	[InlineData("SELECT a -- FROM t\n, ", SqlClause.Select)]
+	public void Text_clause_detection_takes_the_last_clause_keyword(string sql, SqlClause expected)
+		=> Assert.Equal(expected, TSqlClauseDetector.Instance.DetectFromText(sql, sql.Length));
+}
