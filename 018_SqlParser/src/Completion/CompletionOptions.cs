@@ -7,9 +7,9 @@ namespace SqlParser.Completion;
 
 public sealed class CompletionOptions
 {
-	public static CompletionOptions Default { get; } = new();
+    public static CompletionOptions Default { get; } = new();
 
-	public bool FilterByPrefix { get; init; }
+    public bool FilterByPrefix { get; init; }
 
-	public int MaxItems { get; init; } = 1000;
+    public int MaxItems { get; init; } = 1000;
 }

@@ -7,9 +7,9 @@ namespace SqlParser.Completion;
 
 public interface ISupplementarySchemaProvider
 {
-	Task<IEnumerable<(string Name, string? Parameters)>?> GetStoredProcsAsync(string? schemaFilter = null, CancellationToken cancellationToken = default);
+    Task<IEnumerable<(string Name, string? Parameters)>?> GetStoredProcsAsync(string? schemaFilter = null, CancellationToken cancellationToken = default);
 
-	Task<IEnumerable<(string Name, string? Type)>?> GetStoredProcParametersAsync(string schemaName, string procName, CancellationToken cancellationToken = default);
+    Task<IEnumerable<(string Name, string? Type)>?> GetStoredProcParametersAsync(string schemaName, string procName, CancellationToken cancellationToken = default);
 
-	Task<IEnumerable<string>?> GetFunctionParametersAsync(string schemaName, string functionName, CancellationToken cancellationToken = default);
+    Task<IEnumerable<string>?> GetFunctionParametersAsync(string schemaName, string functionName, CancellationToken cancellationToken = default);
 }

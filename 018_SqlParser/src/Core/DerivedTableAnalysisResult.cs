@@ -6,11 +6,11 @@ namespace SqlParser.Core;
 
 internal sealed class DerivedTableAnalysisResult
 {
-	public static DerivedTableAnalysisResult Empty { get; } = new();
+    public static DerivedTableAnalysisResult Empty { get; } = new();
 
-	public List<string>? ExposedColumns { get; init; }
+    public List<string>? ExposedColumns { get; init; }
 
-	public IReadOnlyList<TableReference>? SourceTables { get; init; }
+    public IReadOnlyList<TableReference>? SourceTables { get; init; }
 
-	public bool HasSelectStar { get; init; }
+    public bool HasSelectStar { get; init; }
 }

@@ -8,13 +8,13 @@ namespace SqlParser.Core;
 
 internal sealed class ReadOnlyListWrapper<T>(List<T> list) : IReadOnlyList<T>
 {
-	private readonly List<T> _list = list ?? throw new ArgumentNullException(nameof(list));
+    private readonly List<T> _list = list ?? throw new ArgumentNullException(nameof(list));
 
-	public T this[int index] => _list[index];
+    public T this[int index] => _list[index];
 
-	public int Count => _list.Count;
+    public int Count => _list.Count;
 
-	public IEnumerator<T> GetEnumerator() => _list.GetEnumerator();
+    public IEnumerator<T> GetEnumerator() => _list.GetEnumerator();
 
-	IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

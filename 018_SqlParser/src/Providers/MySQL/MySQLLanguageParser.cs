@@ -13,24 +13,24 @@ namespace SqlParser.Providers.MySQL;
 
 internal sealed class MySQLLanguageParser : SqlLanguageParserBase
 {
-	public override DatabaseProvider Provider => DatabaseProvider.MySQL;
+    public override DatabaseProvider Provider => DatabaseProvider.MySQL;
 
-	protected override IReservedKeywords ReservedKeywords => MySQLReservedKeywords.Instance;
+    protected override IReservedKeywords ReservedKeywords => MySQLReservedKeywords.Instance;
 
-	protected override (char Open, char Close) IdentifierQuotes => ('`', '`');
+    protected override (char Open, char Close) IdentifierQuotes => ('`', '`');
 
-	public override ParseResult Parse(string sql) => new()
-	{
-		SqlText = sql ?? string.Empty,
-		IsSuccess = true,
-		IsIncomplete = TextContextBuilder.LooksIncomplete(sql ?? string.Empty)
-	};
+    public override ParseResult Parse(string sql) => new()
+    {
+        SqlText = sql ?? string.Empty,
+        IsSuccess = true,
+        IsIncomplete = TextContextBuilder.LooksIncomplete(sql ?? string.Empty)
+    };
 
-	protected override IParseTree? ParseTree(ICharStream input, ErrorCollector errors) => null;
+    protected override IParseTree? ParseTree(ICharStream input, ErrorCollector errors) => null;
 
-	protected override ParserContext BuildContext(string sql, int position, IParseTree? tree)
-		=> TextContextBuilder.Build(sql, position, '`',
-			SQLiteTextAnalyzer.Instance.DetectStatementType,
-			SQLiteTextAnalyzer.Instance.DetectClause,
-			SQLiteTextAnalyzer.Instance.DetectTableQualifier);
+    protected override ParserContext BuildContext(string sql, int position, IParseTree? tree)
+        => TextContextBuilder.Build(sql, position, '`',
+            SQLiteTextAnalyzer.Instance.DetectStatementType,
+            SQLiteTextAnalyzer.Instance.DetectClause,
+            SQLiteTextAnalyzer.Instance.DetectTableQualifier);
 }

@@ -9,54 +9,54 @@ namespace SqlParser.Providers.Oracle;
 
 public class OracleKeywordConfiguration : IDialectKeywordConfiguration
 {
-	public string DialectName => "Oracle";
+    public string DialectName => "Oracle";
 
-	public string[] GetKeywordsForPosition(SqlPosition position) => position switch
-	{
-		SqlPosition.EmptyQuery => ["ALTER", "BEGIN", "CALL", "CREATE", "DECLARE", "DELETE", "DROP", "EXPLAIN", "INSERT", "MERGE", "SELECT", "TRUNCATE", "UPDATE", "WITH"],
-		SqlPosition.AfterSelect => ["ALL", "DISTINCT", "UNIQUE"],
-		SqlPosition.AfterSelectStar => ["ALL", "DISTINCT", "UNIQUE", "FROM"],
-		SqlPosition.AfterSelectColumns => ["ALL", "DISTINCT", "UNIQUE", "FROM"],
-		SqlPosition.AfterFrom => [],
-		SqlPosition.AfterTableName => ["CONNECT", "FETCH", "GROUP", "INNER", "JOIN", "LEFT", "ORDER", "START", "WHERE"],
-		SqlPosition.AfterTableWithAlias => ["CONNECT", "FETCH", "GROUP", "INNER", "JOIN", "LEFT", "ORDER", "START", "WHERE"],
-		SqlPosition.AfterWhere => ["AND", "CONNECT", "GROUP", "OR", "ORDER"],
-		SqlPosition.AfterWhereCondition => ["AND", "CONNECT", "GROUP", "OR", "ORDER"],
-		SqlPosition.AfterGroupBy => ["HAVING", "ORDER"],
-		SqlPosition.AfterHaving => ["AND", "OR", "ORDER"],
-		SqlPosition.AfterOrderBy => ["ASC", "DESC", "FETCH", "NULLS", "OFFSET"],
-		SqlPosition.AfterInsertInto => ["SELECT", "VALUES"],
-		SqlPosition.AfterUpdate => ["RETURNING", "SET", "WHERE"],
-		SqlPosition.AfterDeleteFrom => ["RETURNING", "WHERE"],
-		SqlPosition.InSubquery => ["ALL", "DISTINCT", "UNIQUE"],
-		SqlPosition.AfterUnion => ["ALL", "SELECT"],
-		SqlPosition.AfterCase => ["WHEN"],
-		SqlPosition.AfterBetweenFirstValue => ["AND"],
-		SqlPosition.AfterJoinWithTable => ["ON", "USING", "INNER", "LEFT", "JOIN", "WHERE", "GROUP", "ORDER"],
-		SqlPosition.AfterOnCondition => ["AND", "OR", "INNER", "LEFT", "JOIN", "WHERE", "GROUP", "ORDER"],
-		_ => []
-	};
+    public string[] GetKeywordsForPosition(SqlPosition position) => position switch
+    {
+        SqlPosition.EmptyQuery => ["ALTER", "BEGIN", "CALL", "CREATE", "DECLARE", "DELETE", "DROP", "EXPLAIN", "INSERT", "MERGE", "SELECT", "TRUNCATE", "UPDATE", "WITH"],
+        SqlPosition.AfterSelect => ["ALL", "DISTINCT", "UNIQUE"],
+        SqlPosition.AfterSelectStar => ["ALL", "DISTINCT", "UNIQUE", "FROM"],
+        SqlPosition.AfterSelectColumns => ["ALL", "DISTINCT", "UNIQUE", "FROM"],
+        SqlPosition.AfterFrom => [],
+        SqlPosition.AfterTableName => ["CONNECT", "FETCH", "GROUP", "INNER", "JOIN", "LEFT", "ORDER", "START", "WHERE"],
+        SqlPosition.AfterTableWithAlias => ["CONNECT", "FETCH", "GROUP", "INNER", "JOIN", "LEFT", "ORDER", "START", "WHERE"],
+        SqlPosition.AfterWhere => ["AND", "CONNECT", "GROUP", "OR", "ORDER"],
+        SqlPosition.AfterWhereCondition => ["AND", "CONNECT", "GROUP", "OR", "ORDER"],
+        SqlPosition.AfterGroupBy => ["HAVING", "ORDER"],
+        SqlPosition.AfterHaving => ["AND", "OR", "ORDER"],
+        SqlPosition.AfterOrderBy => ["ASC", "DESC", "FETCH", "NULLS", "OFFSET"],
+        SqlPosition.AfterInsertInto => ["SELECT", "VALUES"],
+        SqlPosition.AfterUpdate => ["RETURNING", "SET", "WHERE"],
+        SqlPosition.AfterDeleteFrom => ["RETURNING", "WHERE"],
+        SqlPosition.InSubquery => ["ALL", "DISTINCT", "UNIQUE"],
+        SqlPosition.AfterUnion => ["ALL", "SELECT"],
+        SqlPosition.AfterCase => ["WHEN"],
+        SqlPosition.AfterBetweenFirstValue => ["AND"],
+        SqlPosition.AfterJoinWithTable => ["ON", "USING", "INNER", "LEFT", "JOIN", "WHERE", "GROUP", "ORDER"],
+        SqlPosition.AfterOnCondition => ["AND", "OR", "INNER", "LEFT", "JOIN", "WHERE", "GROUP", "ORDER"],
+        _ => []
+    };
 
-	public string GetRationaleForPosition(SqlPosition position) => position switch
-	{
-		SqlPosition.EmptyQuery => "User starting a new Oracle statement",
-		SqlPosition.AfterSelect => "User needs to specify what to select (columns, *, or a modifier).",
-		SqlPosition.AfterSelectStar or SqlPosition.AfterSelectColumns => "Select list has content, FROM is the next step.",
-		SqlPosition.AfterFrom => "User must specify a table name - keywords not applicable.",
-		SqlPosition.AfterTableName or SqlPosition.AfterTableWithAlias => "User can now filter, join, group, sort or limit.",
-		SqlPosition.AfterWhere or SqlPosition.AfterWhereCondition => "Conditions can be combined or followed by grouping and sorting.",
-		SqlPosition.AfterGroupBy => "Grouping specified, user can filter groups or sort.",
-		SqlPosition.AfterHaving => "HAVING condition can be extended or followed by sorting.",
-		SqlPosition.AfterOrderBy => "Sort direction and row limits follow ORDER BY.",
-		SqlPosition.AfterInsertInto => "Rows come from VALUES, a query or defaults.",
-		SqlPosition.AfterUpdate => "SET follows the table; WHERE limits the rows.",
-		SqlPosition.AfterDeleteFrom => "WHERE limits the rows deleted.",
-		SqlPosition.InSubquery => "Subquery follows same rules as main query for SELECT clause.",
-		SqlPosition.AfterUnion => "User can specify ALL (include duplicates) or start new SELECT.",
-		SqlPosition.AfterCase => "User needs WHEN for conditional logic in CASE expression.",
-		SqlPosition.AfterBetweenFirstValue => "User must specify AND followed by second value for BETWEEN range.",
-		SqlPosition.AfterJoinWithTable => "After JOIN with table, user needs the join condition or can add more JOINs/WHERE.",
-		SqlPosition.AfterOnCondition => "Join complete, user can continue with more joins or WHERE.",
-		_ => "Unknown position"
-	};
+    public string GetRationaleForPosition(SqlPosition position) => position switch
+    {
+        SqlPosition.EmptyQuery => "User starting a new Oracle statement",
+        SqlPosition.AfterSelect => "User needs to specify what to select (columns, *, or a modifier).",
+        SqlPosition.AfterSelectStar or SqlPosition.AfterSelectColumns => "Select list has content, FROM is the next step.",
+        SqlPosition.AfterFrom => "User must specify a table name - keywords not applicable.",
+        SqlPosition.AfterTableName or SqlPosition.AfterTableWithAlias => "User can now filter, join, group, sort or limit.",
+        SqlPosition.AfterWhere or SqlPosition.AfterWhereCondition => "Conditions can be combined or followed by grouping and sorting.",
+        SqlPosition.AfterGroupBy => "Grouping specified, user can filter groups or sort.",
+        SqlPosition.AfterHaving => "HAVING condition can be extended or followed by sorting.",
+        SqlPosition.AfterOrderBy => "Sort direction and row limits follow ORDER BY.",
+        SqlPosition.AfterInsertInto => "Rows come from VALUES, a query or defaults.",
+        SqlPosition.AfterUpdate => "SET follows the table; WHERE limits the rows.",
+        SqlPosition.AfterDeleteFrom => "WHERE limits the rows deleted.",
+        SqlPosition.InSubquery => "Subquery follows same rules as main query for SELECT clause.",
+        SqlPosition.AfterUnion => "User can specify ALL (include duplicates) or start new SELECT.",
+        SqlPosition.AfterCase => "User needs WHEN for conditional logic in CASE expression.",
+        SqlPosition.AfterBetweenFirstValue => "User must specify AND followed by second value for BETWEEN range.",
+        SqlPosition.AfterJoinWithTable => "After JOIN with table, user needs the join condition or can add more JOINs/WHERE.",
+        SqlPosition.AfterOnCondition => "Join complete, user can continue with more joins or WHERE.",
+        _ => "Unknown position"
+    };
 }

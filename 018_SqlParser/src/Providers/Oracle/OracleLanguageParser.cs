@@ -14,29 +14,29 @@ namespace SqlParser.Providers.Oracle;
 
 internal sealed class OracleLanguageParser : SqlLanguageParserBase
 {
-	public override DatabaseProvider Provider => DatabaseProvider.Oracle;
+    public override DatabaseProvider Provider => DatabaseProvider.Oracle;
 
-	protected override IReservedKeywords ReservedKeywords => OracleReservedKeywords.Instance;
+    protected override IReservedKeywords ReservedKeywords => OracleReservedKeywords.Instance;
 
-	protected override (char Open, char Close) IdentifierQuotes => ('"', '"');
+    protected override (char Open, char Close) IdentifierQuotes => ('"', '"');
 
-	protected override bool IsExtraIdentifierChar(char c) => c is '$' or '#';
+    protected override bool IsExtraIdentifierChar(char c) => c is '$' or '#';
 
-	public override bool RequiresEscaping(string identifier)
-		=> base.RequiresEscaping(identifier) || (!identifier.StartsWith('"') && identifier.Any(char.IsLower));
+    public override bool RequiresEscaping(string identifier)
+        => base.RequiresEscaping(identifier) || (!identifier.StartsWith('"') && identifier.Any(char.IsLower));
 
-	public override ParseResult Parse(string sql) => new()
-	{
-		SqlText = sql ?? string.Empty,
-		IsSuccess = true,
-		IsIncomplete = TextContextBuilder.LooksIncomplete(sql ?? string.Empty)
-	};
+    public override ParseResult Parse(string sql) => new()
+    {
+        SqlText = sql ?? string.Empty,
+        IsSuccess = true,
+        IsIncomplete = TextContextBuilder.LooksIncomplete(sql ?? string.Empty)
+    };
 
-	protected override IParseTree? ParseTree(ICharStream input, ErrorCollector errors) => null;
+    protected override IParseTree? ParseTree(ICharStream input, ErrorCollector errors) => null;
 
-	protected override ParserContext BuildContext(string sql, int position, IParseTree? tree)
-		=> TextContextBuilder.Build(sql, position, '"',
-			PostgreSQLTextAnalyzer.Instance.DetectStatementType,
-			PostgreSQLTextAnalyzer.Instance.DetectClause,
-			PostgreSQLTextAnalyzer.Instance.DetectTableQualifier);
+    protected override ParserContext BuildContext(string sql, int position, IParseTree? tree)
+        => TextContextBuilder.Build(sql, position, '"',
+            PostgreSQLTextAnalyzer.Instance.DetectStatementType,
+            PostgreSQLTextAnalyzer.Instance.DetectClause,
+            PostgreSQLTextAnalyzer.Instance.DetectTableQualifier);
 }

@@ -12,23 +12,23 @@ namespace SqlParser.Providers.PostgreSQL;
 
 internal sealed class PostgreSQLLanguageParser : SqlLanguageParserBase
 {
-	public override DatabaseProvider Provider => DatabaseProvider.PostgreSQL;
+    public override DatabaseProvider Provider => DatabaseProvider.PostgreSQL;
 
-	protected override IReservedKeywords ReservedKeywords => PostgreSQLReservedKeywords.Instance;
+    protected override IReservedKeywords ReservedKeywords => PostgreSQLReservedKeywords.Instance;
 
-	protected override (char Open, char Close) IdentifierQuotes => ('"', '"');
+    protected override (char Open, char Close) IdentifierQuotes => ('"', '"');
 
-	public override bool RequiresEscaping(string identifier)
-		=> base.RequiresEscaping(identifier) || (!identifier.StartsWith('"') && identifier.Any(char.IsUpper));
+    public override bool RequiresEscaping(string identifier)
+        => base.RequiresEscaping(identifier) || (!identifier.StartsWith('"') && identifier.Any(char.IsUpper));
 
-	protected override IParseTree? ParseTree(ICharStream input, ErrorCollector errors)
-	{
-		var lexer = new PostgreSQLLexer(input);
-		var parser = new global::LINQPad.SqlParser.Generated.PostgreSQLParser(new CommonTokenStream(lexer));
-		Attach(lexer, parser, errors);
-		return parser.root();
-	}
+    protected override IParseTree? ParseTree(ICharStream input, ErrorCollector errors)
+    {
+        var lexer = new PostgreSQLLexer(input);
+        var parser = new global::LINQPad.SqlParser.Generated.PostgreSQLParser(new CommonTokenStream(lexer));
+        Attach(lexer, parser, errors);
+        return parser.root();
+    }
 
-	protected override ParserContext BuildContext(string sql, int position, IParseTree? tree)
-		=> new PostgreSQLContextVisitor(position, sql).Visit(tree);
+    protected override ParserContext BuildContext(string sql, int position, IParseTree? tree)
+        => new PostgreSQLContextVisitor(position, sql).Visit(tree);
 }

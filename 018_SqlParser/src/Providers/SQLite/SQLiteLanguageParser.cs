@@ -11,20 +11,20 @@ namespace SqlParser.Providers.SQLite;
 
 internal sealed class SQLiteLanguageParser : SqlLanguageParserBase
 {
-	public override DatabaseProvider Provider => DatabaseProvider.SQLite;
+    public override DatabaseProvider Provider => DatabaseProvider.SQLite;
 
-	protected override IReservedKeywords ReservedKeywords => SQLiteReservedKeywords.Instance;
+    protected override IReservedKeywords ReservedKeywords => SQLiteReservedKeywords.Instance;
 
-	protected override (char Open, char Close) IdentifierQuotes => ('"', '"');
+    protected override (char Open, char Close) IdentifierQuotes => ('"', '"');
 
-	protected override IParseTree? ParseTree(ICharStream input, ErrorCollector errors)
-	{
-		var lexer = new SQLiteLexer(input);
-		var parser = new global::LINQPad.SqlParser.Generated.SQLiteParser(new CommonTokenStream(lexer));
-		Attach(lexer, parser, errors);
-		return parser.parse();
-	}
+    protected override IParseTree? ParseTree(ICharStream input, ErrorCollector errors)
+    {
+        var lexer = new SQLiteLexer(input);
+        var parser = new global::LINQPad.SqlParser.Generated.SQLiteParser(new CommonTokenStream(lexer));
+        Attach(lexer, parser, errors);
+        return parser.parse();
+    }
 
-	protected override ParserContext BuildContext(string sql, int position, IParseTree? tree)
-		=> new SQLiteContextVisitor(position, sql).Visit(tree);
+    protected override ParserContext BuildContext(string sql, int position, IParseTree? tree)
+        => new SQLiteContextVisitor(position, sql).Visit(tree);
 }

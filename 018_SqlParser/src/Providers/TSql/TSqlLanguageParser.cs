@@ -11,23 +11,23 @@ namespace SqlParser.Providers.TSql;
 
 internal sealed class TSqlLanguageParser : SqlLanguageParserBase
 {
-	public override DatabaseProvider Provider => DatabaseProvider.TSql;
+    public override DatabaseProvider Provider => DatabaseProvider.TSql;
 
-	protected override IReservedKeywords ReservedKeywords => TSqlReservedKeywords.Instance;
+    protected override IReservedKeywords ReservedKeywords => TSqlReservedKeywords.Instance;
 
-	protected override (char Open, char Close) IdentifierQuotes => ('[', ']');
+    protected override (char Open, char Close) IdentifierQuotes => ('[', ']');
 
-	// T-SQL names may also hold @, # and $ after the first character.
-	protected override bool IsExtraIdentifierChar(char c) => c is '@' or '#' or '$';
+    // T-SQL names may also hold @, # and $ after the first character.
+    protected override bool IsExtraIdentifierChar(char c) => c is '@' or '#' or '$';
 
-	protected override IParseTree? ParseTree(ICharStream input, ErrorCollector errors)
-	{
-		var lexer = new TSqlLexer(input);
-		var parser = new TSqlParser(new CommonTokenStream(lexer));
-		Attach(lexer, parser, errors);
-		return parser.tsql_file();
-	}
+    protected override IParseTree? ParseTree(ICharStream input, ErrorCollector errors)
+    {
+        var lexer = new TSqlLexer(input);
+        var parser = new TSqlParser(new CommonTokenStream(lexer));
+        Attach(lexer, parser, errors);
+        return parser.tsql_file();
+    }
 
-	protected override ParserContext BuildContext(string sql, int position, IParseTree? tree)
-		=> new TSqlContextVisitor(position, sql).Visit(tree);
+    protected override ParserContext BuildContext(string sql, int position, IParseTree? tree)
+        => new TSqlContextVisitor(position, sql).Visit(tree);
 }

@@ -8,36 +8,36 @@ namespace SqlParser.Providers.TSql;
 
 internal static class TSqlStatementTypeDetector
 {
-	private static readonly (string Keyword, StatementType Type)[] StatementKeywords =
-	[
-		("SELECT", StatementType.Select),
-		("INSERT", StatementType.Insert),
-		("UPDATE", StatementType.Update),
-		("DELETE", StatementType.Delete),
-		("MERGE", StatementType.Merge),
-		("CREATE", StatementType.Create),
-		("ALTER", StatementType.Alter),
-		("DROP", StatementType.Drop),
-		("TRUNCATE", StatementType.Truncate),
-		("EXEC", StatementType.Execute),
-		("EXECUTE", StatementType.Execute),
-		("DECLARE", StatementType.Declare),
-		("SET", StatementType.Set),
-		("WITH", StatementType.With),
-	];
+    private static readonly (string Keyword, StatementType Type)[] StatementKeywords =
+    [
+        ("SELECT", StatementType.Select),
+        ("INSERT", StatementType.Insert),
+        ("UPDATE", StatementType.Update),
+        ("DELETE", StatementType.Delete),
+        ("MERGE", StatementType.Merge),
+        ("CREATE", StatementType.Create),
+        ("ALTER", StatementType.Alter),
+        ("DROP", StatementType.Drop),
+        ("TRUNCATE", StatementType.Truncate),
+        ("EXEC", StatementType.Execute),
+        ("EXECUTE", StatementType.Execute),
+        ("DECLARE", StatementType.Declare),
+        ("SET", StatementType.Set),
+        ("WITH", StatementType.With),
+    ];
 
-	/// <summary>The statement kind named by the first token of the node, or null.</summary>
-	public static StatementType? FindStatementKeyword(ParserRuleContext context)
-	{
-		var first = context.Start?.Text;
-		if (string.IsNullOrEmpty(first) || context.ChildCount == 0)
-			return null;
+    /// <summary>The statement kind named by the first token of the node, or null.</summary>
+    public static StatementType? FindStatementKeyword(ParserRuleContext context)
+    {
+        var first = context.Start?.Text;
+        if (string.IsNullOrEmpty(first) || context.ChildCount == 0)
+            return null;
 
-		foreach (var (keyword, type) in StatementKeywords)
-		{
-			if (first.Equals(keyword, StringComparison.OrdinalIgnoreCase))
-				return type;
-		}
-		return null;
-	}
+        foreach (var (keyword, type) in StatementKeywords)
+        {
+            if (first.Equals(keyword, StringComparison.OrdinalIgnoreCase))
+                return type;
+        }
+        return null;
+    }
 }
