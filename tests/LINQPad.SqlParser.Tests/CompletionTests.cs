@@ -92,6 +92,16 @@ public class CompletionTests
 		Assert.Empty(await Complete(DatabaseProvider.PostgreSQL, "SELECT 1 -- FROM ^"));
 	}
 
+	[Theory]
+	[InlineData(DatabaseProvider.TSql)]
+	[InlineData(DatabaseProvider.SQLite)]
+	[InlineData(DatabaseProvider.PostgreSQL)]
+	public async Task Star_cte_under_an_alias_gives_its_source_table_columns(DatabaseProvider dialect)
+	{
+		var items = await Complete(dialect, "WITH c AS (SELECT * FROM Orders) SELECT x.^ FROM c x");
+		Assert.Equal(["Id", "CustomerId", "Total"], items.Select(i => i.Label));
+	}
+
 	[Fact]
 	public async Task Extract_argument_is_not_a_table_position()
 	{

@@ -487,7 +487,8 @@ internal static class PostgreSQLTableReferenceExtractor
                     Name = matchingCte.Name,
                     Alias = table.Alias,
                     SourceType = TableSourceType.CommonTableExpression,
-                    ExposedColumns = matchingCte.ExposedColumns
+                    ExposedColumns = matchingCte.ExposedColumns,
+                    SourceTables = matchingCte.SourceTables
                 };
             }
         }

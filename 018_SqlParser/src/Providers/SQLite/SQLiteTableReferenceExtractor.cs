@@ -613,7 +613,8 @@ internal static class SQLiteTableReferenceExtractor
                         Name = matchingCte.Name,
                         Alias = table.Alias,
                         SourceType = TableSourceType.CommonTableExpression,
-                        ExposedColumns = matchingCte.ExposedColumns
+                        ExposedColumns = matchingCte.ExposedColumns,
+                        SourceTables = matchingCte.SourceTables
                     };
                 }
             }
