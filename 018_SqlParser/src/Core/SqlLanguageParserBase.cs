@@ -81,12 +81,33 @@ internal abstract class SqlLanguageParserBase : ISqlParser
     /// <summary>Characters besides letters, digits and underscore allowed in a plain identifier.</summary>
     protected virtual bool IsExtraIdentifierChar(char c) => c == '$';
 
-    protected static void Attach(Lexer lexer, Parser parser, ErrorCollector errors)
+    /// <summary>
+    /// Runs the root rule in two stages: first with the fast SLL prediction, which gives up at the
+    /// first error; only when it does is the input parsed again with full LL prediction and error
+    /// recovery, so errors and the recovered tree come from the exact mode.
+    /// </summary>
+    protected static IParseTree Run<TParser>(Lexer lexer, TParser parser, Func<TParser, IParseTree> root, ErrorCollector errors)
+        where TParser : Parser
     {
         lexer.RemoveErrorListeners();
-        lexer.AddErrorListener(errors);
         parser.RemoveErrorListeners();
+        parser.Interpreter.PredictionMode = Antlr4.Runtime.Atn.PredictionMode.SLL;
+        parser.ErrorHandler = new BailErrorStrategy();
+        try
+        {
+            return root(parser);
+        }
+        catch (Antlr4.Runtime.Misc.ParseCanceledException)
+        {
+        }
+
+        lexer.Reset();
+        lexer.AddErrorListener(errors);
+        parser.TokenStream = new CommonTokenStream(lexer);
         parser.AddErrorListener(errors);
+        parser.Interpreter.PredictionMode = Antlr4.Runtime.Atn.PredictionMode.LL;
+        parser.ErrorHandler = new DefaultErrorStrategy();
+        return root(parser);
     }
 
     /// <summary>Collects syntax errors of the lexer and the parser.</summary>

@@ -25,8 +25,7 @@ internal sealed class PostgreSQLLanguageParser : SqlLanguageParserBase
     {
         var lexer = new PostgreSQLLexer(input);
         var parser = new global::LINQPad.SqlParser.Generated.PostgreSQLParser(new CommonTokenStream(lexer));
-        Attach(lexer, parser, errors);
-        return parser.root();
+        return Run(lexer, parser, p => p.root(), errors);
     }
 
     protected override ParserContext BuildContext(string sql, int position, IParseTree? tree)

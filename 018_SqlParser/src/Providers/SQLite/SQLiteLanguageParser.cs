@@ -21,8 +21,7 @@ internal sealed class SQLiteLanguageParser : SqlLanguageParserBase
     {
         var lexer = new SQLiteLexer(input);
         var parser = new global::LINQPad.SqlParser.Generated.SQLiteParser(new CommonTokenStream(lexer));
-        Attach(lexer, parser, errors);
-        return parser.parse();
+        return Run(lexer, parser, p => p.parse(), errors);
     }
 
     protected override ParserContext BuildContext(string sql, int position, IParseTree? tree)

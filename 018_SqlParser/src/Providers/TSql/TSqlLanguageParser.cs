@@ -24,8 +24,7 @@ internal sealed class TSqlLanguageParser : SqlLanguageParserBase
     {
         var lexer = new TSqlLexer(input);
         var parser = new TSqlParser(new CommonTokenStream(lexer));
-        Attach(lexer, parser, errors);
-        return parser.tsql_file();
+        return Run(lexer, parser, p => p.tsql_file(), errors);
     }
 
     protected override ParserContext BuildContext(string sql, int position, IParseTree? tree)
