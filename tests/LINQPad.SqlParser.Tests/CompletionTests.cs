@@ -22,6 +22,8 @@ public class CompletionTests
 		var tables = await Complete(DatabaseProvider.TSql, "WITH recent AS (SELECT Id, Total FROM Orders) SELECT * FROM ^");
 		Assert.Equal(["recent", "Orders", "Customers"], Labels(tables, CompletionItemKind.Table));
 		Assert.Contains(tables, i => i.Kind == CompletionItemKind.View && i.InsertText == "sales.OrderView");
+		var typing = await Complete(DatabaseProvider.TSql, "WITH recent AS (SELECT Id, Total FROM Orders) SELECT * FROM rec^");
+		Assert.Equal(["recent", "Orders", "Customers"], Labels(typing, CompletionItemKind.Table));
 
 		var columns = await Complete(DatabaseProvider.TSql, "SELECT * FROM Orders o JOIN Customers c ON c.Id = o.CustomerId WHERE c.^");
 		Assert.Equal(["Id", "Name"], Labels(columns, CompletionItemKind.Column));

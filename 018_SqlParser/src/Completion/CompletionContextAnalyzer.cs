@@ -64,6 +64,12 @@ internal sealed class CompletionContextAnalyzer
 
         if (IsTablePosition(beforeWord, parserContext.CurrentClause))
         {
+            // The name being typed ("FROM Ord") is parsed as a table already; it is not one to offer.
+            if (prefix.Length > 0)
+                builder.ParserContext = parserContext with
+                {
+                    AvailableTables = tables.Where(t => t.Alias != null || t.SourceType != TableSourceType.Table || !string.Equals(t.Name, prefix, StringComparison.OrdinalIgnoreCase)).ToList()
+                };
             builder.Tables = true;
             return builder.Build(tables);
         }
@@ -219,10 +225,11 @@ internal sealed class CompletionContextAnalyzer
     {
         public bool Columns, Tables, Keywords, Variables, Aliases, Functions, InsertColumnList;
         public string? SchemaFilter;
+        public ParserContext ParserContext = parserContext;
 
         public CompletionContext Build(IReadOnlyList<TableReference> tablesToQuery) => new()
         {
-            ParserContext = parserContext,
+            ParserContext = ParserContext,
             Sql = sql,
             CursorPosition = cursorPosition,
             TablesToQuery = tablesToQuery,
