@@ -6,6 +6,9 @@ namespace LINQPad;
 abstract class AppHost
 {
 	public static AppHost Instance { get; set; }
+
+	/// <summary>True when the host runs queries without a user (the command-line runner).</summary>
+	public virtual bool IsAutomated => false;
 }
 
 /// <summary>

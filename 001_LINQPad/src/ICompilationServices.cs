@@ -1,4 +1,7 @@
+using LINQPad.ExecutionModel;
 using LINQPad.Extensibility.DataContext;
+using LINQPad.LanguageServices;
+using LINQPad.Reflection;
 
 namespace LINQPad;
 
@@ -8,4 +11,18 @@ namespace LINQPad;
 public interface ICompilationServices
 {
 	CompilationOutput CompileForDataContext(CompilationInput input);
+
+	/// <summary>A compiler for the query's language (null for a kind none handles); lastCompiler may be reused when it's of the same language.</summary>
+	QueryCompiler CreateQueryCompiler(QueryCore query, DataContextInfo dcInfo, QueryCompiler lastCompiler, QueryCompilationOptions options);
+
+	/// <summary>The Copilot assembly's entry object.</summary>
+	Copilot.ICopilot GetCopilot();
+
+	/// <summary>A #load-ed query as the source to inject, imports and hook methods; queryIndex numbers its hook methods.</summary>
+	LinqReference LinqReferenceFromQuery(QueryCore query, int queryIndex);
+
+	INativeDisassembler CreateDisassembler();
+	ICSharpILDecompiler CreateDecompiler(string assemblyFile, Stream pdbStream);
+	IMemberDecompiler CreateMemberDecompiler();
+	IMemberDecompiler CreateMemberDecompiler(string mainAssemblyPath, IEnumerable<string> additionalReferences, string targetFramework);
 }

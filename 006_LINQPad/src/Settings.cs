@@ -7,5 +7,14 @@ namespace LINQPad
 		/// Must equal the first number of VersionString above.
 		/// </summary>
 		public const int MajorVersion = 7;
+
+		/// <summary>The program's temp folder, shared by all its versions.</summary>
+		public static string TempFolderBase => Path.Combine (Path.GetTempPath(), "LINQPad" + MajorVersion);
+		/// <summary>This process's temp folder (compiled queries, decompiler copies).</summary>
+		public static string TempFolder => Path.Combine (TempFolderBase, "_" + Environment.ProcessId);
+		/// <summary>True once the program has started to close.</summary>
+		public static bool IsShuttingDown { get; set; }
+		/// <summary>The Copilot CLI version that the Copilot SDK package asks for (set when Copilot loads).</summary>
+		public static string CopilotResolvedCliVersion { get; set; }
 	}
 }

@@ -1,0 +1,93 @@
+using LINQPad.LanguageServices;
+
+namespace LINQPad.ExecutionModel;
+
+/// <summary>
+/// Turns a query into a program of its language (in LINQPad.Runtime.Compilation: CSharpQueryCompiler,
+/// VBQueryCompiler, FSharpQueryCompiler), which parses to diagnostics and emits an assembly.
+/// </summary>
+public abstract class QueryCompiler
+{
+	public readonly QueryCore Query;
+	public readonly DataContextInfo DataContextInfo;
+	public readonly QueryCompilationOptions Options;
+	UserProgram _program;
+
+	/// <summary>The result of a parse: the program, and its errors and warnings.</summary>
+	public record ParseResult (UserProgram Program, SourceDiagnostic[] Diagnostics)
+	{
+		public bool HasErrors => Diagnostics.Any (d => d.IsError);
+	}
+
+	/// <summary>The result of a compile: the assembly written (when Successful), and the errors and warnings.</summary>
+	public record CompileResult (string AssemblyPath, SourceDiagnostic[] Diagnostics)
+	{
+		public bool Successful => !Diagnostics.Any (d => d.IsError);
+	}
+
+	protected QueryCompiler (QueryCore query, DataContextInfo dcInfo, QueryCompilationOptions options)
+	{
+		Query = query;
+		DataContextInfo = dcInfo;
+		Options = options ?? new QueryCompilationOptions();
+	}
+
+	/// <summary>The program that the query becomes (made on first use).</summary>
+	public UserProgram Program => _program ??= CreateProgram();
+
+	protected abstract UserProgram CreateProgram ();
+
+	public async Task<ParseResult> ParseAsync (CancellationToken cancelToken = default)
+	{
+		var program = Program;
+		return new ParseResult (program, await program.ParseAsync (cancelToken).CAF());
+	}
+
+	/// <summary>Compiles the query to outputPath (a new file in the temp folder if null).</summary>
+	public async Task<CompileResult> CompileAsync (string outputPath = null, CancellationToken cancelToken = default)
+	{
+		var program = Program;
+		outputPath ??= program.Input.AssemblyPath;
+		Directory.CreateDirectory (Path.GetDirectoryName (outputPath));
+		var diagnostics = await program.EmitAsync (outputPath, cancelToken).CAF();
+		return new CompileResult (outputPath, diagnostics);
+	}
+
+	/// <summary>The namespaces the query's code sees: the defaults, minus the removed ones, plus the query's own.</summary>
+	public virtual string[] ImportedNamespaces =>
+		DefaultNamespaces (Query).Except (Query.NamespacesToRemove)
+			.Concat (DataContextInfo?.DataContextNamespace is { Length: > 0 } ns ? [ns] : [])
+			.Concat (Query.AdditionalNamespaces).Distinct().ToArray();
+
+	static readonly string[] _defaultNamespaces =
+	[
+		"System", "System.IO", "System.Text", "System.Text.RegularExpressions", "System.Diagnostics", "System.Threading",
+		"System.Reflection", "System.Collections", "System.Collections.Generic", "System.Linq", "System.Linq.Expressions",
+		"System.Data", "System.Xml", "System.Xml.Linq", "System.Net", "System.Dynamic", "System.Threading.Tasks", "System.Transactions"
+	];
+
+	/// <summary>The namespaces that every query imports (before the query's own additions and removals).</summary>
+	public static string[] DefaultNamespaces (QueryCore query) => query.QueryKind.IsFSharp()
+		? [.. _defaultNamespaces.Where (n => n != "System.Dynamic")]
+		: _defaultNamespaces;
+
+	/// <summary>
+	/// The assemblies the query compiles against: the framework's reference assemblies, LINQPad.Runtime,
+	/// the data context's assembly, the query's own references and those of its NuGet packages.
+	/// </summary>
+	public virtual string[] GetReferences ()
+	{
+		var refs = new List<string> (Query.FrameworkResolver.GetReferenceAssemblies());
+		refs.Add (typeof (QueryCore).Assembly.Location);
+		if (DataContextInfo?.AssemblyPath is { Length: > 0 } dcPath) refs.Add (dcPath);
+		refs.AddRange (Query.AdditionalReferences.Select (Environment.ExpandEnvironmentVariables));
+		if (Query.NuGetReferences.Length > 0)
+			refs.AddRange (ReferenceSet.ForNuGetPackages (Query.FrameworkResolver.MajorMinorString, false, Query.NuGetReferences).CompilationPaths);
+		// One assembly per simple name: the query's own references win over the framework's.
+		return refs.AsEnumerable().Reverse().DistinctBy (r => Path.GetFileNameWithoutExtension (r), StringComparer.OrdinalIgnoreCase).Reverse().ToArray();
+	}
+
+	/// <summary>A new assembly path in the temp folder, for one compile.</summary>
+	protected static string NewAssemblyPath () =>
+		Path.Combine (Settings.TempFolder, "Queries", "query_" + IO.TempFileRef.GetRandomName (8) + ".dll");
+}

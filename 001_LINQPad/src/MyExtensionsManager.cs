@@ -1,0 +1,41 @@
+namespace LINQPad;
+
+/// <summary>
+/// The 'My Extensions' query: a program whose types every query can use (unless it disables them).
+/// It lives in the plugins folder under the user's documents, or where LINQPAD_MYEXTENSIONS points.
+/// </summary>
+public static class MyExtensionsManager
+{
+	static string _queryFilePath;
+
+	/// <summary>The path of the My Extensions query file (which needn't exist).</summary>
+	public static string QueryFilePath
+	{
+		get => _queryFilePath ??= Environment.GetEnvironmentVariable ("LINQPAD_MYEXTENSIONS") is { Length: > 0 } env ? Path.GetFullPath (env)
+			: Path.Combine (SpecialFolders.MyDocuments, "LINQPad Plugins", "MyExtensions.linq");
+		set => _queryFilePath = value == null ? null : Path.GetFullPath (value);
+	}
+
+	/// <summary>True when there's no My Extensions file, or it has no code beyond an empty Main.</summary>
+	public static bool IsEmpty
+	{
+		get
+		{
+			if (!File.Exists (QueryFilePath)) return true;
+			var q = new QueryCore { IsLinqReference = true };
+			q.Open (QueryFilePath, readOnly: true, reset: false, virtualPath: null, sanitizer: null);
+			var code = System.Text.RegularExpressions.Regex.Replace (q.Source, @"//.*|/\*[\s\S]*?\*/|\s+", "");
+			return code.Length == 0 || code == "voidMain(){}";
+		}
+	}
+
+	/// <summary>True when path is the My Extensions query file (or its compiled assembly).</summary>
+	public static bool IsMyExtensions (string path)
+	{
+		if (string.IsNullOrEmpty (path)) return false;
+		var full = Util.Try (() => Path.GetFullPath (path), path);
+		return full.Equals (QueryFilePath, StringComparison.OrdinalIgnoreCase)
+			|| Path.GetFileNameWithoutExtension (full).Equals ("MyExtensions", StringComparison.OrdinalIgnoreCase)
+				&& Path.GetExtension (full).Equals (".dll", StringComparison.OrdinalIgnoreCase);
+	}
+}

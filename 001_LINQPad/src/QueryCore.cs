@@ -1,0 +1,243 @@
+using System.Xml.Linq;
+using LINQPad.Extensibility.DataContext;
+using LINQPad.ExecutionModel;
+
+namespace LINQPad;
+
+/// <summary>
+/// A query: its kind, text and properties (namespaces, references, NuGet packages, connection), as
+/// read from and written to a .linq file (an XML header followed by the text), or a plain .cs/.linq
+/// file without a header. It creates the compiler that turns it into an assembly.
+/// </summary>
+public class QueryCore
+{
+	ScriptLanguage _queryKind = ScriptLanguage.Statements;
+	string _source = "";
+	int _transactionDepth;
+	int _changesInTransaction;
+
+	/// <summary>Raised when the text or a property changes (once per transaction).</summary>
+	public event EventHandler Changed;
+
+	public ScriptLanguage QueryKind
+	{
+		get => _queryKind;
+		set { if (_queryKind != value) { _queryKind = value; OnChanged(); } }
+	}
+
+	public string Source => _source;
+
+	/// <summary>Replaces the query's text; raiseChanged false sets it without raising <see cref="Changed"/>.</summary>
+	public void SetSource (string source, bool raiseChanged = true)
+	{
+		if (_source == source) return;
+		_source = source ?? "";
+		if (raiseChanged) OnChanged();
+	}
+
+	/// <summary>The file the query was opened from or saved to, or null.</summary>
+	public string FilePath { get; private set; }
+	/// <summary>The path that relative paths (e.g. of #load) resolve against: FilePath, or the virtual path it was opened under.</summary>
+	public string VirtualPath => _virtualPath ?? FilePath;
+	string _virtualPath;
+
+	/// <summary>True when the file had no XML header (a plain .cs file or script).</summary>
+	public bool QueryFileLackedHeader { get; private set; }
+	/// <summary>True for a query that was opened through #load (or as My Extensions for embedding).</summary>
+	public bool IsLinqReference { get; init; }
+	public bool IsMyExtensions => FilePath != null && MyExtensionsManager.IsMyExtensions (FilePath);
+	/// <summary>A C# file without a header and without top-level statements is compiled as plain C#.</summary>
+	public bool IsCsFile => QueryFileLackedHeader && FilePath?.EndsWith (".cs", StringComparison.OrdinalIgnoreCase) == true;
+	/// <summary>True when the text has a #load directive.</summary>
+	public bool HasLinqReferences => QueryKind.IsCSharp() && _source.Split ('\n').Any (l => LINQPad.LanguageServices.LinqReference.ParseLoadDirectiveLine (l) != null);
+
+	public bool DisableMyExtensions { get => _disableMyExtensions; set => Set (ref _disableMyExtensions, value); }
+	bool _disableMyExtensions;
+	public bool IncludeUncapsulator { get => _includeUncapsulator; set => Set (ref _includeUncapsulator, value); }
+	bool _includeUncapsulator;
+	public string[] AdditionalNamespaces { get => _additionalNamespaces; set => Set (ref _additionalNamespaces, value ?? []); }
+	string[] _additionalNamespaces = [];
+	public string[] NamespacesToRemove { get => _namespacesToRemove; set => Set (ref _namespacesToRemove, value ?? []); }
+	string[] _namespacesToRemove = [];
+	public string[] AdditionalReferences { get => _additionalReferences; set => Set (ref _additionalReferences, value ?? []); }
+	string[] _additionalReferences = [];
+	public NuGetPackageRef[] NuGetReferences { get => _nuGetReferences; set => Set (ref _nuGetReferences, value ?? []); }
+	NuGetPackageRef[] _nuGetReferences = [];
+
+	/// <summary>The .NET version the query compiles for (the running one unless set).</summary>
+	public FrameworkResolver FrameworkResolver { get; set; } = FrameworkResolver.Running;
+
+	/// <summary>The query's connection, or null.</summary>
+	public Repository Repository { get; set; }
+	/// <summary>The driver of the query's connection, or null.</summary>
+	public DataContextDriver Driver { get; set; }
+	/// <summary>The program hosting the query.</summary>
+	internal AppHost AppHost { get => _appHost ?? AppHost.Instance; set => _appHost = value; }
+	AppHost _appHost;
+
+	/// <summary>The driver of the connection, wrapped so that its faults don't reach the caller; null without a connection.</summary>
+	public DriverProxy GetDriver (bool loadIfNeeded) => Repository == null || Driver == null ? null : new DriverProxy (Driver);
+
+	void Set<T> (ref T field, T value)
+	{
+		if (EqualityComparer<T>.Default.Equals (field, value)) return;
+		field = value;
+		OnChanged();
+	}
+
+	void OnChanged ()
+	{
+		if (_transactionDepth > 0) _changesInTransaction++;
+		else Changed?.Invoke (this, EventArgs.Empty);
+	}
+
+	/// <summary>Groups changes: <see cref="Changed"/> is raised once, when the returned object is disposed.</summary>
+	public IDisposable TransactChanges ()
+	{
+		_transactionDepth++;
+		return Disposable.Create (() =>
+		{
+			if (--_transactionDepth == 0 && _changesInTransaction > 0)
+			{
+				_changesInTransaction = 0;
+				Changed?.Invoke (this, EventArgs.Empty);
+			}
+		});
+	}
+
+	/// <summary>A copy for compiling in the background: the same text, properties and file, with no event handlers.</summary>
+	public QueryCore CloneForAnalysis () => new QueryCore
+	{
+		IsLinqReference = IsLinqReference,
+		_queryKind = _queryKind,
+		_source = _source,
+		FilePath = FilePath,
+		_virtualPath = _virtualPath,
+		QueryFileLackedHeader = QueryFileLackedHeader,
+		_disableMyExtensions = _disableMyExtensions,
+		_includeUncapsulator = _includeUncapsulator,
+		_additionalNamespaces = _additionalNamespaces,
+		_namespacesToRemove = _namespacesToRemove,
+		_additionalReferences = _additionalReferences,
+		_nuGetReferences = _nuGetReferences,
+		FrameworkResolver = FrameworkResolver,
+		Repository = Repository,
+		Driver = Driver,
+		_appHost = _appHost,
+	};
+
+	/// <summary>
+	/// Reads a query file. A file that starts with a &lt;Query&gt; element has its kind and properties
+	/// there and the text after it; any other file is all text (a Statements query, or VB/F#/SQL by extension).
+	/// The sanitizer, if given, is applied to the text.
+	/// </summary>
+	public void Open (string path, bool readOnly, bool reset, string virtualPath, Func<string, string> sanitizer)
+	{
+		string content = File.ReadAllText (path);
+		if (reset)
+		{
+			_additionalNamespaces = _namespacesToRemove = _additionalReferences = [];
+			_nuGetReferences = [];
+			_disableMyExtensions = _includeUncapsulator = false;
+		}
+		FilePath = Path.GetFullPath (path);
+		_virtualPath = virtualPath;
+		string text;
+
+		// The header ends at </Query>, or at the "/>" of a header without elements.
+		int end = -1;
+		if (content.TrimStart().StartsWith ("<Query"))
+		{
+			int close = content.IndexOf ("</Query>", StringComparison.Ordinal);
+			if (close >= 0) end = close + "</Query>".Length;
+			else if (content.IndexOf ("/>", StringComparison.Ordinal) is int selfClose and >= 0) end = selfClose + 2;
+		}
+
+		if (end >= 0)
+		{
+			ReadHeader (XElement.Parse (content.Substring (0, end).Trim()));
+			text = content.Substring (end);
+			// The text starts after the header's line break (and the blank line after it).
+			if (text.StartsWith ("\r\n")) text = text.Substring (2); else if (text.StartsWith ("\n")) text = text.Substring (1);
+			if (text.StartsWith ("\r\n")) text = text.Substring (2); else if (text.StartsWith ("\n")) text = text.Substring (1);
+			QueryFileLackedHeader = false;
+		}
+		else
+		{
+			QueryFileLackedHeader = true;
+			_queryKind = Path.GetExtension (path).ToLowerInvariant() switch
+			{
+				".vb" => ScriptLanguage.VBStatements,
+				".fs" or ".fsx" => ScriptLanguage.FSharpProgram,
+				".sql" => ScriptLanguage.SQL,
+				_ => ScriptLanguage.Statements
+			};
+			text = content;
+		}
+		_source = sanitizer == null ? text : sanitizer (text);
+	}
+
+	void ReadHeader (XElement header)
+	{
+		if (Enum.TryParse<ScriptLanguage> ((string)header.Attribute ("Kind") ?? "Statements", true, out var kind))
+			_queryKind = kind;
+		_additionalNamespaces = header.Elements ("Namespace").Select (e => e.Value.Trim()).ToArray();
+		_namespacesToRemove = header.Elements ("RemoveNamespace").Select (e => e.Value.Trim()).ToArray();
+		_additionalReferences = header.Elements ("Reference").Select (e => Environment.ExpandEnvironmentVariables (e.Value.Trim())).ToArray();
+		_nuGetReferences = header.Elements ("NuGetReference")
+			.Select (e => new NuGetPackageRef (e.Value.Trim(), (bool?)e.Attribute ("Prerelease") ?? false,
+				e.Attribute ("Version") is { } v ? NuGet.Versioning.NuGetVersion.Parse (v.Value) : null))
+			.ToArray();
+		_disableMyExtensions = header.Elements ("DisableMyExtensions").Any (e => e.Value.Trim().Equals ("true", StringComparison.OrdinalIgnoreCase));
+		_includeUncapsulator = header.Elements ("IncludeUncapsulator").Any (e => e.Value.Trim().Equals ("true", StringComparison.OrdinalIgnoreCase));
+	}
+
+	/// <summary>The file text: the XML header (unless the file had none) and the query's text.</summary>
+	public string ToFileText ()
+	{
+		if (QueryFileLackedHeader) return _source;
+		var header = new XElement ("Query", new XAttribute ("Kind", _queryKind),
+			_nuGetReferences.Select (n => new XElement ("NuGetReference", n.ID,
+				n.Version == null ? null : new XAttribute ("Version", n.Version), n.AllowPrerelease ? new XAttribute ("Prerelease", "true") : null)),
+			_additionalReferences.Select (r => new XElement ("Reference", r)),
+			_additionalNamespaces.Select (n => new XElement ("Namespace", n)),
+			_namespacesToRemove.Select (n => new XElement ("RemoveNamespace", n)),
+			_disableMyExtensions ? new XElement ("DisableMyExtensions", "true") : null,
+			_includeUncapsulator ? new XElement ("IncludeUncapsulator", "true") : null);
+		return header + "\r\n\r\n" + _source;
+	}
+
+	/// <summary>Writes the query to a file (which becomes its FilePath).</summary>
+	public void SaveAs (string path)
+	{
+		File.WriteAllText (path, ToFileText());
+		FilePath = Path.GetFullPath (path);
+	}
+
+	/// <summary>
+	/// The services of LINQPad.Runtime.Compilation, found by name (CompilationServices in that assembly) on first use.
+	/// </summary>
+	public static ICompilationServices CompilationServices
+	{
+		get => _compilationServices ??= (ICompilationServices)Activator.CreateInstance (
+			Type.GetType ("LINQPad.CompilationServices, LINQPad.Runtime.Compilation", true));
+		set => _compilationServices = value;
+	}
+	static ICompilationServices _compilationServices;
+
+	/// <summary>
+	/// A compiler for the query in its language (null for SQL), for analysis (the editor's errors and
+	/// semantics) or for running. userObject: the compiled query is hosted as an object of the user's (no Main entry).
+	/// </summary>
+	public QueryCompiler GetCompiler (bool forAnalysis, bool userObject)
+	{
+		var dcInfo = Repository == null ? null : DataContextManager.Get (Repository).CurrentDataContext;
+		var compiler = CompilationServices.CreateQueryCompiler (this, dcInfo, forAnalysis ? _lastAnalysisCompiler : _lastCompiler,
+			new QueryCompilationOptions { ForAnalysis = forAnalysis, UserObject = userObject });
+		if (forAnalysis) _lastAnalysisCompiler = compiler; else _lastCompiler = compiler;
+		return compiler;
+	}
+	QueryCompiler _lastCompiler, _lastAnalysisCompiler;
+
+	public override string ToString () => FilePath ?? $"({QueryKind} query)";
+}
