@@ -6,9 +6,7 @@
  * shared host assemblies are delegated to the parent context.
  */
 using LINQPad.NuGetInterop;
-using LINQPad.Properties;
-using LINQPad.Runtime;
-using LINQPad.Util;
+using static LINQPad.Util;
 using System.Reflection;
 using System.Runtime.Loader;
 

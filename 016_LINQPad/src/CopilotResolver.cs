@@ -6,7 +6,7 @@
  * at once and reporting all failures together.
  */
 using LINQPad.NuGetInterop;
-using LINQPad.Util;
+using static LINQPad.Util;
 using System.Xml.Linq;
 
 namespace LINQPad;

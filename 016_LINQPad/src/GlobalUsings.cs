@@ -2,7 +2,6 @@
 global using System.Collections.Immutable;
 global using System.ComponentModel;
 global using System.Reflection;
-global using System.Text;
 global using Microsoft.CodeAnalysis;
 global using CSharpSyntaxFactory = Microsoft.CodeAnalysis.CSharp.SyntaxFactory;
 global using VisualBasicSyntaxFactory = Microsoft.CodeAnalysis.VisualBasic.SyntaxFactory;

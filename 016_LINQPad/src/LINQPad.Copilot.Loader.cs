@@ -3,7 +3,7 @@
  * load context after checking that the Copilot assembly and the native CLI runtime file exist.
  */
 using LINQPad.NuGetInterop;
-using LINQPad.Util;
+using static LINQPad.Util;
 
 namespace LINQPad;
 

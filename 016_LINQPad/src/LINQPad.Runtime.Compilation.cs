@@ -10,9 +10,8 @@ using LINQPad.LanguageServices;
 
 using LINQPad.Reflection;
 
-using LINQPad.Runtime;
 
-using LINQPad.Util;
+using static LINQPad.Util;
 
 using Microsoft.CodeAnalysis;
 
@@ -261,7 +260,7 @@ namespace LINQPad
 
 		// This is our MSAL entry point.
 
-		public Task<IAuthenticationToken> GetAccessTokenAsync(MsalRequestParams requestParams) => MSALHelper.GetAccessTokenAsync(requestParams);
+		internal Task<IAuthenticationToken> GetAccessTokenAsync(MsalRequestParams requestParams) => MSALHelper.GetAccessTokenAsync(requestParams);
 
 		public void RegisterDeadProcess(uint pid) => MSALHelper.RegisterDeadProcess(pid);
 

@@ -262,9 +262,9 @@ internal class RemoteProfiler : IActivatable, IDisposable
     }
 
 	/// <summary>
-	/// A thread counts as blocked when the TS_Interruptible bit is set in its state flags.
+	/// A thread counts as blocked when the runtime's TS_Interruptible bit (0x02000000, which ClrMD's ClrThreadState doesn't name) is set in its state flags.
 	/// </summary>
-	bool IsBlocked(ClrThreadState state) => ((int)state & (int)ClrThreadState.TS_Interruptible) > 0; // Dotnet treats the transition to blocked specially
+	bool IsBlocked(ClrThreadState state) => ((int)state & 0x02000000) > 0; // Dotnet treats the transition to blocked specially
 
 	IEnumerable<ClrStackFrame>EnumerateStackTrace(ClrThread thread) => thread.EnumerateStackTrace(false);
 

@@ -2,6 +2,8 @@
  * Extension helpers over Roslyn types: diagnostic retrieval that drops noise and wraps a compiler
  * NullReferenceException in a RoslynException, plus a test for extension members.
  */
+using LINQPad.LanguageServices;
+
 namespace LINQPad;
 
 internal static class RoslynExtensions

@@ -5,6 +5,8 @@
  * a regular literal from the syntax factory. VB text uses VB's own factory, and any other language
  * gets the input back unchanged.
  */
+using Microsoft.CodeAnalysis.Formatting;
+
 namespace LINQPad;
 
 /// <summary>Provides support methods for Roslyn.</summary>
@@ -35,7 +37,7 @@ public class RoslynUtil
 
 	/// <inheritdoc cref="EscapeStringForLanguage(string?, ScriptLanguage)"/>
 	[EditorBrowsable(EditorBrowsableState.Never)]
-	public static string EscapeStringForLanguage(string? input, QueryLanguage language) => EscapeStringForLanguage(input, language);
+	public static string EscapeStringForLanguage(string? input, QueryLanguage language) => EscapeStringForLanguage(input, (ScriptLanguage)language);
 
 	/// <summary>Formats the specified source using Roslyn. For C#, it's equivalent to pressing Ctrl+K,Ctrl+D within the query editor.</summary>
 	/// <param name="source">The source code to be formatted.</param>

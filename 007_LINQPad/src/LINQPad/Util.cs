@@ -78,6 +78,10 @@ namespace LINQPad
 		{
 			public enum PromptBehavior { Auto, Always, RefreshSession }
 		}
+
+		/// <summary>The load context that the program's own assemblies run in.</summary>
+		public static System.Runtime.Loader.AssemblyLoadContext AssemblyLoadContext =>
+			System.Runtime.Loader.AssemblyLoadContext.GetLoadContext (typeof (Util).Assembly) ?? System.Runtime.Loader.AssemblyLoadContext.Default;
 	}
 
 }

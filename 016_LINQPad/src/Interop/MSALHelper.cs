@@ -13,7 +13,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using LINQPad.Threading;
-using LINQPad.Util;
+using static LINQPad.Util;
 
 using MSAL = LINQPad.Util.MSAL;
 

@@ -378,7 +378,7 @@ namespace LINQPad.LanguageServices
 
 				projectOptions = new FSharpProjectOptions("query.fsproj", null, [sourcePathForFSharp], compileArgs,
 				                                          [],
-				                                          false, false, DateTime.Now, null, ListModule.Empty<Tuple<Range, string, string>>(), null);
+				                                          false, false, DateTime.Now, null, ListModule.Empty<Tuple<FSharp.Compiler.Text.Range, string, string>>(), null);
 				
 				// A new checker is created only when options change, so reused programs share one
 				// checker instance.

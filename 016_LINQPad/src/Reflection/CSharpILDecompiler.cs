@@ -449,23 +449,23 @@ class HtmlTokenWriter : TextWriterTokenWriter
 /// </summary>
 class LINQPadAssemResolver : IAssemblyResolver
 {
-	public PEFile Resolve (IAssemblyReference reference) => ResolveAsync (reference).GetResult ();
+	public MetadataFile Resolve (IAssemblyReference reference) => ResolveAsync (reference).GetResult ();
     
-    public Task<PEFile> ResolveAsync (IAssemblyReference reference)
+    public Task<MetadataFile> ResolveAsync (IAssemblyReference reference)
 	{
 		// Only the name is used, so version and key are not matched.
 		var assemRef = Util.AssemblyLoadContext.LoadFromAssemblyName (new System.Reflection.AssemblyName (reference.Name));
 
 		if (string.IsNullOrEmpty (assemRef?.Location))
-			return Task.FromResult ((PEFile) null);
+			return Task.FromResult ((MetadataFile) null);
 
-		return Task.FromResult (new PEFile (assemRef.Location, PEStreamOptions.Default, MetadataReaderOptions.ApplyWindowsRuntimeProjections));
+		return Task.FromResult<MetadataFile> (new PEFile (assemRef.Location, PEStreamOptions.Default, MetadataReaderOptions.ApplyWindowsRuntimeProjections));
 	}
 	
-	public PEFile ResolveModule (PEFile mainModule, string moduleName) => ResolveModuleAsync (mainModule, moduleName).GetResult ();
+	public MetadataFile ResolveModule (MetadataFile mainModule, string moduleName) => ResolveModuleAsync (mainModule, moduleName).GetResult ();
 	
-	public Task<PEFile> ResolveModuleAsync (PEFile mainModule, string moduleName)
+	public Task<MetadataFile> ResolveModuleAsync (MetadataFile mainModule, string moduleName)
 	{
-		return Task.FromResult ((PEFile) null);
+		return Task.FromResult ((MetadataFile) null);
 	}
 }

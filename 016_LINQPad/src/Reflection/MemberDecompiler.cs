@@ -12,6 +12,8 @@ using ICSharpCode.Decompiler.CSharp.Syntax;
 using ICSharpCode.Decompiler.Documentation;
 using ICSharpCode.Decompiler.Metadata;
 using ICSharpCode.Decompiler.TypeSystem;
+using SyntaxTree = ICSharpCode.Decompiler.CSharp.Syntax.SyntaxTree;
+using Accessibility = ICSharpCode.Decompiler.TypeSystem.Accessibility;
 
 namespace LINQPad.Reflection
 {

@@ -132,7 +132,7 @@ internal class ReachabilityAnalyzer
 			return null;
 
 		// else try the full path - GetFullPath handles "sub/../dir"
-		if (_blockByPath.TryGetValue(mappedPath, out var block) || Util.Try<string>(() => Path.GetFullPath(mappedPath), null, false) is { } other && _blockByPath.TryGetValue(other, out block))
+		if (_blockByPath.TryGetValue(mappedPath, out var block) || Util.Try<string>(() => Path.GetFullPath(mappedPath), (string)null, false) is { } other && _blockByPath.TryGetValue(other, out block))
 			return block;
 
 		return null;

@@ -306,7 +306,7 @@ internal class SelfContainedScriptBuilder
 				if (!loadedFiles.Add (Path.GetFullPath (r.FilePath)))
 					continue; // already inlined by an earlier #load
 
-				blocks.Add (new EmbeddedBlock (BlockKind.Load, r.Query, r.FilePath, inlinedLoad: true));
+				blocks.Add (new EmbeddedBlock (BlockKind.Load, r.Query, r.FilePath, stripPrivateRegions: true));
 			}
 
 			if (!unresolved)

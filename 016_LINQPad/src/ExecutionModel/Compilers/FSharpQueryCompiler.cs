@@ -1,0 +1,46 @@
+/*
+ * Turns an F# query into a program: "open" lines for the query's namespaces, then the query's text
+ * (an expression's value is dumped). It's compiled in process by FSharp.Compiler.Service (see
+ * FSharpProgram).
+ */
+using System.Text;
+using LINQPad.LanguageServices;
+
+namespace LINQPad.ExecutionModel;
+
+public class FSharpQueryCompiler : QueryCompiler
+{
+	readonly FSharpQueryCompiler _lastCompiler;
+	FSharpProgram _lastProgram;
+
+	public FSharpQueryCompiler (QueryCore query, DataContextInfo dcInfo, FSharpQueryCompiler lastCompiler, QueryCompilationOptions options)
+		: base (query, dcInfo, options)
+	{
+		_lastCompiler = lastCompiler;
+	}
+
+	protected override UserProgram CreateProgram ()
+	{
+		const string nl = "\r\n";
+		var header = new StringBuilder();
+		foreach (var ns in ImportedNamespaces.Append ("LINQPad").Distinct())
+			header.Append ("open ").Append (ns).Append (nl);
+
+		string source = Query.QueryKind == ScriptLanguage.FSharpExpression
+			? "LINQPad.Extensions.Dump (" + nl + Query.Source.TrimEnd() + nl + ") |> ignore"
+			: Query.Source;
+		string headerText = header.ToString();
+
+		var input = new ProgramInput
+		{
+			AssemblyPath = NewAssemblyPath(),
+			Source = headerText + source,
+			References = GetReferences(),
+			RuntimeVersion = Query.FrameworkResolver.MajorMinorString,
+			Optimize = Options.Optimize ?? false,
+			EditorStartLine = headerText.Count (c => c == '\n'),
+		};
+		var last = _lastCompiler?._lastProgram;
+		return _lastProgram = new FSharpProgram (input, last, last?.LastCompiledAssemblyRefNames, isInteractive: false);
+	}
+}

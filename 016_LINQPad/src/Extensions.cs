@@ -1,0 +1,52 @@
+/*
+ * Small extension methods that the part's files call.
+ */
+using System.Runtime.ExceptionServices;
+
+namespace LINQPad;
+
+internal static class Extensions
+{
+	public static bool IsEmpty (this string s) => string.IsNullOrEmpty (s);
+	public static bool IsNotEmpty (this string s) => !string.IsNullOrEmpty (s);
+
+	/// <summary>Completes with true if the task failed (logging the fault when log is true), false if it succeeded.</summary>
+	public static async Task<bool> OnAnyError (this Task task, bool log)
+	{
+		try
+		{
+			await task.ConfigureAwait (false);
+			return false;
+		}
+		catch (Exception ex)
+		{
+			if (log) Log.Write (ex);
+			return true;
+		}
+	}
+
+	/// <summary>Waits for the task, throwing its own exception rather than an AggregateException.</summary>
+	public static void WaitEx (this Task task)
+	{
+		try
+		{
+			task.Wait();
+		}
+		catch (AggregateException ex) when (ex.InnerExceptions.Count == 1)
+		{
+			ExceptionDispatchInfo.Capture (ex.InnerException).Throw();
+		}
+	}
+
+	/// <summary>The exception's type, message and stack trace, with its inner exceptions.</summary>
+	public static string GetExceptionInfo (this Exception ex)
+	{
+		var sb = new System.Text.StringBuilder();
+		for (var e = ex; e != null; e = e.InnerException)
+		{
+			if (e != ex) sb.Append ("\r\n--- Inner: ");
+			sb.Append (e.GetType().FullName).Append (": ").Append (e.Message).Append ("\r\n").Append (e.StackTrace);
+		}
+		return sb.ToString();
+	}
+}
