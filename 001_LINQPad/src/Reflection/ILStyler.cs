@@ -11,11 +11,11 @@ public class ILStyler
 
 	public virtual string EscapeText (string text, bool irgnoreTextStyle = false)
 	{
-		string encoded = Hyperlinq.HtmlEncoder.Encode (text);
+		string encoded = System.Net.WebUtility.HtmlEncode (text ?? "");
 		return irgnoreTextStyle || TextStyle == null ? encoded : $"<span class='{TextStyle}'>{encoded}</span>";
 	}
 
 	/// <summary>Wraps HTML in a span whose title is the tool tip (none if the tool tip is empty).</summary>
 	public virtual string StyleWithToolTip (string html, string toolTip) =>
-		string.IsNullOrEmpty (toolTip) ? html : $"<span title=\"{Hyperlinq.HtmlEncoder.Encode (toolTip)}\">{html}</span>";
+		string.IsNullOrEmpty (toolTip) ? html : $"<span title=\"{System.Net.WebUtility.HtmlEncode (toolTip)}\">{html}</span>";
 }
