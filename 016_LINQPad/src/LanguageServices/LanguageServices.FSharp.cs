@@ -385,13 +385,12 @@ namespace LINQPad.LanguageServices
 				checker = FSharpChecker.Create(null, true, true, null, null, true, null, null, null, true, null, null, null, null);
 			}
 
-			var fileName = Path.GetFileName(sourcePathForFSharp);
-
 			ISourceText source = SourceText.ofString(program.Input.Source);
 
-			// Parsing is given only the file name, while the type check below is given the full
-			// path; the call blocks the worker thread started by Parse.
-			var parseResults = FSharpAsync.RunSynchronously(checker.ParseFile(fileName, source, parsingOptions, null, null), null, null);
+			// Parsing and the type check are given the full path, which the parsing options list as the
+			// (last) source file, so top-level code needs no module declaration; the call blocks the
+			// worker thread started by Parse.
+			var parseResults = FSharpAsync.RunSynchronously(checker.ParseFile(sourcePathForFSharp, source, parsingOptions, null, null), null, null);
 			// The isThreadSafe flag set to true makes concurrent readers share one type-check run.
 			var checkAnswer = new Lazy<FSharpCheckFileAnswer>(() => FSharpAsync.RunSynchronously(checker.CheckFileInProject(parseResults, sourcePathForFSharp, 0, source, projectOptions, null), null, null), true);
 

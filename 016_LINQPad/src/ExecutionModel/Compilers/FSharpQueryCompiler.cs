@@ -1,6 +1,7 @@
 /*
  * Turns an F# query into a program: "open" lines for the query's namespaces, then the query's text
- * (an expression's value is dumped). It's compiled in process by FSharp.Compiler.Service (see
+ * (an expression's value is dumped), compiled as an executable whose entry point is the query's
+ * top-level code. It's compiled in process by FSharp.Compiler.Service (see
  * FSharpProgram).
  */
 using System.Text;
@@ -38,6 +39,8 @@ public class FSharpQueryCompiler : QueryCompiler
 			References = GetReferences(),
 			RuntimeVersion = Query.FrameworkResolver.MajorMinorString,
 			Optimize = Options.Optimize ?? false,
+			// The query's top-level code runs as the program's entry point (a library would need a module declaration).
+			IsExe = true,
 			EditorStartLine = headerText.Count (c => c == '\n'),
 		};
 		var last = _lastCompiler?._lastProgram;
