@@ -15,6 +15,8 @@ public class TempFolder : IDisposable
 	public TempFolder ()
 	{
 		Directory.CreateDirectory (Path);
+		// The queries run as in the GUI.
+		AppHost.Instance ??= new GuiAppHost();
 		MyExtensionsManager.QueryFilePath = File (System.IO.Path.Combine ("Plugins", "MyExtensions.linq"));
 	}
 
@@ -33,5 +35,12 @@ public class TempFolder : IDisposable
 	public static ICompilationServices Services => new CompilationServices();
 
 	/// <summary>Loads an assembly into a collectible context that shares LINQPad.Runtime with the tests.</summary>
+	public static QueryCore Open (string path)
+	{
+		var q = new QueryCore();
+		q.Open (path, readOnly: false, reset: true, virtualPath: null, sanitizer: null);
+		return q;
+	}
+
 	public static Assembly Load (string path) => new AssemblyLoadContext (null, true).LoadFromAssemblyPath (path);
 }

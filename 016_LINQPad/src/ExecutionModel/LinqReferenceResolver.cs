@@ -70,7 +70,7 @@ namespace LINQPad.ExecutionModel
 					//
 					// would otherwise be seen as one big preprocessor directive (which would swallow Console.WriteLine to boot).
 					//
-					if (trimLine.StartsWith("#load") || trimLine.StartsWith("#r") || trimLine.StartsWith("#:")) return "//";
+					if (trimLine.StartsWith("#load") || trimLine.StartsWith("#r") && !trimLine.StartsWith("#region") || trimLine.StartsWith("#:")) return "//";
 
 					// #LINQPad options can be sprinkled throughout a script.
 					if (trimLine.StartsWith("#LINQPad"))
