@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using QuaneniaSoftware.ComponentModel;
-using QuaneniaSoftware.Text;
 
 namespace QuaneniaSoftware.SyntaxEditor {
 

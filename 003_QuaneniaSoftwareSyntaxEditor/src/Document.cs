@@ -14,7 +14,6 @@ using System.Xml;
 using QuaneniaSoftware.ComponentModel;
 using QuaneniaSoftware.SyntaxEditor.Addons.Dynamic;
 using QuaneniaSoftware.SyntaxEditor.Addons.PlainText;
-using QuaneniaSoftware.SyntaxEditor.Indicators;
 
 namespace QuaneniaSoftware.SyntaxEditor
 {
@@ -964,7 +963,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 				// The endOffset test comes after the reader position is taken, so a match may
 				// start at endOffset but not beyond it.
 				if (startOffset > endOffset) break;
-				if (regexCode.MatchWithCapture(reader, out captures) == RegexResult.Match) {
+				if (regexCode.MatchWithCapture(reader, out captures) != MatchType.NoMatch) {
 					if ((searchHiddenText) || (this.IsTextRangeExpanded(new TextRange(startOffset, reader.Offset)))) {
 						matchOffset = startOffset;
 						matchLength = reader.Offset - startOffset;
@@ -1025,7 +1024,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 			while (reader.Offset >= 0) {
 				startOffset = reader.Offset;
 				if (startOffset < endOffset) break;
-				if (regexCode.MatchWithCapture(reader, out captures) == RegexResult.Match) {
+				if (regexCode.MatchWithCapture(reader, out captures) != MatchType.NoMatch) {
 					// A candidate is kept only if it ends at or before the original start. A
 					// zero-length match exactly at a position counts one char longer unless
 					// allowZeroLengthMatchAtStartOffset is set.

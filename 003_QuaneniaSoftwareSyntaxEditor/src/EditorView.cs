@@ -477,8 +477,8 @@ namespace QuaneniaSoftware.SyntaxEditor {
 					Range[] ranges = selection.GetBlockSelectionRanges(null, (options & DocumentModificationOptions.CheckReadOnly) == DocumentModificationOptions.CheckReadOnly, false, lines.Length);
 					if (ranges == null) return false;
 
-					EditPosition firstEditPosition = selection.FirstEditPosition;
-					EditPosition lastEditPosition = EditPosition.Empty;
+					firstEditPosition = selection.FirstEditPosition;
+					lastEditPosition = EditPosition.Empty;
 
 					int lineIndex = selection.FirstEditPosition.Line;
 					// This loop also goes from bottom to top so that offsets on the earlier lines

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using QuaneniaSoftware.Drawing;
-using QuaneniaSoftware.Internal;
 using QuaneniaSoftware.WinUICore;
 
 namespace QuaneniaSoftware.SyntaxEditor {

@@ -2,8 +2,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using QuaneniaSoftware.ComponentModel;
 using QuaneniaSoftware.Drawing;
-using QuaneniaSoftware.Implementation.Drawing;
-using QuaneniaSoftware.Properties.Shared;
 using QuaneniaSoftware.WinUICore;
 
 namespace QuaneniaSoftware.SyntaxEditor {

@@ -1,5 +1,4 @@
 using QuaneniaSoftware.ComponentModel;
-using QuaneniaSoftware.Text;
 
 namespace QuaneniaSoftware.SyntaxEditor {
 	/// <summary>

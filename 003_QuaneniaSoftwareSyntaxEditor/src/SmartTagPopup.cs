@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using System.Drawing;
-using QuaneniaSoftware.Collections.Specialized;
 using QuaneniaSoftware.Drawing;
 using System.Drawing.Drawing2D;
 

@@ -5,12 +5,11 @@ using System.Drawing;
 using System.Drawing.Design;
 using System.Windows.Forms;
 using QuaneniaSoftware.Drawing;
+using Range = QuaneniaSoftware.Drawing.Range;
 using QuaneniaSoftware.Win32;
 using QuaneniaSoftware.WinUICore;
 using QuaneniaSoftware.WinUICore.Commands;
-using QuaneniaSoftware.WinUICore.Graphics;
 using QuaneniaSoftware.ComponentModel;
-using QuaneniaSoftware.WinUICore.NativeUI;
 using QuaneniaSoftware.Products;
 
 namespace QuaneniaSoftware.SyntaxEditor

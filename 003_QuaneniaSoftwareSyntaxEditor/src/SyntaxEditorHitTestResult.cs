@@ -69,7 +69,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				if (target == SyntaxEditorHitTestTarget.SelectionMargin) {
 					// Any hit type other than None counts, so every part of the indicator box
 					// reports the outlining target.
-					if (view.HitTestForOutliningNodeIndicatorBox(editPosition.Line, point.X) != EditorViewOutliningNodeIndicatorBoxHitTestType.None)
+					if (view.HitTestForOutliningNodeIndicatorBox(editPosition.Line, point.X) != DisplayLineOutliningState.None)
 						this.target = SyntaxEditorHitTestTarget.SelectionMarginOutliningNodeIndicatorBox;
 				}
 				else if (target == SyntaxEditorHitTestTarget.TextArea) {

@@ -4,8 +4,6 @@ using System.Text;
 using System.Collections;
 using System.ComponentModel;
 using QuaneniaSoftware.ComponentModel;
-using QuaneniaSoftware.Windows;
-using QuaneniaSoftware.Windows.Controls;
 using QuaneniaSoftware.SyntaxEditor.Addons.PlainText;
 
 namespace QuaneniaSoftware.SyntaxEditor {

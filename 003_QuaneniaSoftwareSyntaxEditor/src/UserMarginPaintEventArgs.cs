@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using QuaneniaSoftware.Drawing;
+using Range = QuaneniaSoftware.Drawing.Range;
 
 namespace QuaneniaSoftware.SyntaxEditor
 {

@@ -1,5 +1,4 @@
 using System;
-using GARMENIX.Shared.Commands;
 
 namespace QuaneniaSoftware.SyntaxEditor.Commands
 {

@@ -1,5 +1,4 @@
 using QuaneniaSoftware.Drawing;
-using QuaneniaSoftware.SyntaxEditor.Addons.Dom;
 using System;
 using System.Windows.Forms;
 using System.Xml;

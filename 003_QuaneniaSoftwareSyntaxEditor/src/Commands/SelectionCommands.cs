@@ -1,4 +1,3 @@
-using GARMENIX.Shared.Commands;
 
 namespace QuaneniaSoftware.SyntaxEditor.Commands
 {

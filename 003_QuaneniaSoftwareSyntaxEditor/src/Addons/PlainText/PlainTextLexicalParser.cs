@@ -1,5 +1,4 @@
 using System;
-using QuaneniaSoftware.Text;
 
 namespace QuaneniaSoftware.SyntaxEditor.Addons.PlainText {
 
