@@ -3855,5 +3855,105 @@ namespace QuaneniaSoftware.SyntaxEditor {
 		public Rectangle WordWrapMarginBounds {
 			get { return wordWrapMarginBounds; }
 		}
-	}
+	
+		/// <summary>
+		/// Queues a move of the pixels in <paramref name="bounds"/>; it is carried out by repainting the area.
+		/// </summary>
+		internal void AddPendingScrollOperation(Rectangle bounds, int xDelta, int yDelta) {
+			InvalidateCore(bounds);
+		}
+
+		/// <summary>
+		/// Queues a move of the pixels in <paramref name="bounds"/> in one direction; it is carried out by repainting the area.
+		/// </summary>
+		internal void AddPendingScrollOperation(Rectangle bounds, Orientation orientation, int delta) {
+			InvalidateCore(bounds);
+		}
+
+		/// <summary>
+		/// Queues the drawing of the caret in <paramref name="bounds"/>, done once the current paint has ended.
+		/// </summary>
+		internal void AddPendingGraphicsInversion(Rectangle bounds) {
+			if ((!syntaxEditor.IsHandleCreated) || (!syntaxEditor.Caret.Visible))
+				return;
+			syntaxEditor.BeginInvoke(new MethodInvoker(delegate {
+				if (syntaxEditor.IsDisposed || (!syntaxEditor.Caret.Visible))
+					return;
+				using (Graphics g = syntaxEditor.CreateGraphics()) {
+					g.SetClip(textAreaBounds);
+					using (SolidBrush brush = new SolidBrush(syntaxEditor.ForeColor.IsEmpty ? SystemColors.WindowText : syntaxEditor.ForeColor))
+						g.FillRectangle(brush, bounds);
+				}
+			}));
+		}
+
+		/// <summary>
+		/// Paints the text of a display line: the selection, then each token in the colors and font of its highlighting style.
+		/// </summary>
+		private void DrawTextAreaDisplayLine(PaintEventArgs e, Rectangle bounds, DocumentLine documentLine, DisplayLine displayLine, EditPositionRange selectionRange, ref int lastDocLineIndex) {
+			if (documentLine == null)
+				return;
+			Document document = syntaxEditor.Document;
+			DisplayLineLayout layout = displayLines.GetLayout(displayLine.Index);
+			int lineStart = displayLine.StartOffset;
+			int lineLength = Math.Min(displayLine.Length, layout.Count);
+			int x0 = this.TextStartX;
+			Func<int, int> xOf = delegate(int index) {
+				if (index < layout.Count)
+					return x0 + layout[index].Left;
+				return x0 + layout.EndCharRightX;
+			};
+
+			// Selection
+			if (!selectionRange.IsZeroLength && (displayLine.Index >= selectionRange.FirstPosition.Line) && (displayLine.Index <= selectionRange.LastPosition.Line)) {
+				int first = (displayLine.Index == selectionRange.FirstPosition.Line ? selectionRange.FirstPosition.Character : 0);
+				int last = (displayLine.Index == selectionRange.LastPosition.Line ? selectionRange.LastPosition.Character : lineLength + 1);
+				if (selection.Mode == SelectionModes.Block) {
+					first = Math.Min(selectionRange.StartPosition.Character, selectionRange.EndPosition.Character);
+					last = Math.Max(selectionRange.StartPosition.Character, selectionRange.EndPosition.Character);
+				}
+				int left = xOf(Math.Min(first, layout.Count));
+				int right = (last > lineLength ? xOf(lineLength) + syntaxEditor.CharacterWidth : xOf(Math.Min(last, layout.Count)));
+				using (SolidBrush brush = new SolidBrush(hasFocus ? SystemColors.Highlight : SystemColors.ControlLight))
+					e.Graphics.FillRectangle(brush, Rectangle.FromLTRB(left, bounds.Top, Math.Max(left, right), bounds.Bottom));
+			}
+
+			// Tokens
+			int offset = lineStart;
+			int endOffset = lineStart + lineLength;
+			Color defaultForeColor = (syntaxEditor.ForeColor.IsEmpty ? SystemColors.WindowText : syntaxEditor.ForeColor);
+			TextFormatFlags flags = TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.PreserveGraphicsClipping;
+			while (offset < endOffset) {
+				IToken token = (document.Tokens != null ? document.Tokens.GetTokenAtOffset(offset) : null);
+				int runEnd = (token != null ? Math.Min(endOffset, Math.Max(offset + 1, token.EndOffset)) : endOffset);
+				HighlightingStyle style = (token != null ? document.Language.GetHighlightingStyleInternal(token) : null);
+				string text = document.GetSubstring(offset, runEnd - offset);
+				if (text.Trim().Length > 0) {
+					Color foreColor = ((style != null) && (!style.ForeColor.IsEmpty) ? style.ForeColor : defaultForeColor);
+					FontStyle fontStyle = FontStyle.Regular;
+					if ((style != null) && (style.Bold == QuaneniaSoftware.ComponentModel.DefaultableBoolean.True))
+						fontStyle |= FontStyle.Bold;
+					if ((style != null) && (style.Italic == QuaneniaSoftware.ComponentModel.DefaultableBoolean.True))
+						fontStyle |= FontStyle.Italic;
+					int firstIndex = offset - lineStart;
+					if ((style != null) && (!style.BackColor.IsEmpty)) {
+						using (SolidBrush brush = new SolidBrush(style.BackColor))
+							e.Graphics.FillRectangle(brush, Rectangle.FromLTRB(xOf(firstIndex), bounds.Top, xOf(runEnd - lineStart), bounds.Bottom));
+					}
+					bool selected = (!selectionRange.IsZeroLength) && (selection.Mode != SelectionModes.Block) && hasFocus &&
+						(new EditPosition(displayLine.Index, firstIndex) >= selectionRange.FirstPosition) && (new EditPosition(displayLine.Index, runEnd - lineStart) <= selectionRange.LastPosition);
+					using (Font font = new Font(syntaxEditor.Font, fontStyle)) {
+						for (int index = firstIndex; index < runEnd - lineStart; index++) {
+							char ch = document[lineStart + index];
+							if ((ch == ' ') || (ch == '\t'))
+								continue;
+							TextRenderer.DrawText(e.Graphics, ch.ToString(), font, new Point(xOf(index), bounds.Top), (selected ? SystemColors.HighlightText : foreColor), flags);
+						}
+					}
+				}
+				offset = runEnd;
+			}
+			lastDocLineIndex = displayLine.DocumentLineIndex;
+		}
+}
 }

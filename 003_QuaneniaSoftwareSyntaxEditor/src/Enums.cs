@@ -199,37 +199,9 @@ namespace QuaneniaSoftware.SyntaxEditor {
 
 	public enum MatchType {
 		NoMatch,
+		None = NoMatch,
 		LooseMatch,
 		ExactMatch,
-	}
-
-	public enum RegexNodeType {
-		Alternation,
-		AnyCharacter,
-		CapturingGroup,
-		Character,
-		Comment,
-		Concatenation,
-		Group,
-		InternalDecimalDigitCharacterClass,
-		InternalNonDecimalDigitCharacterClass,
-		InternalNonWhitespaceCharacterClass,
-		InternalNonWordCharacterClass,
-		InternalWhitespaceCharacterClass,
-		InternalWordCharacterClass,
-		MacroReference,
-		StringExpression,
-		SubstitutionGroup,
-		ZeroWidthBeginningOfLine,
-		ZeroWidthBeginningOfString,
-		ZeroWidthEndOfLine,
-		ZeroWidthEndOfString,
-		ZeroWidthNegativeLookahead,
-		ZeroWidthNegativeLookbehind,
-		ZeroWidthPositiveLookahead,
-		ZeroWidthPositiveLookbehind,
-		ZeroWidthWordBoundary,
-		ZeroWidthWordNonBoundary,
 	}
 
 	public enum SyntaxEditorHitTestTarget {

@@ -70,7 +70,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 	/// </summary>
 	public interface ICompilationUnit : IAstNode, ISemanticParseData {
 		bool HasErrors { get; }
-		bool HasLanguageTransitions { get; }
+		bool HasLanguageTransitions { get; set; }
 		bool ShouldVisitChildNodesForOutlining(IAstNode node);
 		string SourceKey { get; set; }
 		IList SyntaxErrors { get; }

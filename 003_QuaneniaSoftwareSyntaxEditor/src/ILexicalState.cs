@@ -9,7 +9,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 	/// </summary>
 	public interface ILexicalState : IKeyedLogicalTreeNode {
 		LexicalStateCollection ChildLexicalStates { get; }
-		HighlightingStyle DefaultHighlightingStyle { get; }
+		HighlightingStyle DefaultHighlightingStyle { get; set; }
 		int DefaultTokenID { get; }
 		string DefaultTokenKey { get; }
 		int ID { get; }

@@ -3,7 +3,6 @@ namespace QuaneniaSoftware.SyntaxEditor {
 	using System;
 	using System.Collections;
 	using System.Diagnostics;
-	using QuaneniaSoftware.Text;
 
 	/// <summary>
 	/// Implements a class to manage lexically parsing a <see cref="MergableSyntaxLanguage" />.

@@ -648,6 +648,56 @@ namespace QuaneniaSoftware.SyntaxEditor
 		} // RemeasureRange
 
 		/// <summary>
+		/// Measures the width of each character of a text range, in the font of the text at each offset.
+		/// </summary>
+		/// <param name="document">The document.</param>
+		/// <param name="documentLineIndex">The index of the document line that holds the start of the range.</param>
+		/// <param name="textRange">The text range.</param>
+		/// <returns>The width of each character.</returns>
+		internal byte[] MeasureText(Document document, int documentLineIndex, TextRange textRange)
+		{
+			byte[] widths = new byte[textRange.AbsoluteLength];
+			int lineIndex = Math.Max(0, documentLineIndex);
+			for (int offset = textRange.FirstOffset; offset < textRange.LastOffset; offset++)
+			{
+				while ((lineIndex < document.Lines.Count - 1) && (offset >= document.Lines[lineIndex + 1].StartOffset))
+					lineIndex++;
+				FontInfo fontInfo = GetFontInfoAtOffset(lineIndex, offset);
+				char ch = document[offset];
+				byte width;
+				if (ch == '\n')
+					width = fontInfo.hardLineEndCharWidth;
+				else if (ch == '\t')
+					width = fontInfo.spaceCharWidth;
+				else if ((fontInfo.charWidths != null) && (ch < fontInfo.charWidths.Length))
+					width = fontInfo.charWidths[ch];
+				else
+					width = fontInfo.defaultCharWidth;
+				widths[offset - textRange.FirstOffset] = width;
+			}
+			return widths;
+		} // MeasureText
+
+		/// <summary>
+		/// Measures the width of a text in the font of a highlighting style.
+		/// </summary>
+		/// <param name="text">The text.</param>
+		/// <param name="highlightingStyle">The highlighting style, or null for the editor's font.</param>
+		/// <returns>The width of the text.</returns>
+		internal int MeasureText(string text, HighlightingStyle highlightingStyle)
+		{
+			FontInfo fontInfo = GetDefaultFontInfo();
+			if ((highlightingStyle != null) && highlightingStyle.HasFontChange)
+				fontInfo = GetFontInfo(highlightingStyle.FontFamilyName ?? syntaxEditor.Font.Name, (highlightingStyle.FontSize > 0 ? highlightingStyle.FontSize : syntaxEditor.Font.Size),
+					(highlightingStyle.Bold == DefaultableBoolean.Default ? syntaxEditor.Font.Bold : highlightingStyle.Bold == DefaultableBoolean.True),
+					(highlightingStyle.Italic == DefaultableBoolean.Default ? syntaxEditor.Font.Italic : highlightingStyle.Italic == DefaultableBoolean.True), 1.0F, 1.0F);
+			int width = 0;
+			foreach (char ch in text)
+				width += ((fontInfo.charWidths != null) && (ch < fontInfo.charWidths.Length) ? fontInfo.charWidths[ch] : fontInfo.defaultCharWidth);
+			return width;
+		} // MeasureText
+
+		/// <summary>
 		/// Gets whether the cache is using a single fixed width font.
 		/// </summary>
 		/// <value><see langword="true"/> if the cache is using a single fixed width font; otherwise, <see langword="false"/>.</value>

@@ -5,7 +5,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 	/// <summary>
 	/// A range of offsets in a document, from <see cref="StartOffset"/> to <see cref="EndOffset"/>; the end may come before the start.
 	/// </summary>
-	public struct TextRange : IComparable {
+	public struct TextRange : IComparable, ITextRange {
 
 		private int startOffset;
 		private int endOffset;
@@ -73,6 +73,11 @@ namespace QuaneniaSoftware.SyntaxEditor {
 			int first = this.FirstOffset;
 			this.endOffset = this.LastOffset;
 			this.startOffset = first;
+		}
+
+		TextRange ITextRange.TextRange {
+			get { return this; }
+			set { this = value; }
 		}
 
 		public TextRange Clone() {
@@ -159,8 +164,8 @@ namespace QuaneniaSoftware.SyntaxEditor {
 			int first = this.FirstOffset;
 			int last = this.LastOffset;
 			int start = modification.StartOffset;
-			int deletionLength = modification.DeletionLength;
-			int insertionLength = modification.InsertionLength;
+			int deletionLength = modification.DeletedText.Length;
+			int insertionLength = modification.InsertedText.Length;
 
 			if (deletionLength > 0) {
 				int deletionEnd = start + deletionLength;

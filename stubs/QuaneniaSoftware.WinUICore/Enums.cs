@@ -32,6 +32,7 @@ namespace QuaneniaSoftware.WinUICore {
 
 	[Flags]
 	public enum InvalidationLevels {
+		Simple = 0x00,
 		Rendering = 0x01,
 		Content = 0x02,
 		All = Rendering | Content,

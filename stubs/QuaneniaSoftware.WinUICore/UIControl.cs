@@ -21,6 +21,28 @@ namespace QuaneniaSoftware.WinUICore {
 		private UIElement mouseOverElement;
 		private UIElement pressedElement;
 		private bool mouseDownCaptured;
+		private MouseButtons lastMouseUpButton;
+
+		/// <summary>
+		/// Gets the button of the last mouse-up.
+		/// </summary>
+		protected MouseButtons LastMouseUpButton {
+			get { return this.lastMouseUpButton; }
+		}
+
+		/// <summary>
+		/// Gets the modifier keys that are down.
+		/// </summary>
+		public new Keys ModifierKeys {
+			get { return Control.ModifierKeys; }
+		}
+
+		/// <summary>
+		/// Gets the mouse position in screen coordinates.
+		/// </summary>
+		public new Point MousePosition {
+			get { return Control.MousePosition; }
+		}
 
 		public UIControl() {
 			this.SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.ResizeRedraw, true);
@@ -67,7 +89,7 @@ namespace QuaneniaSoftware.WinUICore {
 			this.desiredSize = this.MeasureCore(g, availableSize);
 		}
 
-		HitTestResult IUIElement.HitTest(PointHitTestParameters parameters) {
+		PointHitTestResult IUIElement.HitTest(PointHitTestParameters parameters) {
 			return UIElementHelper.HitTest(((ILogicalTreeNode)this).Children, parameters.Point);
 		}
 
@@ -209,6 +231,7 @@ namespace QuaneniaSoftware.WinUICore {
 		}
 
 		protected override void OnMouseUp(MouseEventArgs e) {
+			this.lastMouseUpButton = e.Button;
 			base.OnMouseUp(e);
 			UIElement element = this.capturedElement ?? this.pressedElement ?? this.ElementAt(new Point(e.X, e.Y));
 			this.pressedElement = null;

@@ -17,7 +17,7 @@ namespace QuaneniaSoftware.WinUICore {
 		void Arrange(Rectangle bounds);
 		void Measure(Graphics g, Size availableSize);
 		void Render(PaintEventArgs e);
-		HitTestResult HitTest(PointHitTestParameters parameters);
+		PointHitTestResult HitTest(PointHitTestParameters parameters);
 		Cursor GetCursor(Point point);
 	}
 
@@ -104,7 +104,7 @@ namespace QuaneniaSoftware.WinUICore {
 			return null;
 		}
 
-		internal static HitTestResult HitTest(IList children, Point point) {
+		internal static PointHitTestResult HitTest(IList children, Point point) {
 			if (children != null) {
 				for (int index = children.Count - 1; index >= 0; index--) {
 					IUIElement element = children[index] as IUIElement;
@@ -173,7 +173,7 @@ namespace QuaneniaSoftware.WinUICore {
 			}
 		}
 
-		internal IList ChildrenCore {
+		public IList Children {
 			get { return ((ILogicalTreeNode)this).Children; }
 		}
 
@@ -214,7 +214,7 @@ namespace QuaneniaSoftware.WinUICore {
 			return null;
 		}
 
-		HitTestResult IUIElement.HitTest(PointHitTestParameters parameters) {
+		PointHitTestResult IUIElement.HitTest(PointHitTestParameters parameters) {
 			return UIElementHelper.HitTest(this.children, parameters.Point);
 		}
 

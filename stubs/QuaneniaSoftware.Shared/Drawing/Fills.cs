@@ -25,6 +25,13 @@ namespace QuaneniaSoftware.Drawing {
 		}
 
 		/// <summary>
+		/// Paints the fill in <paramref name="bounds"/>; <paramref name="side"/> is the side the fill starts from.
+		/// </summary>
+		public void Draw(Graphics g, Rectangle bounds, Sides side) {
+			this.Draw(g, bounds, bounds);
+		}
+
+		/// <summary>
 		/// Paints the part <paramref name="paintBounds"/> of a fill that covers <paramref name="bounds"/>.
 		/// </summary>
 		public abstract void Draw(Graphics g, Rectangle paintBounds, Rectangle bounds);
@@ -159,6 +166,16 @@ namespace QuaneniaSoftware.Drawing {
 			return new UIColor(Color.FromArgb(mix(color1.A, color2.A), mix(color1.R, color2.R), mix(color1.G, color2.G), mix(color1.B, color2.B)));
 		}
 
+		/// <summary>
+		/// Reads a web color: a name ("Red"), "#RRGGBB" or "#AARRGGBB".
+		/// </summary>
+		public static UIColor FromWebColor(string text) {
+			text = text.Trim();
+			if (text.StartsWith("#") && (text.Length == 9))
+				return new UIColor(Color.FromArgb(Convert.ToInt32(text.Substring(1), 16)));
+			return new UIColor(ColorTranslator.FromHtml(text));
+		}
+
 		public Color ToColor() {
 			return this.color;
 		}
@@ -241,8 +258,8 @@ namespace QuaneniaSoftware.Drawing {
 			DrawString(g, text, font, color, (RectangleF)bounds, format);
 		}
 
-		public static SizeF MeasureString(Graphics g, string text, Font font, StringFormat format) {
-			return g.MeasureString(text, font, new PointF(0, 0), format);
+		public static Size MeasureString(Graphics g, string text, Font font, StringFormat format) {
+			return Size.Ceiling(g.MeasureString(text, font, new PointF(0, 0), format));
 		}
 
 		public static void DrawRectangle(Graphics g, Rectangle bounds, Pen pen) {

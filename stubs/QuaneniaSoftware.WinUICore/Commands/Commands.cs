@@ -98,6 +98,13 @@ namespace QuaneniaSoftware.WinUICore.Commands {
 	/// </summary>
 	public class CommandLinkCollection : CollectionBase {
 
+		/// <summary>
+		/// Gets the modifier key combination that is down.
+		/// </summary>
+		public static ModifierKeys GetCurrentModifierKeys() {
+			return KeyBinding.GetModifierKeys(Control.ModifierKeys);
+		}
+
 		public int Add(CommandLink link) {
 			return this.List.Add(link);
 		}

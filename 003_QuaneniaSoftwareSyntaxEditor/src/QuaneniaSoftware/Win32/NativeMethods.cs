@@ -7,6 +7,8 @@ namespace QuaneniaSoftware.Win32
 {
 	internal class NativeMethods
 	{
+		internal const int PS_SOLID = 0;
+
 		[DllImport("User32.dll", CharSet = CharSet.Auto)]
 		internal static extern bool CreateCaret(IntPtr hWnd, IntPtr hBitmap, int nWidth, int nHeight);
 		[DllImport("Gdi32.dll", CharSet = CharSet.Auto)]
