@@ -249,7 +249,12 @@ namespace QuaneniaSoftware.SyntaxEditor {
 	/// </summary>
 	public class HighlightingStyleCollection : KeyedLogicalTreeNodeCollection {
 
-		public HighlightingStyleCollection(ILogicalTreeNode owner) : base(owner) {}
+		/// <summary>
+		/// Creates the collection with the "DefaultStyle" style that every language has.
+		/// </summary>
+		public HighlightingStyleCollection(ILogicalTreeNode owner) : base(owner) {
+			this.Add(new HighlightingStyle("DefaultStyle", "Default", Color.Empty, Color.Empty));
+		}
 
 		public int Add(HighlightingStyle highlightingStyle) {
 			int index = this.IndexOf(highlightingStyle.Key);
