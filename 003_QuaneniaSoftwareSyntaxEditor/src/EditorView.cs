@@ -3893,6 +3893,8 @@ namespace QuaneniaSoftware.SyntaxEditor {
 		private void DrawTextAreaDisplayLine(PaintEventArgs e, Rectangle bounds, DocumentLine documentLine, DisplayLine displayLine, EditPositionRange selectionRange, ref int lastDocLineIndex) {
 			if (documentLine == null)
 				return;
+			// Only the invalidated part is painted (on Unix the paint clip is not kept by the graphics)
+			e.Graphics.IntersectClip(e.ClipRectangle);
 			Document document = syntaxEditor.Document;
 			DisplayLineLayout layout = displayLines.GetLayout(displayLine.Index);
 			int lineStart = displayLine.StartOffset;
@@ -3922,7 +3924,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 			int offset = lineStart;
 			int endOffset = lineStart + lineLength;
 			Color defaultForeColor = (syntaxEditor.ForeColor.IsEmpty ? SystemColors.WindowText : syntaxEditor.ForeColor);
-			TextFormatFlags flags = TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.PreserveGraphicsClipping;
+			StringFormat format = StringFormat.GenericTypographic;
 			while (offset < endOffset) {
 				IToken token = (document.Tokens != null ? document.Tokens.GetTokenAtOffset(offset) : null);
 				int runEnd = (token != null ? Math.Min(endOffset, Math.Max(offset + 1, token.EndOffset)) : endOffset);
@@ -3947,7 +3949,8 @@ namespace QuaneniaSoftware.SyntaxEditor {
 							char ch = document[lineStart + index];
 							if ((ch == ' ') || (ch == '\t'))
 								continue;
-							TextRenderer.DrawText(e.Graphics, ch.ToString(), font, new Point(xOf(index), bounds.Top), (selected ? SystemColors.HighlightText : foreColor), flags);
+							using (SolidBrush brush = new SolidBrush(selected ? SystemColors.HighlightText : foreColor))
+								e.Graphics.DrawString(ch.ToString(), font, brush, xOf(index), bounds.Top, format);
 						}
 					}
 				}

@@ -392,8 +392,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 				printerDescentBase = (printerDescentBase > 0 ? Math.Max(fontInfo.descent, printerDescentBase) : fontInfo.descent);
 			else
 				descentBase = (descentBase > 0 ? Math.Max(fontInfo.descent, descentBase) : fontInfo.descent);
-			fontInfo.hFont = font.ToHfont();
-			font.Dispose();
+			fontInfo.hFont = (NativeMethods.IsUnix ? IntPtr.Zero : font.ToHfont());
 
 			NativeMethods.RECT rect = new NativeMethods.RECT(0, 0, 0, 0);
 			Graphics g = syntaxEditor.CreateGraphics();
@@ -402,20 +401,20 @@ namespace QuaneniaSoftware.SyntaxEditor
 			IntPtr hFontOriginal = NativeMethods.SelectObject(hdc, fontInfo.hFont);
 			
 			// The RECT is reused for each measurement, and rect.right holds the width afterward.
-			NativeMethods.DrawText(hdc, "w", 1, rect, DT_MEASURE, xScale, yScale);
+			MeasureCharacter(hdc, font, "w", rect, xScale, yScale);
 			fontInfo.defaultCharWidth = (byte)Math.Min(VariableWidthFontCharWidth, rect.right);
-			NativeMethods.DrawText(hdc, "i", 1, rect, DT_MEASURE, xScale, yScale);
+			MeasureCharacter(hdc, font, "i", rect, xScale, yScale);
 			// A font counts as fixed width only when w and i measure the same and Unicode is
 			// disabled.
 			fontInfo.isFixedWidth = (!syntaxEditor.UnicodeEnabled && (fontInfo.defaultCharWidth == (byte)Math.Min(VariableWidthFontCharWidth, rect.right)));
-			NativeMethods.DrawText(hdc, " ", 1, rect, DT_MEASURE, xScale, yScale);
+			MeasureCharacter(hdc, font, " ", rect, xScale, yScale);
 			fontInfo.spaceCharWidth = (byte)Math.Min(VariableWidthFontCharWidth, rect.right);
 			// This replaces the width of w set above, so the default width is the width of a
 			// space.
 			fontInfo.defaultCharWidth = (byte)Math.Min(VariableWidthFontCharWidth, rect.right);
-			NativeMethods.DrawText(hdc, syntaxEditor.WhitespaceHardLineEndCharacter.ToString(), 1, rect, DT_MEASURE, xScale, yScale);
+			MeasureCharacter(hdc, font, syntaxEditor.WhitespaceHardLineEndCharacter.ToString(), rect, xScale, yScale);
 			fontInfo.hardLineEndCharWidth = (byte)Math.Min(VariableWidthFontCharWidth, rect.right);
-			NativeMethods.DrawText(hdc, syntaxEditor.WhitespaceSoftLineEndCharacter.ToString(), 1, rect, DT_MEASURE, xScale, yScale);
+			MeasureCharacter(hdc, font, syntaxEditor.WhitespaceSoftLineEndCharacter.ToString(), rect, xScale, yScale);
 			fontInfo.softLineEndCharWidth = (byte)Math.Min(VariableWidthFontCharWidth, rect.right);
 			
 			bool existingUsesSingleFixedWidthFont = this.UsesSingleFixedWidthFont;
@@ -434,7 +433,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 				fontInfo.charWidths = new byte[FontInfoPreMeasuredCharWidthCount];
 				for (int i = 0; i < FontInfoPreMeasuredCharWidthCount; i++)
 				{
-					NativeMethods.DrawText(hdc, ((char)i).ToString(), 1, rect, DT_MEASURE, xScale, yScale);
+					MeasureCharacter(hdc, font, ((char)i).ToString(), rect, xScale, yScale);
 					fontInfo.charWidths[i] = (byte)Math.Min(VariableWidthFontCharWidth, rect.right);
 					// Characters that measure as zero wide, such as control codes, take the
 					// default width so the caret still moves.
@@ -450,6 +449,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 			NativeMethods.SelectObject(hdc, hFontOriginal);
 			g.ReleaseHdc(hdc);
 			g.Dispose();
+			font.Dispose();
 			
 			if (xScale != 1.0F)
 			{
@@ -473,6 +473,22 @@ namespace QuaneniaSoftware.SyntaxEditor
 			return fontInfo;
 		} // GetFontInfo
 		
+		/// <summary>
+		/// Measures the width of a character into <c>rect.right</c>: with GDI on Windows, with TextRenderer on Unix.
+		/// </summary>
+		private static void MeasureCharacter(IntPtr hdc, Font font, string text, NativeMethods.RECT rect, float xScale, float yScale)
+		{
+			if (NativeMethods.IsUnix)
+			{
+				// Measured between two characters, so that a space or a character with overhang gets its advance width
+				System.Windows.Forms.TextFormatFlags flags = System.Windows.Forms.TextFormatFlags.NoPadding | System.Windows.Forms.TextFormatFlags.NoPrefix;
+				Size proposedSize = new Size(int.MaxValue, int.MaxValue);
+				rect.right = System.Windows.Forms.TextRenderer.MeasureText("x" + text + "x", font, proposedSize, flags).Width - System.Windows.Forms.TextRenderer.MeasureText("xx", font, proposedSize, flags).Width;
+			}
+			else
+				NativeMethods.DrawText(hdc, text, 1, rect, DT_MEASURE, xScale, yScale);
+		}
+
 		/// <summary>
 		/// Gets the <see cref="FontInfo"/> based on the font for the text at the specified offset.
 		/// </summary>

@@ -9,16 +9,55 @@ namespace QuaneniaSoftware.Win32
 	{
 		internal const int PS_SOLID = 0;
 
+		/// <summary>
+		/// Whether the process runs on Unix (Mono), where gdi32, user32 and imm32 are missing and managed code is used instead.
+		/// </summary>
+		internal static readonly bool IsUnix = (Environment.OSVersion.Platform == PlatformID.Unix) || (Environment.OSVersion.Platform == PlatformID.MacOSX);
+
+		/// <summary>
+		/// The character of a virtual key without modifiers (map type 2 of MapVirtualKey), for a US keyboard layout.
+		/// </summary>
+		private static uint MapVirtualKeyManaged(uint uCode, uint uMapType) {
+			Keys key = (Keys)uCode;
+			if ((key >= Keys.A) && (key <= Keys.Z)) return (uint)('A' + (key - Keys.A));
+			if ((key >= Keys.D0) && (key <= Keys.D9)) return (uint)('0' + (key - Keys.D0));
+			if ((key >= Keys.NumPad0) && (key <= Keys.NumPad9)) return (uint)('0' + (key - Keys.NumPad0));
+			switch (key) {
+				case Keys.Space: return ' ';
+				case Keys.Tab: return '\t';
+				case Keys.Return: return '\r';
+				case Keys.Back: return '\b';
+				case Keys.Escape: return 0x1b;
+				case Keys.OemMinus: case Keys.Subtract: return '-';
+				case Keys.Oemplus: return '=';
+				case Keys.Add: return '+';
+				case Keys.Multiply: return '*';
+				case Keys.Divide: case Keys.OemQuestion: return '/';
+				case Keys.Decimal: case Keys.OemPeriod: return '.';
+				case Keys.Oemcomma: return ',';
+				case Keys.OemSemicolon: return ';';
+				case Keys.OemQuotes: return '\'';
+				case Keys.OemOpenBrackets: return '[';
+				case Keys.OemCloseBrackets: return ']';
+				case Keys.OemPipe: return '\\';
+				case Keys.Oemtilde: return '`';
+			}
+			return 0;
+		}
+
 		[DllImport("User32.dll", CharSet = CharSet.Auto)]
 		internal static extern bool CreateCaret(IntPtr hWnd, IntPtr hBitmap, int nWidth, int nHeight);
 		[DllImport("Gdi32.dll", CharSet = CharSet.Auto)]
 		internal static extern IntPtr CreateRectRgn(int nLeft, int nTop, int nRight, int nBottom);
-		[DllImport("Gdi32.dll", CharSet = CharSet.Auto)]
-		internal static extern IntPtr CreatePen(int fnPenStyle, int nWidth, int crColor);	
-		[DllImport("Gdi32.dll", CharSet = CharSet.Auto)]
-		internal static extern IntPtr CreateSolidBrush(int crColor);
-		[DllImport("GDI32.dll", CharSet = CharSet.Auto)]
-		internal static extern bool DeleteObject(IntPtr hGdiObj);
+		[DllImport("Gdi32.dll", CharSet = CharSet.Auto, EntryPoint = "CreatePen")]
+		private static extern IntPtr CreatePenCore(int fnPenStyle, int nWidth, int crColor);
+		internal static IntPtr CreatePen(int fnPenStyle, int nWidth, int crColor) { return (IsUnix ? IntPtr.Zero : CreatePenCore(fnPenStyle, nWidth, crColor)); }	
+		[DllImport("Gdi32.dll", CharSet = CharSet.Auto, EntryPoint = "CreateSolidBrush")]
+		private static extern IntPtr CreateSolidBrushCore(int crColor);
+		internal static IntPtr CreateSolidBrush(int crColor) { return (IsUnix ? IntPtr.Zero : CreateSolidBrushCore(crColor)); }
+		[DllImport("GDI32.dll", CharSet = CharSet.Auto, EntryPoint = "DeleteObject")]
+		private static extern bool DeleteObjectCore(IntPtr hGdiObj);
+		internal static bool DeleteObject(IntPtr hGdiObj) { return (IsUnix ? true : DeleteObjectCore(hGdiObj)); }
 		[DllImport("User32.dll", CharSet = CharSet.Auto)]
 		internal static extern bool DestroyCaret();
 		[DllImport("User32.dll", CharSet = CharSet.Auto)]
@@ -29,8 +68,9 @@ namespace QuaneniaSoftware.Win32
 		private static extern void FillRect(IntPtr hdc, RECT lpRect, IntPtr hBrush);
 		[DllImport("GDI32.dll", CharSet = CharSet.Auto)]
 		private static extern bool LineTo(IntPtr hdc, int x, int y);		
-		[DllImport("User32.dll", CharSet = CharSet.Auto)]
-		internal static extern uint MapVirtualKey(uint uCode, uint uMapType);
+		[DllImport("User32.dll", CharSet = CharSet.Auto, EntryPoint = "MapVirtualKey")]
+		private static extern uint MapVirtualKeyCore(uint uCode, uint uMapType);
+		internal static uint MapVirtualKey(uint uCode, uint uMapType) { return (IsUnix ? MapVirtualKeyManaged(uCode, uMapType) : MapVirtualKeyCore(uCode, uMapType)); }
 		[DllImport("GDI32.dll", CharSet = CharSet.Auto)]
 		private static extern bool MoveToEx(IntPtr hdc, int x, int y, IntPtr lpPoint);		
 		[DllImport("imm32.dll", CharSet=CharSet.Auto)]
@@ -45,8 +85,9 @@ namespace QuaneniaSoftware.Win32
 		private static extern IntPtr ImmSetCompositionWindow(IntPtr hImc, IntPtr lpCompForm);
 		[DllImport("GDI32.dll", CharSet = CharSet.Auto)]
 		internal static extern int SelectClipRgn(IntPtr hdc, IntPtr hRgn);
-		[DllImport("GDI32.dll", CharSet = CharSet.Auto)]
-		internal static extern IntPtr SelectObject(IntPtr hdc, IntPtr hGdiObj);
+		[DllImport("GDI32.dll", CharSet = CharSet.Auto, EntryPoint = "SelectObject")]
+		private static extern IntPtr SelectObjectCore(IntPtr hdc, IntPtr hGdiObj);
+		internal static IntPtr SelectObject(IntPtr hdc, IntPtr hGdiObj) { return (IsUnix ? IntPtr.Zero : SelectObjectCore(hdc, hGdiObj)); }
 		[DllImport("GDI32.dll", CharSet = CharSet.Auto)]
 		internal static extern int SetBkMode(IntPtr hdc, int mode);
 		[DllImport("User32.dll", CharSet = CharSet.Auto)]
