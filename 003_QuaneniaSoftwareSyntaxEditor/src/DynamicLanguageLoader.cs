@@ -56,8 +56,14 @@ namespace QuaneniaSoftware.SyntaxEditor {
 			System.Reflection.Assembly assembly = typeof(DynamicLanguageLoader).Assembly;
 			foreach (string resourceName in assembly.GetManifestResourceNames()) {
 				if (String.Equals(resourceName, ResourcePrefix + name + ".xml", StringComparison.OrdinalIgnoreCase)) {
+					DynamicSyntaxLanguage language;
 					using (Stream stream = assembly.GetManifestResourceStream(resourceName))
-						return DynamicSyntaxLanguage.LoadFromXml(stream, 0);
+						language = DynamicSyntaxLanguage.LoadFromXml(stream, 0);
+					// The definitions name their line comment delimiter (used by comment/uncomment) as a property
+					SyntaxLanguageProperty lineCommentDelimiter = language.Properties["LineCommentDelimiter"];
+					if (lineCommentDelimiter != null)
+						language.LineCommentDelimiter = lineCommentDelimiter.Value;
+					return language;
 				}
 			}
 			throw new ArgumentException("No language definition named '" + name + "' is shipped; the names are: " + String.Join(", ", LanguageNames) + ".", "name");

@@ -8,35 +8,78 @@ namespace SyntaxEditorDemo {
 
 	/// <summary>
 	/// Hosts the syntax-editor control: opens a file (default: Samples/Example.cs) with the language of its extension.
+	/// <c>SyntaxEditorDemo.exe [file] [--run-jobs]</c>: with --run-jobs the editor's jobs are run on the file through its
+	/// keyboard commands and public members, each printed with its result; the window then stays open for a few seconds.
 	/// </summary>
 	static class Program {
 
 		[STAThread]
-		static void Main(string[] args) {
+		static int Main(string[] args) {
 			Application.EnableVisualStyles();
-			string path = (args.Length > 0 ? args[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Samples", "Example.cs"));
-			Application.Run(new DemoForm(path));
+			string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Samples", "Example.cs");
+			bool runJobs = false;
+			foreach (string arg in args) {
+				if (arg == "--run-jobs")
+					runJobs = true;
+				else
+					path = arg;
+			}
+			DemoForm form = new DemoForm(path);
+			if (runJobs)
+				form.Shown += delegate { form.BeginInvoke(new MethodInvoker(delegate { new JobRunner(form).Run(); })); };
+			Application.Run(form);
+			return form.ExitCode;
+		}
+
+	}
+
+	/// <summary>
+	/// An editor whose key handling can be driven as the keyboard drives it (key down, then key press for characters).
+	/// </summary>
+	class DemoEditor : SyntaxEditor {
+
+		public void Press(Keys keyData) {
+			KeyEventArgs e = new KeyEventArgs(keyData);
+			this.OnKeyDown(e);
+			if ((!e.Handled) && ((keyData & (Keys.Control | Keys.Alt)) == 0) && (keyData == Keys.Return))
+				this.OnKeyPress(new KeyPressEventArgs('\r'));
+		}
+
+		public void Type(string text) {
+			foreach (char ch in text)
+				this.OnKeyPress(new KeyPressEventArgs(ch));
 		}
 
 	}
 
 	class DemoForm : Form {
 
-		private readonly SyntaxEditor editor = new SyntaxEditor();
+		internal readonly DemoEditor Editor = new DemoEditor();
+		internal readonly Label Status = new Label();
+		internal int ExitCode;
 
 		public DemoForm(string path) {
 			this.Text = "Syntax editor - " + Path.GetFileName(path);
 			this.ClientSize = new Size(800, 560);
-			this.editor.Dock = DockStyle.Fill;
-			this.editor.Font = new Font(FontFamily.GenericMonospace, 10f);
-			this.Controls.Add(this.editor);
-			this.editor.Document.Language = DynamicLanguageLoader.GetDynamicLanguage(GetLanguageName(path), 1f);
-			this.editor.Document.LoadFile(path);
+			this.Editor.Dock = DockStyle.Fill;
+			this.Editor.Font = new Font(FontFamily.GenericMonospace, 10f);
+			this.Status.Dock = DockStyle.Bottom;
+			this.Status.Height = 20;
+			this.Controls.Add(this.Editor);
+			this.Controls.Add(this.Status);
+			this.Editor.Document.Language = DynamicLanguageLoader.GetDynamicLanguage(GetLanguageName(path), 1f);
+			this.Editor.Document.LoadFile(path);
+			this.Editor.SelectionChanged += delegate { this.UpdateStatus(); };
+			this.UpdateStatus();
+		}
+
+		private void UpdateStatus() {
+			DocumentPosition position = this.Editor.Caret.DocumentPosition;
+			this.Status.Text = String.Format("Ln {0}, Col {1}   {2}   {3} lines", position.Line + 1, position.Character + 1, this.Editor.Document.Language.Key, this.Editor.Document.Lines.Count);
 		}
 
 		internal static string GetLanguageName(string path) {
 			switch (Path.GetExtension(path).ToLowerInvariant()) {
-				case ".cs": return "CSharp";
 				case ".vb": return "VBDotNet";
 				case ".sql": return "SQL";
 				case ".xml": return "XML";
