@@ -390,10 +390,6 @@ namespace QuaneniaSoftware.SyntaxEditor {
 		Drag,
 	}
 
-	public enum RecursiveDescentSemanticParserGeneratorOutputLanguage {
-		VB,
-	}
-
 	public enum LexicalPatternType {
 		Explicit,
 		Regex,

@@ -277,14 +277,14 @@ namespace QuaneniaSoftware.SyntaxEditor {
 			this.InnerList.CopyTo(array, index);
 		}
 
-		public HighlightingStyle this[int index] {
+		public new HighlightingStyle this[int index] {
 			get { return (HighlightingStyle)this.InnerList[index]; }
 		}
 
 		/// <summary>
 		/// Gets the style with the key, or null.
 		/// </summary>
-		public HighlightingStyle this[string key] {
+		public new HighlightingStyle this[string key] {
 			get {
 				int index = this.IndexOf(key);
 				return (index == -1 ? null : (HighlightingStyle)this.InnerList[index]);

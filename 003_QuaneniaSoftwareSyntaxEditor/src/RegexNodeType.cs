@@ -11,10 +11,10 @@ namespace QuaneniaSoftware.SyntaxEditor {
 		public const int AnyCharacter = 2;
 		public const int CharacterClass = 3;
 		public const int StringExpression = 4;
-		public const int ZeroWidthBeginningOfLine = 5;
-		public const int ZeroWidthEndOfLine = 6;
-		public const int ZeroWidthBeginningOfString = 7;
-		public const int ZeroWidthEndOfString = 8;
+		public const int ZeroWidthBeginningOfString = 5;
+		public const int ZeroWidthEndOfString = 6;
+		public const int ZeroWidthBeginningOfLine = 7;
+		public const int ZeroWidthEndOfLine = 8;
 		public const int ZeroWidthWordBoundary = 9;
 		public const int ZeroWidthWordNonBoundary = 10;
 		public const int MacroReference = 11;

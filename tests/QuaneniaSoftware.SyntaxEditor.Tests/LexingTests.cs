@@ -50,6 +50,25 @@ namespace QuaneniaSoftware.SyntaxEditor.Tests {
 			Assert.Equal("CommentDefaultStyle", StyleAt(document, "note"));
 		}
 
+		[Fact]
+		public void XmlTagNamesAttributesAndTextDiffer() {
+			Document document = CreateDocument("XML", "<root id=\"1\">text &amp; more<!-- note --></root>");
+			Assert.Equal("TagNameStyle", StyleAt(document, "root"));
+			Assert.Equal("TagAttributeStyle", StyleAt(document, "id"));
+			Assert.Equal("TagAttributeValueStyle", StyleAt(document, "\"1\""));
+			Assert.Equal("DefaultStyle", StyleAt(document, "text"));
+			Assert.Equal("EntityStyle", StyleAt(document, "&amp;"));
+			Assert.Equal("CommentDefaultStyle", StyleAt(document, "note"));
+		}
+
+		[Fact]
+		public void JsonPropertyNamesDifferFromStringValues() {
+			Document document = CreateDocument("JSON", "{ \"name\": \"text\", \"n\": -1.5e3 }");
+			Assert.Equal("PropertyNameStyle", StyleAt(document, "\"name\""));
+			Assert.Equal("StringStyle", StyleAt(document, "\"text\""));
+			Assert.Equal("NumberStyle", StyleAt(document, "-1.5e3"));
+		}
+
 		[Theory]
 		[InlineData("CSharp")]
 		[InlineData("VBDotNet")]

@@ -128,6 +128,10 @@ namespace QuaneniaSoftware.ComponentModel {
 			return this.InnerList.IndexOf(item);
 		}
 
+		public ILogicalTreeNode this[int index] {
+			get { return (ILogicalTreeNode)this.InnerList[index]; }
+		}
+
 		private void SetParent(object item, ILogicalTreeNode parent) {
 			ILogicalTreeNode node = item as ILogicalTreeNode;
 			if ((this.autoAssignParent) && (this.owner != null) && (node != null))
@@ -175,6 +179,16 @@ namespace QuaneniaSoftware.ComponentModel {
 
 		public bool Contains(string key) {
 			return this.IndexOf(key) != -1;
+		}
+
+		/// <summary>
+		/// Gets the node with the key, or null.
+		/// </summary>
+		public IKeyedLogicalTreeNode this[string key] {
+			get {
+				int index = this.IndexOf(key);
+				return (index == -1 ? null : (IKeyedLogicalTreeNode)this.InnerList[index]);
+			}
 		}
 
 		public int IndexOf(string key) {
