@@ -3888,7 +3888,8 @@ namespace QuaneniaSoftware.SyntaxEditor {
 		}
 
 		/// <summary>
-		/// Paints the text of a display line: the selection, then each token in the colors and font of its highlighting style.
+		/// Paints the text of a display line: the selection, then each character in the colors and font of the highlighting style
+		/// of its token (matched brackets get the bracket highlighting style), and collapsed outlining nodes as a boxed text.
 		/// </summary>
 		private void DrawTextAreaDisplayLine(PaintEventArgs e, Rectangle bounds, DocumentLine documentLine, DisplayLine displayLine, EditPositionRange selectionRange, ref int lastDocLineIndex) {
 			if (documentLine == null)
@@ -3897,64 +3898,80 @@ namespace QuaneniaSoftware.SyntaxEditor {
 			e.Graphics.IntersectClip(e.ClipRectangle);
 			Document document = syntaxEditor.Document;
 			DisplayLineLayout layout = displayLines.GetLayout(displayLine.Index);
-			int lineStart = displayLine.StartOffset;
-			int lineLength = Math.Min(displayLine.Length, layout.Count);
 			int x0 = this.TextStartX;
-			Func<int, int> xOf = delegate(int index) {
-				if (index < layout.Count)
-					return x0 + layout[index].Left;
-				return x0 + layout.EndCharRightX;
-			};
-
-			// Selection
-			if (!selectionRange.IsZeroLength && (displayLine.Index >= selectionRange.FirstPosition.Line) && (displayLine.Index <= selectionRange.LastPosition.Line)) {
-				int first = (displayLine.Index == selectionRange.FirstPosition.Line ? selectionRange.FirstPosition.Character : 0);
-				int last = (displayLine.Index == selectionRange.LastPosition.Line ? selectionRange.LastPosition.Character : lineLength + 1);
-				if (selection.Mode == SelectionModes.Block) {
-					first = Math.Min(selectionRange.StartPosition.Character, selectionRange.EndPosition.Character);
-					last = Math.Max(selectionRange.StartPosition.Character, selectionRange.EndPosition.Character);
-				}
-				int left = xOf(Math.Min(first, layout.Count));
-				int right = (last > lineLength ? xOf(lineLength) + syntaxEditor.CharacterWidth : xOf(Math.Min(last, layout.Count)));
-				using (SolidBrush brush = new SolidBrush(hasFocus ? SystemColors.Highlight : SystemColors.ControlLight))
-					e.Graphics.FillRectangle(brush, Rectangle.FromLTRB(left, bounds.Top, Math.Max(left, right), bounds.Bottom));
-			}
-
-			// Tokens
-			int offset = lineStart;
-			int endOffset = lineStart + lineLength;
 			Color defaultForeColor = (syntaxEditor.ForeColor.IsEmpty ? SystemColors.WindowText : syntaxEditor.ForeColor);
 			StringFormat format = StringFormat.GenericTypographic;
-			while (offset < endOffset) {
-				IToken token = (document.Tokens != null ? document.Tokens.GetTokenAtOffset(offset) : null);
-				int runEnd = (token != null ? Math.Min(endOffset, Math.Max(offset + 1, token.EndOffset)) : endOffset);
-				HighlightingStyle style = (token != null ? document.Language.GetHighlightingStyleInternal(token) : null);
-				string text = document.GetSubstring(offset, runEnd - offset);
-				if (text.Trim().Length > 0) {
-					Color foreColor = ((style != null) && (!style.ForeColor.IsEmpty) ? style.ForeColor : defaultForeColor);
-					FontStyle fontStyle = FontStyle.Regular;
-					if ((style != null) && (style.Bold == QuaneniaSoftware.ComponentModel.DefaultableBoolean.True))
-						fontStyle |= FontStyle.Bold;
-					if ((style != null) && (style.Italic == QuaneniaSoftware.ComponentModel.DefaultableBoolean.True))
-						fontStyle |= FontStyle.Italic;
-					int firstIndex = offset - lineStart;
-					if ((style != null) && (!style.BackColor.IsEmpty)) {
-						using (SolidBrush brush = new SolidBrush(style.BackColor))
-							e.Graphics.FillRectangle(brush, Rectangle.FromLTRB(xOf(firstIndex), bounds.Top, xOf(runEnd - lineStart), bounds.Bottom));
-					}
-					bool selected = (!selectionRange.IsZeroLength) && (selection.Mode != SelectionModes.Block) && hasFocus &&
-						(new EditPosition(displayLine.Index, firstIndex) >= selectionRange.FirstPosition) && (new EditPosition(displayLine.Index, runEnd - lineStart) <= selectionRange.LastPosition);
-					using (Font font = new Font(syntaxEditor.Font, fontStyle)) {
-						for (int index = firstIndex; index < runEnd - lineStart; index++) {
-							char ch = document[lineStart + index];
-							if ((ch == ' ') || (ch == '\t'))
-								continue;
-							using (SolidBrush brush = new SolidBrush(selected ? SystemColors.HighlightText : foreColor))
-								e.Graphics.DrawString(ch.ToString(), font, brush, xOf(index), bounds.Top, format);
+
+			// The selected characters of the line: an offset range for stream selections, a character range for block ones
+			bool isBlock = (selection.Mode == SelectionModes.Block);
+			TextRange selectedOffsets = selection.TextRange.NormalizedTextRange;
+			int blockFirst = Math.Min(selectionRange.StartPosition.Character, selectionRange.EndPosition.Character);
+			int blockLast = Math.Max(selectionRange.StartPosition.Character, selectionRange.EndPosition.Character);
+			bool lineInSelection = (!selectionRange.IsZeroLength) && (displayLine.Index >= selectionRange.FirstPosition.Line) && (displayLine.Index <= selectionRange.LastPosition.Line);
+			Color selectionBackColor = (hasFocus ? SystemColors.Highlight : SystemColors.ControlLight);
+
+			// Line end of a stream selection that goes on to the next line
+			if (lineInSelection && (!isBlock) && (displayLine.Index < selectionRange.LastPosition.Line)) {
+				int endX = x0 + layout.EndCharLeftX;
+				using (SolidBrush brush = new SolidBrush(selectionBackColor))
+					e.Graphics.FillRectangle(brush, new Rectangle(endX, bounds.Top, syntaxEditor.CharacterWidth, bounds.Height));
+			}
+
+			Font[] fonts = new Font[4];
+			try {
+				for (int index = 0; index < layout.Count; index++) {
+					CharacterLayout charLayout = layout[index];
+					Rectangle charBounds = new Rectangle(x0 + charLayout.Left, bounds.Top, charLayout.Width, bounds.Height);
+					if (charBounds.Right < e.ClipRectangle.Left)
+						continue;
+					if (charBounds.Left > e.ClipRectangle.Right)
+						break;
+					bool selected = lineInSelection && (isBlock ? ((index >= blockFirst) && (index < blockLast)) : ((charLayout.Offset >= selectedOffsets.StartOffset) && (charLayout.Offset < selectedOffsets.EndOffset)));
+
+					if (charLayout.IsOutliningContraction) {
+						// A collapsed outlining node
+						OutliningNode node = displayLines.GetOutliningNode(displayLine.Index, charLayout.Offset);
+						HighlightingStyle collapsedStyle = syntaxEditor.RenderingCache.CollapsibleTextHighlightingStyle;
+						Color collapsedColor = (collapsedStyle.ForeColor.IsEmpty ? defaultForeColor : collapsedStyle.ForeColor);
+						if (selected) {
+							using (SolidBrush brush = new SolidBrush(selectionBackColor))
+								e.Graphics.FillRectangle(brush, charBounds);
 						}
+						using (Pen pen = new Pen(collapsedColor))
+							e.Graphics.DrawRectangle(pen, charBounds.Left, charBounds.Top, Math.Max(1, charBounds.Width - 1), charBounds.Height - 1);
+						using (SolidBrush brush = new SolidBrush(selected ? SystemColors.HighlightText : collapsedColor))
+							e.Graphics.DrawString((node != null ? node.GetCollapsedText() : "..."), syntaxEditor.Font, brush, charBounds.Left + 1, charBounds.Top, format);
+						continue;
 					}
+
+					IToken token = document.Tokens.GetTokenAtOffset(charLayout.Offset);
+					HighlightingStyle style = (token != null ? document.Language.GetHighlightingStyleInternal(token) : null);
+					Color backColor = ((style != null) ? style.BackColor : Color.Empty);
+					if (syntaxEditor.BracketHighlightingVisible && (token != null) && bracketHighlighting.IsHighlightedBracket(token) && (!syntaxEditor.RenderingCache.BracketHighlightingStyle.BackColor.IsEmpty))
+						backColor = syntaxEditor.RenderingCache.BracketHighlightingStyle.BackColor;
+					if (selected)
+						backColor = selectionBackColor;
+					if (!backColor.IsEmpty) {
+						using (SolidBrush brush = new SolidBrush(backColor))
+							e.Graphics.FillRectangle(brush, charBounds);
+					}
+
+					char ch = document[charLayout.Offset];
+					if (char.IsWhiteSpace(ch))
+						continue;
+					int fontIndex = (((style != null) && (style.Bold == QuaneniaSoftware.ComponentModel.DefaultableBoolean.True)) ? 1 : 0) | (((style != null) && (style.Italic == QuaneniaSoftware.ComponentModel.DefaultableBoolean.True)) ? 2 : 0);
+					if (fonts[fontIndex] == null)
+						fonts[fontIndex] = new Font(syntaxEditor.Font, (FontStyle)fontIndex);
+					Color foreColor = (selected ? SystemColors.HighlightText : (((style != null) && (!style.ForeColor.IsEmpty)) ? style.ForeColor : defaultForeColor));
+					using (SolidBrush brush = new SolidBrush(foreColor))
+						e.Graphics.DrawString(ch.ToString(), fonts[fontIndex], brush, charBounds.Left, charBounds.Top, format);
 				}
-				offset = runEnd;
+			}
+			finally {
+				foreach (Font font in fonts) {
+					if (font != null)
+						font.Dispose();
+				}
 			}
 			lastDocLineIndex = displayLine.DocumentLineIndex;
 		}

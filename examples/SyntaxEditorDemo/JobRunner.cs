@@ -293,9 +293,11 @@ namespace SyntaxEditorDemo {
 				this.Check("8 print preview", shown, "preview dialog shown and closed");
 			});
 
-			// Leave the member list open over the coloured text while the window stays up
-			this.editor.Document.Outlining.Mode = OutliningMode.Manual;
-			this.View.Selection.SelectRange(this.Text.IndexOf("Id > 0x10"), 0);
+			// Leave a collapsed method, a highlighted bracket pair and the member list on screen while the window stays up
+			int body = this.Text.IndexOf("{", this.Text.IndexOf("ToString()"));
+			OutliningNode method = this.editor.Document.Outlining.Add(new OutliningNodeParseData("Method", false), body, this.Text.IndexOf("}", body) + 1);
+			method.ToggleExpansion();
+			this.View.Selection.SelectRange(this.Text.IndexOf("{ get;"), 0);
 			this.editor.IntelliPrompt.MemberList.Show();
 			Console.WriteLine("{0} failed", this.failures);
 			this.form.ExitCode = (this.failures == 0 ? 0 : 1);
