@@ -210,8 +210,14 @@ namespace QuaneniaSoftware.MarkupLabel {
 					laidOut.Add(run);
 					continue;
 				}
+				TextFormatFlags flags = TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix;
+				Size proposed = new Size(int.MaxValue, int.MaxValue);
+				int spaceWidth = TextRenderer.MeasureText(g, "x x", run.Font, proposed, flags).Width - TextRenderer.MeasureText(g, "xx", run.Font, proposed, flags).Width;
 				foreach (string word in SplitWords(run.Text)) {
-					Size size = TextRenderer.MeasureText(g, word, run.Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix);
+					// Trailing spaces are not measured by TextRenderer, so they are added one space width each
+					string trimmed = word.TrimEnd(' ');
+					Size size = (trimmed.Length > 0 ? TextRenderer.MeasureText(g, trimmed, run.Font, proposed, flags) : new Size(0, run.Font.Height));
+					size.Width += spaceWidth * (word.Length - trimmed.Length);
 					if ((x > 0) && (x + size.Width > limit) && (word.Trim().Length > 0)) {
 						x = 0;
 						y += lineHeight;
