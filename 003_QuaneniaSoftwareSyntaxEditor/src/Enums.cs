@@ -104,6 +104,8 @@ namespace QuaneniaSoftware.SyntaxEditor {
 		CarriageReturnNewline,
 		CarriageReturn,
 		Newline,
+		/// <summary>Line ends of HTML text (written as "\r\n", see <see cref="StringUtils"/>).</summary>
+		Html,
 	}
 
 	public enum EditorViewLocation {
@@ -311,6 +313,8 @@ namespace QuaneniaSoftware.SyntaxEditor {
 	public enum HtmlExportType {
 		ClassBased,
 		InlineFragment,
+		/// <summary>A whole page whose tokens carry their own styles (the export treats every type but the two above so).</summary>
+		FontTag,
 	}
 
 	public enum SyntaxEditorSplitType {
