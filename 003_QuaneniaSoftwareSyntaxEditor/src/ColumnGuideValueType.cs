@@ -1,0 +1,10 @@
+using System;
+
+namespace QuaneniaSoftware.SyntaxEditor {
+
+	public enum ColumnGuideValueType {
+		Column,
+		CharacterColumns,
+	}
+
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace QuaneniaSoftware.SyntaxEditor {
+
+	public enum EditorViewLocation {
+		Default,
+		Upper,
+		Left,
+		UpperLeft,
+	}
+
+}

@@ -1,0 +1,15 @@
+using System;
+
+namespace QuaneniaSoftware.SyntaxEditor {
+
+	public enum HighlightingStyleLineStyle {
+		Default,
+		None,
+		Solid,
+		Dash,
+		Dot,
+		DashDot,
+		Wave,
+	}
+
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace QuaneniaSoftware.SyntaxEditor {
+
+	public enum LexicalPatternType {
+		Explicit,
+		Regex,
+	}
+
+}

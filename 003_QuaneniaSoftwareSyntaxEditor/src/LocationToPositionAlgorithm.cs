@@ -1,0 +1,11 @@
+using System;
+
+namespace QuaneniaSoftware.SyntaxEditor {
+
+	public enum LocationToPositionAlgorithm {
+		BestFit,
+		Absolute,
+		Block,
+	}
+
+}

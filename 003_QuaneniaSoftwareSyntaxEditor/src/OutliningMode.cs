@@ -1,0 +1,12 @@
+using System;
+
+namespace QuaneniaSoftware.SyntaxEditor {
+
+	public enum OutliningMode {
+		None,
+		Automatic,
+		Manual,
+		Disabled,
+	}
+
+}

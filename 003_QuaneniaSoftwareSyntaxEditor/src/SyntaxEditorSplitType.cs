@@ -1,0 +1,12 @@
+using System;
+
+namespace QuaneniaSoftware.SyntaxEditor {
+
+	public enum SyntaxEditorSplitType {
+		None,
+		DualHorizontal,
+		DualVertical,
+		FourWay,
+	}
+
+}
