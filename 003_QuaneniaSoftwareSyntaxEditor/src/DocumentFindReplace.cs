@@ -17,7 +17,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 		/// <summary>
 		/// Compiles the find text: plain text is matched as is, a pattern with the editor's regular expression syntax.
 		/// </summary>
-		internal static RegexCode GetRegexCode(string findText, bool matchCase, bool useRegularExpressions, bool searchUp) {
+		internal static RegexCode GetRegexCode(string findText, bool matchCase, bool useRegularExpressions) {
 			CaseSensitivity caseSensitivity = (matchCase ? CaseSensitivity.Sensitive : CaseSensitivity.Insensitive);
 			RegexNode node;
 			if (useRegularExpressions)
@@ -34,7 +34,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 		public TextRange FindNext(string findText, int startOffset, bool matchCase, bool searchUp, bool useRegularExpressions) {
 			if (String.IsNullOrEmpty(findText))
 				return TextRange.Deleted;
-			RegexCode regexCode = GetRegexCode(findText, matchCase, useRegularExpressions, searchUp);
+			RegexCode regexCode = GetRegexCode(findText, matchCase, useRegularExpressions);
 			int matchOffset, matchLength;
 			FindReplaceGroupCollection groups;
 			bool found;
@@ -51,7 +51,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 		public int ReplaceAll(string findText, string replaceText, bool matchCase, bool useRegularExpressions) {
 			if (String.IsNullOrEmpty(findText))
 				return 0;
-			RegexCode regexCode = GetRegexCode(findText, matchCase, useRegularExpressions, false);
+			RegexCode regexCode = GetRegexCode(findText, matchCase, useRegularExpressions);
 			int count = 0;
 			int offset = 0;
 			this.document.UndoRedo.StartGroup(DocumentModificationType.Typing);
