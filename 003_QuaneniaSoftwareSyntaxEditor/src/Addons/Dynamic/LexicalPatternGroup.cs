@@ -198,9 +198,16 @@ namespace QuaneniaSoftware.SyntaxEditor.Addons.Dynamic {
 
 		/// <summary>
 		/// Matches the patterns at the reader's offset; the longest match wins and the reader is left after it.
+		/// A language is shared by the documents that use it, so one match runs at a time (the compiled code keeps its state while matching).
 		/// </summary>
 		/// <returns>The kind of match; the reader is not moved when nothing matched.</returns>
 		public MatchType Match(ITextBufferReader reader, out LexicalPattern lexicalPattern) {
+			lock (this.patterns) {
+				return this.MatchCore(reader, out lexicalPattern);
+			}
+		}
+
+		private MatchType MatchCore(ITextBufferReader reader, out LexicalPattern lexicalPattern) {
 			if (!this.regexsValid)
 				this.CompileRegexs();
 			lexicalPattern = null;
