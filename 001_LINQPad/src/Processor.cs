@@ -81,8 +81,11 @@ internal record Processor
 	{
 		// macOS always counts as Arm64, whatever the process architecture.
 		if (GlobalConstants.IsMac) return Architecture.Arm64;
-		
-		// The variable may be absent, e.g. on Linux, which gives X64.
+
+		// PROCESSOR_ARCHITECTURE is Windows' variable; other systems tell the machine's architecture.
+		if (GlobalConstants.IsUnix) return RuntimeInformation.OSArchitecture;
+
+		// A missing variable gives X64.
 		var s = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE")?.ToUpperInvariant();
 		
 		if (s == "ARM64") return Architecture.Arm64;

@@ -24,6 +24,7 @@ public class PlatformTests
 		Assert.Equal(Path.Combine(SpecialFolders.LocalUserDataLINQPad, AppVersion.VersionString), SpecialFolders.LocalUserVersioned);
 		Assert.Equal("linux" + Processor.Running.Suffix, Processor.Running.RID);
 		Assert.Equal(System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant(), Processor.Running.ID);
+		Assert.Equal(System.Runtime.InteropServices.RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant(), Processor.Machine.ID);
 		// An ELF file is no PE file.
 		Assert.Null(Processor.FromExe(Environment.ProcessPath!));
 	}
