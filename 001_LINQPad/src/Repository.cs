@@ -25,6 +25,12 @@ namespace LINQPad
 		/// <summary>True when SQL Server connections use Microsoft.Data.SqlClient rather than System.Data.SqlClient.</summary>
 		public bool UseMicrosoftDataSqlClient { get; set; } = true;
 
+		/// <summary>True when the driver builds the typed data context from the schema (a dynamic driver).</summary>
+		public bool DynamicSchema => Driver is DynamicDataContextDriver;
+
+		/// <summary>The full name of a static data context type, or null.</summary>
+		public string CustomTypeName => string.IsNullOrEmpty (CustomTypeInfo.CustomTypeName) ? null : CustomTypeInfo.CustomTypeName;
+
 		/// <summary>Called when a driver saves a changed password (DataContextDriver.SaveNewPassword).</summary>
 		public Action<IConnectionInfo> PasswordSaved { get; set; }
 

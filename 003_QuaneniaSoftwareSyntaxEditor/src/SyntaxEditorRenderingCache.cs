@@ -392,8 +392,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 				printerDescentBase = (printerDescentBase > 0 ? Math.Max(fontInfo.descent, printerDescentBase) : fontInfo.descent);
 			else
 				descentBase = (descentBase > 0 ? Math.Max(fontInfo.descent, descentBase) : fontInfo.descent);
-			fontInfo.hFont = font.ToHfont();
-			font.Dispose();
+			fontInfo.hFont = (NativeMethods.IsUnix ? IntPtr.Zero : font.ToHfont());
 
 			NativeMethods.RECT rect = new NativeMethods.RECT(0, 0, 0, 0);
 			Graphics g = syntaxEditor.CreateGraphics();
@@ -402,20 +401,20 @@ namespace QuaneniaSoftware.SyntaxEditor
 			IntPtr hFontOriginal = NativeMethods.SelectObject(hdc, fontInfo.hFont);
 			
 			// The RECT is reused for each measurement, and rect.right holds the width afterward.
-			NativeMethods.DrawText(hdc, "w", 1, rect, DT_MEASURE, xScale, yScale);
+			MeasureCharacter(hdc, font, "w", rect, xScale, yScale);
 			fontInfo.defaultCharWidth = (byte)Math.Min(VariableWidthFontCharWidth, rect.right);
-			NativeMethods.DrawText(hdc, "i", 1, rect, DT_MEASURE, xScale, yScale);
+			MeasureCharacter(hdc, font, "i", rect, xScale, yScale);
 			// A font counts as fixed width only when w and i measure the same and Unicode is
 			// disabled.
 			fontInfo.isFixedWidth = (!syntaxEditor.UnicodeEnabled && (fontInfo.defaultCharWidth == (byte)Math.Min(VariableWidthFontCharWidth, rect.right)));
-			NativeMethods.DrawText(hdc, " ", 1, rect, DT_MEASURE, xScale, yScale);
+			MeasureCharacter(hdc, font, " ", rect, xScale, yScale);
 			fontInfo.spaceCharWidth = (byte)Math.Min(VariableWidthFontCharWidth, rect.right);
 			// This replaces the width of w set above, so the default width is the width of a
 			// space.
 			fontInfo.defaultCharWidth = (byte)Math.Min(VariableWidthFontCharWidth, rect.right);
-			NativeMethods.DrawText(hdc, syntaxEditor.WhitespaceHardLineEndCharacter.ToString(), 1, rect, DT_MEASURE, xScale, yScale);
+			MeasureCharacter(hdc, font, syntaxEditor.WhitespaceHardLineEndCharacter.ToString(), rect, xScale, yScale);
 			fontInfo.hardLineEndCharWidth = (byte)Math.Min(VariableWidthFontCharWidth, rect.right);
-			NativeMethods.DrawText(hdc, syntaxEditor.WhitespaceSoftLineEndCharacter.ToString(), 1, rect, DT_MEASURE, xScale, yScale);
+			MeasureCharacter(hdc, font, syntaxEditor.WhitespaceSoftLineEndCharacter.ToString(), rect, xScale, yScale);
 			fontInfo.softLineEndCharWidth = (byte)Math.Min(VariableWidthFontCharWidth, rect.right);
 			
 			bool existingUsesSingleFixedWidthFont = this.UsesSingleFixedWidthFont;
@@ -434,7 +433,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 				fontInfo.charWidths = new byte[FontInfoPreMeasuredCharWidthCount];
 				for (int i = 0; i < FontInfoPreMeasuredCharWidthCount; i++)
 				{
-					NativeMethods.DrawText(hdc, ((char)i).ToString(), 1, rect, DT_MEASURE, xScale, yScale);
+					MeasureCharacter(hdc, font, ((char)i).ToString(), rect, xScale, yScale);
 					fontInfo.charWidths[i] = (byte)Math.Min(VariableWidthFontCharWidth, rect.right);
 					// Characters that measure as zero wide, such as control codes, take the
 					// default width so the caret still moves.
@@ -450,6 +449,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 			NativeMethods.SelectObject(hdc, hFontOriginal);
 			g.ReleaseHdc(hdc);
 			g.Dispose();
+			font.Dispose();
 			
 			if (xScale != 1.0F)
 			{
@@ -473,6 +473,22 @@ namespace QuaneniaSoftware.SyntaxEditor
 			return fontInfo;
 		} // GetFontInfo
 		
+		/// <summary>
+		/// Measures the width of a character into <c>rect.right</c>: with GDI on Windows, with TextRenderer on Unix.
+		/// </summary>
+		private static void MeasureCharacter(IntPtr hdc, Font font, string text, NativeMethods.RECT rect, float xScale, float yScale)
+		{
+			if (NativeMethods.IsUnix)
+			{
+				// Measured between two characters, so that a space or a character with overhang gets its advance width
+				System.Windows.Forms.TextFormatFlags flags = System.Windows.Forms.TextFormatFlags.NoPadding | System.Windows.Forms.TextFormatFlags.NoPrefix;
+				Size proposedSize = new Size(int.MaxValue, int.MaxValue);
+				rect.right = System.Windows.Forms.TextRenderer.MeasureText("x" + text + "x", font, proposedSize, flags).Width - System.Windows.Forms.TextRenderer.MeasureText("xx", font, proposedSize, flags).Width;
+			}
+			else
+				NativeMethods.DrawText(hdc, text, 1, rect, DT_MEASURE, xScale, yScale);
+		}
+
 		/// <summary>
 		/// Gets the <see cref="FontInfo"/> based on the font for the text at the specified offset.
 		/// </summary>
@@ -646,6 +662,56 @@ namespace QuaneniaSoftware.SyntaxEditor
 			charWidths.RemoveRange(textRange.StartOffset, textRange.Length);
 			charWidths.InsertRange(textRange.StartOffset, MeasureText(syntaxEditor.Document, syntaxEditor.Document.Lines.IndexOf(textRange.StartOffset), textRange));
 		} // RemeasureRange
+
+		/// <summary>
+		/// Measures the width of each character of a text range, in the font of the text at each offset.
+		/// </summary>
+		/// <param name="document">The document.</param>
+		/// <param name="documentLineIndex">The index of the document line that holds the start of the range.</param>
+		/// <param name="textRange">The text range.</param>
+		/// <returns>The width of each character.</returns>
+		internal byte[] MeasureText(Document document, int documentLineIndex, TextRange textRange)
+		{
+			byte[] widths = new byte[textRange.AbsoluteLength];
+			int lineIndex = Math.Max(0, documentLineIndex);
+			for (int offset = textRange.FirstOffset; offset < textRange.LastOffset; offset++)
+			{
+				while ((lineIndex < document.Lines.Count - 1) && (offset >= document.Lines[lineIndex + 1].StartOffset))
+					lineIndex++;
+				FontInfo fontInfo = GetFontInfoAtOffset(lineIndex, offset);
+				char ch = document[offset];
+				byte width;
+				if (ch == '\n')
+					width = fontInfo.hardLineEndCharWidth;
+				else if (ch == '\t')
+					width = fontInfo.spaceCharWidth;
+				else if ((fontInfo.charWidths != null) && (ch < fontInfo.charWidths.Length))
+					width = fontInfo.charWidths[ch];
+				else
+					width = fontInfo.defaultCharWidth;
+				widths[offset - textRange.FirstOffset] = width;
+			}
+			return widths;
+		} // MeasureText
+
+		/// <summary>
+		/// Measures the width of a text in the font of a highlighting style.
+		/// </summary>
+		/// <param name="text">The text.</param>
+		/// <param name="highlightingStyle">The highlighting style, or null for the editor's font.</param>
+		/// <returns>The width of the text.</returns>
+		internal int MeasureText(string text, HighlightingStyle highlightingStyle)
+		{
+			FontInfo fontInfo = GetDefaultFontInfo();
+			if ((highlightingStyle != null) && highlightingStyle.HasFontChange)
+				fontInfo = GetFontInfo(highlightingStyle.FontFamilyName ?? syntaxEditor.Font.Name, (highlightingStyle.FontSize > 0 ? highlightingStyle.FontSize : syntaxEditor.Font.Size),
+					(highlightingStyle.Bold == DefaultableBoolean.Default ? syntaxEditor.Font.Bold : highlightingStyle.Bold == DefaultableBoolean.True),
+					(highlightingStyle.Italic == DefaultableBoolean.Default ? syntaxEditor.Font.Italic : highlightingStyle.Italic == DefaultableBoolean.True), 1.0F, 1.0F);
+			int width = 0;
+			foreach (char ch in text)
+				width += ((fontInfo.charWidths != null) && (ch < fontInfo.charWidths.Length) ? fontInfo.charWidths[ch] : fontInfo.defaultCharWidth);
+			return width;
+		} // MeasureText
 
 		/// <summary>
 		/// Gets whether the cache is using a single fixed width font.

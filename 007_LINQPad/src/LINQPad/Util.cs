@@ -102,6 +102,10 @@ namespace LINQPad
 			public enum PromptBehavior { Auto, Always, RefreshSession }
 		}
 
+		/// <summary>The load context that the program's own assemblies run in.</summary>
+		public static System.Runtime.Loader.AssemblyLoadContext AssemblyLoadContext =>
+			System.Runtime.Loader.AssemblyLoadContext.GetLoadContext (typeof (Util).Assembly) ?? System.Runtime.Loader.AssemblyLoadContext.Default;
+
 		/// <summary>
 		/// An Azure cloud: where its users sign in and the host suffix and token scope of its SQL databases.
 		/// </summary>
@@ -149,9 +153,6 @@ namespace LINQPad
 
 		/// <summary>The password saved under name in the program's password store; null if none.</summary>
 		public static string GetPassword (string name) => PasswordStore?.Invoke (name);
-
-		/// <summary>The load context that the query's assemblies load into.</summary>
-		public static AssemblyLoadContext AssemblyLoadContext => AssemblyLoadContext.GetLoadContext (typeof (Util).Assembly) ?? AssemblyLoadContext.Default;
 
 		/// <summary>A value that is worked out only when it is first shown or read (e.g. a lazily loaded navigation property).</summary>
 		public static OnDemandValue<T> OnDemand<T> (string description, Func<T> func) => new OnDemandValue<T> (description, func);

@@ -34,6 +34,8 @@ namespace LINQPad.Extensibility.DataContext
 
 		public virtual IEnumerable<string> GetAssembliesToAdd (IConnectionInfo cxInfo) => [];
 		public virtual IEnumerable<string> GetNamespacesToAdd (IConnectionInfo cxInfo) => [];
+		/// <summary>Namespaces that queries of this connection should not import by default.</summary>
+		public virtual IEnumerable<string> GetNamespacesToRemove (IConnectionInfo cxInfo) => [];
 
 		public virtual ParameterDescriptor[] GetContextConstructorParameters (IConnectionInfo cxInfo) => null;
 		public virtual object[] GetContextConstructorArguments (IConnectionInfo cxInfo) => null;

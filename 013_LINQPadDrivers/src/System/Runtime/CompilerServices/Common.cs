@@ -92,6 +92,9 @@ ByName.TryGetValue(dbTypeName, out var x) ? x : null;
 		/// </summary>
 		public static string Prefix (this string s, string prefix) => string.IsNullOrEmpty(s) ? "" : prefix + s;
 		public static string Suffix (this string s, string suffix) => string.IsNullOrEmpty(s) ? "" : s + suffix;
+
+		/// <summary>True for null or "".</summary>
+		public static bool IsEmpty (this string s) => string.IsNullOrEmpty(s);
 		
 		/// <summary>
 		/// Nulls and values whose ToString is empty are dropped, so ", ".SmartJoin("a", null, "",

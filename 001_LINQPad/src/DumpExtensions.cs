@@ -3,7 +3,7 @@ namespace LINQPad;
 /// <summary>
 /// Dump writes an object to the query's output (the process's standard output) and returns it.
 /// </summary>
-public static class Extensions
+public static class DumpExtensions
 {
 	public static T Dump<T> (this T o)
 	{
