@@ -41,6 +41,37 @@ namespace LINQPad.Drivers.EFCore
 				: $".HasOne(e => e.{(Identifier) r.PropNameForChild}).WithMany(p => p.{(Identifier) r.PropNameForParent}).HasForeignKey(e => {foreignKey}).HasPrincipalKey(p => {principalKey}){constraint}");
 		}
 
+		/// <summary>
+		/// True when the provider maps the database's enum types to .NET enums (the options builder's
+		/// MapEnum calls, from EF Core 9).
+		/// </summary>
+		static bool MapsEnums (EFProvider efProvider) => efProvider.Database == KnownDatabase.Postgres && efProvider.EFVersion.Major >= 9;
+
+		/// <summary>A .NET enum per database enum type, each member named for the label it stands for.</summary>
+		static void EmitEnumTypes (NamespaceBuilder entitiesFile, Database schema, EFProvider efProvider)
+		{
+			if (!MapsEnums (efProvider)) return;
+			foreach (var enumType in schema.EnumTypes)
+			{
+				var type = entitiesFile.DefineType ((Identifier) enumType.DotNetName, "public", "enum", "");
+				var names = new System.Collections.Generic.HashSet<string> ();
+				foreach (var member in enumType.Members)
+				{
+					var name = schema.TransformIdentifier (member.MemberSqlName);
+					while (!names.Add (name)) name += "_";
+					type.DefineEnumMember ((Identifier) name, "NpgsqlTypes.PgName(" + member.MemberSqlName.ToCSharpString () + ")");
+				}
+			}
+		}
+
+		/// <summary>The .NET enum for a column of a database enum type (nullable when the column is); else null.</summary>
+		string GetEnumTypeName (Column col)
+		{
+			if (col.SqlEnumTypeName == null || !MapsEnums (EFProvider)) return null;
+			var enumType = Schema.EnumTypes.FirstOrDefault (e => e.SqlName == col.SqlEnumTypeName && (e.SchemaName ?? "") == (col.SqlEnumSchemaName ?? ""));
+			return enumType == null ? null : enumType.DotNetName + (col.IsNullable ? "?" : "");
+		}
+
 		private partial class FunctionGenerator
 		{
 			/// <summary>

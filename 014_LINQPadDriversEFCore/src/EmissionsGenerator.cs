@@ -42,6 +42,7 @@ namespace LINQPad.Drivers.EFCore
 			EmitDataContextConstructors (dcType, cxInfo, mainSchema, efprov.SupportsSpatialTypes && efprops.EnableSpatialTypes, efprov.SupportsHierarchyID && efprops.EnableHierarchyID, efprov.SupportsTransactionIsolationLevels);
 
 			var modelBuilderBuilder = new ModelBuilderBuilder ();
+			EmitEnumTypes (entitiesFile, mainSchema, efprov);
 			new EmissionsGenerator (mainSchema, modelBuilderBuilder, efprov, efprops).Generate (dcType, dotNetName => entitiesFile.DefineType ((Identifier) dotNetName, "public", "class", ""), null, null, null, null, null, mainSchema.LinkedDatabases.Length == 0);
 
 			var onModelCreating = dcType.DefineMethod ((Identifier) "OnModelCreating", "protected override", "void", null, true, modelBuilderBuilder.ToString(),
@@ -233,7 +234,7 @@ namespace LINQPad.Drivers.EFCore
 
 		void EmitColumnProperty (TypeBuilder entity, Column col)
 		{
-			 var colType = TypeUtil.ToCSharpTypeName (col.ClrType);
+			 var colType = GetEnumTypeName (col) ?? TypeUtil.ToCSharpTypeName (col.ClrType);
 
 			Identifier propName = col.PropertyName;
 			entity.DefineProperty (propName, "public", colType, false, "{ get; set; }");

@@ -1,0 +1,73 @@
+using System.Linq.Expressions;
+using System.Reflection;
+using LINQPad.Drivers.EFCore;
+using LINQPad.Extensibility.DataContext;
+
+namespace LINQPad.Drivers.Tests;
+
+/// <summary>Job 2: the typed data context built from the schema, then queried through EF Core.</summary>
+public class DynamicDriverTests
+{
+	/// <summary>Builds the typed data context as the host does, loads it and creates it as the host does.</summary>
+	static (object context, List<ExplorerItem> schema, StringWriter sql) BuildAndCreate (Repository cx)
+	{
+		var driver = (DynamicDriver)cx.Driver;
+		var name = new AssemblyName ("TypedDataContext_" + Guid.NewGuid ().ToString ("N"));
+#pragma warning disable SYSLIB0044
+		name.CodeBase = Path.Combine (Path.GetTempPath (), name.Name + ".dll");
+		string ns = "LINQPad.User", typeName = "TypedDataContext";
+		var schema = driver.GetSchemaAndBuildAssembly (cx, name, ref ns, ref typeName);
+
+		var type = Assembly.LoadFrom (name.CodeBase).GetType (ns + "." + typeName, true);
+#pragma warning restore SYSLIB0044
+		var context = Activator.CreateInstance (type, driver.GetContextConstructorArguments (cx));
+		var sql = new StringWriter ();
+		ExecutionEngine.SqlTranslationsEnabled = true;
+		driver.InitializeContext (cx, context, new QueryExecutionManager (sql));
+		return (context, schema, sql);
+	}
+
+	/// <summary>context.&lt;table&gt;.Where(row => row.&lt;column&gt; == value), as a query would write it.</summary>
+	static List<dynamic> Where (object context, string table, string column, object value)
+	{
+		var set = (IQueryable)context.GetType ().GetProperty (table).GetValue (context);
+		var row = Expression.Parameter (set.ElementType, "row");
+		var predicate = Expression.Lambda (Expression.Equal (Expression.Property (row, column), Expression.Convert (Expression.Constant (value), Expression.Property (row, column).Type)), row);
+		var query = set.Provider.CreateQuery (Expression.Call (typeof (Queryable), "Where", [set.ElementType], set.Expression, Expression.Quote (predicate)));
+		return query.Cast<dynamic> ().ToList ();
+	}
+
+	[Fact]
+	public void Sqlite_BuildTypedContextAndQuery ()
+	{
+		var (context, schema, sql) = BuildAndCreate (Databases.SqliteConnection (Databases.CreateSqliteShop ()));
+		using var _ = (IDisposable)context;
+
+		Assert.Contains (schema, i => i.Text == "Customers" && i.DragText == "Customers");
+		var ann = Assert.Single (Where (context, "Customers", "Name", "Ann"));
+		Assert.Equal ("ann@example.com", (string)ann.Email);
+		// Navigations: a collection (lazily loaded) and a one-to-one reference
+		Assert.Equal (2, ((IEnumerable<dynamic>)ann.Purchases).Count ());
+		Assert.Equal ("Writes a lot", (string)ann.Customer_profile.Bio);
+		Assert.Contains ("FROM \"customer\"", sql.ToString ());
+		// The view has no key: it is queried without tracking
+		Assert.Contains (schema.Single (i => i.Text == "Views").Children, v => v.DragText == "Customer_totals.AsNoTracking()");
+		var bob = Assert.Single (Where (context, "Customer_totals", "Name", "Bob"));
+		Assert.Equal (1L, (long)bob.Purchases);
+	}
+
+	[Fact]
+	public void Postgres_BuildTypedContextAndQuery ()
+	{
+		var (context, _, _) = BuildAndCreate (Databases.PostgresConnection (Databases.CreatePostgresShop ()));
+		using var _ctx = (IDisposable)context;
+
+		var pen = Assert.Single (Where (context, "Products", "Title", "Pen"));
+		Assert.Equal (1.5m, (decimal)pen.Price);
+		var buyers = ((IEnumerable<dynamic>)pen.Purchases).Select (p => (string)p.Customer.FullName).OrderBy (n => n);
+		Assert.Equal (["Ann", "Bob"], buyers);
+		// A column of the database's enum type is the generated .NET enum
+		var sad = Enum.Parse (context.GetType ().Assembly.GetType ("LINQPad.User.Mood", true), "Sad");
+		Assert.Equal ("Bob", (string)Assert.Single (Where (context, "Customers", "Mood", sad)).FullName);
+	}
+}
