@@ -106,9 +106,9 @@ namespace LINQPad.Drivers.EFCore
 			dynamic navD = nav.Uncapsulate(true, true).CastTo(typeName);
 			
 			if(!(bool)navD.Inverse.IsNull() && !(bool)navD.Inverse.DeclaringEntityType.IsNull()) {
-				return (IEntityType)navD.Inverse.DeclaringEntityType;
+				return (IEntityType)navD.Inverse.DeclaringEntityType.ToObject();
 			} else {
-				return (IEntityType)navD.ForeignKey.DeclaringEntityType;
+				return (IEntityType)navD.ForeignKey.DeclaringEntityType.ToObject();
 			}
 		}
 		

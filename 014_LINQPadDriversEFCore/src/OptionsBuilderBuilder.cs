@@ -48,7 +48,7 @@ namespace LINQPad.Drivers.EFCore
 		public static DbContextOptions ForSQLServer(IConnectionInfo cxInfo) => Create(cxInfo, "Microsoft.EntityFrameworkCore.SqlServer.dll",
 			"Microsoft.EntityFrameworkCore.SqlServerDbContextOptionsExtensions", "UseSqlServer", "Microsoft.EntityFrameworkCore.Infrastructure.SqlServerDbContextOptionsBuilder");
 
-		public static DbContextOptions ForSQLite(IConnectionInfo cxInfo) => Create(cxInfo, "Microsoft.EntityFrameworkCore.SQLite.dll",
+		public static DbContextOptions ForSQLite(IConnectionInfo cxInfo) => Create(cxInfo, "Microsoft.EntityFrameworkCore.Sqlite.dll",
 			"Microsoft.EntityFrameworkCore.SqliteDbContextOptionsBuilderExtensions", "UseSqlite", "Microsoft.EntityFrameworkCore.Infrastructure.SqliteDbContextOptionsBuilder");
 
 		public static DbContextOptions ForMySQLPomelo(IConnectionInfo cxInfo) => Create(cxInfo, "Pomelo.EntityFrameworkCore.MySql.dll",

@@ -204,7 +204,7 @@ public class StaticDriver : StaticDataContextDriver
 		var props = cxInfo.EFStaticProps();
 		// Isolation levels are offered only when the context takes DbContextOptions, and never for
 		// SQLite.
-		return props.UseDbContextOptions && props.GetNormalizedProviderName() != "Microsoft.EntityFrameworkCore.SQLite";
+		return props.UseDbContextOptions && !string.Equals(props.GetNormalizedProviderName(), "Microsoft.EntityFrameworkCore.SQLite", StringComparison.OrdinalIgnoreCase);
 	}
 
 	public override void TearDownContext(IConnectionInfo cxInfo, object context, QueryExecutionManager executionManager, object[] constructorArguments)

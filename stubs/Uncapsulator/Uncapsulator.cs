@@ -12,37 +12,39 @@ namespace LINQPad.Uncapsulator
 	public static class UncapsulatorExtensions
 	{
 		/// <summary>
-		/// A dynamic view of obj. Member reads, method calls and indexers on it reach public and
-		/// non-public members and give further views; a cast gives back the plain value. useGlobalCache
-		/// keeps member lookups for all views of a type; wrapResults=false returns method results plain.
+		/// A dynamic view of obj. Property and field reads on it reach public and non-public members and
+		/// give further views (so a null one still answers IsNull()); a cast to a class or struct, or
+		/// ToObject(), gives back the plain value. Method results come back plain, so they can be cast to
+		/// interfaces (a cast of a view to an interface doesn't reach the view). useGlobalCache keeps member
+		/// lookups for all views of a type; includeNonPublic=false reaches public members only.
 		/// </summary>
-		public static dynamic Uncapsulate (this object obj, bool useGlobalCache = true, bool wrapResults = true) =>
-			new UncapsulatedObject (obj, obj?.GetType (), useGlobalCache, wrapResults);
+		public static dynamic Uncapsulate (this object obj, bool useGlobalCache = true, bool includeNonPublic = true) =>
+			new UncapsulatedObject (obj, obj?.GetType (), useGlobalCache, includeNonPublic);
 	}
 
 	public class UncapsulatedObject : DynamicObject
 	{
 		const BindingFlags AllInstance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
-		static readonly Dictionary<(Type, string), MemberInfo[]> _globalCache = new ();
+		static readonly Dictionary<(Type, string, bool), MemberInfo[]> _globalCache = new ();
 
 		readonly object _value;
 		readonly Type _viewType;
-		readonly bool _useGlobalCache, _wrapResults;
+		readonly bool _useGlobalCache, _includeNonPublic;
 
-		internal UncapsulatedObject (object value, Type viewType, bool useGlobalCache, bool wrapResults)
+		internal UncapsulatedObject (object value, Type viewType, bool useGlobalCache, bool includeNonPublic)
 		{
 			_value = value;
 			_viewType = viewType;
 			_useGlobalCache = useGlobalCache;
-			_wrapResults = wrapResults;
+			_includeNonPublic = includeNonPublic;
 		}
 
-		object Wrap (object result) => result is UncapsulatedObject ? result : new UncapsulatedObject (result, result?.GetType (), _useGlobalCache, _wrapResults);
+		object Wrap (object result) => result is UncapsulatedObject ? result : new UncapsulatedObject (result, result?.GetType (), _useGlobalCache, _includeNonPublic);
 
 		static object Unwrap (object arg) => arg is UncapsulatedObject u ? u._value : arg;
 
-		/// <summary>Members named name of the view type, its base types and (for interfaces) its base interfaces.</summary>
+		/// <summary>Members named name of the view type and its base types (or, failing those, its interfaces); for an interface view, of it and its base interfaces.</summary>
 		MemberInfo[] FindMembers (string name)
 		{
 			if (_viewType == null) return [];
@@ -51,13 +53,16 @@ namespace LINQPad.Uncapsulator
 				var types = _viewType.IsInterface
 					? new[] { _viewType }.Concat (_viewType.GetInterfaces ())
 					: Ancestors (_viewType);
-				return types.SelectMany (t => t.GetMember (name, AllInstance | BindingFlags.DeclaredOnly)).ToArray ();
+				var flags = (_includeNonPublic ? AllInstance : BindingFlags.Instance | BindingFlags.Public) | BindingFlags.DeclaredOnly;
+				var found = types.SelectMany (t => t.GetMember (name, flags)).ToArray ();
+				// Members that the class implements explicitly are reached through its interfaces.
+				return found.Length > 0 || _viewType.IsInterface ? found : _viewType.GetInterfaces ().SelectMany (t => t.GetMember (name, flags)).ToArray ();
 			}
 			if (!_useGlobalCache) return Find ();
 			lock (_globalCache)
 			{
-				if (!_globalCache.TryGetValue ((_viewType, name), out var members))
-					_globalCache[(_viewType, name)] = members = Find ();
+				if (!_globalCache.TryGetValue ((_viewType, name, _includeNonPublic), out var members))
+					_globalCache[(_viewType, name, _includeNonPublic)] = members = Find ();
 				return members;
 			}
 		}
@@ -102,7 +107,7 @@ namespace LINQPad.Uncapsulator
 					result = _value;
 					return true;
 				case "CastTo":
-					result = new UncapsulatedObject (_value, ResolveCastType (binder, args), _useGlobalCache, _wrapResults);
+					result = new UncapsulatedObject (_value, ResolveCastType (binder, args), _useGlobalCache, _includeNonPublic);
 					return true;
 			}
 
@@ -119,7 +124,7 @@ namespace LINQPad.Uncapsulator
 			try
 			{
 				var value = method.Invoke (_value, callArgs);
-				result = _wrapResults ? Wrap (value) : value;
+				result = value;
 			}
 			catch (TargetInvocationException ex) when (ex.InnerException != null)
 			{
