@@ -196,7 +196,7 @@ namespace LINQPad.Extensibility.DataContext.DbSchema
 		}
 
 		/// <summary>
-		/// Non-default schemas prefix the .NET names, e.g. sales.orders gives sales_Orders.
+		/// Non-default schemas prefix the .NET names, e.g. sales.orders gives Sales_Orders.
 		/// </summary>
 		string SchemaPrefix (string schema) =>
 			string.IsNullOrEmpty (schema) || schema == "dbo" || schema == SystemSchema ? "" : TransformIdentifier (schema) + "_";

@@ -247,7 +247,7 @@ ByName.TryGetValue(dbTypeName, out var x) ? x : null;
 		/// </summary>
 		public static bool IsAnonymous (string typeName)
 		{
-			return typeName.Length > 5 &&
+			return typeName.Length > 6 &&
 					( typeName[0] == '<' && typeName[1] == '>' && ((typeName[5] == 'A' && typeName[6] == 'n') || typeName.IndexOf("anon", StringComparison.OrdinalIgnoreCase) > -1) // C#
 					|| (typeName[0] == 'V' && typeName[1] == 'B' && typeName[2] == '$' && typeName[3] == 'A' && typeName[4] == 'n')); // VB
 		}
