@@ -131,8 +131,9 @@ namespace LINQPad.Extensibility.DataContext.DbSchema
 						rel.ChildCols.Add (cc);
 						rel.ParentCols.Add (pc);
 					}
-					// A parent without a key cannot be the principal of a relationship in the typed data context.
-					if (rel == null || !parent.HasKey) continue;
+					// A parent without a key cannot be the principal of a relationship in the typed data context,
+					// nor can a child without one be reached through a navigation.
+					if (rel == null || !parent.HasKey || !child.HasKey) continue;
 
 					var childKey = child.Columns.Values.Where (x => x.IsKey).ToHashSet ();
 					rel.IsOneToOne = childKey.Count > 0 && childKey.SetEquals (rel.ChildCols);
