@@ -56,7 +56,12 @@ public class DecompilerTests
 		var result = await TempFolder.Services.CreateQueryCompiler (q, null, null, new QueryCompilationOptions()).CompileAsync();
 		Assert.True (result.Successful);
 
-		int token = TempFolder.Load (result.AssemblyPath).GetType ("UserQuery").GetMethod ("Sum", BindingFlags.Instance | BindingFlags.NonPublic).MetadataToken;
+		int token;
+		using (var pe = new System.Reflection.PortableExecutable.PEReader (File.OpenRead (result.AssemblyPath)))
+		{
+			var md = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader (pe);
+			token = System.Reflection.Metadata.Ecma335.MetadataTokens.GetToken (md.MethodDefinitions.Single (h => md.GetString (md.GetMethodDefinition (h).Name) == "Sum"));
+		}
 
 		var html = new StringWriter();
 		using (var pdb = File.OpenRead (Path.ChangeExtension (result.AssemblyPath, ".pdb")))

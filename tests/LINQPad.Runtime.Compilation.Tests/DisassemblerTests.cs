@@ -1,21 +1,22 @@
-using System.Runtime.CompilerServices;
-using LINQPad.Reflection;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
 using Xunit;
 
 namespace LINQPad.Runtime.Compilation.Tests;
 
 public class DisassemblerTests
 {
-	[MethodImpl (MethodImplOptions.NoInlining)]
-	public static int Mix (int a, int b) => a * 3 + b;
-
+	// The disassembler inspects its own process through ClrMD, so it runs in a process of its own (see DisassembleHost).
 	[Fact]
 	public void DisassemblesTheJitCodeOfAMethod ()
 	{
-		using var d = TempFolder.Services.CreateDisassembler();
-		var html = d.Disassemble (typeof (DisassemblerTests).GetMethod (nameof (Mix)), new ILStyler());
+		var psi = new ProcessStartInfo ("dotnet", $"\"{Path.Combine (AppContext.BaseDirectory, "DisassembleHost.dll")}\"") { RedirectStandardOutput = true, UseShellExecute = false };
+		using var process = Process.Start (psi);
+		var html = process.StandardOutput.ReadToEnd();
+		Assert.True (process.WaitForExit (60_000));
+		Assert.Equal (0, process.ExitCode);
 
-		if (System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture is System.Runtime.InteropServices.Architecture.X64 or System.Runtime.InteropServices.Architecture.X86)
+		if (RuntimeInformation.ProcessArchitecture is Architecture.X64 or Architecture.X86)
 		{
 			Assert.DoesNotContain (" ?", html);
 			Assert.Contains ("ret", html);
