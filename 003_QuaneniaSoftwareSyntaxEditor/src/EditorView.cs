@@ -477,8 +477,8 @@ namespace QuaneniaSoftware.SyntaxEditor {
 					Range[] ranges = selection.GetBlockSelectionRanges(null, (options & DocumentModificationOptions.CheckReadOnly) == DocumentModificationOptions.CheckReadOnly, false, lines.Length);
 					if (ranges == null) return false;
 
-					EditPosition firstEditPosition = selection.FirstEditPosition;
-					EditPosition lastEditPosition = EditPosition.Empty;
+					firstEditPosition = selection.FirstEditPosition;
+					lastEditPosition = EditPosition.Empty;
 
 					int lineIndex = selection.FirstEditPosition.Line;
 					// This loop also goes from bottom to top so that offsets on the earlier lines
@@ -3855,5 +3855,125 @@ namespace QuaneniaSoftware.SyntaxEditor {
 		public Rectangle WordWrapMarginBounds {
 			get { return wordWrapMarginBounds; }
 		}
-	}
+	
+		/// <summary>
+		/// Queues a move of the pixels in <paramref name="bounds"/>; it is carried out by repainting the area.
+		/// </summary>
+		internal void AddPendingScrollOperation(Rectangle bounds, int xDelta, int yDelta) {
+			InvalidateCore(bounds);
+		}
+
+		/// <summary>
+		/// Queues a move of the pixels in <paramref name="bounds"/> in one direction; it is carried out by repainting the area.
+		/// </summary>
+		internal void AddPendingScrollOperation(Rectangle bounds, Orientation orientation, int delta) {
+			InvalidateCore(bounds);
+		}
+
+		/// <summary>
+		/// Queues the drawing of the caret in <paramref name="bounds"/>, done once the current paint has ended.
+		/// </summary>
+		internal void AddPendingGraphicsInversion(Rectangle bounds) {
+			if ((!syntaxEditor.IsHandleCreated) || (!syntaxEditor.Caret.Visible))
+				return;
+			syntaxEditor.BeginInvoke(new MethodInvoker(delegate {
+				if (syntaxEditor.IsDisposed || (!syntaxEditor.Caret.Visible))
+					return;
+				using (Graphics g = syntaxEditor.CreateGraphics()) {
+					g.SetClip(textAreaBounds);
+					using (SolidBrush brush = new SolidBrush(syntaxEditor.ForeColor.IsEmpty ? SystemColors.WindowText : syntaxEditor.ForeColor))
+						g.FillRectangle(brush, bounds);
+				}
+			}));
+		}
+
+		/// <summary>
+		/// Paints the text of a display line: the selection, then each character in the colors and font of the highlighting style
+		/// of its token (matched brackets get the bracket highlighting style), and collapsed outlining nodes as a boxed text.
+		/// </summary>
+		private void DrawTextAreaDisplayLine(PaintEventArgs e, Rectangle bounds, DocumentLine documentLine, DisplayLine displayLine, EditPositionRange selectionRange, ref int lastDocLineIndex) {
+			if (documentLine == null)
+				return;
+			// Only the invalidated part is painted (on Unix the paint clip is not kept by the graphics)
+			e.Graphics.IntersectClip(e.ClipRectangle);
+			Document document = syntaxEditor.Document;
+			DisplayLineLayout layout = displayLines.GetLayout(displayLine.Index);
+			int x0 = this.TextStartX;
+			Color defaultForeColor = (syntaxEditor.ForeColor.IsEmpty ? SystemColors.WindowText : syntaxEditor.ForeColor);
+			StringFormat format = StringFormat.GenericTypographic;
+
+			// The selected characters of the line: an offset range for stream selections, a character range for block ones
+			bool isBlock = (selection.Mode == SelectionModes.Block);
+			TextRange selectedOffsets = selection.TextRange.NormalizedTextRange;
+			int blockFirst = Math.Min(selectionRange.StartPosition.Character, selectionRange.EndPosition.Character);
+			int blockLast = Math.Max(selectionRange.StartPosition.Character, selectionRange.EndPosition.Character);
+			bool lineInSelection = (!selectionRange.IsZeroLength) && (displayLine.Index >= selectionRange.FirstPosition.Line) && (displayLine.Index <= selectionRange.LastPosition.Line);
+			Color selectionBackColor = (hasFocus ? SystemColors.Highlight : SystemColors.ControlLight);
+
+			// Line end of a stream selection that goes on to the next line
+			if (lineInSelection && (!isBlock) && (displayLine.Index < selectionRange.LastPosition.Line)) {
+				int endX = x0 + layout.EndCharLeftX;
+				using (SolidBrush brush = new SolidBrush(selectionBackColor))
+					e.Graphics.FillRectangle(brush, new Rectangle(endX, bounds.Top, syntaxEditor.CharacterWidth, bounds.Height));
+			}
+
+			Font[] fonts = new Font[4];
+			try {
+				for (int index = 0; index < layout.Count; index++) {
+					CharacterLayout charLayout = layout[index];
+					Rectangle charBounds = new Rectangle(x0 + charLayout.Left, bounds.Top, charLayout.Width, bounds.Height);
+					if (charBounds.Right < e.ClipRectangle.Left)
+						continue;
+					if (charBounds.Left > e.ClipRectangle.Right)
+						break;
+					bool selected = lineInSelection && (isBlock ? ((index >= blockFirst) && (index < blockLast)) : ((charLayout.Offset >= selectedOffsets.StartOffset) && (charLayout.Offset < selectedOffsets.EndOffset)));
+
+					if (charLayout.IsOutliningContraction) {
+						// A collapsed outlining node
+						OutliningNode node = displayLines.GetOutliningNode(displayLine.Index, charLayout.Offset);
+						HighlightingStyle collapsedStyle = syntaxEditor.RenderingCache.CollapsibleTextHighlightingStyle;
+						Color collapsedColor = (collapsedStyle.ForeColor.IsEmpty ? defaultForeColor : collapsedStyle.ForeColor);
+						if (selected) {
+							using (SolidBrush brush = new SolidBrush(selectionBackColor))
+								e.Graphics.FillRectangle(brush, charBounds);
+						}
+						using (Pen pen = new Pen(collapsedColor))
+							e.Graphics.DrawRectangle(pen, charBounds.Left, charBounds.Top, Math.Max(1, charBounds.Width - 1), charBounds.Height - 1);
+						using (SolidBrush brush = new SolidBrush(selected ? SystemColors.HighlightText : collapsedColor))
+							e.Graphics.DrawString((node != null ? node.GetCollapsedText() : "..."), syntaxEditor.Font, brush, charBounds.Left + 1, charBounds.Top, format);
+						continue;
+					}
+
+					IToken token = document.Tokens.GetTokenAtOffset(charLayout.Offset);
+					HighlightingStyle style = (token != null ? document.Language.GetHighlightingStyleInternal(token) : null);
+					Color backColor = ((style != null) ? style.BackColor : Color.Empty);
+					if (syntaxEditor.BracketHighlightingVisible && (token != null) && bracketHighlighting.IsHighlightedBracket(token) && (!syntaxEditor.RenderingCache.BracketHighlightingStyle.BackColor.IsEmpty))
+						backColor = syntaxEditor.RenderingCache.BracketHighlightingStyle.BackColor;
+					if (selected)
+						backColor = selectionBackColor;
+					if (!backColor.IsEmpty) {
+						using (SolidBrush brush = new SolidBrush(backColor))
+							e.Graphics.FillRectangle(brush, charBounds);
+					}
+
+					char ch = document[charLayout.Offset];
+					if (char.IsWhiteSpace(ch))
+						continue;
+					int fontIndex = (((style != null) && (style.Bold == QuaneniaSoftware.ComponentModel.DefaultableBoolean.True)) ? 1 : 0) | (((style != null) && (style.Italic == QuaneniaSoftware.ComponentModel.DefaultableBoolean.True)) ? 2 : 0);
+					if (fonts[fontIndex] == null)
+						fonts[fontIndex] = new Font(syntaxEditor.Font, (FontStyle)fontIndex);
+					Color foreColor = (selected ? SystemColors.HighlightText : (((style != null) && (!style.ForeColor.IsEmpty)) ? style.ForeColor : defaultForeColor));
+					using (SolidBrush brush = new SolidBrush(foreColor))
+						e.Graphics.DrawString(ch.ToString(), fonts[fontIndex], brush, charBounds.Left, charBounds.Top, format);
+				}
+			}
+			finally {
+				foreach (Font font in fonts) {
+					if (font != null)
+						font.Dispose();
+				}
+			}
+			lastDocLineIndex = displayLine.DocumentLineIndex;
+		}
+}
 }
