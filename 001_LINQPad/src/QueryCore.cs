@@ -1,5 +1,4 @@
 using System.Xml.Linq;
-using LINQPad.Extensibility.DataContext;
 using LINQPad.ExecutionModel;
 
 namespace LINQPad;
@@ -69,14 +68,12 @@ public class QueryCore
 
 	/// <summary>The query's connection, or null.</summary>
 	public Repository Repository { get; set; }
-	/// <summary>The driver of the query's connection, or null.</summary>
-	public DataContextDriver Driver { get; set; }
 	/// <summary>The program hosting the query.</summary>
 	internal AppHost AppHost { get => _appHost ?? AppHost.Instance; set => _appHost = value; }
 	AppHost _appHost;
 
 	/// <summary>The driver of the connection, wrapped so that its faults don't reach the caller; null without a connection.</summary>
-	public DriverProxy GetDriver (bool loadIfNeeded) => Repository == null || Driver == null ? null : new DriverProxy (Driver);
+	public DriverProxy GetDriver (bool loadIfNeeded) => Repository?.Driver is { } driver ? new DriverProxy (driver) : null;
 
 	void Set<T> (ref T field, T value)
 	{
@@ -122,7 +119,6 @@ public class QueryCore
 		_nuGetReferences = _nuGetReferences,
 		FrameworkResolver = FrameworkResolver,
 		Repository = Repository,
-		Driver = Driver,
 		_appHost = _appHost,
 	};
 
