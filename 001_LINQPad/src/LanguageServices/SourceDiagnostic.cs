@@ -37,7 +37,7 @@ public class SourceDiagnostic
 
 	public override string ToString () =>
 		(Location == null || Location.Line < 0 ? "" : $"({Location.Line + 1},{Location.Column + 1}): ") +
-		(IsWarning ? "warning" : "error") + (ID == null ? "" : " " + ID) + ": " + CmdLineMessage;
+		(IsWarning ? "warning" : "error") + (ID == null ? "" : " " + ID) + ": " + LocalizedMessage;
 }
 
 /// <summary>
