@@ -25,4 +25,11 @@ public interface ICompilationServices
 	ICSharpILDecompiler CreateDecompiler(string assemblyFile, Stream pdbStream);
 	IMemberDecompiler CreateMemberDecompiler();
 	IMemberDecompiler CreateMemberDecompiler(string mainAssemblyPath, IEnumerable<string> additionalReferences, string targetFramework);
+
+	/// <summary>Lets sandboxed processes use the folder (which must be one the user can write to).</summary>
+	bool AssignTempFolderPermissions(string path);
+	bool CurrentUserHasFullFolderPermissions(string path);
+
+	/// <summary>Runs the Copilot assembly's offline session-file check and returns the violations found.</summary>
+	List<string> SmokeTestCopilot();
 }
