@@ -6,7 +6,6 @@
  * follows child order. The OKCancel factories build an OK/Cancel pair whose OK click calls Accept
  * on the hosting DialogWindow.
  */
-using LINQPad.Controls;
 using System;
 using System.Collections.Generic;
 using System.Linq;

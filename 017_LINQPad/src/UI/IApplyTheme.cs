@@ -5,6 +5,6 @@ namespace LINQPad.UI
 	/// </summary>
 	interface IApplyTheme
 	{
-		void ApplyTheme();
+		void ApplyTheme(bool init);
 	}
 }

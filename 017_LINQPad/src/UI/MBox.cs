@@ -10,7 +10,7 @@ namespace LINQPad.UI;
 
 class MBox
 {
-    public static void        ShowInfo (string message)  => Show(message, MessageIcon.Info, MessageBoxButton.OK);
+    public static void        ShowInfo (string message)  => Show(message, MessageIcon.Information, MessageBoxButton.OK);
     public static void        ShowError(string message)  => Show(message, MessageIcon.Error, MessageBoxButton.OK);
     public static MessageBoxResult Show(string message, MessageIcon icon, MessageBoxButton buttons = MessageBoxButton.OK)
     {

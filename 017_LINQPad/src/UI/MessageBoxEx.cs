@@ -7,6 +7,8 @@
  * indexes and presets the result to the cancel index, so closing without a button reports cancel.
  * Button clicks and link callbacks overwrite that result before they close the window.
  */
+using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 
 namespace LINQPad.UI;

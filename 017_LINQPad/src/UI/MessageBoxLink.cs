@@ -4,7 +4,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Windows;
-using LINQPad.Controls;
 using Microsoft.Win32;
 
 namespace LINQPad.UI

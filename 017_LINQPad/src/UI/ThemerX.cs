@@ -24,7 +24,6 @@ using QuaneniaSoftware.Windows.Controls.Editors;
 using QuaneniaSoftware.Windows.Controls.Grids;
 using QuaneniaSoftware.Windows.Controls.SyntaxEditor.Primitives;
 using QuaneniaSoftware.Windows.Themes;
-using QuaneniaSoftware.Windows.Themes.Generation;
 using Binding = System.Windows.Data.Binding;
 using ComboBox = System.Windows.Controls.ComboBox;
 using ContextMenu = System.Windows.Controls.ContextMenu;

@@ -32,11 +32,8 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using LINQPad.UI;
 using QuaneniaSoftware.Windows.Themes;
-using LINQPad.UI.Presenter;
 using System.Windows.Documents;
 using System.Windows.Controls.Primitives;
-using QuaneniaSoftware.Windows.Extensions;
-using QuaneniaSoftware.Windows.Media;
 
 namespace LINQPad.UI;
 
