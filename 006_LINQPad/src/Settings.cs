@@ -16,5 +16,7 @@ namespace LINQPad
 		public static bool IsShuttingDown { get; set; }
 		/// <summary>The Copilot CLI version that the Copilot SDK package asks for (set when Copilot loads).</summary>
 		public static string CopilotResolvedCliVersion { get; set; }
+		/// <summary>The DPI scale (1.0 = 96 dpi) that a window last reported (for error reports).</summary>
+		public static double LastDpi { get; set; } = 1;
 	}
 }

@@ -7,7 +7,6 @@
  */
 using QuaneniaSoftware.Windows;
 using QuaneniaSoftware.Windows.Controls;
-using LINQPad.Controls;
 using System;
 using System.Collections.Generic;
 using System.Linq;

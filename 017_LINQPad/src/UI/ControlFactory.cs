@@ -80,7 +80,7 @@ namespace LINQPad.UI
 		public static ContainerStack ContainerStack (params object[] children) => 
 			CreateContainer (new StackPanel().AddChildren (children.Where (c => c != null).ToArray()));
 
-		static ContainerStack CreateContainer (StackPanel panel) => new ContainerStack (panel).WithContainerAppearance();
+		static ContainerStack CreateContainer (StackPanel panel) => new ContainerStack (panel).WithContainerAppearance(0);
 
 		public static QuaneniaSoftware.Windows.Controls.PopupButton ToolBarPopupButton (string text, ContextMenu menu)
 		{

@@ -143,7 +143,7 @@ namespace LINQPad.UI
 				s.Padding = new Thickness( 3, child.Padding.Top, child.Padding.Right, child.Padding.Bottom );
 				s.FontSize -= 0.5;
 				s.VerticalAlignment = VerticalAlignment.Center;
-				s.BindToTheme( TextBlock.ForegroundProperty, nameof( ProgramThemePalette.KeyboardShortcutBrush ) );
+				s.BindToTheme( TextBlock.ForegroundProperty, nameof( ThemerX.KeyboardShortcutBrush ) );
 				sp.AddChildren( s );
 			}
 

@@ -60,6 +60,7 @@ namespace QuaneniaSoftware.Windows.Themes
 		public static readonly ComponentResourceKey ToolTipBackgroundNormalBrushKey = Key (nameof (ToolTipBackgroundNormalBrushKey));
 		public static readonly ComponentResourceKey ToolTipBorderNormalBrushKey = Key (nameof (ToolTipBorderNormalBrushKey));
 		public static readonly ComponentResourceKey ToolTipBorderNormalCornerRadiusKey = Key (nameof (ToolTipBorderNormalCornerRadiusKey));
+		public static readonly ComponentResourceKey WindowForegroundNormalBrushKey = Key (nameof (WindowForegroundNormalBrushKey));
 		public static readonly ComponentResourceKey ToolTipForegroundNormalBrushKey = Key (nameof (ToolTipForegroundNormalBrushKey));
 	}
 }

@@ -1,0 +1,54 @@
+using System.Windows;
+using System.Windows.Media;
+
+namespace LINQPad.UI
+{
+	/// <summary>
+	/// The UI's icons as vector images (frozen, so any thread may use them), 16 × 16 units each.
+	/// </summary>
+	static class WpfImages
+	{
+		static readonly Brush _red = Color.FromRgb (0xD8, 0x3B, 0x01).ToBrush ();
+		static readonly Brush _amber = Color.FromRgb (0xF2, 0xB1, 0x00).ToBrush ();
+		static readonly Brush _blue = Color.FromRgb (0x00, 0x78, 0xD4).ToBrush ();
+		static readonly Brush _gray = Color.FromRgb (0x70, 0x70, 0x70).ToBrush ();
+		static readonly Brush _paper = Colors.White.ToBrush ();
+
+		public static readonly ImageSource StatusError = Image (
+			new GeometryDrawing (_red, null, new EllipseGeometry (new Point (8, 8), 7.5, 7.5)),
+			new GeometryDrawing (null, new Pen (Brushes.White, 1.8), Geometry.Parse ("M5,5 L11,11 M11,5 L5,11")));
+
+		public static readonly ImageSource Warning = Image (
+			new GeometryDrawing (_amber, null, Geometry.Parse ("M8,0.5 L15.5,15 L0.5,15 Z")),
+			new GeometryDrawing (null, new Pen (Brushes.Black, 1.8), Geometry.Parse ("M8,5 L8,10.5")),
+			new GeometryDrawing (Brushes.Black, null, new EllipseGeometry (new Point (8, 12.8), 1, 1)));
+
+		public static readonly ImageSource StatusInformation = Image (
+			new GeometryDrawing (_blue, null, new EllipseGeometry (new Point (8, 8), 7.5, 7.5)),
+			new GeometryDrawing (Brushes.White, null, new EllipseGeometry (new Point (8, 4.5), 1.1, 1.1)),
+			new GeometryDrawing (null, new Pen (Brushes.White, 1.8), Geometry.Parse ("M8,7 L8,12.5")));
+
+		public static readonly ImageSource Cut = Image (
+			new GeometryDrawing (null, new Pen (_gray, 1.2), Geometry.Parse ("M5,1 L10.5,11 M11,1 L5.5,11")),
+			new GeometryDrawing (null, new Pen (_gray, 1.2), new EllipseGeometry (new Point (4.5, 13), 2.2, 2.2)),
+			new GeometryDrawing (null, new Pen (_gray, 1.2), new EllipseGeometry (new Point (11.5, 13), 2.2, 2.2)));
+
+		public static readonly ImageSource Copy = Image (
+			new GeometryDrawing (_paper, new Pen (_gray, 1), new RectangleGeometry (new Rect (1.5, 1.5, 8.5, 10.5))),
+			new GeometryDrawing (_paper, new Pen (_gray, 1), new RectangleGeometry (new Rect (6, 4, 8.5, 10.5))));
+
+		public static readonly ImageSource Paste = Image (
+			new GeometryDrawing (_amber, new Pen (_gray, 1), new RectangleGeometry (new Rect (1.5, 2.5, 10, 12.5))),
+			new GeometryDrawing (_gray, null, new RectangleGeometry (new Rect (4, 1, 5, 3))),
+			new GeometryDrawing (_paper, new Pen (_gray, 1), new RectangleGeometry (new Rect (6.5, 6, 8, 9))));
+
+		/// <summary>The drawings on a 16 × 16 canvas.</summary>
+		static ImageSource Image (params System.Windows.Media.Drawing[] drawings)
+		{
+			var group = new DrawingGroup ();
+			group.Children.Add (new GeometryDrawing (Brushes.Transparent, null, new RectangleGeometry (new Rect (0, 0, 16, 16))));
+			foreach (var d in drawings) group.Children.Add (d);
+			return new DrawingImage (group).Frozen ();
+		}
+	}
+}
