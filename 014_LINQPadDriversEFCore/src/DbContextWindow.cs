@@ -164,7 +164,7 @@ namespace LINQPad.Drivers.EFCore
                 			(chkAlphabetize = new CheckBox { Content = "Order columns alphabetically" }.WithMargin (top: 5)),
                 			(chkProduction = new CheckBox { Content = "Contains production data" }.WithMargin (top: 5)),
                 			(chkRemember = new CheckBox { Content = "Remember this connection" }.WithMargin (top: 4))),
-                ButtonPanel.OKCancel (ref btnOK).InsertChildren (0,
+                ButtonPanel.OKCancel (out btnOK, true).InsertChildren (0,
                 			(btnTest = new Button { Content = "Test", HorizontalAlignment = HorizontalAlignment.Left })
 				)
 			);
@@ -553,7 +553,7 @@ namespace LINQPad.Drivers.EFCore
         {
             if (txtAssemblyPath.Text.Trim().Length == 0) return null;
             // An invalid path makes the FileInfo constructor throw; Util.Try turns that into null.
-            var fileInfo = Util.Try(() => new FileInfo(txtAssemblyPath.Text.Trim()), null);
+            var fileInfo = Util.Try(() => new FileInfo(txtAssemblyPath.Text.Trim()), (FileInfo) null);
             if (fileInfo == null || !fileInfo.Exists) return null;
 
             var directory = fileInfo.Directory;
@@ -578,9 +578,9 @@ namespace LINQPad.Drivers.EFCore
         void EnableControls()
         {
             // Which constructor options are available?
-            rbParameterlessConstructor.IsEnabled = (_validInstantiationOptions & InstantiationOptions.ParameterlessConstructor) > 0;
-            rbStringConstructor.IsEnabled        = (_validInstantiationOptions & InstantiationOptions.StringConstructor) > 0;
-            rbDbContextOptions.IsEnabled         = (_validInstantiationOptions & InstantiationOptions.DbContextOptions) > 0;
+            rbParameterlessConstructor.IsEnabled = (_validInstantiationOptions & InstantiationOptions.Parameterless) > 0;
+            rbStringConstructor.IsEnabled        = (_validInstantiationOptions & InstantiationOptions.String) > 0;
+            rbDbContextOptions.IsEnabled         = (_validInstantiationOptions & InstantiationOptions.DbOptions) > 0;
 
             // Update labels of constructor options
             rbParameterlessConstructor.Content = "Via a parameterless constructor"                                          + (rbParameterlessConstructor.IsEnabled ? "" : "\n(you don't have one)");
