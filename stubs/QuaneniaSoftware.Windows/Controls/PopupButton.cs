@@ -3,6 +3,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Media;
 
 namespace QuaneniaSoftware.Windows.Controls
 {
@@ -12,6 +13,7 @@ namespace QuaneniaSoftware.Windows.Controls
 	{
 		PopupButtonDisplayMode _displayMode;
 		object _userContent;
+		bool _updating;
 
 		public ContextMenu PopupMenu { get; set; }
 
@@ -24,25 +26,35 @@ namespace QuaneniaSoftware.Windows.Controls
 		protected override void OnContentChanged (object oldContent, object newContent)
 		{
 			base.OnContentChanged (oldContent, newContent);
-			if (newContent is StackPanel { Tag: PopupButton }) return;
+			if (_updating) return;
 			_userContent = newContent;
 			UpdateContent ();
 		}
 
 		void UpdateContent ()
 		{
-			if (_displayMode == PopupButtonDisplayMode.CommandButton)
+			_updating = true;
+			try
 			{
-				if (Content != _userContent) Content = _userContent;
-				return;
+				// The content moves into a panel with the chevron: detach it from the button (or old panel) first.
+				Content = null;
+				if (_userContent is UIElement element && VisualTreeHelper.GetParent (element) is Panel oldPanel)
+					oldPanel.Children.Remove (element);
+				if (_displayMode == PopupButtonDisplayMode.CommandButton)
+				{
+					Content = _userContent;
+					return;
+				}
+				var panel = new StackPanel { Orientation = Orientation.Horizontal };
+				if (_userContent is UIElement child) panel.Children.Add (child);
+				else if (_userContent != null) panel.Children.Add (new TextBlock { Text = _userContent.ToString () });
+				panel.Children.Add (new TextBlock { Text = " \u25BE", VerticalAlignment = VerticalAlignment.Center });
+				Content = panel;
 			}
-			var panel = new StackPanel { Orientation = Orientation.Horizontal, Tag = this };
-			// The content moves into the panel: detach it from the button first.
-			Content = null;
-			if (_userContent is UIElement element) panel.Children.Add (element);
-			else if (_userContent != null) panel.Children.Add (new TextBlock { Text = _userContent.ToString () });
-			panel.Children.Add (new TextBlock { Text = " \u25BE", VerticalAlignment = VerticalAlignment.Center });
-			Content = panel;
+			finally
+			{
+				_updating = false;
+			}
 		}
 
 		protected override void OnClick ()
