@@ -1,19 +1,17 @@
 namespace LINQPad.Drawing;
 
 /// <summary>
-/// A colour as hue, saturation and luminosity, each on a scale of 0 to 240.
+/// A colour as hue, saturation and luminosity; saturation and luminosity are on a scale of 0 to 240.
 /// </summary>
 public struct HSLColor
 {
 	const double Scale = 240.0;
 
 	double _hue, _saturation, _luminosity;
+	int _alpha;
 
-	public double Hue { get => _hue * Scale; set => _hue = Clamp(value / Scale); }
 	public double Saturation { get => _saturation * Scale; set => _saturation = Clamp(value / Scale); }
 	public double Luminosity { get => _luminosity * Scale; set => _luminosity = Clamp(value / Scale); }
-
-	public int Alpha { get; set; }
 
 	static double Clamp(double v) => v < 0 ? 0 : v > 1 ? 1 : v;
 
@@ -22,7 +20,7 @@ public struct HSLColor
 		_hue = c.GetHue() / 360.0,
 		_saturation = c.GetSaturation(),
 		_luminosity = c.GetBrightness(),
-		Alpha = c.A
+		_alpha = c.A
 	};
 
 	public static explicit operator System.Drawing.Color(HSLColor hsl)
@@ -36,7 +34,7 @@ public struct HSLColor
 			g = HueToRgb(t1, t2, hsl._hue);
 			b = HueToRgb(t1, t2, hsl._hue - 1 / 3.0);
 		}
-		return System.Drawing.Color.FromArgb(hsl.Alpha, (int)Math.Round(r * 255), (int)Math.Round(g * 255), (int)Math.Round(b * 255));
+		return System.Drawing.Color.FromArgb(hsl._alpha, (int)Math.Round(r * 255), (int)Math.Round(g * 255), (int)Math.Round(b * 255));
 	}
 
 	static double HueToRgb(double t1, double t2, double h)

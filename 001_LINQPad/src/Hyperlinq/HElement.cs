@@ -1,5 +1,3 @@
-using System.Text;
-
 namespace Hyperlinq;
 
 /// <summary>
@@ -20,24 +18,12 @@ public class HElement : HNode
 		foreach (var item in content ?? Array.Empty<object>())
 			_children.Add(item as HNode ?? new HText(item?.ToString()));
 	}
-
-	public override string ToString()
-	{
-		var sb = new StringBuilder("<" + Name);
-		foreach (var a in Attributes.Values)
-			sb.Append(' ').Append(a.Key).Append("=\"").Append(HtmlEncoder.Encode(a.Value)).Append('"');
-		sb.Append('>');
-		foreach (var child in _children)
-			sb.Append(child);
-		return sb.Append("</" + Name + ">").ToString();
-	}
 }
 
 public class HText : HNode
 {
 	public readonly string Text;
 	public HText(string text) => Text = text;
-	public override string ToString() => HtmlEncoder.Encode(Text);
 }
 
 public class HAttributes
