@@ -10,4 +10,11 @@ public static class DumpExtensions
 		Console.Out.WriteLine (o is null ? "null" : o.ToString ());
 		return o;
 	}
+
+	/// <summary>Writes the description on a line of its own, then the object.</summary>
+	public static T Dump<T> (this T o, string description)
+	{
+		if (description != null) Console.Out.WriteLine (description);
+		return o.Dump ();
+	}
 }

@@ -176,6 +176,12 @@ namespace LINQPad
 
 		/// <summary>Wraps data so that it dumps highlighted.</summary>
 		public static object Highlight (object data) => Hyperlinq.H.span (a => a.style ("background:#ffff40"), data);
+
+		/// <summary>
+		/// How a chart series (LINQPadChart) is drawn. ChartExtensions (017) parses each name, except Pie, as a
+		/// SeriesChartType of the chart control, so the names match that enum's.
+		/// </summary>
+		public enum SeriesType { Column, StackedColumn, Bar, StackedBar, Line, Spline, StepLine, Area, SplineArea, StackedArea, Point, Pie }
 	}
 
 }
