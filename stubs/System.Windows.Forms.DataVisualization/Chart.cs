@@ -3,7 +3,7 @@
 // caller adds and paints them with GDI+, both in OnPaint and through Printing.PrintPaint: titles on top, a legend,
 // and the first chart area with a value grid, category labels and the series as columns, bars (stacked or side by
 // side), lines, splines, steps, areas, points or one pie. Every point is one category, at its X label; the
-// secondary Y axis gets its own scale and labels on the right.
+// secondary Y axis gets its own scale and, unless the bars lie horizontally, labels on the right.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Drawing;
@@ -286,12 +286,13 @@ namespace System.Windows.Forms.DataVisualization.Charting
 				else if (s.ChartType == SeriesChartType.Point)
 				{
 					float d = Math.Max (2, s.MarkerSize);
+					using var fill = new SolidBrush (s.MarkerColor.IsEmpty ? color : s.MarkerColor);
 					using var border = new Pen (s.MarkerBorderColor.IsEmpty ? color : s.MarkerBorderColor);
 					for (int i = 0; i < count; i++)
 					{
 						if (double.IsNaN (ext[i].To)) continue;
 						var at = At (i + 0.5, ext[i].To, y2);
-						g.FillEllipse (brush, at.X - d / 2, at.Y - d / 2, d, d);
+						g.FillEllipse (fill, at.X - d / 2, at.Y - d / 2, d, d);
 						g.DrawEllipse (border, at.X - d / 2, at.Y - d / 2, d, d);
 					}
 				}
