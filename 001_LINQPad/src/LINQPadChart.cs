@@ -23,9 +23,9 @@ public class LINQPadChart
 	}
 
 	/// <summary>
-	/// A chart whose only Y series holds composite values (tuples, anonymous or other objects, rather than numbers)
-	/// comes back as a new chart with one Y series per numeric property or field of those values, named after the
-	/// member and drawn like the original series. Any other chart comes back as it is.
+	/// A chart whose only Y series holds composite values (tuples, anonymous or other objects, rather than numbers or
+	/// collections) comes back as a new chart with one Y series per numeric property or field of those values, named
+	/// after the member and drawn like the original series. Any other chart comes back as it is.
 	/// </summary>
 	public LINQPadChart ExpandSingleSeries ()
 	{
@@ -33,7 +33,7 @@ public class LINQPadChart
 
 		var (seriesType, _, values, useSecondaryYAxis) = YSeries[0];
 		var sample = values.FirstOrDefault (v => v != null);
-		if (sample == null || sample is IConvertible) return this;
+		if (sample == null || sample is IConvertible or IEnumerable) return this;
 
 		var members = sample.GetType ().GetMembers (System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
 			.Select (m => m switch
