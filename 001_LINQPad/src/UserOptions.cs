@@ -7,4 +7,7 @@ internal class UserOptions
 
 	/// <summary>Windows expose their controls to UI automation (screen readers, test tools).</summary>
 	public bool EnableUIAutomation { get; set; } = true;
+
+	/// <summary>Lists of recently used names (MRU) are kept in memory only, not written to disk.</summary>
+	public bool NoMRUs { get; set; }
 }

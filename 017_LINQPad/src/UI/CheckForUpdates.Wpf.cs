@@ -66,8 +66,8 @@ internal class ScrollableStackContainer : ScrollViewer
 		// wheel handling.
 		if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
 		{
-			// Integer division, so a standard notch of 120 gives 1 and a notch of -120 gives -1.
-			double delta = e.Delta / 100;
+			// A standard notch of 120 gives 1.2 and a notch of -120 gives -1.2.
+			double delta = e.Delta / 100.0;
 			
 			// Larger fonts take bigger steps. At size 20, one notch adds 1×2, giving 22. The
 			// result is clamped to 5..100 and stored for future containers.
@@ -163,7 +163,7 @@ internal abstract class SearchBox : Grid
 			_searchControl = searchControl,
 			_searchIcon = WpfImages.Search.ToImage().WithMargin(left: 5),
 			
-			_cancelButton = new ToolButton(cancelImage = WpfImages.CrossLarge.ToImage(12), pad: 2)
+			_cancelButton = new ToolButton(cancelImage = WpfImages.CrossLarge.ToImage(12), padding: 2)
 			{
 				MaxHeight = 18,
 				MaxWidth = 18

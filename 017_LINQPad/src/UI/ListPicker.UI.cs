@@ -84,7 +84,7 @@ namespace LINQPad.UI
 				extraTopControl == null ? null : new Border { Height = 5 }.WithDock(Dock.Top),
 				searchMRU == null ? null : searchBox = new SearchComboBox().WithDock(Dock.Top).WithMargin(bottom: 6),
 				oneLineSearch ? searchBox = new SearchTextBox().WithDock(Dock.Top).WithMargin(bottom: 6) : null,
-				ButtonPanel.OKCancel(out btnOK, out btnCancel, cancelIsDefault: true, okText: "OK").AddChildren(extraBottomControl).WithDock(Dock.Bottom),
+				ButtonPanel.OKCancel(out btnOK, out btnCancel, okIsDefault: false, okText: "OK").AddChildren(extraBottomControl).WithDock(Dock.Bottom),
 				listView = new ListView
 				{
 					View = gridView = new GridView().AddColumns(displayMemberPaths.Zip(columnHeaders).Select(item => new GridViewColumn
@@ -122,7 +122,7 @@ namespace LINQPad.UI
 					// Make room for vertical scrollbar
 					listView.Width = listView.ActualWidth * 1.1;
 
-					WpfListViewHelper.EnableSmartColumnSizing(listView, weights: displayMemberPaths.Select(_ => 1.0).ToArray());
+					WpfListViewHelper.EnableSmartColumnSizing(listView, null, displayMemberPaths.Select(_ => 1.0).ToArray());
 				}
 
 				// A single click accepts only when AllowSingleClickSelect is set and the list is

@@ -256,6 +256,30 @@ namespace LINQPad.UI
 			return image;
 		}
 
+		/// <summary>An Image control showing the source, size × size when a size is given, else at its own size.</summary>
+		public static Image ToImage (this ImageSource source, double? size = null)
+			=> size is { } s ? new Image { Source = source, Width = s, Height = s, Stretch = Stretch.Uniform } : new Image { Source = source, Stretch = Stretch.None };
+
+		/// <summary>
+		/// Moves keyboard focus into the text box of an editable combo (its PART_EditableTextBox), so typing goes
+		/// straight into it; selectAll selects its text, otherwise the caret goes to the end.
+		/// </summary>
+		public static void FocusEditableCombo (this ComboBox combo, bool selectAll)
+		{
+			combo.ApplyTemplate ();
+			if (combo.Template?.FindName ("PART_EditableTextBox", combo) is not TextBox textBox)
+			{
+				combo.Focus ();
+				return;
+			}
+			textBox.Focus ();
+			if (selectAll) textBox.SelectAll (); else textBox.CaretIndex = textBox.Text.Length;
+		}
+
+		/// <summary>Selects the text of an editable combo.</summary>
+		public static void SelectAll (this ComboBox combo)
+			=> (combo.Template?.FindName ("PART_EditableTextBox", combo) as TextBox)?.SelectAll ();
+
 		#endregion
 	}
 }

@@ -42,6 +42,15 @@ namespace LINQPad.UI
 			new GeometryDrawing (_gray, null, new RectangleGeometry (new Rect (4, 1, 5, 3))),
 			new GeometryDrawing (_paper, new Pen (_gray, 1), new RectangleGeometry (new Rect (6.5, 6, 8, 9))));
 
+		/// <summary>A magnifying glass (search boxes).</summary>
+		public static readonly ImageSource Search = Image (
+			new GeometryDrawing (null, new Pen (_gray, 1.6), new EllipseGeometry (new Point (6.5, 6.5), 4.8, 4.8)),
+			new GeometryDrawing (null, new Pen (_gray, 2.2) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round }, Geometry.Parse ("M10,10 L14.5,14.5")));
+
+		/// <summary>A large cross (clear / close buttons).</summary>
+		public static readonly ImageSource CrossLarge = Image (
+			new GeometryDrawing (null, new Pen (_gray, 1.8) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round }, Geometry.Parse ("M2.5,2.5 L13.5,13.5 M13.5,2.5 L2.5,13.5")));
+
 		/// <summary>The drawings on a 16 × 16 canvas.</summary>
 		static ImageSource Image (params System.Windows.Media.Drawing[] drawings)
 		{

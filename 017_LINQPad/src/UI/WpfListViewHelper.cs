@@ -82,8 +82,8 @@ static partial class WpfListViewHelper
         --graceFastSizes;
         delay = false;
       }
-      // A false result from WaitBSync abandons this request.
-      if (delay && !await resizeThrottler.WaitBSync()) return;
+      // A false result from WaitAsync abandons this request.
+      if (delay && !await resizeThrottler.WaitAsync()) return;
 
       createManualSizingArray();
       try { SmartSizeColumns(listView, gv, scrollViewer, columnSizes, manuallySizedColumns!); }

@@ -32,7 +32,7 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor
 	}
 
 	/// <summary>The editor control: hosts its views and scales them by ZoomLevelVirtual (1 = 100%).</summary>
-	public class SyntaxEditor : ContentControl
+	public partial class SyntaxEditor : ContentControl
 	{
 		double _zoomLevel = 1;
 
