@@ -69,7 +69,7 @@ internal class ScrollableStackContainer : ScrollViewer
 			// A standard notch of 120 gives 1.2 and a notch of -120 gives -1.2.
 			double delta = e.Delta / 100.0;
 			
-			// Larger fonts take bigger steps. At size 20, one notch adds 1×2, giving 22. The
+			// Larger fonts take bigger steps. At size 20, one notch adds 1.2×2, giving 22.4. The
 			// result is clamped to 5..100 and stored for future containers.
 			if (FontSize > 25)
 				delta *= 3;

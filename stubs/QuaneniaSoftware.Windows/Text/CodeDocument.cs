@@ -75,6 +75,8 @@ namespace QuaneniaSoftware.Text
 
 		public CodeDocument ()
 		{
+			// Until a language is set, the text is plain text: a language with no services.
+			_language = new Implementation.SyntaxLanguage ("PlainText");
 			_snapshot = new TextSnapshot (this, 0, "", null);
 		}
 
