@@ -32,4 +32,6 @@ public class Server
 		add => _themeChangedWeak.Add (value);
 		remove => _themeChangedWeak.Remove (value);
 	}
+
+	public static event EventHandler ThemeChanged;
 }
