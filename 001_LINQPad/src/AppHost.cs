@@ -18,6 +18,9 @@ class GuiAppHost : AppHost
 {
 	/// <summary>Runs an action on the GUI thread.</summary>
 	public Action<Action> PostToUIThread { get; set; }
+
+	/// <summary>The edition that the user's licence gives (Free until a licence is checked).</summary>
+	public AppEdition Edition { get; set; }
 }
 
 static class LPUtil

@@ -3,7 +3,7 @@ namespace LINQPad;
 /// <summary>
 /// A place in the query's output whose content can be replaced after it has been dumped.
 /// </summary>
-public class DumpContainer
+public class DumpContainer : ObjectGraph.ISingleMetaGraphNodeGen
 {
 	object _content;
 
@@ -21,6 +21,9 @@ public class DumpContainer
 	}
 
 	public event EventHandler ContentChanged;
+
+	/// <summary>Grids and exports show the content in the container's place.</summary>
+	public object GetContent () => Content;
 
 	public override string ToString () => _content?.ToString () ?? "";
 }

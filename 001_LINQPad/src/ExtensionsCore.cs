@@ -57,4 +57,9 @@ internal static class ExtensionsCore
 	public static string ToStringYmdHms(this DateTime dt) => dt.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
 	/// <summary>Sortable date and time with the offset, e.g. 2024-03-05 14:07:09 +01:00.</summary>
 	public static string ToStringYmdHms(this DateTimeOffset dto) => dto.ToString("yyyy-MM-dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture);
+
+	public static int IndexOfOrdinal(this string s, string value, bool ignoreCase = false, int startIndex = 0)
+	{
+		return s.IndexOf(value, startIndex, ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
+	}
 }

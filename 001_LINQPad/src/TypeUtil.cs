@@ -13,4 +13,88 @@ internal static class TypeUtil
 		t = Nullable.GetUnderlyingType (t) ?? t;
 		return t.IsPrimitive && t != typeof (bool) && t != typeof (char) && t != typeof (IntPtr) && t != typeof (UIntPtr) || t == typeof (decimal);
 	}
+
+	public static readonly Type DateOnlyType = typeof (DateOnly), DateOnlyNullableType = typeof (DateOnly?),
+		TimeOnlyType = typeof (TimeOnly), TimeOnlyNullableType = typeof (TimeOnly?);
+
+	/// <summary>The T of a Nullable&lt;T&gt;; other types as they are.</summary>
+	public static Type CollapseNullable (Type t) => t == null ? null : Nullable.GetUnderlyingType (t) ?? t;
+
+	/// <summary>True for the types that the C# and VB compilers generate for anonymous objects.</summary>
+	public static bool IsAnonymous (Type t)
+	{
+		if (t == null || !string.IsNullOrEmpty (t.Namespace)) return false;
+		var name = t.Name;
+		return name.StartsWith ("<>", StringComparison.Ordinal) && name.Contains ("AnonymousType", StringComparison.Ordinal)
+			|| name.StartsWith ("VB$AnonymousType", StringComparison.Ordinal);
+	}
+
+	/// <summary>
+	/// True for the types whose values are shown as one value rather than member by member: primitives,
+	/// string, decimal, dates and times, Guid, enums and their nullable forms; with includeStructs, any value
+	/// type; with includeBinary, byte[].
+	/// </summary>
+	public static bool IsSimple (Type t, bool includeStructs, bool includeBinary)
+	{
+		if (t == null) return false;
+		if (includeBinary && t == typeof (byte[])) return true;
+		t = CollapseNullable (t);
+		return t.IsPrimitive || t.IsEnum || t == typeof (string) || t == typeof (decimal) || t == typeof (DateTime) || t == typeof (DateTimeOffset)
+			|| t == typeof (TimeSpan) || t == typeof (Guid) || t == DateOnlyType || t == TimeOnlyType || t == typeof (System.Numerics.BigInteger)
+			|| includeStructs && t.IsValueType;
+	}
+
+	/// <summary>A type's name as C# writes it (see DataContextDriver.FormatTypeName).</summary>
+	public static string FormatTypeName (Type t, bool includeNamespace = false) =>
+		Extensibility.DataContext.DataContextDriver.FormatTypeName (t, includeNamespace);
+
+	/// <summary>
+	/// True for the class of a query that runs against a typed data context: the query class (UserQuery)
+	/// or a class derived from a LINQ to SQL, Entity Framework or EF Core context.
+	/// </summary>
+	public static bool IsLikelyDataContextQueryType (Type t)
+	{
+		if (t == null || t.IsValueType) return false;
+		if (t.Name == "UserQuery") return true;
+		for (var b = t.BaseType; b != null; b = b.BaseType)
+			if (b.FullName is "System.Data.Linq.DataContext" or "Microsoft.EntityFrameworkCore.DbContext" or "System.Data.Entity.DbContext"
+				or "System.Data.Objects.ObjectContext" or "System.Data.Entity.Core.Objects.ObjectContext")
+				return true;
+		return false;
+	}
+
+	/// <summary>
+	/// True when a type's members read best in alphabetical order: the framework's own types, whose members
+	/// come in no order that means anything to the reader (the user's types keep their declaration order).
+	/// With includeNonPublic, counts the non-public members too when deciding whether there are enough
+	/// members (more than ten) for the order to matter.
+	/// </summary>
+	public static bool ShouldAlphabetizeMembers (Type t, bool includeNonPublic)
+	{
+		if (t == null || IsAnonymous (t) || IsSimple (t, false, true)) return false;
+		var assemblyName = t.Assembly.GetName ().Name ?? "";
+		if (!(assemblyName.StartsWith ("System.", StringComparison.Ordinal) || assemblyName == "System" || assemblyName.StartsWith ("Microsoft.", StringComparison.Ordinal)
+			|| assemblyName is "mscorlib" or "netstandard"))
+			return false;
+		var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | (includeNonPublic ? System.Reflection.BindingFlags.NonPublic : 0);
+		return t.GetFields (flags).Length + t.GetProperties (flags).Length > 10;
+	}
+
+	/// <summary>A compiled getter of an instance field: obj => obj.field (null for a null obj).</summary>
+	public static Func<object, object> GenDynamicField (System.Reflection.FieldInfo field) =>
+		GenGetter (obj => System.Linq.Expressions.Expression.Field (obj, field), field.DeclaringType);
+
+	/// <summary>A compiled getter of an instance property: obj => obj.Property (null for a null obj).</summary>
+	public static Func<object, object> GenDynamicProp (System.Reflection.PropertyInfo prop) =>
+		GenGetter (obj => System.Linq.Expressions.Expression.Property (obj, prop), prop.DeclaringType);
+
+	static Func<object, object> GenGetter (Func<System.Linq.Expressions.Expression, System.Linq.Expressions.Expression> member, Type declaringType)
+	{
+		var o = System.Linq.Expressions.Expression.Parameter (typeof (object), "o");
+		var body = System.Linq.Expressions.Expression.Condition (
+			System.Linq.Expressions.Expression.Equal (o, System.Linq.Expressions.Expression.Constant (null)),
+			System.Linq.Expressions.Expression.Constant (null),
+			System.Linq.Expressions.Expression.Convert (member (System.Linq.Expressions.Expression.Convert (o, declaringType)), typeof (object)));
+		return System.Linq.Expressions.Expression.Lambda<Func<object, object>> (body, o).Compile ();
+	}
 }

@@ -7,4 +7,20 @@ internal class UserOptions
 
 	/// <summary>Windows expose their controls to UI automation (screen readers, test tools).</summary>
 	public bool EnableUIAutomation { get; set; } = true;
+
+	/// <summary>Numbers in results show in the invariant culture (no local thousands and decimal separators).</summary>
+	public bool UseInvariantFormatWithNumbers { get; set; }
+
+	/// <summary>Most rows that a grid reads from a query; null for no limit.</summary>
+	public int? MaxQueryRowsForGrid { get; set; }
+
+	/// <summary>
+	/// Takes up the options that the program hands to a query process (LINQPAD_INVARIANT_NUMBERS=1,
+	/// LINQPAD_MAX_GRID_ROWS=n), so that a change in the options dialog applies to the next grid.
+	/// </summary>
+	public static void Refresh ()
+	{
+		Instance.UseInvariantFormatWithNumbers = Environment.GetEnvironmentVariable ("LINQPAD_INVARIANT_NUMBERS") == "1";
+		Instance.MaxQueryRowsForGrid = int.TryParse (Environment.GetEnvironmentVariable ("LINQPAD_MAX_GRID_ROWS"), out int max) && max >= 0 ? max : null;
+	}
 }

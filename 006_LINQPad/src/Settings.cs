@@ -18,5 +18,8 @@ namespace LINQPad
 		public static string CopilotResolvedCliVersion { get; set; }
 		/// <summary>The DPI scale (1.0 = 96 dpi) that a window last reported (for error reports).</summary>
 		public static double LastDpi { get; set; } = 1;
+		/// <summary>True when the program runs under Wine (whose ntdll exports wine_get_version).</summary>
+		public static bool IsWine { get; } = OperatingSystem.IsWindows () && System.Runtime.InteropServices.NativeLibrary.TryLoad ("ntdll.dll", out var ntdll)
+			&& System.Runtime.InteropServices.NativeLibrary.TryGetExport (ntdll, "wine_get_version", out _);
 	}
 }

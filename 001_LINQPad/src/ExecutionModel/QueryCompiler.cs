@@ -90,4 +90,16 @@ public abstract class QueryCompiler
 	/// <summary>A new assembly path in the temp folder, for one compile.</summary>
 	protected static string NewAssemblyPath () =>
 		Path.Combine (Settings.TempFolder, "Queries", "query_" + IO.TempFileRef.GetRandomName (8) + ".dll");
+
+	/// <summary>
+	/// True for an assembly compiled from a query (named query_xxxxxxxx, see NewAssemblyPath), whose types
+	/// are shown as they are even when not public; with includeMyExtensions, also for MyExtensions.
+	/// </summary>
+	public static bool IsQueryAssembly (string assemblyFullName, bool includeMyExtensions)
+	{
+		if (string.IsNullOrEmpty (assemblyFullName)) return false;
+		var name = new System.Reflection.AssemblyName (assemblyFullName).Name ?? "";
+		return name.StartsWith ("query_", StringComparison.OrdinalIgnoreCase)
+			|| includeMyExtensions && name.Equals ("MyExtensions", StringComparison.OrdinalIgnoreCase);
+	}
 }

@@ -172,10 +172,19 @@ namespace LINQPad
 		}
 
 		/// <summary>Text that dumps in grey italics, as a note rather than data.</summary>
-		public static object Metatext (string text) => Hyperlinq.H.span (a => a.style ("color:gray;font-style:italic"), text);
+		public static object Metatext (string text) => global::Hyperlinq.H.span (a => a.style ("color:gray;font-style:italic"), text);
 
 		/// <summary>Wraps data so that it dumps highlighted.</summary>
-		public static object Highlight (object data) => Hyperlinq.H.span (a => a.style ("background:#ffff40"), data);
+		public static object Highlight (object data) => global::Hyperlinq.H.span (a => a.style ("background:#ffff40"), data);
+
+		/// <summary>
+		/// An object that wraps a value for display (a highlight, a dump container …); exports and
+		/// spreadsheets take the value it wraps (see TabularDataSource.StripMeta).
+		/// </summary>
+		public interface IMetaObject
+		{
+			object GetContent ();
+		}
 	}
 
 }

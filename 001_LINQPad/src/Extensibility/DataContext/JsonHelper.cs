@@ -64,5 +64,23 @@ namespace LINQPad.Extensibility.DataContext
 					break;
 			}
 		}
+	
+		/// <summary>
+		/// The text of a System.Text.Json JsonDocument, indented. The document is taken as object because it
+		/// can come from another copy of System.Text.Json (the query's own); its raw text is read through
+		/// reflection and written out again.
+		/// </summary>
+		public static string FormatJsonDocument (object jsonDocument)
+		{
+			if (jsonDocument == null) return null;
+			var root = jsonDocument.GetType ().GetProperty ("RootElement").GetValue (jsonDocument);
+			var rawText = (string)root.GetType ().GetMethod ("GetRawText", Type.EmptyTypes).Invoke (root, null);
+
+			using var doc = JsonDocument.Parse (rawText);
+			using var stream = new MemoryStream ();
+			using (var writer = new Utf8JsonWriter (stream, new JsonWriterOptions { Indented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }))
+				doc.WriteTo (writer);
+			return System.Text.Encoding.UTF8.GetString (stream.ToArray ());
+		}
 	}
 }

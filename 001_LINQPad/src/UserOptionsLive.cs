@@ -7,4 +7,7 @@ internal class UserOptionsLive
 
 	/// <summary>Compile with the compilers' preview language features.</summary>
 	public bool UseLatestRoslynFeatures { get; set; } = Environment.GetEnvironmentVariable ("LINQPAD_PREVIEW_LANGUAGE") == "1";
+
+	/// <summary>The user has seen the hint next to the Edit button of a result grid (shown once).</summary>
+	public bool ExplorerEditButtonSeen { get; set; }
 }

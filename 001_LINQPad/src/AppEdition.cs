@@ -1,0 +1,7 @@
+namespace LINQPad;
+
+/// <summary>The edition that the program's licence gives, from lowest to highest.</summary>
+public enum AppEdition
+{
+	Free, Pro, Developer, Premium, Enterprise
+}
