@@ -14,6 +14,9 @@ internal class UserOptions
 	/// <summary>Most rows that a grid reads from a query; null for no limit.</summary>
 	public int? MaxQueryRowsForGrid { get; set; }
 
+	/// <summary>Tabs drawn flat (as the system draws them) rather than in the program's own style on Windows 11.</summary>
+	public bool FlatTabs { get; set; }
+
 	/// <summary>
 	/// Takes up the options that the program hands to a query process (LINQPAD_INVARIANT_NUMBERS=1,
 	/// LINQPAD_MAX_GRID_ROWS=n), so that a change in the options dialog applies to the next grid.

@@ -21,5 +21,7 @@ namespace LINQPad
 		/// <summary>True when the program runs under Wine (whose ntdll exports wine_get_version).</summary>
 		public static bool IsWine { get; } = OperatingSystem.IsWindows () && System.Runtime.InteropServices.NativeLibrary.TryLoad ("ntdll.dll", out var ntdll)
 			&& System.Runtime.InteropServices.NativeLibrary.TryGetExport (ntdll, "wine_get_version", out _);
+		/// <summary>True on Windows 11 (build 22000) and later.</summary>
+		public static bool IsWin11Plus => OperatingSystem.IsWindowsVersionAtLeast (10, 0, 22000);
 	}
 }

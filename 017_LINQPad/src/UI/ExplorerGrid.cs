@@ -143,7 +143,7 @@ namespace LINQPad.UI
                 o is IQueryable ?
                     (t.IsGenericType && t.GetGenericTypeDefinition().FullName == "System.Data.Linq.Table`1"
                         ? StringUtil.GetPluralName(GetTypeName(t.GetGenericArguments()[0]))
-                        : (Util.Try(() => t.GetInterface("System.Linq.IQueryable`1"), null) is Type queryableIntf)
+                        : (Util.Try(() => t.GetInterface("System.Linq.IQueryable`1"), (Type)null) is Type queryableIntf)
                             ? "IQueryable<" + GetTypeName(queryableIntf.GetGenericArguments()[0]) + ">"
                             : "Query")
                 :
@@ -763,7 +763,7 @@ namespace LINQPad.UI
             int?[] maxFieldLengths = new int?[0];
 
             // If ?.Driver == null, we're running a stack-bound LINQ query
-            if (LINQPad.ExecutionModel.Server.CurrentServer.DataContextDriver != null && Util.CurrentDataContext != null)
+            if (LINQPad.ExecutionModel.Server.CurrentServer?.DataContextDriver != null && Util.CurrentDataContext != null)
                 _saveChangesAdapter = LINQPad.ExecutionModel.Server.CurrentServer.DataContextDriver?.CreateSaveChangesAdapter(
                     _elementType, _customDataSource,
                     _dataSourceToUse.Count > 0 ? _dataSourceToUse[0] : null, _parent);
@@ -1884,7 +1884,7 @@ namespace LINQPad.UI
             // An explicit background colour in the style wins; otherwise the "highlight" class
             // gets a fixed yellow for the theme in use.
             string color = !string.IsNullOrEmpty(h.Style) ? ParseColorFromStyle(h.Style)
-                : h.Class == "highlight" ? (UserOptions.Instance.UseDarkTheme ? "#fffa0d" : "#ff8")
+                : h.Class == "highlight" ? (LocalUserOptions.Instance.UseDarkTheme ? "#fffa0d" : "#ff8")
                 : null;
 
             if (!string.IsNullOrEmpty(color))

@@ -21,7 +21,7 @@ namespace LINQPad.UI
 		/// A non-null ForceDarkPreview overrides the user option, so a preview can show either
 		/// theme without changing saved settings.
 		/// </summary>
-		public static bool IsForcedDark => ForceDarkPreview ?? UserOptions.Instance.UseDarkTheme;
+		public static bool IsForcedDark => ForceDarkPreview ?? LocalUserOptions.Instance.UseDarkTheme;
 		/// <summary>
 		/// Determines if the user has a non-standard theme selected
 		/// </summary>
@@ -233,6 +233,9 @@ namespace LINQPad.UI
 		}
 	}
 
+#if OLDER_THEMERX_SHIM
+	// An older ThemerX (a shim over the colours above) and UIExtensions: ThemerX.cs and WinFormsExtensions.cs hold
+	// the copies that are built.
 	/// <summary>
 	/// WPF counterparts of the Themer colours, converted on every access so they follow the current
 	/// theme.
@@ -445,4 +448,5 @@ namespace LINQPad.UI
 			splitContainer.SplitterDistance = value;
 		}
 	}
+#endif
 }
