@@ -29,8 +29,8 @@ namespace LINQPad.UI
 		/// <summary> Determines if this visual style is clearly dark </summary>
 		public static bool IsDark => IsForcedDark || SystemColors.Window.GetBrightness() < 0.4f;
 		public static Brush SelectedTabBrush => IsDark ? SelectedTabBrushDarkMode : SelectedTabBrushLightMode;
-		public static Color Highlight = IsDark ? Color.FromArgb(30, 150, 235) : SystemColors.Highlight;
-		public static Color HighlightText = IsDark ? Color.White : SystemColors.HighlightText;
+		public static Color Highlight => IsDark ? Color.FromArgb(30, 150, 235) : SystemColors.Highlight;
+		public static Color HighlightText => IsDark ? Color.White : SystemColors.HighlightText;
 		public static Color MutedHighlight = Color.FromArgb(50, 110, 160);
 
 		public static Color Window => IsForcedDark ? Color.FromArgb(30, 30, 30) : SystemColors.Window;
