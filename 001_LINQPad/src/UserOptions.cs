@@ -18,12 +18,15 @@ internal class UserOptions
 	public bool FlatTabs { get; set; }
 
 	/// <summary>
-	/// Takes up the options that the program hands to a query process (LINQPAD_INVARIANT_NUMBERS=1,
-	/// LINQPAD_MAX_GRID_ROWS=n), so that a change in the options dialog applies to the next grid.
+	/// Takes up the options that the program hands to a query process in its environment (LINQPAD_INVARIANT_NUMBERS=0/1,
+	/// LINQPAD_MAX_GRID_ROWS=n, or empty for no limit), so that a change in the options dialog applies to the next grid.
+	/// Options that the environment doesn't name keep their values.
 	/// </summary>
 	public static void Refresh ()
 	{
-		Instance.UseInvariantFormatWithNumbers = Environment.GetEnvironmentVariable ("LINQPAD_INVARIANT_NUMBERS") == "1";
-		Instance.MaxQueryRowsForGrid = int.TryParse (Environment.GetEnvironmentVariable ("LINQPAD_MAX_GRID_ROWS"), out int max) && max >= 0 ? max : null;
+		if (Environment.GetEnvironmentVariable ("LINQPAD_INVARIANT_NUMBERS") is string invariant)
+			Instance.UseInvariantFormatWithNumbers = invariant == "1";
+		if (Environment.GetEnvironmentVariable ("LINQPAD_MAX_GRID_ROWS") is string maxRows)
+			Instance.MaxQueryRowsForGrid = int.TryParse (maxRows, out int max) && max >= 0 ? max : null;
 	}
 }

@@ -64,7 +64,7 @@ namespace LINQPad.Extensibility.DataContext
 					break;
 			}
 		}
-	
+
 		/// <summary>
 		/// The text of a System.Text.Json JsonDocument, indented. The document is taken as object because it
 		/// can come from another copy of System.Text.Json (the query's own); its raw text is read through
