@@ -172,16 +172,25 @@ namespace LINQPad
 		}
 
 		/// <summary>Text that dumps in grey italics, as a note rather than data.</summary>
-		public static object Metatext (string text) => Hyperlinq.H.span (a => a.style ("color:gray;font-style:italic"), text);
+		public static object Metatext (string text) => global::Hyperlinq.H.span (a => a.style ("color:gray;font-style:italic"), text);
 
 		/// <summary>Wraps data so that it dumps highlighted.</summary>
-		public static object Highlight (object data) => Hyperlinq.H.span (a => a.style ("background:#ffff40"), data);
+		public static object Highlight (object data) => global::Hyperlinq.H.span (a => a.style ("background:#ffff40"), data);
 
 		/// <summary>
 		/// How a chart series (LINQPadChart) is drawn. ChartExtensions (017) parses each name, except Pie, as a
 		/// SeriesChartType of the chart control, so the names match that enum's.
 		/// </summary>
 		public enum SeriesType { Column, StackedColumn, Bar, StackedBar, Line, Spline, StepLine, Area, SplineArea, StackedArea, Point, Pie }
+
+		/// <summary>
+		/// An object that wraps a value for display (a highlight, a dump container …); exports and
+		/// spreadsheets take the value it wraps (see TabularDataSource.StripMeta).
+		/// </summary>
+		public interface IMetaObject
+		{
+			object GetContent ();
+		}
 	}
 
 }
