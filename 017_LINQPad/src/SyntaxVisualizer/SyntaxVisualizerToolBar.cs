@@ -6,7 +6,6 @@
  */
 using System.Windows;
 using System.Windows.Controls;
-using APS;
 using LINQPad.UI;
 using static LINQPad.UI.WpfImages;
 
