@@ -2,6 +2,7 @@ using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using LINQPad.SyntaxVisualizer;
+using LINQPad.UI;
 
 namespace LINQPad.Internal
 {
@@ -19,7 +20,7 @@ public static class CodeAnalysisUtil
 	{
 		// Skips display entirely for a null node.
 		if (syntaxNode != null)
-			PanelManager.DisplayControl(new SyntaxTreePanel(syntaxNode, null, null, null, null), description ?? "SyntaxNode");
+			PanelManager.DisplayWpfElement(new SyntaxTreeControl(syntaxNode, null, null, null, null), description ?? "SyntaxNode");
 	}
 }
 }

@@ -17,7 +17,7 @@ class SyntaxNodeWrapper : SyntaxWrapper
 	readonly dynamic _node;
 	readonly int _instance;
 
-	public SyntaxNodeWrapper(Assembly languageAssembly, dynamic node, string? typedPropName) : base(languageAssembly, node, typedPropName)
+	public SyntaxNodeWrapper(Assembly languageAssembly, dynamic node, string? typedPropName) : base(languageAssembly, (object)node, typedPropName)
 	{
 		// The shared counter goes up before it is assigned, so the first wrapper shows #1 and the
 		// third #3.

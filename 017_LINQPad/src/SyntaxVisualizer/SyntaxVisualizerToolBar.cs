@@ -27,11 +27,11 @@ internal class SyntaxVisualizerToolBar : Border
 		// The panel must exist before any AddLeft call, since every add goes into it.
 		Child = _main = new();
 
-		AddLeft(btnCollapseTo1 = new("1 ", margin: 0, image: CollapseUp.ToImage())
+		AddLeft(btnCollapseTo1 = new("1 ", leftRightPadding: 0, glyph: CollapseUp.ToImage())
 		{
 			ToolTip = "Collapse to 1 Level"
 		});
-		AddLeft(btnCollapseTo2 = new("2 ", margin: 1, image: CollapseUp.ToImage())
+		AddLeft(btnCollapseTo2 = new("2 ", leftRightPadding: 1, glyph: CollapseUp.ToImage())
 		{
 			ToolTip = "Collapse to 2 Levels"
 		});
@@ -42,9 +42,9 @@ internal class SyntaxVisualizerToolBar : Border
 			ToolTip = "Fully Expand Selected Node"
 		}, rightMargin: 18);
 
-		AddLeft(chkSyntaxNode = CreateCheckBox("Nodes").BindToTheme(ForegroundProperty, "BlueTextBrush"), rightMargin: 12);
-		AddLeft(chkSyntaxToken = CreateCheckBox("Tokens").BindToTheme(ForegroundProperty, "RedTextBrush"), rightMargin: 12);
-		AddLeft(chkSyntaxTrivia = CreateCheckBox("Trivia").BindToTheme(ForegroundProperty, "GrayTextBrush"), rightMargin: 18);
+		AddLeft(chkSyntaxNode = CreateCheckBox("Nodes").BindToTheme(Control.ForegroundProperty, "BlueTextBrush"), rightMargin: 12);
+		AddLeft(chkSyntaxToken = CreateCheckBox("Tokens").BindToTheme(Control.ForegroundProperty, "RedTextBrush"), rightMargin: 12);
+		AddLeft(chkSyntaxTrivia = CreateCheckBox("Trivia").BindToTheme(Control.ForegroundProperty, "GrayTextBrush"), rightMargin: 18);
 
 		var stack = btnRefresh = new ToolButton(new StackPanel { Orientation = Orientation.Horizontal }.AddChildren(Refresh.ToImage(),
 				" Refresh Tree".ToTextBlock().VerticallyCentered()), true, 2).LeftAligned();

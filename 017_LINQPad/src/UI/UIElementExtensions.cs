@@ -52,6 +52,9 @@ namespace LINQPad.UI
 			return containerRect.IntersectsWith(elementRect);
 		}
 
+		/// <summary>Docks the element at the top of its DockPanel.</summary>
+		public static T WithDock<T>(this T element) where T: UIElement => element.WithDock(Dock.Top);
+
 		public static T WithDock<T>(this T element, Dock? dock) where T: UIElement
 		{
 			if (element == null) throw new ArgumentNullException(nameof(element));

@@ -57,6 +57,20 @@ namespace LINQPad.UI
 			return panel;
 		}
 
+		/// <summary>Makes the element the decorator's (e.g. a Border's) child.</summary>
+		public static T AddChildren<T> (this T decorator, UIElement child) where T : Decorator
+		{
+			decorator.Child = child;
+			return decorator;
+		}
+
+		/// <summary>The same padding on all four sides of a control (Label, Button …).</summary>
+		public static T WithPadding<T> (this T control, double all) where T : Control
+		{
+			control.Padding = new Thickness (all);
+			return control;
+		}
+
 		/// <summary>Inserts the children from the given index on, in order; null entries are skipped.</summary>
 		public static T InsertChildren<T> (this T panel, int index, params UIElement[] children) where T : Panel
 		{
@@ -255,6 +269,10 @@ namespace LINQPad.UI
 			if (name != null) AutomationProperties.SetName (image, name);
 			return image;
 		}
+
+		/// <summary>An Image control showing the source, size × size when a size is given, else at its own size.</summary>
+		public static Image ToImage (this ImageSource source, double? size = null)
+			=> size is { } s ? new Image { Source = source, Width = s, Height = s, Stretch = Stretch.Uniform } : new Image { Source = source, Stretch = Stretch.None };
 
 		#endregion
 	}

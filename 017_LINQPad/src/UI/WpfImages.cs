@@ -42,6 +42,36 @@ namespace LINQPad.UI
 			new GeometryDrawing (_gray, null, new RectangleGeometry (new Rect (4, 1, 5, 3))),
 			new GeometryDrawing (_paper, new Pen (_gray, 1), new RectangleGeometry (new Rect (6.5, 6, 8, 9))));
 
+		static Pen Line (Brush brush, double thickness) => new Pen (brush, thickness) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round };
+
+		/// <summary>A chevron pointing up (select the parent).</summary>
+		public static readonly ImageSource UpChevron = Image (
+			new GeometryDrawing (null, Line (_gray, 1.8), Geometry.Parse ("M3,10.5 L8,5.5 L13,10.5")));
+
+		/// <summary>Two chevrons pointing up (collapse to a level).</summary>
+		public static readonly ImageSource CollapseUp = Image (
+			new GeometryDrawing (null, Line (_gray, 1.5), Geometry.Parse ("M4,8 L8,4 L12,8 M4,12.5 L8,8.5 L12,12.5")));
+
+		/// <summary>A box with a minus sign (collapse the group).</summary>
+		public static readonly ImageSource CollapseLeftGroup = Image (
+			new GeometryDrawing (_paper, new Pen (_gray, 1), new RectangleGeometry (new Rect (2.5, 2.5, 11, 11))),
+			new GeometryDrawing (null, Line (_blue, 1.6), Geometry.Parse ("M5,8 L11,8")));
+
+		/// <summary>A box with a plus sign (expand the group fully).</summary>
+		public static readonly ImageSource ExpandRightGroup = Image (
+			new GeometryDrawing (_paper, new Pen (_gray, 1), new RectangleGeometry (new Rect (2.5, 2.5, 11, 11))),
+			new GeometryDrawing (null, Line (_blue, 1.6), Geometry.Parse ("M5,8 L11,8 M8,5 L8,11")));
+
+		/// <summary>A circular arrow (refresh).</summary>
+		public static readonly ImageSource Refresh = Image (
+			new GeometryDrawing (null, Line (_blue, 1.6), Geometry.Parse ("M13,8 A5,5 0 1 1 11.5,4.5")),
+			new GeometryDrawing (_blue, null, Geometry.Parse ("M13.5,1.5 L13.5,6.5 L8.5,6.5 Z")));
+
+		/// <summary>A cube (build with factory methods).</summary>
+		public static readonly ImageSource CubeBuilderView = Image (
+			new GeometryDrawing (Color.FromRgb (0xCC, 0xE4, 0xF7).ToBrush (), Line (_blue, 1.1), Geometry.Parse ("M8,1.5 L14,4.5 L14,11.5 L8,14.5 L2,11.5 L2,4.5 Z")),
+			new GeometryDrawing (null, Line (_blue, 1.1), Geometry.Parse ("M2,4.5 L8,7.5 L14,4.5 M8,7.5 L8,14.5")));
+
 		/// <summary>The drawings on a 16 × 16 canvas.</summary>
 		static ImageSource Image (params System.Windows.Media.Drawing[] drawings)
 		{
