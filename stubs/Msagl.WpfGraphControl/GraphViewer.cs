@@ -79,7 +79,10 @@ namespace Microsoft.Msagl.WpfGraphControl
 
 		public GraphViewer ()
 		{
+			// The canvas keeps the panel's top-left corner as its origin; the transform places and scales the drawing.
 			_canvas.RenderTransform = _transform;
+			_canvas.HorizontalAlignment = HorizontalAlignment.Left;
+			_canvas.VerticalAlignment = VerticalAlignment.Top;
 		}
 
 		/// <summary>Whether the user may move nodes; this stand-in never lets them (a drag pans the view).</summary>

@@ -193,11 +193,16 @@ namespace QuaneniaSoftware.Windows.Controls.Grids
 			var path = FindPath (item);
 			if (path == null) return;
 
+			// Nothing to show anew when the ancestors were already expanded (the item is then filtered out).
+			bool changed = false;
 			foreach (var ancestor in path.Take (path.Count - 1))
 				if (!_itemAdapter.GetIsExpanded (this, ancestor))
+				{
 					_itemAdapter.SetIsExpanded (this, ancestor, true);
+					changed = true;
+				}
 
-			Rebuild ();
+			if (changed) Rebuild ();
 		}
 
 		/// <summary>Expands the item (and shows its ancestors).</summary>
