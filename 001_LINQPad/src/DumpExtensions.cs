@@ -47,4 +47,9 @@ public static class DumpExtensions
 		_displayInGrid.Invoke (_runtimeUIServices, [o, options]);
 		return o;
 	}
+	/// <summary>
+	/// As Dump (o, description); depth limits how many levels of nested members are expanded (the text output
+	/// here expands none, so every depth gives the same).
+	/// </summary>
+	public static T Dump<T> (this T o, string description, int? depth) => o.Dump (description);
 }

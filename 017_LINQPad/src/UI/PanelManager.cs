@@ -4,9 +4,10 @@
  * Application's resources, so one is created (kept alive until an explicit shutdown) before ThemerX builds the theme.
  * A control shown under a heading becomes an OutputPanel (its own PluginForm window in this process), the open panels
  * can be listed (so that exploring the same object again brings its panel forward), and text is shown read-only in a
- * panel of its own.
+ * panel of its own; a WPF element is shown in a window of its own, titled with the heading.
  */
 using System.Drawing;
+using System.Windows;
 using System.Windows.Forms;
 
 namespace LINQPad.UI;
@@ -56,4 +57,7 @@ static class PanelManager
 		};
 		return DisplayControl (textBox, heading ?? language.ToString ());
 	}
+
+	public static void DisplayWpfElement (UIElement element, string heading)
+		=> new Window { Title = heading, Content = element, Width = 1000, Height = 650 }.Show ();
 }

@@ -57,6 +57,20 @@ namespace LINQPad.UI
 			return panel;
 		}
 
+		/// <summary>Makes the element the decorator's (e.g. a Border's) child.</summary>
+		public static T AddChildren<T> (this T decorator, UIElement child) where T : Decorator
+		{
+			decorator.Child = child;
+			return decorator;
+		}
+
+		/// <summary>The same padding on all four sides of a control (Label, Button …).</summary>
+		public static T WithPadding<T> (this T control, double all) where T : Control
+		{
+			control.Padding = new Thickness (all);
+			return control;
+		}
+
 		/// <summary>Inserts the children from the given index on, in order; null entries are skipped.</summary>
 		public static T InsertChildren<T> (this T panel, int index, params UIElement[] children) where T : Panel
 		{
