@@ -9,6 +9,13 @@ abstract class AppHost
 
 	/// <summary>True when the host runs queries without a user (the command-line runner).</summary>
 	public virtual bool IsAutomated => false;
+
+	/// <summary>Reports an error that the program did not expect (logged; a GUI host also shows it).</summary>
+	public virtual void Fault (Exception ex) => Log.Write (ex, "Fault");
+
+	/// <summary>Opens (and with run, runs) one of the program's samples, by its path in the samples tree: only a GUI can.</summary>
+	public virtual void OpenSample (string path, bool run) =>
+		throw new NotSupportedException ("The sample '" + path + "' can be opened only in the program's window.");
 }
 
 /// <summary>

@@ -18,5 +18,7 @@ namespace LINQPad
 		public static string CopilotResolvedCliVersion { get; set; }
 		/// <summary>The DPI scale (1.0 = 96 dpi) that a window last reported (for error reports).</summary>
 		public static double LastDpi { get; set; } = 1;
+		/// <summary>True when queries run without a user (the host says so, e.g. the command-line runner).</summary>
+		public static bool IsAutomated => AppHost.Instance?.IsAutomated == true;
 	}
 }

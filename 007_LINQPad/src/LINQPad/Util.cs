@@ -172,10 +172,29 @@ namespace LINQPad
 		}
 
 		/// <summary>Text that dumps in grey italics, as a note rather than data.</summary>
-		public static object Metatext (string text) => Hyperlinq.H.span (a => a.style ("color:gray;font-style:italic"), text);
+		public static object Metatext (string text) => global::Hyperlinq.H.span (a => a.style ("color:gray;font-style:italic"), text);
 
 		/// <summary>Wraps data so that it dumps highlighted.</summary>
-		public static object Highlight (object data) => Hyperlinq.H.span (a => a.style ("background:#ffff40"), data);
+		public static object Highlight (object data) => global::Hyperlinq.H.span (a => a.style ("background:#ffff40"), data);
+
+		/// <summary>Lays the elements out in one row (with a space between them when withGaps).</summary>
+		public static object HorizontalRun (bool withGaps, params object[] elements) =>
+			global::Hyperlinq.H.span (a => a.style ("white-space:nowrap"), withGaps ? elements.SelectMany ((e, i) => i == 0 ? new[] { e } : new[] { " ", e }).ToArray () : elements);
+
+		/// <summary>Opens (and with run, runs) one of the program's samples, by its path in the samples tree.</summary>
+		public static void OpenSample (string path, bool run) => AppHost.Instance.OpenSample (path, run);
+
+		/// <summary>The process of the program's window (this process until the host says otherwise).</summary>
+		public static int HostProcessID { get; set; } = Environment.ProcessId;
+
+		/// <summary>The program's main window handle, for parenting dialogs.</summary>
+		public static IntPtr HostWindowHandle => LPUtil.HostWindowHandle;
+
+		/// <summary>The web browser engine that shows web pages and HTML output.</summary>
+		public static LINQPad.BrowserEngine BrowserEngine => LINQPad.BrowserEngine.Current;
+
+		/// <summary>True when the program shows its dark theme (the system's choice when the user follows it).</summary>
+		public static bool IsDarkThemeEnabled => LocalUserOptions.Instance.UseSystemTheme ? Program.IsSystemDarkThemeEnabled () : LocalUserOptions.Instance.UseDarkTheme;
 	}
 
 }

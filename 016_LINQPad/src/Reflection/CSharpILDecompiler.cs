@@ -136,7 +136,7 @@ class HtmlTokenWriter : TextWriterTokenWriter
 		? ""
 		: s == "\r\n"
 			? "<br />"
-			: Hyperlinq.HtmlEncoder.EncodeWithWhitespace (s);
+			: global::Hyperlinq.HtmlEncoder.EncodeWithWhitespace (s);
 	
 	void WriteEscaped (string s, string cssClass = null)
 	{

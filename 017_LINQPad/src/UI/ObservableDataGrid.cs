@@ -119,7 +119,7 @@ namespace LINQPad.UI
 			if (newValue == null)
 				return;
 
-			var enumType = Util.Try(() => newValue.GetType().GetInterface(typeof(System.Collections.Generic.IEnumerable<>).FullName), null, false);
+			var enumType = Util.Try(() => newValue.GetType().GetInterface(typeof(System.Collections.Generic.IEnumerable<>).FullName), (Type) null, false);
 
 			Type elementType;
 
@@ -168,7 +168,7 @@ namespace LINQPad.UI
 			return t != typeof(string)
 				&& !typeof(IFormattable).IsAssignableFrom(t)
 				&& (typeof(IEnumerable).IsAssignableFrom(t)
-					|| Util.Try(() => t.GetInterface(typeof(System.IObservable<>).FullName), null, false) != null
+					|| Util.Try(() => t.GetInterface(typeof(System.IObservable<>).FullName), (Type) null, false) != null
 					|| (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(System.IObservable<>)));
 		}
 
@@ -188,7 +188,7 @@ namespace LINQPad.UI
 				// Prevent anything more that two levels (n^2 explosion)
 				if (Name == "child") return null;
 
-				if (Util.Try(() => propertyType.GetInterface(typeof(System.IObservable<>).FullName), null, false) != null
+				if (Util.Try(() => propertyType.GetInterface(typeof(System.IObservable<>).FullName), (Type) null, false) != null
 					|| (propertyType.IsGenericType && propertyType.GetGenericTypeDefinition() == typeof(System.IObservable<>)))
 				{
 					col = CreateChildObservableColumn(bindingName);

@@ -89,7 +89,7 @@ class RuntimeUIServices : IRuntimeUIServices
 		if (type == typeof(object))
 			return false;
 
-		var avaloniaControlsAssembly = Util.Try(() => Util.AssemblyLoadContext.LoadFromAssemblyName(new AssemblyName("Avalonia.Controls")), null, false);
+		var avaloniaControlsAssembly = Util.Try(() => Util.AssemblyLoadContext.LoadFromAssemblyName(new AssemblyName("Avalonia.Controls")), (Assembly) null, false);
 		if (avaloniaControlsAssembly == null)
 			return false;
 
@@ -187,7 +187,7 @@ class RuntimeUIServices : IRuntimeUIServices
 	/// </summary>
 	internal static Assembly RequireAssemblyReference(string name)
 	{
-		var asm = Util.Try(() => Util.AssemblyLoadContext.LoadFromAssemblyName(new AssemblyName(name)), null, false);
+		var asm = Util.Try(() => Util.AssemblyLoadContext.LoadFromAssemblyName(new AssemblyName(name)), (Assembly) null, false);
 		if (asm != null)
 			return asm;
 

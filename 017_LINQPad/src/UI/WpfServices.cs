@@ -16,5 +16,20 @@ namespace LINQPad.UI
 
 		/// <summary>Completes when the application's start-up work on the UI thread is done (at once without a WPF application).</summary>
 		public static Task UiPostInitCompleteTask => _uiPostInitCompleteTask.Value;
+
+		/// <summary>Shows a WPF window, or an element in an output panel titled heading (default "WPF"); false for anything else.</summary>
+		public static bool DumpWpfElement (object element, string heading)
+		{
+			if (element is Window window)
+				window.Show ();
+			else if (element is UIElement uiElement)
+				PanelManager.DisplayWpfElement (uiElement, heading ?? "WPF");
+			else
+				return false;
+			return true;
+		}
+
+		/// <summary>Ends the message loop of this thread's dispatcher (if the thread has one).</summary>
+		public static void ShutdownCurrentDispatcher () => Dispatcher.FromThread (Thread.CurrentThread)?.InvokeShutdown ();
 	}
 }

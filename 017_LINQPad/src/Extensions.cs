@@ -1,0 +1,47 @@
+/*
+ * Small task and exception helpers that the part's files call.
+ */
+using System.Reflection;
+
+namespace LINQPad;
+
+internal static class Extensions
+{
+	/// <summary>Completes with the task's exception when it fails (or is canceled), with null when it succeeds; never throws.</summary>
+	public static async Task<Exception> OnAnyError (this Task task)
+	{
+		try
+		{
+			await task.ConfigureAwait (false);
+			return null;
+		}
+		catch (Exception ex)
+		{
+			return ex;
+		}
+	}
+
+	/// <summary>Lets the task run on unobserved: a fault is logged rather than thrown.</summary>
+	public static async void IgnoreErrors (this Task task)
+	{
+		try
+		{
+			await task.ConfigureAwait (false);
+		}
+		catch (Exception ex)
+		{
+			Log.Write (ex, "IgnoreErrors");
+		}
+	}
+
+	/// <summary>Waits for the task, throwing its own exception rather than an AggregateException.</summary>
+	public static void WaitEx (this Task task) => task.GetAwaiter ().GetResult ();
+
+	/// <summary>The exception inside AggregateException and TargetInvocationException wrappers.</summary>
+	public static Exception WithoutWrappers (this Exception ex)
+	{
+		while (ex.InnerException != null && (ex is AggregateException || ex is TargetInvocationException))
+			ex = ex.InnerException;
+		return ex;
+	}
+}
