@@ -4,7 +4,7 @@ namespace LINQPad;
 
 /// <summary>
 /// Dump writes an object to the query's output (the process's standard output) and returns it. When the UI
-/// services are loaded (LINQPad.Runtime.UI), the objects that they show (controls, WPF elements, dataflow
+/// services are loaded (LINQPad.Runtime.UI, on Windows), the objects that they show (controls, WPF elements, dataflow
 /// blocks) go to them instead. Explore shows an object in a grid panel (through the UI services).
 /// </summary>
 public static class DumpExtensions
@@ -13,7 +13,7 @@ public static class DumpExtensions
 
 	public static T Dump<T> (this T o, string description)
 	{
-		if (o is not null && o is not string && RuntimeUI.IsLoaded)
+		if (o is not null && o is not string && RuntimeUI.IsLoaded && OperatingSystem.IsWindows ())
 		{
 			var ui = RuntimeUI.Services;
 			if (ui.DisplayControl (o, description) || ui.DumpWpfElement (o, description) || ui.DumpSpecial (o, description))
