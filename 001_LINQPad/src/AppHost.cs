@@ -16,6 +16,10 @@ abstract class AppHost
 	/// <summary>Opens (and with run, runs) one of the program's samples, by its path in the samples tree: only a GUI can.</summary>
 	public virtual void OpenSample (string path, bool run) =>
 		throw new NotSupportedException ("The sample '" + path + "' can be opened only in the program's window.");
+
+	/// <summary>Opens a query with the text in the program's window and runs it: only a GUI can.</summary>
+	public virtual void OpenAndRunQuery (string query, QueryLanguage language, bool closeWhenComplete) =>
+		throw new NotSupportedException ("Queries can be opened only in the program's window.");
 }
 
 /// <summary>

@@ -53,6 +53,10 @@ class Server
 		Console.Error.WriteLine (ex.GetBaseException ().Message);
 	}
 
+	/// <summary>Opens the query text in the program and runs it (what a query link does): the host program does it.</summary>
+	public void OpenAndRunQuery (string query, QueryLanguage language, bool closeWhenComplete) =>
+		AppHost.Instance.OpenAndRunQuery (query, language, closeWhenComplete);
+
 	/// <summary>Raised when the query has ended (true when it was canceled).</summary>
 	public event EventHandler<bool> QueryEnded;
 
