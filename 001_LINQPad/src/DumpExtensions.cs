@@ -1,55 +1,45 @@
+using LINQPad.Extensibility.DataContext;
+
 namespace LINQPad;
 
 /// <summary>
-/// Dump writes an object to the query's output (the process's standard output) and returns it.
+/// Dump writes an object to the query's output (the process's standard output) and returns it. When the UI
+/// services are loaded (LINQPad.Runtime.UI, on Windows), the objects that they show (controls, WPF elements, dataflow
+/// blocks) go to them instead. Explore shows an object in a grid panel (through the UI services).
 /// </summary>
 public static class DumpExtensions
 {
-	public static T Dump<T> (this T o)
-	{
-		Console.Out.WriteLine (o is null ? "null" : o.ToString ());
-		return o;
-	}
+	public static T Dump<T> (this T o) => Dump (o, null);
 
-	/// <summary>Writes the description on a line of its own, then the object.</summary>
 	public static T Dump<T> (this T o, string description)
 	{
-		if (description != null) Console.Out.WriteLine (description);
-		return o.Dump ();
-	}
-
-	/// <summary>Dumps the object under a title of its own (a new output panel where the host has panels).</summary>
-	public static T DumpToNewPanel<T> (this T o, string panelTitle) => o.Dump (panelTitle);
-
-	static System.Reflection.MethodInfo _displayInGrid;
-	static object _runtimeUIServices;
-
-	/// <summary>
-	/// Shows the object in a grid panel of its own (the runtime UI's DisplayInGrid, in LINQPad.Runtime.UI, loaded
-	/// when first needed). Where that assembly can't load (no desktop UI), the object is dumped instead.
-	/// </summary>
-	public static T Explore<T> (this T o, Extensibility.DataContext.GridOptions options = null)
-	{
-		options ??= new Extensibility.DataContext.GridOptions ();
-		try
+		if (o is not null && o is not string && RuntimeUI.IsLoaded && OperatingSystem.IsWindows ())
 		{
-			if (_displayInGrid == null)
-			{
-				var type = System.Reflection.Assembly.Load ("LINQPad.Runtime.UI").GetType ("LINQPad.UI.RuntimeUIServices", true);
-				_runtimeUIServices = Activator.CreateInstance (type, true);
-				_displayInGrid = type.GetMethod ("DisplayInGrid", [typeof (object), typeof (Extensibility.DataContext.GridOptions)]);
-			}
+			var ui = RuntimeUI.Services;
+			if (ui.DisplayControl (o, description) || ui.DumpWpfElement (o, description) || ui.DumpSpecial (o, description))
+				return o;
 		}
-		catch (Exception ex) when (ex is FileNotFoundException or TypeLoadException or BadImageFormatException or PlatformNotSupportedException)
-		{
-			return o.Dump (options.PanelTitle);
-		}
-		_displayInGrid.Invoke (_runtimeUIServices, [o, options]);
+		if (!string.IsNullOrEmpty (description)) Console.Out.WriteLine (description);
+		Console.Out.WriteLine (o is null ? "null" : o is global::Hyperlinq.HNode node ? TextOf (node) : o.ToString ());
 		return o;
 	}
+
 	/// <summary>
 	/// As Dump (o, description); depth limits how many levels of nested members are expanded (the text output
 	/// here expands none, so every depth gives the same).
 	/// </summary>
 	public static T Dump<T> (this T o, string description, int? depth) => o.Dump (description);
+
+	/// <summary>Dumps the object under a title of its own (a new output panel where the host has panels).</summary>
+	public static T DumpToNewPanel<T> (this T o, string panelTitle) => o.Dump (panelTitle);
+
+	public static T Explore<T> (this T o, GridOptions options)
+	{
+		RuntimeUI.Services.DisplayInGrid (o, options);
+		return o;
+	}
+
+	/// <summary>The text of an HTML node: the text of its content, in order.</summary>
+	static string TextOf (global::Hyperlinq.HNode node) =>
+		node is global::Hyperlinq.HText text ? text.Text : string.Concat ((node.Children ?? []).Select (TextOf));
 }

@@ -44,9 +44,19 @@ internal static class TypeUtil
 			|| includeStructs && t.IsValueType;
 	}
 
-	/// <summary>A type's name as C# writes it (see DataContextDriver.FormatTypeName).</summary>
-	public static string FormatTypeName (Type t, bool includeNamespace = false) =>
-		Extensibility.DataContext.DataContextDriver.FormatTypeName (t, includeNamespace);
+	/// <summary>
+	/// The type's name as C# writes it (keywords, T?, T[], generic arguments), with its namespace when
+	/// includeNamespace and the namespace is not one of importedNamespaces; omitGenericArguments cuts List&lt;int&gt; to List.
+	/// </summary>
+	public static string FormatTypeName (Type t, bool includeNamespace = false, bool omitGenericArguments = false, ICollection<string> importedNamespaces = null)
+	{
+		if (t == null) return "";
+		var withNamespace = includeNamespace && (importedNamespaces == null || !importedNamespaces.Contains (t.Namespace ?? ""));
+		var name = Extensibility.DataContext.DataContextDriver.FormatTypeName (t, withNamespace);
+		if (omitGenericArguments && t.IsGenericType && Nullable.GetUnderlyingType (t) == null && name.IndexOf ('<') is var lt and > 0)
+			name = name.Substring (0, lt);
+		return name;
+	}
 
 	/// <summary>
 	/// True for the class of a query that runs against a typed data context: the query class (UserQuery)

@@ -23,5 +23,7 @@ namespace LINQPad
 			&& System.Runtime.InteropServices.NativeLibrary.TryGetExport (ntdll, "wine_get_version", out _);
 		/// <summary>True on Windows 11 (build 22000) and later.</summary>
 		public static bool IsWin11Plus => OperatingSystem.IsWindowsVersionAtLeast (10, 0, 22000);
+		/// <summary>True when queries run without a user (the host says so, e.g. the command-line runner).</summary>
+		public static bool IsAutomated => AppHost.Instance?.IsAutomated == true;
 	}
 }

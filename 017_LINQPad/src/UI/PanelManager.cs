@@ -1,63 +1,142 @@
 /*
- * The host's output panels, as far as the charts and the explorer grid need them. InitQuanenia readies the WPF
- * control suite in the query process, where no WPF Application may exist yet: the suite's themes live in the
- * Application's resources, so one is created (kept alive until an explicit shutdown) before ThemerX builds the theme.
- * A control shown under a heading becomes an OutputPanel (its own PluginForm window in this process), the open panels
- * can be listed (so that exploring the same object again brings its panel forward), and text is shown read-only in a
- * panel of its own; a WPF element is shown in a window of its own, titled with the heading.
+ * The output panels of a query: the part of the missing query runtime that shows WinForms controls and WPF
+ * elements next to the query's results, in its plainest working form. A panel goes to the host's panel area
+ * when a host has set PanelHost; otherwise it opens in a window of its own, titled with the panel's heading
+ * (non-modal when the thread runs a message loop, else modal, so that a query without one can still use it).
+ * Panels are told when the query ends (ScriptEnded) and when they close (PanelClosed).
  */
-using System.Drawing;
 using System.Windows;
-using System.Windows.Forms;
+using System.Windows.Threading;
+using LINQPad.ExecutionModel;
+using WinForms = System.Windows.Forms;
 
-namespace LINQPad.UI;
-
-static class PanelManager
+namespace LINQPad.UI
 {
-	public static void InitQuanenia ()
+	static partial class PanelManager
 	{
-		if (System.Windows.Application.Current == null)
-			new System.Windows.Application { ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown };
+		static readonly List<OutputPanel> _panels = new ();
+		static bool _quaneniaInit;
 
-		ThemerX.Init (false);
-	}
+		/// <summary>Set by a host that docks panels in its own window; null to give each panel a window of its own.</summary>
+		public static Action<OutputPanel> PanelHost { get; set; }
 
-	static readonly List<OutputPanel> _panels = new ();
-
-	/// <summary>The output panels that are open.</summary>
-	public static OutputPanel[] GetOutputPanels ()
-	{
-		lock (_panels) return _panels.ToArray ();
-	}
-
-	/// <summary>Shows a control in a new output panel under the heading; null when the control can't be shown.</summary>
-	public static OutputPanel DisplayControl (Control control, string heading)
-	{
-		if (control == null || control.IsDisposed) return null;
-
-		var panel = new OutputPanel (heading, control);
-		lock (_panels) _panels.Add (panel);
-		panel.Closed += (sender, args) => { lock (_panels) _panels.Remove (panel); };
-		panel.Show ();
-		return panel;
-	}
-
-	/// <summary>Shows text read-only, in a fixed-width font, in a new output panel under the heading.</summary>
-	public static OutputPanel DisplaySyntaxColoredText (string text, SyntaxLanguageStyle language, string heading)
-	{
-		var textBox = new TextBox
+		public static IEnumerable<OutputPanel> GetOutputPanels ()
 		{
-			Multiline = true,
-			ReadOnly = true,
-			WordWrap = false,
-			ScrollBars = ScrollBars.Both,
-			BorderStyle = BorderStyle.None,
-			Font = new Font (FontFamily.GenericMonospace, 9.75f),
-			Text = (text ?? "").Replace ("\r\n", "\n").Replace ("\n", "\r\n"),
-		};
-		return DisplayControl (textBox, heading ?? language.ToString ());
+			lock (_panels) return _panels.ToArray ();
+		}
+
+		/// <summary>Shows a WinForms control in a panel titled heading.</summary>
+		public static OutputPanel DisplayControl (WinForms.Control control, string heading) => Show (new OutputPanel (heading, control, null));
+
+		/// <summary>Shows a WPF element in a panel titled heading.</summary>
+		public static OutputPanel DisplayWpfElement (UIElement element, string heading) => Show (new OutputPanel (heading, null, element));
+
+		/// <summary>Makes the WPF suite ready to draw in this process: a WPF application for its resources, and the theme.</summary>
+		public static void InitQuanenia ()
+		{
+			if (_quaneniaInit) return;
+			_quaneniaInit = true;
+			if (Application.Current == null)
+				new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+			ThemerX.Init (false);
+		}
+
+		static OutputPanel Show (OutputPanel panel)
+		{
+			lock (_panels) _panels.Add (panel);
+			panel.PanelClosed += (s, e) => { lock (_panels) _panels.Remove (panel); };
+
+			var server = Server.CurrentServer;
+			if (server != null)
+				server.QueryEnded += (s, canceled) => panel.OnScriptEnded (canceled);
+
+			if (PanelHost != null)
+				PanelHost (panel);
+			else
+				panel.ShowInOwnWindow ();
+			return panel;
+		}
 	}
 
-	public static void DisplayWpfElement (UIElement element, string heading)
-		=> new Window { Title = heading, Content = element, Width = 1000, Height = 650 }.Show ();
+	/// <summary>
+	/// One output panel: a heading and its content (a WinForms control or a WPF element).
+	/// </summary>
+	class OutputPanel
+	{
+		readonly WinForms.Control _control;
+		readonly UIElement _wpfElement;
+		WinForms.Form _form;
+		Window _window;
+
+		public OutputPanel (string heading, WinForms.Control control, UIElement wpfElement)
+		{
+			Heading = heading;
+			_control = control;
+			_wpfElement = wpfElement;
+		}
+
+		public string Heading { get; }
+		public string ToolTip { get; set; }
+		/// <summary>A note that the panel shows beside its heading (e.g. a row count).</summary>
+		public string InfoMessage { get; set; }
+		/// <summary>Called when the user asks to edit the panel's data; returns whether editing started.</summary>
+		public Func<bool> EditDataRequested { get; set; }
+
+		public bool IsScriptCanceled { get; private set; }
+		public bool IsClosed { get; private set; }
+
+		/// <summary>Raised when the query that opened the panel ends.</summary>
+		public event EventHandler ScriptEnded;
+		public event EventHandler PanelClosed;
+
+		public WinForms.Control GetControl () => _control;
+		public UIElement GetWpfElement () => _wpfElement;
+
+		public void Activate ()
+		{
+			if (_form != null) _form.Activate ();
+			else _window?.Activate ();
+		}
+
+		public void Close ()
+		{
+			if (_form != null) _form.Close ();
+			else if (_window != null) _window.Close ();
+			else OnClosed ();
+		}
+
+		internal void OnScriptEnded (bool canceled)
+		{
+			IsScriptCanceled = canceled;
+			ScriptEnded?.Invoke (this, EventArgs.Empty);
+		}
+
+		internal void OnClosed ()
+		{
+			if (IsClosed) return;
+			IsClosed = true;
+			PanelClosed?.Invoke (this, EventArgs.Empty);
+		}
+
+		/// <summary>Non-modal when this thread runs a message loop, else modal.</summary>
+		internal void ShowInOwnWindow ()
+		{
+			var title = string.IsNullOrEmpty (InfoMessage) ? Heading : Heading + " (" + InfoMessage + ")";
+			var messageLoop = SynchronizationContext.Current is WinForms.WindowsFormsSynchronizationContext or DispatcherSynchronizationContext;
+			if (_control != null)
+			{
+				_form = new PluginForm { Text = title, Width = 800, Height = 600, StartPosition = WinForms.FormStartPosition.CenterScreen };
+				_control.Dock = WinForms.DockStyle.Fill;
+				_form.Controls.Add (_control);
+				_form.FormClosed += (s, e) => OnClosed ();
+				if (messageLoop) _form.Show (); else _form.ShowDialog ();
+			}
+			else
+			{
+				_window = new Window { Title = title, Width = 800, Height = 600, Content = _wpfElement, WindowStartupLocation = WindowStartupLocation.CenterScreen };
+				_window.Closed += (s, e) => OnClosed ();
+				if (messageLoop) _window.Show (); else _window.ShowDialog ();
+			}
+		}
+	}
 }

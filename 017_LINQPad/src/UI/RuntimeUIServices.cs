@@ -89,7 +89,7 @@ class RuntimeUIServices : IRuntimeUIServices
 		if (type == typeof(object))
 			return false;
 
-		var avaloniaControlsAssembly = Util.Try(() => Util.AssemblyLoadContext.LoadFromAssemblyName(new AssemblyName("Avalonia.Controls")), null, false);
+		var avaloniaControlsAssembly = Util.Try(() => Util.AssemblyLoadContext.LoadFromAssemblyName(new AssemblyName("Avalonia.Controls")), (Assembly) null, false);
 		if (avaloniaControlsAssembly == null)
 			return false;
 
@@ -187,7 +187,7 @@ class RuntimeUIServices : IRuntimeUIServices
 	/// </summary>
 	internal static Assembly RequireAssemblyReference(string name)
 	{
-		var asm = Util.Try(() => Util.AssemblyLoadContext.LoadFromAssemblyName(new AssemblyName(name)), null, false);
+		var asm = Util.Try(() => Util.AssemblyLoadContext.LoadFromAssemblyName(new AssemblyName(name)), (Assembly) null, false);
 		if (asm != null)
 			return asm;
 
@@ -673,4 +673,28 @@ class RuntimeUIServices : IRuntimeUIServices
 
 		SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext(app.Dispatcher));
 	}
+
+	// Joined from the older copy (RuntimeUIServices.2.cs), which alone has them.
+
+	/// <summary>
+	/// Runs the plug-in form's message loop with onIdle called whenever the loop goes idle; the handlers are
+	/// removed again when the loop ends, even if Run throws.
+	/// </summary>
+	public void RunApplication (ExecutionModel.IPluginForm form, ThreadExceptionEventHandler onError, EventHandler onIdle)
+	{
+		Application.ThreadException += onError;
+		Application.Idle += onIdle;
+
+		try
+		{
+			Application.Run ((Form) form);
+		}
+		finally
+		{
+			Application.ThreadException -= onError;
+			Application.Idle -= onIdle;
+		}
+	}
+
+	public bool IsWindowsThemeDark => System.Drawing.SystemColors.Window.GetBrightness() < 0.40f;
 }
