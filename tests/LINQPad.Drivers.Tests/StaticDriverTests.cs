@@ -36,6 +36,15 @@ public class StaticDriverTests
 		Assert.Equal (ExplorerItemKind.ReferenceLink, schema.Single (i => i.Text == "Purchases").Children.Single (c => c.Text == "Customer").Kind);
 	}
 
+	// The connection dialog lists the context types through Dialogs.PickFromList, which goes to the UI assembly's services.
+	[Fact]
+	public void ConnectionDialogReachesTheRuntimeUIServices ()
+	{
+		var services = RuntimeUI.Services;
+		Assert.Equal ("LINQPad.UI.RuntimeUIServices", services.GetType ().FullName);
+		Assert.Equal (Path.GetFileName (Path.GetDirectoryName (typeof (int).Assembly.Location)), services.GetRunningNetCoreDesktopVersion ());
+	}
+
 	[Fact]
 	public void OptionsBuiltForUserDbContext_QueryTheDatabase ()
 	{
