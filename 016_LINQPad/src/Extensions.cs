@@ -10,8 +10,11 @@ internal static class Extensions
 	public static bool IsEmpty (this string s) => string.IsNullOrEmpty (s);
 	public static bool IsNotEmpty (this string s) => !string.IsNullOrEmpty (s);
 
+	/// <summary>The text cut to at most maxLength characters, ending in "..." when it was cut.</summary>
+	public static string TrimTo (this string s, int maxLength) => StringUtil.TrimTo (s, maxLength, true, 3);
+
 	/// <summary>Completes with true if the task failed (logging the fault when log is true), false if it succeeded.</summary>
-	public static async Task<bool> OnAnyError (this Task task, bool log)
+	public static async Task<bool> OnAnyError (this Task task, bool log = true)
 	{
 		try
 		{

@@ -1,0 +1,3 @@
+// Namespaces that the part's files use without a using directive.
+global using LINQPad.IO;
+global using LINQPad.SumTypes;
