@@ -93,7 +93,7 @@ class SessionEventsWriter
 			{
 				// Each tool run stands as its own tool-request turn; the assistant's final text, if
 				// any alongside them, rounds off as a text-only turn of its own.
-				foreach (var tool in message.ToolCompletions)
+				foreach (var tool in message.ToolCompletions ?? [])
 					recorder.WriteAssistantToolTurn (tool, model);
 
 				if (!string.IsNullOrEmpty (message.Text))
