@@ -47,9 +47,9 @@ class ParsedSessionEvents
 				if (! node.TryGetProperty (required, out _))
 					problems.Add ($"Event {i} missing '{required}'");
 
-			var id = IdOf (node);
+			var id = node.TryGetProperty ("id", out var idProp) ? idProp.GetString() : null;
 
-			if (! seenIds.Add (id))
+			if (id != null && ! seenIds.Add (id))
 				problems.Add ($"Duplicate event id at index {i}");
 
 			var parentId = ParentOf (node);
