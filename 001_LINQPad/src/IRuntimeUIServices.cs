@@ -2,8 +2,7 @@
  * The runtime's way to the UI services of LINQPad.Runtime.UI (017), a net10.0-windows assembly that this
  * net10.0 assembly cannot reference: IRuntimeUIServices is what its class LINQPad.UI.RuntimeUIServices
  * implements, and RuntimeUI loads that assembly and creates the class by reflection on first use.
- * RunApplicationMessageLoop and RunApplication (which take a WinForms ThreadExceptionEventHandler) are reached on
- * the class itself.
+ * RunApplicationMessageLoop (which takes a WinForms ThreadExceptionEventHandler) is reached on the class itself.
  */
 using System.Reflection;
 using LINQPad.Extensibility.DataContext;
@@ -42,7 +41,6 @@ interface IRuntimeUIServices
 	void SetClipboardText (string text);
 	string GetClipboardText ();
 	void InitWpf ();
-	bool IsWindowsThemeDark { get; }
 }
 
 /// <summary>

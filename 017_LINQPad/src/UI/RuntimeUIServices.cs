@@ -673,28 +673,4 @@ class RuntimeUIServices : IRuntimeUIServices
 
 		SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext(app.Dispatcher));
 	}
-
-	// Joined from the older copy (RuntimeUIServices.2.cs), which alone has them.
-
-	/// <summary>
-	/// Runs the plug-in form's message loop with onIdle called whenever the loop goes idle; the handlers are
-	/// removed again when the loop ends, even if Run throws.
-	/// </summary>
-	public void RunApplication (ExecutionModel.IPluginForm form, ThreadExceptionEventHandler onError, EventHandler onIdle)
-	{
-		Application.ThreadException += onError;
-		Application.Idle += onIdle;
-
-		try
-		{
-			Application.Run ((Form) form);
-		}
-		finally
-		{
-			Application.ThreadException -= onError;
-			Application.Idle -= onIdle;
-		}
-	}
-
-	public bool IsWindowsThemeDark => System.Drawing.SystemColors.Window.GetBrightness() < 0.40f;
 }

@@ -17,8 +17,6 @@ namespace Microsoft.Msagl.Drawing
 		{
 			if (!_styles.Contains (style)) _styles.Add (style);
 		}
-
-		public void RemoveStyle (Style style) => _styles.Remove (style);
 	}
 
 	public class GraphAttr : AttributeBase

@@ -58,8 +58,6 @@ namespace QuaneniaSoftware.Text.Lexing.Implementation
 			_rules.Add ((tokenKey, new Regex (@"\G(?:" + pattern + ")", options)));
 		}
 
-		public int RuleCount => _rules.Count;
-
 		public IReadOnlyList<IToken> Tokenize (string text)
 		{
 			var tokens = new List<IToken> ();

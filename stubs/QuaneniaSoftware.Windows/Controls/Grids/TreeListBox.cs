@@ -213,11 +213,6 @@ namespace QuaneniaSoftware.Windows.Controls.Grids
 			SetExpanded (item, true);
 		}
 
-		public void CollapseNode (object item)
-		{
-			if (item != null) SetExpanded (item, false);
-		}
-
 		/// <summary>Expands or collapses one item, inserting or removing the rows beneath it.</summary>
 		internal void SetExpanded (object item, bool value)
 		{
