@@ -1,9 +1,45 @@
 namespace LINQPad;
 
-/// <summary>Options of this machine's user (from the environment until the options dialog sets them).</summary>
-internal class LocalUserOptions
+/// <summary>
+/// Options of this machine's user, kept in LocalUserOptions.xml in the local data folder (it also says where the
+/// settings folder is, which holds the other option files).
+/// </summary>
+internal class LocalUserOptions : SerializableOptions
 {
-	public static LocalUserOptions Instance { get; } = new ();
+	public static LocalUserOptions Instance { get; } = Load<LocalUserOptions> ();
+
+	protected override string FilePath => Path.Combine (SpecialFolders.LocalUserDataLINQPad, "LocalUserOptions.xml");
+
+	/// <summary>The settings folder that the user chose, or null for the default (or the data folder, see below).</summary>
+	public string SettingsFolder;
+	/// <summary>Keep the settings in the program's data folder (SpecialFolders.UserDataLINQPad).</summary>
+	public bool UseAppDataFolderForSettings;
+	/// <summary>The snippets and plug-ins folders that the user chose, or null for the defaults.</summary>
+	public string CustomSnippetsFolder, PluginsFolder;
+
+	public static string GetDefaultSettingsFolder () => GetDocumentsFolder ("LINQPad Settings", "Settings");
+	public static string GetDefaultPluginsFolder () => GetDocumentsFolder ("LINQPad Plugins", "Plugins");
+
+	/// <summary>Documents\LINQPad X on Windows, ~/LINQPad/Y elsewhere.</summary>
+	static string GetDocumentsFolder (string windowsName, string unixName) =>
+		GlobalConstants.IsUnix ? Path.Combine (SpecialFolders.MyDocuments, "LINQPad", unixName) : Path.Combine (SpecialFolders.MyDocuments, windowsName);
+
+	/// <summary>
+	/// The folder that holds the option files: the chosen folder; else the data folder when so set or when the
+	/// default folder doesn't exist; else the default folder.
+	/// </summary>
+	public string GetSettingsFolder (bool createIfNecessary = false)
+	{
+		var folder = !string.IsNullOrWhiteSpace (SettingsFolder) ? SettingsFolder
+			: UseAppDataFolderForSettings || !Directory.Exists (GetDefaultSettingsFolder ()) ? SpecialFolders.UserDataLINQPad
+			: GetDefaultSettingsFolder ();
+		if (createIfNecessary) Directory.CreateDirectory (folder);
+		return folder;
+	}
+
+	/// <summary>Files are saved as the user types.</summary>
+	public bool AutoSaveFiles;
+	public bool PresentationMode, UseMSIE, DisableSyntaxEditorLineClipping;
 
 	/// <summary>The lowest / highest Copilot CLI version to use, or null for the one the SDK asks for.</summary>
 	public string CopilotCliMinVersion { get; set; } = Environment.GetEnvironmentVariable ("LINQPAD_COPILOT_CLI_MIN");
@@ -41,4 +77,8 @@ internal class LocalUserOptions
 	/// <summary>On macOS, the Control / Option key acts as Windows' Control for the editing commands (copy, undo …).</summary>
 	public bool MapControlKeyToWindowsCommands { get; set; }
 	public bool MapOptionKeyToWindowsCommands { get; set; }
+	/// <summary>On macOS, the Option key acts as the menus' accelerator key.</summary>
+	public bool MapOptionKeyToAccelerators;
+	/// <summary>On macOS, how modifier keys are read (1 to 3); 0 for the default.</summary>
+	public int MacOSModifierKeyHandlingMode;
 }

@@ -1,13 +1,36 @@
 namespace LINQPad;
 
-/// <summary>The user's options that take effect at once (read from the environment until the options dialog sets them).</summary>
-internal class UserOptionsLive
+/// <summary>
+/// The user's options that take effect at once: each change is saved at once, to UserOptionsLive.xml in the settings
+/// folder (UseLatestRoslynFeatures starts from the environment until it is set).
+/// </summary>
+internal class UserOptionsLive : SerializableOptions
 {
-	public static UserOptionsLive Instance { get; } = new ();
+	public static UserOptionsLive Instance { get; } = Load<UserOptionsLive> ();
+
+	protected override string FilePath => Path.Combine (LocalUserOptions.Instance.GetSettingsFolder (), "UserOptionsLive.xml");
 
 	/// <summary>Compile with the compilers' preview language features.</summary>
-	public bool UseLatestRoslynFeatures { get; set; } = Environment.GetEnvironmentVariable ("LINQPAD_PREVIEW_LANGUAGE") == "1";
+	public bool UseLatestRoslynFeatures { get; set { field = value; SaveChange (); } } = Environment.GetEnvironmentVariable ("LINQPAD_PREVIEW_LANGUAGE") == "1";
 
 	/// <summary>The user has seen the hint next to the Edit button of a result grid (shown once).</summary>
-	public bool ExplorerEditButtonSeen { get; set; }
+	public bool ExplorerEditButtonSeen { get; set { field = value; SaveChange (); } }
+
+	/// <summary>The last choices in the AI prompts (include the data context, write unit tests, reasoning effort 0-1).</summary>
+	public bool LastIncludeDataContextLLM { get; set { field = value; SaveChange (); } }
+	public bool LastWriteUnitTestsLLM { get; set { field = value; SaveChange (); } }
+	public double? LastReasoningEffort { get; set { field = value; SaveChange (); } }
+	/// <summary>SQL-to-LINQ conversion emits flat rather than shaped data.</summary>
+	public bool LastSqlToLinqFlatData { get; set { field = value; SaveChange (); } }
+
+	/// <summary>The encryption choices of the last SQL Server connection made (HasSqlSSLDefaults once there was one).</summary>
+	public bool SqlUseSSLDefault { get; set { field = value; if (!IsLoading) HasSqlSSLDefaults = true; } }
+	public bool SqlSkipSSLCheckDefault { get; set { field = value; if (!IsLoading) HasSqlSSLDefaults = true; } }
+	public bool HasSqlSSLDefaults { get; set { field = value; SaveChange (); } }
+	/// <summary>Ask for a new password when a SQL Server password has expired.</summary>
+	public bool AllowSqlPasswordExpiryPrompts { get; set { field = value; SaveChange (); } } = true;
+
+	/// <summary>Copy the address of an uploaded (shared) query at once; the key that lets the user update the upload.</summary>
+	public bool AlwaysCopyInstantShareUri { get; set { field = value; SaveChange (); } }
+	public string InstantShareUpdateKey { get; set { field = value; SaveChange (); } }
 }
