@@ -20,6 +20,15 @@ public class FrameworkResolver
 
 	public static FrameworkResolver Running => _running ??= GetBest (Environment.Version.Major + "." + Environment.Version.Minor);
 
+	/// <summary>The framework that new scripts use: the one the program runs on.</summary>
+	public static FrameworkResolver Default => Running;
+
+	/// <summary>The full version of the runtime (its folder's name, e.g. 10.0.12), and as a Version.</summary>
+	public string NetCoreVersion => Path.GetFileName (RuntimeFolder);
+	public Version ParsedNetCoreVersion => Version.TryParse (NetCoreVersion.Split ('-')[0], out var v) ? v : Version.Parse (MajorMinorString);
+	/// <summary>The version of the reference assemblies (their pack's folder name), or null without a ref pack.</summary>
+	public string ReferenceAssemblyCoreVersion => ReferenceAssemblyCoreFolder == null ? null : Path.GetFileName (Path.GetDirectoryName (Path.GetDirectoryName (ReferenceAssemblyCoreFolder)));
+
 	/// <summary>The best match for a major.minor version: the same version if it's installed, else the running one.</summary>
 	public static FrameworkResolver GetBest (string majorMinor)
 	{

@@ -24,6 +24,9 @@ internal class LogCore
 
 	//////
 	
+	/// <summary>The messages that this process wrote to the log file.</summary>
+	protected static readonly System.Text.StringBuilder SessionLog = new();
+
 	static string Unixify(string s) => GlobalConstants.IsUnix ? s.Replace("\r\n", "\n") : s;
 	
 	public static void BreakIfDev(string reason = null)
@@ -78,6 +81,8 @@ internal class LogCore
 	{
 		// Null messages are dropped, and any write failure is swallowed, so logging never throws.
 		if (msg is null) return;
+		if (customLogFile is null)
+			lock (SessionLog) SessionLog.Append(msg.Trim()).Append(GlobalConstants.NewLine).Append(GlobalConstants.NewLine);
 		try
 		{
 			// Allow relative paths to be relative to the log folder

@@ -46,6 +46,19 @@ public class QueryCore
 	public bool IsLinqReference { get; init; }
 	public bool IsMyExtensions => FilePath != null && MyExtensionsManager.IsMyExtensions (FilePath);
 	/// <summary>A C# file without a header and without top-level statements is compiled as plain C#.</summary>
+	/// <summary>The query is in C#, VB or F# (not SQL).</summary>
+	public bool IsClrQuery => !QueryKind.IsSql();
+	/// <summary>A plain text file, not code (a file without a header whose extension is none of the query languages').</summary>
+	public bool NonQuery => QueryFileLackedHeader && Path.GetExtension (FilePath ?? "").ToLowerInvariant() is not (".linq" or ".cs" or ".csx" or ".vb" or ".fs" or ".fsx" or ".sql");
+	/// <summary>The text was made by the program (e.g. a generated listing) rather than written by the user.</summary>
+	public bool IsSourceGenerated { get; set; }
+	/// <summary>The query's name: its file name without the extension (null for a query not yet saved).</summary>
+	public string Name => FilePath == null ? null : Path.GetFileNameWithoutExtension (FilePath);
+	/// <summary>The .NET version (major.minor) that the query compiles and runs against.</summary>
+	public string ConstrainedRuntimeVersion => FrameworkResolver.MajorMinorString;
+	/// <summary>The namespaces that a query of this kind imports without saying so.</summary>
+	public string[] DefaultNamespaces () => QueryCompiler.DefaultNamespaces (this);
+
 	public bool IsCsFile => QueryFileLackedHeader && FilePath?.EndsWith (".cs", StringComparison.OrdinalIgnoreCase) == true;
 	/// <summary>True when the text has a #load directive.</summary>
 	public bool HasLinqReferences => QueryKind.IsCSharp() && _source.Split ('\n').Any (l => LINQPad.LanguageServices.LinqReference.ParseLoadDirectiveLine (l) != null);
@@ -189,13 +202,31 @@ public class QueryCore
 	}
 
 	/// <summary>The file text: the XML header (unless the file had none) and the query's text.</summary>
-	public string ToFileText ()
+	public string ToFileText () => ToFileText (_additionalReferences, _nuGetReferences);
+
+	/// <summary>
+	/// Writes the file text. absoluteReferences: references relative to filePath's folder are written as full paths;
+	/// includeMyExtensions: the references and NuGet packages of My Extensions are added, so that the text stands alone
+	/// (as it's shared).
+	/// </summary>
+	public void WriteTo (TextWriter writer, string filePath, bool absoluteReferences, bool includeMyExtensions, string[] myExtensionsReferences, NuGetPackageRef[] myExtensionsPackages)
 	{
-		if (QueryFileLackedHeader) return _source;
+		var folder = Path.GetDirectoryName (filePath ?? "");
+		var references = _additionalReferences
+			.Select (r => absoluteReferences && !string.IsNullOrEmpty (folder) && !Path.IsPathRooted (r) ? Path.GetFullPath (Path.Combine (folder, r)) : r)
+			.Concat (includeMyExtensions ? myExtensionsReferences ?? [] : []).Distinct (StringComparer.OrdinalIgnoreCase).ToArray();
+		var packages = _nuGetReferences.Concat ((includeMyExtensions ? myExtensionsPackages ?? [] : []).Where (p => !_nuGetReferences.Any (n => n.ID.Equals (p.ID, StringComparison.OrdinalIgnoreCase)))).ToArray();
+		// A file without a header gets one when there are references or packages to carry.
+		writer.Write (ToFileText (references, packages, references.Length + packages.Length > _additionalReferences.Length + _nuGetReferences.Length));
+	}
+
+	string ToFileText (string[] references, NuGetPackageRef[] packages, bool withHeader = false)
+	{
+		if (QueryFileLackedHeader && !withHeader) return _source;
 		var header = new XElement ("Query", new XAttribute ("Kind", _queryKind),
-			_nuGetReferences.Select (n => new XElement ("NuGetReference", n.ID,
+			packages.Select (n => new XElement ("NuGetReference", n.ID,
 				n.Version == null ? null : new XAttribute ("Version", n.Version), n.AllowPrerelease ? new XAttribute ("Prerelease", "true") : null)),
-			_additionalReferences.Select (r => new XElement ("Reference", r)),
+			references.Select (r => new XElement ("Reference", r)),
 			_additionalNamespaces.Select (n => new XElement ("Namespace", n)),
 			_namespacesToRemove.Select (n => new XElement ("RemoveNamespace", n)),
 			_disableMyExtensions ? new XElement ("DisableMyExtensions", "true") : null,

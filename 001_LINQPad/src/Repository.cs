@@ -2,6 +2,7 @@ using System.Data.Common;
 using System.Reflection;
 using System.Reflection.Metadata;
 using System.Xml.Linq;
+using LINQPad.Data;
 using LINQPad.Extensibility.DataContext;
 
 namespace LINQPad
@@ -22,6 +23,7 @@ namespace LINQPad
 		public string DisplayName { get; set; }
 		public bool IsProduction { get; set; }
 		public bool Persist { get; set; }
+		public bool PopulateChildrenOnStartup { get; set; }
 		/// <summary>True when SQL Server connections use Microsoft.Data.SqlClient rather than System.Data.SqlClient.</summary>
 		public bool UseMicrosoftDataSqlClient { get; set; } = true;
 
@@ -59,6 +61,31 @@ namespace LINQPad
 
 		public IConnectionInfo CreateCopy () => Clone ();
 
+		/// <summary>
+		/// The SQL dialect of the database ("SQL Server", "SQLite", "PostgreSQL" …): the EF Core provider's, or SQL Server
+		/// for a connection that names a SQL Server client; null when unknown.
+		/// </summary>
+		public string GetDialect () => DriverData.Element ("EFProvider") is { } ef ? ProviderNames.ClassifyEFProviderDialect (ef.Value.Trim ())
+			: !string.IsNullOrEmpty (DatabaseInfo.Provider) && DatabaseInfo.IsSqlServerOrAzure ? "SQL Server" : null;
+
+		/// <summary>
+		/// A query can use the connection: it has a driver, or names a database (or file, or connection string). A SQL
+		/// Server connection without a database stands for the whole server, whose databases are its children.
+		/// </summary>
+		public bool IsQueryable => Driver != null || DatabaseInfo.AttachFile || !string.IsNullOrWhiteSpace (DatabaseInfo.Database)
+			|| !string.IsNullOrWhiteSpace (DatabaseInfo.CustomCxString);
+
+		/// <summary>The connection holds sign-in details (a user and password, or a connection string) to leave out when it's shared.</summary>
+		public bool HasRedactableContent () => DatabaseInfo.SqlSecurity && !string.IsNullOrEmpty (DatabaseInfo.UserName)
+			|| !string.IsNullOrEmpty (DatabaseInfo.Password) || !string.IsNullOrWhiteSpace (DatabaseInfo.CustomCxString);
+
+		/// <summary>
+		/// The name under which the password store keeps this connection's password (the form the EF Core driver
+		/// uses: .database:sqlserver.server user); null without a server and user.
+		/// </summary>
+		public string GetServiceIDForPassword () => string.IsNullOrWhiteSpace (DatabaseInfo.Server) || string.IsNullOrWhiteSpace (DatabaseInfo.UserName) ? null
+			: (".database:sqlserver." + DatabaseInfo.Server.Trim () + " " + DatabaseInfo.UserName).Trim ().ToLowerInvariant ();
+
 		public string GetFriendlyName () => !string.IsNullOrEmpty (DisplayName) ? DisplayName : Driver?.GetConnectionDescription (this) ?? DatabaseInfo.Server;
 
 		public override string ToString () => GetFriendlyName ();
@@ -82,6 +109,9 @@ namespace LINQPad
 		public bool UniversalAuthentication { get; set; }
 		public bool ActiveDirectoryAuthentication { get; set; }
 		public bool AuthenticateWithExternalBrowser { get; set; }
+		public bool UserInstance { get; set; }
+		public int MaxDatabaseSize { get; set; }
+		public string DbVersion { get; set; } = "";
 
 		public bool IsSqlCE => (Provider ?? "").StartsWith ("System.Data.SqlServerCe", StringComparison.OrdinalIgnoreCase);
 

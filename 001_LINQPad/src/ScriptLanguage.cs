@@ -37,4 +37,8 @@ public static class ScriptLanguageExtensions
 
 	/// <summary>True for the expression kinds, whose result is dumped.</summary>
 	public static bool IsExpression(this ScriptLanguage language) => language is ScriptLanguage.Expression or ScriptLanguage.VBExpression or ScriptLanguage.FSharpExpression;
+
+	/// <summary>The language name of a Markdown code fence (csharp, vb, fsharp, sql; text for anything else).</summary>
+	public static string MarkdownLanguageName(this ScriptLanguage language) =>
+		language.IsCSharp() ? "csharp" : language.IsVB() ? "vb" : language.IsFSharp() ? "fsharp" : language.IsSql() ? "sql" : "text";
 }

@@ -25,5 +25,18 @@ namespace LINQPad
 		public static bool IsWin11Plus => OperatingSystem.IsWindowsVersionAtLeast (10, 0, 22000);
 		/// <summary>True when queries run without a user (the host says so, e.g. the command-line runner).</summary>
 		public static bool IsAutomated => AppHost.Instance?.IsAutomated == true;
+		/// <summary>The program's version, as the About box and error reports show it.</summary>
+		public static string VersionInfo => AppVersion.VersionString;
+		/// <summary>The user takes beta updates (the About box and the update check say so).</summary>
+		public static bool IsBetaUpdateStream { get; set; }
+		/// <summary>The .NET version the program runs on, e.g. 10.0.12.</summary>
+		public static string GetRunningNetCoreVersion () => Environment.Version.ToString ();
+		/// <summary>The folder on a Windows Dev Drive that compilation output goes to; null while none is in use.</summary>
+		public static string DevDriveTempFolder { get; set; }
+		/// <summary>The program's data folder (connections, connection groups).</summary>
+		public static string LINQPadDataFolder => SpecialFolders.UserDataLINQPad;
+		/// <summary>The user's own style sheets for results, in the light and dark themes (in the settings folder).</summary>
+		public static string CustomStyleSheetLocationLight => Path.Combine (LocalUserOptions.Instance.GetSettingsFolder (), "StyleSheetLight.css");
+		public static string CustomStyleSheetLocationDark => Path.Combine (LocalUserOptions.Instance.GetSettingsFolder (), "StyleSheetDark.css");
 	}
 }

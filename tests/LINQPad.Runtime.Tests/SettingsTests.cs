@@ -3,12 +3,16 @@ using Xunit;
 
 namespace LINQPad.Runtime.Tests;
 
+/// <summary>Points SpecialFolders at a temporary folder, so it runs alone, after the tests that run in parallel.</summary>
+[CollectionDefinition (nameof (SettingsTests), DisableParallelization = true)]
+[Collection (nameof (SettingsTests))]
 public class SettingsTests
 {
 	[Fact]
 	public void Options_persist_in_the_chosen_settings_folder_and_read_back()
 	{
 		var root = Directory.CreateTempSubdirectory ("lp-settings").FullName;
+		var saved = (SpecialFolders.UserDataLINQPad, SpecialFolders.LocalUserDataLINQPad, SpecialFolders.MyDocuments);
 		SpecialFolders.UserDataLINQPad = Path.Combine (root, "data");
 		SpecialFolders.LocalUserDataLINQPad = Path.Combine (root, "local");
 		SpecialFolders.MyDocuments = Path.Combine (root, "docs");
@@ -63,6 +67,7 @@ public class SettingsTests
 		finally
 		{
 			LocalUserOptions.Instance.SettingsFolder = null;
+			(SpecialFolders.UserDataLINQPad, SpecialFolders.LocalUserDataLINQPad, SpecialFolders.MyDocuments) = saved;
 			Directory.Delete (root, true);
 		}
 	}

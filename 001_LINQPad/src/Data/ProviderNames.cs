@@ -18,4 +18,7 @@ public static class ProviderNames
 		"Npgsql.EntityFrameworkCore.PostgreSQL" => "PostgreSQL",
 		_ => null
 	};
+
+	/// <summary>True for the SQL Server Compact 4.0 provider.</summary>
+	public static bool IsSqlCE40 (string provider) => string.Equals (provider, "System.Data.SqlServerCe.4.0", StringComparison.OrdinalIgnoreCase);
 }

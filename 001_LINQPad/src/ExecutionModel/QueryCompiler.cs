@@ -37,10 +37,13 @@ public abstract class QueryCompiler
 
 	protected abstract UserProgram CreateProgram ();
 
+	/// <summary>The last parse's result (no program before the first parse).</summary>
+	public ParseResult ParseResults { get; private set; } = new (null, []);
+
 	public async Task<ParseResult> ParseAsync (CancellationToken cancelToken = default)
 	{
 		var program = Program;
-		return new ParseResult (program, await program.ParseAsync (cancelToken).CAF());
+		return ParseResults = new ParseResult (program, await program.ParseAsync (cancelToken).CAF());
 	}
 
 	/// <summary>Compiles the query to outputPath (a new file in the temp folder if null).</summary>

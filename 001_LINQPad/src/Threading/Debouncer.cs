@@ -18,4 +18,7 @@ public class Debouncer
 		await Task.Delay (_delayMilliseconds);
 		return generation == Volatile.Read (ref _generation);
 	}
+
+	/// <summary>As WaitAsync, which resumes on the caller's synchronization context (the UI thread).</summary>
+	public Task<bool> WaitBSync () => WaitAsync ();
 }

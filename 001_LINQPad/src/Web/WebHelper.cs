@@ -19,6 +19,9 @@ public static class WebHelper
 	/// <summary>The program's one HttpClient (shared, so that connections are pooled).</summary>
 	public static HttpClient GetHttpClient () => LazyInitializer.EnsureInitialized (ref _httpClient, () => new HttpClient ());
 
+	/// <summary>The next GetHttpClient makes a new client (after the proxy settings change).</summary>
+	public static void ClearCachedHttpClient () => _httpClient = null;
+
 	/// <summary>
 	/// Downloads uri into filePath, reporting the percentage done to progress when the server gives the length.
 	/// A download that fails or is canceled leaves no partial file.

@@ -1,4 +1,4 @@
 namespace LINQPad.LanguageServices;
 
-/// <summary>The languages that Roslyn workspaces are made for.</summary>
-public enum EditorLanguage { CSharp, VisualBasic, VB = VisualBasic }
+/// <summary>The languages of the editor's services: Roslyn workspaces are made for C# and VB; SQL that converts to C# (TSQLForCSharp) and plain text have none.</summary>
+public enum EditorLanguage { CSharp, VisualBasic, VB = VisualBasic, PlainText, TSQLForCSharp }

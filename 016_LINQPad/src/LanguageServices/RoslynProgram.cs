@@ -46,6 +46,9 @@ public abstract class RoslynProgram : UserProgram
 
 	public override bool IsSemanticDataReady => _semanticData?.IsCompletedSuccessfully == true;
 
+	/// <summary>The compilation when it's built, else null (without waiting).</summary>
+	public SemanticData SemanticDataIfReady => IsSemanticDataReady ? _semanticData.Result : null;
+
 	/// <summary>The compilation of the program (built once, on a worker thread).</summary>
 	public Task<SemanticData> GetSemanticDataAsync (CancellationToken cancelToken = default)
 	{

@@ -14,6 +14,12 @@ namespace LINQPad.Extensibility.DataContext
 		public string SchemasToExcludeRegex { get; set; }
 		public string TablesToIncludeRegex { get; set; }
 		public string TablesToExcludeRegex { get; set; }
+		public string SchemasToInclude { get; set; }
+		public string SchemasToExclude { get; set; }
+		public string ObjectsToInclude { get; set; }
+		public string ObjectsToExclude { get; set; }
+		public bool AlwaysPrefixWithSchemaName { get; set; }
+		public bool AllowDateOnlyTimeOnly { get; set; }
 
 		public DynamicSchemaOptions Clone () => (DynamicSchemaOptions)MemberwiseClone ();
 	}

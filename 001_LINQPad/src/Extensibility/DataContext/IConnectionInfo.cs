@@ -18,6 +18,8 @@ namespace LINQPad.Extensibility.DataContext
 		string DisplayName { get; set; }
 		bool IsProduction { get; set; }
 		bool Persist { get; set; }
+		/// <summary>A server connection lists its databases as soon as the program starts.</summary>
+		bool PopulateChildrenOnStartup { get; set; }
 		/// <summary>A deep copy that can be changed without touching this connection.</summary>
 		IConnectionInfo CreateCopy ();
 	}
@@ -39,6 +41,10 @@ namespace LINQPad.Extensibility.DataContext
 		bool UniversalAuthentication { get; set; }
 		bool ActiveDirectoryAuthentication { get; set; }
 		bool AuthenticateWithExternalBrowser { get; set; }
+		/// <summary>SQL Server user instance; SQL CE's maximum database size in MB (0 for the default); "Azure" for Azure SQL.</summary>
+		bool UserInstance { get; set; }
+		int MaxDatabaseSize { get; set; }
+		string DbVersion { get; set; }
 		bool IsAzure { get; }
 		bool IsSqlCE { get; }
 		bool IsSqlServerOrAzure { get; }
@@ -64,6 +70,14 @@ namespace LINQPad.Extensibility.DataContext
 		string SchemasToExcludeRegex { get; set; }
 		string TablesToIncludeRegex { get; set; }
 		string TablesToExcludeRegex { get; set; }
+		/// <summary>Schemas and objects to include or leave out, as lists that may hold the SQL wildcards % and _.</summary>
+		string SchemasToInclude { get; set; }
+		string SchemasToExclude { get; set; }
+		string ObjectsToInclude { get; set; }
+		string ObjectsToExclude { get; set; }
+		bool AlwaysPrefixWithSchemaName { get; set; }
+		/// <summary>Date and time columns map to DateOnly and TimeOnly.</summary>
+		bool AllowDateOnlyTimeOnly { get; set; }
 	}
 
 	/// <summary>The user's own data-context type (static drivers).</summary>
