@@ -20,6 +20,10 @@ abstract class AppHost
 	/// <summary>Opens a query with the text in the program's window and runs it: only a GUI can.</summary>
 	public virtual void OpenAndRunQuery (string query, QueryLanguage language, bool closeWhenComplete) =>
 		throw new NotSupportedException ("Queries can be opened only in the program's window.");
+
+	/// <summary>Runs a query file with the arguments in a query process and gives its output (Util.Run): only a GUI can.</summary>
+	public virtual Task<string> RunQueryAsync (string path, QueryResultFormat format, object[] args) =>
+		throw new NotSupportedException ("The query '" + path + "' can be run only from the program's window.");
 }
 
 /// <summary>

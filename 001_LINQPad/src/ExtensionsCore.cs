@@ -62,4 +62,25 @@ internal static class ExtensionsCore
 	{
 		return s.IndexOf(value, startIndex, ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
 	}
+
+	//////
+
+	// Sequences and values
+
+	/// <summary>Each item with its position.</summary>
+	public static IEnumerable<(T Item, int Index)> Indexify<T>(this IEnumerable<T> items) => items.Select((item, index) => (item, index));
+
+	/// <summary>The function applied to the value (so that a value can flow on in an expression, e.g. after ?.).</summary>
+	public static TResult Pipe<T, TResult>(this T value, Func<T, TResult> func) => func(value);
+
+	public static T[] ArrayOfOne<T>(this T item) => [item];
+
+	/// <summary>An array of the item; a null item gives an empty array unless includeNull.</summary>
+	public static T[] Array<T>(this T item, bool includeNull) => item is null && !includeNull ? [] : [item];
+
+	/// <summary>The value kept within min and max.</summary>
+	public static double Constrain(this double value, double min, double max) => Math.Max(min, Math.Min(max, value));
+
+	/// <summary>The version as major.minor, e.g. 10.0.</summary>
+	public static string MajorMinorString(this Version version) => version.Major + "." + version.Minor;
 }

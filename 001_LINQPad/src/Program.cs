@@ -8,14 +8,10 @@ static class Program
 	/// <summary>True in the GUI process (set by RuntimeLoader.Start), false in a query process.</summary>
 	public static bool InUI { get; set; }
 
-	/// <summary>Shows an error to the user (the GUI sets it to its error window).</summary>
-	public static Action<Exception> ShowException { get; set; }
-
-	/// <summary>An error that a command or event handler didn't catch: logged, and shown when the GUI shows errors.</summary>
+	/// <summary>An error that a command or event handler didn't catch: the host reports it (AppHost.Fault logs it; a GUI also shows it).</summary>
 	public static void HandleException (Exception ex)
 	{
-		Log.Write (ex, "Unhandled");
-		ShowException?.Invoke (ex);
+		if (AppHost.Instance is { } host) host.Fault (ex); else Log.Write (ex, "Fault");
 	}
 
 	/// <summary>True when Windows is set to dark mode for apps (HKCU …\Themes\Personalize, AppsUseLightTheme = 0); false elsewhere.</summary>

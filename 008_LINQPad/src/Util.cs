@@ -415,6 +415,12 @@ namespace LINQPad
 			// Each level is yielded before the next one, which is the children of all its items.
 			return items.Any() ? items.Concat (items.SelectMany (descendFunc).Descend (descendFunc)) : items;
 		}
+
+		/// <summary>As Descend, going into the children only of the items for which descendInto is true.</summary>
+		public static IEnumerable <T> Descend <T> (this IEnumerable <T> items, Func <T, IEnumerable <T>> descendFunc, Func <T, bool> descendInto) where T : class
+		{
+			return items.Any() ? items.Concat (items.Where (descendInto).SelectMany (x => descendFunc (x) ?? []).Descend (descendFunc, descendInto)) : items;
+		}
 		
 		public static IEnumerable <T> Distinct <T, TKey> (this IEnumerable <T> items, Func <T, TKey> distinctFunc)
 		{

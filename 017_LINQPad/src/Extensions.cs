@@ -22,6 +22,22 @@ internal static class Extensions
 		}
 	}
 
+	/// <summary>The task's result, or valueOnError when it fails (or is canceled); never throws.</summary>
+	public static async Task<T> OnAnyError<T> (this Task<T> task, T valueOnError = default)
+	{
+		try
+		{
+			return await task.ConfigureAwait (false);
+		}
+		catch (Exception)
+		{
+			return valueOnError;
+		}
+	}
+
+	/// <summary>Completes with selector's result for the task's exception (null when it succeeds); never throws.</summary>
+	public static async Task<T> OnAnyError<T> (this Task task, Func<Exception, T> selector) => selector (await task.OnAnyError ().ConfigureAwait (false));
+
 	/// <summary>Lets the task run on unobserved: a fault is logged rather than thrown.</summary>
 	public static async void IgnoreErrors (this Task task)
 	{

@@ -26,6 +26,13 @@ public class HText : HNode
 	public HText(string text) => Text = text;
 }
 
+/// <summary>HTML markup kept as it is.</summary>
+public class HRaw : HNode
+{
+	public readonly string Html;
+	public HRaw(string html) => Html = html;
+}
+
 public class HAttributes
 {
 	public readonly Dictionary<string, string> Values = new Dictionary<string, string>();

@@ -209,6 +209,34 @@ namespace LINQPad
 
 		/// <summary>True when the program shows its dark theme (the system's choice when the user follows it).</summary>
 		public static bool IsDarkThemeEnabled => LocalUserOptions.Instance.UseSystemTheme ? Program.IsSystemDarkThemeEnabled () : LocalUserOptions.Instance.UseDarkTheme;
+
+		/// <summary>The value under a heading.</summary>
+		public static object WithHeading (object value, string heading) =>
+			new global::Hyperlinq.HElement ("div", null, new global::Hyperlinq.HElement ("h4", null, heading), value);
+
+		/// <summary>Lays the elements out one below the other.</summary>
+		public static object VerticalRun (params object[] elements) =>
+			new global::Hyperlinq.HElement ("div", null, elements.Select (e => new global::Hyperlinq.HElement ("div", null, e)).ToArray ());
+
+		/// <summary>HTML markup that shows as it is, not as text.</summary>
+		public static object RawHtml (string html) => new global::Hyperlinq.HRaw (html);
+
+		/// <summary>
+		/// The objects as HTML: HTML nodes as their markup, anything else as its text. noHeader gives the fragment,
+		/// otherwise a whole document. enableExpansions is for collapsible output, which this plain rendering has none of.
+		/// </summary>
+		public static string ToHtmlString (bool enableExpansions, bool noHeader, params object[] objectsToDump)
+		{
+			var body = string.Concat (objectsToDump.Select (o => "<div>" + global::Hyperlinq.HNode.ToHtml (o) + "</div>"));
+			return noHeader ? body : "<!DOCTYPE html><html><head><meta charset=\"utf-8\"></head><body>" + body + "</body></html>";
+		}
+
+		/// <summary>
+		/// Runs a query file (a relative path is taken from the My Scripts folder) with the arguments, and gives its
+		/// output in the format. The host runs it in a query process (only the program's window can).
+		/// </summary>
+		public static Task<string> Run (string path, QueryResultFormat format, params object[] args) =>
+			(AppHost.Instance ?? throw new InvalidOperationException ("No program hosts the runtime.")).RunQueryAsync (Path.IsPathRooted (path) ? path : Path.Combine (QueryFolder.DefaultQueryFolder, path), format, args);
 	}
 
 }

@@ -29,7 +29,7 @@ static class BorderExtensions
 	/// <summary>
 	/// Any level above 0 uses the mid-low brushes; level 0 or below uses the low brushes.
 	/// </summary>
-	public static T WithContainerAppearance<T>(this T border, int level, int bottomMargin = 4)
+	public static T WithContainerAppearance<T>(this T border, int level = 0, int bottomMargin = 4)
 		where T : Border
 	{
 		border.CornerRadius = new(ThemerX.UseMacStyling ? 6 : 4);

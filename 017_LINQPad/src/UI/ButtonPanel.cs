@@ -32,14 +32,15 @@ namespace LINQPad.UI
             return OKCancel (out _, true);
         }
         
-        public static ButtonPanel OKCancel (out Button btnOK, bool okIsDefault, string okText="OK")
-            => OKCancel (out btnOK, out var _, okIsDefault, okText);
+        public static ButtonPanel OKCancel (out Button btnOK, bool okIsDefault = false, string okText="OK", string defaultButton = null)
+            => OKCancel (out btnOK, out var _, okIsDefault, okText, defaultButton);
 
-        public static ButtonPanel OKCancel (out Button btnOK, out Button btnCancel, bool okIsDefault, string okText="OK")
+        /// <summary>defaultButton names the default button by its text (the OK text or "Cancel"), as okIsDefault does for OK.</summary>
+        public static ButtonPanel OKCancel (out Button btnOK, out Button btnCancel, bool okIsDefault = false, string okText="OK", string defaultButton = null)
         {
 	        var result = new ButtonPanel ().AddChildren (
-                btnOK     = new Button { Content = okText, IsDefault = okIsDefault, VerticalAlignment = VerticalAlignment.Center },
-                btnCancel = new Button { Content = "Cancel", IsCancel = true, VerticalAlignment = VerticalAlignment.Center });
+                btnOK     = new Button { Content = okText, IsDefault = okIsDefault || defaultButton == okText, VerticalAlignment = VerticalAlignment.Center },
+                btnCancel = new Button { Content = "Cancel", IsCancel = true, IsDefault = defaultButton == "Cancel", VerticalAlignment = VerticalAlignment.Center });
 
             // An out parameter can't be used inside a lambda, so the button is copied to a local
             // first.

@@ -428,6 +428,9 @@ internal class TextBoxInteractiveChangeListener
 // Use for non-WPF-containers; else the tooltips will be visible over the containers
 internal static class GlobalToolTipVisibility
 {
+	/// <summary>Always: tooltips show even over the non-WPF containers.</summary>
+	public enum Visibility { Visible, Hidden, Always }
+
 	/// <summary>
 	/// The default value is Visibility.Visible, because that is the enum's zero value.
 	/// </summary>

@@ -28,7 +28,7 @@ namespace LINQPad.UI
 		}
 
 		/// <summary>The screen's working area (without the task bar) in WPF units.</summary>
-		public static Rect GetWpfWorkingArea (Screen screen) =>
+		public static Rect GetWpfWorkingArea (this Screen screen) =>
 			DevicePixelsToWpf (screen.WorkingArea, GetDPIAtDevicePoint (screen.Bounds));
 
 		/// <summary>True for a working area too small to place a window in (e.g. as a platform shim reports it).</summary>

@@ -419,7 +419,7 @@ namespace LINQPad.UI
 			}
 		}
 
-		public static Key? ParseKeyName(string keyName)
+		public static Key? ParseKeyName(this string keyName)
 		{
 			// Accepts the names produced by GetKeyName.
 			switch (keyName)
@@ -508,7 +508,7 @@ namespace LINQPad.UI
 		/// one flag. Unrecognised parts are reported to errorLog when it is given and are skipped,
 		/// and an empty sequence yields None.
 		/// </summary>
-		public static ModifierKeys ParseModifierNames(IEnumerable<string> parts, Action<string> errorLog = null)
+		public static ModifierKeys ParseModifierNames(this IEnumerable<string> parts, Action<string> errorLog = null)
 		{
 			var mods = ModifierKeys.None;
 			foreach (var part in parts)

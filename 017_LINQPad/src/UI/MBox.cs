@@ -12,7 +12,7 @@ class MBox
 {
     public static void        ShowInfo (string message)  => Show(message, MessageIcon.Information, MessageBoxButton.OK);
     public static void        ShowError(string message)  => Show(message, MessageIcon.Error, MessageBoxButton.OK);
-    public static MessageBoxResult Show(string message, MessageIcon icon, MessageBoxButton buttons = MessageBoxButton.OK)
+    public static MessageBoxResult Show(string message, MessageIcon icon = MessageIcon.Information, MessageBoxButton buttons = MessageBoxButton.OK)
     {
         return Show(null, message, icon, buttons);
     }

@@ -74,6 +74,11 @@ class MessageBoxEx : IDisposable
     public static int Show (string message, MessageIcon icon)
         => Show (null, message, icon, 0, 0, []);
 
+    /// <summary>With buttons of these texts, the last of which cancels.</summary>
+    public static int Show (string message, MessageIcon icon, params string[] buttons) => Show (null, message, icon, buttons);
+    public static int Show (Window owner, string message, MessageIcon icon, params string[] buttons)
+        => Show (owner, message, icon, null, Math.Max (0, buttons.Length - 1), buttons);
+
     public static int Show (string message, MessageIcon icon, int cancelButton, params string[] buttonTexts)
         => Show (null, message, icon, null, cancelButton, buttonTexts);
 

@@ -53,7 +53,7 @@ static class TextBoxExtensions
 		return item;
 	}
 
-	public static T WithMultilineProps<T>(this T textBox, bool wrap, bool acceptsReturn, double maxHeight) where T : TextBox
+	public static T WithMultilineProps<T>(this T textBox, bool wrap = true, bool acceptsReturn = true, double maxHeight = 200) where T : TextBox
 	{
 		// Wrapping is only ever turned on here; false leaves the current wrapping unchanged.
 		if (wrap) textBox.TextWrapping = TextWrapping.Wrap;

@@ -81,6 +81,16 @@ namespace LINQPad.UI
 			return element;
 		}
 
+		public static T SetDock<T>(this T element, Dock dock) where T: UIElement => element.WithDock(dock);
+
+		/// <summary>Places the element in the grid cell; a null row or column keeps the current one.</summary>
+		public static T SetRowColumn<T>(this T element, int? row = null, int? column = null) where T: UIElement
+		{
+			if (row != null) element.SetValue(Grid.RowProperty, row.Value);
+			if (column != null) element.SetValue(Grid.ColumnProperty, column.Value);
+			return element;
+		}
+
 		public static T WithRowSpan<T>(this T element, int rowSpan) where T: UIElement
 		{
 			if (element == null) throw new ArgumentNullException(nameof(element));
@@ -99,7 +109,7 @@ namespace LINQPad.UI
 			return element;
 		}
 
-		public static T SetVisible<T>(this T uiElement, bool visible) where T: UIElement
+		public static T SetVisible<T>(this T uiElement, bool visible = true) where T: UIElement
 		{
 			// Collapsed rather than Hidden, so a hidden element also gives up its layout space.
 			uiElement.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;

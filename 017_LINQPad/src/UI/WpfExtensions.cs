@@ -47,14 +47,18 @@ namespace LINQPad.UI
 		#region Layout
 
 		/// <summary>
-		/// Adds the children in order; null entries are skipped, and a string becomes a TextBlock.
+		/// Adds the children in order (to a panel, an items control's items, a text block's or paragraph's inlines, a
+		/// document's blocks); null entries are skipped. A string becomes a TextBlock in a panel and text in a run of
+		/// inlines.
 		/// </summary>
-		public static T AddChildren<T> (this T panel, params object[] children) where T : Panel
+		public static T AddChildren<T> (this T parent, params object[] children) where T : System.Windows.Markup.IAddChild
 		{
 			foreach (var child in children)
-				if (child != null)
-					panel.Children.Add (child as UIElement ?? child.ToString ().ToTextBlock ());
-			return panel;
+				if (child is null) continue;
+				else if (parent is Panel panel) panel.Children.Add (child as UIElement ?? child.ToString ().ToTextBlock ());
+				else if (child is string text && parent is not ItemsControl) parent.AddText (text);
+				else parent.AddChild (child);
+			return parent;
 		}
 
 		/// <summary>Makes the element the decorator's (e.g. a Border's) child.</summary>
@@ -85,6 +89,49 @@ namespace LINQPad.UI
 		{
 			var m = element.Margin;
 			element.Margin = new Thickness (left ?? m.Left, top ?? m.Top, right ?? m.Right, bottom ?? m.Bottom);
+			return element;
+		}
+
+		/// <summary>Sets the sides given; the others keep their current margin (so SetMargin (5) sets the left margin).</summary>
+		public static T SetMargin<T> (this T element, double? left = null, double? top = null, double? right = null, double? bottom = null) where T : FrameworkElement =>
+			element.WithMargin (left, top, right, bottom);
+
+		public static T SetMargin<T> (this T element, Thickness margin) where T : FrameworkElement
+		{
+			element.Margin = margin;
+			return element;
+		}
+
+		/// <summary>Sets the sides of a control's, text block's or border's padding that are given; the others keep theirs.</summary>
+		public static T SetPadding<T> (this T element, double? left = null, double? top = null, double? right = null, double? bottom = null) where T : FrameworkElement
+		{
+			var property = element switch
+			{
+				Control => Control.PaddingProperty,
+				TextBlock => TextBlock.PaddingProperty,
+				Border => Border.PaddingProperty,
+				_ => throw new ArgumentException ("A " + element.GetType ().Name + " has no padding.", nameof (element))
+			};
+			var p = (Thickness) element.GetValue (property);
+			element.SetValue (property, new Thickness (left ?? p.Left, top ?? p.Top, right ?? p.Right, bottom ?? p.Bottom));
+			return element;
+		}
+
+		public static T SetToolTip<T> (this T element, object toolTip) where T : FrameworkElement
+		{
+			element.ToolTip = toolTip;
+			return element;
+		}
+
+		public static T HorizontallyCentered<T> (this T element) where T : FrameworkElement
+		{
+			element.HorizontalAlignment = HorizontalAlignment.Center;
+			return element;
+		}
+
+		public static T RightAligned<T> (this T element) where T : FrameworkElement
+		{
+			element.HorizontalAlignment = HorizontalAlignment.Right;
 			return element;
 		}
 
@@ -135,6 +182,58 @@ namespace LINQPad.UI
 		}
 
 		public static Visibility VisibleOrCollapsed (this bool visible) => visible ? Visibility.Visible : Visibility.Collapsed;
+		/// <summary>Hidden (rather than Collapsed) keeps the element's layout space.</summary>
+		public static Visibility VisibleOrHidden (this bool visible) => visible ? Visibility.Visible : Visibility.Hidden;
+
+		/// <summary>The list shows only the items in view (the rest are made as it scrolls), for long lists.</summary>
+		public static T EnableVirtualization<T> (this T itemsControl) where T : ItemsControl
+		{
+			itemsControl.ItemsPanel = new ItemsPanelTemplate (new FrameworkElementFactory (typeof (VirtualizingStackPanel)));
+			VirtualizingPanel.SetIsVirtualizing (itemsControl, true);
+			VirtualizingPanel.SetVirtualizationMode (itemsControl, VirtualizationMode.Recycling);
+			return itemsControl;
+		}
+
+		public static ItemCollection AddItems (this ItemCollection items, params object[] newItems)
+		{
+			foreach (var item in newItems) items.Add (item);
+			return items;
+		}
+
+		/// <summary>
+		/// Scrolls the tree item into view even where BringIntoView alone doesn't (inside collapsed parents, or before
+		/// layout): its parents are expanded and the layout brought up to date first. Without force, an item that is
+		/// already in view stays where it is. WPF's tree scrolls without animation, so animate makes no difference.
+		/// </summary>
+		public static void BringIntoViewForReal (this TreeViewItem item, bool force = false, bool animate = true)
+		{
+			for (var parent = ItemsControl.ItemsControlFromItemContainer (item) as TreeViewItem; parent != null; parent = ItemsControl.ItemsControlFromItemContainer (parent) as TreeViewItem)
+				parent.IsExpanded = true;
+			item.UpdateLayout ();
+			if (force || item.FindParent<ScrollViewer> () is not { } viewer || !item.IsInViewport (viewer))
+				item.BringIntoView ();
+		}
+
+		public static double DistanceTo (this Point point, Point other) => (point - other).Length;
+
+		/// <summary>The action runs (given the element) when the element is clicked.</summary>
+		public static T AddClickHandler<T> (this T button, Action<T> onClick) where T : System.Windows.Controls.Primitives.ButtonBase
+		{
+			button.Click += (_, _) => onClick (button);
+			return button;
+		}
+
+		public static MenuItem AddClickHandler (this MenuItem item, Action<MenuItem> onClick)
+		{
+			item.Click += (_, _) => onClick (item);
+			return item;
+		}
+
+		public static Hyperlink AddClickHandler (this Hyperlink link, Action<Hyperlink> onClick)
+		{
+			link.Click += (_, _) => onClick (link);
+			return link;
+		}
 
 		#endregion
 
@@ -143,17 +242,22 @@ namespace LINQPad.UI
 		static readonly Regex _uriPattern = new (@"https?://[^\s""'<>]+[^\s""'<>.,;:!?)]", RegexOptions.IgnoreCase);
 
 		/// <summary>
-		/// A TextBlock for the text. lineBreaks lets it wrap onto several lines; bold sets a bold weight;
-		/// lineSpacing sets the line height as a multiple of the font size; fontSize sets the size (null keeps the
-		/// inherited one). Unless orPlainText is set, web
-		/// addresses in the text become links that open the browser.
+		/// A TextBlock for the text. lineBreaks (or wrap) lets it wrap onto several lines, unless allowWrapping is false;
+		/// spaceLines spaces the lines out, lineSpacing (or lineSpacingFactor, or lineHeight) setting the line height as a
+		/// multiple of the font size (1.3 when spaceLines gives none); bold (or isHeading) sets a bold weight; fontSize sets
+		/// the size (null keeps the inherited one). Unless orPlainText is set, web addresses in the text become links that
+		/// open the browser. The block has no margin, so noTrailingMargin changes nothing, and a TextBlock can't select
+		/// text, so allowTextSelection doesn't either.
 		/// </summary>
-		public static TextBlock ToTextBlock (this string text, bool lineBreaks = false, bool bold = false, double? lineSpacing = null, bool orPlainText = false, double? fontSize = null)
+		public static TextBlock ToTextBlock (this string text, bool lineBreaks = false, bool spaceLines = false, double? lineSpacing = null, bool bold = false,
+			bool orPlainText = false, double? fontSize = null, bool wrap = false, double? lineHeight = null, double? lineSpacingFactor = null,
+			bool isHeading = false, bool noTrailingMargin = false, bool allowTextSelection = false, bool allowWrapping = true)
 		{
 			var tb = new TextBlock ();
 			if (fontSize != null) tb.FontSize = fontSize.Value;
-			if (lineBreaks) tb.TextWrapping = TextWrapping.Wrap;
-			if (bold) tb.FontWeight = FontWeights.Bold;
+			if ((lineBreaks || wrap) && allowWrapping) tb.TextWrapping = TextWrapping.Wrap;
+			if (bold || isHeading) tb.FontWeight = FontWeights.Bold;
+			lineSpacing ??= lineSpacingFactor ?? lineHeight ?? (spaceLines ? 1.3 : null);
 			if (lineSpacing != null)
 			{
 				tb.LineStackingStrategy = LineStackingStrategy.BlockLineHeight;
@@ -202,6 +306,25 @@ namespace LINQPad.UI
 			element.SetResourceReference (prop, resourceKey);
 			return element;
 		}
+
+		/// <summary>The text follows the theme's text colour.</summary>
+		public static T WithThemeForeground<T> (this T textBlock) where T : TextBlock => textBlock.BindToTheme (TextBlock.ForegroundProperty, nameof (ThemerX.WindowTextBrush));
+
+		public static T AddBinding<T> (this T element, DependencyProperty prop, string path, Action<Binding> binder) where T : FrameworkElement =>
+			element.AddBinding (prop, path, null, binder);
+
+		/// <summary>Binds the property to path on source (the data context when null); the binder can set the binding up further.</summary>
+		public static T AddBinding<T> (this T element, DependencyProperty prop, string path, object source = null, Action<Binding> binder = null) where T : FrameworkElement
+		{
+			var binding = new Binding (path);
+			if (source != null) binding.Source = source;
+			binder?.Invoke (binding);
+			return element.AddBinding (prop, binding);
+		}
+
+		/// <summary>Binds the property to a static property (one that raises StaticPropertyChanged, to be followed).</summary>
+		public static T AddBinding<T> (this T element, DependencyProperty prop, System.Reflection.PropertyInfo staticProperty) where T : FrameworkElement =>
+			element.AddBinding (prop, new Binding { Path = new PropertyPath (staticProperty) });
 
 		/// <summary>A null binding is ignored.</summary>
 		public static T AddBinding<T> (this T element, DependencyProperty prop, Binding binding) where T : FrameworkElement
@@ -258,21 +381,6 @@ namespace LINQPad.UI
 			foreach (var item in items)
 				collection.Add (item);
 		}
-
-		/// <summary>
-		/// An Image control showing the source at its own size. snapToPixels aligns it to whole device
-		/// pixels (sharper small icons); name is its automation name.
-		/// </summary>
-		public static Image ToImage (this ImageSource source, bool snapToPixels, string name)
-		{
-			var image = new Image { Source = source, Stretch = Stretch.None, SnapsToDevicePixels = snapToPixels, UseLayoutRounding = snapToPixels };
-			if (name != null) AutomationProperties.SetName (image, name);
-			return image;
-		}
-
-		/// <summary>An Image control showing the source, size × size when a size is given, else at its own size.</summary>
-		public static Image ToImage (this ImageSource source, double? size = null)
-			=> size is { } s ? new Image { Source = source, Width = s, Height = s, Stretch = Stretch.Uniform } : new Image { Source = source, Stretch = Stretch.None };
 
 		/// <summary>
 		/// Moves keyboard focus into the text box of an editable combo (its PART_EditableTextBox), so typing goes

@@ -1,10 +1,13 @@
 using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
 using System.Windows.Media;
 
 namespace LINQPad.UI
 {
 	/// <summary>
-	/// The UI's icons as vector images (frozen, so any thread may use them), 16 × 16 units each.
+	/// The UI's icons as vector images (frozen, so any thread may use them), 16 × 16 units each; the icons that have
+	/// no drawing yet are blank placeholders. ToImage makes an Image control of one (also callable as WpfImages.ToImage).
 	/// </summary>
 	static class WpfImages
 	{
@@ -79,6 +82,40 @@ namespace LINQPad.UI
 		public static readonly ImageSource CubeBuilderView = Image (
 			new GeometryDrawing (Color.FromRgb (0xCC, 0xE4, 0xF7).ToBrush (), Line (_blue, 1.1), Geometry.Parse ("M8,1.5 L14,4.5 L14,11.5 L8,14.5 L2,11.5 L2,4.5 Z")),
 			new GeometryDrawing (null, Line (_blue, 1.1), Geometry.Parse ("M2,4.5 L8,7.5 L14,4.5 M8,7.5 L8,14.5")));
+
+		static readonly ImageSource _blank = Image ();
+
+		public static readonly ImageSource AppearanceGrid = _blank, Assign = _blank, CallReturnAsyncInstructionPointer = _blank, Cancel = _blank,
+			CheckAdd = _blank, ClassPublic = _blank, CleanData = _blank, Close = _blank, Collapse = _blank, CompleteWord = _blank,
+			ConnectionGroup = _blank, Delete = _blank, DownChevron = _blank, DropArrow = _blank, Edit = _blank, EnumerationPublic = _blank,
+			ExtensionMethod = _blank, FlipVertical = _blank, FolderClosed = _blank, FolderOpened = _blank, ForEachLoop = _blank,
+			FullScreen = _blank, GenerateMethod = _blank, HTMLEndTag = _blank, HideEditor = _blank, ImplementInterface = _blank,
+			IntellisenseLightBulbError = _blank, IntellisenseLightBulbWarning = _blank, LINQPadLarge = _blank, LeftChevron = _blank,
+			LightBulb = _blank, LocalVariable = _blank, MagicWand = _blank, Merge = _blank, MoveField = _blank, Namespace = _blank,
+			Open = _blank, Parameter = _blank, Play = _blank, Plus = _blank, PropertyPublic = _blank, RecordPublic = _blank, Rename = _blank,
+			Return = _blank, Reverse = _blank, Revert = _blank, RightChevron = _blank, SSMS = _blank, Save = _blank, Screwdriver = _blank,
+			SplitScreenHorizontally = _blank, SplitScreenVertically = _blank, SpreadsheetImage = _blank, Stop = _blank, StringQuote = _blank,
+			StructurePublic = _blank, Thread = _blank, Tick = _blank, Word = _blank, WordUnwrap = _blank, WordWrap = _blank,
+			ZoomIn = _blank, ZoomOut = _blank;
+
+		/// <summary>The icon of that name, or null when there is none.</summary>
+		public static ImageSource GetImage (string name) => typeof (WpfImages).GetField (name)?.GetValue (null) as ImageSource;
+
+		/// <summary>
+		/// An Image control showing the source, size × size when a size is given, else at its own size. snapToPixels
+		/// aligns it to whole device pixels (sharper small icons); name is its automation name.
+		/// </summary>
+		public static Image ToImage (this ImageSource source, double? size = null, bool snapToPixels = false, string name = null)
+		{
+			var image = size is { } s ? new Image { Width = s, Height = s, Stretch = Stretch.Uniform } : new Image { Stretch = Stretch.None };
+			image.Source = source;
+			image.SnapsToDevicePixels = image.UseLayoutRounding = snapToPixels;
+			if (name != null) AutomationProperties.SetName (image, name);
+			return image;
+		}
+
+		public static Image ToImage (this ImageSource source, bool snapToPixels, string name = null) => source.ToImage (null, snapToPixels, name);
+		public static Image ToImage (this ImageSource source, string name) => source.ToImage (null, true, name);
 
 		/// <summary>The drawings on a 16 × 16 canvas.</summary>
 		static ImageSource Image (params System.Windows.Media.Drawing[] drawings)

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
+using System.Windows.Input;
 
 namespace LINQPad.UI
 {
@@ -30,6 +31,20 @@ namespace LINQPad.UI
 		{
 			get => _run.Text;
 			set => _run.Text = value;
+		}
+
+		/// <summary>Whether Tab stops at the link.</summary>
+		public bool IsTabStop
+		{
+			get => KeyboardNavigation.GetIsTabStop (_link);
+			set => KeyboardNavigation.SetIsTabStop (_link, value);
+		}
+
+		/// <summary>Where the text sits in the height it is given (the label is as high as its text, so it aligns itself).</summary>
+		public VerticalAlignment VerticalContentAlignment
+		{
+			get => VerticalAlignment;
+			set => VerticalAlignment = value;
 		}
 	}
 }

@@ -16,6 +16,7 @@ namespace LINQPad.UI
 
 		/// <summary>Completes when the application's start-up work on the UI thread is done (at once without a WPF application).</summary>
 		public static Task UiPostInitCompleteTask => _uiPostInitCompleteTask.Value;
+		public static bool IsUiPostInitComplete => UiPostInitCompleteTask.IsCompleted;
 
 		/// <summary>Shows a WPF window, or an element in an output panel titled heading (default "WPF"); false for anything else.</summary>
 		public static bool DumpWpfElement (object element, string heading)

@@ -97,6 +97,8 @@ namespace LINQPad.Extensibility.DataContext
 		/// Tests the connection with the connection's driver; loadedAssemblies lists the files of the
 		/// assemblies that were loaded to do so.
 		/// </summary>
+		public static string TestConnection (IConnectionInfo cxInfo) => TestConnection (cxInfo, out _);
+
 		public static string TestConnection (IConnectionInfo cxInfo, out string[] loadedAssemblies)
 		{
 			var driver = (cxInfo as Repository)?.Driver ?? throw new InvalidOperationException ("The connection has no driver.");
