@@ -53,6 +53,9 @@ internal static class ExtensionsCore
 
 	public static System.Runtime.CompilerServices.ConfiguredCancelableAsyncEnumerable<T> CAF<T>(this IAsyncEnumerable<T> source) => source.ConfigureAwait(false);
 
+	/// <summary>Waits for the task, throwing its own exception rather than an AggregateException.</summary>
+	public static void WaitEx(this Task task) => task.GetAwaiter().GetResult();
+
 	/// <summary>Sortable date and time, e.g. 2024-03-05 14:07:09 (no time zone).</summary>
 	public static string ToStringYmdHms(this DateTime dt) => dt.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
 	/// <summary>Sortable date and time with the offset, e.g. 2024-03-05 14:07:09 +01:00.</summary>

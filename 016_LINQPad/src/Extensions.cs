@@ -1,7 +1,6 @@
 /*
  * Small extension methods that the part's files call.
  */
-using System.Runtime.ExceptionServices;
 
 namespace LINQPad;
 
@@ -25,19 +24,6 @@ internal static class Extensions
 		{
 			if (log) Log.Write (ex);
 			return true;
-		}
-	}
-
-	/// <summary>Waits for the task, throwing its own exception rather than an AggregateException.</summary>
-	public static void WaitEx (this Task task)
-	{
-		try
-		{
-			task.Wait();
-		}
-		catch (AggregateException ex) when (ex.InnerExceptions.Count == 1)
-		{
-			ExceptionDispatchInfo.Capture (ex.InnerException).Throw();
 		}
 	}
 

@@ -51,9 +51,6 @@ internal static class Extensions
 		}
 	}
 
-	/// <summary>Waits for the task, throwing its own exception rather than an AggregateException.</summary>
-	public static void WaitEx (this Task task) => task.GetAwaiter ().GetResult ();
-
 	/// <summary>The exception inside AggregateException and TargetInvocationException wrappers.</summary>
 	public static Exception WithoutWrappers (this Exception ex)
 	{

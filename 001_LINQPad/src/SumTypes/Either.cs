@@ -2,13 +2,14 @@ namespace LINQPad.SumTypes;
 
 /// <summary>
 /// A value that is one of several types (e.g. a reply or an error), made by implicit conversion from any of them.
-/// If(out x) tells whether the value is of x's type; the two-argument If splits off the last type from the rest;
-/// Match folds one case into another, leaving an Either of one type fewer (or the plain value).
+/// If(out x) tells whether the value is of x's type; the two-argument If(out a, out rest) splits off one type from the
+/// rest: the last type (and of two types, the error, ResponseError, wherever it stands: see EitherExtensions); Match
+/// folds one case into another, leaving an Either of one type fewer (or the plain value).
 /// </summary>
 public abstract class EitherBase
 {
 	/// <summary>Which of the types the value is (1 for T1 …).</summary>
-	protected readonly int Case;
+	protected internal readonly int Case;
 	public object Value { get; }
 
 	protected EitherBase (int @case, object value) => (Case, Value) = (@case, value);
@@ -27,16 +28,11 @@ public class Either<T1, T2> : EitherBase
 
 	public static implicit operator Either<T1, T2> (T1 value) => new (1, value);
 	public static implicit operator Either<T1, T2> (T2 value) => new (2, value);
+	/// <summary>The same value, with the types the other way round.</summary>
+	public static implicit operator Either<T1, T2> (Either<T2, T1> other) => other is null ? null : new (3 - other.Case, other.Value);
 
 	public bool If (out T1 value) => Is (1, out value);
 	internal bool If2 (out T2 value) => Is (2, out value);
-
-	/// <summary>True when the value is a T2 (in last); else rest holds the T1.</summary>
-	public bool If (out T2 last, out T1 rest)
-	{
-		Is (1, out rest);
-		return Is (2, out last);
-	}
 
 	/// <summary>The T2, with a T1 turned into a T2 by f.</summary>
 	public T2 Match (Func<T1, T2> f) => Is (1, out T1 v) ? f (v) : (T2) Value;
@@ -69,6 +65,8 @@ public class Either<T1, T2, T3, T4> : EitherBase
 	public static implicit operator Either<T1, T2, T3, T4> (T2 value) => new (2, value);
 	public static implicit operator Either<T1, T2, T3, T4> (T3 value) => new (3, value);
 	public static implicit operator Either<T1, T2, T3, T4> (T4 value) => new (4, value);
+	/// <summary>A value of one of the last three types.</summary>
+	public static implicit operator Either<T1, T2, T3, T4> (Either<T2, T3, T4> rest) => rest is null ? null : new (rest.Case + 1, rest.Value);
 
 	/// <summary>True when the value is a T4 (in last); else rest holds the T1, T2 or T3.</summary>
 	public bool If (out T4 last, out Either<T1, T2, T3> rest)

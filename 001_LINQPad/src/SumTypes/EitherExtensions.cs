@@ -3,16 +3,22 @@ using LINQPad.SumTypes;
 namespace LINQPad;
 
 /// <summary>
-/// The forms of Either's If and Match that go the other way (found when the instance forms don't fit). In namespace
-/// LINQPad, so that every file of the program sees them without importing LINQPad.SumTypes.
+/// The forms of Either's If and Match that the instance forms don't cover (found when those don't fit). In namespace
+/// LINQPad, so that every file of the program sees them without importing LINQPad.SumTypes. The UI's files find the
+/// error-first If of an Either with a ResponseError (LINQPad.UI.EitherExtensions) before these, being in a nearer
+/// namespace.
 /// </summary>
 public static class EitherExtensions
 {
 	/// <summary>True when the value is a T2.</summary>
 	public static bool If<T1, T2> (this Either<T1, T2> either, out T2 value) => either.If2 (out value);
 
-	/// <summary>True when the value is a T1 (in first); else second holds the T2.</summary>
-	public static bool If<T1, T2> (this Either<T1, T2> either, out T1 first, out T2 second) => !either.If (out second, out first);
+	/// <summary>True when the value is a T2 (in last); else rest holds the T1.</summary>
+	public static bool If<T1, T2> (this Either<T1, T2> either, out T2 last, out T1 rest)
+	{
+		either.If (out rest);
+		return either.If2 (out last);
+	}
 
 	/// <summary>The T1, with a T2 turned into a T1 by f.</summary>
 	public static T1 Match<T1, T2> (this Either<T1, T2> either, Func<T2, T1> f) => either.If2 (out T2 v) ? f (v) : (T1) either.Value;

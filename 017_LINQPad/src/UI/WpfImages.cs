@@ -94,9 +94,12 @@ namespace LINQPad.UI
 			LightBulb = _blank, LocalVariable = _blank, MagicWand = _blank, Merge = _blank, MoveField = _blank, Namespace = _blank,
 			Open = _blank, Parameter = _blank, Play = _blank, Plus = _blank, PropertyPublic = _blank, RecordPublic = _blank, Rename = _blank,
 			Return = _blank, Reverse = _blank, Revert = _blank, RightChevron = _blank, SSMS = _blank, Save = _blank, Screwdriver = _blank,
-			SplitScreenHorizontally = _blank, SplitScreenVertically = _blank, SpreadsheetImage = _blank, Stop = _blank, StringQuote = _blank,
+			SplitScreenHorizontally = _blank, SplitScreenVertically = _blank, Stop = _blank, StringQuote = _blank,
 			StructurePublic = _blank, Thread = _blank, Tick = _blank, Word = _blank, WordUnwrap = _blank, WordWrap = _blank,
 			ZoomIn = _blank, ZoomOut = _blank;
+
+		/// <summary>A new Image control of the spreadsheet icon (each menu item needs its own).</summary>
+		public static Image SpreadsheetImage => _blank.ToImage (16);
 
 		/// <summary>The icon of that name, or null when there is none.</summary>
 		public static ImageSource GetImage (string name) => typeof (WpfImages).GetField (name)?.GetValue (null) as ImageSource;
