@@ -191,15 +191,21 @@ namespace SyntaxEditorDemo {
 			});
 			this.Step("5 go to line", delegate {
 				Timer timer = new Timer() { Interval = 300 };
+				Exception error = null;
 				timer.Tick += delegate {
 					foreach (Form open in Application.OpenForms) {
 						if (open.GetType().Name == "GoToLineForm") {
 							timer.Stop();
-							foreach (Control control in open.Controls) {
-								if (control is NumericUpDown)
-									((NumericUpDown)control).Value = 8;
+							try {
+								foreach (Control control in open.Controls) {
+									if (control is NumericUpDown)
+										((NumericUpDown)control).Value = 8;
+								}
+								((Button)open.AcceptButton).PerformClick();
 							}
-							((Button)open.AcceptButton).PerformClick();
+							catch (Exception ex) {
+								error = ex;
+							}
 							open.Close();
 							return;
 						}
@@ -207,6 +213,8 @@ namespace SyntaxEditorDemo {
 				};
 				timer.Start();
 				this.editor.ShowGoToLineForm(this.form);
+				if (error != null)
+					throw error;
 				this.Check("5 go to line", this.editor.Caret.DocumentPosition.Line == 7, "caret on line " + (this.editor.Caret.DocumentPosition.Line + 1));
 			});
 
@@ -265,12 +273,12 @@ namespace SyntaxEditorDemo {
 				string rtf = this.editor.Document.GetTextAsRtf(this.editor.Font, LineTerminator.CarriageReturnNewline);
 				string path = Path.Combine(Path.GetTempPath(), "SyntaxEditorDemo-saved.cs");
 				this.editor.Document.SaveFile(path, LineTerminator.CarriageReturnNewline);
-				string before = this.Text;
+				string saved = File.ReadAllText(path).Replace("\r\n", "\n");
 				this.editor.Document.LoadFile(path);
 				File.Delete(path);
 				this.Check("8 HTML export", html.Contains("<span style=\"color: #0000FF; \">public</span>"), html.Length + " characters");
 				this.Check("8 RTF export", rtf.StartsWith("{\\rtf") && rtf.Contains("\\colortbl"), rtf.Length + " characters");
-				this.Check("8 save / reload", this.Text == before, "reloaded " + this.editor.Document.Lines.Count + " lines");
+				this.Check("8 save / reload", this.Text == saved, "reloaded " + this.editor.Document.Lines.Count + " lines");
 			});
 			this.Step("8 print preview", delegate {
 				// Under Mono, print preview needs an installed printer (CUPS with cups-pdf)
@@ -281,9 +289,16 @@ namespace SyntaxEditorDemo {
 				timer.Tick += delegate {
 					foreach (Form open in Application.OpenForms) {
 						if (open is PrintPreviewDialog) {
+							// A preview that fails to draw shows its error in a message box over the dialog: close every modal form
 							shown = true;
 							timer.Stop();
-							open.Close();
+							for (int i = Application.OpenForms.Count - 1; i > 0; i--) {
+								Form modal = Application.OpenForms[i];
+								if (modal.Modal) {
+									shown = shown && modal == open;
+									modal.Close();
+								}
+							}
 							return;
 						}
 					}
@@ -294,11 +309,13 @@ namespace SyntaxEditorDemo {
 			});
 
 			// Leave a collapsed method, a highlighted bracket pair and the member list on screen while the window stays up
-			int body = this.Text.IndexOf("{", this.Text.IndexOf("ToString()"));
-			OutliningNode method = this.editor.Document.Outlining.Add(new OutliningNodeParseData("Method", false), body, this.Text.IndexOf("}", body) + 1);
-			method.ToggleExpansion();
-			this.View.Selection.SelectRange(this.Text.IndexOf("{ get;"), 0);
-			this.editor.IntelliPrompt.MemberList.Show();
+			this.Step("leave on screen", delegate {
+				int body = this.Text.IndexOf("{", this.Text.IndexOf("ToString()"));
+				OutliningNode method = this.editor.Document.Outlining.Add(new OutliningNodeParseData("Method", false), body, this.Text.IndexOf("}", body) + 1);
+				method.ToggleExpansion();
+				this.View.Selection.SelectRange(this.Text.IndexOf("{ get;"), 0);
+				this.editor.IntelliPrompt.MemberList.Show();
+			});
 			Console.WriteLine("{0} failed", this.failures);
 			this.form.ExitCode = (this.failures == 0 ? 0 : 1);
 			Timer close = new Timer() { Interval = 4000 };
