@@ -47,5 +47,5 @@ internal static class Extensions
 	}
 
 	/// <summary>Dumps the object under the description (called by class name, so not an extension method here).</summary>
-	public static T Dump<T> (T o, string description) => DumpExtensions.Dump (o, description);
+	public static T Dump<T> (T o, string description) => o.Dump (description);
 }

@@ -121,6 +121,40 @@ public class QueryCompilerTests
 		Assert.InRange (error.Location.Line, 1, 2);
 	}
 
+	/// <summary>Runs a compiled query (UserQuery.Main, or F#'s entry point) and returns what it wrote.</summary>
+	public static string Run (string assemblyPath)
+	{
+		var asm = TempFolder.Load (assemblyPath);
+		var output = new StringWriter();
+		var stdout = Console.Out;
+		Console.SetOut (output);
+		try
+		{
+			if (asm.GetType ("UserQuery") is { } type)
+				type.GetMethod ("Main", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke (Activator.CreateInstance (type), null);
+			else
+				asm.EntryPoint.Invoke (null, asm.EntryPoint.GetParameters().Length == 0 ? null : [Array.Empty<string>()]);
+		}
+		finally { Console.SetOut (stdout); }
+		return output.ToString().ReplaceLineEndings ("\n");
+	}
+
+	[Theory]
+	[InlineData ("Expression", "new[] { 3, 1, 2 }.OrderBy (x => x)", "1\n2\n3\n")]
+	[InlineData ("VBExpression", "{3, 1, 2}.OrderBy(Function(x) x)", "1\n2\n3\n")]
+	[InlineData ("FSharpExpression", "[3; 1; 2] |> List.sort", "1\n2\n3\n")]
+	// An object's public members, down to the depth given
+	[InlineData ("Statements", "new { Name = \"Ann\", Tags = new[] { \"a\" }, Next = new { Tags = new[] { \"b\" } } }.Dump (\"people\", 2);",
+		"people\n{ Name = Ann, Tags = [a], Next = { Tags = System.String[] } }\n")]
+	public async Task QueryDumpsWhatItReturns (string kind, string source, string expected)
+	{
+		using var tmp = new TempFolder();
+		var q = TempFolder.Open (tmp.Write ("q.linq", $"<Query Kind=\"{kind}\" />\n\n{source}"));
+		var result = await q.GetCompiler (false, false).CompileAsync();
+		Assert.True (result.Successful, string.Join ("\n", result.Diagnostics.Select (d => d.ToString())));
+		Assert.Equal (expected, Run (result.AssemblyPath));
+	}
+
 	[Fact]
 	public void SqlQueryGetsNoCompiler () =>
 		Assert.Null (TempFolder.Services.CreateQueryCompiler (Query (ScriptLanguage.SQL, "select 1"), null, null, new QueryCompilationOptions()));
