@@ -43,25 +43,31 @@ public static class Extensions
 
 	/// <summary>
 	/// Dump's text output: the description (if any), then the object: a collection one item a line, any other object
-	/// on one line, its public properties and fields as { Name = value, … } down to depth levels.
+	/// on one line, its public properties and fields as { Name = value, … } down to depth levels. The query's
+	/// data-context driver first gets each object to write (PreprocessObjectToWrite) and may put another in its place.
 	/// </summary>
 	public static void WriteText (TextWriter writer, object o, string description, int depth)
 	{
 		if (!string.IsNullOrEmpty (description)) writer.WriteLine (description);
-		if (o is IEnumerable items && o is not string)
-			foreach (var item in items) writer.WriteLine (TextOf (item, depth));
+		if (o is IEnumerable items && o is not string && o is not IDictionary<string, object>)
+			foreach (var item in items) writer.WriteLine (TextOf (item, depth, [o]));
 		else
-			writer.WriteLine (TextOf (o, depth));
+			writer.WriteLine (TextOf (o, depth, []));
 	}
 
 	/// <summary>One line of text for a value: its own ToString where its type has one written for it, else its members (to depth levels).</summary>
-	static string TextOf (object o, int depth)
+	static string TextOf (object o, int depth, object[] parents)
 	{
+		ExecutionModel.Server.CurrentServer?.DataContextDriver?.PreprocessObjectToWrite (ref o, new ObjectGraphInfo { ParentHierarchy = parents });
 		if (o is null) return "null";
 		if (o is string s) return s;
 		if (o is global::Hyperlinq.HNode node) return TextOf (node);
 		if (depth <= 0) return o.ToString ();
-		if (o is IEnumerable items) return "[" + string.Join (", ", items.Cast<object> ().Select (i => TextOf (i, depth - 1))) + "]";
+		object[] inner = [o, .. parents];
+		// A driver's stand-in for an object is a dictionary of its members (keeping the object itself under __underlyingObject).
+		if (o is IDictionary<string, object> dictionary)
+			return "{ " + string.Join (", ", dictionary.Where (m => m.Key != "__underlyingObject").Select (m => m.Key + " = " + TextOf (m.Value, depth - 1, inner))) + " }";
+		if (o is IEnumerable items) return "[" + string.Join (", ", items.Cast<object> ().Select (i => TextOf (i, depth - 1, inner))) + "]";
 		var type = o.GetType ();
 		// A type's own ToString speaks for it, but not one that the compiler wrote (anonymous types, records).
 		var toString = type.GetMethod ("ToString", Type.EmptyTypes);
@@ -70,7 +76,7 @@ public static class Extensions
 		var members = type.GetProperties (BindingFlags.Public | BindingFlags.Instance).Where (p => p.CanRead && p.GetIndexParameters ().Length == 0)
 			.Select (p => (p.Name, Value: (Func<object>)(() => p.GetValue (o))))
 			.Concat (type.GetFields (BindingFlags.Public | BindingFlags.Instance).Select (f => (f.Name, Value: (Func<object>)(() => f.GetValue (o)))));
-		return "{ " + string.Join (", ", members.Select (m => m.Name + " = " + TextOf (m.Value (), depth - 1))) + " }";
+		return "{ " + string.Join (", ", members.Select (m => m.Name + " = " + TextOf (m.Value (), depth - 1, inner))) + " }";
 	}
 
 	/// <summary>The text of an HTML node: the text of its content, in order.</summary>

@@ -194,6 +194,11 @@ namespace LINQPad.Drivers.EFCore
 					if (!so.HasKey) // views and tables without a primary key cannot be tracked
 						item.DragText += ".AsNoTracking()";
 
+					// A column of a database enum type is labelled with the .NET enum that the typed data context gives it.
+					foreach (var column in item.Children)
+						if (column.Tag is Column c && EmissionsGenerator.GetEnumTypeName(database, provider, c) is { } enumName)
+							column.Text = c.PropertyName + " (" + enumName + ")";
+
 					return item;
 				}
 			});

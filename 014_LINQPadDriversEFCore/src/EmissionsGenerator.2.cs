@@ -65,10 +65,10 @@ namespace LINQPad.Drivers.EFCore
 		}
 
 		/// <summary>The .NET enum for a column of a database enum type (nullable when the column is); else null.</summary>
-		string GetEnumTypeName (Column col)
+		internal static string GetEnumTypeName (Database schema, EFProvider efProvider, Column col)
 		{
-			if (col.SqlEnumTypeName == null || !MapsEnums (EFProvider)) return null;
-			var enumType = Schema.EnumTypes.FirstOrDefault (e => e.SqlName == col.SqlEnumTypeName && (e.SchemaName ?? "") == (col.SqlEnumSchemaName ?? ""));
+			if (col.SqlEnumTypeName == null || !MapsEnums (efProvider)) return null;
+			var enumType = schema.EnumTypes.FirstOrDefault (e => e.SqlName == col.SqlEnumTypeName && (e.SchemaName ?? "") == (col.SqlEnumSchemaName ?? ""));
 			return enumType == null ? null : enumType.DotNetName + (col.IsNullable ? "?" : "");
 		}
 

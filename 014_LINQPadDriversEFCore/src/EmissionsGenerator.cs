@@ -234,7 +234,7 @@ namespace LINQPad.Drivers.EFCore
 
 		void EmitColumnProperty (TypeBuilder entity, Column col)
 		{
-			 var colType = GetEnumTypeName (col) ?? TypeUtil.ToCSharpTypeName (col.ClrType);
+			 var colType = GetEnumTypeName (Schema, EFProvider, col) ?? TypeUtil.ToCSharpTypeName (col.ClrType);
 
 			Identifier propName = col.PropertyName;
 			entity.DefineProperty (propName, "public", colType, false, "{ get; set; }");

@@ -1,7 +1,9 @@
 using System.Linq.Expressions;
 using System.Reflection;
 using LINQPad.Drivers.EFCore;
+using LINQPad.ExecutionModel;
 using LINQPad.Extensibility.DataContext;
+using Microsoft.Data.Sqlite;
 
 namespace LINQPad.Drivers.Tests;
 
@@ -59,7 +61,7 @@ public class DynamicDriverTests
 	[Fact]
 	public void Postgres_BuildTypedContextAndQuery ()
 	{
-		var (context, _, _) = BuildAndCreate (Databases.PostgresConnection (Databases.CreatePostgresShop ()));
+		var (context, schema, _) = BuildAndCreate (Databases.PostgresConnection (Databases.CreatePostgresShop ()));
 		using var _ctx = (IDisposable)context;
 
 		var pen = Assert.Single (Where (context, "Products", "Title", "Pen"));
@@ -69,5 +71,35 @@ public class DynamicDriverTests
 		// A column of the database's enum type is the generated .NET enum
 		var sad = Enum.Parse (context.GetType ().Assembly.GetType ("LINQPad.User.Mood", true), "Sad");
 		Assert.Equal ("Bob", (string)Assert.Single (Where (context, "Customers", "Mood", sad)).FullName);
+		// and the explorer tree labels it with that enum
+		Assert.Contains (schema.Single (i => i.Text == "Customers").Children, c => c.Text == "Mood (Mood?)");
+	}
+
+	[Fact]
+	public async Task Sqlite_QueryCompilesAgainstTypedContextAndRuns ()
+	{
+		var path = Path.Combine (Path.GetTempPath (), "lp_books_" + Guid.NewGuid ().ToString ("N") + ".db");
+		using (var db = new SqliteConnection ("Data Source=" + path))
+		{
+			db.Open ();
+			Databases.Execute (db, "create table book (id integer primary key, title text not null, year int); insert into book values (1, 'Dune', 1965), (2, 'Emma', 1815), (3, 'Ubik', 1969);");
+		}
+		var cx = Databases.SqliteConnection (path);
+		var dcInfo = await DataContextManager.Get (cx).GetDataContextInfo ();
+		var q = new QueryCore { QueryKind = ScriptLanguage.Expression, Repository = cx };
+		q.SetSource ("Books.Where (b => EF.Functions.Like (b.Title, \"%u%\"))");
+		var result = await q.GetCompiler (false, false).CompileAsync ();
+		Assert.True (result.Successful, string.Join ("\n", result.Diagnostics.Select (d => d.ToString ())));
+
+		// Run as the query process does: UserQuery is the typed data context, made with the driver's arguments,
+		// and the driver shapes what Dump writes.
+		Assembly.LoadFrom (dcInfo.AssemblyPath);
+		var type = Assembly.LoadFrom (result.AssemblyPath).GetType ("UserQuery");
+		var (output, stdout) = (new StringWriter (), Console.Out);
+		Console.SetOut (output);
+		Server.CurrentServer = new Server { DataContextDriver = cx.Driver };
+		try { type.GetMethod ("Main", BindingFlags.Instance | BindingFlags.NonPublic).Invoke (Activator.CreateInstance (type, cx.Driver.GetContextConstructorArguments (cx)), null); }
+		finally { Server.CurrentServer = null; Console.SetOut (stdout); }
+		Assert.Equal ("{ Id = 1, Title = Dune, Year = 1965 }\n{ Id = 3, Title = Ubik, Year = 1969 }\n", output.ToString ().ReplaceLineEndings ("\n"));
 	}
 }

@@ -1,3 +1,4 @@
+using LINQPad.Extensibility.DataContext;
 using LINQPad.LanguageServices;
 
 namespace LINQPad.ExecutionModel;
@@ -53,9 +54,14 @@ public abstract class QueryCompiler
 		return new CompileResult (outputPath, diagnostics);
 	}
 
-	/// <summary>The namespaces the query's code sees: the defaults, minus the removed ones, plus the query's own.</summary>
+	/// <summary>
+	/// The namespaces the query's code sees: the defaults, minus the removed ones (the query's and its connection
+	/// driver's), plus the driver's, the data context's and the query's own.
+	/// </summary>
 	public virtual string[] ImportedNamespaces =>
 		DefaultNamespaces (Query).Except (Query.NamespacesToRemove)
+			.Except (Query.Repository?.Driver?.GetNamespacesToRemoveInternal (Query.Repository) ?? [])
+			.Concat (Query.Repository?.Driver?.GetNamespacesToAddInternal (Query.Repository) ?? [])
 			.Concat (DataContextInfo?.DataContextNamespace is { Length: > 0 } ns ? [ns] : [])
 			.Concat (Query.AdditionalNamespaces).Distinct().ToArray();
 
@@ -72,12 +78,18 @@ public abstract class QueryCompiler
 		: _defaultNamespaces;
 
 	/// <summary>
-	/// The assemblies the query compiles against: the framework's reference assemblies, LINQPad.Runtime,
+	/// The assemblies the query compiles against: the framework's reference assemblies (over a connection, the
+	/// framework assemblies its typed data context was compiled against, and the driver's assemblies), LINQPad.Runtime,
 	/// the data context's assembly, the query's own references and those of its NuGet packages.
 	/// </summary>
 	public virtual string[] GetReferences ()
 	{
-		var refs = new List<string> (Query.FrameworkResolver.GetReferenceAssemblies());
+		var repository = Query.Repository;
+		var driver = repository?.Driver;
+		var refs = new List<string> (driver == null ? Query.FrameworkResolver.GetReferenceAssemblies() : DataContextDriver.GetCoreFxReferenceAssemblies (repository));
+		// The driver's assemblies: "*" stands for all of them.
+		if (driver != null)
+			refs.AddRange (driver.GetAssembliesToAdd (repository).SelectMany (a => a == "*" ? DataContextDriver.ResolveReferences (repository, true).CompilationAssemblyPaths : [a]));
 		refs.Add (typeof (QueryCore).Assembly.Location);
 		if (DataContextInfo?.AssemblyPath is { Length: > 0 } dcPath) refs.Add (dcPath);
 		refs.AddRange (Query.AdditionalReferences.Select (Environment.ExpandEnvironmentVariables));
