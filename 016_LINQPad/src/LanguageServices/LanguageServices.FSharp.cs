@@ -283,6 +283,7 @@ namespace LINQPad.LanguageServices
 			     .Where(r => !r.ToLowerInvariant().Contains($"{DirSep}microsoft.windowsdesktop.app{DirSep}"))
 			     .Where(r => simpleNamesToInclude == null || simpleNamesToInclude.Contains(Path.GetFileNameWithoutExtension(r)))
 			     .Prepend(Input.References.Any(r => (DirSep + r).ToLowerInvariant().EndsWith($"{DirSep}fsharp.core.dll")) ? null : FSharpUtil.RuntimePathForInternalCompiler)
+			     .Where(r => r != null)
 			     .Select(r => asFlags ? "--reference:" + r : r);
 
 		public string TargetTypeFlag => "--target:" + (Input.IsExe ? "exe" : "library");
