@@ -3,25 +3,48 @@ namespace LINQPad;
 /// <summary>A model that an AI provider offers, with what it supports.</summary>
 public class AIModel
 {
+	string _name;
+
 	public string ID { get; set; }
-	public string Name { get; set; }
+	/// <summary>The name shown to the user: the model's ID unless the provider or the user gave another.</summary>
+	public string Name { get => _name ?? ID; set => _name = value; }
 	/// <summary>True when the provider listed the model (rather than the user entering it).</summary>
 	public bool Predefined { get; set; }
+	/// <summary>False when the user hid the model from the model lists.</summary>
+	public bool Visible { get; set; } = true;
 	public bool SupportsTemperature { get; set; }
 	/// <summary>The model's place in the provider's own list.</summary>
 	public int OriginalIndex { get; set; }
 	public int? ContextWindowLimit { get; set; }
+	public int? OutputTokenLimit { get; set; }
 	public bool SupportsReasoningHints { get; set; }
-	/// <summary>The provider's effort levels for the model, lowest first, comma-separated (e.g. "low,medium,high").</summary>
+	/// <summary>
+	/// The provider's effort levels for the model, lowest first, comma-separated (e.g. "low,medium,high"); an item
+	/// "name=value" shows the name and sends the value (e.g. "low=2048", a thinking budget).
+	/// </summary>
 	public string SupportedEffortLevels { get; set; }
 	/// <summary>Price relative to the dearest model of the provider (1.0), or null when unknown.</summary>
 	public double? PriceRatio { get; set; }
 
-	public override string ToString () => Name ?? ID;
+	/// <summary>A copy for one provider's own list (so that hiding it there leaves the known provider's list alone).</summary>
+	internal AIModel Clone () => (AIModel)MemberwiseClone();
+
+	public override string ToString () => Name;
 }
 
-/// <summary>How hard a model should think, on the program's own scale.</summary>
-public enum ReasoningEffort { Lowest, Low, Mid, High, Highest }
+/// <summary>
+/// How hard a model should think, as a fraction from 0 (the least) to 1 (the most). Mid is the default, which a
+/// setting stores as null.
+/// </summary>
+public readonly record struct ReasoningEffort (double Fraction)
+{
+	public static ReasoningEffort Lowest => new (0);
+	public static ReasoningEffort Mid => new (.5);
+
+	public bool IsDefault => this == Mid;
+
+	public static implicit operator ReasoningEffort (double fraction) => new (fraction);
+}
 
 /// <summary>One effort level of a model: the program's effort, its display name and the value sent to the provider.</summary>
 public record ModelEffort (ReasoningEffort Effort, string Name, string ApiValue);
@@ -31,18 +54,23 @@ public class SupportedEffortList
 {
 	public ModelEffort[] Values { get; }
 
-	/// <summary>From a comma-separated list of the provider's values, lowest first; spread over the program's scale.</summary>
+	/// <summary>True when there is more than one level to choose from.</summary>
+	public bool IsMulti => Values.Length > 1;
+
+	/// <summary>From a comma-separated list of the provider's values, lowest first; spread evenly from 0 to 1.</summary>
 	public SupportedEffortList (string apiValues)
 	{
 		var values = (apiValues ?? "").Split (',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-		var top = Enum.GetValues<ReasoningEffort>().Length - 1;
-		Values = values.Select ((v, i) => new ModelEffort (
-			(ReasoningEffort)(values.Length == 1 ? top / 2 : (int)Math.Round ((double)i * top / (values.Length - 1))), v, v)).ToArray();
+		Values = values.Select ((v, i) => (Parts: v.Split ('=', 2), Fraction: values.Length == 1 ? .5 : (double)i / (values.Length - 1)))
+			.Select (v => new ModelEffort (v.Fraction, v.Parts[0], v.Parts[^1])).ToArray();
 	}
 
-	/// <summary>The level nearest to the effort asked for, or null when the model lists none.</summary>
+	/// <summary>The level nearest to the effort asked for (the lower of two as near), or null when the model lists none.</summary>
 	public ModelEffort GetModelEffort (ReasoningEffort effort) =>
-		Values.OrderBy (v => Math.Abs (v.Effort - effort)).ThenBy (v => v.Effort).FirstOrDefault();
+		Values.OrderBy (v => Math.Abs (v.Effort.Fraction - effort.Fraction)).ThenBy (v => v.Effort.Fraction).FirstOrDefault();
+
+	/// <summary>The index in Values of the level nearest to the effort (0 when there are none).</summary>
+	public int ToModelEffortIndex (ReasoningEffort effort) => Math.Max (0, Array.IndexOf (Values, GetModelEffort (effort)));
 }
 
 /// <summary>Rules of thumb about models that providers don't report.</summary>

@@ -1,3 +1,5 @@
+using LINQPad.AI;
+
 namespace LINQPad;
 
 /// <summary>
@@ -6,13 +8,19 @@ namespace LINQPad;
 /// </summary>
 public class ChatInput
 {
-	public IList<ChatMessage> Messages { get; set; } = new List<ChatMessage>();
+	public ChatInput (IList<ChatMessage> Messages, ReasoningEffort? ReasoningEffort = null, double? Temperature = null) =>
+		(this.Messages, this.ReasoningEffort, this.Temperature) = (Messages, ReasoningEffort, Temperature);
+
+	public IList<ChatMessage> Messages { get; set; }
 
 	/// <summary>The client's state for this chat (e.g. the agent session to resume); the client sets and replaces it.</summary>
 	public ChatSessionHolder SessionHolder { get; set; }
 
 	/// <summary>The effort asked for, or null for the model's default.</summary>
 	public ReasoningEffort? ReasoningEffort { get; set; }
+
+	/// <summary>The sampling temperature, sent only to models that take one; null for the model's default.</summary>
+	public double? Temperature { get; set; }
 
 	/// <summary>True to let the model also use the agent's own tools (such as fetching a web page).</summary>
 	public bool AllowNativeTools { get; set; }

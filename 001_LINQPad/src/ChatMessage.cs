@@ -1,7 +1,6 @@
-namespace LINQPad;
+using LINQPad.AI;
 
-/// <summary>Who wrote a chat message.</summary>
-public enum RoleKind { System, User, Assistant }
+namespace LINQPad;
 
 /// <summary>
 /// One message of a chat with an AI model (also one streamed chunk of a reply). An assistant message may carry

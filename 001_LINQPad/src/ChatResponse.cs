@@ -4,9 +4,13 @@ namespace LINQPad;
 public class ThinkingProgress
 {
 	public string Text { get; }
-	public bool IsReasoning { get; }
+	/// <summary>True when the text is the model's own reasoning (not a note of the program's).</summary>
+	public bool FromModel { get; }
 
-	public ThinkingProgress (string text, bool isReasoning = false) => (Text, IsReasoning) = (text, isReasoning);
+	/// <summary>The text of this update (the same as Text).</summary>
+	public string CurrentThinking => Text;
+
+	public ThinkingProgress (string text, bool isReasoning = false) => (Text, FromModel) = (text, isReasoning);
 }
 
 /// <summary>An error that a provider reported instead of a reply.</summary>
@@ -17,15 +21,4 @@ public class ResponseError
 	public ResponseError (string message) => Message = message;
 
 	public override string ToString () => Message;
-}
-
-/// <summary>A log of one AI exchange: headed values, in order, with their time.</summary>
-public class AILog
-{
-	readonly List<(DateTime Time, string Heading, object Value)> _entries = new();
-
-	public void Log (string heading, object value)
-	{
-		lock (_entries) _entries.Add ((DateTime.Now, heading, value));
-	}
 }

@@ -1,0 +1,4 @@
+namespace LINQPad.AI;
+
+/// <summary>Who wrote a chat message.</summary>
+public enum RoleKind { System, User, Assistant }
