@@ -65,9 +65,12 @@ public class SupportedEffortList
 			.Select (v => new ModelEffort (v.Fraction, v.Parts[0], v.Parts[^1])).ToArray();
 	}
 
-	/// <summary>The level nearest to the effort asked for (the lower of two as near), or null when the model lists none.</summary>
+	/// <summary>
+	/// The level nearest to the effort asked for, or null when the model lists none. Of two as near, the higher: so
+	/// Mid is "medium" among "minimal,low,medium,high", as providers have it by default.
+	/// </summary>
 	public ModelEffort GetModelEffort (ReasoningEffort effort) =>
-		Values.OrderBy (v => Math.Abs (v.Effort.Fraction - effort.Fraction)).ThenBy (v => v.Effort.Fraction).FirstOrDefault();
+		Values.OrderBy (v => Math.Abs (v.Effort.Fraction - effort.Fraction)).ThenByDescending (v => v.Effort.Fraction).FirstOrDefault();
 
 	/// <summary>The index in Values of the level nearest to the effort (0 when there are none).</summary>
 	public int ToModelEffortIndex (ReasoningEffort effort) => Math.Max (0, Array.IndexOf (Values, GetModelEffort (effort)));
