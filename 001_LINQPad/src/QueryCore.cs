@@ -234,6 +234,8 @@ public class QueryCore
 		return compiler;
 	}
 	QueryCompiler _lastCompiler, _lastAnalysisCompiler;
+	/// <summary>The compiler of the last compile for running (its namespaces are the ones the debugger's expressions see).</summary>
+	public QueryCompiler LastRunCompiler => _lastCompiler;
 
 	public override string ToString () => FilePath ?? $"({QueryKind} query)";
 }

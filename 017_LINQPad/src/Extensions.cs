@@ -46,6 +46,47 @@ internal static class Extensions
 		return ex;
 	}
 
+	/// <summary>The task's result, or valueIfCancelled when it is canceled.</summary>
+	public static async Task<T> OnCancellation<T> (this Task<T> task, T valueIfCancelled)
+	{
+		try { return await task; }
+		catch (OperationCanceledException) { return valueIfCancelled; }
+	}
+
+	/// <summary>default(T) when the task completes, valueIfCancelled when it is canceled.</summary>
+	public static async Task<T> OnCancellation<T> (this Task task, T valueIfCancelled)
+	{
+		try { await task; return default; }
+		catch (OperationCanceledException) { return valueIfCancelled; }
+	}
+
+	/// <summary>The task's result, or valueIfTimedOut when it fails with a TimeoutException.</summary>
+	public static async Task<T> OnTimeout<T> (this Task<T> task, T valueIfTimedOut)
+	{
+		try { return await task; }
+		catch (TimeoutException) { return valueIfTimedOut; }
+	}
+
+	/// <summary>default(T) when the task completes, valueIfTimedOut when it fails with a TimeoutException.</summary>
+	public static async Task<T> OnTimeout<T> (this Task task, T valueIfTimedOut)
+	{
+		try { await task; return default; }
+		catch (TimeoutException) { return valueIfTimedOut; }
+	}
+
+	/// <summary>The task's result, or valueIfError when it fails with an exception that the predicate accepts.</summary>
+	public static async Task<T> OnError<T> (this Task<T> task, Func<Exception, bool> predicate, T valueIfError)
+	{
+		try { return await task; }
+		catch (Exception ex) when (predicate (ex)) { return valueIfError; }
+	}
+
+	/// <summary>Completes with the task, or fails with a TimeoutException once the milliseconds have passed.</summary>
+	public static Task WithTimeout (this Task task, int milliseconds) => task.WaitAsync (TimeSpan.FromMilliseconds (milliseconds.ToDebugTimeout ()));
+
+	/// <summary>The timeout, or none while timeouts are switched off (Log.DisableTimeouts).</summary>
+	public static int ToDebugTimeout (this int milliseconds) => Log.DisableTimeouts ? Timeout.Infinite : milliseconds;
+
 	/// <summary>Dumps the object under the description (called by class name, so not an extension method here).</summary>
 	public static T Dump<T> (T o, string description) => o.Dump (description);
 }

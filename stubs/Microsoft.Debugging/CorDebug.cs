@@ -63,6 +63,7 @@ namespace Microsoft.Debugging.CorDebug
 		public object GetValue () => throw MDbgEngine.EngineUnavailable ();
 		public byte[] GetValueAsByteArray () => throw MDbgEngine.EngineUnavailable ();
 		public void SetValueAsByteArray (byte[] value) => throw MDbgEngine.EngineUnavailable ();
+		public void SetValue (object value) => throw MDbgEngine.EngineUnavailable ();
 	}
 
 	public class CorArrayValue : CorValue
@@ -123,6 +124,8 @@ namespace Microsoft.Debugging.CorDebug
 		internal CorFunction () { }
 		public int Token => throw MDbgEngine.EngineUnavailable ();
 		public CorModule Module => throw MDbgEngine.EngineUnavailable ();
+		/// <summary>The function's IL body.</summary>
+		public byte[] GetILCode () => throw MDbgEngine.EngineUnavailable ();
 	}
 
 	public class CorEval

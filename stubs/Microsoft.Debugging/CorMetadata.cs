@@ -13,6 +13,8 @@ namespace Microsoft.Debugging.CorMetadata
 	{
 		internal CorMetadataImport () { }
 		public MetadataType GetType (int typeToken) => throw MDbgEngine.EngineUnavailable ();
+		/// <summary>The TypeDef token of the type of that full name, or 0 when the module has none.</summary>
+		public int GetTypeTokenFromName (string fullName) => throw MDbgEngine.EngineUnavailable ();
 	}
 
 	public class MetadataType
@@ -21,6 +23,7 @@ namespace Microsoft.Debugging.CorMetadata
 		public string Name => throw MDbgEngine.EngineUnavailable ();
 		/// <summary>True when the type derives from System.Enum (not merely a value type).</summary>
 		public bool ReallyIsEnum => throw MDbgEngine.EngineUnavailable ();
+		public bool IsValueType => throw MDbgEngine.EngineUnavailable ();
 		public MetadataFieldInfo[] GetFields () => throw MDbgEngine.EngineUnavailable ();
 		public MetadataMethodInfo[] GetMethods () => throw MDbgEngine.EngineUnavailable ();
 	}

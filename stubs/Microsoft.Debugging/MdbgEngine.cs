@@ -25,6 +25,8 @@ namespace Microsoft.Debugging.MdbgEngine
 		public bool StopOnException { get; set; }
 		public bool StopOnExceptionEnhanced { get; set; }
 		public bool StopOnUnhandledException { get; set; }
+		/// <summary>Stop (with a CrossThreadStopReason) when another thread needs to run while one thread is held for an evaluation.</summary>
+		public bool StopOnCrossThreadEvents { get; set; }
 	}
 
 	public class MDbgEngine
@@ -57,9 +59,11 @@ namespace Microsoft.Debugging.MdbgEngine
 		public MDbgFunction ResolveFunctionName (MDbgModule module, string className, string functionName) => throw MDbgEngine.EngineUnavailable ();
 	}
 
-	public class MDbgModuleCollection
+	public class MDbgModuleCollection : IEnumerable<MDbgModule>
 	{
 		internal MDbgModuleCollection () { }
+		public IEnumerator<MDbgModule> GetEnumerator () => throw MDbgEngine.EngineUnavailable ();
+		IEnumerator IEnumerable.GetEnumerator () => GetEnumerator ();
 		public MDbgModule Lookup (CorModule module) => throw MDbgEngine.EngineUnavailable ();
 		public MDbgModule Lookup (string assemblyName) => throw MDbgEngine.EngineUnavailable ();
 	}

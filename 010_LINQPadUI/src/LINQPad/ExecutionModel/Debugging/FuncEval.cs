@@ -97,7 +97,7 @@ internal class FuncEval : IDisposable
 
 	MDbgThread? FuncEvalThread => _forceBespokeThread ? _debugProcess.BespokeFuncEvalThread : _debugProcess.FuncEvalThread;
 
-	internal async Task<bool> Await(int funcEvalTimeout)
+	internal async Task<bool> Await(int funcEvalTimeout = 5000)
 	{
 		if (IsDisposed)
 			throw new ObjectDisposedException("FuncEval");
