@@ -17,13 +17,12 @@ using QuaneniaSoftware.Windows.Controls.SyntaxEditor;
 using LINQPad.IO;
 using LINQPad.UI;
 using LINQPad.UI.Dialogs;
-using LINQPad.UI.RoslynQuoter;
 
 namespace LINQPad.UI;
 
 #pragma warning disable CA2211, CS0419
 
-internal static class AllCommands
+internal static partial class AllCommands
 {
 	/// <summary>
 	/// Images for commands that have no Icon property of their own, such as those adopted through
@@ -150,16 +149,16 @@ internal static class AllCommands
 		public static bool IsNavigateTopLevel => true;
 
 		public static CommandGroup
-			App = new CommandGroup("Application"),
-			File = new CommandGroup("File"),
-			Edit = new CommandGroup("Edit"),
-			Navigate = new CommandGroup("Navigate"),
-			View = new CommandGroup("View"), 
-			Script = new CommandGroup("Script"),
-			Debug = new CommandGroup("Debug"),
-			Tools = new CommandGroup("Tools"),
-			AI = new CommandGroup("AI"),
-			Help = new CommandGroup("Help");
+			App = new CommandGroup("Application", true),
+			File = new CommandGroup("File", true),
+			Edit = new CommandGroup("Edit", true),
+			Navigate = new CommandGroup("Navigate", true),
+			View = new CommandGroup("View", true), 
+			Script = new CommandGroup("Script", true),
+			Debug = new CommandGroup("Debug", true),
+			Tools = new CommandGroup("Tools", true),
+			AI = new CommandGroup("AI", true),
+			Help = new CommandGroup("Help", true);
 	
 		/// <summary>
 		/// Child groups of Edit and View, which Submenu attaches to their parents.

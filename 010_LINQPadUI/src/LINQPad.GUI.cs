@@ -15,6 +15,8 @@ using Avalonia.Platform;
 using Avalonia.Themes.Fluent;
 using AvaloniaUI.Xpf.WpfAbstractions;
 using Border = System.Windows.Controls.Border;
+using Key = Avalonia.Input.Key;
+using KeyGesture = Avalonia.Input.KeyGesture;
 using Mouse = System.Windows.Input.Mouse;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using Window = System.Windows.Window;
@@ -278,6 +280,7 @@ namespace LINQPad.UI
 							// pointer.
 							automaticGraphLayoutControl.GraphViewer.ZoomAbout (automaticGraphLayoutControl.GraphViewer.ZoomFactor + (args.Delta.X * 2), mouse);
 						}
+#if XPF
 						else if 
 						(
 							(elem as Border)?.Parent is QueryControl.BrowserPanel browserPanel && 
@@ -286,6 +289,7 @@ namespace LINQPad.UI
 							// This branch leaves Handled unset, so the gesture keeps routing.
 							xp.Zoom += args.Delta.X;
 						}
+#endif
 					}
 				}
 			});

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Threading;
 
-using LINQPad.UI.AvalonEdit;
 
 namespace LINQPad.UI
 {

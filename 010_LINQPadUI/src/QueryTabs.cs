@@ -1,4 +1,3 @@
-using APS.Text.Wpf;
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -9,9 +8,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using APS.Shared.Wpf;
-using APS.SyntaxEditor;
-using APS.SyntaxEditor.Wpf;
 using Color = System.Windows.Media.Color;
 using Image = System.Windows.Controls.Image;
 using Size = System.Windows.Size;

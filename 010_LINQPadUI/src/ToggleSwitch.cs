@@ -1,3 +1,5 @@
+using System.Windows.Shapes;
+
 namespace LINQPad.UI;
 
 public class ToggleSwitch : StackPanel

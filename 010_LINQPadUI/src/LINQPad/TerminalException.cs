@@ -1,5 +1,4 @@
 using LINQPad;
-using LINQPad.Debugger;
 
 namespace LINQPad;
 

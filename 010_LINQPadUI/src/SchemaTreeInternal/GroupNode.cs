@@ -12,7 +12,6 @@ using System.Windows.Markup;
 using LINQPad;
 using LINQPad.Controls;
 using LINQPad.UI.Dialogs;
-using LINQPad.Xpf;
 
 namespace LINQPad.UI.SchemaTreeInternal
 {

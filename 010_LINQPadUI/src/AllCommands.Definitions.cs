@@ -1,0 +1,146 @@
+using System.Diagnostics;
+using QuaneniaSoftware.Windows.Controls.SyntaxEditor;
+using LINQPad.UI.Dialogs;
+
+namespace LINQPad.UI;
+
+/// <summary>
+/// The commands that the other files read, each in its menu group, defined before InitCore first
+/// runs. A command whose target no built part holds yet is made with ForNone: it has its text and
+/// gesture, and stays disabled.
+/// </summary>
+internal static partial class AllCommands
+{
+	static AllCommands()
+	{
+		var M = File = Menus.File;
+		NewScriptSameProps = ForMain (M, "New Query, Same _Properties", null, (Key.N, Secondary), mf => mf.NewQuery (mf.CurrentQuery), name: nameof (NewScriptSameProps));
+		Clone = ForScript (M, "Clo_ne Query", null, null, qc => MainForm.Instance.NewQuery (qc.Query, qc.Query.Source), name: nameof (Clone));
+		Close = ForScript (M, "_Close", null, Multi ((Key.F4, Primary), (Key.W, Primary)), qc => MainForm.Instance.CloseQuery (qc), name: nameof (Close)).Separate();
+		CloseAll = ForMain (M, "Close _All", null, (Key.F4, Secondary), mf => mf.CloseAll(), name: nameof (CloseAll));
+		CloseAllUnmodified = ForMain (M, "Close All _Unmodified", null, null,
+			mf => mf.CloseAll (mf.GetQueryControlsWithCache().Where (qc => qc.IsModified).Select (qc => qc.Query).ToArray()), name: nameof (CloseAllUnmodified));
+		CloseAllUntitled = ForMain (M, "Close All Un_titled", null, null,
+			mf => mf.CloseAll (mf.GetQueryControlsWithCache().Where (qc => qc.Query.FilePath != null).Select (qc => qc.Query).ToArray()), name: nameof (CloseAllUntitled));
+		Save = ForScript (M, "_Save", null, (Key.S, Primary), qc => qc.Save(), name: nameof (Save)).Separate();
+		SaveAs = ForScript (M, "Save _As...", null, (Key.S, Secondary), qc => qc.SaveAs(), name: nameof (SaveAs));
+		RenameScript = ForScript (M, "_Rename...", null, null, qc => qc.Rename(), qc => qc.Query.FilePath != null, name: nameof (RenameScript));
+		UploadToShare = ForNone (M, "Upload to Share...", null, null, name: nameof (UploadToShare));
+		OpenFileInExplorer = ForScript (M, "Open Containing _Folder", null, null, qc => OpenContainingFolder (qc.Query.FilePath), qc => qc.Query.FilePath != null, name: nameof (OpenFileInExplorer));
+		OpenRecentlyUsedFile = ForNone (M, "Recently Used Files", null, null, name: nameof (OpenRecentlyUsedFile)).Separate().AlwaysHide();
+		SetMyScriptsFolder = ForMain (M, "Set My Queries _Folder...", null, null, mf => new OptionsWindow (null, "Folders").ShowDialog (true), name: nameof (SetMyScriptsFolder)).Separate();
+
+		M = Menus.Edit;
+		Undo = External (M, ApplicationCommands.Undo, "_Undo", null, null);
+		Redo = External (M, ApplicationCommands.Redo, "_Redo", null, null);
+		Cut = External (M, ApplicationCommands.Cut, "Cu_t", WpfImages.Cut, null).Separate();
+		Copy = External (M, ApplicationCommands.Copy, "_Copy", WpfImages.Copy, null);
+		Paste = External (M, ApplicationCommands.Paste, "_Paste", WpfImages.Paste, null);
+		SelectAll = External (M, ApplicationCommands.SelectAll, "Select _All", null, null);
+		MoveSelectedLinesUp = ForEditor (M, "Move Lines Up", (Key.Up, Alt), qc => EditorCommands.MoveSelectedLinesUp.Execute (null, qc.Editor), name: nameof (MoveSelectedLinesUp)).Separate();
+		MoveSelectedLinesDown = ForEditor (M, "Move Lines Down", (Key.Down, Alt), qc => EditorCommands.MoveSelectedLinesDown.Execute (null, qc.Editor), name: nameof (MoveSelectedLinesDown));
+		Submenu ("_Find", Menus.EditFind).Separate();
+		Submenu ("_Autocompletion", Menus.Autocompletion);
+
+		M = Menus.EditFind;
+		Find = ForEditor (M, "_Find...", WpfImages.Search, (Key.F, Primary), qc => EditorCommands.Find.Execute (null, qc.Editor), name: nameof (Find));
+		Replace = ForEditor (M, "_Replace...", null, (Key.H, Primary), qc => EditorCommands.Replace.Execute (null, qc.Editor), name: nameof (Replace));
+		FindNext = ForEditor (M, "Find _Next", Key.F3, qc => EditorCommands.FindNext.Execute (null, qc.Editor), name: nameof (FindNext));
+		FindPrevious = ForEditor (M, "Find _Previous", (Key.F3, Shift), qc => EditorCommands.FindPrevious.Execute (null, qc.Editor), name: nameof (FindPrevious));
+		FindNextSelection = ForEditor (M, "Find Next Selected", (Key.F3, Primary), qc => EditorCommands.FindNextSelected.Execute (null, qc.Editor), name: nameof (FindNextSelection));
+		FindPreviousSelection = ForEditor (M, "Find Previous Selected", (Key.F3, Secondary), qc => EditorCommands.FindPreviousSelected.Execute (null, qc.Editor), name: nameof (FindPreviousSelection));
+
+		// Autocompletion and the AI features need a paid licence: in the free edition these show the
+		// licence message (ForEditorPro), and their editor services are not built yet.
+		M = Menus.Autocompletion;
+		CompleteWord = ForEditorPro (M, "Complete _Word", null, (Key.Space, Primary), name: nameof (CompleteWord));
+		CompleteParameters = ForEditorPro (M, "Parameter _Info", null, (Key.Space, Secondary), name: nameof (CompleteParameters));
+		ShowCodeFixes = ForEditorPro (M, "Show Code _Fixes", null, (Key.OemPeriod, Primary), name: nameof (ShowCodeFixes));
+
+		M = Menus.AI;
+		AIComplete = ForEditorPro (M, "AI _Complete", null, (Key.OemPeriod, Alt), name: nameof (AIComplete));
+		AIEditorAgent = ForEditorPro (M, "AI _Edit...", null, (Key.I, Primary), name: nameof (AIEditorAgent));
+		AIChat = ForNone (M, "AI C_hat", null, (Key.I, Secondary), name: nameof (AIChat));
+		AIErrorHelp = ForNone (M, "Fix Error with AI", null, (Key.E, Tertiary), name: nameof (AIErrorHelp));
+		SelectAIPanel = ForNone (M, "Show AI Panel", null, null, name: nameof (SelectAIPanel));
+		ToggleReasoningPanel = ForNone (M, "Show Reasoning", null, (Key.R, Tertiary), name: nameof (ToggleReasoningPanel));
+		ExecuteSqlToLinqSql = ForNone (M, "Run SQL (SQL to LINQ)", null, null, name: nameof (ExecuteSqlToLinqSql));
+		CancelSqlToLinqSql = ForNone (M, "Cancel SQL (SQL to LINQ)", null, null, name: nameof (CancelSqlToLinqSql));
+
+		M = Menus.View;
+		ToggleHideExplorers = ForMain (M, "Show _Explorer Trees", null, (Key.T, Secondary), mf => mf.IsExplorerVisible = !mf.IsExplorerVisible,
+			onMenuShow: (mf, cmd) => cmd.IsChecked = mf.IsExplorerVisible, name: nameof (ToggleHideExplorers));
+		ToggleHideEditor = ForScript (M, "Hide E_ditor", null, (Key.E, Secondary), qc => qc.HideEditor = !qc.HideEditor,
+			onMenuShow: (qc, cmd) => cmd.IsChecked = qc.HideEditor, name: nameof (ToggleHideEditor));
+		ToggleHideResults = ForScript (M, "Hide _Results", null, (Key.R, Primary), qc => qc.HideResults = !qc.HideResults,
+			onMenuShow: (qc, cmd) => cmd.IsChecked = qc.HideResults, name: nameof (ToggleHideResults));
+		ToggleWordWrap = ForMain (M, "Word _Wrap", null, (Key.W, Tertiary), mf => mf.SetWrap (!mf.WordWrap),
+			onMenuShow: (mf, cmd) => cmd.IsChecked = mf.WordWrap, name: nameof (ToggleWordWrap)).Separate();
+		ToggleUndockResults = ForNone (M, "Undock Results", null, (Key.F8, Primary), name: nameof (ToggleUndockResults)).Separate();
+		ToggleVerticalResultLayout = ForNone (M, "Arrange Results Vertically", null, (Key.F8, Secondary), name: nameof (ToggleVerticalResultLayout));
+		HideErrorPanel = ForNone (M, "Hide Error Panel", null, null, name: nameof (HideErrorPanel));
+		SelectResultsPanel = ForNone (M, "Results", null, (Key.D1, Tertiary), name: nameof (SelectResultsPanel)).Separate();
+		SelectOutputPanel = ForNone (M, "Output", null, null, name: nameof (SelectOutputPanel));
+		SelectLambdaPanel = ForNone (M, "Lambda", null, (Key.D2, Tertiary), name: nameof (SelectLambdaPanel));
+		SelectSqlPanel = ForNone (M, "SQL", null, (Key.D3, Tertiary), name: nameof (SelectSqlPanel));
+		SelectILPanel = ForNone (M, "IL", null, (Key.D4, Tertiary), name: nameof (SelectILPanel));
+		SelectSyntaxTreePanel = ForNone (M, "Syntax Tree", null, (Key.D5, Tertiary), name: nameof (SelectSyntaxTreePanel));
+		SelectDebugPanel = ForNone (M, "Debugger", null, (Key.D6, Tertiary), name: nameof (SelectDebugPanel));
+		SelectNextResultsPanel = ForNone (M, "Next Results Panel", null, (Key.PageDown, Tertiary), name: nameof (SelectNextResultsPanel));
+		SelectPreviousResultsPanel = ForNone (M, "Previous Results Panel", null, (Key.PageUp, Tertiary), name: nameof (SelectPreviousResultsPanel));
+		Submenu ("Results _Outlining", Menus.ResultsOutlining);
+		Submenu ("_Scroll Results", Menus.ScrollResults);
+
+		M = Menus.ResultsOutlining;
+		CollapseResultsToLevel0 = ForNone (M, "Collapse to Level 0", null, (Key.D0, FullHouse), name: nameof (CollapseResultsToLevel0));
+		CollapseResultsToLevel1 = ForNone (M, "Collapse to Level 1", null, (Key.D1, FullHouse), name: nameof (CollapseResultsToLevel1));
+		CollapseResultsToLevel2 = ForNone (M, "Collapse to Level 2", null, (Key.D2, FullHouse), name: nameof (CollapseResultsToLevel2));
+		CollapseResultsToLevel3 = ForNone (M, "Collapse to Level 3", null, (Key.D3, FullHouse), name: nameof (CollapseResultsToLevel3));
+		CollapseResultsToLevel4 = ForNone (M, "Collapse to Level 4", null, (Key.D4, FullHouse), name: nameof (CollapseResultsToLevel4));
+		ShowAllResultLevels = ForNone (M, "Expand All Levels", null, (Key.A, FullHouse), name: nameof (ShowAllResultLevels));
+
+		M = Menus.ScrollResults;
+		ScrollResultsToStart = ForNone (M, "Scroll Results to Start", null, (Key.Home, ResultsScrollMod), name: nameof (ScrollResultsToStart));
+		ScrollResultsToEnd = ForNone (M, "Scroll Results to End", null, (Key.End, ResultsScrollMod), name: nameof (ScrollResultsToEnd));
+		ToggleAutoScrollResults = ForNone (M, "Auto-scroll Results", null, null, name: nameof (ToggleAutoScrollResults));
+
+		// Running a query needs the query process's channel (ProcessClient), which no built part holds yet.
+		M = Menus.Script;
+		Execute = ForNone (M, "E_xecute", null, Multi (Key.F5, (Key.E, Primary)), name: nameof (Execute));
+		ExecuteSelection = ForNone (M, "Execute _Selection", null, (Key.F5, Shift), name: nameof (ExecuteSelection));
+		CancelAndKillProcess = ForNone (M, "Cancel All Threads and _Reset", null, (Key.F5, Secondary), name: nameof (CancelAndKillProcess));
+		ToggleOptimizations = ForMain (M, "Compile with _Optimizations", null, (Key.O, Tertiary), _ => MainForm.OptimizeScripts = !MainForm.OptimizeScripts,
+			onMenuShow: (_, cmd) => cmd.IsChecked = MainForm.OptimizeScripts, name: nameof (ToggleOptimizations)).Separate();
+		ShowScriptProperties = ForNone (M, "Query _Properties...", null, Key.F4, name: nameof (ShowScriptProperties)).Separate();
+
+		M = Menus.Debug;
+		ExecuteWithoutDebugger = ForNone (M, "Execute without Debugger", null, (Key.F5, Primary), name: nameof (ExecuteWithoutDebugger));
+		ToggleBreakpoint = ForNone (M, "Toggle _Breakpoint", null, Key.F9, name: nameof (ToggleBreakpoint));
+
+		M = Menus.Tools;
+		ShowSettings = ForMain (M, "_Settings...", null, (Key.OemComma, Primary), mf => new OptionsWindow().ShowDialog (true), name: nameof (ShowSettings));
+
+		// Results grids (editing, through the query process) are not built yet.
+		M = DataGrid = new CommandGroup ("Data Grid");
+		EditDataInGrid = ForNone (M, "Edit Data", null, null, name: nameof (EditDataInGrid));
+		AddRowToGrid = ForNone (M, "Add Row", null, (Key.Insert, Primary), name: nameof (AddRowToGrid));
+		DeleteRowsFromGrid = ForNone (M, "Delete Rows", null, (Key.Delete, Primary), name: nameof (DeleteRowsFromGrid));
+		SaveChangesToGrid = ForNone (M, "Save Changes", null, null, name: nameof (SaveChangesToGrid));
+		InsertNullIntoGrid = ForNone (M, "Insert Null", null, (Key.D0, Primary), name: nameof (InsertNullIntoGrid));
+		InsertNewLineIntoGrid = ForNone (M, "Insert New Line", null, (Key.Enter, Shift), name: nameof (InsertNewLineIntoGrid));
+		InsertGuidIntoGrid = ForNone (M, "Insert New Guid", null, (Key.G, Secondary), name: nameof (InsertGuidIntoGrid));
+
+		// Moving through lists (pop-up menus, drop-downs): KeyboardManager reads these gestures.
+		M = ListNavigation = new CommandGroup ("List Navigation");
+		NextItemInList = ForNone (M, "Next Item in List", null, MacOnly ((Key.N, MacControl)), name: nameof (NextItemInList));
+		PreviousItemInList = ForNone (M, "Previous Item in List", null, MacOnly ((Key.P, MacControl)), name: nameof (PreviousItemInList));
+	}
+
+	static void OpenContainingFolder (string path)
+	{
+		if (OperatingSystem.IsWindows())
+			Process.Start ("explorer.exe", "/select,\"" + path + "\"");
+		else
+			Process.Start (new ProcessStartInfo (Path.GetDirectoryName (path)) { UseShellExecute = true });
+	}
+}

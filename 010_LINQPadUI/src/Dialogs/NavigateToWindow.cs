@@ -1,0 +1,16 @@
+namespace LINQPad.UI.Dialogs;
+
+/// <summary>
+/// The "navigate to" search over queries and commands. Its images, by the keys that
+/// MyQueries.FileNode gives file kinds, also go on the recently-used entries of the File menu.
+/// </summary>
+internal partial class NavigateToWindow
+{
+	public static readonly Dictionary<string, ImageSource> Images = new();
+
+	public static void PopulateImages()
+	{
+		if (Images.Count > 0) return;
+		Images["Query"] = WpfImages.Search;
+	}
+}

@@ -1,0 +1,154 @@
+using System.Diagnostics;
+
+namespace LINQPad.UI;
+
+/// <summary>
+/// One query's tab: the query (QueryCore), its editor, and the results area below it. The editor
+/// edits the query's text; saving writes the query's file.
+/// </summary>
+internal class QueryControl : DockPanel, IDisposable
+{
+	public readonly QueryCore Query;
+	public readonly QueryEditor Editor;
+	readonly Grid _split = new();
+	readonly RowDefinition _editorRow = new() { Height = new GridLength (3, GridUnitType.Star) };
+	readonly RowDefinition _resultsRow = new() { Height = new GridLength (2, GridUnitType.Star) };
+	readonly TextBox _results = new() { IsReadOnly = true, TextWrapping = TextWrapping.NoWrap, BorderThickness = new Thickness(), HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+	string _resultsHtml = "";
+	bool _hideEditor;
+
+	/// <summary>Raised when the query's text or properties change, or it is saved.</summary>
+	public event EventHandler Changed;
+
+	public QueryControl (QueryCore query)
+	{
+		Query = query;
+		Editor = new QueryEditor (this);
+		Editor.Document.SetText (query.Source);
+		Editor.Document.TextChanged += (_, _) => Query.SetSource (Editor.Document.CurrentSnapshot.Text);
+		Query.Changed += (_, _) =>
+		{
+			IsModified = true;
+			Changed?.Invoke (this, EventArgs.Empty);
+			if (AutoSave && Query.FilePath != null) Save();
+		};
+
+		_results.FontFamily = ThemerX.FixedFontFamily;
+		_split.AddRowDefinitions (_editorRow, new RowDefinition { Height = new GridLength (5) }, _resultsRow);
+		_split.AddChildren (
+			Editor.SetRowColumn (0, 0),
+			new GridSplitter { HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch }
+				.BindToTheme (Control.BackgroundProperty, nameof (ThemerX.AmbientBackgroundBrush)).SetRowColumn (1, 0),
+			_results.SetRowColumn (2, 0));
+		this.AddChildren (_split);
+	}
+
+	public bool IsModified { get; private set; }
+
+	/// <summary>Saves the query's changes to its file as they are made.</summary>
+	public bool AutoSave { get; set; }
+
+	public string DisplayName => Query.FilePath != null ? Path.GetFileNameWithoutExtension (Query.FilePath) : "Query " + (Array.IndexOf (MainForm.Instance.GetQueryControlsWithCache(), this) + 1);
+
+	/// <summary>Hides the editor, so that the results fill the tab.</summary>
+	public bool HideEditor
+	{
+		get => _hideEditor;
+		set
+		{
+			_hideEditor = value;
+			_editorRow.Height = value ? new GridLength (0) : new GridLength (3, GridUnitType.Star);
+		}
+	}
+
+	/// <summary>Hides the results, so that the editor fills the tab.</summary>
+	public bool HideResults
+	{
+		get => _resultsRow.Height.Value == 0;
+		set => _resultsRow.Height = value ? new GridLength (0) : new GridLength (2, GridUnitType.Star);
+	}
+
+	/// <summary>Renames the query's file (asking for the new name).</summary>
+	public void Rename()
+	{
+		var window = new TextBoxWindow ("New name") { Title = "Rename Query", UserText = Path.GetFileNameWithoutExtension (Query.FilePath) };
+		if (window.ShowDialog (true) != true || string.IsNullOrWhiteSpace (window.UserText)) return;
+		var oldPath = Query.FilePath;
+		var newPath = Path.Combine (Path.GetDirectoryName (oldPath), window.UserText.Trim() + Path.GetExtension (oldPath));
+		if (File.Exists (newPath))
+		{
+			MBox.ShowError ("A file of that name already exists.");
+			return;
+		}
+		SaveTo (newPath);
+		File.Delete (oldPath);
+		MRU.QueryNames.Unregister (oldPath);
+	}
+
+	/// <summary>Writes the query to its file, asking for a file name first if it has none; false when the user cancels.</summary>
+	public bool Save() => Query.FilePath == null ? SaveAs() : SaveTo (Query.FilePath);
+
+	public bool SaveAs()
+	{
+		var dlg = new Microsoft.Win32.SaveFileDialog
+		{
+			Filter = "LINQPad Queries|*.linq|All files|*.*",
+			DefaultExt = ".linq",
+			FileName = Query.FilePath != null ? Path.GetFileName (Query.FilePath) : DisplayName,
+			InitialDirectory = Query.FilePath != null ? Path.GetDirectoryName (Query.FilePath) : QueryFolder.GetDefaultQueryFolder()
+		};
+		var path = dlg.ShowDialogEx (MainForm.Instance);
+		return path != null && SaveTo (path);
+	}
+
+	bool SaveTo (string path)
+	{
+		Query.SaveAs (path);
+		MRU.QueryNames.RegisterUse (Query.FilePath);
+		IsModified = false;
+		Changed?.Invoke (this, EventArgs.Empty);
+		return true;
+	}
+
+	/// <summary>Shows the query's output in the results area.</summary>
+	public void ShowResults (string text, string html = null)
+	{
+		_results.Text = text;
+		_resultsHtml = html ?? System.Net.WebUtility.HtmlEncode (text);
+	}
+
+	/// <summary>Shows the results' HTML source (a developer's view).</summary>
+	public void ShowRawHtml() => MainForm.DisplayHtmlFile (Encoding.UTF8.GetBytes (_resultsHtml), "Results.txt");
+
+	/// <summary>Shows the results' HTML in the browser (a developer's view).</summary>
+	public void ShowBrowserHtml() => MainForm.DisplayHtmlFile (Encoding.UTF8.GetBytes (_resultsHtml), "Results.html");
+
+	public bool IsEditorFocused() => Editor.IsKeyboardFocusWithin;
+
+	public void FocusQuery (bool selectAll = false)
+	{
+		Editor.Focus();
+		if (selectAll) EditorSelectAll();
+	}
+
+	public void EditorSelectAll() => Editor.ActiveView.Selection.SelectAll();
+
+	/// <summary>The commands' gestures changed: the editor's key bindings follow them.</summary>
+	public void NotifyKeyboardShortcutsChanged() => Editor.ResetInputBindings();
+
+	public void CloseAllPopups()
+	{
+		if (Editor.ContextMenu != null) Editor.ContextMenu.IsOpen = false;
+	}
+
+	/// <summary>Opens the query's file in a new instance of the program and closes its tab here.</summary>
+	public void MoveToNewInstance()
+	{
+		if ((Query.FilePath == null || IsModified) && !Save()) return;
+		var args = Environment.GetCommandLineArgs().Take (1).Where (a => a.EndsWith (".dll")).Append (Query.FilePath);
+		Process.Start (new ProcessStartInfo (Environment.ProcessPath, args));
+		MainForm.Instance.CloseQuery (this);
+	}
+
+	public void Dispose() => Editor.Dispose();
+}

@@ -1,0 +1,28 @@
+namespace LINQPad.UI;
+
+/// <summary>
+/// The editor of a query's text, in its QueryControl.
+/// </summary>
+internal class QueryEditor : CustomSyntaxEditor
+{
+	public readonly QueryControl QueryControl;
+
+	public QueryEditor (QueryControl queryControl) : base (true)
+	{
+		QueryControl = queryControl;
+		IsLineNumberMarginVisible = true;
+	}
+
+	public int CaretOffset => ActiveView.Selection.CaretOffset;
+
+	/// <summary>Wraps long lines in the view's text area.</summary>
+	public bool WordWrap
+	{
+		get => (ActiveView?.VisualElement as TextBox)?.TextWrapping == TextWrapping.Wrap;
+		set
+		{
+			if (ActiveView?.VisualElement is TextBox textArea)
+				textArea.TextWrapping = value ? TextWrapping.Wrap : TextWrapping.NoWrap;
+		}
+	}
+}
