@@ -6,8 +6,12 @@ namespace LINQPad;
 /// </summary>
 public class BrowserEngine
 {
-	public static BrowserEngine Current { get; set; } = new BrowserEngine (
-		string.Equals (Environment.GetEnvironmentVariable ("LINQPAD_BROWSER_ENGINE"), "MSIE", StringComparison.OrdinalIgnoreCase));
+	public static BrowserEngine Current { get; set; } = Select (Environment.GetEnvironmentVariable ("LINQPAD_BROWSER_ENGINE"));
+
+	/// <summary>The engine for the program as it runs: the platform's own under XPF, else WebView2 unless "MSIE" is asked for.</summary>
+	public static BrowserEngine Select (string requested) =>
+		GlobalConstants.IsXPF ? new XpfBrowserEngine () :
+		string.Equals (requested, "MSIE", StringComparison.OrdinalIgnoreCase) ? new BrowserEngine (true) : new WebView2BrowserEngine ();
 
 	public bool IsMSIE { get; }
 
@@ -22,3 +26,9 @@ public class BrowserEngine
 	/// <summary>Where WebView2 keeps its user data (cache, cookies).</summary>
 	public virtual string GetWebView2DataFolder () => Path.Combine (SpecialFolders.LocalUserDataLINQPad, "WebView2");
 }
+
+/// <summary>The Edge (Chromium) browser control, WebView2.</summary>
+public class WebView2BrowserEngine () : BrowserEngine (false);
+
+/// <summary>Under Avalonia XPF (macOS, Linux): the platform's own web view.</summary>
+public class XpfBrowserEngine () : BrowserEngine (false);

@@ -7,6 +7,21 @@ using Avalonia.Threading;
 using LINQPad;
 using System;
 using System.Threading.Tasks;
+// The project's global usings bring WPF's types of the same names: this window is Avalonia's.
+using Window = Avalonia.Controls.Window;
+using Label = Avalonia.Controls.Label;
+using TextBox = Avalonia.Controls.TextBox;
+using Button = Avalonia.Controls.Button;
+using StackPanel = Avalonia.Controls.StackPanel;
+using Thickness = Avalonia.Thickness;
+using FontFamily = Avalonia.Media.FontFamily;
+using FontWeight = Avalonia.Media.FontWeight;
+using Brushes = Avalonia.Media.Brushes;
+using SizeToContent = Avalonia.Controls.SizeToContent;
+using WindowStartupLocation = Avalonia.Controls.WindowStartupLocation;
+using TextWrapping = Avalonia.Media.TextWrapping;
+using Orientation = Avalonia.Layout.Orientation;
+using HorizontalAlignment = Avalonia.Layout.HorizontalAlignment;
 
 namespace ErrorReporting
 {

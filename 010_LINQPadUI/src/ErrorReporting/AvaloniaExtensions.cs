@@ -1,5 +1,12 @@
 using Avalonia.Controls;
 using System.Linq;
+// The project's global usings bring WPF's types of the same names: these files mean Avalonia's.
+using Control = Avalonia.Controls.Control;
+using Panel = Avalonia.Controls.Panel;
+using ItemsControl = Avalonia.Controls.ItemsControl;
+using Dock = Avalonia.Controls.Dock;
+using DockPanel = Avalonia.Controls.DockPanel;
+using Visual = Avalonia.Visual;
 
 namespace ErrorReporting
 {

@@ -8,11 +8,14 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using System.Diagnostics.CodeAnalysis;
+// The project's global usings bring WPF's Application: the standalone report runs Avalonia's.
+using Application = Avalonia.Application;
 
 namespace ErrorReporting
 {
@@ -89,9 +92,9 @@ namespace ErrorReporting
 		internal static async Task SubmitFeedbackAsync(string title, string sender, string msg, string notes, bool coreFieldsOnly, string sessionID, bool appTerminated)
 		{
 			var client = WebHelper.GetHttpClient();
-			// The feedback address is fetched on every call and trimmed of surrounding whitespace.
-			// If the fetch fails, the call throws before anything is posted.
-			var feedbackUri = (await client.GetStringAsync("https://feedback.example/feedbackuri.txt").CAF()).Trim();
+			// The feedback address is fetched (from the error-report address that Settings holds) on every
+			// call and trimmed of surrounding whitespace. If the fetch fails, the call throws before anything is posted.
+			var feedbackUri = (await client.GetStringAsync(Settings.ErrorReportAddress).CAF()).Trim();
 
 			var data = new List<KeyValuePair<string, string>>();
 
