@@ -1,0 +1,72 @@
+using ICSharpCode.NRefactory;
+using ICSharpCode.NRefactory.MetaData;
+using ICSharpCode.NRefactory.Visitors;
+using LINQPad.ExecutionModel.Debugging;
+using Microsoft.Debugging.MdbgEngine;
+
+namespace LINQPad.GUI.Tests;
+
+public class DebuggerTests
+{
+	/// <summary>Starting a debug session attaches through the managed-debugger engine: there is none, and the user is told so.</summary>
+	[Fact]
+	public async Task Attaching_reports_that_no_debugging_engine_is_available ()
+	{
+		using var debugProcess = new DebugProcess (new QueryCore(), Environment.ProcessId);
+		(Exception Error, bool ShowUser)? reported = null;
+		debugProcess.DebugError += (ex, showUser) => reported = (ex, showUser);
+
+		Assert.False (await debugProcess.AttachAsync (breakImmediately: true));
+
+		Assert.False (debugProcess.IsAttached);
+		Assert.Equal (MDbgEngine.NoEngineMessage, reported?.Error.Message);
+		Assert.True (reported?.ShowUser);
+		// Nothing is read from a process that isn't there: requests give their default.
+		Assert.False (await debugProcess.UserPauseAsync());
+	}
+
+	/// <summary>Watch expressions: parsed to a tree, and flagged when evaluating them would call code in the debuggee.</summary>
+	[Theory]
+	[InlineData ("customer.Name", false)]
+	[InlineData ("(x + 1) * -y >= 10 && !done", false)]
+	[InlineData ("orders[2].Total", false)]
+	[InlineData ("list.Where(o => o.Total > 5)", null)]
+	[InlineData ("this.ToArray()", true)]
+	[InlineData ("Math.Max(a.Count(), 3)", true)]
+	[InlineData ("a +", null)]
+	public void Expressions_are_parsed_and_invocations_found (string expression, bool? hasSideEffects)
+	{
+		if (hasSideEffects == null)
+		{
+			var ex = Assert.Throws<FormatException> (() => ExpressionEvaluator.Parse (expression, SupportedLanguage.CSharp));
+			Assert.StartsWith ("Invalid expression: ", ex.Message);
+			return;
+		}
+		var node = ExpressionEvaluator.Parse (expression, SupportedLanguage.CSharp);
+		var visitor = new HasSideEffectsVisitor();
+		node.AcceptVisitor (visitor, null);
+		Assert.Equal (hasSideEffects, visitor.HasSideEffects);
+	}
+
+	/// <summary>A property whose getter only returns a field is read from the field, without running code in the debuggee.</summary>
+	[Fact]
+	public void Trivial_getters_give_their_backing_field ()
+	{
+		Assert.Equal (0x04000012u, DebugMethodInfo.GetBackingFieldToken ([0x02, 0x7B, 0x12, 0x00, 0x00, 0x04, 0x2A]));
+		Assert.Equal (0x04000003u, DebugMethodInfo.GetBackingFieldToken ([0x7E, 0x03, 0x00, 0x00, 0x04, 0x2A]));
+		// ldarg.0; ldfld; ldc.i4.1; add; ret computes something: it is called.
+		Assert.Null (DebugMethodInfo.GetBackingFieldToken ([0x02, 0x7B, 0x12, 0x00, 0x00, 0x04, 0x17, 0x58, 0x2A]));
+	}
+
+	/// <summary>How values and names are shown: type names without namespaces or arity, compiler-generated names hidden.</summary>
+	[Fact]
+	public void Type_and_member_names_are_shown_as_in_source ()
+	{
+		Assert.Equal ("Dictionary`2<String,List`1<Int32>>", "System.Collections.Generic.Dictionary`2<System.String,System.Collections.Generic.List`1<System.Int32>>".StripNamespaces());
+		Assert.Equal ("Dictionary<String,List<Int32>>", "Dictionary`2<String,List`1<Int32>>".StripTypeParamNumbers());
+		Assert.True ("<Main>b__0_0".IsCompilerGeneratedIdentifier());
+		Assert.True ("VB$It".IsCompilerGeneratedIdentifier());
+		Assert.False ("customer".IsCompilerGeneratedIdentifier());
+		Assert.False ("".IsCompilerGeneratedIdentifier());
+	}
+}
