@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using LINQPad.UI.Edge;
 using System.Windows.Input;
 using Color = System.Drawing.Color;
 using System.Text.Json;
