@@ -1,20 +1,40 @@
 // Stands in for the document model of the suite's text framework (QuaneniaSoftware.Text, APS.Text.Wpf): a document
 // whose text is held in immutable snapshots, each with its lines and (through the document's language) its tokens,
-// and the code document that keeps the result of its language's parser (ParseData). Setting the text or the
-// language makes a new snapshot and asks the language's parser (if it has one) for new parse data, through the
+// and the code document that keeps the result of its language's parser (ParseData). A text change (TextChange.cs)
+// makes the next snapshot and is kept, with the snapshot it came from, so that offsets and ranges move from one
+// snapshot to another; it also becomes a step of the undo history. Setting the language makes a new snapshot of the
+// same text. After each new snapshot the language's parser (if it has one) is asked for new parse data, through the
 // ambient parse-request dispatcher or, when none is set, at once on the calling thread.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Text;
 using QuaneniaSoftware.Text.Lexing;
 using QuaneniaSoftware.Text.Parsing;
+using QuaneniaSoftware.Text.Undo;
 
 namespace QuaneniaSoftware.Text
 {
 	public interface ITextDocument
 	{
 		ITextSnapshot CurrentSnapshot { get; }
+		/// <summary>Keeps the user from editing the text in a view; changes made in code still apply.</summary>
 		bool IsReadOnly { get; set; }
+		/// <summary>The columns from one tab stop to the next.</summary>
+		int TabSize { get; set; }
+		/// <summary>Whether an indent typed with Tab is made of spaces.</summary>
+		bool AutoConvertTabsToSpaces { get; set; }
+		IUndoHistory UndoHistory { get; }
+		/// <summary>Replaces the text as a fresh start: the undo history is cleared.</summary>
 		void SetText (string text);
+		/// <summary>Replaces the text as one undoable change.</summary>
+		bool SetText (ITextChangeType type, string text, ITextChangeOptions options = null);
+		bool InsertText (ITextChangeType type, int offset, string text, ITextChangeOptions options = null);
+		bool AppendText (ITextChangeType type, string text, ITextChangeOptions options = null);
+		bool ReplaceText (ITextChangeType type, TextRange range, string text, ITextChangeOptions options = null);
+		bool ReplaceText (ITextChangeType type, int offset, int length, string text, ITextChangeOptions options = null);
+		/// <summary>A change against the current snapshot, applied by its Apply().</summary>
+		ITextChange CreateTextChange (ITextChangeType type, ITextChangeOptions options);
 		/// <summary>Raised after the text (CurrentSnapshot) changed.</summary>
 		event EventHandler TextChanged;
 	}
@@ -36,6 +56,13 @@ namespace QuaneniaSoftware.Text
 		int EndOffset { get; }
 		/// <summary>The line's text without its terminator.</summary>
 		string Text { get; }
+		/// <summary>The line without its terminator.</summary>
+		TextRange TextRange { get; }
+		int Length { get; }
+		/// <summary>The offset of the first character that is not a space or tab (EndOffset when there is none).</summary>
+		int FirstNonWhitespaceCharacterOffset { get; }
+		/// <summary>The columns of the leading spaces and tabs (a tab reaches the next tab stop).</summary>
+		int IndentAmount { get; }
 	}
 
 	public interface ITextSnapshotLineCollection : IReadOnlyList<ITextSnapshotLine>
@@ -61,6 +88,12 @@ namespace QuaneniaSoftware.Text
 		TextPosition OffsetToPosition (int offset);
 		int PositionToOffset (TextPosition position);
 		string GetSubstring (TextRange range);
+		/// <summary>The text as it is.</summary>
+		string GetText ();
+		/// <summary>The text with every line terminator (CR LF, CR or LF) written as the one given.</summary>
+		string GetText (LineTerminator lineTerminator);
+		/// <summary>A change against this snapshot, applied to the document by its Apply().</summary>
+		ITextChange CreateTextChange (ITextChangeType type, ITextChangeOptions options);
 		/// <summary>A reader of the snapshot's tokens, starting at the token that holds the offset.</summary>
 		ITextSnapshotReader GetReader (int offset);
 	}
@@ -68,21 +101,32 @@ namespace QuaneniaSoftware.Text
 	public class CodeDocument : ICodeDocument, IParseTarget
 	{
 		readonly object _sync = new ();
+		readonly UndoHistory _undoHistory;
 		TextSnapshot _snapshot;
 		ISyntaxLanguage _language;
 		IParseData _parseData;
 		int _parseDataVersion = -1;
+		int _tabSize = 4;
 
 		public CodeDocument ()
 		{
 			// Until a language is set, the text is plain text: a language with no services.
 			_language = new Implementation.SyntaxLanguage ("PlainText");
-			_snapshot = new TextSnapshot (this, 0, "", null);
+			_snapshot = new TextSnapshot (this, 0, "", null, _tabSize);
+			_undoHistory = new UndoHistory (this);
 		}
 
 		public ITextSnapshot CurrentSnapshot => _snapshot;
 		public bool IsReadOnly { get; set; }
 		public IParseData ParseData => _parseData;
+		public IUndoHistory UndoHistory => _undoHistory;
+		public bool AutoConvertTabsToSpaces { get; set; }
+
+		public int TabSize
+		{
+			get => _tabSize;
+			set => _tabSize = Math.Max (1, value);
+		}
 
 		public event EventHandler TextChanged;
 		public event EventHandler ParseDataChanged;
@@ -94,19 +138,65 @@ namespace QuaneniaSoftware.Text
 			{
 				_language = value;
 				// The tokens depend on the language, so the same text gets a new snapshot.
-				ReplaceSnapshot (_snapshot.Text);
+				Apply (new TextChange (TextChangeTypes.Custom, null, Array.Empty<TextChangeOperation> ()), record: false);
 			}
 		}
 
-		public void SetText (string text) => ReplaceSnapshot (text ?? "");
+		public void SetText (string text)
+		{
+			SetText (TextChangeTypes.TextReplacement, text);
+			_undoHistory.Clear ();
+		}
 
-		void ReplaceSnapshot (string text)
+		public bool SetText (ITextChangeType type, string text, ITextChangeOptions options = null)
+			=> ReplaceText (type, 0, _snapshot.Length, text, options);
+
+		public bool InsertText (ITextChangeType type, int offset, string text, ITextChangeOptions options = null)
+			=> ReplaceText (type, offset, 0, text, options);
+
+		public bool AppendText (ITextChangeType type, string text, ITextChangeOptions options = null)
+			=> InsertText (type, _snapshot.Length, text, options);
+
+		public bool ReplaceText (ITextChangeType type, TextRange range, string text, ITextChangeOptions options = null)
+			=> ReplaceText (type, range.StartOffset, range.Length, text, options);
+
+		public bool ReplaceText (ITextChangeType type, int offset, int length, string text, ITextChangeOptions options = null)
+		{
+			var change = CreateTextChange (type, options);
+			change.ReplaceText (offset, length, text);
+			return change.Apply ();
+		}
+
+		public ITextChange CreateTextChange (ITextChangeType type, ITextChangeOptions options) => new TextChange (this, _snapshot, type, options);
+
+		/// <summary>Applies a change built by CreateTextChange: its requests become operations on the current text.</summary>
+		internal bool Apply (TextChange change)
+		{
+			lock (_sync) change.Resolve (_snapshot);
+			return Apply (change, record: true);
+		}
+
+		/// <summary>Applies a change whose operations are resolved against the current text, making the next snapshot.</summary>
+		internal bool Apply (TextChange change, bool record)
 		{
 			lock (_sync)
-				_snapshot = new TextSnapshot (this, _snapshot.Version + 1, text, _language?.GetService<ILexer> ());
+			{
+				var text = new StringBuilder (_snapshot.Text);
+				foreach (var op in change.Operations)
+				{
+					if (op.Offset + op.DeletedText.Length > text.Length || text.ToString (op.Offset, op.DeletedText.Length) != op.DeletedText)
+						throw new InvalidOperationException ("The change does not fit the document's text.");
+					text.Remove (op.Offset, op.DeletedText.Length).Insert (op.Offset, op.InsertedText);
+				}
+				var next = new TextSnapshot (this, _snapshot.Version + 1, text.ToString (), _language?.GetService<ILexer> (), _tabSize);
+				_snapshot.Link (change, next);
+				_snapshot = next;
+			}
+			if (record) _undoHistory.Record (change);
 
 			TextChanged?.Invoke (this, EventArgs.Empty);
 			RequestParse ();
+			return true;
 		}
 
 		void RequestParse ()
@@ -147,14 +237,17 @@ namespace QuaneniaSoftware.Text
 		readonly ILexer _lexer;
 		readonly Lazy<LineCollection> _lines;
 		readonly Lazy<IReadOnlyList<IToken>> _tokens;
+		// The change made to this snapshot and the snapshot it made (null while this is the document's current one).
+		TextChange _nextChange;
+		TextSnapshot _next;
 
-		public TextSnapshot (ITextDocument document, int version, string text, ILexer lexer)
+		public TextSnapshot (CodeDocument document, int version, string text, ILexer lexer, int tabSize)
 		{
 			Document = document;
 			Version = version;
 			Text = text;
 			_lexer = lexer;
-			_lines = new (() => new LineCollection (text));
+			_lines = new (() => new LineCollection (text, tabSize));
 			_tokens = new (() => _lexer != null ? _lexer.Tokenize (text)
 				: text.Length == 0 ? Array.Empty<IToken> () : new IToken[] { new Token (Lexing.Implementation.RegexLexer.DefaultTokenKey, 0, text.Length) });
 		}
@@ -187,6 +280,37 @@ namespace QuaneniaSoftware.Text
 
 		public ITextSnapshotReader GetReader (int offset) => new Reader (_tokens.Value, offset, Length);
 
+		public string GetText () => Text;
+
+		public string GetText (LineTerminator lineTerminator)
+			=> string.Join (lineTerminator == LineTerminator.Newline ? "\n" : "\r\n", Lines.Select (l => l.Text));
+
+		public ITextChange CreateTextChange (ITextChangeType type, ITextChangeOptions options) => new TextChange ((CodeDocument)Document, this, type, options);
+
+		internal void Link (TextChange change, TextSnapshot next) => (_nextChange, _next) = (change, next);
+
+		/// <summary>Moves an offset of one snapshot onto another of the same document, older or newer, through the
+		/// changes between them. An offset where text was inserted goes after that text when <paramref name="after"/>.</summary>
+		internal static int TranslateOffset (ITextSnapshot from, ITextSnapshot to, int offset, bool after)
+		{
+			if (from == to) return offset;
+			if (from?.Document != to?.Document) throw new ArgumentException ("The snapshots are not of the same document.");
+
+			// Forward: through each change from the older snapshot on.
+			for (var s = (TextSnapshot)from; s != null; s = s._next)
+				if (s == to) return offset;
+				else if (s._nextChange != null) offset = s._nextChange.Operations.Aggregate (offset, (o, op) => op.Translate (o, after));
+
+			// Backward: the changes from the target up to this snapshot, undone newest first.
+			var changes = new List<TextChange> ();
+			for (var s = (TextSnapshot)to; s != from; s = s._next)
+				changes.Add (s._nextChange);
+			offset = Math.Clamp (offset, 0, from.Length);
+			for (int i = changes.Count - 1; i >= 0; i--)
+				offset = changes[i].Operations.Reverse ().Aggregate (offset, (o, op) => op.Inverse.Translate (o, after));
+			return offset;
+		}
+
 		sealed class Reader : ITextSnapshotReader
 		{
 			readonly IReadOnlyList<IToken> _tokens;
@@ -205,27 +329,35 @@ namespace QuaneniaSoftware.Text
 			public IToken ReadToken () => IsAtSnapshotEnd ? null : _tokens[_index++];
 		}
 
-		sealed class Line (int index, int startOffset, string text) : ITextSnapshotLine
+		sealed class Line (int index, int startOffset, string text, int tabSize) : ITextSnapshotLine
 		{
 			public int Index => index;
 			public int StartOffset => startOffset;
 			public int EndOffset => startOffset + text.Length;
 			public string Text => text;
+			public TextRange TextRange => new (StartOffset, EndOffset);
+			public int Length => text.Length;
+
+			int IndentLength => text.Length - text.TrimStart (' ', '\t').Length;
+
+			public int FirstNonWhitespaceCharacterOffset => startOffset + IndentLength;
+
+			public int IndentAmount => text.Take (IndentLength).Aggregate (0, (column, c) => c == '\t' ? (column / tabSize + 1) * tabSize : column + 1);
 		}
 
 		sealed class LineCollection : List<ITextSnapshotLine>, ITextSnapshotLineCollection
 		{
-			public LineCollection (string text)
+			public LineCollection (string text, int tabSize)
 			{
 				int start = 0;
 				for (int i = 0; i < text.Length; i++)
 				{
 					if (text[i] != '\r' && text[i] != '\n') continue;
-					Add (new Line (Count, start, text.Substring (start, i - start)));
+					Add (new Line (Count, start, text.Substring (start, i - start), tabSize));
 					if (text[i] == '\r' && i + 1 < text.Length && text[i + 1] == '\n') i++;
 					start = i + 1;
 				}
-				Add (new Line (Count, start, text.Substring (start)));
+				Add (new Line (Count, start, text.Substring (start), tabSize));
 			}
 
 			/// <summary>The index of the line that holds the offset (a terminator belongs to its line).</summary>
