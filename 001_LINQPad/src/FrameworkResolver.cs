@@ -18,13 +18,6 @@ public class FrameworkResolver
 	/// <summary>The folder of the runtime's implementation assemblies (of the running runtime for the running version).</summary>
 	public readonly string RuntimeFolder;
 
-	/// <summary>The .NET version that queries run on unless they ask for another.</summary>
-	public static FrameworkResolver Default => Running;
-	/// <summary>The runtime's full version (its folder's name, e.g. "10.0.1").</summary>
-	public string NetCoreVersion => Path.GetFileName (RuntimeFolder);
-	/// <summary>The reference pack's full version (of packs/Microsoft.NETCore.App.Ref/&lt;version&gt;/ref/net…), or null.</summary>
-	public string ReferenceAssemblyCoreVersion => ReferenceAssemblyCoreFolder == null ? null : Path.GetFileName (Path.GetDirectoryName (Path.GetDirectoryName (ReferenceAssemblyCoreFolder)));
-
 	public static FrameworkResolver Running => _running ??= GetBest (Environment.Version.Major + "." + Environment.Version.Minor);
 
 	/// <summary>The framework that new scripts use: the one the program runs on.</summary>

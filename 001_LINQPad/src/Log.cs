@@ -37,18 +37,4 @@ internal class Log : LogCore
 	/// <summary>Records a step of execution (the calling file and member, and the message) to the trace listeners.</summary>
 	public static void TraceExecution(string message = null, [System.Runtime.CompilerServices.CallerMemberName] string member = null, [System.Runtime.CompilerServices.CallerFilePath] string file = null) =>
 		System.Diagnostics.Trace.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {Path.GetFileNameWithoutExtension(file)}.{member}{(message == null ? "" : ": " + message)}", "Execution");
-
-	static readonly HashSet<string> _activeTraces = new((Environment.GetEnvironmentVariable("LINQPAD_TRACE") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), StringComparer.OrdinalIgnoreCase);
-
-	/// <summary>True when the trace category is switched on (LINQPAD_TRACE lists them, e.g. "debugger,funceval").</summary>
-	public static bool IsTraceActive(string category) => _activeTraces.Contains(category);
-
-	/// <summary>Writes the message of an active trace category to the trace listeners (the message is built only then).</summary>
-	public static void Trace(string category, Func<string> message)
-	{
-		if (IsTraceActive(category)) System.Diagnostics.Trace.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {message()}", category);
-	}
-
-	/// <summary>While the program itself runs under a debugger, waits that would time out wait on.</summary>
-	public static bool DisableTimeouts { get; set; } = System.Diagnostics.Debugger.IsAttached;
 }

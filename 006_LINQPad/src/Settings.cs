@@ -7,12 +7,8 @@ namespace LINQPad
 		/// Must equal the first number of VersionString above.
 		/// </summary>
 		public const int MajorVersion = 7;
-		/// <summary>The version and the process's architecture, e.g. "7.7.15 (X64)".</summary>
-		public static string VersionInfo => VersionString + " (" + System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture + ")";
 		/// <summary>Where error reports go: a text file that names the address to post them to (LINQPAD_ERROR_REPORT_URI overrides it).</summary>
 		public static string ErrorReportAddress { get; set; } = Environment.GetEnvironmentVariable ("LINQPAD_ERROR_REPORT_URI") ?? "https://feedback.example/feedbackuri.txt";
-		/// <summary>The version of the .NET runtime that the program runs on.</summary>
-		public static string GetRunningNetCoreVersion () => Environment.Version.ToString ();
 
 		/// <summary>The program's temp folder, shared by all its versions.</summary>
 		public static string TempFolderBase => Path.Combine (Path.GetTempPath(), "LINQPad" + MajorVersion);
