@@ -421,7 +421,7 @@ namespace LINQPad.UI
                 // the log has any.
                 if (! string.IsNullOrEmpty(precursors)) _fullDetails += "\r\n\r\nPrecursors:\r\n" + precursors;
                 
-                await ErrorReporting.ErrorReporter.SubmitFeedbackAsync("LINQPad Bug Report", email, _fullDetails, additional, false, _sessionID);
+                await ErrorReporting.ErrorReporter.SubmitFeedbackAsync("LINQPad Bug Report", email, _fullDetails, additional, false, _sessionID, false);
 
                 btnSubmit.Content = "Successful";
                 // The pause keeps "Successful" visible for 1.5 s before the window closes.

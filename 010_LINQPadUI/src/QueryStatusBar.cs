@@ -232,7 +232,7 @@ class QueryStatusBar : StatusBar, IApplyTheme
 		// Only while a debugger is attached, each element is named after the leading letters and
 		// digits of its argument expression. For example, "lblStatus = CreateTextLabel (...)"
 		// gives "lblStatus".
-		if (Debugger.IsAttached)
+		if (System.Diagnostics.Debugger.IsAttached)
 			element.Name = new string (text.TakeWhile (char.IsLetterOrDigit).ToArray ());
 	}
 
