@@ -82,7 +82,6 @@ namespace Microsoft.Debugging.CorDebug
 	public class CorType
 	{
 		internal CorType () { }
-		public CorElementType Type => throw MDbgEngine.EngineUnavailable ();
 		public IEnumerable TypeParameters => throw MDbgEngine.EngineUnavailable ();
 		public CorType Base => throw MDbgEngine.EngineUnavailable ();
 		public CorClass Class => throw MDbgEngine.EngineUnavailable ();
@@ -100,7 +99,6 @@ namespace Microsoft.Debugging.CorDebug
 	public class CorModule
 	{
 		internal CorModule () { }
-		public string Name => throw MDbgEngine.EngineUnavailable ();
 		public CorAssembly Assembly => throw MDbgEngine.EngineUnavailable ();
 		public CorFunction GetFunctionFromToken (int methodToken) => throw MDbgEngine.EngineUnavailable ();
 		public CorClass GetClassFromToken (int typeToken) => throw MDbgEngine.EngineUnavailable ();
@@ -116,13 +114,11 @@ namespace Microsoft.Debugging.CorDebug
 	public class CorAppDomain
 	{
 		internal CorAppDomain () { }
-		public string Name => throw MDbgEngine.EngineUnavailable ();
 	}
 
 	public class CorFunction
 	{
 		internal CorFunction () { }
-		public int Token => throw MDbgEngine.EngineUnavailable ();
 		public CorModule Module => throw MDbgEngine.EngineUnavailable ();
 		/// <summary>The function's IL body.</summary>
 		public byte[] GetILCode () => throw MDbgEngine.EngineUnavailable ();
@@ -159,7 +155,6 @@ namespace Microsoft.Debugging.CorDebug
 	public class CorProcess
 	{
 		internal CorProcess () { }
-		public int Id => throw MDbgEngine.EngineUnavailable ();
 		public void SetAllThreadsDebugState (CorDebugThreadState state, CorThread exceptThisThread) => throw MDbgEngine.EngineUnavailable ();
 	}
 }

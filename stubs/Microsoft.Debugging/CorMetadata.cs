@@ -20,7 +20,6 @@ namespace Microsoft.Debugging.CorMetadata
 	public class MetadataType
 	{
 		internal MetadataType () { }
-		public string Name => throw MDbgEngine.EngineUnavailable ();
 		/// <summary>True when the type derives from System.Enum (not merely a value type).</summary>
 		public bool ReallyIsEnum => throw MDbgEngine.EngineUnavailable ();
 		public bool IsValueType => throw MDbgEngine.EngineUnavailable ();
