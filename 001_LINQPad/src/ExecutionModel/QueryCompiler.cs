@@ -38,10 +38,13 @@ public abstract class QueryCompiler
 
 	protected abstract UserProgram CreateProgram ();
 
+	/// <summary>The last parse's result (no program before the first parse).</summary>
+	public ParseResult ParseResults { get; private set; } = new (null, []);
+
 	public async Task<ParseResult> ParseAsync (CancellationToken cancelToken = default)
 	{
 		var program = Program;
-		return new ParseResult (program, await program.ParseAsync (cancelToken).CAF());
+		return ParseResults = new ParseResult (program, await program.ParseAsync (cancelToken).CAF());
 	}
 
 	/// <summary>Compiles the query to outputPath (a new file in the temp folder if null).</summary>
@@ -114,4 +117,8 @@ public abstract class QueryCompiler
 		return name.StartsWith ("query_", StringComparison.OrdinalIgnoreCase)
 			|| includeMyExtensions && name.Equals ("MyExtensions", StringComparison.OrdinalIgnoreCase);
 	}
+
+	/// <summary>True for the file (path or name) of an assembly compiled from a query (see NewAssemblyPath).</summary>
+	public static bool IsQueryAssemblyFile (string fileName) =>
+		!string.IsNullOrEmpty (fileName) && Path.GetFileName (fileName).StartsWith ("query_", StringComparison.OrdinalIgnoreCase);
 }
