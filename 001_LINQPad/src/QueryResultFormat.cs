@@ -1,4 +1,8 @@
 namespace LINQPad;
 
-/// <summary>The form in which Util.Run gives a query's output.</summary>
-public enum QueryResultFormat { Html, Text }
+/// <summary>The form in which a query run from code (Util.Run) returns its results.</summary>
+public enum QueryResultFormat
+{
+	Text,
+	Html
+}
