@@ -74,6 +74,16 @@ public class QueryCore
 	public string[] AdditionalReferences { get => _additionalReferences; set => Set (ref _additionalReferences, value ?? []); }
 	string[] _additionalReferences = [];
 	public NuGetPackageRef[] NuGetReferences { get => _nuGetReferences; set => Set (ref _nuGetReferences, value ?? []); }
+
+	/// <summary>Adds the packages that the query doesn't reference yet (by ID).</summary>
+	public void AddNuGetPackages (IEnumerable<NuGetPackageRef> packages) =>
+		NuGetReferences = _nuGetReferences.Concat (packages.Where (p => !_nuGetReferences.Any (n => n.ID.Equals (p.ID, StringComparison.OrdinalIgnoreCase)))).DistinctBy (p => p.ID, StringComparer.OrdinalIgnoreCase).ToArray();
+
+	/// <summary>The path of the sample that the query was opened from (in the samples tree), or null.</summary>
+	public string SamplePath { get; set; }
+
+	/// <summary>True while the query runs (the host sets it).</summary>
+	public bool IsRunning { get; set; }
 	NuGetPackageRef[] _nuGetReferences = [];
 
 	/// <summary>The .NET version the query compiles for (the running one unless set).</summary>

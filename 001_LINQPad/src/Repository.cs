@@ -24,6 +24,10 @@ namespace LINQPad
 		public bool IsProduction { get; set; }
 		public bool Persist { get; set; }
 		public bool PopulateChildrenOnStartup { get; set; }
+		/// <summary>Identifies the connection (connection groups list their connections by it); copies keep it.</summary>
+		public Guid ID { get; set; } = Guid.NewGuid ();
+		/// <summary>The server connection that this one (a database of the server) belongs to, or null.</summary>
+		public Repository Parent { get; set; }
 		/// <summary>True when SQL Server connections use Microsoft.Data.SqlClient rather than System.Data.SqlClient.</summary>
 		public bool UseMicrosoftDataSqlClient { get; set; } = true;
 
