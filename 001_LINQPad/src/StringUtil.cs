@@ -11,31 +11,6 @@ internal static class StringUtil
 
 	public static string StringJoin (this IEnumerable<string> items, string separator) => string.Join (separator, items);
 
-	/// <summary>
-	/// Each tab becomes the spaces up to the next tab stop (every tabSize columns, by default the editor's tab size;
-	/// columns restart after a line break).
-	/// </summary>
-	public static string ConvertTabsToSpaces (string s, int? tabSize = null)
-	{
-		if (string.IsNullOrEmpty (s) || !s.Contains ('\t')) return s;
-		int size = tabSize ?? UserOptions.Instance.TabSizeActual;
-		var sb = new System.Text.StringBuilder (s.Length);
-		int column = 0;
-		foreach (char c in s)
-			if (c == '\t')
-			{
-				int spaces = size - column % size;
-				sb.Append (' ', spaces);
-				column += spaces;
-			}
-			else
-			{
-				sb.Append (c);
-				column = c is '\n' or '\r' ? 0 : column + 1;
-			}
-		return sb.ToString ();
-	}
-
 	/// <summary>The English plural of a (type) name: Customer → Customers, Category → Categories.</summary>
 	public static string GetPluralName (string name) => string.IsNullOrEmpty (name) ? name : Humanizer.InflectorExtensions.Pluralize (name, false);
 
