@@ -19,7 +19,9 @@ public class RemoteProfilerTests
 
 			using var profiler = new RemoteProfiler();
 			var run = Task.Run (() => profiler.Run (process.Id, threadID));
-			Thread.Sleep (1500);
+			// Attaching can take a while on a busy machine: sample until the blocked frame shows (at most 15 s).
+			var deadline = DateTime.UtcNow.AddSeconds (15);
+			do Thread.Sleep (500); while (!profiler.GetData().Contains ("Busy.BlockOnMainThread") && DateTime.UtcNow < deadline);
 			profiler.Dispose();
 			Assert.True (run.Wait (10_000));
 
