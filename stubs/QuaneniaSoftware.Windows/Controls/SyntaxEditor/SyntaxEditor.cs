@@ -1,13 +1,18 @@
 // Stands in for the document side and the settings of the suite's WPF SyntaxEditor control
-// (QuaneniaSoftware.Windows.Controls.SyntaxEditor.SyntaxEditor and IEditorDocument, APS.SyntaxEditor.Wpf), the
-// other part of the SyntaxEditor in EditorView.cs. The editor shows its document's text in a TextBox inside its
-// EditorView (read-only when the document is), in the editor's font; typing into an editable one sets the
-// document's text. The margin, zoom and clipboard settings are kept as given; this stand-in draws no margins,
-// colours no tokens and collapses no outlining nodes.
+// (QuaneniaSoftware.Windows.Controls.SyntaxEditor.SyntaxEditor and IEditorDocument, APS.SyntaxEditor.Wpf). The editor
+// shows its document in one view (EditorView.cs: a TextBox, read-only when the document is), in the editor's font,
+// scaled by the zoom level; its Text dependency property follows the document when text data binding is on, and
+// setting it (or binding to it) sets the document's text. The editor commands (EditorCommands.cs) are bound to the
+// editor class and run on its active view. The margin, indentation-guide and scrolling settings are kept as given;
+// this stand-in draws no margins, colours no tokens, collapses no outlining nodes and has no split views.
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
 using QuaneniaSoftware.Text;
+using QuaneniaSoftware.Windows.Controls.SyntaxEditor.Implementation;
 using QuaneniaSoftware.Windows.Controls.SyntaxEditor.Outlining;
 using QuaneniaSoftware.Windows.Controls.SyntaxEditor.Primitives;
 
@@ -24,30 +29,39 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor
 		public OutliningMode OutliningMode { get; set; } = OutliningMode.None;
 	}
 
-	public partial class SyntaxEditor
+	/// <summary>The ways the user may zoom an editor (flags; the stand-in keeps the value and zooms by ZoomLevel).</summary>
+	[Flags]
+	public enum ZoomModes
 	{
-		readonly TextBox _textArea = new ()
-		{
-			BorderThickness = new Thickness (0),
-			Background = null,
-			AcceptsReturn = true,
-			AcceptsTab = true,
-			TextWrapping = TextWrapping.NoWrap,
-			IsReadOnly = true
-		};
+		None = 0
+	}
+
+	public class SyntaxEditor : ContentControl
+	{
+		public static readonly DependencyProperty TextProperty = DependencyProperty.Register (nameof (Text), typeof (string), typeof (SyntaxEditor),
+			new FrameworkPropertyMetadata ("", FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((SyntaxEditor)d).OnTextPropertyChanged ((string)e.NewValue)));
+		public static readonly DependencyProperty SelectionMarginBackgroundProperty = DependencyProperty.Register (nameof (SelectionMarginBackground), typeof (Brush), typeof (SyntaxEditor));
+
+		readonly EditorView _view;
 		IEditorDocument _document;
-		bool _updatingText;
+		bool _syncingText, _isTextDataBindingEnabled;
+		double _zoomLevel = 1;
+
+		static SyntaxEditor ()
+		{
+			foreach (var action in EditorCommands.GetAll ().OfType<EditActionBase> ())
+				CommandManager.RegisterClassCommandBinding (typeof (SyntaxEditor), new CommandBinding (action,
+					(s, e) => action.Execute (((SyntaxEditor)s).ActiveView),
+					(s, e) => e.CanExecute = action.CanExecute (((SyntaxEditor)s).ActiveView)));
+		}
 
 		public SyntaxEditor ()
 		{
-			Content = new EditorView { Content = _textArea };
-			_textArea.TextChanged += (s, e) =>
-			{
-				if (!_updatingText && !_document.IsReadOnly)
-					_document.SetText (_textArea.Text);
-			};
+			Content = _view = new EditorView (this);
 			Document = new EditorDocument ();
 		}
+
+		public IEditorView ActiveView => _view;
 
 		public IEditorDocument Document
 		{
@@ -69,13 +83,98 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor
 
 		void ShowDocument ()
 		{
-			_textArea.IsReadOnly = _document.IsReadOnly;
-			var text = _document.CurrentSnapshot.Text;
-			if (_textArea.Text == text) return;
-			_updatingText = true;
-			try { _textArea.Text = text; }
-			finally { _updatingText = false; }
+			_view.ShowDocument ();
+			if (!_isTextDataBindingEnabled) return;
+			_syncingText = true;
+			try { SetCurrentValue (TextProperty, _document.CurrentSnapshot.Text); }
+			finally { _syncingText = false; }
 		}
+
+		void OnTextPropertyChanged (string text)
+		{
+			if (!_syncingText && _document != null && text != _document.CurrentSnapshot.Text)
+				_document.SetText (text ?? "");
+		}
+
+		/// <summary>The document's text; setting it starts the document afresh.</summary>
+		public string Text
+		{
+			get => _document.CurrentSnapshot.Text;
+			set => _document.SetText (value ?? "");
+		}
+
+		/// <summary>Whether the Text property follows the document (for bindings to it).</summary>
+		public bool IsTextDataBindingEnabled
+		{
+			get => _isTextDataBindingEnabled;
+			set
+			{
+				_isTextDataBindingEnabled = value;
+				if (value) ShowDocument ();
+			}
+		}
+
+		internal void RaiseViewSelectionChanged (EditorViewSelectionEventArgs e) => OnViewSelectionChanged (e);
+
+		/// <summary>Called when the selection (or caret) of a view moved.</summary>
+		protected virtual void OnViewSelectionChanged (EditorViewSelectionEventArgs e)
+		{
+		}
+
+		/// <summary>The key gestures of the editor are those of the EditorCommands, which the editor class binds;
+		/// an editor keeps none of its own to reset.</summary>
+		public virtual void ResetInputBindings ()
+		{
+		}
+
+		/// <summary>Moves the keyboard focus into the active view's text.</summary>
+		public void FocusX () => _view.VisualElement.Focus ();
+
+		/// <summary>The scale of the text (1 = 100%), within MinZoomLevel and MaxZoomLevel.</summary>
+		public double ZoomLevel
+		{
+			get => _zoomLevel;
+			set
+			{
+				_zoomLevel = Math.Max (MinZoomLevel, Math.Min (MaxZoomLevel, value));
+				LayoutTransform = _zoomLevel == 1 ? Transform.Identity : new ScaleTransform (_zoomLevel, _zoomLevel);
+			}
+		}
+
+		/// <summary>The zoom level as the user sets it (by wheel or command); an editor may map it onto ZoomLevel its own way.</summary>
+		public virtual double ZoomLevelVirtual
+		{
+			get => ZoomLevel;
+			set => ZoomLevel = value;
+		}
+
+		public ScrollBarVisibility HorizontalScrollBarVisibility
+		{
+			get => _view.TextArea.HorizontalScrollBarVisibility;
+			set => _view.TextArea.HorizontalScrollBarVisibility = value;
+		}
+
+		public ScrollBarVisibility VerticalScrollBarVisibility
+		{
+			get => _view.TextArea.VerticalScrollBarVisibility;
+			set => _view.TextArea.VerticalScrollBarVisibility = value;
+		}
+
+		public Brush SelectionMarginBackground
+		{
+			get => (Brush)GetValue (SelectionMarginBackgroundProperty);
+			set => SetValue (SelectionMarginBackgroundProperty, value);
+		}
+
+		/// <summary>Whether Tab indents (the InsertTabStopOrIndent command) rather than moving the focus on.</summary>
+		public bool AcceptsTab { get; set; } = true;
+		public bool ScrollToCaretOnSelectAll { get; set; } = true;
+		public ZoomModes ZoomModesAllowed { get; set; }
+		public bool CanSplitHorizontally { get; set; } = true;
+		public bool AreIndentationGuidesVisible { get; set; }
+		public bool CanScrollPastDocumentEnd { get; set; } = true;
+		public bool IsViewLineMeasureEnabled { get; set; }
+		public bool SuppressScrollCoercion { get; set; }
 
 		public bool IsIndicatorMarginVisible { get; set; } = true;
 		public bool IsOutliningMarginVisible { get; set; } = true;
