@@ -1,6 +1,6 @@
 // Stands in for the suite's QuaneniaSoftware.Windows.Themes.AssetResourceKeys: the resource keys under which
 // the theme puts its brushes, thicknesses and corner radii (ThemeManager fills them; styles and code look them
-// up or override them). Only the keys that 017 uses.
+// up or override them). Only the keys that 017 and 010 use.
 using System.Linq;
 using System.Windows;
 
@@ -18,6 +18,7 @@ namespace QuaneniaSoftware.Windows.Themes
 		public static readonly ComponentResourceKey ButtonBackgroundNormalBrushKey = Key (nameof (ButtonBackgroundNormalBrushKey));
 		public static readonly ComponentResourceKey ButtonBorderDefaultedBrushKey = Key (nameof (ButtonBorderDefaultedBrushKey));
 		public static readonly ComponentResourceKey ButtonBorderNormalBrushKey = Key (nameof (ButtonBorderNormalBrushKey));
+		public static readonly ComponentResourceKey ButtonBorderNormalCornerRadiusKey = Key (nameof (ButtonBorderNormalCornerRadiusKey));
 		public static readonly ComponentResourceKey ContainerBackgroundHighBrushKey = Key (nameof (ContainerBackgroundHighBrushKey));
 		public static readonly ComponentResourceKey ContainerBackgroundLowBrushKey = Key (nameof (ContainerBackgroundLowBrushKey));
 		public static readonly ComponentResourceKey ContainerBackgroundLowerBrushKey = Key (nameof (ContainerBackgroundLowerBrushKey));
@@ -31,14 +32,19 @@ namespace QuaneniaSoftware.Windows.Themes
 		public static readonly ComponentResourceKey ContainerBorderLowestBrushKey = Key (nameof (ContainerBorderLowestBrushKey));
 		public static readonly ComponentResourceKey ContainerBorderMidBrushKey = Key (nameof (ContainerBorderMidBrushKey));
 		public static readonly ComponentResourceKey ContainerBorderMidLowBrushKey = Key (nameof (ContainerBorderMidLowBrushKey));
+		public static readonly ComponentResourceKey ContainerForegroundLowDisabledBrushKey = Key (nameof (ContainerForegroundLowDisabledBrushKey));
+		public static readonly ComponentResourceKey ContainerForegroundLowNormalBrushKey = Key (nameof (ContainerForegroundLowNormalBrushKey));
 		public static readonly ComponentResourceKey HyperlinkForegroundHoverBrushKey = Key (nameof (HyperlinkForegroundHoverBrushKey));
 		public static readonly ComponentResourceKey HyperlinkForegroundNormalBrushKey = Key (nameof (HyperlinkForegroundNormalBrushKey));
+		public static readonly ComponentResourceKey ListHeaderBackgroundDisabledBrushKey = Key (nameof (ListHeaderBackgroundDisabledBrushKey));
+		public static readonly ComponentResourceKey ListHeaderBackgroundNormalBrushKey = Key (nameof (ListHeaderBackgroundNormalBrushKey));
 		public static readonly ComponentResourceKey ListItemBackgroundHoverBrushKey = Key (nameof (ListItemBackgroundHoverBrushKey));
 		public static readonly ComponentResourceKey ListItemBackgroundSelectedFocusedBrushKey = Key (nameof (ListItemBackgroundSelectedFocusedBrushKey));
 		public static readonly ComponentResourceKey ListItemBackgroundSelectedHoverBrushKey = Key (nameof (ListItemBackgroundSelectedHoverBrushKey));
 		public static readonly ComponentResourceKey ListItemBackgroundSelectedNormalBrushKey = Key (nameof (ListItemBackgroundSelectedNormalBrushKey));
 		public static readonly ComponentResourceKey ListItemBorderHoverBrushKey = Key (nameof (ListItemBorderHoverBrushKey));
 		public static readonly ComponentResourceKey ListItemBorderNormalThicknessKey = Key (nameof (ListItemBorderNormalThicknessKey));
+		public static readonly ComponentResourceKey ListItemBorderSelectedFocusedBrushKey = Key (nameof (ListItemBorderSelectedFocusedBrushKey));
 		public static readonly ComponentResourceKey ListItemForegroundSelectedFocusedBrushKey = Key (nameof (ListItemForegroundSelectedFocusedBrushKey));
 		public static readonly ComponentResourceKey ListItemForegroundSelectedNormalBrushKey = Key (nameof (ListItemForegroundSelectedNormalBrushKey));
 		public static readonly ComponentResourceKey ListRowAlternateBackgroundNormalBrushKey = Key (nameof (ListRowAlternateBackgroundNormalBrushKey));
@@ -49,9 +55,21 @@ namespace QuaneniaSoftware.Windows.Themes
 		public static readonly ComponentResourceKey ScrollBarButtonHorizontalBackgroundNormalBrushKey = Key (nameof (ScrollBarButtonHorizontalBackgroundNormalBrushKey));
 		public static readonly ComponentResourceKey ScrollBarButtonVerticalBackgroundNormalBrushKey = Key (nameof (ScrollBarButtonVerticalBackgroundNormalBrushKey));
 		public static readonly ComponentResourceKey ScrollBarHorizontalBackgroundNormalBrushKey = Key (nameof (ScrollBarHorizontalBackgroundNormalBrushKey));
+		public static readonly ComponentResourceKey ScrollBarVerticalBackgroundDisabledBrushKey = Key (nameof (ScrollBarVerticalBackgroundDisabledBrushKey));
 		public static readonly ComponentResourceKey ScrollBarVerticalBackgroundNormalBrushKey = Key (nameof (ScrollBarVerticalBackgroundNormalBrushKey));
 		public static readonly ComponentResourceKey SliderThumbHorizontalBackgroundNormalBrushKey = Key (nameof (SliderThumbHorizontalBackgroundNormalBrushKey));
 		public static readonly ComponentResourceKey SliderThumbHorizontalBorderNormalBrushKey = Key (nameof (SliderThumbHorizontalBorderNormalBrushKey));
+		public static readonly ComponentResourceKey TabControlBorderNormalBrushKey = Key (nameof (TabControlBorderNormalBrushKey));
+		public static readonly ComponentResourceKey TabControlBorderNormalThicknessKey = Key (nameof (TabControlBorderNormalThicknessKey));
+		public static readonly ComponentResourceKey TabControlBottomBackgroundNormalBrushKey = Key (nameof (TabControlBottomBackgroundNormalBrushKey));
+		public static readonly ComponentResourceKey TabControlHeaderBottomMarginNormalThicknessKey = Key (nameof (TabControlHeaderBottomMarginNormalThicknessKey));
+		public static readonly ComponentResourceKey TabControlHeaderLeftMarginNormalThicknessKey = Key (nameof (TabControlHeaderLeftMarginNormalThicknessKey));
+		public static readonly ComponentResourceKey TabControlHeaderRightMarginNormalThicknessKey = Key (nameof (TabControlHeaderRightMarginNormalThicknessKey));
+		public static readonly ComponentResourceKey TabControlHeaderTopMarginNormalThicknessKey = Key (nameof (TabControlHeaderTopMarginNormalThicknessKey));
+		public static readonly ComponentResourceKey TabControlLeftBackgroundNormalBrushKey = Key (nameof (TabControlLeftBackgroundNormalBrushKey));
+		public static readonly ComponentResourceKey TabControlPaddingNormalThicknessKey = Key (nameof (TabControlPaddingNormalThicknessKey));
+		public static readonly ComponentResourceKey TabControlRightBackgroundNormalBrushKey = Key (nameof (TabControlRightBackgroundNormalBrushKey));
+		public static readonly ComponentResourceKey TabControlTopBackgroundNormalBrushKey = Key (nameof (TabControlTopBackgroundNormalBrushKey));
 		public static readonly ComponentResourceKey TabItemBackgroundSelectedNormalBrushKey = Key (nameof (TabItemBackgroundSelectedNormalBrushKey));
 		public static readonly ComponentResourceKey TabItemBorderNormalBrushKey = Key (nameof (TabItemBorderNormalBrushKey));
 		public static readonly ComponentResourceKey TabItemBorderSelectedNormalBrushKey = Key (nameof (TabItemBorderSelectedNormalBrushKey));
@@ -60,7 +78,7 @@ namespace QuaneniaSoftware.Windows.Themes
 		public static readonly ComponentResourceKey ToolTipBackgroundNormalBrushKey = Key (nameof (ToolTipBackgroundNormalBrushKey));
 		public static readonly ComponentResourceKey ToolTipBorderNormalBrushKey = Key (nameof (ToolTipBorderNormalBrushKey));
 		public static readonly ComponentResourceKey ToolTipBorderNormalCornerRadiusKey = Key (nameof (ToolTipBorderNormalCornerRadiusKey));
-		public static readonly ComponentResourceKey WindowForegroundNormalBrushKey = Key (nameof (WindowForegroundNormalBrushKey));
 		public static readonly ComponentResourceKey ToolTipForegroundNormalBrushKey = Key (nameof (ToolTipForegroundNormalBrushKey));
+		public static readonly ComponentResourceKey WindowForegroundNormalBrushKey = Key (nameof (WindowForegroundNormalBrushKey));
 	}
 }

@@ -1,7 +1,10 @@
 // Stands in for the suite's QuaneniaSoftware.Windows.Controls.Grids.TreeListBox: a list box that shows a tree (from
 // RootItem, read through its ItemAdapter) as a flat list of the visible items, each indented by its depth, with
 // expand/collapse, an optional data filter and a selection that can reach any item of the tree (its ancestors are
-// expanded to show it). Here a WPF ListView (so that TreeListView can give it columns) whose rows are TreeListBoxItems.
+// expanded to show it). Items are found by full path (the adapter's path of each item from the root down, joined by
+// backslashes) and walked with a navigator over their ancestors; with CanDragItems, dragging the selection starts a
+// drag of the data object that the adapter fills. Here a WPF ListView (so that TreeListView can give it columns) whose
+// rows are TreeListBoxItems.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,6 +17,16 @@ using QuaneniaSoftware.Windows.Data.Filtering;
 
 namespace QuaneniaSoftware.Windows.Controls.Grids
 {
+	/// <summary>Walks from an item up through its ancestors.</summary>
+	public interface ITreeListBoxItemNavigator
+	{
+		object CurrentItem { get; }
+		/// <summary>Moves to the parent; false at the root.</summary>
+		bool GoToParent ();
+		/// <summary>Moves to the nearest ancestor (or self) shared with the item; false when the item is not in the tree.</summary>
+		bool GoToCommonAncestor (object item);
+	}
+
 	public class TreeListBox : ListView
 	{
 		ObservableCollection<object> _rows = new ObservableCollection<object> ();
@@ -28,6 +41,7 @@ namespace QuaneniaSoftware.Windows.Controls.Grids
 		bool _isFilterActive;
 		double _indentIncrement = 16;
 		int _rebuilding;
+		Point? _dragStart;
 
 		/// <summary>The expansion state kept by the base adapter.</summary>
 		internal HashSet<object> ExpandedItems { get; } = new HashSet<object> (ReferenceEqualityComparer.Instance);
@@ -203,6 +217,80 @@ namespace QuaneniaSoftware.Windows.Controls.Grids
 				}
 
 			if (changed) Rebuild ();
+		}
+
+		/// <summary>The adapter's paths of the item and its ancestors below the root, joined by backslashes; null when
+		/// the item is not in the tree.</summary>
+		public string GetFullPath (object item)
+		{
+			var path = FindPath (item);
+			return path == null ? null : string.Join ("\\", path.Skip (1).Select (i => _itemAdapter.GetPath (this, i)));
+		}
+
+		/// <summary>The item that GetFullPath gives the path of, or null.</summary>
+		public object GetItemByFullPath (string fullPath)
+		{
+			if (_rootItem == null || fullPath == null) return null;
+			var item = _rootItem;
+			foreach (var part in fullPath.Split ('\\'))
+				if ((item = GetChildren (item).FirstOrDefault (c => _itemAdapter.GetPath (this, c) == part)) == null) return null;
+			return item;
+		}
+
+		/// <summary>A navigator at the item (through its ancestors up to the root); null when the item is not in the tree.</summary>
+		public ITreeListBoxItemNavigator GetItemNavigator (object item) => FindPath (item) is { } path ? new ItemNavigator (this, path) : null;
+
+		/// <summary>Selects the item (showing it) and gives its row the keyboard focus.</summary>
+		public void FocusItem (object item)
+		{
+			SelectedItem = item;
+			UpdateLayout ();
+			(ItemContainerGenerator.ContainerFromItem (item) as UIElement)?.Focus ();
+		}
+
+		sealed class ItemNavigator (TreeListBox owner, List<object> path) : ITreeListBoxItemNavigator
+		{
+			public object CurrentItem => path[^1];
+
+			public bool GoToParent ()
+			{
+				if (path.Count < 2) return false;
+				path.RemoveAt (path.Count - 1);
+				return true;
+			}
+
+			public bool GoToCommonAncestor (object item)
+			{
+				var other = owner.FindPath (item);
+				if (other == null) return false;
+				int common = 0;
+				while (common < path.Count && common < other.Count && ReferenceEquals (path[common], other[common])) common++;
+				if (common == 0) return false;
+				path.RemoveRange (common, path.Count - common);
+				return true;
+			}
+		}
+
+		/// <summary>Whether the selected items can be dragged (the adapter fills the data object).</summary>
+		public bool CanDragItems { get; set; }
+
+		protected override void OnPreviewMouseLeftButtonDown (MouseButtonEventArgs e)
+		{
+			_dragStart = CanDragItems ? e.GetPosition (this) : null;
+			base.OnPreviewMouseLeftButtonDown (e);
+		}
+
+		protected override void OnPreviewMouseMove (MouseEventArgs e)
+		{
+			base.OnPreviewMouseMove (e);
+			if (_dragStart is not { } start || e.LeftButton != MouseButtonState.Pressed || SelectedItems.Count == 0) return;
+			var moved = e.GetPosition (this) - start;
+			if (Math.Abs (moved.X) < SystemParameters.MinimumHorizontalDragDistance && Math.Abs (moved.Y) < SystemParameters.MinimumVerticalDragDistance) return;
+			_dragStart = null;
+			var data = new DataObject ();
+			var effects = _itemAdapter.InitializeDataObject (this, data, SelectedItems.Cast<object> ().ToArray ());
+			if (effects != DragDropEffects.None)
+				DragDrop.DoDragDrop (this, data, effects);
 		}
 
 		/// <summary>Expands the item (and shows its ancestors).</summary>

@@ -1,5 +1,5 @@
-// Stands in for the suite's QuaneniaSoftware.Windows.Controls.Grids.TreeListView: a TreeListBox with columns (the
-// first one holds the tree's expanders and indent) and optional column headers. Here the columns go into a WPF
+// Stands in for the suite's QuaneniaSoftware.Windows.Controls.Grids.TreeListView: a TreeListBox with columns (one of
+// them, the first unless set otherwise, holds the tree's expanders and indent) and optional column headers. Here the columns go into a WPF
 // GridView; star widths share out the room that the other columns leave, anew when the control is resized.
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
@@ -13,6 +13,7 @@ namespace QuaneniaSoftware.Windows.Controls.Grids
 	{
 		readonly GridView _gridView = new GridView ();
 		bool _areColumnHeadersVisible = true;
+		int _expansionColumnIndex;
 
 		public ObservableCollection<TreeListViewColumn> Columns { get; } = new ObservableCollection<TreeListViewColumn> ();
 
@@ -36,12 +37,23 @@ namespace QuaneniaSoftware.Windows.Controls.Grids
 			}
 		}
 
+		/// <summary>The column that holds the expanders and indent (-1: none).</summary>
+		public int ExpansionColumnIndex
+		{
+			get => _expansionColumnIndex;
+			set
+			{
+				_expansionColumnIndex = value;
+				OnColumnsChanged (this, null);
+			}
+		}
+
 		void OnColumnsChanged (object sender, NotifyCollectionChangedEventArgs e)
 		{
 			_gridView.Columns.Clear ();
 			for (int i = 0; i < Columns.Count; i++)
 			{
-				Columns [i].IsTreeColumn = i == 0;
+				Columns [i].IsTreeColumn = i == _expansionColumnIndex;
 				_gridView.Columns.Add (Columns [i]);
 			}
 			UpdateStarWidths ();

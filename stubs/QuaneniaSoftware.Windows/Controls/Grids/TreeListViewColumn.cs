@@ -54,7 +54,7 @@ namespace QuaneniaSoftware.Windows.Controls.Grids
 			set { _displayMemberBinding = value; Apply (); }
 		}
 
-		/// <summary>Set by the TreeListView on its first column.</summary>
+		/// <summary>Set by the TreeListView on its expansion column.</summary>
 		internal bool IsTreeColumn
 		{
 			get => _isTreeColumn;

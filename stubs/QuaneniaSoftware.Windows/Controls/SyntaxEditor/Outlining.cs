@@ -22,7 +22,11 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor.Outlining
 		/// <summary>After each text change.</summary>
 		TextChanged,
 		/// <summary>When the document's parse data changed (after a background parse).</summary>
-		BackgroundParse
+		BackgroundParse,
+		/// <summary>When the language's parser has parsed the document.</summary>
+		OnParse,
+		/// <summary>When the document's parse data changed.</summary>
+		ParseDataChanged
 	}
 
 	public interface IOutliner
