@@ -1,7 +1,7 @@
 // Stands in for Avalonia XPF's Avalonia.Xpf.Controls.NativeWebView, a WPF control that shows the platform's own web
 // view (WKWebView on macOS) when WPF runs on Avalonia. No native web view is available here: the control keeps its
-// navigation history (Navigate, NavigateToString, GoBack, GoForward raise NavigationStarted, which may cancel, then
-// NavigationCompleted, reporting no success) and shows the address it would show.
+// navigation history (Navigate or setting Source, NavigateToString, GoBack, GoForward raise NavigationStarted, which
+// may cancel, then NavigationCompleted, reporting no success) and shows the address it would show.
 using System;
 using System.Collections.Generic;
 using System.Windows.Controls;
@@ -33,6 +33,16 @@ namespace Avalonia.Xpf.Controls
 
 		public event EventHandler<WebViewNavigationStartingEventArgs> NavigationStarted;
 		public event EventHandler<WebViewNavigationCompletedEventArgs> NavigationCompleted;
+
+		/// <summary>The address shown (null for none, or for a document given as text); setting it navigates there.</summary>
+		public Uri Source
+		{
+			get => _current >= 0 ? _history[_current] : null;
+			set => Navigate (value);
+		}
+
+		public bool CanGoBack => _current > 0;
+		public bool CanGoForward => _current + 1 < _history.Count;
 
 		public void Navigate (Uri uri)
 		{

@@ -1,7 +1,7 @@
 // Stands in for the view part of the suite's WPF syntax editor (QuaneniaSoftware.Windows.Controls.SyntaxEditor):
 // IEditorView with its selection, scroll state and scroller, and the EditorView control. The view here shows its
-// editor's document in a WPF TextBox (its text area): what is typed there becomes a change of the document (typing
-// is one undo step per run of typed characters; the TextBox keeps no undo of its own), each new snapshot of the
+// editor's document in a WPF TextBox (its text area): what is typed there becomes a change of the document (a run
+// of typed characters is one undo step; the TextBox's undo and redo are the document's), each new snapshot of the
 // document is shown in the TextBox with the selection carried over the change, the selection is the TextBox's, and
 // scrolling moves the TextBox's own scroll viewer. A view line is a line of the text as the TextBox lays it out.
 using System;
@@ -124,9 +124,17 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor.Primitives
 			Focusable = false;
 			_textArea.TextChanged += (s, e) =>
 			{
-				if (!_updatingText && !Document.IsReadOnly)
-					ApplyTyping ();
+				if (_updatingText) return;
+				// The document became read-only since it was shown: its text stays.
+				if (Document.IsReadOnly) ShowDocument ();
+				else ApplyTyping ();
 			};
+			_textArea.PreviewKeyDown += (s, e) => _textArea.IsReadOnly = Document.IsReadOnly;
+			// Undo and redo (the TextBox's keys for them) are the document's.
+			_textArea.CommandBindings.Add (new CommandBinding (ApplicationCommands.Undo, (s, e) => Document.UndoHistory.Undo (),
+				(s, e) => e.CanExecute = !Document.IsReadOnly && Document.UndoHistory.CanUndo));
+			_textArea.CommandBindings.Add (new CommandBinding (ApplicationCommands.Redo, (s, e) => Document.UndoHistory.Redo (),
+				(s, e) => e.CanExecute = !Document.IsReadOnly && Document.UndoHistory.CanRedo));
 			_textArea.SelectionChanged += (s, e) =>
 			{
 				if (!_updatingText) _editor.RaiseViewSelectionChanged (new EditorViewSelectionEventArgs (this));
