@@ -28,7 +28,9 @@ public static class Extensions
 			if (ui.DisplayControl (o, description) || ui.DumpWpfElement (o, description) || ui.DumpSpecial (o, description))
 				return o;
 		}
-		WriteText (Console.Out, o, description, depth ?? DefaultDepth);
+		// In a query process, the output goes to the program (as text and HTML, or to a grid).
+		if (ExecutionModel.Server.CurrentServer?.Dump (o, description, depth ?? DefaultDepth) != true)
+			WriteText (Console.Out, o, description, depth ?? DefaultDepth);
 		return o;
 	}
 

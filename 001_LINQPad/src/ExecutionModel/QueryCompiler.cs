@@ -114,4 +114,8 @@ public abstract class QueryCompiler
 		return name.StartsWith ("query_", StringComparison.OrdinalIgnoreCase)
 			|| includeMyExtensions && name.Equals ("MyExtensions", StringComparison.OrdinalIgnoreCase);
 	}
+
+	/// <summary>True for the file (path or name) of an assembly compiled from a query (see NewAssemblyPath).</summary>
+	public static bool IsQueryAssemblyFile (string fileName) =>
+		!string.IsNullOrEmpty (fileName) && Path.GetFileName (fileName).StartsWith ("query_", StringComparison.OrdinalIgnoreCase);
 }

@@ -1,11 +1,20 @@
 /*
  * The query server: the part of the query process that runs the user's query. It is the missing query runtime
- * in its plainest working form: it knows the query's main thread, the thread with a message loop (if the host
- * gave one) and the data-context driver, runs work on the message loop, reports errors to the query's error
- * output, tells the output panels when the query ends, and raises the theme-change events that the UI
- * controls follow.
+ * in its plainest working form: it runs a query that the program compiled and handed over the channel (in the
+ * user load context, on a thread of its own, over the connection's data context through its driver), sends back
+ * what the query writes and dumps (text and HTML, or tables served to the program's grids) and its error, and
+ * stops the process when the run is canceled. It knows the query's main thread, the thread with a message loop
+ * (if the host gave one) and the data-context driver, runs work on the message loop, reports errors to the
+ * query's error output, tells the output panels when the query ends, and raises the theme-change events that the
+ * UI controls follow.
  */
+using System.Diagnostics;
+using System.Net;
+using System.Reflection;
+using System.Text;
 using LINQPad.Extensibility.DataContext;
+using LINQPad.LanguageServices;
+using LINQPad.RemoteGrid;
 
 namespace LINQPad.ExecutionModel;
 
@@ -23,6 +32,153 @@ class Server
 	public DataContextDriver DataContextDriver { get; set; }
 
 	public bool IsOnMainQueryThread => Thread.CurrentThread == MainQueryThread;
+
+	ProcessChannel _channel;
+	RunRequest _request;
+	bool _canceled;
+
+	/// <summary>Starts running the query that the program sent (in a new server, which becomes the current one).</summary>
+	internal static void Start (ProcessChannel channel, RunRequest request)
+	{
+		var server = new Server { _channel = channel, _request = request };
+		CurrentServer = server;
+		// A background thread: a query that never ends doesn't keep the process alive once the program has gone.
+		server.MainQueryThread = new Thread (server.Execute) { IsBackground = true, Name = "Query" };
+		server.MainQueryThread.Start ();
+	}
+
+	void Execute ()
+	{
+		var result = new QueryRunResult ();
+		var sql = new StringWriter ();
+		try
+		{
+			var probingSet = new AssemblyProbingSet ();
+			foreach (var path in _request.References)
+				probingSet.RuntimePathsBySimpleName[Path.GetFileNameWithoutExtension (path)] = path;
+			var context = new UserLoadContext (probingSet);
+			var assembly = context.LoadFromAssemblyPath (_request.AssemblyPath);
+			var type = assembly.GetType ("UserQuery");
+			if (type == null)
+				Invoke (null, assembly.EntryPoint);
+			else
+			{
+				Repository cx = null;
+				object[] args = null;
+				if (_request.Connection is { } c)
+				{
+					DataContextDriver = (DataContextDriver)Activator.CreateInstance (context.LoadFromAssemblyPath (c.DriverAssemblyPath).GetType (c.DriverTypeName, true));
+					cx = c.ToRepository (DataContextDriver);
+					args = DataContextDriver.GetContextConstructorArguments (cx);
+				}
+				var query = Activator.CreateInstance (type, args);
+				var manager = new QueryExecutionManager (sql);
+				if (cx != null)
+				{
+					DataContextDriver.InitializeContext (cx, query, manager);
+					Util.CurrentDataContext = query;
+				}
+				try
+				{
+					Invoke (query, type.GetMethod ("Main", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic));
+				}
+				finally
+				{
+					if (cx != null) DataContextDriver.TearDownContext (cx, query, manager, args);
+				}
+			}
+		}
+		catch (Exception ex)
+		{
+			while (ex is TargetInvocationException { InnerException: { } inner }) ex = inner;
+			result.Error = ex.GetType ().Name + ": " + ex.Message;
+			// The compilers give the query's own text its file name, so the first frame there is the line of the error.
+			if (new StackTrace (ex, true).GetFrames ().FirstOrDefault (f => ProgramLocation.IsActiveQueryPath (f.GetFileName (), true)) is { } frame)
+			{
+				result.ErrorLine = frame.GetFileLineNumber () - 1 - _request.EditorStartLine;
+				result.ErrorColumn = Math.Max (0, frame.GetFileColumnNumber () - 1);
+			}
+		}
+		Console.Out.Flush ();
+		result.Sql = sql.ToString ();
+		if (!_canceled) _channel.Send ("ended", result);
+		OnQueryEnded (false);
+	}
+
+	static void Invoke (object target, MethodInfo main)
+	{
+		var result = main.Invoke (target, main.GetParameters ().Length == 0 ? null : [Array.Empty<string> ()]);
+		if (result is Task task) task.GetAwaiter ().GetResult ();
+	}
+
+	/// <summary>
+	/// Stops the running query. Its thread can't be stopped from outside, so the process reports the run as canceled
+	/// and ends (the program starts a new process for the next run).
+	/// </summary>
+	internal void Cancel ()
+	{
+		if (MainQueryThread?.IsAlive != true) return;
+		_canceled = true;
+		Console.Out.Flush ();
+		_channel.Send ("ended", new QueryRunResult { Canceled = true });
+		OnQueryEnded (true);
+		Environment.Exit (0);
+	}
+
+	/// <summary>
+	/// Dump's output in a query process: the text (as Dump writes it) and its HTML go to the program; with results in
+	/// grids, a table (or an object) goes as a grid served from here. False outside a query process.
+	/// </summary>
+	internal bool Dump (object o, string description, int depth)
+	{
+		if (_channel == null) return false;
+		Console.Out.Flush ();
+		var heading = string.IsNullOrEmpty (description) ? "" : "<h4>" + WebUtility.HtmlEncode (description) + "</h4>";
+		var simple = o == null || TypeUtil.IsSimple (o.GetType (), false, true);
+		if (_request.ResultsInGrids && !simple)
+		{
+			if (heading.Length > 0) _channel.Send ("output", new QueryOutput { Text = description + Environment.NewLine, Html = heading });
+			_channel.Send ("grid", new GridServer (o).ToEventArgs ());
+			return true;
+		}
+		// A table's HTML is its grid's: the items are read once, for both.
+		var grid = simple ? null : new GridServer (o);
+		var text = new StringWriter ();
+		Extensions.WriteText (text, grid != null && !grid.Metadata.IsDetail ? grid.Items : o, null, depth);
+		var html = grid == null
+			? "<div>" + WebUtility.HtmlEncode (text.ToString ().TrimEnd ()) + "</div>"
+			: grid.GetHtml (new UIGridSelection (0, grid.GetItemCount () - 1, grid.Metadata.Fields.Select (f => f.Index).ToArray (), true));
+		_channel.Send ("output", new QueryOutput { Text = (heading.Length > 0 ? description + Environment.NewLine : "") + text, Html = heading + html });
+		return true;
+	}
+
+	/// <summary>The query process's Console.Out: what the query writes goes to the program (a line at a time, and on Flush).</summary>
+	internal class OutputWriter (ProcessChannel channel) : TextWriter
+	{
+		readonly StringBuilder _pending = new ();
+
+		public override Encoding Encoding => Encoding.UTF8;
+
+		public override void Write (char value)
+		{
+			_pending.Append (value);
+			if (value == '\n') Flush ();
+		}
+
+		public override void Write (string value)
+		{
+			_pending.Append (value);
+			if (value?.Contains ('\n') == true) Flush ();
+		}
+
+		public override void Flush ()
+		{
+			if (_pending.Length == 0) return;
+			var text = _pending.ToString ();
+			_pending.Clear ();
+			channel.Send ("output", new QueryOutput { Text = text, Html = "<pre>" + WebUtility.HtmlEncode (text) + "</pre>" });
+		}
+	}
 
 	/// <summary>Runs the action on the message-loop thread and waits for it (on this thread when there is no message loop).</summary>
 	public void RunOnMessageLoopThread (Action action)
