@@ -38,6 +38,19 @@ public class ProcessServerTests
 		Assert.Equal($"a|b|c|d|e|{runtime}|extra", stdout.Trim());
 	}
 
+	[Fact]
+	public void Runtime_entry_point_joins_the_host_over_stdio_and_ends_when_the_host_goes_away()
+	{
+		var runtime = typeof(LINQPad.ExecutionModel.ProcessClient).Assembly.Location;
+		var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+		foreach (var a in new[] { ProcessServerDll, "stdio", Environment.ProcessId.ToString(), "-", "-", "-", runtime }) psi.ArgumentList.Add(a);
+		using var p = Process.Start(psi)!;
+		Assert.Contains("\"Kind\":\"ready\"", p.StandardOutput.ReadLine());
+		p.StandardInput.Close();
+		Assert.True(p.WaitForExit(10000));
+		Assert.Equal(0, p.ExitCode);
+	}
+
 	[Theory]
 	[InlineData("a", "b", "c")]
 	[InlineData("a", "b", "c", "d", "e", "/no/such/runtime.dll")]

@@ -42,6 +42,8 @@ class Server
 	{
 		var server = new Server { _channel = channel, _request = request };
 		CurrentServer = server;
+		// The run's SQL goes back with its result (QueryRunResult.Sql), for the program's SQL translation pane.
+		ExecutionEngine.SqlTranslationsEnabled = true;
 		// A background thread: a query that never ends doesn't keep the process alive once the program has gone.
 		server.MainQueryThread = new Thread (server.Execute) { IsBackground = true, Name = "Query" };
 		server.MainQueryThread.Start ();
