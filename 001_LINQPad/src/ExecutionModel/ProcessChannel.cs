@@ -46,8 +46,11 @@ class ProcessChannel
 		{
 			while (_reader.ReadLine () is string line)
 			{
-				if (line.Length == 0) continue;
-				var message = JsonSerializer.Deserialize<Message> (line);
+				Message message;
+				// A line that isn't a message (something that wrote to the stream past the channel) is skipped.
+				try { message = JsonSerializer.Deserialize<Message> (line); }
+				catch (JsonException) { continue; }
+				if (message == null) continue;
 				switch (message.Kind)
 				{
 					case "call": Task.Run (() => Send (Invoke (message))); break;

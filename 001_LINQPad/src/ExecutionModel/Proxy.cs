@@ -1,4 +1,4 @@
-using System.Reflection;
+using LINQPad.RemoteGrid;
 
 namespace LINQPad.ExecutionModel;
 
@@ -70,26 +70,18 @@ public class Proxy<T> where T : class
 		return channel.Register (_local, _local is IMarshalAs m ? m.MarshalAs : typeof (T), ObjectID);
 	}
 
-	T RemoteTarget
+	/// <summary>Calls a method of T on the remote object, through the channel, and waits for its result.</summary>
+	internal object Call (string method, params object[] args)
 	{
-		get
-		{
-			if (_disconnected) throw new ObjectDisposedException (typeof (T).Name);
-			if (_remoteTarget == null)
-			{
-				var forwarder = DispatchProxy.Create<T, Forwarder> ();
-				(forwarder as Forwarder).Proxy = this;
-				_remoteTarget = forwarder;
-			}
-			return _remoteTarget;
-		}
+		if (_disconnected) throw new ObjectDisposedException (typeof (T).Name);
+		return _channel.Call (ObjectID, typeof (T).GetMethod (method), args);
 	}
 
-	/// <summary>Stands for the remote object: each call on it goes through the channel (and waits for the result).</summary>
-	public class Forwarder : DispatchProxy
+	/// <summary>Stands for the remote object: each call on it goes through <see cref="Call"/>.</summary>
+	T RemoteTarget => _remoteTarget ??= (T)(this switch
 	{
-		internal Proxy<T> Proxy;
-
-		protected override object Invoke (MethodInfo method, object[] args) => Proxy._channel.Call (Proxy.ObjectID, method, args);
-	}
+		Proxy<IGridServer> server => (object)new RemoteGridServer (server),
+		Proxy<IGridClient> client => new RemoteGridClient (client),
+		_ => throw new NotSupportedException ("No remote calls for " + typeof (T))
+	});
 }

@@ -136,7 +136,7 @@ class Server
 		if (_channel == null) return false;
 		Console.Out.Flush ();
 		var heading = string.IsNullOrEmpty (description) ? "" : "<h4>" + WebUtility.HtmlEncode (description) + "</h4>";
-		var simple = o == null || TypeUtil.IsSimple (o.GetType (), false, true);
+		var simple = o == null || o is global::Hyperlinq.HNode || TypeUtil.IsSimple (o.GetType (), false, true);
 		if (_request.ResultsInGrids && !simple)
 		{
 			if (heading.Length > 0) _channel.Send ("output", new QueryOutput { Text = description + Environment.NewLine, Html = heading });
