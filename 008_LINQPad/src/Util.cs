@@ -413,7 +413,7 @@ namespace LINQPad
 		public static IEnumerable <T> Descend <T> (this IEnumerable <T> items, Func <T, IEnumerable <T>> descendFunc) where T : class
 		{
 			// Each level is yielded before the next one, which is the children of all its items.
-			return items.Any() ? items.Concat (items.SelectMany (descendFunc).Descend (descendFunc)) : items;
+			return items.Any() ? items.Concat (items.SelectMany (x => descendFunc (x) ?? []).Descend (descendFunc)) : items;
 		}
 
 		/// <summary>As Descend, going into the children only of the items for which descendInto is true.</summary>
@@ -422,6 +422,8 @@ namespace LINQPad
 			return items.Any() ? items.Concat (items.Where (descendInto).SelectMany (x => descendFunc (x) ?? []).Descend (descendFunc, descendInto)) : items;
 		}
 		
+		public static bool None <T> (this IEnumerable <T> items) => !items.Any();
+
 		public static IEnumerable <T> Distinct <T, TKey> (this IEnumerable <T> items, Func <T, TKey> distinctFunc)
 		{
 			// Keeps the first element of each key in source order. GroupBy buffers the whole input

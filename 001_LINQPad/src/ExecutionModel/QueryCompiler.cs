@@ -18,6 +18,12 @@ public abstract class QueryCompiler
 	public record ParseResult (UserProgram Program, SourceDiagnostic[] Diagnostics)
 	{
 		public bool HasErrors => Diagnostics.Any (d => d.IsError);
+
+		/// <summary>
+		/// The kind that the text fits better when it fails to parse as a C# expression or statements: statements when an
+		/// expression ends with a semicolon, an expression when statements end with neither a semicolon nor a brace.
+		/// </summary>
+		public ScriptLanguage? SuggestedLanguageChange { get; init; }
 	}
 
 	/// <summary>The result of a compile: the assembly written (when Successful), and the errors and warnings.</summary>
@@ -44,7 +50,13 @@ public abstract class QueryCompiler
 	public async Task<ParseResult> ParseAsync (CancellationToken cancelToken = default)
 	{
 		var program = Program;
-		return ParseResults = new ParseResult (program, await program.ParseAsync (cancelToken).CAF());
+		var diagnostics = await program.ParseAsync (cancelToken).CAF();
+		var end = System.Text.RegularExpressions.Regex.Replace (Query.Source, @"(//[^\n]*|/\*.*?\*/|\s)+$", "", System.Text.RegularExpressions.RegexOptions.Singleline);
+		var suggestion = !diagnostics.Any (d => d.IsError) || end.Length == 0 ? (ScriptLanguage?)null
+			: Query.QueryKind == ScriptLanguage.Expression && end.EndsWith (';') ? ScriptLanguage.Statements
+			: Query.QueryKind == ScriptLanguage.Statements && !end.EndsWith (';') && !end.EndsWith ('}') ? ScriptLanguage.Expression
+			: null;
+		return ParseResults = new ParseResult (program, diagnostics) { SuggestedLanguageChange = suggestion };
 	}
 
 	/// <summary>Compiles the query to outputPath (a new file in the temp folder if null).</summary>

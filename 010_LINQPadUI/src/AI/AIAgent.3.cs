@@ -36,7 +36,7 @@ namespace LINQPad.UI.AI {
 				let errorToken = d.Location.SourceTree.GetRoot ().FindToken (d.Location.SourceSpan.Start)
 				let symbol = semanticData.Compilation.GetSemanticModel (errorToken.SyntaxTree).GetSymbolInfo (errorToken.Parent).Symbol
 				where symbol != null
-				where symbol.DeclaredAccessibility is Accessibility.Private or Accessibility.Protected
+				where symbol.DeclaredAccessibility is Microsoft.CodeAnalysis.Accessibility.Private or Microsoft.CodeAnalysis.Accessibility.Protected
 				let location = symbol.Locations.FirstOrDefault (l => l.Kind == LocationKind.SourceFile && l.IsInSource)
 				where location != null
 				let mappedDefn = location.GetMappedLineSpan ()
@@ -56,7 +56,7 @@ namespace LINQPad.UI.AI {
 						doc.CurrentSnapshot.PositionToOffset (new TextPosition (mappedSpan.EndLinePosition.Line, mappedSpan.EndLinePosition.Character)))
 					: (TextRange?) null
 				where editorModifierSpan.HasValue
-				let newModifiers = GetAccessibleModifiers (modifiers)
+				let newModifiers = RemovePrivateFrom (modifiers)
 				orderby editorModifierSpan.Value.StartOffset
 				select new {
 					// Anonymous types compare by value, so several errors pointing at the same

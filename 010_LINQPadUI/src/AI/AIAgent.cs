@@ -141,7 +141,7 @@ partial class AIAgent
                             Query.QueryKind == ScriptLanguage.Program && !hasMainMethod ? ScriptLanguage.Statements : // Without a Main method, assume statements.
                             Query.QueryKind;
 
-        SubmittedErrorsText = GetSubmittedErrorsText(CodeSnapshot, errors);
+        SubmittedErrorsText = ToErrorText(CodeSnapshot, errors);
         // Errors without a range are dropped here but still appear in SubmittedErrorsText.
         ErrorsAtStart = errors.Where(x => x.Range.HasValue).Select(x => (CodeSnapshot.OffsetToPosition(x.Range.Value.StartOffset), x.Message)).ToArray();
 
@@ -399,7 +399,7 @@ partial class AIAgent
             return new Diff(null, text, null);
 
         // Unlike new code blocks, we don't try to fix non-"diff" markdown as we HAVE to be sure the patch output is valid.
-        var di = string.Join("\n", diffsOnly.Select((f, i) => i == 0 ? f.Code : PrepareUnifiedDiff(f.Code)));
+        var di = string.Join("\n", diffsOnly.Select((f, i) => i == 0 ? f.Code : RemoveThroughFirstHunk(f.Code)));
 
         // A non-empty diff in which no line starts with @@, + or - is flagged with a reason. The
         // patch is still attempted.

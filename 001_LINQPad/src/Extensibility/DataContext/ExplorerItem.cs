@@ -31,6 +31,15 @@ namespace LINQPad.Extensibility.DataContext
 		public string SqlName { get; set; }
 		public string SqlSchemaName { get; set; }
 		public string SqlTypeDeclaration { get; set; }
+		/// <summary>
+		/// What the AI assistant is told about a queryable item (set by the driver that builds the tree, else null): the
+		/// .NET type of its rows, the data context's property that queries it, the SQL object it maps to, and the C#
+		/// declaration of its row type.
+		/// </summary>
+		public string LLMTypeName { get; set; }
+		public string LLMCollectionPropertyName { get; set; }
+		public string LLMMapsTo { get; set; }
+		public string LLMTypeDeclaration { get; set; }
 		/// <summary>The driver's own object for this item (not serialized to other processes).</summary>
 		[field: NonSerialized]
 		public object Tag { get; set; }

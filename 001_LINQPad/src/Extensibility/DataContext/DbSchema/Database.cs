@@ -274,6 +274,9 @@ namespace LINQPad.Extensibility.DataContext.DbSchema
 					SqlName = o.SqlName,
 					SqlSchemaName = o.SchemaName,
 					Tag = o,
+					LLMTypeName = o.DotNetName,
+					LLMCollectionPropertyName = o.PropertyName,
+					LLMMapsTo = o.FullSqlName,
 					SupportsDataEditing = o is Table && o.HasKey,
 					Children = o.GetColumnsInOrder (SchemaOptions.AlphabetizeColumns).Select (c => new ExplorerItem (
 						c.PropertyName + " (" + DataContextDriver.FormatTypeName (c.ClrType, false) + ")", ExplorerItemKind.Property, c.IsKey ? ExplorerIcon.Key : ExplorerIcon.Column)
@@ -314,6 +317,16 @@ namespace LINQPad.Extensibility.DataContext.DbSchema
 						Tag = r
 					});
 			}
+
+			// The row type's C# declaration (columns, then relationships), for the AI assistant
+			foreach (var (o, item) in items)
+				item.LLMTypeDeclaration = $"public class {o.DotNetName}\n{{\n" + string.Concat (item.Children.Select (c => c.Tag switch
+				{
+					Column col => $"\tpublic {DataContextDriver.FormatTypeName (col.ClrType, false)} {col.PropertyName};\n",
+					Relationship r when r.ChildTable == o && c.Text == r.PropNameForChild => $"\tpublic {r.ParentTable.DotNetName} {r.PropNameForChild};\n",
+					Relationship r => $"\tpublic {(r.IsOneToOne ? r.ChildTable.DotNetName : $"IEnumerable<{r.ChildTable.DotNetName}>")} {r.PropNameForParent};\n",
+					_ => ""
+				})) + "}";
 
 			var result = new List<ExplorerItem> ();
 			var tables = items.Where (i => i.Key is Table).OrderBy (i => i.Value.Text, StringComparer.OrdinalIgnoreCase).Select (i => i.Value);
