@@ -14,6 +14,9 @@ namespace LINQPad
 	public class Repository : IConnectionInfo
 	{
 		public DataContextDriver Driver { get; set; }
+		public DCDriverLoader DriverLoader => new (Driver);
+		/// <summary>The connection's place among those of the same driver in the connections explorer.</summary>
+		public int SortOrder { get; set; }
 
 		public DatabaseInfo DatabaseInfo { get; private set; } = new DatabaseInfo ();
 		public CustomTypeInfo CustomTypeInfo { get; private set; } = new CustomTypeInfo ();

@@ -56,5 +56,16 @@ namespace LINQPad.UI
 		    MainForm.Instance?.CurrentQueryControl?.FocusQuery(false);
 		    cmd.Execute(null, null);
 		}
+
+		/// <summary>True when the command has at least one gesture.</summary>
+		public static bool Any(this InputGestureCollection gestures) => gestures.Count > 0;
+
+		extension(LINQPad.LocalUserOptions options)
+		{
+			/// <summary>How modifier keys are read on macOS: the stored mode, with 0 (the default) read as CombinedSessionState.</summary>
+			public AvaloniaUI.Xpf.WpfAbstractions.MacOSModifierKeyHandlingMode MacOSModifierKeyHandlingModeActual =>
+				options.MacOSModifierKeyHandlingMode == 0 ? AvaloniaUI.Xpf.WpfAbstractions.MacOSModifierKeyHandlingMode.CombinedSessionState
+					: (AvaloniaUI.Xpf.WpfAbstractions.MacOSModifierKeyHandlingMode)options.MacOSModifierKeyHandlingMode;
+		}
 	}
 }

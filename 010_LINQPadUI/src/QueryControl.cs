@@ -17,6 +17,12 @@ internal class QueryControl : DockPanel, IDisposable
 	string _resultsHtml = "";
 	bool _hideEditor;
 
+	/// <summary>
+	/// The editor's smart tag (the editor services' SmartTag over Editor: code fixes, and where the editor's context menu
+	/// opens). It is typed dynamic, and null, until the editor services' SmartTag is built; they fill it in.
+	/// </summary>
+	public dynamic SmartTag { get; internal set; }
+
 	/// <summary>Raised when the query's text or properties change, or it is saved.</summary>
 	public event EventHandler Changed;
 

@@ -30,6 +30,7 @@ internal partial class SchemaTree : DockPanel
 
 	public void AddRepository (Repository repository)
 	{
+		repository.SortOrder = _repositories.Count;
 		_repositories.Add (repository);
 		RefreshOrderAndGroups();
 	}

@@ -25,7 +25,7 @@ internal class SplashWindow : Window
 		// first.
 		AllowsTransparency = true; // Allow border to work
 
-		this.SetTextFormattingMode (default);
+		TextOptions.SetTextFormattingMode (this, default);
 	}
 
 	public void Kill() => Close();

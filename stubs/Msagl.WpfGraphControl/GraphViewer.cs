@@ -173,6 +173,23 @@ namespace Microsoft.Msagl.WpfGraphControl
 			e.Handled = true;
 		}
 
+		/// <summary>The canvas the graph is drawn on: a position on it is in the drawing's own coordinates.</summary>
+		public Canvas GraphCanvas => _canvas;
+
+		/// <summary>The scale at which the drawing is shown.</summary>
+		public double ZoomFactor => _transform.Matrix.M11;
+
+		/// <summary>Shows the drawing at the scale zoomFactor, keeping its point anchor (in the drawing's coordinates) where it is on screen.</summary>
+		public void ZoomAbout (double zoomFactor, WpfPoint anchor)
+		{
+			if (zoomFactor <= 0) return;
+			var m = _transform.Matrix;
+			var fixedPoint = m.Transform (anchor);
+			m.ScaleAt (zoomFactor / m.M11, zoomFactor / m.M11, fixedPoint.X, fixedPoint.Y);
+			_transform.Matrix = m;
+			_userMovedView = true;
+		}
+
 		/// <summary>Scales the drawing down (never up) to fit the panel and centres it.</summary>
 		void FitToPanel ()
 		{

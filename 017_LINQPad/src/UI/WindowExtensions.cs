@@ -19,6 +19,13 @@ namespace LINQPad.UI
 			return window.ShowDialog ();
 		}
 
+		/// <summary>Shows the file dialog modally; with setOwner, owned by the application's active window (or its main window).</summary>
+		public static bool? ShowDialog (this Microsoft.Win32.CommonDialog dialog, bool setOwner)
+		{
+			var owner = setOwner ? Application.Current?.Windows.OfType<Window> ().FirstOrDefault (w => w.IsActive) ?? Application.Current?.MainWindow : null;
+			return owner != null ? dialog.ShowDialog (owner) : dialog.ShowDialog ();
+		}
+
 		/// <summary>Runs show (which shows a dialog) on the application's UI thread and returns its result.</summary>
 		public static T ShowDialogThreadSafe<T> (Func<T> show, bool threadSafe = false) => ShowDialogThreadSafe (null, show, threadSafe);
 

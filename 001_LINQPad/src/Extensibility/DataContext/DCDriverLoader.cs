@@ -1,0 +1,15 @@
+namespace LINQPad.Extensibility.DataContext;
+
+/// <summary>
+/// Where a connection's data-context driver comes from, and the driver it gives. The connections explorer lists
+/// connections by their drivers' SortOrder: the default driver (LINQ to SQL, no driver object) first, then the
+/// program's own drivers, then drivers from elsewhere.
+/// </summary>
+public class DCDriverLoader
+{
+	public DataContextDriver CachedDriver { get; }
+
+	public DCDriverLoader (DataContextDriver driver) => CachedDriver = driver;
+
+	public int SortOrder => CachedDriver == null ? 0 : CachedDriver.GetType().Assembly.GetName().Name.StartsWith ("LINQPad.") ? 1 : 2;
+}
