@@ -12,3 +12,4 @@ global using System.Windows.Documents;
 global using System.Windows.Input;
 global using System.Windows.Media;
 global using System.Windows.Threading;
+global using LINQPad.Threading;

@@ -11,7 +11,6 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using QuaneniaSoftware.Windows.Controls.SyntaxEditor;
 using APExpressions = QuaneniaSoftware.Text.Parsing.LLDom.Expressions;
-using ControlStyle = LINQPad.UI.Theme.ControlStyle;
 using Application = System.Windows.Application;
 using QuaneniaSoftware.Text.CodeCompletion;
 using QuaneniaSoftware.Text.CodeCompletion.CSharp;

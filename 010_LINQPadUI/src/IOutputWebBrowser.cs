@@ -1,0 +1,21 @@
+namespace LINQPad.UI;
+
+/// <summary>
+/// A browser that shows output as it comes: HTML is appended to the page, and the page is cleared for the next run.
+/// </summary>
+internal interface IOutputWebBrowser : IApplyTheme
+{
+	void AppendContent (string html);
+
+	Task ClearContentBSync ();
+
+	/// <summary>Called before the browser's control moves to another parent (a browser control may have to keep its page across the move).</summary>
+	void BeginReparenting ();
+}
+
+/// <summary>The browser that shows query results: an output browser that is also a simple web browser, of the current browser engine.</summary>
+internal interface IResultsWebBrowser : IOutputWebBrowser, ISimpleWebBrowser
+{
+	static new IResultsWebBrowser Create () =>
+		ISimpleWebBrowser.Create () as IResultsWebBrowser ?? throw new NotSupportedException ("The web browser cannot show results.");
+}
