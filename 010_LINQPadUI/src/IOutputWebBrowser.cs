@@ -16,6 +16,6 @@ internal interface IOutputWebBrowser : IApplyTheme
 /// <summary>The browser that shows query results: an output browser that is also a simple web browser, of the current browser engine.</summary>
 internal interface IResultsWebBrowser : IOutputWebBrowser, ISimpleWebBrowser
 {
-	static new IResultsWebBrowser Create () =>
+	static IResultsWebBrowser Create () =>
 		ISimpleWebBrowser.Create () as IResultsWebBrowser ?? throw new NotSupportedException ("The web browser cannot show results.");
 }

@@ -11,7 +11,7 @@ public class StartTests
 	/// The launcher hands over to RuntimeLoader.Start, which loads LINQPad.GUI, gives it the command line and runs its App:
 	/// on Linux the App's WPF is missing, and the launcher says so in one line and exits with 1.
 	/// </summary>
-	[Fact (Skip = "App (LINQPad.GUI.cs) is not in the build yet: it waits for the XPF stand-in and for KeyboardManager's types")]
+	[Fact]
 	public void Launcher_starts_the_GUI_chain_and_names_the_missing_desktop_runtime ()
 	{
 		if (OperatingSystem.IsWindows()) return;
