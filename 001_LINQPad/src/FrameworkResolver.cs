@@ -26,7 +26,8 @@ public class FrameworkResolver
 		majorMinor ??= Environment.Version.Major + "." + Environment.Version.Minor;
 		lock (_cache)
 		{
-			if (!_cache.TryGetValue (majorMinor, out var fr))
+			// A version without reference assemblies is looked up again (its ref pack may have been restored since).
+			if (!_cache.TryGetValue (majorMinor, out var fr) || fr.ReferenceAssemblyCoreFolder == null)
 				_cache[majorMinor] = fr = new FrameworkResolver (majorMinor);
 			return fr;
 		}
@@ -38,13 +39,18 @@ public class FrameworkResolver
 		RuntimeFolder = RuntimeEnvironment.GetRuntimeDirectory().TrimEnd (Path.DirectorySeparatorChar);
 		// <dotnet>/shared/Microsoft.NETCore.App/<version>  ->  <dotnet>/packs/Microsoft.NETCore.App.Ref/<version>/ref/net<major.minor>
 		var dotnetRoot = Path.GetDirectoryName (Path.GetDirectoryName (Path.GetDirectoryName (RuntimeFolder)));
-		var packs = Path.Combine (dotnetRoot ?? "", "packs", "Microsoft.NETCore.App.Ref");
-		if (Directory.Exists (packs))
-			ReferenceAssemblyCoreFolder = new DirectoryInfo (packs).GetDirectories (majorMinor + ".*")
-				.OrderByDescending (d => Version.TryParse (d.Name.Split ('-')[0], out var v) ? v : new Version())
-				.Select (d => Path.Combine (d.FullName, "ref", "net" + majorMinor))
-				.FirstOrDefault (Directory.Exists);
+		// Else a ref pack restored into the NuGet package folder (<packages>/microsoft.netcore.app.ref/<version>/ref/net<major.minor>).
+		ReferenceAssemblyCoreFolder = FindRefFolder (Path.Combine (dotnetRoot ?? "", "packs", RefPackID))
+			?? FindRefFolder (Path.Combine (ReferenceSet.LocalPackagesRoot, RefPackID.ToLowerInvariant()));
+
+		string FindRefFolder (string packs) => !Directory.Exists (packs) ? null : new DirectoryInfo (packs).GetDirectories (majorMinor + ".*")
+			.OrderByDescending (d => Version.TryParse (d.Name.Split ('-')[0], out var v) ? v : new Version())
+			.Select (d => Path.Combine (d.FullName, "ref", "net" + majorMinor))
+			.FirstOrDefault (Directory.Exists);
 	}
+
+	/// <summary>The package of a .NET version's reference assemblies.</summary>
+	public const string RefPackID = "Microsoft.NETCore.App.Ref";
 
 	/// <summary>The reference assemblies to compile against (the runtime's own assemblies when there's no ref pack).</summary>
 	public string[] GetReferenceAssemblies ()

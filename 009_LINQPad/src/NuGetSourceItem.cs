@@ -4,7 +4,7 @@ using System.Xml.Linq;
 
 namespace LINQPad
 {
-	class NuGetSourceItem : INotifyPropertyChanged
+	public class NuGetSourceItem : INotifyPropertyChanged
 	{
 		public string Name { get; private set; }
 		public string Uri  { get; private set; }
@@ -47,8 +47,8 @@ namespace LINQPad
 			// NuGetAgent and any stored URI is ignored.
 			if (name == "(default)")
 			{
-				Name = NuGetAgent.DefaultNuGetName;
-				Uri  = NuGetAgent.DefaultNuGetUri;
+				Name = NuGetInterop.NuGetOptions.DefaultSourceName;
+				Uri  = NuGetInterop.NuGetOptions.DefaultSourceUri;
 			}
 			else
 			{
@@ -78,8 +78,8 @@ namespace LINQPad
 		}
 		
 		public XElement ToXElement() => new XElement("Source",
-			new XAttribute("Name", Name == NuGetAgent.DefaultNuGetName ? "(default)" : Name),
-			Name == NuGetAgent.DefaultNuGetName ? null : new XAttribute("URI", Uri),
+			new XAttribute("Name", Name == NuGetInterop.NuGetOptions.DefaultSourceName ? "(default)" : Name),
+			Name == NuGetInterop.NuGetOptions.DefaultSourceName ? null : new XAttribute("URI", Uri),
 			Enabled ? null : new XAttribute("Enabled", false)
 		);
 	}
