@@ -59,6 +59,10 @@ namespace LINQPad
 
 		public IConnectionInfo CreateCopy () => Clone ();
 
+		/// <summary>The name that the connection's login password is saved under in the password store; null until server and user are given.</summary>
+		public string GetServiceIDForPassword () => string.IsNullOrWhiteSpace (DatabaseInfo.Server) || string.IsNullOrWhiteSpace (DatabaseInfo.UserName) ? null
+			: (DatabaseInfo.Server.Trim () + " " + DatabaseInfo.UserName.Trim ()).ToLowerInvariant ();
+
 		public string GetFriendlyName () => !string.IsNullOrEmpty (DisplayName) ? DisplayName : Driver?.GetConnectionDescription (this) ?? DatabaseInfo.Server;
 
 		public override string ToString () => GetFriendlyName ();

@@ -3,6 +3,7 @@ using Xunit;
 
 namespace LINQPad.Runtime.Tests;
 
+[Collection ("SpecialFolders")]
 public class PlatformTests
 {
 	[Fact]

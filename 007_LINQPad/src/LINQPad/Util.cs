@@ -148,11 +148,11 @@ namespace LINQPad
 		/// <summary>The typed data context of the running query, if any.</summary>
 		public static object CurrentDataContext { get; set; }
 
-		/// <summary>The program's password store: name → password, or null (set by the host).</summary>
-		public static Func<string, string> PasswordStore { get; set; }
-
 		/// <summary>The password saved under name in the program's password store; null if none.</summary>
-		public static string GetPassword (string name) => PasswordStore?.Invoke (name);
+		public static string GetPassword (string name) => PasswordManager.Instance.GetPassword (name);
+
+		/// <summary>Saves the password under name in the program's password store; null deletes it.</summary>
+		public static void SetPassword (string name, string password) => PasswordManager.Instance.SetPassword (name, password);
 
 		/// <summary>A value that is worked out only when it is first shown or read (e.g. a lazily loaded navigation property).</summary>
 		public static OnDemandValue<T> OnDemand<T> (string description, Func<T> func) => new OnDemandValue<T> (description, func);
