@@ -17,8 +17,6 @@ namespace LINQPad.UI.Dialogs;
 /// </summary>
 class ShareUploadWindow : DialogWindow
 {
-	static readonly string ShareServiceBase = "https://www.share-service.example/share/api/";
-	
 	bool _running;
 	long _updateKey;
 	CancellationTokenSource? _cancelSource;
@@ -169,24 +167,14 @@ class ShareUploadWindow : DialogWindow
 		var myExtDependencies = _myExtensionDependencies.GetResult();
 		_query.WriteTo(writer, _query.FilePath, true, true, myExtDependencies.extensionPaths, myExtDependencies.packages);
 		writer.Flush();
-		var data = ms.ToArray();
-		// Only payloads over 500 bytes are deflated, and the format parameter tells the service
-		// which encoding it gets.
-		bool compress = data.Length > 500;
-		if (compress) data = Compress(data);
 		
-		// The update key from the user options goes with every upload.
-		var uri = ShareServiceBase + "uploads?format=" + (compress ? "deflatestream" : "binary") + "&updatekey=" + _updateKey.ToString();
-		
-		var client = Web.WebHelper.GetHttpClient ();
-		HttpResponseMessage? response = null;
+		Web.InstantShare.UploadResult result;
 		
 		try
 		{
 			// Runs on the thread pool so the UI stays responsive, and the token lets Cancel abort
-			// the request.
-			response = await Task.Run(() => client.PostAsync(uri, new ByteArrayContent(data), _cancelSource.Token));
-			response.EnsureSuccessStatusCode ();
+			// the request. The message of a failure carries the service's reply.
+			result = await Task.Run(() => Web.InstantShare.UploadAsync(ms.ToArray(), _updateKey, _cancelSource.Token));
 		}
 		catch (OperationCanceledException)
 		{
@@ -196,42 +184,19 @@ class ShareUploadWindow : DialogWindow
 		}
 		catch (Exception ex)
 		{	
-			var msg = "Error: " + ex.Message;
-			
-			if (response != null)
-			{
-				try { msg += "\r\n" + await response.Content.ReadAsStringAsync(); } catch { } 
-			}
-			
-			SetError (msg);
-			return;
-		}
-
-		string shareUri;
-		
-		try
-		{
-			shareUri = await response.Content.ReadAsStringAsync ();
-		}
-		catch (Exception ex)
-		{
 			SetError ("Error: " + ex.Message);
 			return;
 		}
+
 		// Clearing the source marks the upload as finished, so the Cancel button now deletes
 		// instead of cancelling.
 		_cancelSource = null;
 		
-		// A quoted body is unwrapped, so "abc" becomes abc; an unquoted body is used as is.
-		if (shareUri.StartsWith("\"") && shareUri.EndsWith("\"")) shareUri = shareUri.Substring(1, shareUri.Length - 2);
-		
-		_updateUri = response.Headers.Location?.ToString();
-		// The Location header counts as an undo/delete address only if its query has an updatekey;
-		// otherwise nothing is written to the history and Undo/Delete stays disabled.
-		if (!string.IsNullOrEmpty(_updateUri) && !(new Uri(_updateUri).Query).ToLowerInvariant().Contains("updatekey=")) _updateUri = null;
-		// Status 200, as opposed to another success code, means an identical script was already
-		// there; this turns the button into Delete instead of Undo.
-		_alreadyThere = response.StatusCode == HttpStatusCode.OK;
+		var shareUri = result.ShareUri;
+		// Without an update URI nothing is written to the history and Undo/Delete stays disabled.
+		_updateUri = result.UpdateUri;
+		// An identical script already there turns the button into Delete instead of Undo.
+		_alreadyThere = result.AlreadyThere;
 		
 		if (!string.IsNullOrEmpty(_updateUri))
 		{
@@ -295,13 +260,9 @@ class ShareUploadWindow : DialogWindow
 		
 		btnCancel.IsEnabled = btnClose.IsEnabled = false;
 		
-		var client = Web.WebHelper.GetHttpClient ();
-		HttpResponseMessage response;
-		
 		try
 		{
-			response = await Task.Run(() => client.DeleteAsync (_updateUri).WithTimeout(30000));
-			response.EnsureSuccessStatusCode ();
+			await Task.Run(() => Web.InstantShare.DeleteAsync (_updateUri));
 		}
 		catch (Exception ex)
 		{
@@ -325,24 +286,6 @@ class ShareUploadWindow : DialogWindow
 		btnCopy.IsEnabled = false;
 	}
 	
-	static byte[] Compress(byte[] data)
-	{
-		var buf = new byte[4096];
-		var ms = new MemoryStream (data);
-		var compressed = new MemoryStream();
-		var read = 0;
-		
-		// The deflate stream must be disposed before ToArray so its final block is flushed;
-		// ToArray still works after the MemoryStream is closed.
-		using (var gzip = new System.IO.Compression.DeflateStream (compressed, System.IO.Compression.CompressionMode.Compress))
-		{
-			while ((read = ms.Read (buf, 0, buf.Length)) > 0)
-				gzip.Write (buf, 0, read);
-		}
-
-		return compressed.ToArray();
-	}
-
 	protected override void OnClosing(CancelEventArgs e)
 	{
 		_running = false;

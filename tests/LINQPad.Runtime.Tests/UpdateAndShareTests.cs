@@ -1,0 +1,68 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using LINQPad.Web;
+using Xunit;
+
+namespace LINQPad.Runtime.Tests;
+
+/// <summary>The update check and the share service's client against the stand-in (stubs/UpdateShareServer) on 127.0.0.1.</summary>
+public class UpdateAndShareTests : IDisposable
+{
+	readonly string _folder = Path.Combine (Path.GetTempPath(), "lp-service-tests", Guid.NewGuid().ToString ("N"));
+	readonly UpdateShareServer.UpdateShareServer _server;
+
+	public UpdateAndShareTests ()
+	{
+		Directory.CreateDirectory (_folder);
+		var listener = new TcpListener (IPAddress.Loopback, 0);
+		listener.Start();
+		var port = ((IPEndPoint) listener.LocalEndpoint).Port;
+		listener.Stop();
+		_server = new (port, _folder);
+		UpdateManager.ServiceUri = _server.BaseAddress;
+		InstantShare.ServiceBase = _server.BaseAddress + "share/api/";
+	}
+
+	public void Dispose ()
+	{
+		_server.Dispose();
+		try { Directory.Delete (_folder, true); } catch { }
+	}
+
+	[Fact]
+	public async Task The_update_check_reads_each_kinds_latest_version ()
+	{
+		File.WriteAllText (Path.Combine (_folder, $"LatestVersion{AppVersion.MajorVersion}.txt"), "9.1.4\n");
+		File.WriteAllText (Path.Combine (_folder, $"LatestVersion{AppVersion.MajorVersion}.beta.txt"), "9.2.1\nnotes\n");
+
+		Assert.Equal (new Version (9, 1, 4), await UpdateManager.QueryLatestVersionAsync (false, null, UpdateManager.VersionKind.Release));
+		Assert.Equal (new Version (9, 2, 1), await UpdateManager.QueryLatestVersionAsync (false, null, UpdateManager.VersionKind.Beta));
+		// The service has no optional update: no version (the dialog reports that it couldn't ask), or the error.
+		Assert.Null (await UpdateManager.QueryLatestVersionAsync (false, null, UpdateManager.VersionKind.Optional));
+		await Assert.ThrowsAsync<HttpRequestException> (() => UpdateManager.QueryLatestVersionAsync (true, null, UpdateManager.VersionKind.Optional));
+	}
+
+	[Fact]
+	public async Task A_script_is_shared_found_again_and_deleted ()
+	{
+		var script = Encoding.UTF8.GetBytes ("<Query Kind=\"Statements\" />\n\n" + string.Concat (Enumerable.Repeat ("\"shared\".Dump();\n", 40)));
+		var first = await InstantShare.UploadAsync (script, 42, default);
+		Assert.False (first.AlreadyThere);
+		Assert.Contains ("updatekey=42", first.UpdateUri);
+		// The deflated upload arrived whole.
+		Assert.Equal (script, await new HttpClient().GetByteArrayAsync (first.ShareUri));
+
+		var again = await InstantShare.UploadAsync (script, 42, default);
+		Assert.True (again.AlreadyThere);
+		Assert.Equal (first.ShareUri, again.ShareUri);
+		// Shared from another machine (another key): no address to delete it through.
+		Assert.Null ((await InstantShare.UploadAsync (script, 7, default)).UpdateUri);
+
+		var wrongKey = await Assert.ThrowsAsync<HttpRequestException> (() => InstantShare.DeleteAsync (first.UpdateUri.Replace ("=42", "=7")));
+		Assert.Equal (HttpStatusCode.Forbidden, wrongKey.StatusCode);
+		Assert.Contains ("doesn't match", wrongKey.Message);
+		await InstantShare.DeleteAsync (first.UpdateUri);
+		Assert.Equal (HttpStatusCode.NotFound, (await new HttpClient().GetAsync (first.ShareUri)).StatusCode);
+	}
+}
