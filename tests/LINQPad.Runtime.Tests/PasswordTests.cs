@@ -27,7 +27,7 @@ public class PasswordTests
 			repo.DatabaseInfo.UserName = "Bob";
 			Util.SetPassword (repo.GetServiceIDForPassword(), "pw");
 			Util.SetPassword (repo.GetServiceIDForPassword(), null);
-			Assert.False (PasswordManager.Instance.HasPassword ("dbhost bob"));
+			Assert.False (PasswordManager.Instance.HasPassword (".database:sqlserver.dbhost bob"));
 			Assert.Equal ("s3cret <&>", Util.GetPassword ("Mail Server"));
 
 			Util.SetPassword ("Mail Server", null);

@@ -1,3 +1,4 @@
+using LINQPad.Extensibility.DataContext;
 using LINQPad.LanguageServices;
 
 namespace LINQPad.ExecutionModel;
@@ -37,10 +38,13 @@ public abstract class QueryCompiler
 
 	protected abstract UserProgram CreateProgram ();
 
+	/// <summary>The last parse's result (no program before the first parse).</summary>
+	public ParseResult ParseResults { get; private set; } = new (null, []);
+
 	public async Task<ParseResult> ParseAsync (CancellationToken cancelToken = default)
 	{
 		var program = Program;
-		return new ParseResult (program, await program.ParseAsync (cancelToken).CAF());
+		return ParseResults = new ParseResult (program, await program.ParseAsync (cancelToken).CAF());
 	}
 
 	/// <summary>Compiles the query to outputPath (a new file in the temp folder if null).</summary>
@@ -53,9 +57,14 @@ public abstract class QueryCompiler
 		return new CompileResult (outputPath, diagnostics);
 	}
 
-	/// <summary>The namespaces the query's code sees: the defaults, minus the removed ones, plus the query's own.</summary>
+	/// <summary>
+	/// The namespaces the query's code sees: the defaults, minus the removed ones (the query's and its connection
+	/// driver's), plus the driver's, the data context's and the query's own.
+	/// </summary>
 	public virtual string[] ImportedNamespaces =>
 		DefaultNamespaces (Query).Except (Query.NamespacesToRemove)
+			.Except (Query.Repository?.Driver?.GetNamespacesToRemoveInternal (Query.Repository) ?? [])
+			.Concat (Query.Repository?.Driver?.GetNamespacesToAddInternal (Query.Repository) ?? [])
 			.Concat (DataContextInfo?.DataContextNamespace is { Length: > 0 } ns ? [ns] : [])
 			.Concat (Query.AdditionalNamespaces).Distinct().ToArray();
 
@@ -72,12 +81,18 @@ public abstract class QueryCompiler
 		: _defaultNamespaces;
 
 	/// <summary>
-	/// The assemblies the query compiles against: the framework's reference assemblies, LINQPad.Runtime,
+	/// The assemblies the query compiles against: the framework's reference assemblies (over a connection, the
+	/// framework assemblies its typed data context was compiled against, and the driver's assemblies), LINQPad.Runtime,
 	/// the data context's assembly, the query's own references and those of its NuGet packages.
 	/// </summary>
 	public virtual string[] GetReferences ()
 	{
-		var refs = new List<string> (Query.FrameworkResolver.GetReferenceAssemblies());
+		var repository = Query.Repository;
+		var driver = repository?.Driver;
+		var refs = new List<string> (driver == null ? Query.FrameworkResolver.GetReferenceAssemblies() : DataContextDriver.GetCoreFxReferenceAssemblies (repository));
+		// The driver's assemblies: "*" stands for all of them.
+		if (driver != null)
+			refs.AddRange (driver.GetAssembliesToAdd (repository).SelectMany (a => a == "*" ? DataContextDriver.ResolveReferences (repository, true).CompilationAssemblyPaths : [a]));
 		refs.Add (typeof (QueryCore).Assembly.Location);
 		if (DataContextInfo?.AssemblyPath is { Length: > 0 } dcPath) refs.Add (dcPath);
 		refs.AddRange (Query.AdditionalReferences.Select (Environment.ExpandEnvironmentVariables));
@@ -102,4 +117,8 @@ public abstract class QueryCompiler
 		return name.StartsWith ("query_", StringComparison.OrdinalIgnoreCase)
 			|| includeMyExtensions && name.Equals ("MyExtensions", StringComparison.OrdinalIgnoreCase);
 	}
+
+	/// <summary>True for the file (path or name) of an assembly compiled from a query (see NewAssemblyPath).</summary>
+	public static bool IsQueryAssemblyFile (string fileName) =>
+		!string.IsNullOrEmpty (fileName) && Path.GetFileName (fileName).StartsWith ("query_", StringComparison.OrdinalIgnoreCase);
 }
