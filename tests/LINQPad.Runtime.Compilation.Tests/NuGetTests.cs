@@ -21,12 +21,12 @@ namespace LINQPad.Runtime.Compilation.Tests;
 public class NuGetTests : IDisposable
 {
 	readonly TempFolder _tmp = new();
-	readonly string _oldPackages = Environment.GetEnvironmentVariable ("NUGET_PACKAGES"), _oldData = SpecialFolders.UserDataLINQPad;
+	readonly string _oldPackages = Environment.GetEnvironmentVariable ("NUGET_PACKAGES"), _oldSettings = LocalUserOptions.Instance.SettingsFolder;
 
 	public NuGetTests ()
 	{
 		Environment.SetEnvironmentVariable ("NUGET_PACKAGES", _tmp.File ("cache"));
-		SpecialFolders.UserDataLINQPad = _tmp.File ("settings");
+		LocalUserOptions.Instance.SettingsFolder = _tmp.File ("settings");
 		Directory.CreateDirectory (_tmp.File ("feed"));
 		Pack ("Demo.Helpers", "1.0.0", null);
 		Pack ("Demo.Helpers", "1.1.0", null);
@@ -46,7 +46,7 @@ public class NuGetTests : IDisposable
 	public void Dispose ()
 	{
 		Environment.SetEnvironmentVariable ("NUGET_PACKAGES", _oldPackages);
-		SpecialFolders.UserDataLINQPad = _oldData;
+		LocalUserOptions.Instance.SettingsFolder = _oldSettings;
 		NuGetOptions.Refresh();
 		NuGetClient.ClearCredentialCache();
 		_tmp.Dispose();

@@ -4,7 +4,7 @@ namespace LINQPad.NuGetInterop;
 
 /// <summary>
 /// The user's NuGet options: the package sources (the official one is always listed, maybe disabled) and the
-/// licences that are accepted without asking. Saved in NuGetOptions.xml in the settings folder.
+/// licences that are accepted without asking. Saved in NuGetOptions.xml in the settings folder, beside the other option stores.
 /// </summary>
 public class NuGetOptions
 {
@@ -21,7 +21,7 @@ public class NuGetOptions
 	/// <summary>Reads the options again on next use (after the settings folder changed).</summary>
 	public static void Refresh () => _instance = null;
 
-	public static string FilePath => Path.Combine (SpecialFolders.UserDataLINQPad, "NuGetOptions.xml");
+	public static string FilePath => Path.Combine (LocalUserOptions.Instance.GetSettingsFolder(), "NuGetOptions.xml");
 
 	/// <summary>Licence identifiers separated by ';' or ','.</summary>
 	public string LicensesToAutoAccept { get; set; } = "";
