@@ -22,6 +22,22 @@ internal static class Extensions
 		}
 	}
 
+	/// <summary>The task's result, or valueOnError when it fails (or is canceled); never throws.</summary>
+	public static async Task<T> OnAnyError<T> (this Task<T> task, T valueOnError = default)
+	{
+		try
+		{
+			return await task.ConfigureAwait (false);
+		}
+		catch (Exception)
+		{
+			return valueOnError;
+		}
+	}
+
+	/// <summary>Completes with selector's result for the task's exception (null when it succeeds); never throws.</summary>
+	public static async Task<T> OnAnyError<T> (this Task task, Func<Exception, T> selector) => selector (await task.OnAnyError ().ConfigureAwait (false));
+
 	/// <summary>Lets the task run on unobserved: a fault is logged rather than thrown.</summary>
 	public static async void IgnoreErrors (this Task task)
 	{
@@ -35,9 +51,6 @@ internal static class Extensions
 		}
 	}
 
-	/// <summary>Waits for the task, throwing its own exception rather than an AggregateException.</summary>
-	public static void WaitEx (this Task task) => task.GetAwaiter ().GetResult ();
-
 	/// <summary>The exception inside AggregateException and TargetInvocationException wrappers.</summary>
 	public static Exception WithoutWrappers (this Exception ex)
 	{
@@ -47,7 +60,7 @@ internal static class Extensions
 	}
 
 	/// <summary>The task's result, or valueIfCancelled when it is canceled.</summary>
-	public static async Task<T> OnCancellation<T> (this Task<T> task, T valueIfCancelled)
+	public static async Task<T> OnCancellation<T> (this Task<T> task, T valueIfCancelled = default)
 	{
 		try { return await task; }
 		catch (OperationCanceledException) { return valueIfCancelled; }
