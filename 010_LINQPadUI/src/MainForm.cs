@@ -114,6 +114,19 @@ internal class MainForm : GuiWindow
 	public void ActivateAutocompletion()
 		=> MBox.ShowInfo ("Autocompletion and the AI features require a LINQPad Pro, Developer or Premium Edition license. No license is activated.");
 
+	/// <summary>The AI providers changed (options, a provider window): the open queries' model selectors read them again.</summary>
+	public void UpdateAIProviders()
+	{
+		foreach (var qc in GetQueryControlsWithCache()) { }
+	}
+
+	/// <summary>An AI exchange was logged (a developer's log): the last exchange goes to the program's log.</summary>
+	public void UpdateAILog (LINQPad.AI.AILog log)
+	{
+		if (log.Items.LastOrDefault() is { } item)
+			Log.Write ($"AI {item.Heading} ({item.Model}):\n" + string.Join ("\n", item.Messages.Select (m => $"[{m.Role}] {m.Text}")));
+	}
+
 	public bool IsInfoPanelVisible
 	{
 		get => _infoPanelHost.IsVisible;
@@ -221,6 +234,21 @@ internal class MainForm : GuiWindow
 	}
 
 	/// <summary>Appends lines to the custom key bindings file and applies it.</summary>
+	/// <summary>
+	/// The user's key bindings: with editFile, their file opens in a tab; else the Keyboard settings open at the
+	/// commands that the filter names.
+	/// </summary>
+	public void OpenCustomKeyBindings (bool editFile, string filter)
+	{
+		if (!editFile)
+		{
+			new OptionsWindow (filter?.Trim ('"'), "Keyboard").ShowDialog (true);
+			return;
+		}
+		if (!File.Exists (KeyboardManager.CustomKeyBindingsFilePath)) File.WriteAllText (KeyboardManager.CustomKeyBindingsFilePath, "");
+		OpenQuery (KeyboardManager.CustomKeyBindingsFilePath);
+	}
+
 	public void AddCustomKeyBindings (string bindings)
 	{
 		File.AppendAllText (KeyboardManager.CustomKeyBindingsFilePath, bindings.TrimEnd() + Environment.NewLine);

@@ -20,6 +20,10 @@ public static class EitherExtensions
 		return either.If2 (out last);
 	}
 
+	/// <summary>The same value, with a T1 turned into another T1 by f.</summary>
+	public static Either<T1, T2, T3, T4> Match<T1, T2, T3, T4> (this Either<T1, T2, T3, T4> either, Func<T1, T1> f) =>
+		either.Case == 1 ? f ((T1) either.Value) : either;
+
 	/// <summary>The T1, with a T2 turned into a T1 by f.</summary>
 	public static T1 Match<T1, T2> (this Either<T1, T2> either, Func<T2, T1> f) => either.If2 (out T2 v) ? f (v) : (T1) either.Value;
 }

@@ -454,7 +454,7 @@ In 'Statements mode', you must explicitly call .Dump() on anything you want to o
 				log.LastSave = DateTime.Now;
 
 				log.Add(new AILogItem(modelString, logHeading, messages));
-				MainWindow.UpdateAILog(log);
+				MainForm.Instance?.UpdateAILog(log);
 			}
 		}
 	}

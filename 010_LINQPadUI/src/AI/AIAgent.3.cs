@@ -8,6 +8,7 @@ using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using TextSpan = Microsoft.CodeAnalysis.Text.TextSpan;
+using TextRange = QuaneniaSoftware.Text.TextRange;
 
 namespace LINQPad.UI.AI {
 	internal partial class AIAgent {

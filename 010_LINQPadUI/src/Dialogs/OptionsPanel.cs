@@ -85,18 +85,18 @@ internal abstract class OptionsPanel : StackPanel, IReadWriteControls
 		return ctrl;
 	}
 	
-	protected CheckBoxWithReset NewCheckBox (object content, bool defaultValue, string userOptionsPropertyName, SerializableOptions? optionsInstance = null, Action<CheckBox>? onCheckedChanged = null)
-		=> NewCheckBox (content, defaultValue, optionsInstance ?? UserOptions.Instance, userOptionsPropertyName, onCheckedChanged);
+	protected CheckBoxWithReset NewCheckBox (object content, bool defaultValue, string userOptionsPropertyName, SerializableOptions? options = null, Action<CheckBox>? onCheckedChanged = null)
+		=> NewCheckBox (content, defaultValue, options ?? UserOptions.Instance, userOptionsPropertyName, onCheckedChanged);
 
 	/// <summary>
 	/// The field stores whether the value differs from defaultValue, so an untouched (false) field
 	/// means "use the default". For example, with defaultValue true, a stored false shows as
 	/// checked and unchecking stores true.
 	/// </summary>
-	protected CheckBoxWithReset NewCheckBox (object content, bool defaultValue, SerializableOptions optionsSource, string optionsPropertyName, Action<CheckBox>? onCheckedChanged = null)
+	protected CheckBoxWithReset NewCheckBox (object content, bool defaultValue, SerializableOptions options, string optionsPropertyName, Action<CheckBox>? onCheckedChanged = null)
 		=> NewCheckBox (content, defaultValue,
-			onRead:		chk => chk.IsChecked = (bool)optionsSource.GetType().GetField (optionsPropertyName).GetValue (optionsSource)! ^ defaultValue,
-			onWrite:	chk => optionsSource.GetType().GetField (optionsPropertyName).SetValue (optionsSource, (chk.IsChecked ?? false) ^ defaultValue),
+			onRead:		chk => chk.IsChecked = (bool)options.GetType().GetField (optionsPropertyName).GetValue (options)! ^ defaultValue,
+			onWrite:	chk => options.GetType().GetField (optionsPropertyName).SetValue (options, (chk.IsChecked ?? false) ^ defaultValue),
 			onCheckedChanged);
 
 	protected CheckBoxWithReset NewCheckBox (object content, bool defaultValue, Action<CheckBox>? onRead = null, Action<CheckBox>? onWrite = null, Action<CheckBox>? onCheckedChanged = null)

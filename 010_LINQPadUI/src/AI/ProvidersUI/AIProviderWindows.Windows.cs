@@ -267,10 +267,10 @@ class OpenAIProviderWindow : ProviderWindow
         GetInstanceUI(),
         
         tbOpenAILinks = "".ToTextBlock(bold: true, lineSpacing: 1.5).AddChildren(
-            ControlFactory.CreateHyperlink("Sign up for an OpenAI account", new("https://platform.openai.com/signup")), new LineBreak(), 
-            ControlFactory.CreateHyperlink("Generate an API key", new("https://platform.openai.com/account/api-keys")), new LineBreak(), 
-            ControlFactory.CreateHyperlink("Verify Identity", new("https://platform.openai.com/settings/organization/general")), new Run(" (required to access deep reasoning models)"), new LineBreak(),
-            ControlFactory.CreateHyperlink("Show account usage and fees", new("https://platform.openai.com/account/usage")))
+            ControlFactory.CreateHyperlink("Sign up for an OpenAI account", new Uri("https://platform.openai.com/signup")), new LineBreak(), 
+            ControlFactory.CreateHyperlink("Generate an API key", new Uri("https://platform.openai.com/account/api-keys")), new LineBreak(), 
+            ControlFactory.CreateHyperlink("Verify Identity", new Uri("https://platform.openai.com/settings/organization/general")), new Run(" (required to access deep reasoning models)"), new LineBreak(),
+            ControlFactory.CreateHyperlink("Show account usage and fees", new Uri("https://platform.openai.com/account/usage")))
           .SetMargin(left: 1, bottom: 10),
         
         ControlFactory.ContainerStack(

@@ -1,8 +1,8 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using static LINQPad.UI.Dialogs.BindingExtensions;
-using static LINQPad.UI.Dialogs.ControlFactory;
+using static LINQPad.UI.BindingExtensions;
+using static LINQPad.UI.ControlFactory;
 using static LINQPad.UI.Dialogs.OptionsExtensions;
 
 namespace LINQPad.UI.AI.ProvidersUI;

@@ -19,12 +19,12 @@ sealed class OpenRouterWebWindow : DialogWindow
 	/// <summary>
 	/// Builds a new window owned by fallbackOwner and passes it to action.
 	/// </summary>
-	public static void RunTryModeless(Action<OpenRouterWebWindow> action, Window fallbackOwner)
+	public static void RunTryModeless(Action<OpenRouterWebWindow> action, Window owner)
 	{
-		action(new OpenRouterWebWindow { Owner = fallbackOwner });
+		action(new OpenRouterWebWindow { Owner = owner });
 	}
 
-	ISimpleWebBrowser browser = ISimpleWebBrowser.Create(useContainer: true);
+	ISimpleWebBrowser browser = ISimpleWebBrowser.Create();
 
 	const string
 		InteractiveCookieSlot = ".ai:BrowserCookies.OpenRouter";
@@ -56,8 +56,8 @@ sealed class OpenRouterWebWindow : DialogWindow
 					{
 						LastChildFill = false
 					}.VerticallyCentered().AddChildren(
-						btnBack = new ToolButton(WpfImages.LeftChevron.ToImage(14), isText: false, margin: 4).SetMargin(topMargin).SetDock(Dock.Left).AddClickHandler(_ => browser.GoBack()),
-						btnForward = new ToolButton(WpfImages.RightChevron.ToImage(14), isText: false, margin: 4).SetMargin(topMargin).SetDock(Dock.Left).AddClickHandler(_ => browser.GoForward()))),
+						btnBack = new ToolButton(WpfImages.LeftChevron.ToImage(14), variableWidth: false, padding: 4).SetMargin(topMargin).SetDock(Dock.Left).AddClickHandler(_ => browser.GoBack()),
+						btnForward = new ToolButton(WpfImages.RightChevron.ToImage(14), variableWidth: false, padding: 4).SetMargin(topMargin).SetDock(Dock.Left).AddClickHandler(_ => browser.GoForward()))),
 				new Grid().AddChildren(
 					txtSuccessful  = WpfExtensions.ToTextBlock("Successful", bold: true).VerticallyCentered().HorizontallyCentered().SetVisible(false),
 					browser.AsControl()));
@@ -100,7 +100,7 @@ sealed class OpenRouterWebWindow : DialogWindow
 		Width = 1200;
 		Height = 1000;
 
-		ShowDialog(true);
+		this.ShowDialog(true);
 	}
 
 	public void ShowModel(string model)
@@ -110,7 +110,7 @@ sealed class OpenRouterWebWindow : DialogWindow
 		Width = 1100;
 		Height = 1000;
 
-		ShowDialog(true);
+		this.ShowDialog(true);
 	}
 
 	public string GetModel()
@@ -153,7 +153,7 @@ sealed class OpenRouterWebWindow : DialogWindow
 			}
 		};
 
-		ShowDialog(true);
+		this.ShowDialog(true);
 
 		return model;
 	}
@@ -205,7 +205,7 @@ sealed class OpenRouterWebWindow : DialogWindow
 			}
 		};
 
-		ShowDialog(true);
+		this.ShowDialog(true);
 
 		return authKey;
 	}

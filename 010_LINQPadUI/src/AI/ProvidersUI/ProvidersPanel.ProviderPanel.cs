@@ -2,8 +2,6 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Automation.Peers;
-using APS;
-using APS.Avalonia;
 using LINQPad.AI;
 using LINQPad.UI;
 using System.Windows;

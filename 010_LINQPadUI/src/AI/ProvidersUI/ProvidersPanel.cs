@@ -4,10 +4,7 @@ using System.Windows.Controls;
 using LINQPad.AI;
 using LINQPad.ExecutionModel;
 using LINQPad.LanguageServices;
-using LINQPad.Properties;
-using LINQPad.Services;
 using LINQPad.UI.Dialogs;
-using LINQPad.UI.Settings;
 using LINQPad.Web;
 
 namespace LINQPad.UI.AI.ProvidersUI
@@ -230,6 +227,6 @@ namespace LINQPad.UI.AI.ProvidersUI
 		}
 
 		public AIProviderUIContext GetProviderUIContext(AIProvider provider, bool expandModels = false)
-			=> new(provider, Providers.Select(p => p.Provider), signinMode: false, expandModels);
+			=> new(provider, Providers.Select(p => p.Provider), InviteOtherProviders: false, expandModels);
 	}
 }
