@@ -1,8 +1,8 @@
 // Stands in for the AI model services that the program's chat clients call: OpenAI-compatible chat completions
 // (.../chat/completions, also Azure OpenAI's .../openai/deployments/{name}/chat/completions), OpenAI's responses
 // protocol (.../responses) and Anthropic's messages protocol (.../messages). No model runs here: the answer is
-// computed from the request. It is the fenced code block that the last user message holds, else that message
-// itself. When the request asks for reasoning, the stand-in streams a reasoning note first, naming the effort asked
+// computed from the request. It is the fenced code block that the last user message holds (the one in the language
+// that the system message asks for, as ```lang, when there are several), else that message itself. When the request asks for reasoning, the stand-in streams a reasoning note first, naming the effort asked
 // for. The reply streams as server-sent events in each protocol's own shape. A request without a model or without
 // messages gets the protocol's error. Each request is recorded (path, headers, body), so that a caller can see what
 // was sent.
@@ -82,6 +82,8 @@ public sealed class ModelServer : IDisposable
 				model = path.Split ('/')[^3];
 			var messages = (json?[protocol == Protocol.Responses ? "input" : "messages"] as JsonArray) ?? [];
 			var lastUserText = messages.LastOrDefault (m => (string)m?["role"] == "user") is { } last ? GetText (last["content"]) : null;
+			var systemText = GetText (json?["system"]) ?? (string)json?["instructions"]
+				?? string.Concat (messages.Where (m => (string)m?["role"] is "system" or "developer").Select (m => GetText (m["content"])));
 
 			if (string.IsNullOrWhiteSpace (model))
 				await SendErrorAsync (response, protocol.Value, 400, "The request names no model.");
@@ -90,7 +92,7 @@ public sealed class ModelServer : IDisposable
 			else
 			{
 				Log?.Invoke ($"{request.HttpMethod} {request.Url.PathAndQuery} model={model} messages={messages.Count}");
-				await StreamAsync (response, protocol.Value, model, GetEffort (json), GetAnswer (lastUserText));
+				await StreamAsync (response, protocol.Value, model, GetEffort (json), GetAnswer (lastUserText, systemText));
 			}
 		}
 		finally
@@ -106,10 +108,16 @@ public sealed class ModelServer : IDisposable
 		? string.Concat (parts.Select (p => (string)p?["text"]))
 		: (string)content;
 
-	/// <summary>The fenced code block in the text (fences included), else the text.</summary>
-	static string GetAnswer (string text) => Regex.Match (text, @"^```.*?^```[ \t]*$", RegexOptions.Singleline | RegexOptions.Multiline) is { Success: true } m
-		? m.Value
-		: text;
+	/// <summary>
+	/// The fenced code block of the text (fences included) in a language that the system text asks for (```lang), else
+	/// its first fenced block, else the text.
+	/// </summary>
+	static string GetAnswer (string text, string system)
+	{
+		var blocks = Regex.Matches (text, @"^```(\w*).*?^```[ \t]*$", RegexOptions.Singleline | RegexOptions.Multiline);
+		var asked = Regex.Matches (system ?? "", @"```(\w+)").Select (m => m.Groups[1].Value).ToHashSet (StringComparer.OrdinalIgnoreCase);
+		return (blocks.FirstOrDefault (b => asked.Contains (b.Groups[1].Value)) ?? blocks.FirstOrDefault())?.Value ?? text;
+	}
 
 	/// <summary>The effort that the request asks for (reasoning_effort, reasoning.effort or a thinking budget), or null.</summary>
 	static string GetEffort (JsonNode json) =>

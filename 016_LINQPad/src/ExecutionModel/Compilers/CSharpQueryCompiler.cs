@@ -154,13 +154,15 @@ public class CSharpQueryCompiler : QueryCompiler
 		}
 		else
 		{
+			// An expression is dumped: the call opens on a line of its own, so that the query's first line keeps its columns.
+			var dumpOpen = Query.QueryKind == ScriptLanguage.Expression ? "LINQPad.Extensions.Dump (" + nl : "";
 			if (Query.QueryKind == ScriptLanguage.Expression)
-				content = "LINQPad.Extensions.Dump (" + content + nl + ");";
+				content += nl + ");";
 			content = ExtractOuterConstructsForStatements (content, queryPath, runtime, nl, out string imports, out externalized);
 			header.Append (imports).Append (nl);
 			bool isAsync = NeedsAsyncMain (CSharpSyntaxTree.ParseText (content, CSharpProgram.GetParseOptions (runtime)).GetRoot());
 			body = $"public partial class UserQuery{baseClass}{nl}{{{nl}\t{(isAsync ? "async System.Threading.Tasks.Task" : "void")} Main(){nl}\t{{{nl}" +
-				$"{injected}#line 1 {queryPath}{nl}{content}{nl}#line default{nl}\t}}{nl}}}";
+				$"{injected}{dumpOpen}#line 1 {queryPath}{nl}{content}{nl}#line default{nl}\t}}{nl}}}";
 		}
 
 		string source = header + "#line hidden" + nl + body + nl + externalized;

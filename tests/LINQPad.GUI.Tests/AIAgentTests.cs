@@ -1,0 +1,214 @@
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text.Json.Nodes;
+using LINQPad.AI;
+using LINQPad.Drivers.EFCore;
+using System.Xml.Linq;
+using LINQPad.UI.AI;
+using Microsoft.Data.Sqlite;
+using QuaneniaSoftware.Text;
+
+namespace LINQPad.GUI.Tests;
+
+/// <summary>
+/// The AI agents, called directly: the commands that reach them need a Premium edition, which no one has here. The
+/// model is the stand-in server (stubs/ModelServer) on 127.0.0.1, which answers with the fenced block of the last user
+/// message in the language that the system prompt asks for (else its first block, else the message).
+/// </summary>
+[CollectionDefinition (nameof (AIAgentTests), DisableParallelization = true)]
+[Collection (nameof (AIAgentTests))]
+public class AIAgentTests : IDisposable
+{
+	readonly ModelServer.ModelServer _server = new (FreePort());
+	readonly AIProvider _provider;
+	readonly List<string> _steps = new();
+
+	public AIAgentTests ()
+	{
+		_provider = new AIProvider (AIKnownProvider.OpenAI.Instance) { ApiKey = "key", CustomEndpoint = _server.BaseAddress + "v1" };
+		AISettings.Instance = new AISettings { Providers = { _provider } };
+	}
+
+	public void Dispose ()
+	{
+		AISettings.Instance = null;
+		_server.Dispose();
+	}
+
+	/// <summary>The provider and model chosen (in the window's model selector; its setters' handlers need WPF).</summary>
+	ModelSelectorProps Props (string modelID = null)
+	{
+		var props = new ModelSelectorProps (new ModelSelectorDefault());
+		void Set (string field, object value) => typeof (ModelSelectorProps).GetField (field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue (props, value);
+		Set ("_selectedProvider", _provider);
+		Set ("_selectedModel", modelID == null ? _provider.ChatModel : _provider.Models.Single (m => m.ID == modelID));
+		return props;
+	}
+
+	const string Script = """
+		var names = new[] { "Ann", "Bob", "Cy" };
+		foreach (var name in names)
+			Greet (name);
+
+		void Greet (string name)
+		{
+			// Writes a greeting for each person in the list
+			Console.WriteLine ("Hello, " + name);
+		}
+		""";
+
+	AIAgent EditorAgent (QueryCore query, string instructions)
+	{
+		var doc = new CodeDocument();
+		doc.SetText (query.Source);
+		return new AIAgent (Props(), instructions, doc.CurrentSnapshot, 0, null, null, false, false, query, false, query.Source.Length,
+			[], new Collector<AIAgent.MessageProgress> (p => { if (p.NewStep != null) _steps.Add (p.NewStep); }));
+	}
+
+	/// <summary>Job 3: the model's reply holds a fenced patch, which the agent applies to the query's text (and compiles).</summary>
+	[Fact]
+	public async Task Editor_agent_applies_the_fenced_patch_of_the_reply ()
+	{
+		var query = new QueryCore { QueryKind = ScriptLanguage.Statements };
+		query.SetSource (Script);
+		var diff = """
+			```diff
+			@@ -5,4 +5,4 @@
+			 void Greet (string name)
+			 {
+			-    // Writes a greeting for each person in the list
+			-    Console.WriteLine ("Hello, " + name);
+			+    // Writes a greeting for each person in the list
+			+    Console.WriteLine ($"Hello, {name}!");
+			```
+			""";
+		var agent = EditorAgent (query, "Use string interpolation.\n\n" + diff);
+
+		var response = await agent.GetResponseBSync();
+
+		var patch = Assert.IsType<AIAgent.Diff> (response.Value).Patch;
+		var file = Assert.Single (patch.Files);
+		Assert.Empty (file.Errors);
+		// The hunk's wrong indentation (spaces for tabs) is matched with fuzz; the text's own lines are replaced.
+		var edit = Assert.Single (file.Edits);
+		Assert.Equal ((6, 2), (edit.LineIndex, edit.DeleteLines.Length));
+		Assert.Equal (["\t// Writes a greeting for each person in the list", "\tConsole.WriteLine (\"Hello, \" + name);"], edit.DeleteLines);
+		query.SetSource (file.OutputFullText);
+		Assert.Equal (Script.Replace ("\t// Writes a greeting for each person in the list\n\tConsole.WriteLine (\"Hello, \" + name);",
+			"    // Writes a greeting for each person in the list\n    Console.WriteLine ($\"Hello, {name}!\");"), query.Source);
+
+		// The request: the script (with the cursor marked) and the instructions, and a system prompt that asks for a diff.
+		var messages = (JsonArray)JsonNode.Parse (_server.Requests.Last().Body)["messages"];
+		Assert.Contains ("```diff", (string)messages[0]["content"]);
+		Assert.Contains ("```csharp\n" + AIAgent.CaretMarker + "var names", (string)messages[1]["content"]);
+		Assert.Contains ("Use string interpolation.", (string)messages[1]["content"]);
+	}
+
+	/// <summary>A patch that doesn't apply: the agent tells the model what failed, with the hunk and the nearest text.</summary>
+	[Fact]
+	public async Task Editor_agent_reports_a_patch_that_does_not_apply ()
+	{
+		var query = new QueryCore { QueryKind = ScriptLanguage.Statements };
+		query.SetSource (Script);
+		var agent = EditorAgent (query, """
+			Rename the method.
+			```diff
+			@@ -5,3 +5,3 @@
+			-void Greeting (string name)
+			+void SayHello (string name)
+			 {
+			```
+			""");
+
+		var response = await agent.GetResponseBSync();
+
+		Assert.Contains ("My diff failed to integrate. Finding out why...", _steps);
+		var retry = (JsonArray)JsonNode.Parse (_server.Requests.Last().Body)["messages"];
+		var report = (string)retry.Last()["content"];
+		Assert.StartsWith ("The diff you provided failed to merge. Here are the reported errors:\n\nHunkNotFound (the hunk at line 1 of the diff):", report);
+		Assert.Contains ("expected: |\n  void Greeting (string name)\n  {\n", report);
+		Assert.Contains ("closest_text: |\n  void Greet (string name)\n  {\n", report);
+		// The model's answer to the report (the stand-in echoes it) holds no diff: it comes back as the reply, and the
+		// script is left as it was.
+		Assert.Equal (report, Assert.IsType<string> (response.Value));
+		Assert.Equal (Script, query.Source);
+	}
+
+	static Repository SqliteShop ()
+	{
+		var path = Path.Combine (Path.GetTempPath(), "lp_ai_" + Guid.NewGuid().ToString ("N") + ".db");
+		using (var db = new SqliteConnection ("Data Source=" + path))
+		{
+			db.Open();
+			using var cmd = db.CreateCommand();
+			cmd.CommandText = """
+				create table customer (id integer primary key, name text not null, city text);
+				create table purchase (id integer primary key, customer_id int not null references customer(id), amount real);
+				insert into customer values (1, 'Ann', 'Oslo'), (2, 'Bob', 'Rome');
+				""";
+			cmd.ExecuteNonQuery();
+		}
+		var cx = new Repository (new DynamicDriver());
+		cx.DriverData.SetElementValue ("EFProvider", "Microsoft.EntityFrameworkCore.Sqlite");
+		cx.DatabaseInfo.AttachFileName = path;
+		return cx;
+	}
+
+	const string Sql = "select c.name, sum(p.amount) from customer c join purchase p on p.customer_id = c.id group by c.name";
+
+	SqlToLinqAgent SqlAgent (Repository cx, string instructions) => new (Props ("gpt-4.1"), Sql, instructions, true, cx,
+		new (new Collector<int> (_ => { }), new Collector<string> (_ => { }), new Collector<string> (_ => { }), new Collector<string> (_steps.Add), null));
+
+	/// <summary>Job 4: SQL over a typed data context becomes the request; the LINQ that comes back compiles against that context.</summary>
+	[Fact]
+	public async Task Sql_to_linq_sends_the_sql_with_the_typed_data_context_and_returns_the_linq ()
+	{
+		var linq = "Customers.Select (c => new { c.Name, Total = c.Purchases.Sum (p => p.Amount) })";
+		var agent = SqlAgent (SqliteShop(), "Name the total Total.\n```csharp\n" + linq + "\n```");
+
+		var response = await agent.GetResponseBSync();
+
+		Assert.True (response.If (out string reply), (response.Value as ResponseError)?.Message);
+		Assert.Equal (linq + "\n", reply);
+		var requests = _server.Requests.Select (r => (JsonArray)JsonNode.Parse (r.Body)["messages"]).ToArray();
+		// First the model is asked which tables the SQL uses (given the database's tables)…
+		Assert.Contains ("```\ncustomer\npurchase\n```", (string)requests[0][1]["content"]);
+		Assert.Contains ("Requested schema for", _steps[0]);
+		// …then for the LINQ: the SQL, and the typed data context of those tables with the SQL names they map to.
+		var request = (string)requests[1][1]["content"];
+		Assert.Contains ("```sql\n" + Sql + "\n```", request);
+		Assert.Contains ("public IQueryable<Customer> Customers;   // customer", request);
+		Assert.Contains ("public IEnumerable<Purchase> Purchases;", request);
+		Assert.Contains ("public string Name;   // name", request);
+	}
+
+	/// <summary>LINQ that doesn't compile is sent back to the model with its errors marked; its answer (no code) keeps the first LINQ.</summary>
+	[Fact]
+	public async Task Sql_to_linq_asks_the_model_to_fix_linq_that_does_not_compile ()
+	{
+		var agent = SqlAgent (SqliteShop(), "```csharp\nCustomers.Select (c => c.Nmae)\n```");
+
+		var response = await agent.GetResponseBSync();
+
+		Assert.True (response.If (out string reply));
+		Assert.Equal ("Customers.Select (c => c.Nmae)\n", reply);
+		var fix = (JsonArray)JsonNode.Parse (_server.Requests.ElementAt (2).Body)["messages"];
+		Assert.Equal ("Customers.Select (c => c.Nmae)\n", (string)fix[2]["content"]);
+		Assert.Contains ("Line 1: Customers.Select (c => c./*⟪Error⟫*/Nmae)   // 'Customer' does not contain a definition for 'Nmae'", (string)fix[3]["content"]);
+	}
+
+	static int FreePort ()
+	{
+		var listener = new TcpListener (System.Net.IPAddress.Loopback, 0);
+		listener.Start();
+		var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+		listener.Stop();
+		return port;
+	}
+
+	/// <summary>Reports as they happen (Progress&lt;T&gt; would post them later).</summary>
+	class Collector<T> (Action<T> onReport) : IProgress<T>
+	{
+		public void Report (T value) { lock (this) onReport (value); }
+	}
+}
