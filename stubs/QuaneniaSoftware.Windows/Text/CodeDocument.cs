@@ -289,6 +289,9 @@ namespace QuaneniaSoftware.Text
 
 		internal void Link (TextChange change, TextSnapshot next) => (_nextChange, _next) = (change, next);
 
+		/// <summary>The change that made the next snapshot from this one (null while this is the current one).</summary>
+		internal TextChange NextChange => _nextChange;
+
 		/// <summary>Moves an offset of one snapshot onto another of the same document, older or newer, through the
 		/// changes between them. An offset where text was inserted goes after that text when <paramref name="after"/>.</summary>
 		internal static int TranslateOffset (ITextSnapshot from, ITextSnapshot to, int offset, bool after)

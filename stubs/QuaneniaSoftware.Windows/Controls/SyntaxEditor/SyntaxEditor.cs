@@ -44,6 +44,7 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor
 
 		readonly EditorView _view;
 		IEditorDocument _document;
+		ITextSnapshot _snapshot;
 		bool _syncingText, _isTextDataBindingEnabled;
 		double _zoomLevel = 1;
 
@@ -70,15 +71,29 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor
 			{
 				if (_document != null) _document.TextChanged -= Document_TextChanged;
 				_document = value ?? new EditorDocument ();
+				_snapshot = _document.CurrentSnapshot;
 				_document.TextChanged += Document_TextChanged;
 				ShowDocument ();
 			}
 		}
 
+		/// <summary>Raised (on the editor's thread) after a change made the document's next snapshot.</summary>
+		public event EventHandler<EditorSnapshotChangedEventArgs> DocumentTextChanged;
+
 		void Document_TextChanged (object sender, EventArgs e)
 		{
-			if (Dispatcher.CheckAccess ()) ShowDocument ();
-			else Dispatcher.BeginInvoke (ShowDocument);
+			var (old, current) = (_snapshot, _document.CurrentSnapshot);
+			_snapshot = current;
+			var change = old?.Document == current.Document ? (old as TextSnapshot)?.NextChange : null;
+			var args = new EditorSnapshotChangedEventArgs (old, current, change,
+				change?.Type == TextChangeTypes.Typing ? string.Concat (change.Operations.Select (o => o.InsertedText)) : null);
+			void Show ()
+			{
+				ShowDocument ();
+				DocumentTextChanged?.Invoke (this, args);
+			}
+			if (Dispatcher.CheckAccess ()) Show ();
+			else Dispatcher.BeginInvoke (Show);
 		}
 
 		void ShowDocument ()
