@@ -1,4 +1,8 @@
+using SqlParser;
 using SqlParser.Completion;
+using LINQPad.Data;
+using LINQPad.ExecutionModel;
+using LINQPad.Extensibility.DataContext;
 
 namespace LINQPad.UI;
 
@@ -45,11 +49,11 @@ class DynamicSchemaProvider(QueryCore query) : ISchemaProvider, ISupplementarySc
 		// running for other callers, and a cancelled call returns null rather than throwing.
 		if (schema == null || cancellationToken.IsCancellationRequested) return null;
 
-		// A table, view or table function must have at least one column (Property child). Any icon
-		// other than View or TableFunction is reported as a Table.
+		// A table, view or table function must have at least one column (Property child); a collection link
+		// (enumerable, with no children) is not one. Any icon other than View or TableFunction is reported as a Table.
 		return GetEligibleChildren(schema)
 			.Where(x => x.IsEnumerable
-				&& x.Children.Any(c => c.Kind == ExplorerItemKind.Property)
+				&& x.Children?.Any(c => c.Kind == ExplorerItemKind.Property) == true
 				&& x.SqlName != null
 				&& (schemaFilter == null || SchemaMatches(schemaFilter, x.SqlSchemaName)))
 			.Select(x => new TabularSourceInfo
@@ -58,7 +62,7 @@ class DynamicSchemaProvider(QueryCore query) : ISchemaProvider, ISupplementarySc
 			ObjectType = x.Icon switch
 			{
 				ExplorerIcon.View => TabularSourceType.View,
-				ExplorerIcon.TableFunction => TabularSourceType.TableFunction,
+				ExplorerIcon.TableFunction => TabularSourceType.TableValuedFunction,
 				_ => TabularSourceType.Table
 			},
 			Schema = x.SqlSchemaName

@@ -1,0 +1,43 @@
+using LINQPad.Drivers.EFCore;
+using System.Xml.Linq;
+using LINQPad.UI;
+using Microsoft.Data.Sqlite;
+using SqlParser;
+using SqlParser.Completion;
+
+namespace LINQPad.GUI.Tests;
+
+public class SqlCompletionTests
+{
+	static async Task<string[]> Complete (ISchemaProvider schema, string sql, CompletionItemKind kind)
+	{
+		var result = await new SqlCompletionService (SqlParserFactory.Create (DatabaseProvider.SQLite), schema).GetCompletionsAsync (sql.Replace ("^", ""), sql.IndexOf ('^'));
+		return result.Items.Where (i => i.Kind == kind).Select (i => i.Label).ToArray ();
+	}
+
+	/// <summary>
+	/// A SQL query over a SQLite connection of the EF Core driver: the editor's schema provider reads the explorer tree
+	/// that the driver builds, and the completion service offers its tables after FROM and a table's columns after "alias.".
+	/// </summary>
+	[Fact]
+	public async Task Completion_offers_the_connections_tables_and_columns ()
+	{
+		var path = Path.Combine (Path.GetTempPath (), "lp_gui_" + Guid.NewGuid ().ToString ("N") + ".db");
+		using (var db = new SqliteConnection ("Data Source=" + path))
+		{
+			db.Open ();
+			using var cmd = db.CreateCommand ();
+			cmd.CommandText = "create table author (id integer primary key, name text not null); create table book (id integer primary key, title text, author_id int references author(id)); create view long_books as select title from book;";
+			cmd.ExecuteNonQuery ();
+		}
+		var cx = new Repository (new DynamicDriver ());
+		cx.DriverData.Add (new XElement ("EFProvider", "Microsoft.EntityFrameworkCore.Sqlite"));
+		cx.DatabaseInfo.AttachFileName = path;
+		var schema = new DynamicSchemaProvider (new QueryCore { QueryKind = ScriptLanguage.SQL, Repository = cx });
+
+		Assert.Equal (["author", "book"], (await Complete (schema, "SELECT * FROM ^", CompletionItemKind.Table)).Order ());
+		Assert.Equal (["long_books"], await Complete (schema, "SELECT * FROM ^", CompletionItemKind.View));
+		Assert.Equal (["author_id", "id", "title"], (await Complete (schema, "SELECT b.^ FROM book b JOIN author a ON a.id = b.author_id", CompletionItemKind.Column)).Order ());
+		Assert.Equal (["id", "name"], (await Complete (schema, "SELECT * FROM book b JOIN author a ON a.^", CompletionItemKind.Column)).Order ());
+	}
+}
