@@ -51,9 +51,6 @@ internal static class Extensions
 		}
 	}
 
-	/// <summary>Waits for the task, throwing its own exception rather than an AggregateException.</summary>
-	public static void WaitEx (this Task task) => task.GetAwaiter ().GetResult ();
-
 	/// <summary>The exception inside AggregateException and TargetInvocationException wrappers.</summary>
 	public static Exception WithoutWrappers (this Exception ex)
 	{
@@ -63,7 +60,7 @@ internal static class Extensions
 	}
 
 	/// <summary>The task's result, or valueIfCancelled when it is canceled.</summary>
-	public static async Task<T> OnCancellation<T> (this Task<T> task, T valueIfCancelled)
+	public static async Task<T> OnCancellation<T> (this Task<T> task, T valueIfCancelled = default)
 	{
 		try { return await task; }
 		catch (OperationCanceledException) { return valueIfCancelled; }
