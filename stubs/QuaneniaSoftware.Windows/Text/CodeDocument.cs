@@ -78,7 +78,7 @@ namespace QuaneniaSoftware.Text
 		IToken ReadToken ();
 	}
 
-	public interface ITextSnapshot
+	public partial interface ITextSnapshot
 	{
 		ITextDocument Document { get; }
 		int Version { get; }
@@ -232,7 +232,7 @@ namespace QuaneniaSoftware.Text
 		}
 	}
 
-	sealed class TextSnapshot : ITextSnapshot
+	sealed partial class TextSnapshot : ITextSnapshot
 	{
 		readonly ILexer _lexer;
 		readonly Lazy<LineCollection> _lines;

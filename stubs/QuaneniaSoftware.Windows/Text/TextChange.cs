@@ -23,7 +23,7 @@ namespace QuaneniaSoftware.Text
 		public override string ToString () => Key;
 	}
 
-	public static class TextChangeTypes
+	public static partial class TextChangeTypes
 	{
 		public static readonly ITextChangeType AutoComplete = new TextChangeType (nameof (AutoComplete));
 		public static readonly ITextChangeType CommentLines = new TextChangeType (nameof (CommentLines));
@@ -71,6 +71,8 @@ namespace QuaneniaSoftware.Text
 		void ReplaceText (TextRange range, string text);
 		/// <summary>Applies the operations to the document (once); false when it was applied before.</summary>
 		bool Apply ();
+		/// <summary>Applies the operations; the view that shows the ranges (a selection) moves them with the change.</summary>
+		bool Apply (ITextPositionRangeCollection positionRanges, TextRangeTrackingModes trackingModes);
 	}
 
 	/// <summary>One applied operation, its offset in the text that the operations before it left.</summary>
@@ -132,6 +134,8 @@ namespace QuaneniaSoftware.Text
 			if (length < 0) throw new ArgumentOutOfRangeException (nameof (length));
 			_requests.Add ((offset, length, text ?? ""));
 		}
+
+		public bool Apply (ITextPositionRangeCollection positionRanges, TextRangeTrackingModes trackingModes) => Apply ();
 
 		public bool Apply ()
 		{

@@ -11,10 +11,17 @@ namespace QuaneniaSoftware.Text
 		/// <summary>Text inserted at either edge stays outside the range.</summary>
 		Default = 0,
 		/// <summary>Text inserted at either edge joins the range.</summary>
-		ExpandBothEdges = 1
+		ExpandBothEdges = 1,
+		// The other modes are described in TextVersioning.cs.
+		AutoGrowInclusiveInclusive = 2,
+		AutoShrinkExclusiveExclusive = 4,
+		ElasticBoth = 8,
+		MaintainIncludeAll = 16,
+		RelativeStartFixed = 32,
+		DoNotTrackOrDelete = 64
 	}
 
-	public readonly struct TextSnapshotRange
+	public readonly partial struct TextSnapshotRange
 	{
 		public TextSnapshotRange (ITextSnapshot snapshot, TextRange textRange)
 		{
@@ -34,13 +41,7 @@ namespace QuaneniaSoftware.Text
 
 		/// <summary>The same text's range in another snapshot of the document (older or newer).</summary>
 		public TextSnapshotRange TranslateTo (ITextSnapshot snapshot, TextRangeTrackingModes trackingModes = TextRangeTrackingModes.Default)
-		{
-			bool expand = (trackingModes & TextRangeTrackingModes.ExpandBothEdges) != 0;
-			int start = TextSnapshot.TranslateOffset (Snapshot, snapshot, StartOffset, !expand);
-			// An empty range that does not expand stays empty, moving as its start does.
-			int end = Length == 0 && !expand ? start : Math.Max (start, TextSnapshot.TranslateOffset (Snapshot, snapshot, EndOffset, expand));
-			return new TextSnapshotRange (snapshot, start, end);
-		}
+			=> Translate (snapshot, trackingModes);
 
 		public override string ToString () => $"{TextRange} (version {Snapshot.Version})";
 	}

@@ -23,7 +23,7 @@ namespace QuaneniaSoftware.Text.Undo
 		ITextChange GetTextChange (int index);
 	}
 
-	public interface IUndoHistory
+	public partial interface IUndoHistory
 	{
 		IUndoStack UndoStack { get; }
 		IUndoStack RedoStack { get; }
@@ -49,7 +49,7 @@ namespace QuaneniaSoftware.Text.Undo
 		}
 	}
 
-	sealed class UndoHistory : IUndoHistory
+	sealed partial class UndoHistory : IUndoHistory
 	{
 		readonly CodeDocument _document;
 		readonly UndoStack _undo = new (), _redo = new ();
@@ -101,6 +101,7 @@ namespace QuaneniaSoftware.Text.Undo
 				var ops = from == _undo ? step.Operations.Reverse ().Select (op => op.Inverse).ToArray () : step.Operations;
 				_document.Apply (new TextChange (step.Type, step.Options, ops), record: false);
 				to.Add (step);
+				OnStepApplied (step, from == _undo);
 			}
 			return true;
 		}

@@ -27,7 +27,7 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor
 		void Execute (IEditorView view);
 	}
 
-	public static class EditorCommands
+	public static partial class EditorCommands
 	{
 		public static readonly EditActionBase AddNextOccurrenceToSelection = new AddNextOccurrenceToSelectionAction ();
 		public static readonly EditActionBase ApplyDefaultOutliningExpansion = new ApplyDefaultOutliningExpansionAction ();

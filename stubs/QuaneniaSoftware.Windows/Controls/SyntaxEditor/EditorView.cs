@@ -14,7 +14,7 @@ using QuaneniaSoftware.Windows.Controls.SyntaxEditor.Primitives;
 
 namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor
 {
-	public interface IEditorView
+	public partial interface IEditorView
 	{
 		IEditorViewScrollState ScrollState { get; }
 		IEditorViewScroller Scroller { get; }
@@ -36,14 +36,14 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor
 	}
 
 	/// <summary>A line of text as the view lays it out.</summary>
-	public interface ITextViewLine
+	public partial interface ITextViewLine
 	{
 		/// <summary>The line's rectangle in the text area.</summary>
 		Rect Bounds { get; }
 	}
 
 	/// <summary>The selection of a view: from its anchor (StartOffset) to the caret (EndOffset).</summary>
-	public interface IEditorViewSelection
+	public partial interface IEditorViewSelection
 	{
 		/// <summary>Setting it moves the caret there with no selection.</summary>
 		int StartOffset { get; set; }
@@ -97,7 +97,7 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor
 namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor.Primitives
 {
 	/// <summary>One view of an editor: the document's text in a TextBox.</summary>
-	public class EditorView : ContentControl, IEditorView, IEditorViewScrollState, IEditorViewScroller, IEditorViewSelection
+	public partial class EditorView : ContentControl, IEditorView, IEditorViewScrollState, IEditorViewScroller, IEditorViewSelection
 	{
 		readonly QuaneniaSoftware.Windows.Controls.SyntaxEditor.SyntaxEditor _editor;
 		readonly TextBox _textArea = new ()
@@ -212,10 +212,10 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor.Primitives
 			var rect = _textArea.GetRectFromCharacterIndex (CurrentSnapshot.Lines[line].StartOffset);
 			// Before the TextBox is laid out, lines are counted from the top at the default height.
 			double top = rect.IsEmpty ? line * LineHeight - _textArea.VerticalOffset : rect.Top;
-			return new ViewLine (new Rect (0, top, Math.Max (0, _textArea.ViewportWidth), rect.IsEmpty ? LineHeight : rect.Height));
+			return new ViewLine (this, line, new Rect (0, top, Math.Max (0, _textArea.ViewportWidth), rect.IsEmpty ? LineHeight : rect.Height));
 		}
 
-		sealed record ViewLine (Rect Bounds) : ITextViewLine;
+		sealed partial record ViewLine (EditorView Owner, int LineIndex, Rect Bounds) : ITextViewLine;
 
 		public Rect TransformFromTextArea (Rect bounds)
 			=> _textArea.IsDescendantOf (this) && PresentationSource.FromVisual (this) != null ? _textArea.TransformToAncestor (this).TransformBounds (bounds) : bounds;
