@@ -1,3 +1,5 @@
+using QuaneniaSoftware.Text.Undo;
+
 namespace LINQPad.UI;
 
 internal class UndoHistorySerializer

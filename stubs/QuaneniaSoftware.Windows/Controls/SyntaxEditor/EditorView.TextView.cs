@@ -1,7 +1,8 @@
 // Stands in for the members of the suite's editor view (QuaneniaSoftware.Windows.Controls.SyntaxEditor.IEditorView,
 // APS.SyntaxEditor.Wpf) that adornments, tags and IntelliPrompt read: the view as a text view (its viewport, its
 // layout events, the bounds of its characters as the TextBox lays them out), its visible lines, the selection's
-// positions and its changes. The view has no margins of its own (EditorView.cs): its margin collection is empty.
+// positions and its changes, and the options of a change made through an editor. The view has no margins of its own
+// (EditorView.cs): its margin collection is empty.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -152,5 +153,13 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor.Primitives
 				return new TextBounds (column * Owner.DefaultCharacterWidth - Owner._textArea.HorizontalOffset, Bounds.Top, Owner.DefaultCharacterWidth, Bounds.Height);
 			}
 		}
+	}
+}
+
+namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor.Implementation
+{
+	/// <summary>The options of a change made through an editor.</summary>
+	public class EditorViewTextChangeOptions : QuaneniaSoftware.Text.Implementation.TextChangeOptions
+	{
 	}
 }
