@@ -19,11 +19,11 @@ class MarginQuickInfoSession : QuickInfoSession
 		if (view == null) return null;
 
 		var margin = view.Margins["Line Number"];
-		var viewLine = view.GetViewLine(new(_lineNumber, 0, saveVirtual: false));
+		var viewLine = view.GetViewLine(new QuaneniaSoftware.Text.TextPosition(_lineNumber, 0));
 
 		// Returns null when there is no line-number margin or the line is not visible, so callers
 		// do not show the tip.
-		if (margin != null && viewLine != null && viewLine.Visibility != ViewLineVisibility.NotVisible)
+		if (margin != null && viewLine != null && viewLine.Visibility != TextViewLineVisibility.Excluded)
 		{
 			var bounds = view.TransformFromTextArea(viewLine.Bounds);
 			bounds.X = 0;
