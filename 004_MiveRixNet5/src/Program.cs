@@ -13,7 +13,7 @@ namespace MiveRixNet5
 			}
 			catch (System.IO.FileNotFoundException ex)
 			{
-				Console.WriteLine (ex.Message);
+				Console.WriteLine (ex.Message.Trim ());
 				// Exit code 1 signals a missing file.
 				return 1;
 			}

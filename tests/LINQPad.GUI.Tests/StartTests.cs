@@ -24,8 +24,8 @@ public class StartTests
 		p.WaitForExit();
 
 		Assert.Equal (1, p.ExitCode);
-		var lines = output.Split ('\n', StringSplitOptions.RemoveEmptyEntries);
-		Assert.Single (lines);
+		var lines = output.Split ('\n');
+		Assert.Equal ([""], lines.Skip (1));
 		Assert.Contains ("PresentationFramework", lines[0]);
 	}
 
