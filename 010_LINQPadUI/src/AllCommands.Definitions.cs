@@ -39,8 +39,15 @@ internal static partial class AllCommands
 		SelectAll = External (M, ApplicationCommands.SelectAll, "Select _All", null, null);
 		MoveSelectedLinesUp = ForEditor (M, "Move Lines Up", (Key.Up, Alt), qc => EditorCommands.MoveSelectedLinesUp.Execute (null, qc.Editor), name: nameof (MoveSelectedLinesUp)).Separate();
 		MoveSelectedLinesDown = ForEditor (M, "Move Lines Down", (Key.Down, Alt), qc => EditorCommands.MoveSelectedLinesDown.Execute (null, qc.Editor), name: nameof (MoveSelectedLinesDown));
+		ToggleCommentSelection = ForEditor (M, "Toggle Comment", (Key.OemQuestion, Primary), qc => qc.Editor.ToggleCommentSelection(), name: nameof (ToggleCommentSelection)).Separate();
+		CommentSelection = ForEditor (M, "Comment Selection", null, qc => EditorCommands.CommentLines.Execute (null, qc.Editor), name: nameof (CommentSelection));
+		UncommentSelection = ForEditor (M, "Uncomment Selection", null, qc => EditorCommands.UncommentLines.Execute (null, qc.Editor), name: nameof (UncommentSelection));
 		Submenu ("_Find", Menus.EditFind).Separate();
 		Submenu ("_Autocompletion", Menus.Autocompletion);
+
+		M = Menus.Navigate;
+		NavigateBack = ForEditor (M, "Navigate _Backward", (Key.OemMinus, Primary), qc => qc.Editor.Navigator.NavigateBack(), qc => qc.Editor.Navigator.CanNavigateBack, name: nameof (NavigateBack));
+		NavigateForward = ForEditor (M, "Navigate _Forward", (Key.OemMinus, Secondary), qc => qc.Editor.Navigator.NavigateForward(), qc => qc.Editor.Navigator.CanNavigateForward, name: nameof (NavigateForward));
 
 		M = Menus.EditFind;
 		Find = ForEditor (M, "_Find...", WpfImages.Search, (Key.F, Primary), qc => EditorCommands.Find.Execute (null, qc.Editor), name: nameof (Find));

@@ -15,4 +15,7 @@ internal static class AutocompletionManager
 
 	/// <summary>True when a licence turns the AI features off; without a licence nothing does.</summary>
 	public static bool DisableAI => false;
+
+	/// <summary>The expression that a quick-info tip offers to watch in the debugger; a new tip clears it.</summary>
+	public static string CurrentWatchExpr { get; set; }
 }

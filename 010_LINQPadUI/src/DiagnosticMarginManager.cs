@@ -28,7 +28,7 @@ namespace LINQPad.UI
 			set
 			{
 				// Null becomes an empty list so Update can always enumerate it.
-				_diagnostics = value ?? new();
+				_diagnostics = value ?? new List<(TextSnapshotRange, LanguageServices.SourceDiagnostic)>();
 				Update();
 			}
 		}

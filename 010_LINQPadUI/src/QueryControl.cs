@@ -6,7 +6,7 @@ namespace LINQPad.UI;
 /// One query's tab: the query (QueryCore), its editor, and the results area below it. The editor
 /// edits the query's text; saving writes the query's file.
 /// </summary>
-internal class QueryControl : DockPanel, IDisposable
+internal partial class QueryControl : DockPanel, IDisposable
 {
 	public readonly QueryCore Query;
 	public readonly QueryEditor Editor;

@@ -3,7 +3,7 @@ namespace LINQPad.UI;
 /// <summary>
 /// The editor of a query's text, in its QueryControl.
 /// </summary>
-internal class QueryEditor : CustomSyntaxEditor
+internal partial class QueryEditor : CustomSyntaxEditor
 {
 	public readonly QueryControl QueryControl;
 
@@ -11,9 +11,14 @@ internal class QueryEditor : CustomSyntaxEditor
 	{
 		QueryControl = queryControl;
 		IsLineNumberMarginVisible = true;
+		EditorUndoRedo.Attach (Document.UndoHistory);
 	}
 
-	public int CaretOffset => ActiveView.Selection.CaretOffset;
+	public int CaretOffset
+	{
+		get => ActiveView.Selection.CaretOffset;
+		set => ActiveView.Selection.CaretOffset = value;
+	}
 
 	/// <summary>Wraps long lines in the view's text area.</summary>
 	public bool WordWrap

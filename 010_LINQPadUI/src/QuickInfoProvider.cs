@@ -8,6 +8,7 @@ using QuaneniaSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.Implementatio
 using Hyperlinq;
 using LINQPad.LanguageServices;
 using LINQPad.Threading;
+using TextRange = QuaneniaSoftware.Text.TextRange;
 
 namespace LINQPad.UI;
 

@@ -6,13 +6,15 @@ using System.Windows.Controls.Primitives;
 using QuaneniaSoftware.Text;
 using QuaneniaSoftware.Text.Tagging.Implementation;
 using QuaneniaSoftware.Windows.Controls.Docking;
+using QuaneniaSoftware.Windows.Controls.SyntaxEditor;
 using QuaneniaSoftware.Windows.Controls.Docking.Serialization;
 using QuaneniaSoftware.Windows.Themes;
 
-using LINQPad.Avalonia;
 using LINQPad.LanguageServices;
 using LINQPad.Threading;
 using LINQPad.UI.EditorTagging;
+using CodeChangeSuggestionsKind = LINQPad.LanguageServices.SuggestionKind;
+using TextRange = QuaneniaSoftware.Text.TextRange;
 
 namespace LINQPad.UI;
 
@@ -30,7 +32,7 @@ internal class SmartTag
 
 	public SmartTag (QueryEditor editor) => Editor = editor;
 
-	public void PlaceContextMenuInSmartPosition (ContextMenu menu, int offset, bool alignToLeftMargin) {
+	public void PlaceContextMenuInSmartPosition (ContextMenu menu, int offset, bool alignToLeftMargin = false) {
 		menu.Placement = PlacementMode.Custom;
 		menu.PlacementTarget = Editor.ActiveView.VisualElement;
 
@@ -106,7 +108,7 @@ internal class SmartTag
 	}
 
 	public async void ActivateSmartTag (bool alignToLeftMargin, bool includeToggleBreakpoint) {
-		if (MainForm.Instance.Edition < LPEdition.Developer)
+		if (MainForm.Instance.Edition < AutocompletionManager.RegistrationStatus.Developer)
 			return;
 
 		if (Editor.Services.Language == EditorLanguage.PlainText)

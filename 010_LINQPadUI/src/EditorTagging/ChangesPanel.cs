@@ -9,6 +9,7 @@ using QuaneniaSoftware.Text.Tagging;
 using QuaneniaSoftware.Windows.Controls.SyntaxEditor.Implementation;
 using QuaneniaSoftware.Windows.Controls.SyntaxEditor.Primitives;
 using LINQPad.LanguageServices;
+using TextRange = QuaneniaSoftware.Text.TextRange;
 
 namespace LINQPad.UI.EditorTagging
 {

@@ -3,7 +3,6 @@ using QuaneniaSoftware.Text.Tagging;
 using QuaneniaSoftware.Windows.Controls.SyntaxEditor;
 
 using LINQPad.UI.AI;
-using LINQPad.UI.EditorTagging.TagStructures;
 
 namespace LINQPad.UI.EditorTagging;
 

@@ -7,6 +7,7 @@ using QuaneniaSoftware.Windows.Controls.SyntaxEditor;
 using QuaneniaSoftware.Windows.Themes;
 using Key = System.Windows.Input.Key;
 using System.Windows.Controls;
+using Control = System.Windows.Controls.Control;
 
 namespace LINQPad.UI.EditorTagging;
 

@@ -182,7 +182,7 @@ internal class DiffHeaderElement : StackPanel
                             if  (t == null)
                                 return;
 
-                            t.ScrollIntoViewB ().ReportErrors ();
+                            t.ScrollIntoViewBSync ().ReportErrors ();
                         })),
 
                         (btnNext = new ToolButton (WpfImages.RightChevron.ToImage (10), false, 2) {
@@ -196,7 +196,7 @@ internal class DiffHeaderElement : StackPanel
                             if  (t == null)
                                 return;
 
-                            t.ScrollIntoViewB ().ReportErrors ();
+                            t.ScrollIntoViewBSync ().ReportErrors ();
                         }))
                     }
                 }
@@ -241,7 +241,7 @@ internal class DiffHeaderElement : StackPanel
         chkMoveNext.IsEnabled = DiffHeaderTag.IsCurrent || IsMouseOver;
     }
 
-    public void Accept (DiffHeaderTag tag, BatchKey batchKey)
+    public void Accept (DiffHeaderTag tag, BatchKey batchKey = null)
     {
         // Editor focus is restored first, because the click moved focus to the header button.
         View.SyntaxEditor.FocusX();
@@ -258,7 +258,7 @@ internal class DiffHeaderElement : StackPanel
         nextTag.ScrollIntoViewBSync().ReportErrors();
     }
 
-    public void Revert (DiffHeaderTag tag, BatchKey batchKey)
+    public void Revert (DiffHeaderTag tag, BatchKey batchKey = null)
     {
         View.SyntaxEditor.FocusX();
 

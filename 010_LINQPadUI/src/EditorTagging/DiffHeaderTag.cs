@@ -15,9 +15,7 @@ using QuaneniaSoftware.Windows.Controls.SyntaxEditor.Adornments.Implementation;
 using QuaneniaSoftware.Windows.Controls.SyntaxEditor.Implementation;
 using QuaneniaSoftware.Windows.Themes;
 using LINQPad;
-using LINQPad.ControlImplementations;
 using LINQPad.LanguageServices;
-using LINQPad.Util;
 
 namespace LINQPad.UI.EditorTagging;
 
@@ -139,7 +137,7 @@ class DiffHeaderTag : DependencyObject, IDiffHeader, IIntraLineSpacerTag
 		// carries the actions that recreate or clear the headers.
 		var editorTextChangeOptions = new EditorViewTextChangeOptions {
 			CanMergeIntoPreviousChange = false,
-			CustomData = new DiffEditorUndoRedo(redo: () => _recreateTags(diffPos), undo: ClearTags, batchKey)
+			CustomData = new DiffEditorUndoRedo(Undo: () => _recreateTags(diffPos), Redo: ClearTags, batchKey)
 		};
 
 		var change = View.SyntaxEditor.Document.CreateTextChange(CustomTextChangeType.AcceptAIChange, editorTextChangeOptions);
@@ -158,7 +156,7 @@ class DiffHeaderTag : DependencyObject, IDiffHeader, IIntraLineSpacerTag
 		
 		var editorTextChangeOptions = new EditorViewTextChangeOptions {
 			CanMergeIntoPreviousChange = false,
-			CustomData = new DiffEditorUndoRedo(redo: () => _recreateTags(diffPos), undo: ClearTags, batchKey)
+			CustomData = new DiffEditorUndoRedo(Undo: () => _recreateTags(diffPos), Redo: ClearTags, batchKey)
 		};
 
 		var change = View.SyntaxEditor.Document.CreateTextChange(CustomTextChangeType.RevertAIChange, editorTextChangeOptions);
@@ -183,7 +181,7 @@ class DiffHeaderTag : DependencyObject, IDiffHeader, IIntraLineSpacerTag
 			ChangesPanel.QueryControl.StartInlineInstruction(restoreOldInstruction: true);
 	}
 
-	public Task ScrollIntoViewBSync(bool moveCaret)
+	public Task ScrollIntoViewBSync(bool moveCaret = true)
 	{
 		var snapshotRange = FullRange.Translate(View.CurrentSnapshot);
 		if (snapshotRange.IsDeleted) return Task.CompletedTask;

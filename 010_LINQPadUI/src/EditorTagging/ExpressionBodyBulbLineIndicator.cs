@@ -9,11 +9,11 @@ namespace LINQPad.UI.EditorTagging;
 /// </summary>
 class ExpressionBodyBulbLineIndicator : BulbLineIndicator
 {
-	public ExpressionBodyBulbLineIndicator() : base( "Press = to delete the braces in favor of an expression body")
+	public ExpressionBodyBulbLineIndicator() : base( "Press = to delete the braces in favor of an expression body", LINQPad.LanguageServices.SuggestionKind.LINQPadSpecific)
 	{
 	}
 
-	public override bool OnClick()
+	public override bool OnClick(QuaneniaSoftware.Windows.Input.InputPointerButtonKind buttonKind)
 	{
 		return true;
 	}

@@ -55,7 +55,7 @@ class GhostAdornmentManager : IntraLineAdornmentManagerBase<IEditorView, GhostTa
         // Empty text falls back to a placeholder, though the Auto case below shows an ellipsis
         // instead.
         var text = ghostText.Text == "" ? "working..." : ghostText.GetFullText();
-        text = StringUtil.ConvertTabsToSpaces(text);
+        text = ChangesPanelBase.ConvertTabsToSpace(text);
 
         var nlIndex = text.IndexOf('\n');
         // Trimming the first line also drops a carriage return left before the split newline; the

@@ -16,7 +16,7 @@ using QuaneniaSoftware.Text.Searching.Implementation;
 
 using LINQPad.UI.AI;
 
-using AllCommands = LINQPad.AllCommands;
+using AllCommands = LINQPad.UI.AllCommands;
 using AILog = LINQPad.AI.AILog;
 using Brushes = System.Windows.Media.Brushes;
 using Cursors = System.Windows.Input.Cursors;
@@ -24,6 +24,7 @@ using FontFamily = System.Windows.Media.FontFamily;
 using ListSortDirection = System.ComponentModel.ListSortDirection;
 using Window = System.Windows.Window;
 using Parser = QuaneniaSoftware.Text.Languages.CSharp.Implementation.Parser;
+using TextRange = QuaneniaSoftware.Text.TextRange;
 using Diff = LINQPad.UI.AI.AIAgent.Diff;
 using NewCode = LINQPad.UI.AI.AIAgent.NewCode;
 

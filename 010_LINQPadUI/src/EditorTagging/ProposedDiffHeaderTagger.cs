@@ -15,7 +15,6 @@ using QuaneniaSoftware.Text.Implementation;
 using QuaneniaSoftware.Text.RegularExpressions;
 using System.Windows.Media.Animation;
 using System.Windows.Controls;
-using AceCoder;
 using QuaneniaSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.Implementation;
 using System.Transactions;
 using System.Windows.Input;

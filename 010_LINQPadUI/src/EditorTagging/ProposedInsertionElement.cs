@@ -1,7 +1,6 @@
 using QuaneniaSoftware.Windows.Controls.SyntaxEditor;
 using QuaneniaSoftware.Windows.Input;
 using QuaneniaSoftware.Windows.Themes;
-using LINQPad.UI.Editor.Preview;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;

@@ -5,7 +5,6 @@ using QuaneniaSoftware.Text.Utility;
 using QuaneniaSoftware.Windows.Controls.SyntaxEditor;
 using QuaneniaSoftware.Windows.Controls.SyntaxEditor.Adornments;
 using QuaneniaSoftware.Windows.Controls.SyntaxEditor.Adornments.Implementation;
-using LINQPad.UI.Editor.Preview;
 using System.Windows;
 
 namespace LINQPad.UI.EditorTagging;

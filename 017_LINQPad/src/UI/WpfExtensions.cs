@@ -92,6 +92,12 @@ namespace LINQPad.UI
 			return element;
 		}
 
+		public static T WithMaxWidth<T> (this T element, double maxWidth) where T : FrameworkElement
+		{
+			element.MaxWidth = maxWidth;
+			return element;
+		}
+
 		/// <summary>Sets the sides given; the others keep their current margin (so SetMargin (5) sets the left margin).</summary>
 		public static T SetMargin<T> (this T element, double? left = null, double? top = null, double? right = null, double? bottom = null) where T : FrameworkElement =>
 			element.WithMargin (left, top, right, bottom);

@@ -163,3 +163,97 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor.Implementation
 	{
 	}
 }
+
+namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor
+{
+	using QuaneniaSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.Implementation;
+
+	public partial interface IEditorView
+	{
+		/// <summary>A decorator over the view's vertical scroll bar, for marks drawn over it.</summary>
+		Decorator VerticalScrollBarOverlay { get; }
+	}
+
+	public partial interface IEditorViewScroller
+	{
+		double VerticalScrollViewPortSize { get; }
+		double VerticalScrollMaximum { get; }
+		/// <summary>The vertical scroll value that puts the position's line at the top of the view.</summary>
+		double TextPositionToVerticalScrollValue (TextPosition position);
+	}
+
+	/// <summary>The editor's IntelliPrompt: the tips open on its views.</summary>
+	public class IntelliPromptManager (SyntaxEditor editor)
+	{
+		public void CloseAllSessions ()
+		{
+			foreach (var view in editor.Views)
+				foreach (var session in QuickInfoSession.GetOpenSessions (view))
+					session.Close (true);
+		}
+	}
+
+	public partial class SyntaxEditor
+	{
+		IntelliPromptManager _intelliPrompt;
+
+		/// <summary>The editor's views (the stand-in has one).</summary>
+		public IReadOnlyList<IEditorView> Views => [ActiveView];
+		public IntelliPromptManager IntelliPrompt => _intelliPrompt ??= new IntelliPromptManager (this);
+		public bool IsWordWrapEnabled => (ActiveView.VisualElement as TextBox)?.TextWrapping == TextWrapping.Wrap;
+	}
+}
+
+namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor.Primitives
+{
+	using System.Windows.Documents;
+
+	public partial class EditorView
+	{
+		Decorator _scrollBarOverlay;
+
+		public Decorator VerticalScrollBarOverlay
+		{
+			get
+			{
+				if (_scrollBarOverlay != null) return _scrollBarOverlay;
+				_scrollBarOverlay = new Border { Width = SystemParameters.VerticalScrollBarWidth, IsHitTestVisible = false };
+				// Shown by an adorner over the right edge of the text area, where the TextBox's scroll bar is.
+				if (AdornerLayer.GetAdornerLayer (_textArea) is { } layer) layer.Add (new OverlayAdorner (_textArea, _scrollBarOverlay));
+				else _textArea.Loaded += (s, e) => AdornerLayer.GetAdornerLayer (_textArea)?.Add (new OverlayAdorner (_textArea, _scrollBarOverlay));
+				return _scrollBarOverlay;
+			}
+		}
+
+		double IEditorViewScroller.VerticalScrollViewPortSize => Math.Max (0, _textArea.ViewportHeight);
+		double IEditorViewScroller.VerticalScrollMaximum => Math.Max (0, _textArea.ExtentHeight - _textArea.ViewportHeight);
+		double IEditorViewScroller.TextPositionToVerticalScrollValue (TextPosition position) => Math.Max (0, position.Line) * LineHeight;
+
+		sealed class OverlayAdorner : Adorner
+		{
+			readonly FrameworkElement _child;
+
+			public OverlayAdorner (UIElement adornedElement, FrameworkElement child) : base (adornedElement)
+			{
+				_child = child;
+				AddVisualChild (child);
+				IsHitTestVisible = false;
+			}
+
+			protected override int VisualChildrenCount => 1;
+			protected override Visual GetVisualChild (int index) => _child;
+
+			protected override Size MeasureOverride (Size constraint)
+			{
+				_child.Measure (AdornedElement.RenderSize);
+				return AdornedElement.RenderSize;
+			}
+
+			protected override Size ArrangeOverride (Size finalSize)
+			{
+				_child.Arrange (new Rect (Math.Max (0, finalSize.Width - _child.Width), 0, _child.Width, finalSize.Height));
+				return finalSize;
+			}
+		}
+	}
+}

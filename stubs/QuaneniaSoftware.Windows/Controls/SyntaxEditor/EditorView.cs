@@ -68,7 +68,7 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor
 		double VerticalAmountOffset { get; }
 	}
 
-	public interface IEditorViewScroller
+	public partial interface IEditorViewScroller
 	{
 		double HorizontalScrollMaximum { get; }
 		void ScrollHorizontallyByPixels (double pixels);

@@ -36,7 +36,7 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor
 		None = 0
 	}
 
-	public class SyntaxEditor : ContentControl
+	public partial class SyntaxEditor : ContentControl
 	{
 		public static readonly DependencyProperty TextProperty = DependencyProperty.Register (nameof (Text), typeof (string), typeof (SyntaxEditor),
 			new FrameworkPropertyMetadata ("", FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((SyntaxEditor)d).OnTextPropertyChanged ((string)e.NewValue)));
