@@ -471,7 +471,7 @@ class InlineInstructionTag : INotifyPropertyChanged, IIntraLineSpacerTag
 					// An empty document takes the code as one insertion. Otherwise the trimmed
 					// texts are diffed, so the change shows as reviewable hunks.
 					if (string.IsNullOrWhiteSpace(source))
-						Manager.ChangesPanel.AddDiff(Manager.Editor, 0, 0, newCode.Code, true, explanation: newCode.Explanation, discussAction: promoteToChat);
+						Manager.ChangesPanel.AddDiff(Manager.Editor, 0, 0, newCode.Code, true, null, annotation: newCode.Explanation, promoteToChat: promoteToChat);
 					else
 					{
 						var patch = DiffUtil.CompareText(source.TrimEnd(), newCode.Code.TrimEnd());

@@ -1,8 +1,10 @@
-// Stands in for the members of the suite's editor view (QuaneniaSoftware.Windows.Controls.SyntaxEditor.IEditorView,
-// APS.SyntaxEditor.Wpf) that adornments, tags and IntelliPrompt read: the view as a text view (its viewport, its
-// layout events, the bounds of its characters as the TextBox lays them out), its visible lines, the selection's
-// positions and its changes, and the options of a change made through an editor. The view has no margins of its own
-// (EditorView.cs): its margin collection is empty.
+// Stands in for the members of the suite's editor view and editor (QuaneniaSoftware.Windows.Controls.SyntaxEditor
+// .IEditorView and SyntaxEditor, APS.SyntaxEditor.Wpf) that adornments, tags, IntelliPrompt and the diagnostics marks
+// read: the view as a text view (its viewport, its layout events, the bounds of its characters as the TextBox lays
+// them out), its visible lines, the selection's positions and its changes, the vertical scroll values and a decorator
+// over the scroll bar (shown by an adorner at the text area's right edge), the editor's views and IntelliPrompt, and
+// the options of a change made through an editor. The view has no margins of its own (EditorView.cs): its margin
+// collection is empty.
 using System;
 using System.Collections.Generic;
 using System.Linq;
