@@ -104,11 +104,13 @@ internal static partial class AllCommands
 		ScrollResultsToEnd = ForNone (M, "Scroll Results to End", null, (Key.End, ResultsScrollMod), name: nameof (ScrollResultsToEnd));
 		ToggleAutoScrollResults = ForNone (M, "Auto-scroll Results", null, null, name: nameof (ToggleAutoScrollResults));
 
-		// Running a query needs the query process's channel (ProcessClient), which no built part holds yet.
+		// A query runs in a query process (QueryControl.Run). Execute runs the selected text when there is a selection,
+		// unless the user's options turn that off (then Execute Selection does it).
 		M = Menus.Script;
-		Execute = ForNone (M, "E_xecute", null, Multi (Key.F5, (Key.E, Primary)), name: nameof (Execute));
-		ExecuteSelection = ForNone (M, "Execute _Selection", null, (Key.F5, Shift), name: nameof (ExecuteSelection));
-		CancelAndKillProcess = ForNone (M, "Cancel All Threads and _Reset", null, (Key.F5, Secondary), name: nameof (CancelAndKillProcess));
+		Execute = ForScript (M, "E_xecute", WpfImages.Play, Multi (Key.F5, (Key.E, Primary)), qc => qc.Run (!UserOptions.Instance.DisableExecuteSelection), qc => !qc.IsRunning, name: nameof (Execute));
+		ExecuteSelection = ForScript (M, "Execute _Selection", null, (Key.F5, Shift), qc => qc.Run (true), qc => !qc.IsRunning, name: nameof (ExecuteSelection));
+		Cancel = ForScript (M, "_Cancel", WpfImages.Stop, null, qc => qc.Cancel(), qc => qc.IsRunning, name: nameof (Cancel));
+		CancelAndKillProcess = ForScript (M, "Cancel All Threads and _Reset", null, (Key.F5, Secondary), qc => qc.CancelAndKillProcess(), name: nameof (CancelAndKillProcess));
 		ToggleOptimizations = ForMain (M, "Compile with _Optimizations", null, (Key.O, Tertiary), _ => MainForm.OptimizeScripts = !MainForm.OptimizeScripts,
 			onMenuShow: (_, cmd) => cmd.IsChecked = MainForm.OptimizeScripts, name: nameof (ToggleOptimizations)).Separate();
 		ShowScriptProperties = ForNone (M, "Query _Properties...", null, Key.F4, name: nameof (ShowScriptProperties)).Separate();
@@ -120,9 +122,10 @@ internal static partial class AllCommands
 		M = Menus.Tools;
 		ShowSettings = ForMain (M, "_Settings...", null, (Key.OemComma, Primary), mf => new OptionsWindow().ShowDialog (true), name: nameof (ShowSettings));
 
-		// Results grids (editing, through the query process) are not built yet.
+		// The grids' own commands (add, delete, save, insert …) are bound by each grid (GridClient); editing is for the
+		// editions that allow it (GridClient.CanEdit).
 		M = DataGrid = new CommandGroup ("Data Grid");
-		EditDataInGrid = ForNone (M, "Edit Data", null, null, name: nameof (EditDataInGrid));
+		EditDataInGrid = ForScript (M, "Edit Data", null, null, qc => qc.SelectedGridClient?.EditData(), qc => qc.SelectedGridClient?.CanEdit() == true, name: nameof (EditDataInGrid));
 		AddRowToGrid = ForNone (M, "Add Row", null, (Key.Insert, Primary), name: nameof (AddRowToGrid));
 		DeleteRowsFromGrid = ForNone (M, "Delete Rows", null, (Key.Delete, Primary), name: nameof (DeleteRowsFromGrid));
 		SaveChangesToGrid = ForNone (M, "Save Changes", null, null, name: nameof (SaveChangesToGrid));

@@ -94,7 +94,7 @@ class OutputToolBar : Border, IApplyTheme
 				.AddSeparator()
 				.AddRange(
 				AllCommands.SelectPreviousResultsPanel,
-				AllCommands.SelectNextResultsPanel)), justDisplayMenu: true);
+				AllCommands.SelectNextResultsPanel)), noChevron: true);
 		
 		// btnArrange must stay at index 0 of _left. Skip(1) below and both wrap-around loops rely
 		// on that.

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using LINQPad.RemoteGrid;
+using LINQPad.UI.RemoteGrid;
 
 namespace LINQPad.UI;
 
@@ -16,6 +18,10 @@ internal class QueryControl : DockPanel, IDisposable
 	readonly TextBox _results = new() { IsReadOnly = true, TextWrapping = TextWrapping.NoWrap, BorderThickness = new Thickness(), HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
 	string _resultsHtml = "";
 	bool _hideEditor;
+	// The results area: the toolbar that selects the text results or a grid, and the one selected.
+	readonly OutputToolBar _outputToolBar = new();
+	readonly Decorator _output = new();
+	readonly QueryRunner _runner;
 
 	/// <summary>Raised when the query's text or properties change, or it is saved.</summary>
 	public event EventHandler Changed;
@@ -39,8 +45,15 @@ internal class QueryControl : DockPanel, IDisposable
 			Editor.SetRowColumn (0, 0),
 			new GridSplitter { HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch }
 				.BindToTheme (Control.BackgroundProperty, nameof (ThemerX.AmbientBackgroundBrush)).SetRowColumn (1, 0),
-			_results.SetRowColumn (2, 0));
+			new DockPanel().AddChildren (_outputToolBar.SetDock (Dock.Top), _output).SetRowColumn (2, 0));
 		this.AddChildren (_split);
+
+		_output.Child = _results;
+		_outputToolBar.btnResults.Click += (_, _) => SelectOutput (_outputToolBar.btnResults);
+		_runner = new QueryRunner (query);
+		// These come on the query process's channel thread.
+		_runner.OutputReceived += (text, html) => Dispatcher.BeginInvoke (() => AppendResults (text, html));
+		_runner.GridServerCreated += (_, args) => Dispatcher.BeginInvoke (() => AddGrid (args));
 	}
 
 	public bool IsModified { get; private set; }
@@ -117,6 +130,83 @@ internal class QueryControl : DockPanel, IDisposable
 		_resultsHtml = html ?? System.Net.WebUtility.HtmlEncode (text);
 	}
 
+	void AppendResults (string text, string html)
+	{
+		_results.AppendText (text);
+		_resultsHtml += html;
+	}
+
+	public bool IsRunning => _runner.IsRunning;
+
+	/// <summary>
+	/// Runs the query in a query process (with selectionOnly, just the editor's selected text, if there is one); its output
+	/// goes to the results, and the tables it dumps (with results in grids) to grids that the output toolbar selects.
+	/// </summary>
+	public async void Run (bool selectionOnly)
+	{
+		if (IsRunning) return;
+		var selection = Editor.ActiveView.Selection;
+		var selectedText = selectionOnly && !selection.IsZeroLength ? Editor.ActiveView.SelectedText : null;
+		var lineOffset = selectedText == null ? 0 : Editor.Document.CurrentSnapshot.OffsetToPosition (selection.FirstOffset).Line;
+		ClearGrids();
+		ShowResults ("");
+		var result = await _runner.RunAsync (selectedText, UserOptions.Instance.ResultsInGrids);
+		ShowResults (result.Text, result.Html);
+		if (result.Error != null)
+		{
+			AppendResults ((result.Text.Length > 0 ? "\n" : "") + result.Error + (result.ErrorLine is int line ? $" (line {line + lineOffset + 1})" : "") + "\n", null);
+			if (result.ErrorLine is int errorLine)
+				Editor.ActiveView.Selection.CaretOffset = Editor.Document.CurrentSnapshot.PositionToOffset (new QuaneniaSoftware.Text.TextPosition (errorLine + lineOffset, result.ErrorColumn ?? 0));
+		}
+		else if (result.Canceled)
+			AppendResults ("\nQuery canceled.\n", null);
+	}
+
+	/// <summary>Cancels the running query.</summary>
+	public void Cancel() => _runner.Cancel();
+
+	/// <summary>Ends the query process at once (running or not), and with it the grids it serves.</summary>
+	public void CancelAndKillProcess()
+	{
+		_runner.Kill();
+		ClearGrids();
+	}
+
+	/// <summary>The grid that the output toolbar shows, or null.</summary>
+	public GridClient SelectedGridClient => _outputToolBar.GetSelectedGridButton()?.GridClient;
+
+	void AddGrid (GridServerEventArgs args)
+	{
+		var client = GridClient.Create (VirtualDataSource.Create (args), false, true);
+		var button = new GridButton (client, args.Metadata.IsDetail ? args.Metadata.DetailTypeName : "Grid " + (_outputToolBar.AllGridButtons.Count() + 1));
+		button.Click += (_, _) => SelectOutput (button);
+		_outputToolBar.AddGridButton (button);
+		if (_outputToolBar.AllGridButtons.Count() == 1) SelectOutput (button);
+	}
+
+	/// <summary>Shows the text results (the Results button) or a grid.</summary>
+	void SelectOutput (ToolButton button)
+	{
+		foreach (var b in _outputToolBar.GetPanelSelectorButtons (true, false)) b.IsChecked = b == button;
+		if (button is GridButton gb) gb.GridClient.IsVisible = true;
+		_output.Child = button is GridButton g ? g.GridClient.UIElement : _results;
+	}
+
+	void ClearGrids()
+	{
+		foreach (var b in _outputToolBar.AllGridButtons) b.GridClient.Dispose();
+		_outputToolBar.ClearGridButtons();
+		SelectOutput (_outputToolBar.btnResults);
+	}
+
+	/// <summary>Whether the AI features can be used: they need a paid edition, and AI switched on. Unless quiet, says why not.</summary>
+	public static bool ValidateAI (bool quiet)
+	{
+		if (MainForm.Instance?.ShowLicensee == true && AIOptions.Instance.Enabled) return true;
+		if (!quiet) MainForm.Instance?.ActivateAutocompletion();
+		return false;
+	}
+
 	/// <summary>Shows the results' HTML source (a developer's view).</summary>
 	public void ShowRawHtml() => MainForm.DisplayHtmlFile (Encoding.UTF8.GetBytes (_resultsHtml), "Results.txt");
 
@@ -150,5 +240,10 @@ internal class QueryControl : DockPanel, IDisposable
 		MainForm.Instance.CloseQuery (this);
 	}
 
-	public void Dispose() => Editor.Dispose();
+	public void Dispose()
+	{
+		ClearGrids();
+		_runner.Dispose();
+		Editor.Dispose();
+	}
 }

@@ -94,6 +94,16 @@ internal static class Extensions
 		catch (Exception ex) when (predicate (ex)) { return valueIfError; }
 	}
 
+	/// <summary>The task's result, or selector's value for its exception when it fails with one that the predicate accepts.</summary>
+	public static async Task<T> OnErrorSelect<T> (this Task<T> task, Func<Exception, bool> predicate, Func<Exception, T> selector)
+	{
+		try { return await task; }
+		catch (Exception ex) when (predicate (ex)) { return selector (ex); }
+	}
+
+	/// <summary>Completes with the task, or is canceled when the token is (the task itself runs on).</summary>
+	public static Task<T> WithCancellation<T> (this Task<T> task, CancellationToken cancelToken) => task.WaitAsync (cancelToken);
+
 	/// <summary>Completes with the task, or fails with a TimeoutException once the milliseconds have passed.</summary>
 	public static Task WithTimeout (this Task task, int milliseconds) => task.WaitAsync (TimeSpan.FromMilliseconds (milliseconds.ToDebugTimeout ()));
 

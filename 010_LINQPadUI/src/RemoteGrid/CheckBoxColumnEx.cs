@@ -34,7 +34,7 @@ class CheckBoxColumnEx : DataGridCheckBoxColumn, IDataGridColumn {
 		// can have only one parent and wrapping it would throw.
 		if (checkBox.Parent != null) {
 			if (checkBox is CheckBox && checkBox.Parent is CheckWrapper wrapper) return wrapper;
-			FrameworkElementExtensions.SetParent(checkBox,null);
+			checkBox.SetParent(null);
 		}
 
 		return new CheckWrapper(checkBox);

@@ -40,7 +40,7 @@ class ComboBoxColumnEx : DataGridComboBoxColumn, IDataGridColumn {
 		// Same reuse-or-detach rule as the checkbox column: an element can have only one parent.
 		if (comboBox.Parent != null) {
 			if (comboBox is ComboBox && comboBox.Parent is ComboWrapper wrapper) return wrapper;
-			FrameworkElementExtensions.SetParent(comboBox,null);
+			comboBox.SetParent(null);
 		}
 
 		return new ComboWrapper(comboBox);

@@ -1,4 +1,5 @@
 using QuaneniaSoftware.Windows.Controls.DataGrid.Logic;
+using LINQPad.Drawing;
 using LINQPad.RemoteGrid;
 using System.Windows;
 using System.Windows.Controls;
@@ -74,7 +75,7 @@ namespace LINQPad.UI.RemoteGrid
 			if (color == null)
 				return null;
 
-			var bcolor = ((System.Windows.Media.Color)color.Value.WpfColor());
+			var bcolor = color.Value;
 
 			if (ThemerX.IsDark)
 			{
@@ -85,11 +86,11 @@ namespace LINQPad.UI.RemoteGrid
 				if (asHsl.Luminosity > 70)
 				{
 					asHsl.Luminosity = 70;
-					bcolor = asHsl;
+					bcolor = (System.Drawing.Color)asHsl;
 				}
 			}
 
-			return bcolor.ToBrush();
+			return System.Windows.Media.Color.FromArgb(bcolor.A, bcolor.R, bcolor.G, bcolor.B).ToBrush();
 		}
 
 		public bool IsInRectangularSelection => _gridClient.Grid.GridSelector?.IsSelected(this) ?? false;

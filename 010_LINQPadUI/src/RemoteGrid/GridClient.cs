@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using QuaneniaSoftware.Text;
 using QuaneniaSoftware.Windows.Controls.SyntaxEditor;
+using LINQPad.Drivers;
 using LINQPad.ExecutionModel;
 using LINQPad.Interop.Excel;
 using LINQPad.RemoteGrid;
@@ -55,7 +56,7 @@ internal abstract class GridClient : IGridClient, IMarshalAs
 	/// <summary>
 	/// Hosts other than GuiAppHost give null, and the comparison is then false.
 	/// </summary>
-	public static bool EnableEditing => (AppHost.Instance as GuiAppHost)?.Edition >= 2;
+	public static bool EnableEditing => (AppHost.Instance as GuiAppHost)?.Edition >= (AppEdition)2;
 
 	public static FontFamily CellFontFamily => new FontFamily("Verdana");
 

@@ -11,8 +11,6 @@ using QuaneniaSoftware.Windows.Controls;
 
 namespace LINQPad.UI.RemoteGrid;
 
-using Theming;
-
 class GridContainer : Border
 {
 	DockPanel panMain;

@@ -66,18 +66,18 @@ namespace LINQPad.UI.RemoteGrid
 			}
 		}
 
-		public void ExportToSpreadsheet(bool promptForFileName, bool withHeaders, bool plain = false)
+		public void ExportToSpreadsheet(bool exportToFile = false, bool includeHeaders = false, bool treatAsDates = false)
 		{
-			var filePath = promptForFileName ? GetExportFileName(GlobalConstants.IsMac ? "XLSX" : "Excel", "xlsx") : null;
-			if (promptForFileName && filePath == null) return;
+			var filePath = exportToFile ? GetExportFileName(GlobalConstants.IsMac ? "XLSX" : "Excel", "xlsx") : null;
+			if (exportToFile && filePath == null) return;
 
-			var selection = FilterSelection(GetGridSelection(withHeaders));
+			var selection = FilterSelection(GetGridSelection(includeHeaders));
 
 			ExportWithUI(GetExportCaptionExcel(), filePath,
-				cancelToken => gridClient.GridServer.Eval(s => s.ToSpreadsheet(filePath, selection, plain)).WithCancellation(cancelToken));
+				cancelToken => gridClient.GridServer.Eval(s => s.ToSpreadsheet(filePath, selection, treatAsDates)).WithCancellation(cancelToken));
 		}
 
-		public void ExportToCsv(bool cultureRobust)
+		public void ExportToCsv(bool cultureRobust = false)
 		{
 			var selection = FilterSelection(GetGridSelection(true));
 			var filePath = GetExportFileName("CSV", "csv");
@@ -113,7 +113,7 @@ namespace LINQPad.UI.RemoteGrid
 				Filter = $"{name} files (*.{extension})|*.{extension}"
 			};
 
-			return dialog.ShowDialog(true) == true && !string.IsNullOrWhiteSpace(dialog.FileName) ? dialog.FileName : null;
+			return dialog.ShowDialog(MainForm.Instance) == true && !string.IsNullOrWhiteSpace(dialog.FileName) ? dialog.FileName : null;
 		}
 
 		/// <summary>

@@ -9,7 +9,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 
 using LINQPad;
-using LINQPad.ObjectModel;
 using LINQPad.RemoteGrid;
 
 

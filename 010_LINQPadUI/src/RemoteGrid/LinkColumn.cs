@@ -94,7 +94,7 @@ class LinkColumn : DataGridBoundColumn, IDataGridColumn {
 			// A null result keeps the old text. The cached value is replaced with a new copy, not
 			// changed in place, and only if it is still a LocalRemoteValue.
 			if (vr.GetValueDecorator(ColumnIndex).Value is LocalRemoteValue lr)
-				vr.SetCachedValue(ColumnIndex, new LocalRemoteValue(lr) { Text = result ?? lr.Text, IsVisited = true });
+				vr.SetCachedValue(ColumnIndex, new LocalRemoteValue((RemoteValue)lr) { Text = result ?? lr.Text, IsVisited = true });
 		}
 	}
 

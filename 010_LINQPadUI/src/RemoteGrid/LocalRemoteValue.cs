@@ -2,7 +2,6 @@ using static LINQPad.Util;
 using static LINQPad.RemoteGrid.ProtocolUtil;
 
 using LINQPad;
-using LINQPad.ObjectModel;
 using LINQPad.RemoteGrid;
 
 #nullable enable

@@ -1,4 +1,7 @@
 using System.Threading.Tasks;
+using LINQPad.RemoteGrid;
+using QuaneniaSoftware.Windows.Controls.DataGrid;
+using static System.Windows.FrameworkElement;
 
 namespace LINQPad.UI.RemoteGrid;
 
@@ -74,14 +77,14 @@ class TabularGridClient : GridClient
 		System.Windows.Controls.MenuItem miUnfreeze = null;
 
 		var miHeader = WpfMenuBuilder.CreateDeferred<System.Windows.Controls.Primitives.DataGridColumnHeader>(builder =>
-				builder.Add(out miAlphebetize, "Alphabetize Columns", header: null, isChecked: false, click: _ =>
+				builder.Add(out miAlphebetize, "Alphabetize Columns", onClick: _ =>
 				{
 					HeadersInteractivelyAlphabetized = !HeadersInteractivelyAlphabetized;
 					UpdateColumnOrder();
 				})
 				.AddSeparator()
-				.Add(out miFreeze, "Freeze Column", header: null, click: header => Grid.FrozenColumnCount = header.DisplayIndex + 1)
-				.Add(out miUnfreeze, "Unfreeze Columns", header: null, click: header => Grid.FrozenColumnCount = 0)
+				.Add(out miFreeze, "Freeze Column", onClick: header => Grid.FrozenColumnCount = header.DisplayIndex + 1)
+				.Add(out miUnfreeze, "Unfreeze Columns", onClick: header => Grid.FrozenColumnCount = 0)
 			,
 			(menu, header) =>
 			{
@@ -123,7 +126,7 @@ class TabularGridClient : GridClient
 
 			// Field index 3 binds to "Value3". LostFocus writes the edited value back only when
 			// the editor loses focus.
-			column.Binding = new Binding($"{nameof(VirtualTabularRow.Value)}{index}")
+			column.Binding = new Binding($"{VirtualDataSource.PropertyValuePrefix}{index}")
 			{
 				Converter = new GridValueConverter(this),
 				UpdateSourceTrigger = UpdateSourceTrigger.LostFocus,

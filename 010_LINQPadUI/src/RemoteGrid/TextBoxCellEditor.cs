@@ -1,3 +1,5 @@
+using QuaneniaSoftware.Windows.Controls.SyntaxEditor;
+
 namespace LINQPad.UI.RemoteGrid;
 
 static class TextBoxCellEditor

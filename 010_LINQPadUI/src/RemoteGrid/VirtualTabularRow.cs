@@ -8,8 +8,6 @@ using System.Windows;
 using LINQPad.ExecutionModel;
 using LINQPad.RemoteGrid;
 
-using LINQPad.UI.DataGrid;
-
 
 namespace LINQPad.UI.RemoteGrid
 {
@@ -68,11 +66,11 @@ namespace LINQPad.UI.RemoteGrid
 			{
 				// A save error takes precedence over the dirty state.
 				if (RowSaveError != null)
-					return GridRowState.RowError;
+					return GridRowState.Error;
 				if (IsDirty || IsNewRow)
-					return GridRowState.RowDirty;
+					return GridRowState.Edited;
 
-				return GridRowState.Default;
+				return GridRowState.Normal;
 			}
 		}
 

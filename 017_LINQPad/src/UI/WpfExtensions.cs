@@ -154,6 +154,13 @@ namespace LINQPad.UI
 			return obj;
 		}
 
+		/// <summary>Runs the action on the element (to set it up within an expression) and gives the element back.</summary>
+		public static T Set<T> (this T element, Action<T> set) where T : DependencyObject
+		{
+			set (element);
+			return element;
+		}
+
 		/// <summary>
 		/// Moves the element under a new parent (a Decorator such as Border, a Panel, or a ContentControl),
 		/// detaching it from its current one first. Nothing happens when it is already there.

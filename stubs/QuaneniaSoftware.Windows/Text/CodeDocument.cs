@@ -130,6 +130,8 @@ namespace QuaneniaSoftware.Text
 
 		public event EventHandler TextChanged;
 		public event EventHandler ParseDataChanged;
+		/// <summary>Raised before a change makes the next snapshot; a handler may cancel the change.</summary>
+		public event EventHandler<Windows.Controls.SyntaxEditor.EditorSnapshotChangingEventArgs> TextChanging;
 
 		public ISyntaxLanguage Language
 		{
@@ -189,6 +191,12 @@ namespace QuaneniaSoftware.Text
 					text.Remove (op.Offset, op.DeletedText.Length).Insert (op.Offset, op.InsertedText);
 				}
 				var next = new TextSnapshot (this, _snapshot.Version + 1, text.ToString (), _language?.GetService<ILexer> (), _tabSize);
+				if (change.Operations.Count > 0 && TextChanging != null)
+				{
+					var e = new Windows.Controls.SyntaxEditor.EditorSnapshotChangingEventArgs (next, change);
+					TextChanging (this, e);
+					if (e.Cancel) return false;
+				}
 				_snapshot.Link (change, next);
 				_snapshot = next;
 			}

@@ -64,6 +64,8 @@ namespace QuaneniaSoftware.Text
 	{
 		ITextChangeType Type { get; }
 		object CustomData { get; }
+		/// <summary>The operations as applied (empty until the change is applied).</summary>
+		IReadOnlyList<ITextChangeOperation> Operations { get; }
 		void InsertText (int offset, string text);
 		void DeleteText (int offset, int length);
 		void DeleteText (TextRange range);
@@ -74,8 +76,12 @@ namespace QuaneniaSoftware.Text
 	}
 
 	/// <summary>One applied operation, its offset in the text that the operations before it left.</summary>
-	sealed record TextChangeOperation (int Offset, string DeletedText, string InsertedText)
+	sealed record TextChangeOperation (int Offset, string DeletedText, string InsertedText) : ITextChangeOperation
 	{
+		public int StartOffset => Offset;
+		public int DeletionLength => DeletedText.Length;
+		public bool IsProgrammaticTextReplacement { get; init; }
+
 		public TextChangeOperation Inverse => new (Offset, InsertedText, DeletedText);
 
 		/// <summary>Moves an offset of the text before the operation into the text after it. An offset at the
@@ -119,6 +125,7 @@ namespace QuaneniaSoftware.Text
 		public object CustomData => Options?.CustomData;
 		/// <summary>The operations as applied (set by Apply).</summary>
 		public IReadOnlyList<TextChangeOperation> Operations { get; private set; }
+		IReadOnlyList<ITextChangeOperation> ITextChange.Operations => Operations ?? [];
 
 		public void InsertText (int offset, string text) => Add (offset, 0, text);
 		public void DeleteText (int offset, int length) => Add (offset, length, "");
@@ -163,7 +170,7 @@ namespace QuaneniaSoftware.Text
 				}
 				start = Math.Clamp (start, 0, text.Length);
 				end = Math.Clamp (end, start, text.Length);
-				var op = new TextChangeOperation (start, text.ToString (start, end - start), insert);
+				var op = new TextChangeOperation (start, text.ToString (start, end - start), insert) { IsProgrammaticTextReplacement = Type == TextChangeTypes.TextReplacement };
 				text.Remove (start, end - start).Insert (start, insert);
 				ops.Add (op);
 			}

@@ -154,7 +154,9 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor.Primitives
 			int prefix = 0, suffix = 0, shorter = Math.Min (before.Length, after.Length);
 			while (prefix < shorter && before[prefix] == after[prefix]) prefix++;
 			while (suffix < shorter - prefix && before[before.Length - 1 - suffix] == after[after.Length - 1 - suffix]) suffix++;
-			Document.ReplaceText (TextChangeTypes.Typing, prefix, before.Length - prefix - suffix, after.Substring (prefix, after.Length - prefix - suffix));
+			// A change that the editor dropped leaves the document's text to be shown again.
+			if (!Document.ReplaceText (TextChangeTypes.Typing, prefix, before.Length - prefix - suffix, after.Substring (prefix, after.Length - prefix - suffix)))
+				ShowDocument ();
 		}
 
 		/// <summary>Shows the document's current text, keeping the selection where the text it was on went.</summary>

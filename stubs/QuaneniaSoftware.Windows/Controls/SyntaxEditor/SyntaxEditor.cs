@@ -22,6 +22,8 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor
 	public interface IEditorDocument : ICodeDocument
 	{
 		OutliningMode OutliningMode { get; set; }
+		/// <summary>Raised before a change makes the next snapshot; a handler may cancel the change.</summary>
+		event EventHandler<EditorSnapshotChangingEventArgs> TextChanging;
 	}
 
 	public class EditorDocument : CodeDocument, IEditorDocument
@@ -59,7 +61,27 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor
 		{
 			Content = _view = new EditorView (this);
 			Document = new EditorDocument ();
+			// A cut or copy of the text is the editor's to take over (OnCutCopyDrag), else the text area does it.
+			CommandManager.AddPreviewExecutedHandler (_view.TextArea, (s, e) =>
+			{
+				if (e.Command != ApplicationCommands.Copy && e.Command != ApplicationCommands.Cut) return;
+				var args = new CutCopyDragEventArgs (e.Command == ApplicationCommands.Copy ? CutCopyDragAction.Copy : CutCopyDragAction.Cut);
+				OnCutCopyDrag (args);
+				e.Handled = args.Handled;
+			});
 		}
+
+		/// <summary>Called before the user's cut or copy; setting Handled keeps the text area from doing it.</summary>
+		protected virtual void OnCutCopyDrag (CutCopyDragEventArgs e)
+		{
+		}
+
+		/// <summary>Called before a change makes the document's next snapshot; setting Cancel drops the change.</summary>
+		protected virtual void OnDocumentTextChanging (EditorSnapshotChangingEventArgs e)
+		{
+		}
+
+		void Document_TextChanging (object sender, EditorSnapshotChangingEventArgs e) => OnDocumentTextChanging (e);
 
 		public IEditorView ActiveView => _view;
 
@@ -68,9 +90,14 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor
 			get => _document;
 			set
 			{
-				if (_document != null) _document.TextChanged -= Document_TextChanged;
+				if (_document != null)
+				{
+					_document.TextChanged -= Document_TextChanged;
+					_document.TextChanging -= Document_TextChanging;
+				}
 				_document = value ?? new EditorDocument ();
 				_document.TextChanged += Document_TextChanged;
+				_document.TextChanging += Document_TextChanging;
 				ShowDocument ();
 			}
 		}

@@ -1,0 +1,71 @@
+using LINQPad.ExecutionModel;
+using LINQPad.RemoteGrid;
+
+namespace LINQPad.UI;
+
+/// <summary>
+/// Runs a QueryControl's query in a query process: compiles it (or, for Execute Selection, the selected text with the
+/// query's properties) and hands it to a ProcessClient, passing on what the query sends back. The process is kept after
+/// the run, because the run's grids are served from it, until the next run, Kill or Dispose. Output and grids arrive
+/// on the process's channel thread (QueryControl takes them to the UI thread). Touches no WPF.
+/// </summary>
+class QueryRunner : IDisposable
+{
+	readonly QueryCore _query;
+	ProcessClient _process;
+
+	public QueryRunner (QueryCore query) => _query = query;
+
+	public bool IsRunning { get; private set; }
+
+	/// <summary>Text and HTML that the query wrote or dumped, as it comes.</summary>
+	public event Action<string, string> OutputReceived;
+	/// <summary>A table that the query dumped to a grid.</summary>
+	public event EventHandler<GridServerEventArgs> GridServerCreated;
+
+	/// <summary>Compiles and runs the query (or selectedText, when given); a compile error comes back as the result's error.</summary>
+	public async Task<QueryRunResult> RunAsync (string selectedText, bool resultsInGrids)
+	{
+		EndProcess();
+		IsRunning = true;
+		try
+		{
+			var query = _query;
+			if (!string.IsNullOrEmpty (selectedText))
+			{
+				query = _query.CloneForAnalysis();
+				query.SetSource (selectedText, false);
+			}
+			var compiler = query.GetCompiler (false, false);
+			var compiled = await compiler.CompileAsync();
+			if (!compiled.Successful)
+			{
+				var error = compiled.Diagnostics.First (d => d.IsError);
+				var location = error.Location is { InActiveQuery: true, Line: >= 0 } l ? l : null;
+				return new QueryRunResult { Text = "", Html = "", Grids = [], Error = error.LocalizedMessage, ErrorLine = location?.Line, ErrorColumn = location?.Column };
+			}
+			_process = ProcessClient.Start (query.FrameworkResolver, query.ToString());
+			_process.OutputReceived += (text, html) => OutputReceived?.Invoke (text, html);
+			_process.GridServerCreated += (_, args) => GridServerCreated?.Invoke (this, args);
+			return await _process.RunAsync (compiler, compiled, resultsInGrids);
+		}
+		finally
+		{
+			IsRunning = false;
+		}
+	}
+
+	/// <summary>Cancels the run (the query process stops it and ends).</summary>
+	public void Cancel() => _process?.Cancel();
+
+	/// <summary>Ends the query process at once, running or not (its grids go with it).</summary>
+	public void Kill() => _process?.Kill();
+
+	void EndProcess()
+	{
+		_process?.Dispose();
+		_process = null;
+	}
+
+	public void Dispose() => EndProcess();
+}
