@@ -1,6 +1,9 @@
+using System.Diagnostics;
 using System.Text;
 using LINQPad.ExecutionModel;
+using LINQPad.RemoteGrid;
 using LINQPad.UI;
+using LINQPad.UI.RemoteGrid;
 
 namespace LINQPad.GUI.Tests;
 
@@ -49,5 +52,54 @@ public class QueryRunTests
 		result = await run.WaitAsync (TimeSpan.FromSeconds (30));
 		Assert.True (result.Canceled);
 		Assert.False (runner.IsRunning);
+	}
+
+	/// <summary>
+	/// With results in grids, the text goes to the results and a dumped table to a grid: the grid's data source (as
+	/// GridClient makes it) reads the rows through the query process's grid server, sorts them, and the search and CSV
+	/// export run through the same proxy (as TextColumnEx and GridExporter call it). A dumped object becomes a detail grid.
+	/// </summary>
+	[Fact]
+	public async Task Output_reaches_the_results_and_dumped_tables_the_grids ()
+	{
+		using var runner = new QueryRunner (Query ("\"People\".Dump();\n" +
+			"new[] { new { Name = \"Carol\", Age = 35 }, new { Name = \"alice\", Age = 30 }, new { Name = \"Bob\", Age = 25 } }.Dump();\n" +
+			"new { Name = \"Dan\", Age = 40 }.Dump();"));
+		var output = new StringBuilder();
+		var grids = new List<GridServerEventArgs>();
+		runner.OutputReceived += (text, _) => { lock (output) output.Append (text); };
+		runner.GridServerCreated += (_, args) => { lock (grids) grids.Add (args); };
+
+		var result = await runner.RunAsync (null, true).WaitAsync (TimeSpan.FromSeconds (60));
+		Assert.Null (result.Error);
+		Assert.Equal ("People\n", output.ToString().ReplaceLineEndings ("\n"));
+		Assert.Equal (2, grids.Count);
+
+		var table = Assert.IsType<VirtualTabularDataSource> (VirtualDataSource.Create (grids[0]));
+		Assert.Equal (3, table.Count);
+		// A row fetches its record when the grid first reads it; meanwhile it shows a placeholder.
+		async Task<object[]> Row (int i)
+		{
+			for (var wait = Stopwatch.StartNew(); ; await Task.Delay (20))
+			{
+				var values = Enumerable.Range (0, 2).Select (f => table.Items[i].GetValueDecorator (f)).ToArray();
+				if (!values.Any (v => v.IsAsync)) return values.Select (v => v.Value).ToArray();
+				Assert.True (wait.Elapsed < TimeSpan.FromSeconds (30));
+			}
+		}
+		Assert.Equal (["Carol", 35], await Row (0));
+		Assert.Null (await table.SortBSync (1));
+		Assert.Equal (["Bob", 25], await Row (0));
+		Assert.Equal (["Carol", 35], await Row (2));
+		var found = await table.GridServer.Eval (s => s.Search (0, "al"));
+		Assert.Equal (["alice", 30], await Row (found.Value));
+		var csv = Path.Combine (Path.GetTempPath(), Guid.NewGuid() + ".csv");
+		Assert.True (await table.GridServer.Eval (s => s.ToCsv (csv, new UIGridSelection (0, table.Count - 1, [0, 1], true), false)));
+		Assert.Equal ("Name,Age\nBob,25\nalice,30\nCarol,35\n", File.ReadAllText (csv).ReplaceLineEndings ("\n"));
+		File.Delete (csv);
+
+		var detail = Assert.IsType<VirtualDetailDataSource> (VirtualDataSource.Create (grids[1]));
+		Assert.Equal (["Name", "Age"], detail.TypedItems.Select (r => r.Header));
+		Assert.Equal (["Dan", 40], detail.TypedItems.Select (r => r.ValueWrapper.Value));
 	}
 }

@@ -25,11 +25,10 @@ static class ColumnHelper
 class TextWrapper : Decorator
 {
 	readonly GridClient _gridClient;
-	public readonly TextColumnEx Column;
 
 	public TextWrapper (GridClient gridClient, TextColumnEx column, TextBlock textBlock, bool fastMeasure, bool isNumeric)
 	{
-		(_gridClient, Column) = (gridClient, column);
+		_gridClient = gridClient;
 		textBlock.TextWrapping = fastMeasure || isNumeric ? TextWrapping.NoWrap : TextWrapping.Wrap;
 		ClipToBounds = true;
 		Child = textBlock;
@@ -47,11 +46,10 @@ class TextWrapper : Decorator
 class LinkWrapper : Decorator
 {
 	readonly GridClient _gridClient;
-	public readonly LinkColumn Column;
 
 	public LinkWrapper (GridClient gridClient, TextBlock textBlock, LinkColumn column)
 	{
-		(_gridClient, Column) = (gridClient, column);
+		_gridClient = gridClient;
 		ClipToBounds = true;
 		Child = textBlock;
 	}
