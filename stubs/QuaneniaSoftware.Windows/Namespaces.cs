@@ -16,7 +16,6 @@ namespace QuaneniaSoftware.Text.Searching.Implementation { public static class N
 namespace QuaneniaSoftware.Text.Tagging { public static class NamespaceDoc { } }
 namespace QuaneniaSoftware.Text.Tagging.Implementation { public static class NamespaceDoc { } }
 namespace QuaneniaSoftware.Text.Utility { public static class NamespaceDoc { } }
-namespace QuaneniaSoftware.Windows.Controls.DataGrid { public static class NamespaceDoc { } }
 namespace QuaneniaSoftware.Windows.Controls.DataGrid.Logic { public static class NamespaceDoc { } }
 namespace QuaneniaSoftware.Windows.Controls.Docking { public static class NamespaceDoc { } }
 namespace QuaneniaSoftware.Windows.Controls.Docking.Serialization { public static class NamespaceDoc { } }
