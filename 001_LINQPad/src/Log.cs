@@ -31,7 +31,7 @@ internal class Log : LogCore
 		}
 	}
 
-	public static void Write(Exception ex, string context = null) => Write((context == null ? "" : context + ": ") + ex);
+	public static void Write(Exception ex, string component = null) => Write((component == null ? "" : component + ": ") + ex);
 	public static void Write(Exception ex, string context, string customLogFile) => Write((context == null ? "" : context + ": ") + ex, customLogFile);
 
 	/// <summary>Records a step of execution (the calling file and member, and the message) to the trace listeners.</summary>

@@ -15,6 +15,7 @@ using System.Runtime.InteropServices;
 using LINQPad.Controls;
 using LINQPad.LanguageServices;
 using LINQPad.Web;
+using Control = System.Windows.Controls.Control;
 
 namespace LINQPad.UI
 {

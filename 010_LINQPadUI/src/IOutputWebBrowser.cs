@@ -9,8 +9,11 @@ internal interface IOutputWebBrowser : IApplyTheme
 
 	Task ClearContentBSync ();
 
-	/// <summary>Called before the browser's control moves to another parent (a browser control may have to keep its page across the move).</summary>
-	void BeginReparenting ();
+	/// <summary>
+	/// Called before the browser's control moves to another parent (a browser control may have to keep its page across the
+	/// move); the move is over when the result is disposed.
+	/// </summary>
+	IAsyncDisposable BeginReparenting ();
 }
 
 /// <summary>The browser that shows query results: an output browser that is also a simple web browser, of the current browser engine.</summary>

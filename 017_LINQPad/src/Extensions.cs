@@ -97,6 +97,13 @@ internal static class Extensions
 	/// <summary>Completes with the task, or fails with a TimeoutException once the milliseconds have passed.</summary>
 	public static Task WithTimeout (this Task task, int milliseconds) => task.WaitAsync (TimeSpan.FromMilliseconds (milliseconds.ToDebugTimeout ()));
 
+	/// <summary>
+	/// The task's result, or a TimeoutException once the milliseconds have passed; with evenWhenDebugging the timeout holds
+	/// also while timeouts are switched off (Log.DisableTimeouts).
+	/// </summary>
+	public static Task<T> WithTimeout<T> (this Task<T> task, int milliseconds, bool evenWhenDebugging) =>
+		task.WaitAsync (TimeSpan.FromMilliseconds (evenWhenDebugging ? milliseconds : milliseconds.ToDebugTimeout ()));
+
 	/// <summary>The timeout, or none while timeouts are switched off (Log.DisableTimeouts).</summary>
 	public static int ToDebugTimeout (this int milliseconds) => Log.DisableTimeouts ? Timeout.Infinite : milliseconds;
 
