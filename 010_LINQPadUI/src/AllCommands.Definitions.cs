@@ -85,7 +85,7 @@ internal static partial class AllCommands
 		SelectSqlPanel = ForNone (M, "SQL", null, (Key.D3, Tertiary), name: nameof (SelectSqlPanel));
 		SelectILPanel = ForNone (M, "IL", null, (Key.D4, Tertiary), name: nameof (SelectILPanel));
 		SelectSyntaxTreePanel = ForNone (M, "Syntax Tree", null, (Key.D5, Tertiary), name: nameof (SelectSyntaxTreePanel));
-		SelectDebugPanel = ForNone (M, "Debugger", null, (Key.D6, Tertiary), name: nameof (SelectDebugPanel));
+		SelectDebugPanel = ForScript (M, "Debugger", null, (Key.D6, Tertiary), qc => qc.SelectDebugPanel(), name: nameof (SelectDebugPanel));
 		SelectNextResultsPanel = ForNone (M, "Next Results Panel", null, (Key.PageDown, Tertiary), name: nameof (SelectNextResultsPanel));
 		SelectPreviousResultsPanel = ForNone (M, "Previous Results Panel", null, (Key.PageUp, Tertiary), name: nameof (SelectPreviousResultsPanel));
 		Submenu ("Results _Outlining", Menus.ResultsOutlining);
@@ -115,12 +115,20 @@ internal static partial class AllCommands
 			onMenuShow: (_, cmd) => cmd.IsChecked = MainForm.OptimizeScripts, name: nameof (ToggleOptimizations)).Separate();
 		ShowScriptProperties = ForNone (M, "Query _Properties...", null, Key.F4, name: nameof (ShowScriptProperties)).Separate();
 
+		// The debugger attaches to the query process when a query with breakpoints runs, or when stepping starts a run.
 		M = Menus.Debug;
-		ExecuteWithoutDebugger = ForNone (M, "Execute without Debugger", null, (Key.F5, Primary), name: nameof (ExecuteWithoutDebugger));
-		ToggleBreakpoint = ForNone (M, "Toggle _Breakpoint", null, Key.F9, name: nameof (ToggleBreakpoint));
+		ExecuteWithoutDebugger = ForScript (M, "Execute without Debugger", null, (Key.F5, Primary), qc => qc.ExecuteWithoutDebugger(),
+			qc => !qc.IsRunning || qc.PausedDebugProcess != null, name: nameof (ExecuteWithoutDebugger));
+		StepInto = ForScript (M, "Step _Into", null, Key.F11, qc => qc.Step (true, false), qc => !qc.IsRunning || qc.PausedDebugProcess != null, name: nameof (StepInto));
+		StepOver = ForScript (M, "Step _Over", null, Key.F10, qc => qc.Step (false, false), qc => !qc.IsRunning || qc.PausedDebugProcess != null, name: nameof (StepOver));
+		StepOut = ForScript (M, "Step Ou_t", null, (Key.F11, Shift), qc => qc.Step (false, true), qc => qc.PausedDebugProcess != null, name: nameof (StepOut));
+		ToggleBreakpoint = ForEditor (M, "Toggle _Breakpoint", Key.F9, qc => qc.ToggleBreakpoint(), name: nameof (ToggleBreakpoint)).Separate();
 
 		M = Menus.Tools;
 		ShowSettings = ForMain (M, "_Settings...", null, (Key.OemComma, Primary), mf => new OptionsWindow().ShowDialog (true), name: nameof (ShowSettings));
+
+		M = Menus.Help;
+		ShowAboutDialog = ForMain (M, "_About LINQPad", null, null, mf => new AboutWindow().ShowDialog (true), name: nameof (ShowAboutDialog));
 
 		// The grids' own commands (add, delete, save, insert …) are bound by each grid (GridClient); editing is for the
 		// editions that allow it (GridClient.CanEdit).

@@ -19,6 +19,5 @@ internal interface IOutputWebBrowser : IApplyTheme
 /// <summary>The browser that shows query results: an output browser that is also a simple web browser, of the current browser engine.</summary>
 internal interface IResultsWebBrowser : IOutputWebBrowser, ISimpleWebBrowser
 {
-	static IResultsWebBrowser Create () =>
-		ISimpleWebBrowser.Create () as IResultsWebBrowser ?? throw new NotSupportedException ("The web browser cannot show results.");
+	static IResultsWebBrowser Create () => new OutputWebBrowser (ISimpleWebBrowser.Create ());
 }

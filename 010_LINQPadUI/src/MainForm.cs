@@ -34,6 +34,9 @@ internal class MainForm : GuiWindow
 
 	public readonly SchemaTree SchemaTree = new();
 	public readonly MyQueriesSamplesTabControl MyQueriesSamples = new();
+	/// <summary>Banners above the query tabs, hidden until shown: a new version was downloaded; a .NET folder was updated.</summary>
+	public readonly UpdatesAnnouncer UpdatesAnnouncer = new();
+	public readonly FrameworkUpdateAnnouncer FrameworkUpdateAnnouncer = new();
 
 	public MainForm (string queryToLoad, bool run, bool hideEditor, bool handover)
 	{
@@ -56,7 +59,9 @@ internal class MainForm : GuiWindow
 		_explorerSplit.BottomPanelHeight = new GridLength (2, GridUnitType.Star);
 
 		_mainSplit.Panel1 = _explorerSplit;
-		_mainSplit.Panel2 = new DockPanel().AddChildren (_showExplorerButton.SetDock (Dock.Left), _tabs);
+		_mainSplit.Panel2 = new DockPanel().AddChildren (_showExplorerButton.SetDock (Dock.Left), UpdatesAnnouncer.SetDock (Dock.Top), FrameworkUpdateAnnouncer.SetDock (Dock.Top), _tabs);
+		UpdatesAnnouncer.btnRestart.Click += (_, _) => Restart();
+		UpdatesAnnouncer.btnDefer.Click += (_, _) => { UpdateManager.UpdatesDeferred = true; UpdatesAnnouncer.SetVisible (false); };
 		_mainSplit.Panel1Length = new GridLength (260);
 		_mainSplit.Panel2Length = new GridLength (1, GridUnitType.Star);
 		_showExplorerButton.MouseLeftButtonUp += (_, _) => IsExplorerVisible = true;

@@ -8,7 +8,7 @@ namespace LINQPad.UI;
 /// One query's tab: the query (QueryCore), its editor, and the results area below it. The editor
 /// edits the query's text; saving writes the query's file.
 /// </summary>
-internal class QueryControl : DockPanel, IDisposable
+internal partial class QueryControl : DockPanel, IDisposable
 {
 	public readonly QueryCore Query;
 	public readonly QueryEditor Editor;
@@ -60,6 +60,8 @@ internal class QueryControl : DockPanel, IDisposable
 		// These come on the query process's channel thread.
 		_runner.OutputReceived += (text, html) => Dispatcher.BeginInvoke (() => AppendResults (text, html));
 		_runner.GridServerCreated += (_, args) => Dispatcher.BeginInvoke (() => AddGrid (args));
+		InitDebugger();
+		InitBrowserPanel();
 	}
 
 	public bool IsModified { get; private set; }
@@ -134,21 +136,26 @@ internal class QueryControl : DockPanel, IDisposable
 	{
 		_results.Text = text;
 		_resultsHtml = html ?? System.Net.WebUtility.HtmlEncode (text);
+		_browserPanel?.Browser.ClearContentBSync();
+		_browserPanel?.Browser.AppendContent (_resultsHtml);
 	}
 
 	void AppendResults (string text, string html)
 	{
+		html ??= "<pre>" + System.Net.WebUtility.HtmlEncode (text) + "</pre>";
 		_results.AppendText (text);
 		_resultsHtml += html;
+		_browserPanel?.Browser.AppendContent (html);
 	}
 
 	public bool IsRunning => _runner.IsRunning;
 
 	/// <summary>
 	/// Runs the query in a query process (with selectionOnly, just the editor's selected text, if there is one); its output
-	/// goes to the results, and the tables it dumps (with results in grids) to grids that the output toolbar selects.
+	/// goes to the results, and the tables it dumps (with results in grids) to grids that the output toolbar selects. The
+	/// debugger attaches when the query has breakpoints, or with breakImmediately (it pauses at the start); not withoutDebugger.
 	/// </summary>
-	public async void Run (bool selectionOnly)
+	public async void Run (bool selectionOnly, bool withoutDebugger = false, bool breakImmediately = false)
 	{
 		if (IsRunning) return;
 		var selection = Editor.ActiveView.Selection;
@@ -156,7 +163,7 @@ internal class QueryControl : DockPanel, IDisposable
 		var lineOffset = selectedText == null ? 0 : Editor.Document.CurrentSnapshot.OffsetToPosition (selection.FirstOffset).Line;
 		ClearGrids();
 		ShowResults ("");
-		var result = await _runner.RunAsync (selectedText, UserOptions.Instance.ResultsInGrids);
+		var result = await _runner.RunAsync (selectedText, UserOptions.Instance.ResultsInGrids, !withoutDebugger && (breakImmediately || _breakpoints.Count > 0), breakImmediately);
 		ShowResults (result.Text, result.Html);
 		if (result.Error != null)
 		{
@@ -195,7 +202,7 @@ internal class QueryControl : DockPanel, IDisposable
 	{
 		foreach (var b in _outputToolBar.GetPanelSelectorButtons (true, false)) b.IsChecked = b == button;
 		if (button is GridButton gb) gb.GridClient.IsVisible = true;
-		_output.Child = button is GridButton g ? g.GridClient.UIElement : _results;
+		_output.Child = button is GridButton g ? g.GridClient.UIElement : button == _outputToolBar.btnDebug ? _debugTabs : (UIElement)_browserPanel ?? _results;
 	}
 
 	void ClearGrids()
@@ -250,6 +257,7 @@ internal class QueryControl : DockPanel, IDisposable
 	{
 		ClearGrids();
 		_runner.Dispose();
+		_browserPanel?.Browser.Dispose();
 		Editor.Dispose();
 	}
 }

@@ -1,4 +1,5 @@
 using LINQPad.ExecutionModel;
+using LINQPad.ExecutionModel.Debugging;
 using LINQPad.RemoteGrid;
 
 namespace LINQPad.UI;
@@ -22,9 +23,18 @@ class QueryRunner : IDisposable
 	public event Action<string, string> OutputReceived;
 	/// <summary>A table that the query dumped to a grid.</summary>
 	public event EventHandler<GridServerEventArgs> GridServerCreated;
+	/// <summary>The debugger failed; the flag says whether the user should be told (e.g. when it can't attach).</summary>
+	public event Action<Exception, bool> DebugError;
 
-	/// <summary>Compiles and runs the query (or selectedText, when given); a compile error comes back as the result's error.</summary>
-	public async Task<QueryRunResult> RunAsync (string selectedText, bool resultsInGrids)
+	/// <summary>The debugger attached to the running query's process, or null.</summary>
+	public DebugProcess DebugProcess { get; private set; }
+
+	/// <summary>
+	/// Compiles and runs the query (or selectedText, when given); a compile error comes back as the result's error. With debug,
+	/// the debugger attaches to the query process before the query starts (breakImmediately: it pauses at once); when it
+	/// can't, DebugError says why, and the query runs without it.
+	/// </summary>
+	public async Task<QueryRunResult> RunAsync (string selectedText, bool resultsInGrids, bool debug = false, bool breakImmediately = false)
 	{
 		EndProcess();
 		IsRunning = true;
@@ -47,12 +57,23 @@ class QueryRunner : IDisposable
 			_process = ProcessClient.Start (query.FrameworkResolver, query.ToString());
 			_process.OutputReceived += (text, html) => OutputReceived?.Invoke (text, html);
 			_process.GridServerCreated += (_, args) => GridServerCreated?.Invoke (this, args);
+			if (debug) await AttachDebuggerAsync (query, breakImmediately, compiler.Program.Input.EditorStartLine);
 			return await _process.RunAsync (compiler, compiled, resultsInGrids);
 		}
 		finally
 		{
 			IsRunning = false;
 		}
+	}
+
+	async Task AttachDebuggerAsync (QueryCore query, bool breakImmediately, int lineOffset)
+	{
+		var debugProcess = new DebugProcess (query, _process) { LineOffset = lineOffset };
+		debugProcess.DebugError += (ex, showUser) => DebugError?.Invoke (ex, showUser);
+		if (await debugProcess.AttachAsync (breakImmediately))
+			DebugProcess = debugProcess;
+		else
+			debugProcess.Dispose();
 	}
 
 	/// <summary>Cancels the run (the query process stops it and ends).</summary>
@@ -63,6 +84,8 @@ class QueryRunner : IDisposable
 
 	void EndProcess()
 	{
+		DebugProcess?.Dispose();
+		DebugProcess = null;
 		_process?.Dispose();
 		_process = null;
 	}

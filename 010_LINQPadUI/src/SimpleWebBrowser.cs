@@ -24,6 +24,7 @@ class SimpleWebBrowser : System.Windows.Forms.WebBrowser, ISimpleWebBrowser, IDi
 
 	public SimpleWebBrowser()
 	{
+		_winFormsHost = new Border { Child = new System.Windows.Forms.Integration.WindowsFormsHost { Child = this } };
 		ApplyTheme(true);
 	}
 

@@ -8,21 +8,27 @@ namespace LINQPad.GUI.Tests;
 
 public class DebuggerTests
 {
-	/// <summary>Starting a debug session attaches through the managed-debugger engine: there is none, and the user is told so.</summary>
+	/// <summary>
+	/// Starting a debug session (a query run with breakpoints, or a step, from its tab: QueryControl.Run → QueryRunner) attaches
+	/// to the query process through the managed-debugger engine: there is none, the user is told so, and the query runs on.
+	/// </summary>
 	[Fact]
-	public async Task Attaching_reports_that_no_debugging_engine_is_available ()
+	public async Task Debugging_a_run_reports_that_no_debugging_engine_is_available_and_the_query_runs_on ()
 	{
-		using var debugProcess = new DebugProcess (new QueryCore(), Environment.ProcessId);
+		AppHost.Instance ??= new GuiAppHost();
+		var query = new QueryCore { QueryKind = ScriptLanguage.Statements };
+		query.SetSource ("\"ran\".Dump();");
+		using var runner = new LINQPad.UI.QueryRunner (query);
 		(Exception Error, bool ShowUser)? reported = null;
-		debugProcess.DebugError += (ex, showUser) => reported = (ex, showUser);
+		runner.DebugError += (ex, showUser) => reported = (ex, showUser);
 
-		Assert.False (await debugProcess.AttachAsync (breakImmediately: true));
+		var result = await runner.RunAsync (null, false, debug: true, breakImmediately: true).WaitAsync (TimeSpan.FromSeconds (60));
 
-		Assert.False (debugProcess.IsAttached);
 		Assert.Equal (MDbgEngine.NoEngineMessage, reported?.Error.Message);
 		Assert.True (reported?.ShowUser);
-		// Nothing is read from a process that isn't there: requests give their default.
-		Assert.False (await debugProcess.UserPauseAsync());
+		Assert.Null (runner.DebugProcess);
+		Assert.Null (result.Error);
+		Assert.Equal ("ran\n", result.Text.ReplaceLineEndings ("\n"));
 	}
 
 	/// <summary>Watch expressions: parsed to a tree, and flagged when evaluating them would call code in the debuggee.</summary>

@@ -130,10 +130,10 @@ class DebugTabControl : TabControl
 			<Style TargetType="{x:Type TabControl}" 
 				xmlns="http://schemas.microsoft.com/winfx/2006/xaml/presentation"
 				xmlns:x="http://schemas.microsoft.com/winfx/2006/xaml"
-				xmlns:controls="clr-namespace:QuaneniaSoftware.Windows.Controls;assembly=APS.Shared.Wpf"
-				xmlns:controlsPrimitives="clr-namespace:QuaneniaSoftware.Windows.Controls.Primitives;assembly=APS.Shared.Wpf"
-				xmlns:data="clr-namespace:QuaneniaSoftware.Windows.Data;assembly=APS.Shared.Wpf"
-				xmlns:themes="clr-namespace:QuaneniaSoftware.Windows.Themes;assembly=APS.Shared.Wpf"
+				xmlns:controls="clr-namespace:QuaneniaSoftware.Windows.Controls;assembly=QuaneniaSoftware.Windows"
+				xmlns:controlsPrimitives="clr-namespace:QuaneniaSoftware.Windows.Controls.Primitives;assembly=QuaneniaSoftware.Windows"
+				xmlns:data="clr-namespace:QuaneniaSoftware.Windows.Data;assembly=QuaneniaSoftware.Windows"
+				xmlns:themes="clr-namespace:QuaneniaSoftware.Windows.Themes;assembly=QuaneniaSoftware.Windows"
 				xmlns:localUI="clr-namespace:LINQPad.UI">
 				<Setter Property="Background" Value="{DynamicResource {x:Static themes:AssetResourceKeys.TabControlTopBackgroundNormalBrushKey}}" />
 				<Setter Property="BorderBrush" Value="{DynamicResource {x:Static themes:AssetResourceKeys.TabControlBorderNormalBrushKey}}" />

@@ -79,10 +79,10 @@ internal class DebugProcess : IDebugProcess, IDisposable
 
 	public bool IsFuncEvalSafeCore => !InStackOverflow && InternallyPaused && FuncEvalThread is { } t && IsAtSafePoint (t.CorThread);
 
-	public DebugProcess (QueryCore query, int processID)
+	public DebugProcess (QueryCore query, ProcessClient processClient)
 	{
 		Query = query;
-		_processID = processID;
+		_processID = processClient.Process.Id;
 		_safeThread ??= Thread.CurrentThread;
 	}
 
