@@ -18,7 +18,6 @@ namespace LINQPad.UI
 	{
 		static ISimpleWebBrowser Create(bool noIE = false)
 		{
-#if BROWSERS
 			// The Xpf engine or macOS always gets the Xpf browser, whatever noIE says; noIE
 			// matters only for other engines.
 			if (BrowserEngine.Current is XpfBrowserEngine || GlobalConstants.IsMac)
@@ -28,10 +27,6 @@ namespace LINQPad.UI
 				return new SimpleWebBrowser2();
 				
 			return new SimpleWebBrowser(); 
-#else
-			// The browsers (SimpleWebBrowser, SimpleWebBrowser2, SimpleWebBrowserXpf) join the build with BROWSERS defined.
-			throw new NotSupportedException ("No web browser is built into this program.");
-#endif
 		}
 
 		Task InitBrowserBSync();
