@@ -92,7 +92,7 @@ internal static partial class AllCommands
 		SelectSqlPanel = ForNone (M, "SQL", null, (Key.D3, Tertiary), name: nameof (SelectSqlPanel));
 		SelectILPanel = ForNone (M, "IL", null, (Key.D4, Tertiary), name: nameof (SelectILPanel));
 		SelectSyntaxTreePanel = ForNone (M, "Syntax Tree", null, (Key.D5, Tertiary), name: nameof (SelectSyntaxTreePanel));
-		SelectDebugPanel = ForNone (M, "Debugger", null, (Key.D6, Tertiary), name: nameof (SelectDebugPanel));
+		SelectDebugPanel = ForScript (M, "Debugger", null, (Key.D6, Tertiary), qc => qc.SelectDebugPanel(), name: nameof (SelectDebugPanel));
 		SelectNextResultsPanel = ForNone (M, "Next Results Panel", null, (Key.PageDown, Tertiary), name: nameof (SelectNextResultsPanel));
 		SelectPreviousResultsPanel = ForNone (M, "Previous Results Panel", null, (Key.PageUp, Tertiary), name: nameof (SelectPreviousResultsPanel));
 		Submenu ("Results _Outlining", Menus.ResultsOutlining);
@@ -111,25 +111,36 @@ internal static partial class AllCommands
 		ScrollResultsToEnd = ForNone (M, "Scroll Results to End", null, (Key.End, ResultsScrollMod), name: nameof (ScrollResultsToEnd));
 		ToggleAutoScrollResults = ForNone (M, "Auto-scroll Results", null, null, name: nameof (ToggleAutoScrollResults));
 
-		// Running a query needs the query process's channel (ProcessClient), which no built part holds yet.
+		// A query runs in a query process (QueryControl.Run). Execute runs the selected text when there is a selection,
+		// unless the user's options turn that off (then Execute Selection does it).
 		M = Menus.Script;
-		Execute = ForNone (M, "E_xecute", null, Multi (Key.F5, (Key.E, Primary)), name: nameof (Execute));
-		ExecuteSelection = ForNone (M, "Execute _Selection", null, (Key.F5, Shift), name: nameof (ExecuteSelection));
-		CancelAndKillProcess = ForNone (M, "Cancel All Threads and _Reset", null, (Key.F5, Secondary), name: nameof (CancelAndKillProcess));
+		Execute = ForScript (M, "E_xecute", WpfImages.Play, Multi (Key.F5, (Key.E, Primary)), qc => qc.Run (!UserOptions.Instance.DisableExecuteSelection), qc => !qc.IsRunning, name: nameof (Execute));
+		ExecuteSelection = ForScript (M, "Execute _Selection", null, (Key.F5, Shift), qc => qc.Run (true), qc => !qc.IsRunning, name: nameof (ExecuteSelection));
+		Cancel = ForScript (M, "_Cancel", WpfImages.Stop, null, qc => qc.Cancel(), qc => qc.IsRunning, name: nameof (Cancel));
+		CancelAndKillProcess = ForScript (M, "Cancel All Threads and _Reset", null, (Key.F5, Secondary), qc => qc.CancelAndKillProcess(), name: nameof (CancelAndKillProcess));
 		ToggleOptimizations = ForMain (M, "Compile with _Optimizations", null, (Key.O, Tertiary), _ => MainForm.OptimizeScripts = !MainForm.OptimizeScripts,
 			onMenuShow: (_, cmd) => cmd.IsChecked = MainForm.OptimizeScripts, name: nameof (ToggleOptimizations)).Separate();
 		ShowScriptProperties = ForNone (M, "Query _Properties...", null, Key.F4, name: nameof (ShowScriptProperties)).Separate();
 
+		// The debugger attaches to the query process when a query with breakpoints runs, or when stepping starts a run.
 		M = Menus.Debug;
-		ExecuteWithoutDebugger = ForNone (M, "Execute without Debugger", null, (Key.F5, Primary), name: nameof (ExecuteWithoutDebugger));
-		ToggleBreakpoint = ForNone (M, "Toggle _Breakpoint", null, Key.F9, name: nameof (ToggleBreakpoint));
+		ExecuteWithoutDebugger = ForScript (M, "Execute without Debugger", null, (Key.F5, Primary), qc => qc.ExecuteWithoutDebugger(),
+			qc => !qc.IsRunning || qc.PausedDebugProcess != null, name: nameof (ExecuteWithoutDebugger));
+		StepInto = ForScript (M, "Step _Into", null, Key.F11, qc => qc.Step (true, false), qc => !qc.IsRunning || qc.PausedDebugProcess != null, name: nameof (StepInto));
+		StepOver = ForScript (M, "Step _Over", null, Key.F10, qc => qc.Step (false, false), qc => !qc.IsRunning || qc.PausedDebugProcess != null, name: nameof (StepOver));
+		StepOut = ForScript (M, "Step Ou_t", null, (Key.F11, Shift), qc => qc.Step (false, true), qc => qc.PausedDebugProcess != null, name: nameof (StepOut));
+		ToggleBreakpoint = ForEditor (M, "Toggle _Breakpoint", Key.F9, qc => qc.ToggleBreakpoint(), name: nameof (ToggleBreakpoint)).Separate();
 
 		M = Menus.Tools;
 		ShowSettings = ForMain (M, "_Settings...", null, (Key.OemComma, Primary), mf => new OptionsWindow().ShowDialog (true), name: nameof (ShowSettings));
 
-		// Results grids (editing, through the query process) are not built yet.
+		M = Menus.Help;
+		ShowAboutDialog = ForMain (M, "_About LINQPad", null, null, mf => new AboutWindow().ShowDialog (true), name: nameof (ShowAboutDialog));
+
+		// The grids' own commands (add, delete, save, insert …) are bound by each grid (GridClient); editing is for the
+		// editions that allow it (GridClient.CanEdit).
 		M = DataGrid = new CommandGroup ("Data Grid");
-		EditDataInGrid = ForNone (M, "Edit Data", null, null, name: nameof (EditDataInGrid));
+		EditDataInGrid = ForScript (M, "Edit Data", null, null, qc => qc.SelectedGridClient?.EditData(), qc => qc.SelectedGridClient?.CanEdit() == true, name: nameof (EditDataInGrid));
 		AddRowToGrid = ForNone (M, "Add Row", null, (Key.Insert, Primary), name: nameof (AddRowToGrid));
 		DeleteRowsFromGrid = ForNone (M, "Delete Rows", null, (Key.Delete, Primary), name: nameof (DeleteRowsFromGrid));
 		SaveChangesToGrid = ForNone (M, "Save Changes", null, null, name: nameof (SaveChangesToGrid));

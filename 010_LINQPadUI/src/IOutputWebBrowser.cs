@@ -9,13 +9,15 @@ internal interface IOutputWebBrowser : IApplyTheme
 
 	Task ClearContentBSync ();
 
-	/// <summary>Called before the browser's control moves to another parent (a browser control may have to keep its page across the move).</summary>
-	void BeginReparenting ();
+	/// <summary>
+	/// Called before the browser's control moves to another parent (a browser control may have to keep its page across the
+	/// move); the move is over when the result is disposed.
+	/// </summary>
+	IAsyncDisposable BeginReparenting ();
 }
 
 /// <summary>The browser that shows query results: an output browser that is also a simple web browser, of the current browser engine.</summary>
 internal interface IResultsWebBrowser : IOutputWebBrowser, ISimpleWebBrowser
 {
-	static IResultsWebBrowser Create () =>
-		ISimpleWebBrowser.Create () as IResultsWebBrowser ?? throw new NotSupportedException ("The web browser cannot show results.");
+	static IResultsWebBrowser Create () => new OutputWebBrowser (ISimpleWebBrowser.Create ());
 }
