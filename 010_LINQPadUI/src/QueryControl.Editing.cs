@@ -2,19 +2,10 @@ using LINQPad.UI.EditorTagging;
 
 namespace LINQPad.UI;
 
-/// <summary>The editor services' side of a query's tab: AI availability, namespaces that code fixes add, and the output
+/// <summary>The editor services' side of a query's tab: errors near a line, namespaces that code fixes add, and the output
 /// that the AI diff review writes for developers.</summary>
 partial class QueryControl
 {
-	/// <summary>Whether the AI features can be used; when they can't and not <paramref name="quiet"/>, says why. They need a
-	/// paid edition, so without a licence they never can.</summary>
-	public static bool ValidateAI (bool quiet)
-	{
-		if (MainForm.Instance?.Edition >= MainForm.EditionLevel.Premium && !AutocompletionManager.DisableAI && AIOptions.Instance.Enabled) return true;
-		if (!quiet) MainForm.Instance?.ActivateAutocompletion ();
-		return false;
-	}
-
 	/// <summary>Whether an error that the AI assistant could fix is near the line (within two lines).</summary>
 	public bool HasErrorForAINearLine (int lineIndex)
 	{
