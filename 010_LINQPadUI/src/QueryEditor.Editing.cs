@@ -18,6 +18,27 @@ partial class QueryEditor
 	EditorNavigator _navigator;
 	QuaneniaSoftware.Text.TextPosition _caretPosition;
 
+	static readonly LINQPad.UI.Lexing.DocumentManager _documentManager = new ();
+
+	/// <summary>Gives the document the language of the query's kind (its lexer, outlining and line commenting): C# and F# the
+	/// language services' languages, SQL its language definition's.</summary>
+	public void UpdateLanguage ()
+	{
+		var kind = QueryControl.Query.QueryKind;
+		var key = kind.IsCSharp () ? "CSharp" : kind.IsFSharp () ? "FSharp" : kind.IsSql () ? "Sql" : null;
+		if (key == null || Document.Language?.Key == key) return;
+		if (key == "FSharp")
+			Document.Language = new LINQPad.UI.Lexers.FSharpSyntaxLanguage (_documentManager);
+		else if (key == "CSharp")
+		{
+			var language = new LINQPad.UI.Lexing.RoslynSyntaxLanguage (key, _documentManager);
+			LINQPad.UI.Lexing.LanguageLoaderUI.InitializeLanguage (language, key);
+			Document.Language = language;
+		}
+		else
+			Document.Language = LINQPad.UI.Lexing.LanguageLoaderUI.GetLanguage (key);
+	}
+
 	/// <summary>Where the caret was, for navigating back and forward.</summary>
 	public EditorNavigator Navigator => _navigator ??= new EditorNavigator (this);
 

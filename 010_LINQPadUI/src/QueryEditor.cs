@@ -12,6 +12,8 @@ internal partial class QueryEditor : CustomSyntaxEditor
 		QueryControl = queryControl;
 		IsLineNumberMarginVisible = true;
 		EditorUndoRedo.Attach (Document.UndoHistory);
+		UpdateLanguage ();
+		queryControl.Query.Changed += (_, _) => UpdateLanguage ();
 	}
 
 	public int CaretOffset

@@ -8,8 +8,9 @@ namespace LINQPad.UI.Lexing;
 
 /// <summary>
 /// The query editor's language for the languages that the program's language services handle (C#, VB, F#): its
-/// documents are the document manager's, and its outlining comes from its parse data (braces and regions, through
-/// RoslynOutliner). A derived language loads its lexer from its language definition.
+/// documents are the document manager's, its outlining comes from its parse data (braces and regions, through
+/// RoslynOutliner), and lines are commented at their shared indent. A derived language loads its lexer from its
+/// language definition.
 /// </summary>
 class RoslynSyntaxLanguage : SyntaxLanguage
 {
@@ -23,6 +24,7 @@ class RoslynSyntaxLanguage : SyntaxLanguage
 		DocumentManager = documentManager;
 		RegisterService<IParser> (new BraceOutliningParser ());
 		RegisterService<IOutliner> (new RoslynOutliner ());
+		RegisterService<QuaneniaSoftware.Text.ILineCommenter> (new SmartLineBasedLineCommenter (key == "VB" ? "'" : "//"));
 		RegisterService (new CollapsedRegionQuickInfoProvider ());
 	}
 }

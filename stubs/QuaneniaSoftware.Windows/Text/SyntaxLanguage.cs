@@ -17,7 +17,7 @@ using QuaneniaSoftware.Text.Lexing.Implementation;
 
 namespace QuaneniaSoftware.Text
 {
-	public interface ISyntaxLanguage
+	public partial interface ISyntaxLanguage
 	{
 		string Key { get; }
 		void RegisterService<T> (T service) where T : class;
@@ -28,7 +28,7 @@ namespace QuaneniaSoftware.Text
 
 namespace QuaneniaSoftware.Text.Implementation
 {
-	public class SyntaxLanguage : ISyntaxLanguage
+	public partial class SyntaxLanguage : ISyntaxLanguage
 	{
 		readonly Dictionary<Type, object> _services = new ();
 

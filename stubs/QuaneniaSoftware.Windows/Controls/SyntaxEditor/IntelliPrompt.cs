@@ -3,7 +3,8 @@
 // a placement target), the base of quick-info providers (a language service that makes a context for the point the
 // pointer rests on and opens a session for it), the content providers that make a tip's content from plain text or
 // from simple HTML (text with <br/>, <b>, <i>, <u> and <span> elements and character entities), and the result of
-// hit-testing a view.
+// hit-testing a view. When the pointer rests on a view's text, the view asks its document's language's quick-info
+// providers for a session, and closes theirs when the pointer leaves.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,6 +14,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Threading;
 using System.Windows.Media;
 using TextRange = QuaneniaSoftware.Text.TextRange;
 using QuaneniaSoftware.Text;
@@ -39,6 +42,72 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor
 		/// <summary>The margin at the point, when Type is ViewMargin.</summary>
 		IEditorViewMargin ViewMargin { get; }
 	}
+}
+
+namespace QuaneniaSoftware.Text
+{
+	public partial interface ISyntaxLanguage
+	{
+		/// <summary>The services registered under any type that are of type T.</summary>
+		IEnumerable<T> GetServices<T> () where T : class;
+	}
+}
+
+namespace QuaneniaSoftware.Text.Implementation
+{
+	public partial class SyntaxLanguage
+	{
+		public IEnumerable<T> GetServices<T> () where T : class
+		{
+			lock (_services) return _services.Values.OfType<T> ().Distinct ().ToArray ();
+		}
+	}
+}
+
+namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor.Primitives
+{
+	using QuaneniaSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.Implementation;
+
+	public partial class EditorView
+	{
+		DispatcherTimer _hoverTimer;
+		Point _hoverPoint;
+
+		static EditorView ()
+		{
+			EventManager.RegisterClassHandler (typeof (EditorView), Mouse.MouseMoveEvent, new MouseEventHandler ((s, e) => ((EditorView)s).OnPointerMove (e)), true);
+			EventManager.RegisterClassHandler (typeof (EditorView), Mouse.MouseLeaveEvent, new MouseEventHandler ((s, e) => ((EditorView)s).OnPointerLeave ()), true);
+		}
+
+		IEnumerable<QuickInfoProviderBase> QuickInfoProviders => (SyntaxEditor?.Document?.Language?.GetServices<QuickInfoProviderBase> ()) ?? [];
+
+		void OnPointerMove (MouseEventArgs e)
+		{
+			_hoverPoint = e.GetPosition (_textArea);
+			_hoverTimer ??= new DispatcherTimer (TimeSpan.FromMilliseconds (400), DispatcherPriority.Input, (s, a) => OnPointerHover (), Dispatcher);
+			_hoverTimer.Stop ();
+			_hoverTimer.Start ();
+		}
+
+		void OnPointerHover ()
+		{
+			_hoverTimer.Stop ();
+			int offset = _textArea.GetCharacterIndexFromPoint (_hoverPoint, false);
+			if (offset < 0) return;
+			var hit = new HitTestResult (HitTestResultType.TextArea, SyntaxEditor, this, offset, CurrentSnapshot.OffsetToPosition (offset), null);
+			foreach (var provider in QuickInfoProviders)
+				if (provider.OnPointerHover (hit)) return;
+		}
+
+		void OnPointerLeave ()
+		{
+			_hoverTimer?.Stop ();
+			foreach (var provider in QuickInfoProviders) provider.OnPointerLeave (this);
+		}
+	}
+
+	sealed record HitTestResult (HitTestResultType Type, QuaneniaSoftware.Windows.Controls.SyntaxEditor.SyntaxEditor SyntaxEditor, IEditorView View, int Offset,
+		TextPosition Position, QuaneniaSoftware.Windows.Controls.SyntaxEditor.Margins.IEditorViewMargin ViewMargin) : IHitTestResult;
 }
 
 namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt
