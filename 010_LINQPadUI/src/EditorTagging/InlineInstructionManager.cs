@@ -16,7 +16,7 @@ using QuaneniaSoftware.Text.Searching.Implementation;
 
 using LINQPad.UI.AI;
 
-using AllCommands = LINQPad.AllCommands;
+using AllCommands = LINQPad.UI.AllCommands;
 using AILog = LINQPad.AI.AILog;
 using Brushes = System.Windows.Media.Brushes;
 using Cursors = System.Windows.Input.Cursors;
@@ -24,6 +24,7 @@ using FontFamily = System.Windows.Media.FontFamily;
 using ListSortDirection = System.ComponentModel.ListSortDirection;
 using Window = System.Windows.Window;
 using Parser = QuaneniaSoftware.Text.Languages.CSharp.Implementation.Parser;
+using TextRange = QuaneniaSoftware.Text.TextRange;
 using Diff = LINQPad.UI.AI.AIAgent.Diff;
 using NewCode = LINQPad.UI.AI.AIAgent.NewCode;
 
@@ -470,7 +471,7 @@ class InlineInstructionTag : INotifyPropertyChanged, IIntraLineSpacerTag
 					// An empty document takes the code as one insertion. Otherwise the trimmed
 					// texts are diffed, so the change shows as reviewable hunks.
 					if (string.IsNullOrWhiteSpace(source))
-						Manager.ChangesPanel.AddDiff(Manager.Editor, 0, 0, newCode.Code, true, explanation: newCode.Explanation, discussAction: promoteToChat);
+						Manager.ChangesPanel.AddDiff(Manager.Editor, 0, 0, newCode.Code, true, null, annotation: newCode.Explanation, promoteToChat: promoteToChat);
 					else
 					{
 						var patch = DiffUtil.CompareText(source.TrimEnd(), newCode.Code.TrimEnd());
