@@ -94,8 +94,25 @@ internal static class Extensions
 		catch (Exception ex) when (predicate (ex)) { return valueIfError; }
 	}
 
+	/// <summary>The task's result, or selector's value for its exception when it fails with one that the predicate accepts.</summary>
+	public static async Task<T> OnErrorSelect<T> (this Task<T> task, Func<Exception, bool> predicate, Func<Exception, T> selector)
+	{
+		try { return await task; }
+		catch (Exception ex) when (predicate (ex)) { return selector (ex); }
+	}
+
+	/// <summary>Completes with the task, or is canceled when the token is (the task itself runs on).</summary>
+	public static Task<T> WithCancellation<T> (this Task<T> task, CancellationToken cancelToken) => task.WaitAsync (cancelToken);
+
 	/// <summary>Completes with the task, or fails with a TimeoutException once the milliseconds have passed.</summary>
 	public static Task WithTimeout (this Task task, int milliseconds) => task.WaitAsync (TimeSpan.FromMilliseconds (milliseconds.ToDebugTimeout ()));
+
+	/// <summary>
+	/// The task's result, or a TimeoutException once the milliseconds have passed; with evenWhenDebugging the timeout holds
+	/// also while timeouts are switched off (Log.DisableTimeouts).
+	/// </summary>
+	public static Task<T> WithTimeout<T> (this Task<T> task, int milliseconds, bool evenWhenDebugging) =>
+		task.WaitAsync (TimeSpan.FromMilliseconds (evenWhenDebugging ? milliseconds : milliseconds.ToDebugTimeout ()));
 
 	/// <summary>The timeout, or none while timeouts are switched off (Log.DisableTimeouts).</summary>
 	public static int ToDebugTimeout (this int milliseconds) => Log.DisableTimeouts ? Timeout.Infinite : milliseconds;

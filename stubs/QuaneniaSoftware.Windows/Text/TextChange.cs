@@ -23,7 +23,7 @@ namespace QuaneniaSoftware.Text
 		public override string ToString () => Key;
 	}
 
-	public static class TextChangeTypes
+	public static partial class TextChangeTypes
 	{
 		public static readonly ITextChangeType AutoComplete = new TextChangeType (nameof (AutoComplete));
 		public static readonly ITextChangeType CommentLines = new TextChangeType (nameof (CommentLines));
@@ -64,6 +64,8 @@ namespace QuaneniaSoftware.Text
 	{
 		ITextChangeType Type { get; }
 		object CustomData { get; }
+		/// <summary>The operations as applied (empty until the change is applied).</summary>
+		IReadOnlyList<ITextChangeOperation> Operations { get; }
 		void InsertText (int offset, string text);
 		void DeleteText (int offset, int length);
 		void DeleteText (TextRange range);
@@ -71,11 +73,17 @@ namespace QuaneniaSoftware.Text
 		void ReplaceText (TextRange range, string text);
 		/// <summary>Applies the operations to the document (once); false when it was applied before.</summary>
 		bool Apply ();
+		/// <summary>Applies the operations; the view that shows the ranges (a selection) moves them with the change.</summary>
+		bool Apply (ITextPositionRangeCollection positionRanges, TextRangeTrackingModes trackingModes);
 	}
 
 	/// <summary>One applied operation, its offset in the text that the operations before it left.</summary>
-	sealed record TextChangeOperation (int Offset, string DeletedText, string InsertedText)
+	sealed record TextChangeOperation (int Offset, string DeletedText, string InsertedText) : ITextChangeOperation
 	{
+		public int StartOffset => Offset;
+		public int DeletionLength => DeletedText.Length;
+		public bool IsProgrammaticTextReplacement { get; init; }
+
 		public TextChangeOperation Inverse => new (Offset, InsertedText, DeletedText);
 
 		/// <summary>Moves an offset of the text before the operation into the text after it. An offset at the
@@ -119,6 +127,7 @@ namespace QuaneniaSoftware.Text
 		public object CustomData => Options?.CustomData;
 		/// <summary>The operations as applied (set by Apply).</summary>
 		public IReadOnlyList<TextChangeOperation> Operations { get; private set; }
+		IReadOnlyList<ITextChangeOperation> ITextChange.Operations => Operations ?? [];
 
 		public void InsertText (int offset, string text) => Add (offset, 0, text);
 		public void DeleteText (int offset, int length) => Add (offset, length, "");
@@ -132,6 +141,8 @@ namespace QuaneniaSoftware.Text
 			if (length < 0) throw new ArgumentOutOfRangeException (nameof (length));
 			_requests.Add ((offset, length, text ?? ""));
 		}
+
+		public bool Apply (ITextPositionRangeCollection positionRanges, TextRangeTrackingModes trackingModes) => Apply ();
 
 		public bool Apply ()
 		{
@@ -163,7 +174,7 @@ namespace QuaneniaSoftware.Text
 				}
 				start = Math.Clamp (start, 0, text.Length);
 				end = Math.Clamp (end, start, text.Length);
-				var op = new TextChangeOperation (start, text.ToString (start, end - start), insert);
+				var op = new TextChangeOperation (start, text.ToString (start, end - start), insert) { IsProgrammaticTextReplacement = Type == TextChangeTypes.TextReplacement };
 				text.Remove (start, end - start).Insert (start, insert);
 				ops.Add (op);
 			}
