@@ -1,8 +1,4 @@
 using QuaneniaSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.Implementation;
-using APS.Expand;
-using APS.Shared;
-using LINQPad.InternalExtensions;
-using LINQPad.Native;
 using LINQPad.UI.AI;
 using System.Diagnostics;
 using System.Windows.Input;

@@ -17,7 +17,7 @@ namespace LINQPad.UI.AI.Assistant
             _originalSelectionBrush = SelectionBrush;
 
             ApplyTheme();
-            RunOnWinFormsTimer(() => Style = (Style)FindResource(typeof(TextBox)));
+            RunOnWpfTimer(() => Style = (Style)FindResource(typeof(TextBox)), 1);
         }
 
         public void ApplyTheme()

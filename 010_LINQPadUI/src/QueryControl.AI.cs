@@ -1,0 +1,128 @@
+using System.Threading;
+using LINQPad.UI.AI;
+using LINQPad.UI.AI.Assistant;
+using SqlParser.Completion;
+
+namespace LINQPad.UI;
+
+/// <summary>
+/// The AI features of a query's tab: the SQL-to-LINQ panel over the editor (and the side channel that runs its SQL on the
+/// query's connection), the chat panel at the right, the model's reasoning, and text that an agent writes into the editor.
+/// </summary>
+partial class QueryControl
+{
+	SqlToLinqElement _sqlToLinq;
+	SideChannelResults _sideChannel;
+	CancellationTokenSource _sideChannelCancel;
+	ChatPanel _chat;
+	DynamicSchemaProvider _schemaProvider;
+	readonly TextBox _reasoning = new() { IsReadOnly = true, TextWrapping = TextWrapping.Wrap, Width = 300, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Visibility = Visibility.Collapsed };
+
+	/// <summary>The SQL-to-LINQ panel, once it was shown.</summary>
+	public SqlToLinqElement SqlToLinq => _sqlToLinq;
+
+	/// <summary>Shows the SQL-to-LINQ panel above the editor (made the first time) and focuses its SQL.</summary>
+	public void ShowSqlToLinq ()
+	{
+		if (_sqlToLinq == null) Children.Insert (0, (_sqlToLinq = new SqlToLinqElement (this)).SetDock (Dock.Top));
+		_sqlToLinq.SetVisible (true);
+		_sqlToLinq.FocusTextBox();
+	}
+
+	public LanguageEditorOptions GetLanguageOptions () => new()
+	{
+		ConvertTabsToSpaces = UserOptions.Instance.ConvertTabsToSpaces,
+		TabSize = Editor.Document.TabSize
+	};
+
+	/// <summary>The schema of the query's connection, for SQL completion (one per tab; dropped when the connection changes).</summary>
+	public ISchemaProvider GetSchemaProvider () =>
+		_schemaProvider?.Query.Repository == Query.Repository && _schemaProvider != null ? _schemaProvider : _schemaProvider = new DynamicSchemaProvider (Query);
+
+	/// <summary>Gets the provider of what the schema adds beyond tables and columns (the same schema provider).</summary>
+	public Func<ISupplementarySchemaProvider> GetSupplementarySchemaProvider => () => (DynamicSchemaProvider)GetSchemaProvider();
+
+	/// <summary>The outlining margin shows only when the text has something to collapse.</summary>
+	public void NotifyOutliningCompleted (bool hasNodes) => Editor.IsOutliningMarginVisible = hasNodes;
+
+	/// <summary>Shows HTML (the results of the side channel's SQL) under the SQL-to-LINQ panel; empty HTML clears it.</summary>
+	public async Task SetSideChannelHtmlBSync (string html)
+	{
+		if (_sideChannel == null)
+		{
+			if (string.IsNullOrEmpty (html)) return;
+			Children.Insert (_sqlToLinq == null ? 0 : Children.IndexOf (_sqlToLinq) + 1, (_sideChannel = new SideChannelResults { Height = 220 }).SetDock (Dock.Top));
+			_sqlToLinq?.UpdateVerticalLayout (true);
+		}
+		await _sideChannel.SetHtmlBSync (html ?? "");
+	}
+
+	/// <summary>Runs SQL on the query's connection (not through the query) and returns its results as an HTML table, or the error.</summary>
+	public async Task<string> RunSideChannelSqlQuery (string sql)
+	{
+		var repository = Query.Repository;
+		if (repository?.Driver == null) return "<p>The query has no connection.</p>";
+		var cancel = _sideChannelCancel = new CancellationTokenSource();
+		try
+		{
+			return await Task.Run (() =>
+			{
+				using var cx = repository.Driver.GetOpenConnection (repository);
+				using var cmd = cx.CreateCommand();
+				cmd.CommandText = sql;
+				using var _ = cancel.Token.Register (cmd.Cancel);
+				using var reader = cmd.ExecuteReader();
+				static string Encode (object o) => System.Net.WebUtility.HtmlEncode (o is DBNull ? "null" : Convert.ToString (o));
+				var html = new StringBuilder ("<table><tr>");
+				for (int i = 0; i < reader.FieldCount; i++) html.Append ("<th>").Append (Encode (reader.GetName (i))).Append ("</th>");
+				html.Append ("</tr>");
+				for (int row = 0; row < 1000 && reader.Read(); row++)
+				{
+					html.Append ("<tr>");
+					for (int i = 0; i < reader.FieldCount; i++) html.Append ("<td>").Append (Encode (reader.GetValue (i))).Append ("</td>");
+					html.Append ("</tr>");
+				}
+				return html.Append ("</table>").ToString();
+			}, cancel.Token);
+		}
+		catch (Exception ex)
+		{
+			return cancel.IsCancellationRequested ? "<p>Cancelled</p>" : "<p>" + System.Net.WebUtility.HtmlEncode (ex.Message) + "</p>";
+		}
+	}
+
+	public void CancelSideChannelSqlQuery () => _sideChannelCancel?.Cancel();
+
+	/// <summary>The model's reasoning so far (shown in the reasoning panel at the right).</summary>
+	public void SetThinkingText (string text)
+	{
+		if (_reasoning.Parent == null) Children.Insert (0, _reasoning.SetDock (Dock.Right));
+		_reasoning.Text = text ?? "";
+		_reasoning.ScrollToEnd();
+	}
+
+	public void ToggleReasoningPanel () => _reasoning.SetVisible (_reasoning.Visibility != Visibility.Visible && _reasoning.Parent != null);
+
+	/// <summary>Replaces the editor's text as one change that Undo takes back.</summary>
+	public void ReplaceSourceNondestructively (string source) => Editor.Document.SetText (QuaneniaSoftware.Text.TextChangeTypes.Custom, source ?? "");
+
+	/// <summary>Opens a new AI chat at the right of the tab (replacing any earlier one), with an empty message to type.</summary>
+	public ChatPanel ActivateNewDefaultAiAssistant ()
+	{
+		if (!ValidateAI (false)) return null;
+		if (_chat != null) Children.Remove (_chat);
+		Children.Insert (0, (_chat = new ChatPanel { Width = 380 }).SetDock (Dock.Right));
+		return _chat;
+	}
+
+	/// <summary>Continues the SQL-to-LINQ agent's work in a chat: its task and its LINQ, then the user's message.</summary>
+	public void PromoteToChat (SqlToLinqAgent agent, string message)
+	{
+		var chat = ActivateNewDefaultAiAssistant();
+		if (chat == null || agent == null) return;
+		chat.ModelSelectorProps.CopyFrom (agent.ModelSelectorProps);
+		chat.ChatMessages.Last().ChatText = agent.FollowupUserChatMessage;
+		chat.ChatMessages.Add (MessagePanel.Create (chat, LINQPad.AI.RoleKind.Assistant, agent.Response?.Value as string ?? ""));
+		chat.ChatMessages.Add (MessagePanel.Create (chat, LINQPad.AI.RoleKind.User, message));
+	}
+}
