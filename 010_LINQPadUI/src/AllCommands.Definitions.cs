@@ -67,12 +67,15 @@ internal static partial class AllCommands
 		M = Menus.AI;
 		AIComplete = ForEditorPro (M, "AI _Complete", null, (Key.OemPeriod, Alt), name: nameof (AIComplete));
 		AIEditorAgent = ForEditorPro (M, "AI _Edit...", null, (Key.I, Primary), name: nameof (AIEditorAgent));
-		AIChat = ForNone (M, "AI C_hat", null, (Key.I, Secondary), name: nameof (AIChat));
+		// The AI commands check the licence (QueryControl.ValidateAI), which shows its message in the free edition.
+		AIChat = ForScript (M, "AI C_hat", null, (Key.I, Secondary), qc => qc.ActivateNewDefaultAiAssistant()?.ChatMessages.Last().FocusText(), name: nameof (AIChat));
+		ConvertSqlToLinq = ForScript (M, "Convert _SQL to LINQ...", null, null, qc => { if (QueryControl.ValidateAI (false)) qc.ShowSqlToLinq(); }, name: nameof (ConvertSqlToLinq));
+		AISettings = ForMain (M, "AI _Settings...", null, null, mf => new OptionsWindow (null, LINQPad.UI.AI.ProvidersUI.ProvidersPanel.PanelText).ShowDialog (true), name: nameof (AISettings)).Separate();
 		AIErrorHelp = ForNone (M, "Fix Error with AI", null, (Key.E, Tertiary), name: nameof (AIErrorHelp));
 		SelectAIPanel = ForNone (M, "Show AI Panel", null, null, name: nameof (SelectAIPanel));
-		ToggleReasoningPanel = ForNone (M, "Show Reasoning", null, (Key.R, Tertiary), name: nameof (ToggleReasoningPanel));
-		ExecuteSqlToLinqSql = ForNone (M, "Run SQL (SQL to LINQ)", null, null, name: nameof (ExecuteSqlToLinqSql));
-		CancelSqlToLinqSql = ForNone (M, "Cancel SQL (SQL to LINQ)", null, null, name: nameof (CancelSqlToLinqSql));
+		ToggleReasoningPanel = ForScript (M, "Show Reasoning", null, (Key.R, Tertiary), qc => qc.ToggleReasoningPanel(), name: nameof (ToggleReasoningPanel));
+		ExecuteSqlToLinqSql = ForScript (M, "Run SQL (SQL to LINQ)", null, null, qc => qc.SqlToLinq.ExecuteSql(), qc => qc.SqlToLinq != null, name: nameof (ExecuteSqlToLinqSql));
+		CancelSqlToLinqSql = ForScript (M, "Cancel SQL (SQL to LINQ)", null, null, qc => qc.SqlToLinq.CancelSql(), qc => qc.SqlToLinq != null, name: nameof (CancelSqlToLinqSql));
 
 		M = Menus.View;
 		ToggleHideExplorers = ForMain (M, "Show _Explorer Trees", null, (Key.T, Secondary), mf => mf.IsExplorerVisible = !mf.IsExplorerVisible,

@@ -20,6 +20,7 @@ using QuaneniaSoftware.Text.References;
 using QuaneniaSoftware.Text.Scoping;
 using Key = System.Windows.Input.Key;
 using LINQPad.UI.AI.Assistant;
+using LINQPad.AI;
 using Exception = System.Exception;
 
 namespace LINQPad.UI; 

@@ -33,6 +33,7 @@ internal partial class OptionsWindow : DialogWindow
 	{
 		var panels = new List<OptionsPanel>();
 		AddPanels (panels);
+		panels.Add (new AI.ProvidersUI.ProvidersPanel());
 		return panels;
 	}
 
