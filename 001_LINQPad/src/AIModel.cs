@@ -27,6 +27,14 @@ public class AIModel
 	public double? PriceRatio { get; set; }
 
 	/// <summary>A copy for one provider's own list (so that hiding it there leaves the known provider's list alone).</summary>
+	/// <summary>The name as a model list shows it: with a note when the model costs more than the provider's usual price.</summary>
+	[System.Text.Json.Serialization.JsonIgnore]
+	public string NameAndWarning => PriceRatio is > 1 ? $"{Name}  ({PriceRatio:0.#}× price)" : Name;
+
+	/// <summary>The second column of a model list: what kind of model it is.</summary>
+	[System.Text.Json.Serialization.JsonIgnore]
+	public string Category => SupportsReasoningHints ? "Reasoning" : null;
+
 	internal AIModel Clone () => (AIModel)MemberwiseClone();
 
 	public override string ToString () => Name;
