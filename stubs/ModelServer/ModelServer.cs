@@ -28,6 +28,16 @@ public sealed class ModelServer : IDisposable
 	/// <summary>Writes a line for each request (e.g. to the console).</summary>
 	public Action<string> Log { get; set; }
 
+	/// <summary>A port of 127.0.0.1 that nothing listens on now.</summary>
+	public static int FreePort ()
+	{
+		var listener = new System.Net.Sockets.TcpListener (IPAddress.Loopback, 0);
+		listener.Start();
+		var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+		listener.Stop();
+		return port;
+	}
+
 	public ModelServer (int port)
 	{
 		BaseAddress = $"http://127.0.0.1:{port}/";

@@ -1,4 +1,3 @@
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json.Nodes;
 using LINQPad.AI;
@@ -19,7 +18,7 @@ namespace LINQPad.GUI.Tests;
 [Collection (nameof (AIAgentTests))]
 public class AIAgentTests : IDisposable
 {
-	readonly ModelServer.ModelServer _server = new (FreePort());
+	readonly ModelServer.ModelServer _server = new (ModelServer.ModelServer.FreePort());
 	readonly AIProvider _provider;
 	readonly List<string> _steps = new();
 
@@ -134,6 +133,21 @@ public class AIAgentTests : IDisposable
 		Assert.Equal (Script, query.Source);
 	}
 
+	/// <summary>The patcher's rules: headers are only hints, the nearest match wins, hunks apply in order, line ends are kept.</summary>
+	[Fact]
+	public void Patch_hunks_match_by_context_nearest_their_header_in_order ()
+	{
+		var source = "a\r\nx = 1;\r\nb\r\nc\r\nx = 1;\r\nd\r\ne";
+		// The header names line 4, so the second "x = 1;" is meant; a later hunk that only matches above it overlaps.
+		var patch = DiffUtil.ApplyPatch ("@@ -4,2 +4,2 @@\n c\n-x = 1;\n+x = 2;\n@@ -99 @@\n d\n+f\n@@ -1 @@\n-a\n+A\n", source);
+
+		var file = Assert.Single (patch.Files);
+		Assert.Equal ("a\r\nx = 1;\r\nb\r\nc\r\nx = 2;\r\nd\r\nf\r\ne", file.OutputFullText);
+		Assert.Equal ([(4, "x = 2;"), (6, "f")], file.Edits.Select (e => (e.LineIndex, e.InsertLines[0])));
+		var error = Assert.Single (file.Errors);
+		Assert.Equal ((LINQPad.Patcher.PatchErrorType.OverlappingHunk, 7), (error.Type, error.FailedMatch.DiffLocation.StartLine));
+	}
+
 	static Repository SqliteShop ()
 	{
 		var path = Path.Combine (Path.GetTempPath(), "lp_ai_" + Guid.NewGuid().ToString ("N") + ".db");
@@ -195,15 +209,6 @@ public class AIAgentTests : IDisposable
 		var fix = (JsonArray)JsonNode.Parse (_server.Requests.ElementAt (2).Body)["messages"];
 		Assert.Equal ("Customers.Select (c => c.Nmae)\n", (string)fix[2]["content"]);
 		Assert.Contains ("Line 1: Customers.Select (c => c./*⟪Error⟫*/Nmae)   // 'Customer' does not contain a definition for 'Nmae'", (string)fix[3]["content"]);
-	}
-
-	static int FreePort ()
-	{
-		var listener = new TcpListener (System.Net.IPAddress.Loopback, 0);
-		listener.Start();
-		var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-		listener.Stop();
-		return port;
 	}
 
 	/// <summary>Reports as they happen (Progress&lt;T&gt; would post them later).</summary>

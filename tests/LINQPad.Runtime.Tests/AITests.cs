@@ -1,4 +1,3 @@
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using LINQPad.AI;
@@ -73,7 +72,7 @@ public class AITests
 	[Theory, MemberData (nameof (Protocols))]
 	public async Task A_chat_request_carries_the_settings_and_the_streamed_reply_is_assembled (string kind, string protocol, string path, string authHeader)
 	{
-		using var server = new ModelServer.ModelServer (FreePort());
+		using var server = new ModelServer.ModelServer (ModelServer.ModelServer.FreePort());
 		var known = AIKnownProvider.All.Single (k => k.GetType().Name == kind);
 		var provider = new AIProvider (known)
 		{
@@ -110,7 +109,7 @@ public class AITests
 	[Fact]
 	public async Task Settings_and_service_errors_come_back_as_response_errors ()
 	{
-		using var server = new ModelServer.ModelServer (FreePort());
+		using var server = new ModelServer.ModelServer (ModelServer.ModelServer.FreePort());
 		var input = new ChatInput ([new (RoleKind.User, "Hi")]);
 
 		// A custom provider with no endpoint: nothing is sent.
@@ -127,7 +126,7 @@ public class AITests
 		Assert.Single (server.Requests);
 
 		// Nothing listens at the endpoint.
-		var openAI = new AIProvider (AIKnownProvider.OpenAI.Instance) { ApiKey = "key", CustomEndpoint = $"http://127.0.0.1:{FreePort()}/v1" };
+		var openAI = new AIProvider (AIKnownProvider.OpenAI.Instance) { ApiKey = "key", CustomEndpoint = $"http://127.0.0.1:{ModelServer.ModelServer.FreePort()}/v1" };
 		(_, error, _) = await AskAsync (openAI, openAI.ChatModel, input);
 		Assert.StartsWith ("Unable to reach 127.0.0.1:", error.Message);
 	}
@@ -142,15 +141,6 @@ public class AITests
 			answer.Append (((ChatMessage)item.Value).Text);
 		}
 		return (answer.ToString(), null, thinking);
-	}
-
-	static int FreePort ()
-	{
-		var listener = new TcpListener (System.Net.IPAddress.Loopback, 0);
-		listener.Start();
-		var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-		listener.Stop();
-		return port;
 	}
 
 	/// <summary>Reports as they happen (Progress&lt;T&gt; would post them later).</summary>
