@@ -122,7 +122,7 @@ internal class MainForm : GuiWindow
 	/// <summary>The AI providers changed (options, a provider window): the open queries' model selectors read them again.</summary>
 	public void UpdateAIProviders()
 	{
-		foreach (var qc in GetQueryControlsWithCache()) { }
+		foreach (var qc in GetQueryControlsWithCache()) qc.UpdateAIProviders();
 	}
 
 	/// <summary>An AI exchange was logged (a developer's log): the last exchange goes to the program's log.</summary>

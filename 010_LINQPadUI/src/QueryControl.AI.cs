@@ -115,6 +115,13 @@ partial class QueryControl
 		return _chat;
 	}
 
+	/// <summary>The AI providers changed: the tab's model selectors read them again.</summary>
+	public void UpdateAIProviders ()
+	{
+		_sqlToLinq?.ModelSelectorProps.UpdateProviders();
+		_chat?.ModelSelectorProps.UpdateProviders();
+	}
+
 	/// <summary>Continues the SQL-to-LINQ agent's work in a chat: its task and its LINQ, then the user's message.</summary>
 	public void PromoteToChat (SqlToLinqAgent agent, string message)
 	{
