@@ -135,6 +135,7 @@ internal static partial class AllCommands
 		ToggleBreakpoint = ForEditor (M, "Toggle _Breakpoint", Key.F9, qc => qc.ToggleBreakpoint(), name: nameof (ToggleBreakpoint)).Separate();
 
 		M = Menus.Tools;
+		CustomizeKeyboardShortcuts = ForMain (M, "Customize _Keyboard Shortcuts...", null, null, mf => mf.OpenCustomKeyBindings (false, null), name: nameof (CustomizeKeyboardShortcuts));
 		ShowSettings = ForMain (M, "_Settings...", null, (Key.OemComma, Primary), mf => new OptionsWindow().ShowDialog (true), name: nameof (ShowSettings));
 
 		M = Menus.Help;

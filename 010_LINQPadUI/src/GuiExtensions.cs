@@ -60,6 +60,13 @@ namespace LINQPad.UI
 		/// <summary>True when the command has at least one gesture.</summary>
 		public static bool Any(this InputGestureCollection gestures) => gestures.Count > 0;
 
+		/// <summary>Runs the action on the object (e.g. to wire up its events inside an expression) and returns the object.</summary>
+		public static T Also<T>(this T obj, Action<T> action)
+		{
+			action(obj);
+			return obj;
+		}
+
 		extension(LINQPad.LocalUserOptions options)
 		{
 			/// <summary>How modifier keys are read on macOS: the stored mode, with 0 (the default) read as CombinedSessionState.</summary>

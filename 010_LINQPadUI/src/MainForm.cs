@@ -238,22 +238,25 @@ internal class MainForm : GuiWindow
 		if (count > 1) _tabs.SelectedIndex = (_tabs.SelectedIndex + (back ? count - 1 : 1)) % count;
 	}
 
-	/// <summary>Appends lines to the custom key bindings file and applies it.</summary>
 	/// <summary>
-	/// The user's key bindings: with editFile, their file opens in a tab; else the Keyboard settings open at the
+	/// The user's key bindings: with editFile, their file opens in a tab; else the Add Key Binding window shows the
 	/// commands that the filter names.
 	/// </summary>
 	public void OpenCustomKeyBindings (bool editFile, string filter)
 	{
 		if (!editFile)
 		{
-			new OptionsWindow (filter?.Trim ('"'), "Keyboard").ShowDialog (true);
+			var window = AddKeyBindingWindow.Instance is { IsClosed: false } open ? open : new AddKeyBindingWindow { Owner = this };
+			window.Show();
+			window.Activate();
+			if (filter != null) window.SetSearchText (filter);
 			return;
 		}
 		if (!File.Exists (KeyboardManager.CustomKeyBindingsFilePath)) File.WriteAllText (KeyboardManager.CustomKeyBindingsFilePath, "");
 		OpenQuery (KeyboardManager.CustomKeyBindingsFilePath);
 	}
 
+	/// <summary>Appends lines to the custom key bindings file and applies it.</summary>
 	public void AddCustomKeyBindings (string bindings)
 	{
 		File.AppendAllText (KeyboardManager.CustomKeyBindingsFilePath, bindings.TrimEnd() + Environment.NewLine);

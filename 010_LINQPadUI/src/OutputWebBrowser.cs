@@ -16,7 +16,7 @@ class OutputWebBrowser : IResultsWebBrowser
 
 	public string Page
 	{
-		get { lock (_content) return "<!DOCTYPE html><html><head><meta charset=\"utf-8\"></head><body>" + _content + "</body></html>"; }
+		get { lock (_content) return "<!DOCTYPE html><html><head><meta charset=\"utf-8\">" + Dialogs.ResultsStyleWindow.CustomStyleElement + "</head><body>" + _content + "</body></html>"; }
 	}
 
 	public void AppendContent (string html)
@@ -44,7 +44,7 @@ class OutputWebBrowser : IResultsWebBrowser
 	}
 
 	/// <summary>Shows the page unless it is shown already; a browser that fails to show it is logged.</summary>
-	async Task ShowPageBSync()
+	internal async Task ShowPageBSync()
 	{
 		try
 		{

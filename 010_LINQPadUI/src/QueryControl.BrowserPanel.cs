@@ -13,6 +13,8 @@ partial class QueryControl
 	/// <summary>Null while no browser can be had: the results then show as text.</summary>
 	BrowserPanel _browserPanel;
 
+	internal IResultsWebBrowser ResultsBrowser => _browserPanel?.Browser;
+
 	/// <summary>The results' HTML goes to the browser; when it can't start (e.g. no WebView2 runtime), the results show as text.</summary>
 	async void InitBrowserPanel()
 	{

@@ -1,4 +1,6 @@
-using LINQPad.UI.Themes;
+using static System.Windows.Input.Key;
+using static LINQPad.UI.DispatcherExtensions;
+using static LINQPad.UtilCore;
 
 namespace LINQPad.UI.Dialogs;
 
@@ -154,6 +156,10 @@ class AddKeyBindingWindow : WindowEx
 	}
 
 
+	/// <summary>The working area (without the task bar) of the screen that holds the window, in WPF units.</summary>
+	Rect GetCurrentScreenWorkArea() =>
+		DeviceBounds is { } bounds ? System.Windows.Forms.Screen.FromRectangle(bounds).GetWpfWorkingArea() : SystemParameters.WorkArea;
+
 	KeyGesture[] GetDefaultGesturesForCurrentCommand()
 	{
 		var cmd = (lvCommands.SelectedItem as CommandItem)?.Command;
@@ -279,7 +285,7 @@ class AddKeyBindingWindow : WindowEx
 		// With a single visible row, the search is cleared so the full list returns for the next
 		// assignment.
 		if (lvCommands.Items.Count == 1)
-			txtSearch.Text = "";
+			txtSearch.TextBox.Text = "";
 
 		txtKeyCapture.Text = "";
 		txtKeyCapture.Focus();

@@ -13,4 +13,7 @@ internal partial class NavigateToWindow
 		if (Images.Count > 0) return;
 		Images["Query"] = WpfImages.Search;
 	}
+
+	/// <summary>After the key bindings change. The search over commands (with their shortcuts) isn't here, so it keeps no list to clear.</summary>
+	public static void ClearCommandCache() { }
 }

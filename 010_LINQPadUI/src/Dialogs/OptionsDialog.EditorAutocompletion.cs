@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using LINQPad.LanguageServices;
-using LINQPad.UI.Controls;
 
 namespace LINQPad.UI.Dialogs;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using LINQPad.UI.Controls;
 
 namespace LINQPad.UI.Dialogs;
 

@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using LINQPad.UI.Controls;
 
 namespace LINQPad.UI.Dialogs;
 
@@ -14,9 +13,9 @@ internal class OptionsPanelFile : OptionsPanel
 	{
 		this.AddChildren (
 			ControlFactory.ContainerStack (
-				chkAlwaysShelve = NewCheckBox( "Always shelve changes on exit", false, nameof( UserOptions.AlwaysShelveOnExit), callback: chkAlways => { if (chkAlways.IsChecked ?? false) chkNeverShelve.CheckBox.IsChecked = false; })
+				chkAlwaysShelve = NewCheckBox( "Always shelve changes on exit", false, nameof( UserOptions.AlwaysShelveOnExit), onCheckedChanged: chkAlways => { if (chkAlways.IsChecked ?? false) chkNeverShelve.CheckBox.IsChecked = false; })
 					.AutoDescription("prompt save close quit reload files startup restore"),
-				chkNeverShelve = NewCheckBox( "Never shelve changes on exit", false, nameof( UserOptions.NeverShelveOnExit), callback: chkNever => { if (chkNever.IsChecked ?? false) chkAlwaysShelve.CheckBox.IsChecked = false; })
+				chkNeverShelve = NewCheckBox( "Never shelve changes on exit", false, nameof( UserOptions.NeverShelveOnExit), onCheckedChanged: chkNever => { if (chkNever.IsChecked ?? false) chkAlwaysShelve.CheckBox.IsChecked = false; })
 					.AutoDescription("prompt save close quit reload files startup restore"),
 				NewCheckBox( "Detect external changes to files", true, nameof( UserOptions.IgnoreExternallyModifiedFiles))
 					.AutoDescription( "modified"),

@@ -3,10 +3,8 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using QuaneniaSoftware.Windows.Controls.Editors;
-using LINQPad.UI.Controls;
 using LINQPad.UI.Interop;
 using LINQPad.UI.Properties;
-using LINQPad.Utility;
 
 namespace LINQPad.UI.Dialogs;
 
@@ -20,13 +18,13 @@ internal class OptionsPanelVi : OptionsPanel
 	{
 		this.AddChildren (
 			containerStack = ControlFactory.ContainerStack (
-				chkEnable = NewCheckBox( "Enable vi emulator", false, nameof( UserOptions.ViEnabled), callback: chk => EnableControls()).SetDescription( "vi emulation settings", "vim emulator"),
+				chkEnable = NewCheckBox( "Enable vi emulator", false, nameof( UserOptions.ViEnabled), onCheckedChanged: chk => EnableControls()).SetDescription( "vi emulation settings", "vim emulator"),
 				NewCheckBox( "Start in Insert mode with new documents", false, nameof( UserOptions.ViStartInInsertMode)),
 				NewCheckBox( "Escape from insert mode with kj", false, nameof( UserOptions.ViEscapeWithKJ)).AutoDescription(),
 				IsMac ? null : NewCheckBox( "Map Ctrl+F to PageDown (instead of Find)", false, nameof( UserOptions.ViCaptureCtrlF)),
 				NewCheckBox( "Enter Visual mode when selecting text with Shift+arrow or mouse", false, nameof( UserOptions.ViAutoVisualMode)).SetDescription( "vi automatic Visual mode", null)
 			),
-			new WpfLinkLabel( () => { MainForm.DisplayHtmlFile( Encoding.UTF8.GetBytes( Resources.ViNotes), "viNotes.html"); })
+			new WpfLinkLabel( () => { MainForm.DisplayHtmlFile( Encoding.UTF8.GetBytes( Properties.Resources.ViNotes), "viNotes.html"); })
 			{
 				Text = "Notes on LINQPad's vi emulator"
 			}.SetMargin( bottom: 5),

@@ -57,7 +57,7 @@ class OptionsPanelDataFormatting : OptionsPanel
 				rbDefaultDateTime = NewRadioButton("Default (use current culture)", null, null, rb => this.EnableControls()),
 				rbYMD = NewRadioButton(DateYMDFormat, null, null, rb => this.EnableControls()),
 				rbCustomDateTime = NewRadioButton("Custom", null, null, rb => this.EnableControls()),
-				new Grid().SetMargin(top: 3).AddRowDefinitions(5).AddColumnDefinitions(new() { Width = GridLength.Auto }, new() { Width = new(85, GridUnitType.Star) }, new() { Width = new(100, GridUnitType.Star) }).AddChildren(
+				new Grid().SetMargin(top: 3).AddRowDefinitions(5).AddColumnDefinitions(GridLength.Auto, new GridLength(85, GridUnitType.Star), new GridLength(100, GridUnitType.Star)).AddChildren(
 					cne("DateTime").SetRowColumn(row: 1),
 					cne("DateTimeOffset").SetRowColumn(row: 2),
 					cne("DateOnly").SetRowColumn(row: 3),

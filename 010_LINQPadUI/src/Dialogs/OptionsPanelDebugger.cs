@@ -10,7 +10,7 @@ class OptionsPanelDebugger : OptionsPanel
 {
 	public OptionsPanelDebugger() : base("Debugger")
 	{
-		AddChildren(
+		this.AddChildren(
 			ControlFactory.ExternalHeading("Default Settings").SetDescription("Debugger default settings"),
 			ControlFactory.ContainerStack(
 				NewCheckBox("Break when exception is unhandled", false, "BreakWhenExceptionUnhandled").AutoDescription("debug"),

@@ -1,7 +1,5 @@
 using System.Windows.Controls;
 
-using LINQPad.UI.Wpf;
-using APS.Shared.Wpf.Extensions;
 
 using ES = LINQPad.ExecutionModel.ProcessClient;
 

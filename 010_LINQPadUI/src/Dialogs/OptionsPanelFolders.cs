@@ -5,13 +5,8 @@ using System.Windows;
 using System.Windows.Controls;
 
 using LINQPad.NuGetInterop;
-using LINQPad.UI.ViewModels;
-using LINQPad.UI.Wpf;
 
-using APS.Shared.Wpf.Extensions;
-using APS.Text.Wpf;
 
-using MBox = LINQPad.UI.Wpf.WindowHelper;
 
 namespace LINQPad.UI.Dialogs
 {

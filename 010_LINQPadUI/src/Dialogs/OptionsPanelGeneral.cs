@@ -1,11 +1,9 @@
 using System;
 using QuaneniaSoftware.Windows.Controls.Editors;
-using LINQPad.UI.Wpf;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using static LINQPad.Utility.Wpf;
 
 namespace LINQPad.UI.Dialogs
 {

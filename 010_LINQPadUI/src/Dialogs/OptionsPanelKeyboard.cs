@@ -21,7 +21,7 @@ class OptionsPanelKeyboard : OptionsPanel
 		// Radio buttons without a write-back ("Special characters", "Trackpad / Magic Mouse",
 		// "Default") store nothing themselves. Their choice is recorded when the sibling buttons'
 		// write-backs store false, or, for the modifier modes, in WriteControls.
-		AddChildren(
+		this.AddChildren(
 
 			// Keyboard
 			ControlFactory.ExternalHeading("Keyboard").SetVisible(IsMac),

@@ -9,7 +9,7 @@ class OptionsPanelNuGet : OptionsPanel
 	
 	public OptionsPanelNuGet() : base("NuGet Settings")
 	{
-		AddChildren(
+		this.AddChildren(
 			ControlFactory.ContainerStack(
 				ControlFactory.InternalHeading("Custom package sources").SetDescription("Configure NuGet package sources"),
 				NewButton("Configure NuGet Sources..", async () =>

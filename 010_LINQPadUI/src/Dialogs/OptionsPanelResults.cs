@@ -14,7 +14,7 @@ class OptionsPanelResults : OptionsPanel
 		// Only the Data Grids button writes ResultsInGrids; the two buttons share one setting, so
 		// one write covers both. The third column-ordering button likewise derives the mode from
 		// all three buttons.
-		AddChildren(
+		this.AddChildren(
 			IsMac ? null : ControlFactory.ContainerStack(
 				ControlFactory.InternalHeading("Default results destination for new scripts"),
 				NewRadioButton("Rich Text (HTML)", rb => rb.IsChecked = !UserOptions.ResultsInGrids).SetDescription("Set default results mode to Rich Text (HTML)"),

@@ -39,9 +39,9 @@ class OptionsPanelWebProxy : OptionsPanel
 
 	public OptionsPanelWebProxy() : base(PanelText)
 	{
-		AddChildren(
+		this.AddChildren(
 			ControlFactory.ContainerStack(
-				InternalHeading("Address")
+				ControlFactory.InternalHeading("Address")
 					.SetDescription("Web Proxy Setup", "http address port authentication credentials password windows domain 417"),
 				rbAuto = NewRadioButton("Detect Automatically",
 					_ => EnableControls()),
@@ -62,7 +62,7 @@ class OptionsPanelWebProxy : OptionsPanel
 						txtPort = CreateTableTextBox().SetRowColumn(1, 1))),
 
 			ControlFactory.ContainerStack(
-				InternalHeading("Authentication"),
+				ControlFactory.InternalHeading("Authentication"),
 				rbNoAuthentication = NewRadioButton("None or default",
 					_ => EnableControls()),
 				rbWindowsCredentials = NewRadioButton("Use Windows Credentials",
@@ -86,16 +86,16 @@ class OptionsPanelWebProxy : OptionsPanel
 						txtUsername = CreateTableTextBox().SetRowColumn(1, 1),
 						txtPassword = CreatePasswordBox().SetRowColumn(2, 1).SetVisible(!IsMac)),
 				lblExpect100 = ControlFactory.InternalNote("If you get error 417, enable the following option and restart LINQPad"),
-				chkDisableExpect100 = NewCheckBox("Disable Expect-100-Continue")
+				chkDisableExpect100 = NewCheckBox("Disable Expect-100-Continue", false)
 			),
 			ControlFactory.ContainerStack(
-				InternalHeading("Options"),
-				chkUseProxyWithMFA = NewCheckBox("Use Proxy for Azure & MSAL Interactive Authentication (requires restart)")
+				ControlFactory.InternalHeading("Options"),
+				chkUseProxyWithMFA = NewCheckBox("Use Proxy for Azure & MSAL Interactive Authentication (requires restart)", false)
 					.SetDescription("Use Web Proxy for Azure & MSAL oAuth Interactive Authentication")),
 
 			new StackPanel { Orientation = Orientation.Horizontal }.AddChildren(
 				btnTest = new Button { Content = "Test Internet Connectivity", HorizontalAlignment = HorizontalAlignment.Left },
-				lblTestResult = VerticallyCentered(new Label()).SetMargin(left: 4))
+				lblTestResult = new Label().VerticallyCentered().SetMargin(left: 4))
 		);
 
 		rbWindowsCredentials.SetVisible(!IsMac);

@@ -27,9 +27,9 @@ internal partial class OptionsWindow : DialogWindow
 	}
 
 	/// <summary>The options pages (the dialogs part adds its pages here).</summary>
-	static partial void AddPanels (List<OptionsPanel> panels);
+	partial void AddPanels (List<OptionsPanel> panels);
 
-	static List<OptionsPanel> CreatePanels()
+	List<OptionsPanel> CreatePanels()
 	{
 		var panels = new List<OptionsPanel>();
 		AddPanels (panels);
@@ -43,17 +43,38 @@ internal partial class OptionsWindow : DialogWindow
 	public void SearchExpr (string text)
 	{
 		var tab = _tabs.Items.OfType<TabItem>().FirstOrDefault (t => ((ScrollViewer)t.Content).Content is DependencyObject d && ContainsText (d, text));
-		if (tab != null) _tabs.SelectedItem = tab;
+		if (tab == null) return;
+		_tabs.SelectedItem = tab;
+		// The innermost element that holds the text is outlined once the page is laid out.
+		var match = FindText ((DependencyObject)((ScrollViewer)tab.Content).Content, text);
+		Dispatcher.BeginInvoke (() =>
+		{
+			if (match is FrameworkElement e && AdornerLayer.GetAdornerLayer (e) is { } layer)
+			{
+				if (_searchAdorner != null) AdornerLayer.GetAdornerLayer (_searchAdorner.AdornedElement)?.Remove (_searchAdorner);
+				layer.Add (_searchAdorner = new SearchAdorner (e));
+				e.BringIntoView();
+			}
+		}, DispatcherPriority.Loaded);
 	}
+
+	SearchAdorner _searchAdorner;
+
+	static DependencyObject FindText (DependencyObject d, string text) =>
+		LogicalTreeHelper.GetChildren (d).OfType<DependencyObject>().Where (c => ContainsText (c, text)).Select (c => FindText (c, text)).FirstOrDefault() ?? d;
 
 	static bool ContainsText (DependencyObject d, string text) =>
 		(d is TextBlock tb && tb.Text.Contains (text, StringComparison.OrdinalIgnoreCase)) ||
 		(d is ContentControl { Content: string s } && s.Contains (text, StringComparison.OrdinalIgnoreCase)) ||
 		LogicalTreeHelper.GetChildren (d).OfType<DependencyObject>().Any (c => ContainsText (c, text));
 
+	/// <summary>Saves the stores that the pages write (the pages with stores of their own save them themselves).</summary>
+	partial void SaveOptions();
+
 	public override void Accept()
 	{
-		if (Panels.All (p => p.WriteControls()))
-			base.Accept();
+		if (!Panels.All (p => p.WriteControls())) return;
+		SaveOptions();
+		base.Accept();
 	}
 }

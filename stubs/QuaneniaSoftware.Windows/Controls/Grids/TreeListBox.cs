@@ -27,7 +27,7 @@ namespace QuaneniaSoftware.Windows.Controls.Grids
 		bool GoToCommonAncestor (object item);
 	}
 
-	public class TreeListBox : ListView
+	public partial class TreeListBox : ListView
 	{
 		ObservableCollection<object> _rows = new ObservableCollection<object> ();
 		// Depth and parent of each visible item (a tree of objects: compared by reference).
@@ -288,7 +288,7 @@ namespace QuaneniaSoftware.Windows.Controls.Grids
 			if (Math.Abs (moved.X) < SystemParameters.MinimumHorizontalDragDistance && Math.Abs (moved.Y) < SystemParameters.MinimumVerticalDragDistance) return;
 			_dragStart = null;
 			var data = new DataObject ();
-			var effects = _itemAdapter.InitializeDataObject (this, data, SelectedItems.Cast<object> ().ToArray ());
+			var effects = _itemAdapter.InitializeDataObject (this, data, DraggedItems ());
 			if (effects != DragDropEffects.None)
 				DragDrop.DoDragDrop (this, data, effects);
 		}

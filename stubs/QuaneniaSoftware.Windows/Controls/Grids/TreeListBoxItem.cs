@@ -50,7 +50,7 @@ namespace QuaneniaSoftware.Windows.Controls.Grids
 			{
 				var indent = new Thickness (owner.GetDepth (item) * owner.IndentIncrement, 0, 0, 0);
 				Indent = indent;
-				IsExpandable = owner.HasVisibleChildren (item);
+				IsExpandable = owner.IsExpandable (item);
 				IsExpanded = owner.GetIsExpanded (item);
 				Focusable = owner.GetIsSelectable (item);
 				// Without columns, the row itself is indented (a TreeListView indents its first cell instead).

@@ -8,7 +8,7 @@ using System.Windows;
 
 namespace QuaneniaSoftware.Windows.Controls.Grids
 {
-	public class TreeListBoxItemAdapter
+	public partial class TreeListBoxItemAdapter
 	{
 		/// <summary>The item's children, or null when it has none.</summary>
 		public virtual IEnumerable GetChildren (TreeListBox ownerControl, object item) => null;
