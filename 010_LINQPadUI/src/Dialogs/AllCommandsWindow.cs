@@ -21,15 +21,17 @@ class AllCommandsWindow : WindowEx
 		// description.
 		var all = AllCommands.All.Select( c =>
 		{
-			return (
-				c is EditActionBase        ? "Editor" :
-				c is CustomUICommand custom? custom.Group.Name :
-				"Edit",
+			// Named members, which the columns show and sort by.
+			return new
+			{
+				Category = c is EditActionBase        ? "Editor" :
+				           c is CustomUICommand custom? custom.Group.Name :
+				           "Edit",
 				
-				c.GetName(),
-				c.Text.Replace( "_", ""),
-				c.GetGestureString()
-			);
+				Name = c.GetName(),
+				Text = c.Text.Replace( "_", ""),
+				Shortcuts = c.GetGestureString()
+			};
 		}).ToArray();
 		
 		var dock = new DockPanel

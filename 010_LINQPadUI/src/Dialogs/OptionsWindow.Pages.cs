@@ -26,8 +26,16 @@ partial class OptionsWindow
 		UserOptions.Instance.SaveAndOverwrite();
 		LocalUserOptions.Instance.SaveAndOverwrite();
 		AutoFormatOptions.Instance.SaveAndOverwrite();
-		if (Panels.Any (p => p.ThemeChanged))
-			ThemerX.ProcessThemeChange();
+	}
+
+	/// <summary>The General page previews theme changes; once the dialog closes, the saved (or, after Cancel, the old) theme applies.</summary>
+	protected override void OnClosed (EventArgs e)
+	{
+		base.OnClosed (e);
+		if (!Panels.Any (p => p.ThemeChanged)) return;
+		ThemerX.ForceDarkPreview = ThemerX.ForceSystemTheme = null;
+		ThemerX.BlackPointPreview = null;
+		ThemerX.ProcessThemeChange();
 	}
 
 	/// <summary>While the zoom changes, text is laid out for any scale (ideal), and as the screen shows it at 100%.</summary>

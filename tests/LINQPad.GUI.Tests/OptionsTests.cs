@@ -1,0 +1,89 @@
+using System.Net;
+using System.Reflection;
+using LINQPad.Web;
+
+namespace LINQPad.GUI.Tests;
+
+/// <summary>
+/// The settings dialog's pages (WPF: their controls are followed through the code) write their stores as below, and
+/// OptionsWindow saves them on OK (Web Proxy saves its own). Points the settings folders at a temporary folder, so it
+/// runs alone, after the tests that run in parallel.
+/// </summary>
+[CollectionDefinition (nameof (OptionsTests), DisableParallelization = true)]
+[Collection (nameof (OptionsTests))]
+public class OptionsTests : IDisposable
+{
+	readonly string _root = Directory.CreateTempSubdirectory ("lp-options").FullName;
+	readonly string _savedLocal = SpecialFolders.LocalUserDataLINQPad;
+
+	public OptionsTests ()
+	{
+		SpecialFolders.LocalUserDataLINQPad = _root;
+		LocalUserOptions.Instance.SettingsFolder = _root;
+	}
+
+	public void Dispose ()
+	{
+		LocalUserOptions.Instance.SettingsFolder = null;
+		SpecialFolders.LocalUserDataLINQPad = _savedLocal;
+		UserOptions.Refresh ();
+		AutoFormatOptions.Refresh ();
+		Reread (ProxyOptions.Instance);
+		Directory.Delete (_root, true);
+	}
+
+	static void Reread (SerializableOptions options) => typeof (SerializableOptions).GetMethod ("Read", BindingFlags.NonPublic | BindingFlags.Instance).Invoke (options, null);
+
+	/// <summary>OptionsPanel.NewCheckBox: the field holds whether the box differs from its default.</summary>
+	static void WriteCheckBox (SerializableOptions options, string field, bool defaultValue, bool isChecked) => options.GetType ().GetField (field).SetValue (options, isChecked ^ defaultValue);
+	static bool ReadCheckBox (SerializableOptions options, string field, bool defaultValue) => (bool) options.GetType ().GetField (field).GetValue (options) ^ defaultValue;
+
+	[Fact]
+	public void A_change_on_a_page_reaches_its_store_and_persists ()
+	{
+		// Editor → Code Formatting: "Types" (open brace on a new line, default on) unchecked, tab size 8; File Management:
+		// "Detect external changes" (default on) unchecked. OptionsWindow.SaveOptions on OK.
+		WriteCheckBox (AutoFormatOptions.Instance, nameof (AutoFormatOptions.OpenBraceSameLineForTypes), true, false);
+		UserOptions.Instance.TabSize = 8;
+		WriteCheckBox (UserOptions.Instance, nameof (UserOptions.IgnoreExternallyModifiedFiles), true, false);
+		UserOptions.Instance.SaveAndOverwrite ();
+		AutoFormatOptions.Instance.SaveAndOverwrite ();
+
+		// Web Proxy: manual proxy with a user (OptionsPanelWebProxy.WriteTo), saved by the page.
+		var po = ProxyOptions.Instance;
+		(po.IsManual, po.Address, po.Port, po.Username, po.Password, po.Domain) = (true, "http://127.0.0.1", 3128, "ann", "pw", "");
+		po.DisableExpect100Continue = true;
+		po.SaveAndOverwrite ();
+
+		UserOptions.Instance.TabSize = null;
+		AutoFormatOptions.Instance.OpenBraceSameLineForTypes = false;
+		po.Address = null;
+		UserOptions.Refresh ();
+		AutoFormatOptions.Refresh ();
+		Reread (po);
+
+		Assert.False (ReadCheckBox (AutoFormatOptions.Instance, nameof (AutoFormatOptions.OpenBraceSameLineForTypes), true));
+		Assert.False (ReadCheckBox (UserOptions.Instance, nameof (UserOptions.IgnoreExternallyModifiedFiles), true));
+		Assert.Equal (8, UserOptions.Instance.TabSizeActual);
+		// The saved proxy is the one that downloads go through.
+		var proxy = Assert.IsType<WebProxy> (po.Proxy);
+		Assert.Equal (new Uri ("http://127.0.0.1:3128"), proxy.Address);
+		Assert.Equal ("ann", ((NetworkCredential) proxy.Credentials).UserName);
+		using var client = po.GetNewHttpClient ();
+		Assert.False (client.DefaultRequestHeaders.ExpectContinue);
+	}
+
+	[Fact]
+	public void A_setting_that_does_not_read_keeps_its_default_and_an_unreadable_file_leaves_all_defaults ()
+	{
+		File.WriteAllText (Path.Combine (_root, "RoamingUserOptions.xml"), "<UserOptions><TabSize>wide</TabSize><ViEnabled>true</ViEnabled></UserOptions>");
+		UserOptions.Instance.TabSize = 2;
+		UserOptions.Refresh ();
+		Assert.Equal ((4, true), (UserOptions.Instance.TabSizeActual, UserOptions.Instance.ViEnabled));
+
+		File.WriteAllText (Path.Combine (_root, "AutoFormattingOptions.xml"), "<AutoFormatOptions><ElseCatchFinallySameLine>true");
+		AutoFormatOptions.Instance.ElseCatchFinallySameLine = true;
+		AutoFormatOptions.Refresh ();
+		Assert.False (AutoFormatOptions.Instance.ElseCatchFinallySameLine);
+	}
+}
