@@ -176,6 +176,7 @@ internal class RemoteProfiler : IActivatable, IDisposable
 
 	public string GetSnapshotAllThreads()
 	{
+		_target.DataReader.FlushCachedData();
 		_runtime.FlushCachedData();
 		var sb = new System.Text.StringBuilder();
 		foreach (var thread in _runtime.Threads.Where(t => t.IsAlive))
@@ -197,6 +198,8 @@ internal class RemoteProfiler : IActivatable, IDisposable
 
 	ThreadInfo[] GetStackInfo()
 	{
+        // The runtime's flush leaves the reader's memory map as it was at attach; memory the target maps later would go unread.
+        _target.DataReader.FlushCachedData();
         _runtime.FlushCachedData(); // make sure that we see the most recent changes
         return _runtime.Threads.Where(t => t.IsAlive).Select(targetThread =>
 		{
