@@ -30,7 +30,10 @@ internal class UserOptionsLive : SerializableOptions
 	/// <summary>Ask for a new password when a SQL Server password has expired.</summary>
 	public bool AllowSqlPasswordExpiryPrompts { get; set { field = value; SaveChange (); } } = true;
 
-	/// <summary>Copy the address of an uploaded (shared) query at once; the key that lets the user update the upload.</summary>
+	/// <summary>
+	/// Copy the address of an uploaded (shared) query at once; the key that lets the user update the upload (this machine's
+	/// own: a new store draws one, and the file keeps it).
+	/// </summary>
 	public bool AlwaysCopyInstantShareUri { get; set { field = value; SaveChange (); } }
-	public string InstantShareUpdateKey { get; set { field = value; SaveChange (); } }
+	public long InstantShareUpdateKey { get; set { field = value; SaveChange (); } } = Random.Shared.NextInt64 (1, long.MaxValue);
 }

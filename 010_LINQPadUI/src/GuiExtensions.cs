@@ -60,6 +60,11 @@ namespace LINQPad.UI
 		/// <summary>True when the command has at least one gesture.</summary>
 		public static bool Any(this InputGestureCollection gestures) => gestures.Count > 0;
 
+		/// <summary>Draws the eye to a control as it appears: its opacity pulses three times.</summary>
+		public static void FlashControl(this UIElement element) =>
+			element.BeginAnimation(UIElement.OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(0.3, 1, TimeSpan.FromMilliseconds(300))
+				{ RepeatBehavior = new System.Windows.Media.Animation.RepeatBehavior(3), BeginTime = TimeSpan.FromMilliseconds(200) });
+
 		extension(LINQPad.LocalUserOptions options)
 		{
 			/// <summary>How modifier keys are read on macOS: the stored mode, with 0 (the default) read as CombinedSessionState.</summary>

@@ -35,7 +35,7 @@ class NugetManagerWindow : DialogWindow
 
 	public NugetManagerWindow (Window owner, bool forDrivers, NuGetPackageRef[]? existingNuGetReferences = null, string? netCoreVersion = null)
 	{
-		if (!forDrivers && MainForm.Instance != null && MainForm.Instance.Edition < LicenseEdition.Premium)
+		if (!forDrivers && MainForm.Instance != null && MainForm.Instance.Edition < MainForm.EditionLevel.Premium)
 			MBox.Show ("As you don't have LINQPad Premium Edition, you can only search for " +
 					   "NuGet packages that include LINQPad samples.", icon: MessageIcon.Information);
 

@@ -70,7 +70,7 @@ namespace LINQPad.UI
 			Content =
 				new DockPanel { Margin = StandardWindowContentMargin }
 					.AddChildren(
-						ButtonPanel.OKCancel (ref btnOK, ref btnCancel, true, "_Yes")
+						ButtonPanel.OKCancel (out btnOK, out btnCancel, true, "_Yes")
 							.AddChildren("Download missing packages?".ToTextBlock(wrap: true).LeftAligned().SetMargin (left: 1))
 							.SetDock (Dock.Bottom),
 
@@ -198,7 +198,7 @@ namespace LINQPad.UI
 				 "Since".ToTextBlock(bold: true).SetRowColumn(0, 8)
 			 );
 
-			grid.AddRowDefinitions(new (3));
+			grid.AddRowDefinitions(new GridLength(3));
 
 			// Row 0 is the header and row 1 a spacer; package n goes in row 2 + 2n.
 			int row = 2;
@@ -218,7 +218,7 @@ namespace LINQPad.UI
 						di.Message?.Pipe(v => v.ToTextBlock().SetRowColumn(row, 10))
 					);
 
-				grid.AddRowDefinitions(new (3));
+				grid.AddRowDefinitions(new GridLength(3));
 					
                 row += 2;
             }

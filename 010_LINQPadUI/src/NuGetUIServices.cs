@@ -8,7 +8,6 @@ using System.Windows;
 
 using LINQPad;
 using LINQPad.Threading;
-using LINQPad.UI.AvalonEdit;
 
 namespace LINQPad.UI;
 
@@ -24,7 +23,7 @@ static class NuGetUIServices
 
 		public readonly bool HasMissing = !Settings.IsShuttingDown &&  promptInfo.Missing.Any(promptInfo.CheckFrameworkReferenceAssembliesToo);
 
-		public readonly NuGetInterop.MissingNuGets Missing;
+		public readonly NuGetInterop.MissingNuGets Missing = promptInfo.Missing;
 
 		bool? _noPromptRequired;
 

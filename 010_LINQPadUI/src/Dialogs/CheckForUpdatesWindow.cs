@@ -22,10 +22,10 @@ namespace LINQPad.UI.Dialogs
 					"If you are behind an HTTP proxy that requires configuration, click the button below:"
 						.ToTextBlock (true, true, 1.5),
 
-					btnProxy = new Button {
+					(btnProxy = new Button {
 						Content = "Specify Web Proxy...",
 						HorizontalAlignment = System.Windows.HorizontalAlignment.Left
-					}.SetMargin (-1, 10, null, 10),
+					}.SetMargin (-1, 10, null, 10)),
 
 					new GroupBox {
 						Header = "Status"
@@ -36,10 +36,10 @@ namespace LINQPad.UI.Dialogs
 						lblMessage = "".ToTextBlock (true, true, 1.5)
 					),
 
-					llBeta = new WpfLinkLabel (() => Web.WebHelper.LaunchBrowser ("http://www.downloads.example/Beta9.aspx#beta")) {
+					(llBeta = new WpfLinkLabel (() => Web.WebHelper.LaunchBrowser ("http://www.downloads.example/Beta9.aspx#beta")) {
 						Text = "www.downloads.example/Beta9.aspx#beta"
 					}
-						.SetVisible (false),
+						.SetVisible (false)),
 
 					new ButtonPanel().AddChildren (
 						btnDownloadUpdate = new Button { Content = "Download Now" }.SetVisible (false).LeftAligned(),
@@ -50,7 +50,7 @@ namespace LINQPad.UI.Dialogs
 
 			btnProxy.Click += delegate {
 				// The check only reruns when the options dialog returns true.
-				if (new OptionsWindow (null, OptionsPanelWebProxy.PanelText, alternateOpen: false).ShowDialog (this) == true)
+				if (new OptionsWindow (null, "Web Proxy" /* OptionsPanelWebProxy.PanelText */, alternateOpen: false).ShowDialog (true) == true)
 					RunCheck();
 			};
 

@@ -1,4 +1,4 @@
-extern alias PresentationFramework;
+using LINQPad.Extensibility.DataContext;
 
 namespace LINQPad.UI.Dialogs;
 
@@ -24,7 +24,7 @@ class DCDriverListControl : StackPanel
 
 	public DCDriverListControl()
 	{
-		AddChildren(
+		this.AddChildren(
 			listView = new ListView
 			{
 				Height = 200,

@@ -1,5 +1,3 @@
-extern alias PresentationFramework;
-
 namespace LINQPad.UI.Dialogs;
 
 class GetPasswordWindow : DialogWindow

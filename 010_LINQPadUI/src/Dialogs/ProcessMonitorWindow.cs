@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using LINQPad.ExecutionModel;
-using LINQPad.Loader.StartupSide;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -88,6 +87,21 @@ partial class ProcessMonitorWindow : WindowEx
 
 	partial record ProcessInfo(Process? Process, string PID, string Description, string RuntimeVersion, long? Memory, string ProcessorTime, string StartupTime, int? Messages, string CacheHit)
 	{
+		/// <summary>
+		/// A row as the monitor lists it: the PID, working set in MB and CPU time read from the process (blank once it
+		/// has exited), the times formatted by ToString, and "Yes" for a process that came from the cache.
+		/// </summary>
+		public ProcessInfo(string description, Process? process, string? runtimeVersion, TimeSpan? startupTime, int? messages, bool cacheHit)
+			: this(process, process?.Id.ToString() ?? "", description, runtimeVersion ?? "", Live(process)?.WorkingSet64 / 1024 / 1024,
+				ToString(Live(process)?.TotalProcessorTime), ToString(startupTime), messages, cacheHit ? "Yes" : "") { }
+
+		static Process? Live(Process? p)
+		{
+			if (p is null || p.HasExited) return null;
+			p.Refresh();
+			return p;
+		}
+
 		/// <summary>
 		/// Minutes are not wrapped at 60, so 61 minutes 5.25 seconds formats as "61:05.250"; null
 		/// gives an empty string.

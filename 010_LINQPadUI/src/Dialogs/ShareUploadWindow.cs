@@ -95,7 +95,7 @@ class ShareUploadWindow : DialogWindow
 				FontWeight = FontWeights.Bold,
 			}.SetMargin(1, top: 15).SetVisible(false),
 			
-			ButtonPanel.OKCancel(ref btnClose, ref btnCancel, defaultButton: "OK")
+			ButtonPanel.OKCancel(out btnClose, out btnCancel, defaultButton: "OK")
 				.SetMargin(top: 25)
 		);
 

@@ -66,6 +66,12 @@ static class UIProgram
 		return query;
 	}
 
+	/// <summary>
+	/// Opens the update's download address in the browser: uri, or the update service (UpdateManager.ServiceUri) when null.
+	/// The service here needs no sign-in, so with logoutIfConnected there is no session to end.
+	/// </summary>
+	public static void DownloadUpdates (string uri, bool logoutIfConnected) => Web.WebHelper.LaunchBrowser (uri ?? UpdateManager.ServiceUri);
+
 	/// <summary>The clipboard can be held by another program for a moment, so a failed write is retried a few times.</summary>
 	public static void SetClipboardText (string text)
 	{

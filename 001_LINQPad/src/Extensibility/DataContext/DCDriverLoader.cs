@@ -11,5 +11,8 @@ public class DCDriverLoader
 
 	public DCDriverLoader (DataContextDriver driver) => CachedDriver = driver;
 
+	/// <summary>The ID of a driver built into the program (the default driver's is "LinqToSql"); null for drivers from elsewhere.</summary>
+	public string InternalID => SortOrder == 2 ? null : CachedDriver?.GetType ().FullName ?? "LinqToSql";
+
 	public int SortOrder => CachedDriver == null ? 0 : CachedDriver.GetType().Assembly.GetName().Name.StartsWith ("LINQPad.") ? 1 : 2;
 }
