@@ -65,4 +65,30 @@ public class UpdateAndShareTests : IDisposable
 		await InstantShare.DeleteAsync (first.UpdateUri);
 		Assert.Equal (HttpStatusCode.NotFound, (await new HttpClient().GetAsync (first.ShareUri)).StatusCode);
 	}
+
+	[Fact]
+	public async Task The_share_dialog_uploads_the_query_with_My_Extensions_under_this_machines_key ()
+	{
+		// As ShareUploadWindow uploads: the query's text, with My Extensions' references and packages, and the update key
+		// of the user's options (this machine's own, so that only this machine can undo the upload).
+		var query = new QueryCore { QueryKind = ScriptLanguage.Statements, NuGetReferences = [new NuGetPackageRef ("Demo.Own")] };
+		query.SetSource ("\"shared\".Dump();");
+		var ms = new MemoryStream();
+		var writer = new StreamWriter (ms);
+		query.WriteTo (writer, query.FilePath, true, true, ["/ext/Helpers.dll"], [new NuGetPackageRef ("Demo.Ext"), new NuGetPackageRef ("demo.own")]);
+		writer.Flush();
+		var key = UserOptionsLive.Instance.InstantShareUpdateKey;
+		Assert.NotEqual (0, key);
+
+		var result = await InstantShare.UploadAsync (ms.ToArray(), key, default);
+		Assert.EndsWith ("updatekey=" + key, result.UpdateUri);
+
+		var path = Path.Combine (_folder, "Shared.linq");
+		File.WriteAllBytes (path, await new HttpClient().GetByteArrayAsync (result.ShareUri));
+		var shared = new QueryCore();
+		shared.Open (path, false, true, null, null);
+		Assert.Equal (["Demo.Own", "Demo.Ext"], shared.NuGetReferences.Select (p => p.ID));
+		Assert.Equal (["/ext/Helpers.dll"], shared.AdditionalReferences);
+		Assert.Equal ("\"shared\".Dump();", shared.Source);
+	}
 }
