@@ -50,7 +50,7 @@ namespace LINQPad.UI.Dialogs
 
 			btnProxy.Click += delegate {
 				// The check only reruns when the options dialog returns true.
-				if (new OptionsWindow (null, "Web Proxy" /* OptionsPanelWebProxy.PanelText */, alternateOpen: false).ShowDialog (true) == true)
+				if (new OptionsWindow (null, OptionsPanelWebProxy.PanelText, alternateOpen: false).ShowDialog (true) == true)
 					RunCheck();
 			};
 

@@ -1,7 +1,6 @@
 namespace LINQPad.UI.Properties;
 
-/// <summary>The GUI's text resources, in their plainest form.</summary>
-static class Resources
+static partial class Resources
 {
 	/// <summary>The page that the share dialog's "Tell me more" link shows.</summary>
 	public const string ShareQueryNotes = """
