@@ -60,6 +60,11 @@ namespace LINQPad.UI
 		/// <summary>True when the command has at least one gesture.</summary>
 		public static bool Any(this InputGestureCollection gestures) => gestures.Count > 0;
 
+		/// <summary>Draws the eye to a control as it appears: its opacity pulses three times.</summary>
+		public static void FlashControl(this UIElement element) =>
+			element.BeginAnimation(UIElement.OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(0.3, 1, TimeSpan.FromMilliseconds(300))
+				{ RepeatBehavior = new System.Windows.Media.Animation.RepeatBehavior(3), BeginTime = TimeSpan.FromMilliseconds(200) });
+
 		/// <summary>Runs the action on the object (e.g. to wire up its events inside an expression) and returns the object.</summary>
 		public static T Also<T>(this T obj, Action<T> action)
 		{
