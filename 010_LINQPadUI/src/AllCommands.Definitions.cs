@@ -124,6 +124,7 @@ internal static partial class AllCommands
 		ToggleOptimizations = ForMain (M, "Compile with _Optimizations", null, (Key.O, Tertiary), _ => MainForm.OptimizeScripts = !MainForm.OptimizeScripts,
 			onMenuShow: (_, cmd) => cmd.IsChecked = MainForm.OptimizeScripts, name: nameof (ToggleOptimizations)).Separate();
 		ShowScriptProperties = ForNone (M, "Query _Properties...", null, Key.F4, name: nameof (ShowScriptProperties)).Separate();
+		ShowNuGetPackageManager = ForScript (M, "NuGet _Package Manager...", null, null, _ => NugetManagerWindow.ShowStandalone(), name: nameof (ShowNuGetPackageManager));
 
 		// The debugger attaches to the query process when a query with breakpoints runs, or when stepping starts a run.
 		M = Menus.Debug;
@@ -137,8 +138,10 @@ internal static partial class AllCommands
 		M = Menus.Tools;
 		CustomizeKeyboardShortcuts = ForMain (M, "Customize _Keyboard Shortcuts...", null, null, mf => mf.OpenCustomKeyBindings (false, null), name: nameof (CustomizeKeyboardShortcuts));
 		ShowSettings = ForMain (M, "_Settings...", null, (Key.OemComma, Primary), mf => new OptionsWindow().ShowDialog (true), name: nameof (ShowSettings));
+		ShowProcessMonitor = ForMain (M, "_Process Monitor", null, null, _ => new ProcessMonitorWindow().Show(), name: nameof (ShowProcessMonitor));
 
 		M = Menus.Help;
+		CheckForUpdates = ForMain (M, "Check for _Updates...", null, null, _ => new CheckForUpdatesWindow().ShowDialog (true), name: nameof (CheckForUpdates));
 		ShowAboutDialog = ForMain (M, "_About LINQPad", null, null, mf => new AboutWindow().ShowDialog (true), name: nameof (ShowAboutDialog));
 
 		// The grids' own commands (add, delete, save, insert …) are bound by each grid (GridClient); editing is for the
