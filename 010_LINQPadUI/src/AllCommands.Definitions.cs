@@ -29,6 +29,7 @@ internal static partial class AllCommands
 		OpenFileInExplorer = ForScript (M, "Open Containing _Folder", null, null, qc => OpenContainingFolder (qc.Query.FilePath), qc => qc.Query.FilePath != null, name: nameof (OpenFileInExplorer));
 		OpenRecentlyUsedFile = ForNone (M, "Recently Used Files", null, null, name: nameof (OpenRecentlyUsedFile)).Separate().AlwaysHide();
 		SetMyScriptsFolder = ForMain (M, "Set My Queries _Folder...", null, null, mf => new OptionsWindow (null, "Folders").ShowDialog (true), name: nameof (SetMyScriptsFolder)).Separate();
+		AddConnection = ForMain (M, "Add C_onnection...", null, null, mf => { var cx = new Repository(); if (new LinqToSqlCxWindow (cx, true).ShowDialog (true) == true) mf.SchemaTree.AddRepository (cx); }, name: nameof (AddConnection));
 
 		M = Menus.Edit;
 		Undo = External (M, ApplicationCommands.Undo, "_Undo", null, null);

@@ -6,7 +6,7 @@ namespace LINQPad.ExecutionModel;
 /// Calls into a connection's driver (third-party code) so that its faults are logged rather than
 /// reaching the caller.
 /// </summary>
-public class DriverProxy
+public class DriverProxy : IDisposable
 {
 	public readonly DataContextDriver Driver;
 
@@ -25,6 +25,12 @@ public class DriverProxy
 			return default;
 		}
 	}
+
+	/// <summary>Runs func on the driver off the caller's thread; a fault reaches the awaiting caller.</summary>
+	public Task<T> EvalAsync<T> (Func<DataContextDriver, T> func) => Task.Run (() => func (Driver));
+
+	/// <summary>An in-process proxy holds nothing to release.</summary>
+	public void Dispose () { }
 }
 
 /// <summary>The driver calls that the compiler makes, with a null result read as empty.</summary>

@@ -11,8 +11,6 @@ namespace LINQPad.UI.Dialogs
 	using QuaneniaSoftware.Windows.Themes;
 	using QuaneniaSoftware.Windows.Extensions;
 
-	using static UIRes;
-	using static WpfHelpers;
 
 	internal partial class LinqToSqlCxWindow : DialogWindow
 	{
@@ -31,7 +29,7 @@ namespace LINQPad.UI.Dialogs
 		bool _activated;
 		bool _clipboardPopulation;
 		bool _passwordChanged;
-		LINQPad.Extensibility.DataContext.DriverProxy _driverProxy;
+		LINQPad.ExecutionModel.DriverProxy _driverProxy;
 		/// <summary>
 		/// Records whether Entra / Universal auth was selected when switching to SQL Server, where
 		/// that option is hidden, so that switching back to Azure can select it again.
@@ -62,7 +60,7 @@ namespace LINQPad.UI.Dialogs
 		/// </summary>
 		public LinqToSqlCxWindow (LINQPad.Extensibility.DataContext.IConnectionInfo cxInfo, bool isNewConnection, bool isClonedConnection = false, bool isUntestedConnection = false)
 		{
-			_driverProxy = LINQPad.Extensibility.DataContext.DCDriverLoader.DefaultLoader.CachedDriver;
+			_driverProxy = new LINQPad.ExecutionModel.DriverProxy (LINQPad.Extensibility.DataContext.DCDriverLoader.DefaultLoader.CachedDriver);
 
 			_cxInfo = cxInfo;
 
@@ -84,7 +82,7 @@ namespace LINQPad.UI.Dialogs
 				_cxInfo.DynamicSchemaOptions.AllowDateOnlyTimeOnly = true;
 
 #pragma warning disable CS0618 // LINQ to SQL is being deprecated
-				new LINQPad.Internal.SqlServerProps(_cxInfo).UseMicrosoftDataSqlClient = true;
+				((LINQPad.Repository)_cxInfo).UseMicrosoftDataSqlClient = true;
 #pragma warning restore CS0618
 			}
 			else
@@ -381,7 +379,7 @@ namespace LINQPad.UI.Dialogs
 			chkAllowDateOnlyTimeOnly.IsChecked = _cxInfo.DynamicSchemaOptions.AllowDateOnlyTimeOnly;
 			chkSkipSslCheck.IsChecked = props.SkipCertificateCheck;
 			chkMapXmlToString.IsChecked = props.MapXmlToString;
-			chkSystemDataClient.IsChecked = !props.UseMicrosoftDataSqlClient;
+			chkSystemDataClient.IsChecked = !((LINQPad.Repository)_cxInfo).UseMicrosoftDataSqlClient;
 			txtCustomCxString.Text = props.ExtraCxOptions;
 
 			// Entries without a server go to the same-server list, and the rest go to the
@@ -499,8 +497,8 @@ namespace LINQPad.UI.Dialogs
 
 			var props = new LINQPad.Internal.SqlServerProps(cxInfo);
 
-			var linkedDbs = from row in this.linkedDatabases.Rows where !string.IsNullOrWhiteSpace(row.Content.Database) select new LINQPad.Internal.LinkedDatabase(row.Content.Database.Trim());
-			var linkedServs = from row in this.linkedServers.Rows where !string.IsNullOrWhiteSpace(row.Content.Database) && !string.IsNullOrEmpty(row.Content.Server) select new LINQPad.Internal.LinkedDatabase(row.Content.Server.Trim(), row.Content.Database.Trim());
+			var linkedDbs = from row in this.linkedDatabases.Rows where !string.IsNullOrWhiteSpace(row.Content.Database) select new LINQPad.Drivers.LinkedDatabase(row.Content.Database.Trim());
+			var linkedServs = from row in this.linkedServers.Rows where !string.IsNullOrWhiteSpace(row.Content.Database) && !string.IsNullOrEmpty(row.Content.Server) select new LINQPad.Drivers.LinkedDatabase(row.Content.Server.Trim(), row.Content.Database.Trim());
 
 			// Blank rows are skipped, and server rows also need a server. Names are trimmed,
 			// duplicates are removed and the list is sorted. SQL CE stores null.
@@ -509,7 +507,7 @@ namespace LINQPad.UI.Dialogs
 			props.SkipCertificateCheck                        = chkSkipSslCheck.IsEnabled && chkSkipSslCheck.CheckedTrue;
 			props.MapXmlToString                              = chkMapXmlToString.CheckedTrue;
 #pragma warning disable CS0618 // LINQ to SQL is being deprecated
-			props.UseMicrosoftDataSqlClient                   = !chkSystemDataClient.CheckedTrue;
+			((LINQPad.Repository)cxInfo).UseMicrosoftDataSqlClient = !chkSystemDataClient.CheckedTrue;
 #pragma warning restore CS0618
 
 			cxInfo.Persist                               = chkRemember.CheckedTrue;
@@ -764,7 +762,7 @@ namespace LINQPad.UI.Dialogs
 
 			using (var proxy = LINQPad.Extensibility.DataContext.DCDriverLoader.LinqToSqlDriverLoader.CreateDriverProxy("DataContext Process Isolator", (LINQPad.Repository)copy))
 			{
-				return (TResult) await proxy.EvalAsync(p => p.RunInNewProcessCore(methodName, methodArgs)).WithTimeout(5000);
+				return (TResult) await proxy.EvalAsync(p => p.RunInNewProcessCore(methodName, methodArgs)).WithTimeout(5000, false);
 			}
 		}
 		#endregion

@@ -13,8 +13,6 @@ using QuaneniaSoftware.Windows.Extensions;
 
 using Hyperlinq;
 
-using static LINQPad.UIRes;
-using static LINQPad.WpfHelpers;
 namespace LINQPad.UI.Dialogs
 {
 	internal partial class LinqToSqlCxWindow : DialogWindow
@@ -123,7 +121,7 @@ namespace LINQPad.UI.Dialogs
 			Content = new DockPanel().SetMargin(WindowEx.StandardWindowContentMargin)
 			.AddChildren(
 
-				ButtonPanel.OKCancel(out btnOK, true, "OK").SetDock(Dock.Bottom).InsertChildren(index: 0, children:
+				ButtonPanel.OKCancel(out btnOK, true, "OK").SetDock(Dock.Bottom).InsertChildren(index: 0,
 					btnTest = new Button { Content = "Test" },
 					llCopyCxString = new WpfLinkLabel { Text = "Copy full connection string to clipboard" }.LeftAligned().VerticallyCentered()
 				),
@@ -278,10 +276,10 @@ namespace LINQPad.UI.Dialogs
 
 			btnPickLinkedServer.Click += async (sender, args) =>
 			{
-				var dbs = await QueryDriverList<LINQPad.Internal.LinkedDatabase>(btnPickLinkedServer, "GetLinkedDatabaseList");
+				var dbs = await QueryDriverList<LINQPad.Drivers.LinkedDatabase>(btnPickLinkedServer, "GetLinkedDatabaseList");
 				if (dbs == null) return;
 
-				var picker = new ListPicker<LINQPad.Internal.LinkedDatabase>(dbs.ToArray(), "Pick database(s) to link", true, new[] { "Server", "Database" });
+				var picker = new ListPicker<LINQPad.Drivers.LinkedDatabase>(dbs.ToArray(), "Pick database(s) to link", true, new[] { "Server", "Database" });
 				if (picker.ShowDialog(true).GetValueOrDefault())
 					foreach (var item in picker.SelectedItems)
 						linkedServers.Rows.Add(linkedServers.CreateRow(new ServerDatabaseRow { Server = item.Server, Database = item.Database }));

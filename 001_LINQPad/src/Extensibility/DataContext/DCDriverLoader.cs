@@ -1,3 +1,5 @@
+using LINQPad.ExecutionModel;
+
 namespace LINQPad.Extensibility.DataContext;
 
 /// <summary>
@@ -15,4 +17,22 @@ public class DCDriverLoader
 	public string InternalID => SortOrder == 2 ? null : CachedDriver?.GetType ().FullName ?? "LinqToSql";
 
 	public int SortOrder => CachedDriver == null ? 0 : CachedDriver.GetType().Assembly.GetName().Name.StartsWith ("LINQPad.") ? 1 : 2;
+
+	static DCDriverLoader _linqToSqlDriverLoader;
+
+	/// <summary>
+	/// The default driver's loader: LINQ to SQL, whose SQL Server driver (LINQPad.Drivers.SqlServer.StaticDriver in
+	/// LINQPad.Drivers.LinqToSql) is loaded by name when first asked for.
+	/// </summary>
+	public static DCDriverLoader DefaultLoader => LinqToSqlDriverLoader;
+
+	public static DCDriverLoader LinqToSqlDriverLoader => _linqToSqlDriverLoader ??=
+		new ((DataContextDriver)Activator.CreateInstance (Type.GetType ("LINQPad.Drivers.SqlServer.StaticDriver, LINQPad.Drivers.LinqToSql", true)));
+
+	/// <summary>
+	/// A proxy that runs calls on this loader's driver for a connection. The program names the process that isolates
+	/// them (processName); here the proxy runs them in-process, its plainest working form: nothing that the connection
+	/// dialog asks of the driver (database lists, create database) needs a process of its own.
+	/// </summary>
+	public DriverProxy CreateDriverProxy (string processName, Repository repository) => new (CachedDriver);
 }

@@ -101,7 +101,8 @@ namespace LINQPad.Extensibility.DataContext
 
 		public static string TestConnection (IConnectionInfo cxInfo, out string[] loadedAssemblies)
 		{
-			var driver = (cxInfo as Repository)?.Driver ?? throw new InvalidOperationException ("The connection has no driver.");
+			// A connection with no driver object is a LINQ to SQL one (the default driver).
+			var driver = (cxInfo as Repository)?.Driver ?? DCDriverLoader.DefaultLoader.CachedDriver;
 			var error = driver.TestConnectionCore (cxInfo);
 			loadedAssemblies = AppDomain.CurrentDomain.GetAssemblies ().Where (a => !a.IsDynamic && a.Location != "").Select (a => a.Location).ToArray ();
 			return error;
@@ -130,7 +131,10 @@ namespace LINQPad.Extensibility.DataContext
 		/// Runs one of the driver's instance methods, by name, with the given arguments (the host runs it
 		/// apart from the UI, so assemblies the method loads don't stay loaded in the UI).
 		/// </summary>
-		public object RunInNewProcess (string methodName, object[] args, IConnectionInfo cxInfo)
+		public object RunInNewProcess (string methodName, object[] args, IConnectionInfo cxInfo) => RunInNewProcessCore (methodName, args);
+
+		/// <summary>The isolator's side of RunInNewProcess: runs the named method on this driver.</summary>
+		public object RunInNewProcessCore (string methodName, object[] args)
 		{
 			var method = GetType ().GetMethod (methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
 				?? throw new MissingMethodException (GetType ().FullName, methodName);
@@ -153,8 +157,10 @@ namespace LINQPad.Extensibility.DataContext
 		/// <summary>True when the host may ask for a new password when one has expired.</summary>
 		public static bool AllowPasswordExpiryPrompts { get; set; }
 
-		/// <summary>When the password of a connection was last changed through PromptForNewPassword.</summary>
-		public static DateTime? LastPasswordChange { get; private set; }
+		static readonly System.Runtime.CompilerServices.ConditionalWeakTable<IConnectionInfo, string> _passwordChanges = new ();
+
+		/// <summary>The new password last saved for the connection (SaveNewPassword), or null if none was.</summary>
+		public static string LastPasswordChange (Repository repository) => _passwordChanges.TryGetValue (repository, out var password) ? password : null;
 
 		/// <summary>The host's password prompt (server, user name) → new password, or null if cancelled.</summary>
 		public static Func<string, string, string> PasswordPrompt;
@@ -169,7 +175,7 @@ namespace LINQPad.Extensibility.DataContext
 
 		public static void SaveNewPassword (IConnectionInfo cxInfo)
 		{
-			LastPasswordChange = DateTime.Now;
+			_passwordChanges.AddOrUpdate (cxInfo, cxInfo.DatabaseInfo.Password);
 			(cxInfo as Repository)?.PasswordSaved?.Invoke (cxInfo);
 		}
 
