@@ -47,6 +47,8 @@ internal static partial class AllCommands
 
 		M = Menus.Navigate;
 		NavigateBack = ForEditor (M, "Navigate _Backward", (Key.OemMinus, Primary), qc => qc.Editor.Navigator.NavigateBack(), qc => qc.Editor.Navigator.CanNavigateBack, name: nameof (NavigateBack));
+		GoToNextError = ForEditor (M, "Go to Next _Error", null, qc => qc.Editor.SmartTag.LocateNextDiagnosticBSync (false).ReportErrors(), name: nameof (GoToNextError));
+		GoToNextDiagnostic = ForEditor (M, "Go to Next _Diagnostic", null, qc => qc.Editor.SmartTag.LocateNextDiagnosticBSync (true).ReportErrors(), name: nameof (GoToNextDiagnostic));
 		NavigateForward = ForEditor (M, "Navigate _Forward", (Key.OemMinus, Secondary), qc => qc.Editor.Navigator.NavigateForward(), qc => qc.Editor.Navigator.CanNavigateForward, name: nameof (NavigateForward));
 
 		M = Menus.EditFind;
@@ -58,21 +60,29 @@ internal static partial class AllCommands
 		FindPreviousSelection = ForEditor (M, "Find Previous Selected", (Key.F3, Secondary), qc => EditorCommands.FindPreviousSelected.Execute (null, qc.Editor), name: nameof (FindPreviousSelection));
 
 		// Autocompletion and the AI features need a paid licence: in the free edition these show the
-		// licence message (ForEditorPro), and their editor services are not built yet.
+		// licence message (ForEditorPro) instead of reaching the editor services.
 		M = Menus.Autocompletion;
-		CompleteWord = ForEditorPro (M, "Complete _Word", null, (Key.Space, Primary), name: nameof (CompleteWord));
+		CompleteWord = ForEditorPro (M, "Complete _Word", null, (Key.Space, Primary), qc => qc.Editor.Services?.ShowMemberListBSync (LINQPad.LanguageServices.MemberListMode.CtrlSpace).ReportErrors(), name: nameof (CompleteWord));
 		CompleteParameters = ForEditorPro (M, "Parameter _Info", null, (Key.Space, Secondary), name: nameof (CompleteParameters));
-		ShowCodeFixes = ForEditorPro (M, "Show Code _Fixes", null, (Key.OemPeriod, Primary), name: nameof (ShowCodeFixes));
+		ShowCodeFixes = ForEditorPro (M, "Show Code _Fixes", null, (Key.OemPeriod, Primary), qc => qc.ActivateSmartTag (false, true), name: nameof (ShowCodeFixes));
+		QuickInfo = ForEditor (M, "_Quick Info", null, null, qc => qc.ShowQuickInfo (false), name: nameof (QuickInfo));
 
 		M = Menus.AI;
 		AIComplete = ForEditorPro (M, "AI _Complete", null, (Key.OemPeriod, Alt), name: nameof (AIComplete));
-		AIEditorAgent = ForEditorPro (M, "AI _Edit...", null, (Key.I, Primary), name: nameof (AIEditorAgent));
+		AIEditorAgent = ForEditorPro (M, "AI _Edit...", null, (Key.I, Primary), qc => { if (QueryControl.ValidateAI (false)) qc.StartInlineInstruction(); }, name: nameof (AIEditorAgent));
 		// The AI commands check the licence (QueryControl.ValidateAI), which shows its message in the free edition.
 		AIChat = ForScript (M, "AI C_hat", null, (Key.I, Secondary), qc => qc.ActivateNewDefaultAiAssistant()?.ChatMessages.Last().FocusText(), name: nameof (AIChat));
 		ConvertSqlToLinq = ForScript (M, "Convert _SQL to LINQ...", null, null, qc => { if (QueryControl.ValidateAI (false)) qc.ShowSqlToLinq(); }, name: nameof (ConvertSqlToLinq));
 		AISettings = ForMain (M, "AI _Settings...", null, null, mf => new OptionsWindow (null, LINQPad.UI.AI.ProvidersUI.ProvidersPanel.PanelText).ShowDialog (true), name: nameof (AISettings)).Separate();
-		AIErrorHelp = ForNone (M, "Fix Error with AI", null, (Key.E, Tertiary), name: nameof (AIErrorHelp));
-		SelectAIPanel = ForNone (M, "Show AI Panel", null, null, name: nameof (SelectAIPanel));
+		AIErrorHelp = ForEditor (M, "Fix Error with AI", null, (Key.E, Tertiary), qc => { if (QueryControl.ValidateAI (false)) qc.StartInlineInstruction (forErrors: true); }, name: nameof (AIErrorHelp));
+		SelectAIPanel = ForScript (M, "Show AI Panel", null, null, qc => (qc.ChatPanel ?? qc.ActivateNewDefaultAiAssistant())?.ChatMessages.Last().FocusText(), name: nameof (SelectAIPanel));
+		ApplyAIChanges = ForScript (M, "Apply AI Changes", null, null, qc => qc.ChangesPanel.AcceptAll(), qc => qc.HasAIChanges, name: nameof (ApplyAIChanges));
+		CopySelectedCodeToAIWindow = ForEditor (M, "Copy Selection to AI Chat", null, null, qc =>
+		{
+			if (!QueryControl.ValidateAI (false) || (qc.ChatPanel ?? qc.ActivateNewDefaultAiAssistant())?.ChatMessages.Last() is not { } message) return;
+			message.ChatText = (message.ChatText + "\n```\n" + qc.Editor.ActiveView.SelectedText + "\n```\n").TrimStart();
+			message.FocusText();
+		}, qc => !qc.Editor.ActiveView.Selection.IsZeroLength, name: nameof (CopySelectedCodeToAIWindow));
 		ToggleReasoningPanel = ForScript (M, "Show Reasoning", null, (Key.R, Tertiary), qc => qc.ToggleReasoningPanel(), name: nameof (ToggleReasoningPanel));
 		ExecuteSqlToLinqSql = ForScript (M, "Run SQL (SQL to LINQ)", null, null, qc => qc.SqlToLinq.ExecuteSql(), qc => qc.SqlToLinq != null, name: nameof (ExecuteSqlToLinqSql));
 		CancelSqlToLinqSql = ForScript (M, "Cancel SQL (SQL to LINQ)", null, null, qc => qc.SqlToLinq.CancelSql(), qc => qc.SqlToLinq != null, name: nameof (CancelSqlToLinqSql));

@@ -16,7 +16,7 @@ partial class QueryControl
 	CancellationTokenSource _sideChannelCancel;
 	ChatPanel _chat;
 	DynamicSchemaProvider _schemaProvider;
-	readonly TextBox _reasoning = new() { IsReadOnly = true, TextWrapping = TextWrapping.Wrap, Width = 300, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Visibility = Visibility.Collapsed };
+	ThinkingPanel _reasoning;
 
 	/// <summary>The SQL-to-LINQ panel, once it was shown.</summary>
 	public SqlToLinqElement SqlToLinq => _sqlToLinq;
@@ -96,12 +96,27 @@ partial class QueryControl
 	/// <summary>The model's reasoning so far (shown in the reasoning panel at the right).</summary>
 	public void SetThinkingText (string text)
 	{
-		if (_reasoning.Parent == null) Children.Insert (0, _reasoning.SetDock (Dock.Right));
-		_reasoning.Text = text ?? "";
-		_reasoning.ScrollToEnd();
+		Reasoning.Text = text ?? "";
+		Reasoning.ScrollTextToBottom();
 	}
 
-	public void ToggleReasoningPanel () => _reasoning.SetVisible (_reasoning.Visibility != Visibility.Visible && _reasoning.Parent != null);
+	/// <summary>The reasoning panel at the right (made hidden the first time).</summary>
+	ThinkingPanel Reasoning
+	{
+		get
+		{
+			if (_reasoning == null) Children.Insert (0, (_reasoning = new ThinkingPanel (this) { Visibility = Visibility.Collapsed }).SetDock (Dock.Right));
+			return _reasoning;
+		}
+	}
+
+	public void ToggleReasoningPanel () => Reasoning.ToggleVisibility();
+
+	/// <summary>The inline AI instruction finished: a reasoning panel that it alone opened closes.</summary>
+	public void NotifyInlineAIComplete () => _reasoning?.NotifyAIComplete();
+
+	/// <summary>The chat at the right of the tab, or null when none was opened.</summary>
+	public ChatPanel ChatPanel => _chat;
 
 	/// <summary>Replaces the editor's text as one change that Undo takes back.</summary>
 	public void ReplaceSourceNondestructively (string source) => Editor.Document.SetText (QuaneniaSoftware.Text.TextChangeTypes.Custom, source ?? "");
@@ -120,6 +135,20 @@ partial class QueryControl
 	{
 		_sqlToLinq?.ModelSelectorProps.UpdateProviders();
 		_chat?.ModelSelectorProps.UpdateProviders();
+	}
+
+	/// <summary>Continues the editor agent's work in a chat: the context it gave the model, the instruction and the model's
+	/// explanation, then an empty message to type.</summary>
+	public void PromoteToChat (AIAgent agent)
+	{
+		var chat = ActivateNewDefaultAiAssistant();
+		if (chat == null || agent == null) return;
+		chat.ModelSelectorProps.CopyFrom (agent.ModelSelectorProps);
+		if (agent.GetExtraSystemPromptContentForChat() is { Length: > 0 } extra) chat.SystemPrompt += "\n\n" + extra;
+		chat.ChatMessages.Last().ChatText = (agent.Instructions + "\n\n" + agent.GetExtraUserMessageForChat()).Trim();
+		var reply = agent.Response?.Value switch { AIAgent.Diff d => d.Explanation, AIAgent.NewCode c => c.Explanation, string text => text, _ => "" };
+		chat.ChatMessages.Add (MessagePanel.Create (chat, LINQPad.AI.RoleKind.Assistant, reply ?? ""));
+		chat.ChatMessages.Add (MessagePanel.Create (chat, LINQPad.AI.RoleKind.User, ""));
 	}
 
 	/// <summary>Continues the SQL-to-LINQ agent's work in a chat: its task and its LINQ, then the user's message.</summary>

@@ -1,3 +1,4 @@
+using QuaneniaSoftware.Text;
 using LINQPad.UI.EditorTagging;
 using LINQPad.UI.NuGetUI;
 
@@ -30,6 +31,9 @@ partial class QueryControl
 		}
 	}
 
+	/// <summary>AI changes are shown in the editor, for Apply AI Changes.</summary>
+	public bool HasAIChanges => _changesPanel?.HasChanges == true;
+
 	InlineInstructionManager InlineInstruction => _inlineInstruction ??= new InlineInstructionManager (this, ChangesPanel);
 
 	public bool IsInlineInstructionActive => _inlineInstruction?.IsInlineInstructionActive == true;
@@ -49,6 +53,23 @@ partial class QueryControl
 	/// <summary>Shows the quick info (and the diagnostics) at the caret.</summary>
 	public void ShowQuickInfo (bool diagnosticsOnly)
 		=> QuickInfoProvider.Instance.ShowQuickInfoAndDiagnosticsBSync (Editor, Editor.CaretOffset, true, diagnosticsOnly).ReportErrors ();
+
+	/// <summary>Whether the query's text declares a Main method (a C# program; statements that do become one).</summary>
+	public bool HasMainMethod () => Regex.IsMatch (Editor.Document.CurrentSnapshot.Text, @"\b(void|int|Task|Task<int>)\s+Main\s*\(");
+
+	/// <summary>The errors of the query's text (where they are now, and their messages), that the AI assistant is told of.</summary>
+	public IEnumerable<(TextSnapshotRange? Range, string Message)> GetAllErrorOffsetAndTextForAi ()
+	{
+		var snapshot = Editor.Document.CurrentSnapshot;
+		return Editor.DiagnosticMargin.Diagnostics
+			.Where (d => d.diag.IsError)
+			.Select (d => (d.range.TranslateTo (snapshot) is var r && !r.IsDeleted ? r : (TextSnapshotRange?)null, d.diag.InvariantMessage))
+			.ToArray();
+	}
+
+	/// <summary>The packages that the AI assistant downloaded for the code it wrote become the query's.</summary>
+	public void WhitelistDownloadedNuGets (IEnumerable<LINQPad.NuGetInterop.PackageFamily> packages)
+		=> Query.AddNuGetPackages (packages.Select (p => p.MainPackageRef));
 
 	/// <summary>The text without its NuGet directives (#r "nuget: …", #:package …); with <paramref name="addToQuery"/>, the packages
 	/// they name become the query's.</summary>

@@ -23,12 +23,6 @@ internal partial class QueryControl : DockPanel, IDisposable
 	readonly Decorator _output = new();
 	readonly QueryRunner _runner;
 
-	/// <summary>
-	/// The editor's smart tag (the editor services' SmartTag over Editor: code fixes, and where the editor's context menu
-	/// opens). It is typed dynamic, and null, until the editor services' SmartTag is built; they fill it in.
-	/// </summary>
-	public dynamic SmartTag { get; internal set; }
-
 	/// <summary>Raised when the query's text or properties change, or it is saved.</summary>
 	public event EventHandler Changed;
 
@@ -165,6 +159,7 @@ internal partial class QueryControl : DockPanel, IDisposable
 		ShowResults ("");
 		var result = await _runner.RunAsync (selectedText, UserOptions.Instance.ResultsInGrids, !withoutDebugger && (breakImmediately || _breakpoints.Count > 0), breakImmediately);
 		ShowResults (result.Text, result.Html);
+		if (selectedText == null) Editor.SetDiagnostics (_runner.Diagnostics);
 		if (result.Error != null)
 		{
 			AppendResults ((result.Text.Length > 0 ? "\n" : "") + result.Error + (result.ErrorLine is int line ? $" (line {line + lineOffset + 1})" : "") + "\n", null);

@@ -27,7 +27,10 @@ partial class QueryEditor
 		var kind = QueryControl.Query.QueryKind;
 		var key = kind.IsCSharp () ? "CSharp" : kind.IsFSharp () ? "FSharp" : kind.IsSql () ? "Sql" : null;
 		if (key == null || Document.Language?.Key == key) return;
-		if (key == "FSharp")
+		UpdateServices (kind.IsCSharp () ? EditorLanguage.CSharp : kind.IsSql () ? EditorLanguage.TSQLForCSharp : EditorLanguage.PlainText);
+		if (key == "Sql")
+			Document.Language = new LINQPad.UI.Lexers.SqlSyntaxLanguage ();
+		else if (key == "FSharp")
 			Document.Language = new LINQPad.UI.Lexers.FSharpSyntaxLanguage (_documentManager);
 		else if (key == "CSharp")
 		{
@@ -38,6 +41,28 @@ partial class QueryEditor
 		else
 			Document.Language = LINQPad.UI.Lexing.LanguageLoaderUI.GetLanguage (key);
 	}
+
+	/// <summary>The language services of the query's language: C#'s over the query's program, SQL's over its connection.</summary>
+	void UpdateServices (EditorLanguage language)
+	{
+		Services?.Dispose ();
+		var qc = QueryControl;
+		Services = EditorServices.Create (language, new EditorServiceOptions
+		{
+			Editor = this,
+			RuntimeVersion = () => qc.Query.FrameworkResolver.MajorMinorString,
+			GetQueryPath = () => qc.Query.FilePath,
+			AddNamespaces = qc.AddNamespaces,
+			UserProgramProvider = (cancelToken, timeout) => qc.Query.GetCompiler (false, false)?.Program,
+			SchemaProvider = qc.GetSchemaProvider (),
+			SupplementarySchemaProvider = qc.GetSupplementarySchemaProvider,
+			GetDatabaseDialect = () => qc.Query.Repository?.GetDialect (),
+		});
+	}
+
+	/// <summary>The margin marks the diagnostics of the query's last compile (where they stand in the editor's text now).</summary>
+	public void SetDiagnostics (IEnumerable<SourceDiagnostic> diagnostics)
+		=> DiagnosticMargin.Diagnostics = EditorServices.GetDiagnosticRanges (Document.CurrentSnapshot, diagnostics ?? []).Select (d => (d.Range, d.Diagnostic)).ToList ();
 
 	/// <summary>Where the caret was, for navigating back and forward.</summary>
 	public EditorNavigator Navigator => _navigator ??= new EditorNavigator (this);

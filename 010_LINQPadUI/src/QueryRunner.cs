@@ -26,6 +26,9 @@ class QueryRunner : IDisposable
 	/// <summary>The debugger failed; the flag says whether the user should be told (e.g. when it can't attach).</summary>
 	public event Action<Exception, bool> DebugError;
 
+	/// <summary>The errors and warnings of the last compile.</summary>
+	public LINQPad.LanguageServices.SourceDiagnostic[] Diagnostics { get; private set; } = [];
+
 	/// <summary>The debugger attached to the running query's process, or null.</summary>
 	public DebugProcess DebugProcess { get; private set; }
 
@@ -48,6 +51,7 @@ class QueryRunner : IDisposable
 			}
 			var compiler = query.GetCompiler (false, false);
 			var compiled = await compiler.CompileAsync();
+			Diagnostics = compiled.Diagnostics;
 			if (!compiled.Successful)
 			{
 				var error = compiled.Diagnostics.First (d => d.IsError);

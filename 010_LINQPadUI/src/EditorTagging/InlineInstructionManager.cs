@@ -494,7 +494,7 @@ class InlineInstructionTag : INotifyPropertyChanged, IIntraLineSpacerTag
 				{
 					// Diffs that fail validation stop here, before any change to the document or
 					// query kind.
-					if (Manager.ChangesPanel.ValidateUnifiedDiffs(Manager.Editor, diffs.Patch) is false) return;
+					if (Manager.ChangesPanel.ValidateUnifiedDiffs(Manager.Editor, [diffs.Patch]) is false) return;
 					var batchKey = new BatchKey();
 					Manager.ChangesPanel.ApplyUnifiedDiff(Manager.Editor, diffs.Patch, true, batchKey, null, diffs.Explanation, promoteToChat);
 				}

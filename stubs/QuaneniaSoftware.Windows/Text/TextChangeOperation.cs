@@ -7,6 +7,7 @@ namespace QuaneniaSoftware.Text
 		int StartOffset { get; }
 		int DeletionLength { get; }
 		string InsertedText { get; }
+		int InsertionLength => InsertedText?.Length ?? 0;
 		/// <summary>The operation replaced the text from code (a TextReplacement change, such as setting the text), not by an edit of the user.</summary>
 		bool IsProgrammaticTextReplacement { get; }
 	}

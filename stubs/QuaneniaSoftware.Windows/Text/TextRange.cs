@@ -17,6 +17,8 @@ namespace QuaneniaSoftware.Text
 		}
 
 		public int Length => EndOffset - StartOffset;
+		/// <summary>The higher offset (EndOffset: the range is kept in order).</summary>
+		public int LastOffset => EndOffset;
 
 		public bool Contains (int offset) => offset >= StartOffset && offset < EndOffset;
 

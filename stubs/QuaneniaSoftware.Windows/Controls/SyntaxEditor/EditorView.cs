@@ -56,7 +56,8 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor
 		int FirstOffset { get; }
 		int Length { get; }
 		bool IsZeroLength { get; }
-		TextRange TextRange { get; }
+		/// <summary>Setting it selects the range (the caret at its end).</summary>
+		TextRange TextRange { get; set; }
 		void SelectAll ();
 	}
 
@@ -250,7 +251,11 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor.Primitives
 		public int FirstOffset => _textArea.SelectionStart;
 		public int Length => _textArea.SelectionLength;
 		bool IEditorViewSelection.IsZeroLength => Length == 0;
-		TextRange IEditorViewSelection.TextRange => new (FirstOffset, FirstOffset + Length);
+		TextRange IEditorViewSelection.TextRange
+		{
+			get => new (FirstOffset, FirstOffset + Length);
+			set => _textArea.Select (Math.Clamp (value.StartOffset, 0, _textArea.Text.Length), Math.Clamp (value.Length, 0, _textArea.Text.Length - Math.Clamp (value.StartOffset, 0, _textArea.Text.Length)));
+		}
 
 		public void SelectAll ()
 		{
