@@ -21,7 +21,7 @@ public class EditorLanguageTests
 	static ITextPositionRangeCollection Lines (int first, int last) => new TextPositionRangeCollection ([new (new TextPosition (first, 0), new TextPosition (last + 1, 0))]);
 
 	/// <summary>
-	/// F# lines are commented at their shared indent and uncommented again; F# blocks in braces, XML elements and JSON
+	/// F# lines are commented at their shared indent and uncommented again, SQL's with "--"; F# blocks in braces, XML elements and JSON
 	/// objects and arrays that span lines are outlined.
 	/// </summary>
 	[Fact]
@@ -37,6 +37,15 @@ public class EditorLanguageTests
 		Assert.Equal (fsharp, fs.CurrentSnapshot.Text);
 		fs.UndoHistory.Undo ();
 		Assert.Equal ("let f x =\n    //seq {\n    //    yield x\n    //}\n", fs.CurrentSnapshot.Text);
+
+		// SQL (the query editor's SqlSyntaxLanguage) comments its lines with "--".
+		var sql = new CodeDocument { Language = new SqlSyntaxLanguage () };
+		sql.SetText ("select 1\nfrom t\n");
+		var sqlCommenter = sql.Language.GetService<ILineCommenter> ();
+		sqlCommenter.Comment (sql.CurrentSnapshot, Lines (0, 1), new TextChangeOptions ());
+		Assert.Equal ("--select 1\n--from t\n", sql.CurrentSnapshot.Text);
+		sqlCommenter.Uncomment (sql.CurrentSnapshot, Lines (0, 1), new TextChangeOptions ());
+		Assert.Equal ("select 1\nfrom t\n", sql.CurrentSnapshot.Text);
 
 		Assert.Equal (["{\n        yield x\n    }"], await Outline (new FSharpSyntaxLanguage (new DocumentManager ()), fsharp));
 		Assert.Equal (["b>\n    x\n  </b", "a>\n  <b>\n    x\n  </b>\n</a"], await Outline (new XmlSyntaxLanguage (), "<a>\n  <b>\n    x\n  </b>\n</a>"));
