@@ -107,4 +107,20 @@ public class ConnectionTests
 		Assert.Equal (@".database:sqlserver.db.local\sql me", ((Repository)cx).GetServiceIDForPassword ());
 		Assert.StartsWith (@"Data Source=db.local\SQL;Initial Catalog=Shop;", cx.DatabaseInfo.GetCxString (), StringComparison.OrdinalIgnoreCase);
 	}
+
+	[Fact]
+	public async Task SqlServerConnection_ServerUnreachable_TestListAndCreateGiveTheError ()
+	{
+		// The connection dialog tests a LINQ to SQL connection (no driver object), and lists and creates databases through the
+		// LINQ to SQL driver's proxy; a closed port on this machine stands for a server that can't be reached.
+		IConnectionInfo cx = new Repository ();
+		(cx.DatabaseInfo.Server, cx.DatabaseInfo.SqlSecurity, cx.DatabaseInfo.UserName, cx.DatabaseInfo.Password) = ("127.0.0.1,1", true, "sa", "pw");
+		Assert.Contains ("error", DataContextDriver.TestConnection (cx));
+
+		using var proxy = DCDriverLoader.LinqToSqlDriverLoader.CreateDriverProxy ("DataContext Process Isolator", (Repository)cx);
+		var ex = await Assert.ThrowsAnyAsync<Exception> (() => proxy.EvalAsync (p => p.RunInNewProcessCore ("GetDatabaseList", [cx])));
+		Assert.Contains ("error", ex.Message);
+		cx.DatabaseInfo.Database = "New]Db";
+		Assert.Contains ("error", (string)await proxy.EvalAsync (p => p.RunInNewProcessCore ("CreateDatabase", [cx])));
+	}
 }
