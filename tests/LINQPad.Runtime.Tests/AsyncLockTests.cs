@@ -16,7 +16,7 @@ public class AsyncLockTests
 
 		var waiters = Enumerable.Range(1, 5).Select(i => Task.Run(async () =>
 		{
-			await Task.Delay(i * 20);
+			await Task.Delay(i * 50);
 			using (await asyncLock.EnterAsync())
 			{
 				lock (order) order.Add(i);
@@ -25,7 +25,7 @@ public class AsyncLockTests
 			}
 		})).ToArray();
 
-		await Task.Delay(200);
+		await Task.Delay(400);
 		Assert.Empty(order);
 		release.SetResult();
 		await Task.WhenAll(waiters.Append(first));
