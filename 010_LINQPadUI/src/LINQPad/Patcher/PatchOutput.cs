@@ -53,7 +53,6 @@ public class Hunk
 	public List<string> Lines { get; } = new();
 
 	public string[] OldLines => Lines.Where (l => l[0] != '+').Select (l => l[1..]).ToArray();
-	public string[] NewLines => Lines.Where (l => l[0] != '-').Select (l => l[1..]).ToArray();
 
 	public override string ToString () => string.Join ("\n", Lines);
 }
