@@ -1,6 +1,5 @@
 using System;
 using System.Net;
-using System.Windows.Forms;
 
 namespace LINQPad
 {
@@ -16,7 +15,7 @@ namespace LINQPad
 
 			public PushDefaultWebProxy ()
 			{
-				var wp = Util.GetWebProxy ();
+				var wp = Web.ProxyOptions.Instance.Proxy;
 				// With no configured proxy, the default stays as it is and Dispose does nothing.
 				if (wp == null) return;
 				_oldProxy = WebRequest.DefaultWebProxy;

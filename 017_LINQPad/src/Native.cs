@@ -59,6 +59,21 @@ namespace LINQPad
 		[DllImport ("user32.dll")]
 		public static extern IntPtr GetForegroundWindow ();
 
+		public delegate bool EnumThreadDelegate (IntPtr hWnd, IntPtr lParam);
+
+		[DllImport ("user32.dll")]
+		public static extern bool EnumThreadWindows (uint dwThreadId, EnumThreadDelegate lpfn, IntPtr lParam);
+
+		[DllImport ("user32.dll")]
+		public static extern uint GetWindowThreadProcessId (IntPtr hWnd, out uint lpdwProcessId);
+
+		[DllImport ("user32.dll")]
+		public static extern IntPtr GetWindow (IntPtr hWnd, uint uCmd);
+
+		[DllImport ("user32.dll")]
+		[return: MarshalAs (UnmanagedType.Bool)]
+		public static extern bool IsWindowVisible (IntPtr hWnd);
+
 		[DllImport ("user32.dll")]
 		[return: MarshalAs (UnmanagedType.Bool)]
 		public static extern bool ShowWindow (IntPtr hWnd, ShowWindowCommands nCmdShow);

@@ -18,7 +18,7 @@ namespace LINQPad.UI
 		{
 			// Off the UI thread the window is created through a synchronous dispatcher Invoke;
 			// with no current Application the result is null.
-			if (Thread.CurrentThread == TaskExtensions.UIThread)
+			if (Application.Current?.Dispatcher.CheckAccess () == true)
 				return CreateWindow();
 			else
 				return Application.Current?.Dispatcher?.Invoke(CreateWindow);

@@ -5,6 +5,7 @@
 using System.Windows.Media;
 
 namespace LINQPad.UI;
+using Drawing = System.Windows.Media.Drawing;
 
 static class MediaExtensions
 {

@@ -7,6 +7,13 @@
  * the selected item under the cursor. Closing the dropdown or removing the helper restores the
  * placement and stops waiting for input.
  */
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Threading;
+
 namespace LINQPad.UI;
 
 /// <summary>

@@ -62,7 +62,7 @@ namespace LINQPad.UI {
 			{
 				try
 				{
-                    Native.SetWindowPos (win, target, 0, 0, 0, 0, Native.SetWindowPosFlags.NOMOVE|Native.SetWindowPosFlags.NOSIZE|Native.SetWindowPosFlags.NOACTIVATE);
+                    Native.SetWindowPos (win, target, 0, 0, 0, 0, Native.SetWindowPosFlags.SWP_NOMOVE|Native.SetWindowPosFlags.SWP_NOSIZE|Native.SetWindowPosFlags.SWP_NOACTIVATE);
 					// Each window goes behind the previous one, so the thread's windows keep their
 					// relative order behind the target.
 					target = win;
