@@ -8,15 +8,17 @@ namespace SyntaxEditorDemo {
 
 	/// <summary>
 	/// Hosts the syntax-editor control: opens a file (default: Samples/Example.cs) with the language of its extension.
-	/// <c>SyntaxEditorDemo.exe [file] [--run-jobs]</c>: with --run-jobs the editor's jobs are run on the file through its
-	/// keyboard commands and public members, each printed with its result; the window then stays open for a few seconds.
+	/// <c>SyntaxEditorDemo.exe [file] [--run-jobs]</c>: with --run-jobs the editor's jobs are run on the sample (whatever file
+	/// is given) through its keyboard commands and public members, each printed with its result; the window then stays open
+	/// for a few seconds.
 	/// </summary>
 	static class Program {
 
 		[STAThread]
 		static int Main(string[] args) {
 			Application.EnableVisualStyles();
-			string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Samples", "Example.cs");
+			string sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Samples", "Example.cs");
+			string path = sample;
 			bool runJobs = false;
 			foreach (string arg in args) {
 				if (arg == "--run-jobs")
@@ -24,7 +26,8 @@ namespace SyntaxEditorDemo {
 				else
 					path = arg;
 			}
-			DemoForm form = new DemoForm(path);
+			// The jobs look for the sample's text, so they run on the sample whatever file is given
+			DemoForm form = new DemoForm(runJobs ? sample : path);
 			if (runJobs)
 				form.Shown += delegate { form.BeginInvoke(new MethodInvoker(delegate { new JobRunner(form).Run(); })); };
 			Application.Run(form);
