@@ -34,18 +34,15 @@ public class OptionsTests : IDisposable
 
 	static void Reread (SerializableOptions options) => typeof (SerializableOptions).GetMethod ("Read", BindingFlags.NonPublic | BindingFlags.Instance).Invoke (options, null);
 
-	/// <summary>OptionsPanel.NewCheckBox: the field holds whether the box differs from its default.</summary>
-	static void WriteCheckBox (SerializableOptions options, string field, bool defaultValue, bool isChecked) => options.GetType ().GetField (field).SetValue (options, isChecked ^ defaultValue);
-	static bool ReadCheckBox (SerializableOptions options, string field, bool defaultValue) => (bool) options.GetType ().GetField (field).GetValue (options) ^ defaultValue;
-
 	[Fact]
 	public void A_change_on_a_page_reaches_its_store_and_persists ()
 	{
 		// Editor → Code Formatting: "Types" (open brace on a new line, default on) unchecked, tab size 8; File Management:
 		// "Detect external changes" (default on) unchecked. OptionsWindow.SaveOptions on OK.
-		WriteCheckBox (AutoFormatOptions.Instance, nameof (AutoFormatOptions.OpenBraceSameLineForTypes), true, false);
+		// (A check box's field holds whether the box differs from its default.)
+		AutoFormatOptions.Instance.OpenBraceSameLineForTypes = true;
 		UserOptions.Instance.TabSize = 8;
-		WriteCheckBox (UserOptions.Instance, nameof (UserOptions.IgnoreExternallyModifiedFiles), true, false);
+		UserOptions.Instance.IgnoreExternallyModifiedFiles = true;
 		UserOptions.Instance.SaveAndOverwrite ();
 		AutoFormatOptions.Instance.SaveAndOverwrite ();
 
@@ -62,8 +59,8 @@ public class OptionsTests : IDisposable
 		AutoFormatOptions.Refresh ();
 		Reread (po);
 
-		Assert.False (ReadCheckBox (AutoFormatOptions.Instance, nameof (AutoFormatOptions.OpenBraceSameLineForTypes), true));
-		Assert.False (ReadCheckBox (UserOptions.Instance, nameof (UserOptions.IgnoreExternallyModifiedFiles), true));
+		Assert.True (AutoFormatOptions.Instance.OpenBraceSameLineForTypes);
+		Assert.True (UserOptions.Instance.IgnoreExternallyModifiedFiles);
 		Assert.Equal (8, UserOptions.Instance.TabSizeActual);
 		// The saved proxy is the one that downloads go through.
 		var proxy = Assert.IsType<WebProxy> (po.Proxy);

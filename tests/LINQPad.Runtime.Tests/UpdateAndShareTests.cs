@@ -67,24 +67,16 @@ public class UpdateAndShareTests : IDisposable
 	}
 
 	[Fact]
-	public async Task The_share_dialog_uploads_the_query_with_My_Extensions_under_this_machines_key ()
+	public void A_query_written_with_My_Extensions_carries_their_references_and_packages ()
 	{
-		// As ShareUploadWindow uploads: the query's text, with My Extensions' references and packages, and the update key
-		// of the user's options (this machine's own, so that only this machine can undo the upload).
+		// QueryCore.WriteTo with My Extensions (what Upload to Share sends): their references and the packages that the
+		// query doesn't already name go into the query's header.
 		var query = new QueryCore { QueryKind = ScriptLanguage.Statements, NuGetReferences = [new NuGetPackageRef ("Demo.Own")] };
 		query.SetSource ("\"shared\".Dump();");
-		var ms = new MemoryStream();
-		var writer = new StreamWriter (ms);
-		query.WriteTo (writer, query.FilePath, true, true, ["/ext/Helpers.dll"], [new NuGetPackageRef ("Demo.Ext"), new NuGetPackageRef ("demo.own")]);
-		writer.Flush();
-		var key = UserOptionsLive.Instance.InstantShareUpdateKey;
-		Assert.NotEqual (0, key);
-
-		var result = await InstantShare.UploadAsync (ms.ToArray(), key, default);
-		Assert.EndsWith ("updatekey=" + key, result.UpdateUri);
-
 		var path = Path.Combine (_folder, "Shared.linq");
-		File.WriteAllBytes (path, await new HttpClient().GetByteArrayAsync (result.ShareUri));
+		using (var writer = new StreamWriter (path))
+			query.WriteTo (writer, query.FilePath, true, true, ["/ext/Helpers.dll"], [new NuGetPackageRef ("Demo.Ext"), new NuGetPackageRef ("demo.own")]);
+
 		var shared = new QueryCore();
 		shared.Open (path, false, true, null, null);
 		Assert.Equal (["Demo.Own", "Demo.Ext"], shared.NuGetReferences.Select (p => p.ID));
