@@ -29,7 +29,7 @@ internal static partial class AllCommands
 		OpenFileInExplorer = ForScript (M, "Open Containing _Folder", null, null, qc => OpenContainingFolder (qc.Query.FilePath), qc => qc.Query.FilePath != null, name: nameof (OpenFileInExplorer));
 		OpenRecentlyUsedFile = ForNone (M, "Recently Used Files", null, null, name: nameof (OpenRecentlyUsedFile)).Separate().AlwaysHide();
 		SetMyScriptsFolder = ForMain (M, "Set My Queries _Folder...", null, null, mf => new OptionsWindow (null, "Folders").ShowDialog (true), name: nameof (SetMyScriptsFolder)).Separate();
-		AddConnection = ForMain (M, "Add C_onnection...", null, null, mf => { var cx = new Repository(); if (new LinqToSqlCxWindow (cx, true).ShowDialog (true) == true) mf.SchemaTree.AddRepository (cx); }, name: nameof (AddConnection));
+		AddConnection = ForMain (M, "Add C_onnection...", null, null, mf => { if (ChooseDriverWindow.NewConnection() is { } cx) mf.SchemaTree.AddRepository (cx); }, name: nameof (AddConnection));
 
 		M = Menus.Edit;
 		Undo = External (M, ApplicationCommands.Undo, "_Undo", null, null);
@@ -136,6 +136,7 @@ internal static partial class AllCommands
 			onMenuShow: (_, cmd) => cmd.IsChecked = MainForm.OptimizeScripts, name: nameof (ToggleOptimizations)).Separate();
 		ShowScriptProperties = ForNone (M, "Query _Properties...", null, Key.F4, name: nameof (ShowScriptProperties)).Separate();
 		ShowNuGetPackageManager = ForScript (M, "NuGet _Package Manager...", null, null, _ => NugetManagerWindow.ShowStandalone(), name: nameof (ShowNuGetPackageManager));
+		UseSelectedConnectionInCurrentScript = ForScript (M, "Use Selected _Connection", null, null, qc => qc.Query.Repository = ((RepositoryNode)MainForm.Instance.SchemaTree.SelectedNode).Repository, _ => MainForm.Instance.SchemaTree.SelectedNode is RepositoryNode, name: nameof (UseSelectedConnectionInCurrentScript));
 
 		// The debugger attaches to the query process when a query with breakpoints runs, or when stepping starts a run.
 		M = Menus.Debug;

@@ -11,30 +11,38 @@ class DynamicSchemaProvider(QueryCore query) : ISchemaProvider, ISupplementarySc
 	public readonly QueryCore Query = query;
 
 	Task<IEnumerable<ExplorerItem>?>? _schemaTask;
+	Repository? _schemaRepository;
 	/// <summary>
 	/// Lazily starts one schema fetch and caches the task, so every lookup shares it until
-	/// Invalidate clears it and the next access fetches again.
+	/// Invalidate clears it or the query's connection changes, and the next access fetches again.
 	/// </summary>
-	Task<IEnumerable<ExplorerItem>?> Schema => _schemaTask ??= GetSchemaAsync();
+	Task<IEnumerable<ExplorerItem>?> Schema
+	{
+		get
+		{
+			if (_schemaRepository != Query.Repository) Invalidate();
+			return _schemaTask ??= GetSchemaAsync(_schemaRepository = Query.Repository);
+		}
+	}
 
 	public void Invalidate()
 		=> _schemaTask = null;
 
-	async Task<IEnumerable<ExplorerItem>?> GetSchemaAsync()
+	async Task<IEnumerable<ExplorerItem>?> GetSchemaAsync(Repository? repository)
 	{
 		// No repository gives an empty schema rather than null, so the lookups below return empty
 		// lists instead of null.
-		if (Query.Repository == null) return [ ];
+		if (repository == null) return [ ];
 
-		if (Query.Repository.DynamicSchema)
+		if (repository.DynamicSchema)
 		{
-			var manager = DataContextManager.Get(Query.Repository);
+			var manager = DataContextManager.Get(repository);
 			var dcInfo = await manager.GetDataContextInfo().CAF();
 			return dcInfo?.Schema ?? [ ];
 		}
 		else // static schema
 		{
-			return await StaticDataContextManager.GetStaticSchemaExplorerItemsAsync(Query.Repository).CAF() ?? [ ];
+			return await StaticDataContextManager.GetStaticSchemaExplorerItemsAsync(repository).CAF() ?? [ ];
 		}
 	}
 

@@ -63,32 +63,8 @@ partial class QueryControl
 		var repository = Query.Repository;
 		if (repository?.Driver == null) return "<p>The query has no connection.</p>";
 		var cancel = _sideChannelCancel = new CancellationTokenSource();
-		try
-		{
-			return await Task.Run (() =>
-			{
-				using var cx = repository.Driver.GetOpenConnection (repository);
-				using var cmd = cx.CreateCommand();
-				cmd.CommandText = sql;
-				using var _ = cancel.Token.Register (cmd.Cancel);
-				using var reader = cmd.ExecuteReader();
-				static string Encode (object o) => System.Net.WebUtility.HtmlEncode (o is DBNull ? "null" : Convert.ToString (o));
-				var html = new StringBuilder ("<table><tr>");
-				for (int i = 0; i < reader.FieldCount; i++) html.Append ("<th>").Append (Encode (reader.GetName (i))).Append ("</th>");
-				html.Append ("</tr>");
-				for (int row = 0; row < 1000 && reader.Read(); row++)
-				{
-					html.Append ("<tr>");
-					for (int i = 0; i < reader.FieldCount; i++) html.Append ("<td>").Append (Encode (reader.GetValue (i))).Append ("</td>");
-					html.Append ("</tr>");
-				}
-				return html.Append ("</table>").ToString();
-			}, cancel.Token);
-		}
-		catch (Exception ex)
-		{
-			return cancel.IsCancellationRequested ? "<p>Cancelled</p>" : "<p>" + System.Net.WebUtility.HtmlEncode (ex.Message) + "</p>";
-		}
+		var result = await Task.Run (() => QueryRunner.ReadSql (repository, sql, 1000, cancel.Token));
+		return result.Canceled ? "<p>Cancelled</p>" : result.Error != null ? "<p>" + System.Net.WebUtility.HtmlEncode (result.Error) + "</p>" : result.Html;
 	}
 
 	public void CancelSideChannelSqlQuery () => _sideChannelCancel?.Cancel();

@@ -49,6 +49,13 @@ class QueryRunner : IDisposable
 				query = _query.CloneForAnalysis();
 				query.SetSource (selectedText, false);
 			}
+			// SQL runs on the query's connection, here: it has no compiler and no query process.
+			if (query.QueryKind.IsSql())
+				return query.Repository?.Driver == null
+					? new QueryRunResult { Text = "", Html = "", Grids = [], Error = "A SQL query needs a connection: select one in the connections explorer and choose Use Selected Connection." }
+					: await Task.Run (() => ReadSql (query.Repository, query.Source, UserOptions.Instance.MaxQueryRowsForGrid ?? int.MaxValue, default));
+			// A query over a connection compiles against its typed data context, which the driver builds on first use.
+			if (query.Repository != null) await DataContextManager.Get (query.Repository).GetDataContextInfo();
 			var compiler = query.GetCompiler (false, false);
 			var compiled = await compiler.CompileAsync();
 			Diagnostics = compiled.Diagnostics;
@@ -67,6 +74,40 @@ class QueryRunner : IDisposable
 		finally
 		{
 			IsRunning = false;
+		}
+	}
+
+	/// <summary>Runs SQL on the connection and gives its rows (up to maxRows) as text and as an HTML table, or its error.</summary>
+	public static QueryRunResult ReadSql (Repository repository, string sql, int maxRows, CancellationToken cancel)
+	{
+		var text = new StringBuilder();
+		var html = new StringBuilder ("<table><tr>");
+		try
+		{
+			using var cx = repository.Driver.GetOpenConnection (repository);
+			using var cmd = cx.CreateCommand();
+			cmd.CommandText = sql;
+			using var _ = cancel.Register (cmd.Cancel);
+			using var reader = cmd.ExecuteReader();
+			static string Format (object o) => o is DBNull ? "null" : Convert.ToString (o);
+			static string Encode (object o) => System.Net.WebUtility.HtmlEncode (Format (o));
+			var names = Enumerable.Range (0, reader.FieldCount).Select (reader.GetName).ToArray();
+			text.AppendLine (string.Join ("\t", names));
+			foreach (var name in names) html.Append ("<th>").Append (Encode (name)).Append ("</th>");
+			html.Append ("</tr>");
+			for (int row = 0; row < maxRows && reader.Read(); row++)
+			{
+				var values = Enumerable.Range (0, reader.FieldCount).Select (reader.GetValue).ToArray();
+				text.AppendLine (string.Join ("\t", values.Select (Format)));
+				html.Append ("<tr>");
+				foreach (var value in values) html.Append ("<td>").Append (Encode (value)).Append ("</td>");
+				html.Append ("</tr>");
+			}
+			return new QueryRunResult { Text = text.ToString(), Html = html.Append ("</table>").ToString(), Grids = [] };
+		}
+		catch (Exception ex)
+		{
+			return new QueryRunResult { Text = "", Html = "", Grids = [], Error = ex.Message, Canceled = cancel.IsCancellationRequested };
 		}
 	}
 

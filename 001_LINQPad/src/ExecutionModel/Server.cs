@@ -36,6 +36,8 @@ class Server
 	ProcessChannel _channel;
 	RunRequest _request;
 	bool _canceled;
+	/// <summary>A grid that edits rows saves them through the data context after the query ends: it stays until the process ends.</summary>
+	bool _keepDataContext;
 
 	/// <summary>Starts running the query that the program sent (in a new server, which becomes the current one).</summary>
 	internal static void Start (ProcessChannel channel, RunRequest request)
@@ -86,7 +88,7 @@ class Server
 				}
 				finally
 				{
-					if (cx != null) DataContextDriver.TearDownContext (cx, query, manager, args);
+					if (cx != null && !_keepDataContext) DataContextDriver.TearDownContext (cx, query, manager, args);
 				}
 			}
 		}
@@ -140,7 +142,9 @@ class Server
 		if (_request.ResultsInGrids && !simple)
 		{
 			if (heading.Length > 0) _channel.Send ("output", new QueryOutput { Text = description + Environment.NewLine, Html = heading });
-			_channel.Send ("grid", new GridServer (o).ToEventArgs ());
+			var server = new GridServer (o);
+			_keepDataContext |= server.Metadata.AllowEditing;
+			_channel.Send ("grid", server.ToEventArgs ());
 			return true;
 		}
 		// A table's HTML is its grid's: the items are read once, for both.

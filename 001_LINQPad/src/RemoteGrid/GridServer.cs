@@ -5,6 +5,7 @@ using System.Net;
 using System.Reflection;
 using System.Text;
 using LINQPad.ExecutionModel;
+using LINQPad.Extensibility.DataContext;
 
 namespace LINQPad.RemoteGrid;
 
@@ -12,12 +13,17 @@ namespace LINQPad.RemoteGrid;
 /// Serves a dumped object to the program's results grid, from the query process: a collection as a table (one row an
 /// item, one column a public property or field of the item type, or one column of the items themselves when they are
 /// simple values), any other object as a detail grid (its members as rows). Rows are read up to the user's
-/// "most rows for grids" option. The rows can't be edited.
+/// "most rows for grids" option. The rows can be edited when the query's data-context driver gives a SaveChangesAdapter
+/// for them (as the explorer grid asks it): the members it names take the grid's edits, and it saves and deletes the rows.
 /// </summary>
 class GridServer : IGridServer
 {
 	readonly List<object> _items;
 	readonly Func<object, object>[] _getters;
+	readonly MemberInfo[] _members;
+	readonly object _source;
+	readonly Type _itemType;
+	readonly SaveChangesAdapter _saveChangesAdapter;
 	readonly object _lock = new ();
 	CancellationTokenSource _backgroundTasks = new ();
 	Proxy<IGridClient> _client;
@@ -41,13 +47,25 @@ class GridServer : IGridServer
 			? [NewField (0, isTable ? TypeUtil.FormatTypeName (itemType) : "Value", itemType)]
 			: members.Select ((m, i) => NewField (i, m.Name, m is PropertyInfo p ? p.PropertyType : ((FieldInfo)m).FieldType)).ToArray ();
 		_getters = members.Length == 0 ? [item => item] : members.Select (m => m is PropertyInfo p ? TypeUtil.GenDynamicProp (p) : TypeUtil.GenDynamicField ((FieldInfo)m)).ToArray ();
+		(_members, _source, _itemType) = (members, source, itemType);
+
+		// If the query runs over a data context, its driver says whether (and which members of) these rows can be edited.
+		if (Server.CurrentServer?.DataContextDriver != null && Util.CurrentDataContext != null && members.Length > 0)
+			_saveChangesAdapter = Server.CurrentServer.DataContextDriver.CreateSaveChangesAdapter (itemType, source, _items.FirstOrDefault (), null);
+		var editable = _saveChangesAdapter?.GetEditableMembers () ?? [];
+		var maxLengths = _saveChangesAdapter?.GetEditableMemberMaxInputLengths ();
+		for (int i = 0; i < editable.Length; i++)
+			if (fields.FirstOrDefault (f => f.HeaderText == editable[i] && members[f.Index] is PropertyInfo { CanWrite: true } or FieldInfo { IsInitOnly: false }) is { } field)
+				(field.IsReadOnly, field.MaxInputLength) = (false, maxLengths?.ElementAtOrDefault (i) ?? 0);
+		if (!fields.Any (f => !f.IsReadOnly)) _saveChangesAdapter = null;
 
 		Metadata = new GridMetadata
 		{
 			Fields = fields,
 			IsDetail = !isTable,
 			DetailTypeName = isTable ? null : TypeUtil.FormatTypeName (itemType),
-			InitialItemCount = _items.Count
+			InitialItemCount = _items.Count,
+			AllowEditing = _saveChangesAdapter != null
 		};
 		foreach (var item in _items.OfType<INotifyPropertyChanged> ()) item.PropertyChanged += ItemChanged;
 	}
@@ -83,9 +101,57 @@ class GridServer : IGridServer
 
 	public bool StartEditSession () => Metadata.AllowEditing;
 
-	public string SaveChanges (byte[] itemData, int itemIndex, bool isNew) => "This grid's rows can't be edited.";
+	/// <summary>Writes the record's editable values into the item (a new one for a new row) and saves it through the adapter.</summary>
+	public string SaveChanges (byte[] itemData, int itemIndex, bool isNew)
+	{
+		if (_saveChangesAdapter == null) return "This grid's rows can't be edited.";
+		try
+		{
+			var values = RecordSerializer.Deserialize (itemData, null);
+			lock (_lock)
+			{
+				var item = isNew ? Activator.CreateInstance (_itemType) : _items[itemIndex];
+				foreach (var field in Metadata.Fields.Where (f => !f.IsReadOnly))
+				{
+					var type = TypeUtil.CollapseNullable (field.ValueType);
+					var value = values[field.Index].Value is string s && type.IsEnum ? Enum.Parse (type, s) : values[field.Index].Value;
+					if (_members[field.Index] is PropertyInfo p) p.SetValue (item, value); else ((FieldInfo)_members[field.Index]).SetValue (item, value);
+				}
+				if (isNew)
+				{
+					_saveChangesAdapter.SaveNewRow (_source, item);
+					_items.Add (item);
+				}
+				else
+					_saveChangesAdapter.SaveEditedRow (item);
+			}
+			return null;
+		}
+		catch (Exception ex)
+		{
+			return ex.GetBaseException ().Message;
+		}
+	}
 
-	public string DeleteRows (int[] itemIndexes) => "This grid's rows can't be edited.";
+	/// <summary>Deletes the items through the adapter; they leave the grid only when that succeeds.</summary>
+	public string DeleteRows (int[] itemIndexes)
+	{
+		if (_saveChangesAdapter == null) return "This grid's rows can't be edited.";
+		try
+		{
+			lock (_lock)
+			{
+				var rows = itemIndexes.Select (i => _items[i]).ToArray ();
+				_saveChangesAdapter.DeleteRows (rows);
+				foreach (var row in rows) _items.Remove (row);
+			}
+			return null;
+		}
+		catch (Exception ex)
+		{
+			return ex.GetBaseException ().Message;
+		}
+	}
 
 	public void RemoveRemote ()
 	{
