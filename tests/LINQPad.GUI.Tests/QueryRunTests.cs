@@ -1,9 +1,13 @@
 using System.Diagnostics;
 using System.Text;
+using System.Xml.Linq;
+using LINQPad.Drivers.EFCore;
 using LINQPad.ExecutionModel;
 using LINQPad.RemoteGrid;
 using LINQPad.UI;
 using LINQPad.UI.RemoteGrid;
+using Microsoft.Data.Sqlite;
+using Npgsql;
 
 namespace LINQPad.GUI.Tests;
 
@@ -20,6 +24,114 @@ public class QueryRunTests
 		var q = new QueryCore { QueryKind = ScriptLanguage.Statements };
 		q.SetSource (source);
 		return q;
+	}
+
+	/// <summary>A connection of the EF Core dynamic driver, as its dialog fills it, to a new SQLite file made by the DDL.</summary>
+	internal static Repository SqliteConnection (string ddl)
+	{
+		var path = Path.Combine (Path.GetTempPath(), "lp_gui_" + Guid.NewGuid().ToString ("N") + ".db");
+		using (var db = new SqliteConnection ("Data Source=" + path))
+		{
+			db.Open();
+			using var cmd = db.CreateCommand();
+			cmd.CommandText = ddl;
+			cmd.ExecuteNonQuery();
+		}
+		var cx = new Repository (new DynamicDriver());
+		cx.DriverData.Add (new XElement ("EFProvider", "Microsoft.EntityFrameworkCore.Sqlite"));
+		cx.DatabaseInfo.AttachFileName = path;
+		return cx;
+	}
+
+	/// <summary>The same for a new PostgreSQL database on the server of LP_PG_CX (postgres/postgres on 127.0.0.1 by default).</summary>
+	internal static Repository PostgresConnection (string ddl)
+	{
+		var server = new NpgsqlConnectionStringBuilder (Environment.GetEnvironmentVariable ("LP_PG_CX") ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres");
+		var name = "lp_gui_" + Guid.NewGuid().ToString ("N")[..12];
+		using (var db = new NpgsqlConnection (server.ConnectionString))
+		{
+			db.Open();
+			using var cmd = db.CreateCommand();
+			cmd.CommandText = "create database " + name;
+			cmd.ExecuteNonQuery();
+		}
+		using (var db = new NpgsqlConnection (server.ConnectionString + ";Database=" + name))
+		{
+			db.Open();
+			using var cmd = db.CreateCommand();
+			cmd.CommandText = ddl;
+			cmd.ExecuteNonQuery();
+		}
+		var cx = new Repository (new DynamicDriver());
+		cx.DriverData.Add (new XElement ("EFProvider", "Npgsql.EntityFrameworkCore.PostgreSQL"), new XElement ("Port", server.Port));
+		(cx.DatabaseInfo.Server, cx.DatabaseInfo.Database, cx.DatabaseInfo.UserName, cx.DatabaseInfo.Password) = (server.Host, name, server.Username, server.Password);
+		return cx;
+	}
+
+	/// <summary>
+	/// A query given a connection (as Use Selected Connection gives it the explorer's): in C#, QueryRunner has the driver
+	/// build the typed data context, compiles against it and runs it in the query process; in SQL, it runs on the
+	/// connection and gives the rows. A SQL query without a connection gives a message.
+	/// </summary>
+	[Theory]
+	[InlineData ("sqlite")]
+	[InlineData ("postgresql")]
+	public async Task CSharp_and_SQL_queries_run_over_the_querys_connection (string database)
+	{
+		const string ddl = "create table note (id int primary key, title text not null); insert into note values (1, 'first'), (2, 'second');";
+		var q = Query ("Notes.OrderBy (n => n.Id).Select (n => n.Title)");
+		q.QueryKind = ScriptLanguage.Expression;
+		q.Repository = database == "sqlite" ? SqliteConnection (ddl) : PostgresConnection (ddl);
+		using var runner = new QueryRunner (q);
+
+		var result = await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (120));
+		Assert.Null (result.Error);
+		Assert.Equal ("first\nsecond\n", result.Text.ReplaceLineEndings ("\n"));
+
+		q.QueryKind = ScriptLanguage.SQL;
+		q.SetSource ("select id, title from note order by id desc");
+		result = await runner.RunAsync (null, false);
+		Assert.Null (result.Error);
+		Assert.Equal ("id\ttitle\n2\tsecond\n1\tfirst\n", result.Text.ReplaceLineEndings ("\n"));
+		Assert.Contains ("<td>second</td>", result.Html);
+
+		q.Repository = null;
+		result = await runner.RunAsync (null, false);
+		Assert.StartsWith ("A SQL query needs a connection", result.Error);
+	}
+
+	/// <summary>
+	/// A dumped table of the connection's rows, in grids: the driver's SaveChangesAdapter makes its columns editable; an
+	/// edit saved and a row deleted through the grid's data source (what the grid does behind the edition check) reach the
+	/// database.
+	/// </summary>
+	[Fact]
+	public async Task Grid_edits_and_deletions_are_saved_to_the_database ()
+	{
+		var q = Query ("Notes.OrderBy (n => n.Id).Dump();");
+		q.Repository = SqliteConnection ("create table note (id integer primary key, title text not null); insert into note values (1, 'first'), (2, 'second');");
+		using var runner = new QueryRunner (q);
+		var grids = new List<GridServerEventArgs>();
+		runner.GridServerCreated += (_, args) => { lock (grids) grids.Add (args); };
+		var result = await runner.RunAsync (null, true).WaitAsync (TimeSpan.FromSeconds (120));
+		Assert.Null (result.Error);
+
+		var table = Assert.IsType<VirtualTabularDataSource> (VirtualDataSource.Create (Assert.Single (grids)));
+		Assert.True (table.Metadata.AllowEditing);
+		var title = table.Metadata.Fields.Single (f => f.HeaderText == "Title");
+		Assert.False (title.IsReadOnly);
+		var row = table.TypedItems[0];
+		for (var wait = Stopwatch.StartNew(); row.GetValueDecorator (title.Index).IsAsync; await Task.Delay (20))
+			Assert.True (wait.Elapsed < TimeSpan.FromSeconds (30));
+		row.SetValue (title.Index, "edited", false, false);
+		Assert.True (await table.SaveChangesBSync());
+		Assert.Null (await table.DeleteRowBSync ([1]));
+
+		using var db = new SqliteConnection ("Data Source=" + q.Repository.DatabaseInfo.AttachFileName);
+		db.Open();
+		using var cmd = db.CreateCommand();
+		cmd.CommandText = "select group_concat(id || ':' || title) from note";
+		Assert.Equal ("1:edited", cmd.ExecuteScalar());
 	}
 
 	/// <summary>

@@ -40,4 +40,19 @@ public class SqlCompletionTests
 		Assert.Equal (["author_id", "id", "title"], (await Complete (schema, "SELECT b.^ FROM book b JOIN author a ON a.id = b.author_id", CompletionItemKind.Column)).Order ());
 		Assert.Equal (["id", "name"], (await Complete (schema, "SELECT * FROM book b JOIN author a ON a.^", CompletionItemKind.Column)).Order ());
 	}
+
+	/// <summary>
+	/// The query's connection changes (as Use Selected Connection changes it): the schema provider that the editor's
+	/// services keep offers the new connection's tables.
+	/// </summary>
+	[Fact]
+	public async Task Completion_follows_the_querys_connection ()
+	{
+		var query = new QueryCore { QueryKind = ScriptLanguage.SQL, Repository = QueryRunTests.SqliteConnection ("create table author (id integer primary key);") };
+		var schema = new DynamicSchemaProvider (query);
+		Assert.Equal (["author"], await Complete (schema, "SELECT * FROM ^", CompletionItemKind.Table));
+
+		query.Repository = QueryRunTests.PostgresConnection ("create table publisher (id int primary key);");
+		Assert.Equal (["publisher"], await Complete (schema, "SELECT * FROM ^", CompletionItemKind.Table));
+	}
 }
