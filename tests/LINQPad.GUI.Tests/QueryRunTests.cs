@@ -103,7 +103,7 @@ public class QueryRunTests
 	/// <summary>
 	/// A dumped table of the connection's rows, in grids: the driver's SaveChangesAdapter makes its columns editable; an
 	/// edit saved and a row deleted through the grid's data source (what the grid does behind the edition check) reach the
-	/// database.
+	/// database, and an edit it refuses comes back as the row's error.
 	/// </summary>
 	[Fact]
 	public async Task Grid_edits_and_deletions_are_saved_to_the_database ()
@@ -123,6 +123,10 @@ public class QueryRunTests
 		var row = table.TypedItems[0];
 		for (var wait = Stopwatch.StartNew(); row.GetValueDecorator (title.Index).IsAsync; await Task.Delay (20))
 			Assert.True (wait.Elapsed < TimeSpan.FromSeconds (30));
+		// An edit that the database refuses leaves the row edited, with the database's error.
+		row.SetValue (title.Index, null, false, false);
+		Assert.False (await table.SaveChangesBSync());
+		Assert.Contains ("NOT NULL", row.RowSaveError);
 		row.SetValue (title.Index, "edited", false, false);
 		Assert.True (await table.SaveChangesBSync());
 		Assert.Null (await table.DeleteRowBSync ([1]));
