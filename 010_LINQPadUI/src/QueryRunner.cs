@@ -55,7 +55,15 @@ class QueryRunner : IDisposable
 					? new QueryRunResult { Text = "", Html = "", Grids = [], Error = "A SQL query needs a connection: select one in the connections explorer and choose Use Selected Connection." }
 					: await Task.Run (() => ReadSql (query.Repository, query.Source, UserOptions.Instance.MaxQueryRowsForGrid ?? int.MaxValue, default));
 			// A query over a connection compiles against its typed data context, which the driver builds on first use.
-			if (query.Repository != null) await DataContextManager.Get (query.Repository).GetDataContextInfo();
+			if (query.Repository != null)
+				try
+				{
+					await DataContextManager.Get (query.Repository).GetDataContextInfo();
+				}
+				catch (Exception ex)
+				{
+					return new QueryRunResult { Text = "", Html = "", Grids = [], Error = ex.GetBaseException().Message };
+				}
 			var compiler = query.GetCompiler (false, false);
 			var compiled = await compiler.CompileAsync();
 			Diagnostics = compiled.Diagnostics;

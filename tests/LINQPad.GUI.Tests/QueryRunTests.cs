@@ -100,6 +100,19 @@ public class QueryRunTests
 		Assert.StartsWith ("A SQL query needs a connection", result.Error);
 	}
 
+	/// <summary>A C# query over a connection whose database can't be opened gives the driver's error as the run's.</summary>
+	[Fact]
+	public async Task A_connection_that_fails_gives_its_error ()
+	{
+		var q = Query ("Notes.Count()");
+		q.Repository = new Repository (new DynamicDriver());
+		q.Repository.DriverData.Add (new XElement ("EFProvider", "Microsoft.EntityFrameworkCore.Sqlite"));
+		q.Repository.DatabaseInfo.AttachFileName = Path.Combine (Path.GetTempPath(), Guid.NewGuid().ToString ("N"), "missing.db");
+		using var runner = new QueryRunner (q);
+		var result = await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (60));
+		Assert.Contains ("unable to open database file", result.Error);
+	}
+
 	/// <summary>
 	/// A dumped table of the connection's rows, in grids: the driver's SaveChangesAdapter makes its columns editable; an
 	/// edit saved and a row deleted through the grid's data source (what the grid does behind the edition check) reach the
