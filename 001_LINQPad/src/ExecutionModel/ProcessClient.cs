@@ -138,7 +138,8 @@ public class ProcessClient : IDisposable
 		_channel.Send ("run", new RunRequest
 		{
 			AssemblyPath = compiled.AssemblyPath,
-			References = compiler.Program.Input.References.ToArray (),
+			// The query's packages run with their lib assemblies (after the ref assemblies compiled against, so they win).
+			References = [.. compiler.Program.Input.References, .. ReferenceSet.ForNuGetPackages (compiler.Query.FrameworkResolver.MajorMinorString, false, compiler.Query.NuGetReferences).RuntimePaths],
 			Connection = ConnectionData.From (compiler.Query.Repository),
 			ResultsInGrids = resultsInGrids,
 			EditorStartLine = compiler.Program.Input.EditorStartLine

@@ -95,7 +95,7 @@ public abstract class QueryCompiler
 	/// <summary>
 	/// The assemblies the query compiles against: the framework's reference assemblies (over a connection, the
 	/// framework assemblies its typed data context was compiled against, and the driver's assemblies), LINQPad.Runtime,
-	/// the data context's assembly, the query's own references and those of its NuGet packages.
+	/// the data context's assembly, the query's own references and those of its NuGet packages and their dependencies.
 	/// </summary>
 	public virtual string[] GetReferences ()
 	{

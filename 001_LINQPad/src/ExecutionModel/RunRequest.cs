@@ -8,7 +8,10 @@ namespace LINQPad.ExecutionModel;
 class RunRequest
 {
 	public string AssemblyPath { get; set; }
-	/// <summary>The assemblies that the query was compiled against (paths); the query process loads the query's own from them.</summary>
+	/// <summary>
+	/// The assemblies that the query was compiled against (paths), then those of its packages to run with; the query process
+	/// loads the query's own from them (the last of a simple name).
+	/// </summary>
 	public string[] References { get; set; } = [];
 	/// <summary>The query's connection, or null.</summary>
 	public ConnectionData Connection { get; set; }
