@@ -4,6 +4,7 @@ namespace LINQPad.UI;
 class NugetManagerWindow : DialogWindow
 {
 	readonly NugetManager nugetManager = new();
+	readonly NugetManagerView _view;
 	bool _activated;
 	IDisposable? _pushNuGetProxy;
 
@@ -53,16 +54,11 @@ class NugetManagerWindow : DialogWindow
 
 		_pushNuGetProxy = new Web.PushNuGetWebProxy();
 
-		Content = nugetManager = new NugetManager();
+		// The manager is initialized before the window first activates (WPF raises Activated before Loaded).
+		nugetManager.NuGetReferences = existingNuGetReferences ?? [];
+		nugetManager.Initialize (forDrivers, netCoreVersion);
 		nugetManager.Window = this;
-
-		// The references are assigned and the manager initialized only after the window has
-		// loaded.
-		this.Loaded += (_, _) =>
-		{
-			nugetManager.NuGetReferences = existingNuGetReferences ?? [];
-			nugetManager.Initialize (forDrivers, netCoreVersion);
-		};
+		Content = _view = new NugetManagerView (nugetManager);
 	}
 
 	protected override void OnActivated (EventArgs e)
@@ -74,7 +70,7 @@ class NugetManagerWindow : DialogWindow
 		if (_activated) return;
 		_activated = true;
 
-		nugetManager.FirstActivated();
+		_ = _view.ShowSearchAsync (nugetManager.FirstActivated());
 	}
 
 	protected override void OnClosing (System.ComponentModel.CancelEventArgs e)

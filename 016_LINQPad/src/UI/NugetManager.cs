@@ -63,6 +63,13 @@ public class NugetManager
 		}
 	}
 
+	/// <summary>Takes the package (and the namespaces it brings) out of the references; the package cache keeps it.</summary>
+	public void Remove (NuGetPackageRef package)
+	{
+		NuGetReferences = [.. NuGetReferences.Where (r => !r.Equals (package))];
+		NamespacesToAdd.Remove (package.ID);
+	}
+
 	/// <summary>Cancels the downloads and searches still running.</summary>
 	public void OnClosed () => _closed.Cancel();
 }
