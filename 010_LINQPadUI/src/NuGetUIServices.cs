@@ -209,7 +209,7 @@ static class NuGetUIServices
 		return true;
 	}
 
-	static async Task<NuGetInterop.NuGetDownloadResult[]> InstallPackagesAndTransitivesAsync(NuGetInterop.NuGetClient client, string[] netCoreVersions, NuGetPackageRef[] newInstalls, NuGetInterop.PackageFamily[] restores, NuGet.Packaging.Core.PackageIdentity[] transitiveUserCacheRestores, NuGet.Packaging.Core.PackageIdentity[] frameworkReferenceAssemblyRestores, CancellationToken cancelToken, Action<string> progress)
+	internal static async Task<NuGetInterop.NuGetDownloadResult[]> InstallPackagesAndTransitivesAsync(NuGetInterop.NuGetClient client, string[] netCoreVersions, NuGetPackageRef[] newInstalls, NuGetInterop.PackageFamily[] restores, NuGet.Packaging.Core.PackageIdentity[] transitiveUserCacheRestores, NuGet.Packaging.Core.PackageIdentity[] frameworkReferenceAssemblyRestores, CancellationToken cancelToken, Action<string> progress)
 	{
 		// Holds the install lock for the whole run, so concurrent installs never touch the cache
 		// together.

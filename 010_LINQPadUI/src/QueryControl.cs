@@ -157,6 +157,8 @@ internal partial class QueryControl : DockPanel, IDisposable
 		var lineOffset = selectedText == null ? 0 : Editor.Document.CurrentSnapshot.OffsetToPosition (selection.FirstOffset).Line;
 		ClearGrids();
 		ShowResults ("");
+		// Offers to download the packages that the query names and the package cache lacks.
+		await NuGetUIServices.PromptForMissingNuGetsBSync (NuGetInterop.NuGetPromptInfo.ForQuery (Query));
 		var result = await _runner.RunAsync (selectedText, UserOptions.Instance.ResultsInGrids, !withoutDebugger && (breakImmediately || _breakpoints.Count > 0), breakImmediately);
 		ShowResults (result.Text, result.Html);
 		if (selectedText == null) Editor.SetDiagnostics (_runner.Diagnostics);
