@@ -6,7 +6,15 @@ namespace LINQPad;
 /// </summary>
 internal class UserOptionsLive : SerializableOptions
 {
-	public static UserOptionsLive Instance { get; } = Load<UserOptionsLive> ();
+	public static UserOptionsLive Instance { get; } = Create ();
+
+	static UserOptionsLive Create ()
+	{
+		var options = Load<UserOptionsLive> ();
+		// This machine's share update key is drawn once, and kept in the file.
+		if (options.InstantShareUpdateKey == 0) options.InstantShareUpdateKey = Random.Shared.NextInt64 (1, long.MaxValue);
+		return options;
+	}
 
 	protected override string FilePath => Path.Combine (LocalUserOptions.Instance.GetSettingsFolder (), "UserOptionsLive.xml");
 
@@ -32,8 +40,8 @@ internal class UserOptionsLive : SerializableOptions
 
 	/// <summary>
 	/// Copy the address of an uploaded (shared) query at once; the key that lets the user update the upload (this machine's
-	/// own: a new store draws one, and the file keeps it).
+	/// own: drawn when the store is first loaded, and kept in the file).
 	/// </summary>
 	public bool AlwaysCopyInstantShareUri { get; set { field = value; SaveChange (); } }
-	public long InstantShareUpdateKey { get; set { field = value; SaveChange (); } } = Random.Shared.NextInt64 (1, long.MaxValue);
+	public long InstantShareUpdateKey { get; set { field = value; SaveChange (); } }
 }
