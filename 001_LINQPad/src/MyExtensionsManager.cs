@@ -29,6 +29,18 @@ public static class MyExtensionsManager
 		}
 	}
 
+	/// <summary>
+	/// The references (full paths) and NuGet packages of the My Extensions query, which a shared query carries so that it
+	/// can use My Extensions (none without a My Extensions file).
+	/// </summary>
+	public static (string[] extensionPaths, NuGetPackageRef[] packages) GetReferencesAndPackages ()
+	{
+		if (!File.Exists (QueryFilePath)) return ([], []);
+		var q = new QueryCore { IsLinqReference = true };
+		q.Open (QueryFilePath, readOnly: true, reset: false, virtualPath: null, sanitizer: null);
+		return (q.AdditionalReferences.Select (r => Path.GetFullPath (r, Path.GetDirectoryName (QueryFilePath))).ToArray (), q.NuGetReferences);
+	}
+
 	/// <summary>True when path is the My Extensions query file (or its compiled assembly).</summary>
 	public static bool IsMyExtensions (string path)
 	{

@@ -25,7 +25,7 @@ internal static partial class AllCommands
 		Save = ForScript (M, "_Save", null, (Key.S, Primary), qc => qc.Save(), name: nameof (Save)).Separate();
 		SaveAs = ForScript (M, "Save _As...", null, (Key.S, Secondary), qc => qc.SaveAs(), name: nameof (SaveAs));
 		RenameScript = ForScript (M, "_Rename...", null, null, qc => qc.Rename(), qc => qc.Query.FilePath != null, name: nameof (RenameScript));
-		UploadToShare = ForNone (M, "Upload to Share...", null, null, name: nameof (UploadToShare));
+		UploadToShare = ForScript (M, "Upload to Share...", null, null, qc => { if (new ShareConfirmationDialog().ShowDialog (true) == true) new ShareUploadWindow (qc.Query, Task.Run (MyExtensionsManager.GetReferencesAndPackages)).ShowDialog (true); }, name: nameof (UploadToShare));
 		OpenFileInExplorer = ForScript (M, "Open Containing _Folder", null, null, qc => OpenContainingFolder (qc.Query.FilePath), qc => qc.Query.FilePath != null, name: nameof (OpenFileInExplorer));
 		OpenRecentlyUsedFile = ForNone (M, "Recently Used Files", null, null, name: nameof (OpenRecentlyUsedFile)).Separate().AlwaysHide();
 		SetMyScriptsFolder = ForMain (M, "Set My Queries _Folder...", null, null, mf => new OptionsWindow (null, "Folders").ShowDialog (true), name: nameof (SetMyScriptsFolder)).Separate();

@@ -1,12 +1,17 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Loader;
 using System.Text;
 using LINQPad.Web;
 using Xunit;
 
 namespace LINQPad.Runtime.Tests;
 
-/// <summary>The update check and the share service's client against the stand-in (stubs/UpdateShareServer) on 127.0.0.1.</summary>
+/// <summary>
+/// The update check and the share service's client against the stand-in (stubs/UpdateShareServer) on 127.0.0.1. The
+/// share update key is kept in the settings folder, which other tests of this collection move.
+/// </summary>
+[Collection ("SpecialFolders")]
 public class UpdateAndShareTests : IDisposable
 {
 	readonly string _folder = Path.Combine (Path.GetTempPath(), "lp-service-tests", Guid.NewGuid().ToString ("N"));
@@ -64,6 +69,45 @@ public class UpdateAndShareTests : IDisposable
 		Assert.Contains ("doesn't match", wrongKey.Message);
 		await InstantShare.DeleteAsync (first.UpdateUri);
 		Assert.Equal (HttpStatusCode.NotFound, (await new HttpClient().GetAsync (first.ShareUri)).StatusCode);
+	}
+
+	/// <summary>
+	/// A script shared in one session is deleted from the next: the next process of the program (here LINQPad.Runtime
+	/// loaded afresh, with its own statics) reads the same update key from its store, so sharing the script again finds
+	/// it with the address to delete it through.
+	/// </summary>
+	[Fact]
+	public async Task A_script_shared_in_one_process_is_deleted_from_the_next ()
+	{
+		var script = Encoding.UTF8.GetBytes ("<Query Kind=\"Statements\" />\n\n\"kept\".Dump();");
+		var first = await InstantShare.UploadAsync (script, UserOptionsLive.Instance.InstantShareUpdateKey, default);
+
+		var next = new AssemblyLoadContext ("next process", true).LoadFromAssemblyPath (typeof (UserOptionsLive).Assembly.Location).GetType ("LINQPad.UserOptionsLive");
+		var options = next.GetProperty ("Instance").GetValue (null);
+		var again = await InstantShare.UploadAsync (script, (long) next.GetProperty ("InstantShareUpdateKey").GetValue (options), default);
+		Assert.True (again.AlreadyThere);
+		await InstantShare.DeleteAsync (again.UpdateUri);
+		Assert.Equal (HttpStatusCode.NotFound, (await new HttpClient().GetAsync (first.ShareUri)).StatusCode);
+	}
+
+	/// <summary>Upload to Share gathers My Extensions' references and packages (MyExtensionsManager) for the shared script.</summary>
+	[Fact]
+	public void Upload_to_Share_gathers_My_Extensions_references_and_packages ()
+	{
+		var saved = MyExtensionsManager.QueryFilePath;
+		MyExtensionsManager.QueryFilePath = Path.Combine (_folder, "Plugins", "MyExtensions.linq");
+		try
+		{
+			Directory.CreateDirectory (Path.Combine (_folder, "Plugins"));
+			File.WriteAllText (MyExtensionsManager.QueryFilePath, "<Query Kind=\"Program\">\n  <Reference>Helpers.dll</Reference>\n  <NuGetReference>Demo.Ext</NuGetReference>\n</Query>\n\nvoid Main() { }");
+			var (references, packages) = MyExtensionsManager.GetReferencesAndPackages();
+			Assert.Equal ([Path.Combine (_folder, "Plugins", "Helpers.dll")], references);
+			Assert.Equal (["Demo.Ext"], packages.Select (p => p.ID));
+		}
+		finally
+		{
+			MyExtensionsManager.QueryFilePath = saved;
+		}
 	}
 
 	[Fact]
