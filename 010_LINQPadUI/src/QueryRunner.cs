@@ -10,7 +10,7 @@ namespace LINQPad.UI;
 /// the run, because the run's grids are served from it, until the next run, Kill or Dispose. Output and grids arrive
 /// on the process's channel thread (QueryControl takes them to the UI thread). Touches no WPF.
 /// </summary>
-class QueryRunner : IDisposable
+partial class QueryRunner : IDisposable
 {
 	readonly QueryCore _query;
 	ProcessClient _process;
@@ -52,6 +52,7 @@ class QueryRunner : IDisposable
 			var compiler = query.GetCompiler (false, false);
 			var compiled = await compiler.CompileAsync();
 			Diagnostics = compiled.Diagnostics;
+			LastCompile = (compiler, compiled);
 			if (!compiled.Successful)
 			{
 				var error = compiled.Diagnostics.First (d => d.IsError);

@@ -1,0 +1,98 @@
+using LINQPad.Drivers.EFCore;
+using LINQPad.ExecutionModel;
+using LINQPad.Extensibility.DataContext;
+using LINQPad.SyntaxVisualizer;
+using LINQPad.UI;
+using Microsoft.Data.Sqlite;
+
+namespace LINQPad.GUI.Tests;
+
+/// <summary>
+/// The results panels besides Results (the output toolbar's SQL, IL and Syntax buttons, through AllCommands.SelectSqlPanel,
+/// SelectILPanel and SelectSyntaxTreePanel): what QueryControl shows in them comes from its QueryRunner.
+/// </summary>
+public class ResultsPanelTests
+{
+	static QueryCore Query (ScriptLanguage kind, string source)
+	{
+		AppHost.Instance ??= new GuiAppHost();
+		var q = new QueryCore { QueryKind = kind };
+		q.SetSource (source);
+		return q;
+	}
+
+	/// <summary>The SQL that the typed data context sends, over a SQLite file, comes back over the query's channel with the run.</summary>
+	[Fact]
+	public async Task Sql_of_a_query_over_a_SQLite_file_reaches_the_program ()
+	{
+		var file = Path.Combine (Path.GetTempPath(), "lp_panels_" + Guid.NewGuid().ToString ("N") + ".db");
+		using (var cx = new SqliteConnection ("Data Source=" + file))
+		{
+			cx.Open();
+			using var cmd = cx.CreateCommand();
+			cmd.CommandText = "create table city (id integer primary key, name text not null); insert into city values (1, 'Oslo'), (2, 'Lima');";
+			cmd.ExecuteNonQuery();
+		}
+		var repository = new Repository (new DynamicDriver());
+		repository.DriverData.SetElementValue ("EFProvider", "Microsoft.EntityFrameworkCore.Sqlite");
+		repository.DatabaseInfo.AttachFileName = file;
+		await DataContextManager.Get (repository).GetDataContextInfo();
+		var q = Query (ScriptLanguage.Expression, "Cities.Where (c => c.Name.StartsWith (\"L\")).Select (c => c.Name)");
+		q.Repository = repository;
+		using var runner = new QueryRunner (q);
+
+		var result = await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (120));
+
+		Assert.Null (result.Error);
+		Assert.Equal ("Lima\n", result.Text.ReplaceLineEndings ("\n"));
+		Assert.Contains ("FROM \"city\"", result.Sql);
+		Assert.Contains ("LIKE 'L%'", result.Sql);
+	}
+
+	/// <summary>The IL panel decompiles the run's methods with the PDB: the locals keep their names, and each part links to its IL offset.</summary>
+	[Fact]
+	public async Task IL_panel_shows_the_query_methods_with_their_IL_offsets ()
+	{
+		using var runner = new QueryRunner (Query (ScriptLanguage.Program,
+			"void Main() => Sum (new[] { 1, 2 }).Dump();\nint Sum (int[] values)\n{\n\tint total = 0;\n\tforeach (var v in values) total += v;\n\treturn total;\n}"));
+		Assert.Null ((await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (60))).Error);
+
+		var html = runner.GetILHtml();
+
+		Assert.Contains ("<h4>UserQuery.Main</h4>", html);
+		Assert.Contains ("<h4>UserQuery.Sum</h4>", html);
+		Assert.Matches ("data-il='[0-9]+'", html);
+		Assert.Contains (">total<", html);
+	}
+
+	/// <summary>Before any run, and after a run whose query did not compile, the IL panel says so.</summary>
+	[Fact]
+	public async Task IL_panel_before_a_run_or_after_a_compile_error_says_why_it_is_empty ()
+	{
+		using var runner = new QueryRunner (Query (ScriptLanguage.Statements, "undefinedName.Dump();"));
+		Assert.Equal ("<p>Run the query to see its IL.</p>", runner.GetILHtml());
+		Assert.Equal ("<p>Run the query to see its IL.</p>", runner.GetNativeDisassemblyHtml());
+
+		Assert.NotNull ((await runner.RunAsync (null, false)).Error);
+		Assert.Equal ("<p>The query did not compile, so it has no IL.</p>", runner.GetILHtml());
+	}
+
+	/// <summary>The Syntax panel gets the Roslyn tree of the query's text, which its SyntaxWrapper nodes walk.</summary>
+	[Fact]
+	public async Task Syntax_panel_gets_the_query_syntax_tree ()
+	{
+		using var runner = new QueryRunner (Query (ScriptLanguage.Statements, "var greeting = \"hello\";\ngreeting.Dump();"));
+
+		var root = await runner.GetSyntaxRootAsync();
+
+		var wrapper = SyntaxWrapper.Get (root.GetType().Assembly, root);
+		Assert.Equal ("CompilationUnit", wrapper.TreeText);
+		// A node's text is that of its tokens (the tree list's Text column shows the tokens'), without their trivia.
+		string Text (SyntaxWrapper w) => w is SyntaxTokenWrapper ? w.SourceText : string.Concat (w.Children.Select (Text));
+		var statements = Descendants (wrapper).Where (w => w.TreeText.EndsWith ("Statement")).Select (w => w.TreeText + ": " + Text (w)).ToArray();
+		Assert.Contains ("LocalDeclarationStatement: vargreeting=\"hello\";", statements);
+		Assert.Contains ("ExpressionStatement: greeting.Dump();", statements);
+	}
+
+	static IEnumerable<SyntaxWrapper> Descendants (SyntaxWrapper w) => w.Children.SelectMany (c => Descendants (c).Prepend (c));
+}
