@@ -98,17 +98,18 @@ internal static partial class AllCommands
 		ToggleWordWrap = ForMain (M, "Word _Wrap", null, (Key.W, Tertiary), mf => mf.SetWrap (!mf.WordWrap),
 			onMenuShow: (mf, cmd) => cmd.IsChecked = mf.WordWrap, name: nameof (ToggleWordWrap)).Separate();
 		ToggleUndockResults = ForNone (M, "Undock Results", null, (Key.F8, Primary), name: nameof (ToggleUndockResults)).Separate();
-		ToggleVerticalResultLayout = ForNone (M, "Arrange Results Vertically", null, (Key.F8, Secondary), name: nameof (ToggleVerticalResultLayout));
+		ToggleVerticalResultLayout = ForScript (M, "Arrange Results Vertically", null, (Key.F8, Secondary), qc => qc.VerticalResultLayout = !qc.VerticalResultLayout,
+			onMenuShow: (qc, cmd) => cmd.IsChecked = qc.VerticalResultLayout, name: nameof (ToggleVerticalResultLayout));
 		HideErrorPanel = ForNone (M, "Hide Error Panel", null, null, name: nameof (HideErrorPanel));
-		SelectResultsPanel = ForNone (M, "Results", null, (Key.D1, Tertiary), name: nameof (SelectResultsPanel)).Separate();
-		SelectOutputPanel = ForNone (M, "Output", null, null, name: nameof (SelectOutputPanel));
+		SelectResultsPanel = ForScript (M, "Results", null, (Key.D1, Tertiary), qc => qc.SelectResultsPanel(), name: nameof (SelectResultsPanel)).Separate();
+		SelectOutputPanel = ForScript (M, "Output", null, null, qc => qc.SelectResultsPanel(), name: nameof (SelectOutputPanel));
 		SelectLambdaPanel = ForNone (M, "Lambda", null, (Key.D2, Tertiary), name: nameof (SelectLambdaPanel));
-		SelectSqlPanel = ForNone (M, "SQL", null, (Key.D3, Tertiary), name: nameof (SelectSqlPanel));
-		SelectILPanel = ForNone (M, "IL", null, (Key.D4, Tertiary), name: nameof (SelectILPanel));
-		SelectSyntaxTreePanel = ForNone (M, "Syntax Tree", null, (Key.D5, Tertiary), name: nameof (SelectSyntaxTreePanel));
+		SelectSqlPanel = ForScript (M, "SQL", null, (Key.D3, Tertiary), qc => qc.SelectSqlPanel(), name: nameof (SelectSqlPanel));
+		SelectILPanel = ForScript (M, "IL", null, (Key.D4, Tertiary), qc => qc.SelectILPanel(), name: nameof (SelectILPanel));
+		SelectSyntaxTreePanel = ForScript (M, "Syntax Tree", null, (Key.D5, Tertiary), qc => qc.SelectSyntaxTreePanel(), name: nameof (SelectSyntaxTreePanel));
 		SelectDebugPanel = ForScript (M, "Debugger", null, (Key.D6, Tertiary), qc => qc.SelectDebugPanel(), name: nameof (SelectDebugPanel));
-		SelectNextResultsPanel = ForNone (M, "Next Results Panel", null, (Key.PageDown, Tertiary), name: nameof (SelectNextResultsPanel));
-		SelectPreviousResultsPanel = ForNone (M, "Previous Results Panel", null, (Key.PageUp, Tertiary), name: nameof (SelectPreviousResultsPanel));
+		SelectNextResultsPanel = ForScript (M, "Next Results Panel", null, (Key.PageDown, Tertiary), qc => qc.SelectNextResultsPanel (true), name: nameof (SelectNextResultsPanel));
+		SelectPreviousResultsPanel = ForScript (M, "Previous Results Panel", null, (Key.PageUp, Tertiary), qc => qc.SelectNextResultsPanel (false), name: nameof (SelectPreviousResultsPanel));
 		Submenu ("Results _Outlining", Menus.ResultsOutlining);
 		Submenu ("_Scroll Results", Menus.ScrollResults);
 
@@ -121,8 +122,8 @@ internal static partial class AllCommands
 		ShowAllResultLevels = ForNone (M, "Expand All Levels", null, (Key.A, FullHouse), name: nameof (ShowAllResultLevels));
 
 		M = Menus.ScrollResults;
-		ScrollResultsToStart = ForNone (M, "Scroll Results to Start", null, (Key.Home, ResultsScrollMod), name: nameof (ScrollResultsToStart));
-		ScrollResultsToEnd = ForNone (M, "Scroll Results to End", null, (Key.End, ResultsScrollMod), name: nameof (ScrollResultsToEnd));
+		ScrollResultsToStart = ForScript (M, "Scroll Results to Start", null, (Key.Home, ResultsScrollMod), qc => qc.ScrollResultsToStart(), name: nameof (ScrollResultsToStart));
+		ScrollResultsToEnd = ForScript (M, "Scroll Results to End", null, (Key.End, ResultsScrollMod), qc => qc.ScrollOutput (ScrollAmount.Bottom, true, false, false, 1, false), name: nameof (ScrollResultsToEnd));
 		ToggleAutoScrollResults = ForNone (M, "Auto-scroll Results", null, null, name: nameof (ToggleAutoScrollResults));
 
 		// A query runs in a query process (QueryControl.Run). Execute runs the selected text when there is a selection,

@@ -56,6 +56,7 @@ internal partial class QueryControl : DockPanel, IDisposable
 		_runner.GridServerCreated += (_, args) => Dispatcher.BeginInvoke (() => AddGrid (args));
 		InitDebugger();
 		InitBrowserPanel();
+		InitPanels();
 	}
 
 	public bool IsModified { get; private set; }
@@ -159,6 +160,7 @@ internal partial class QueryControl : DockPanel, IDisposable
 		ShowResults ("");
 		var result = await _runner.RunAsync (selectedText, UserOptions.Instance.ResultsInGrids, !withoutDebugger && (breakImmediately || _breakpoints.Count > 0), breakImmediately);
 		ShowResults (result.Text, result.Html);
+		_sqlPanel.Text = result.Sql ?? "";
 		if (selectedText == null) Editor.SetDiagnostics (_runner.Diagnostics);
 		if (result.Error != null)
 		{
@@ -192,12 +194,12 @@ internal partial class QueryControl : DockPanel, IDisposable
 		if (_outputToolBar.AllGridButtons.Count() == 1) SelectOutput (button);
 	}
 
-	/// <summary>Shows the text results (the Results button) or a grid.</summary>
+	/// <summary>Shows the text results (the Results button), a grid or another panel of the output toolbar.</summary>
 	void SelectOutput (ToolButton button)
 	{
 		foreach (var b in _outputToolBar.GetPanelSelectorButtons (true, false)) b.IsChecked = b == button;
 		if (button is GridButton gb) gb.GridClient.IsVisible = true;
-		_output.Child = button is GridButton g ? g.GridClient.UIElement : button == _outputToolBar.btnDebug ? _debugTabs : (UIElement)_browserPanel ?? _results;
+		_output.Child = button is GridButton g ? g.GridClient.UIElement : button == _outputToolBar.btnDebug ? _debugTabs : OpenPanel (button) ?? (UIElement)_browserPanel ?? _results;
 	}
 
 	void ClearGrids()
