@@ -20,6 +20,16 @@ public class FSharpQueryCompiler : QueryCompiler
 		_lastCompiler = lastCompiler;
 	}
 
+	/// <summary>
+	/// The query's references, with the FSharp.Core that the compiler was built with when the query brings none: the query
+	/// process loads the query's assemblies from these.
+	/// </summary>
+	public override string[] GetReferences ()
+	{
+		var refs = base.GetReferences();
+		return refs.Any (r => Path.GetFileNameWithoutExtension (r).Equals ("FSharp.Core", StringComparison.OrdinalIgnoreCase)) ? refs : [FSharpUtil.RuntimePathForInternalCompiler, .. refs];
+	}
+
 	protected override UserProgram CreateProgram ()
 	{
 		const string nl = "\r\n";
