@@ -106,4 +106,22 @@ public class QueryProcessTests
 		Assert.Null (result.Error);
 		Assert.Equal (expected, result.Text.ReplaceLineEndings ("\n"));
 	}
+
+	/// <summary>A changed option reaches the very next run: the process started ahead with the old one is not used.</summary>
+	[Fact]
+	public async Task ChangedMaxRowsReachTheNextRunsGrid ()
+	{
+		using var tmp = new TempFolder ();
+		const string source = "Enumerable.Range (1, 5).Dump ();";
+		using (var first = ProcessClient.Start (null, "rows test"))
+			Assert.Equal (5, await Assert.Single ((await RunAsync (first, source, true)).Grids).GridServer.Eval (g => g.GetItemCount ()));
+		var max = UserOptions.Instance.MaxQueryRowsForGrid;
+		UserOptions.Instance.MaxQueryRowsForGrid = 2;
+		try
+		{
+			using var next = ProcessClient.Start (null, "rows test");
+			Assert.Equal (2, await Assert.Single ((await RunAsync (next, source, true)).Grids).GridServer.Eval (g => g.GetItemCount ()));
+		}
+		finally { UserOptions.Instance.MaxQueryRowsForGrid = max; }
+	}
 }

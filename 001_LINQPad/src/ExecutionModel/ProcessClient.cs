@@ -51,7 +51,9 @@ public class ProcessClient : IDisposable
 		lock (_active)
 		{
 			var cached = isDefault ? _defaultCached : _nonDefaultCached;
-			var hit = cached is { IsAlive: true } && cached.Isolator.FrameworkResolver.MajorMinorString == isolator.FrameworkResolver.MajorMinorString;
+			// A process started before an option or variable changed is not used: the query must see them now.
+			var hit = cached is { IsAlive: true } && cached.Isolator.FrameworkResolver.MajorMinorString == isolator.FrameworkResolver.MajorMinorString
+				&& cached._environment == QueryEnvironment ();
 			if (hit) CacheHits++;
 			else
 			{
@@ -69,6 +71,7 @@ public class ProcessClient : IDisposable
 	}
 
 	readonly ProcessChannel _channel;
+	readonly string _environment = QueryEnvironment ();
 	readonly Stopwatch _startTime = Stopwatch.StartNew ();
 	readonly StringBuilder _errorOutput = new ();
 	TaskCompletionSource<QueryRunResult> _run;
@@ -105,10 +108,7 @@ public class ProcessClient : IDisposable
 		};
 		foreach (var arg in new[] { Path.Combine (Path.GetDirectoryName (runtime), "ProcessServer.dll"), "stdio", Environment.ProcessId.ToString (), "-", "-", "-", runtime })
 			psi.ArgumentList.Add (arg);
-		// The options that the query process reads from its environment (see UserOptions.Refresh), and the user's variables.
-		psi.Environment["LINQPAD_INVARIANT_NUMBERS"] = UserOptions.Instance.UseInvariantFormatWithNumbers ? "1" : "0";
-		psi.Environment["LINQPAD_MAX_GRID_ROWS"] = UserOptions.Instance.MaxQueryRowsForGrid?.ToString () ?? "";
-		foreach (var line in EnvironmentVariableStrings.Split ('\n').Select (l => l.Trim ()))
+		foreach (var line in _environment.Split ('\n'))
 			if (line.IndexOf ('=') is var eq and > 0)
 				psi.Environment[line[..eq].Trim ()] = line[(eq + 1)..].Trim ();
 
@@ -120,6 +120,16 @@ public class ProcessClient : IDisposable
 		_channel.Closed += OnClosed;
 		new Thread (_channel.ReceiveLoop) { IsBackground = true, Name = "Query process channel" }.Start ();
 	}
+
+	/// <summary>
+	/// The variables that a query process gets, as Name=Value lines: the options that it reads from its environment (see
+	/// UserOptions.Refresh), and the user's variables.
+	/// </summary>
+	static string QueryEnvironment () => string.Join ("\n", new[]
+	{
+		"LINQPAD_INVARIANT_NUMBERS=" + (UserOptions.Instance.UseInvariantFormatWithNumbers ? "1" : "0"),
+		"LINQPAD_MAX_GRID_ROWS=" + UserOptions.Instance.MaxQueryRowsForGrid
+	}.Concat (EnvironmentVariableStrings.Split ('\n').Select (l => l.Trim ())));
 
 	/// <summary>The dotnet program that runs this one (the ProcessServer runs on it too).</summary>
 	static string DotNetHost => Path.Combine (Path.GetFullPath (Path.Combine (RuntimeEnvironment.GetRuntimeDirectory (), "..", "..", "..")),
