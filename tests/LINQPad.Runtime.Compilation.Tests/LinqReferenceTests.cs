@@ -116,4 +116,22 @@ public class LinqReferenceTests
 		Assert.True (missing.Location.InActiveQuery);
 		Assert.Equal (2, missing.Location.Line);
 	}
+
+	/// <summary>The README's example needs no host: a script with #load compiles when no program hosts the runtime.</summary>
+	[Fact]
+	public async Task ScriptWithLoadCompilesWithoutAHost ()
+	{
+		using var tmp = new TempFolder();
+		tmp.Write ("B.linq", StatementsScript);
+		var appHost = AppHost.Instance;
+		AppHost.Instance = null;
+		try
+		{
+			var q = TempFolder.Open (tmp.Write ("A.linq", "<Query Kind=\"Statements\" />\n\n#load \"B.linq\"\nShared.Twice (21).Dump();\n"));
+			var result = await q.GetCompiler (false, false).CompileAsync();
+			Assert.True (result.Successful, string.Join ("\n", result.Diagnostics.Select (d => d.ToString())));
+			Assert.Equal ("42\n", QueryCompilerTests.Run (result.AssemblyPath));
+		}
+		finally { AppHost.Instance = appHost; }
+	}
 }

@@ -307,7 +307,7 @@ namespace LINQPad.ExecutionModel
 			{
 				// The #define lines must come before the using lines, because C# rejects #define
 				// after any token.
-				string symbols = string.Concat (CSharpProgram.GetPreProcSymbols (query.FrameworkResolver.MajorMinorString, query.AppHost.IsAutomated)
+				string symbols = string.Concat (CSharpProgram.GetPreProcSymbols (query.FrameworkResolver.MajorMinorString, query.AppHost?.IsAutomated == true)
 					.Select (s => "#define " + s + "\r\n"));
 
 				symbols += string.Join ("\r\n", extraPreProcDirectives);
@@ -337,7 +337,7 @@ namespace LINQPad.ExecutionModel
 						DataContextInfo dcInfo = DataContextManager.Get (query.Repository).CurrentDataContext;
 						if (!string.IsNullOrEmpty (dcInfo?.DataContextNamespace))
 							namespaces.Add (dcInfo.DataContextNamespace);
-						else if (AppHost.Instance.IsAutomated)
+						else if (AppHost.Instance?.IsAutomated == true)
 							namespaces.Add ("LINQPad.User");
 					}
 					else
