@@ -24,6 +24,9 @@ abstract class AppHost
 	/// <summary>Runs a query file with the arguments in a query process and gives its output (Util.Run): only a GUI can.</summary>
 	public virtual Task<string> RunQueryAsync (string path, QueryResultFormat format, object[] args) =>
 		throw new NotSupportedException ("The query '" + path + "' can be run only from the program's window.");
+
+	/// <summary>Asks the user for a password that isn't saved (a query's Util.GetPassword): the GUI shows its prompt; other hosts give null.</summary>
+	public virtual string PromptForPassword (string name) => null;
 }
 
 /// <summary>
@@ -36,6 +39,20 @@ class GuiAppHost : AppHost
 
 	/// <summary>The edition that the user's licence gives (Free until a licence is checked).</summary>
 	public AppEdition Edition { get; set; }
+
+	/// <summary>Compiles the query file and runs it with the arguments in a query process of its own (as the GUI's QueryRunner runs a tab's query).</summary>
+	public override async Task<string> RunQueryAsync (string path, QueryResultFormat format, object[] args)
+	{
+		var query = new QueryCore ();
+		query.Open (path, true, true, null, null);
+		var compiler = query.GetCompiler (false, false);
+		var compiled = await compiler.CompileAsync ();
+		if (!compiled.Successful) throw new InvalidOperationException (query + ": " + compiled.Diagnostics.First (d => d.IsError).LocalizedMessage);
+		using var process = ExecutionModel.ProcessClient.Start (query.FrameworkResolver, query.ToString ());
+		var result = await process.RunAsync (compiler, compiled, false, args?.Select (a => a?.ToString ()).ToArray ());
+		if (result.Error != null) throw new InvalidOperationException (query + ": " + result.Error);
+		return format == QueryResultFormat.Html ? result.Html : result.Text;
+	}
 }
 
 static class LPUtil

@@ -31,6 +31,8 @@ static class EntryPoint
 
 		var channel = new ProcessChannel (Console.OpenStandardInput (), Console.OpenStandardOutput ());
 		Console.SetOut (new Server.OutputWriter (channel));
+		// What the query asks of the program (Util.Run, links that open queries, password prompts) goes over the channel.
+		AppHost.Instance = new QueryProcessAppHost (channel);
 		channel.MessageReceived += message =>
 		{
 			if (message.Kind == "run") Server.Start (channel, channel.FromJson<RunRequest> (message.Data));

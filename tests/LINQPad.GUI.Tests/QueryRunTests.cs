@@ -102,4 +102,20 @@ public class QueryRunTests
 		Assert.Equal (["Name", "Age"], detail.TypedItems.Select (r => r.Header));
 		Assert.Equal (["Dan", 40], detail.TypedItems.Select (r => r.ValueWrapper.Value));
 	}
+
+	/// <summary>Util.Run in a query: the program compiles the other query and runs it with the arguments in a process of its own; its output, or the error of a missing file, comes back.</summary>
+	[Fact]
+	public async Task Util_Run_gives_another_querys_output_and_a_missing_files_error ()
+	{
+		var dir = Directory.CreateTempSubdirectory().FullName;
+		var other = Path.Combine (dir, "Other.linq");
+		File.WriteAllText (other, "<Query Kind=\"Program\" />\n\nvoid Main (string[] args) => (\"Hello \" + args[0]).Dump();\n");
+		using var runner = new QueryRunner (Query ($"(await Util.Run (@\"{other}\", QueryResultFormat.Text, \"Ann\")).Dump();\n" +
+			$"await Util.Run (@\"{Path.Combine (dir, "Missing.linq")}\", QueryResultFormat.Text);"));
+		var result = await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (90));
+		Directory.Delete (dir, true);
+		Assert.Equal ("Hello Ann\n\n", result.Text.ReplaceLineEndings ("\n"));
+		Assert.Equal ($"Exception: Could not find file '{Path.Combine (dir, "Missing.linq")}'.", result.Error);
+		Assert.Equal (1, result.ErrorLine);
+	}
 }

@@ -118,6 +118,7 @@ public class ProcessClient : IDisposable
 		_channel = new ProcessChannel (Process.StandardOutput.BaseStream, Process.StandardInput.BaseStream);
 		_channel.MessageReceived += OnMessage;
 		_channel.Closed += OnClosed;
+		_channel.Register (new QueryHostRelay (), typeof (IQueryHost), QueryHostRelay.ObjectID);
 		new Thread (_channel.ReceiveLoop) { IsBackground = true, Name = "Query process channel" }.Start ();
 	}
 
@@ -136,7 +137,7 @@ public class ProcessClient : IDisposable
 		OperatingSystem.IsWindows () ? "dotnet.exe" : "dotnet");
 
 	/// <summary>Runs a query that compiler compiled (compiled is its result) and gives what it sent back when it ends.</summary>
-	public Task<QueryRunResult> RunAsync (QueryCompiler compiler, QueryCompiler.CompileResult compiled, bool resultsInGrids = false)
+	public Task<QueryRunResult> RunAsync (QueryCompiler compiler, QueryCompiler.CompileResult compiled, bool resultsInGrids = false, string[] args = null)
 	{
 		lock (this)
 		{
@@ -151,7 +152,8 @@ public class ProcessClient : IDisposable
 			References = compiler.Program.Input.References.ToArray (),
 			Connection = ConnectionData.From (compiler.Query.Repository),
 			ResultsInGrids = resultsInGrids,
-			EditorStartLine = compiler.Program.Input.EditorStartLine
+			EditorStartLine = compiler.Program.Input.EditorStartLine,
+			Args = args ?? []
 		});
 		if (!IsAlive) OnClosed ();
 		return _run.Task;

@@ -16,6 +16,8 @@ class RunRequest
 	public bool ResultsInGrids { get; set; }
 	/// <summary>The line of the compiled source where the user's text starts (see ProgramInput.EditorStartLine).</summary>
 	public int EditorStartLine { get; set; }
+	/// <summary>The arguments of the query's Main (Util.Run's).</summary>
+	public string[] Args { get; set; } = [];
 }
 
 /// <summary>A connection, as the query process rebuilds it: its driver (assembly and type) and its settings.</summary>

@@ -62,7 +62,7 @@ class Server
 			var assembly = context.LoadFromAssemblyPath (_request.AssemblyPath);
 			var type = assembly.GetType ("UserQuery");
 			if (type == null)
-				Invoke (null, assembly.EntryPoint);
+				Invoke (null, assembly.EntryPoint, _request.Args);
 			else
 			{
 				Repository cx = null;
@@ -82,7 +82,7 @@ class Server
 				}
 				try
 				{
-					Invoke (query, type.GetMethod ("Main", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic));
+					Invoke (query, type.GetMethod ("Main", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic), _request.Args);
 				}
 				finally
 				{
@@ -107,9 +107,9 @@ class Server
 		OnQueryEnded (false);
 	}
 
-	static void Invoke (object target, MethodInfo main)
+	static void Invoke (object target, MethodInfo main, string[] args)
 	{
-		var result = main.Invoke (target, main.GetParameters ().Length == 0 ? null : [Array.Empty<string> ()]);
+		var result = main.Invoke (target, main.GetParameters ().Length == 0 ? null : [args]);
 		if (result is Task task) task.GetAwaiter ().GetResult ();
 	}
 
