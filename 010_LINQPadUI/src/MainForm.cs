@@ -43,7 +43,7 @@ internal class MainForm : GuiWindow
 		Log.TraceExecution();
 		Instance = this;
 		MainWindow = this;
-		AppHost.Instance ??= new GuiAppHost { PostToUIThread = a => Dispatcher.BeginInvoke (a) };
+		AppHost.Instance ??= new MainFormAppHost { PostToUIThread = a => Dispatcher.BeginInvoke (a) };
 		ThemerX.Init (false);
 
 		Title = "LINQPad";

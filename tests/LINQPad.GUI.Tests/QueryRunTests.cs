@@ -118,4 +118,33 @@ public class QueryRunTests
 		Assert.Equal ($"Exception: Could not find file '{Path.Combine (dir, "Missing.linq")}'.", result.Error);
 		Assert.Equal (1, result.ErrorLine);
 	}
+
+	/// <summary>
+	/// A query's Util.GetPassword for a name never saved, Util.OpenSample (the sample links) and a query link (Server.OpenAndRunQuery,
+	/// as the explorer grid calls it) go over the channel to the GUI host, which opens GetPasswordWindow or a tab of MainForm on
+	/// the UI thread: there WPF is first touched, which on Linux is the error that comes back to the query.
+	/// </summary>
+	[Fact]
+	public async Task Password_prompts_sample_links_and_query_links_reach_the_GUI_host ()
+	{
+		var host = AppHost.Instance;
+		var posted = new List<string>();
+		// What the host posts to the UI thread runs here; the lambda's name says which request posted it.
+		AppHost.Instance = new MainFormAppHost { PostToUIThread = a => { lock (posted) posted.Add (a.Method.Name); a(); } };
+		try
+		{
+			foreach (var (call, request) in new[] {
+				($"Util.GetPassword (\"{Guid.NewGuid()}\");", "PromptForPassword"),
+				("Util.OpenSample (\"Intro/Hello\", true);", "OpenSample"),
+				("var server = typeof (Util).Assembly.GetType (\"LINQPad.ExecutionModel.Server\").GetProperty (\"CurrentServer\").GetValue (null);\n" +
+				 "server.GetType().GetMethod (\"OpenAndRunQuery\").Invoke (server, [\"1 + 1\", QueryLanguage.Expression, false]);", "OpenAndRunQuery") })
+			{
+				using var runner = new QueryRunner (Query (call));
+				var result = await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (60));
+				Assert.StartsWith ("Exception: Could not load file or assembly 'PresentationFramework", result.Error);
+				lock (posted) Assert.StartsWith ($"<{request}>", posted.Last());
+			}
+		}
+		finally { AppHost.Instance = host; }
+	}
 }

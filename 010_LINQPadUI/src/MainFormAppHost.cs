@@ -1,0 +1,44 @@
+using LINQPad.UI.Dialogs;
+
+namespace LINQPad.UI;
+
+/// <summary>
+/// The GUI as host, over its main window: Util.OpenSample and a query's links open queries in tabs (and run them when
+/// asked), and a query's Util.GetPassword for a password that isn't saved shows GetPasswordWindow. Queries ask from
+/// their own process (see QueryHostRelay), off the UI thread, so each request goes to the UI thread.
+/// </summary>
+class MainFormAppHost : GuiAppHost
+{
+	/// <summary>The folder of the samples tree: a sample's path names its .linq file there.</summary>
+	public static string SamplesFolder => Path.Combine (SpecialFolders.UserDataLINQPad, "Samples");
+
+	public override void OpenSample (string path, bool run) => PostToUIThread (() =>
+	{
+		var qc = MainForm.Instance.OpenQuery (Path.Combine (SamplesFolder, path + ".linq"));
+		if (qc == null)
+		{
+			MBox.ShowError ("The sample '" + path + "' is not in the samples folder (" + SamplesFolder + ").");
+			return;
+		}
+		qc.Query.SamplePath = path;
+		if (run) qc.Run (false);
+	});
+
+	public override void OpenAndRunQuery (string query, QueryLanguage language, bool closeWhenComplete) => PostToUIThread (async () =>
+	{
+		var qc = MainForm.Instance.NewQuery (new QueryCore { QueryKind = (ScriptLanguage)language }, query);
+		await qc.Run (false);
+		if (closeWhenComplete) MainForm.Instance.CloseQuery (qc);
+	});
+
+	public override string PromptForPassword (string name)
+	{
+		var password = new TaskCompletionSource<string>();
+		PostToUIThread (() =>
+		{
+			try { new GetPasswordWindow (null, name, true, password.SetResult).Show(); }
+			catch (Exception ex) { password.SetException (ex); }
+		});
+		return password.Task.GetAwaiter().GetResult();
+	}
+}
