@@ -27,7 +27,7 @@ class MainFormAppHost : GuiAppHost
 	public override void OpenAndRunQuery (string query, QueryLanguage language, bool closeWhenComplete) => PostToUIThread (async () =>
 	{
 		var qc = MainForm.Instance.NewQuery (new QueryCore { QueryKind = (ScriptLanguage)language }, query);
-		await qc.Run (false);
+		await qc.RunAsync (false);
 		if (closeWhenComplete) MainForm.Instance.CloseQuery (qc);
 	});
 

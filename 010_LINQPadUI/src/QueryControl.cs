@@ -149,7 +149,10 @@ internal partial class QueryControl : DockPanel, IDisposable
 	/// goes to the results, and the tables it dumps (with results in grids) to grids that the output toolbar selects. The
 	/// debugger attaches when the query has breakpoints, or with breakImmediately (it pauses at the start); not withoutDebugger.
 	/// </summary>
-	public async Task Run (bool selectionOnly, bool withoutDebugger = false, bool breakImmediately = false)
+	public async void Run (bool selectionOnly, bool withoutDebugger = false, bool breakImmediately = false) => await RunAsync (selectionOnly, withoutDebugger, breakImmediately);
+
+	/// <summary>Runs the query as <see cref="Run"/> does, for a caller that waits until the run has ended.</summary>
+	public async Task RunAsync (bool selectionOnly, bool withoutDebugger = false, bool breakImmediately = false)
 	{
 		if (IsRunning) return;
 		var selection = Editor.ActiveView.Selection;
