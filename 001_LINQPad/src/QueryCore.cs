@@ -79,6 +79,9 @@ public class QueryCore
 	public void AddNuGetPackages (IEnumerable<NuGetPackageRef> packages) =>
 		NuGetReferences = _nuGetReferences.Concat (packages.Where (p => !_nuGetReferences.Any (n => n.ID.Equals (p.ID, StringComparison.OrdinalIgnoreCase)))).DistinctBy (p => p.ID, StringComparer.OrdinalIgnoreCase).ToArray();
 
+	/// <summary>The editor's undo history of the text, as the GUI saves it, kept in the file's header; null when none.</summary>
+	public byte[] UndoData { get; set; }
+
 	/// <summary>The path of the sample that the query was opened from (in the samples tree), or null.</summary>
 	public string SamplePath { get; set; }
 
@@ -209,10 +212,11 @@ public class QueryCore
 			.ToArray();
 		_disableMyExtensions = header.Elements ("DisableMyExtensions").Any (e => e.Value.Trim().Equals ("true", StringComparison.OrdinalIgnoreCase));
 		_includeUncapsulator = header.Elements ("IncludeUncapsulator").Any (e => e.Value.Trim().Equals ("true", StringComparison.OrdinalIgnoreCase));
+		UndoData = header.Element ("UndoData") is { } undo ? Convert.FromBase64String (undo.Value.Trim()) : null;
 	}
 
-	/// <summary>The file text: the XML header (unless the file had none) and the query's text.</summary>
-	public string ToFileText () => ToFileText (_additionalReferences, _nuGetReferences);
+	/// <summary>The file text: the XML header (unless the file had none), with the undo history, and the query's text.</summary>
+	public string ToFileText () => ToFileText (_additionalReferences, _nuGetReferences, undoData: UndoData);
 
 	/// <summary>
 	/// Writes the file text. absoluteReferences: references relative to filePath's folder are written as full paths;
@@ -230,7 +234,7 @@ public class QueryCore
 		writer.Write (ToFileText (references, packages, references.Length + packages.Length > _additionalReferences.Length + _nuGetReferences.Length));
 	}
 
-	string ToFileText (string[] references, NuGetPackageRef[] packages, bool withHeader = false)
+	string ToFileText (string[] references, NuGetPackageRef[] packages, bool withHeader = false, byte[] undoData = null)
 	{
 		if (QueryFileLackedHeader && !withHeader) return _source;
 		var header = new XElement ("Query", new XAttribute ("Kind", _queryKind),
@@ -240,7 +244,8 @@ public class QueryCore
 			_additionalNamespaces.Select (n => new XElement ("Namespace", n)),
 			_namespacesToRemove.Select (n => new XElement ("RemoveNamespace", n)),
 			_disableMyExtensions ? new XElement ("DisableMyExtensions", "true") : null,
-			_includeUncapsulator ? new XElement ("IncludeUncapsulator", "true") : null);
+			_includeUncapsulator ? new XElement ("IncludeUncapsulator", "true") : null,
+			undoData != null ? new XElement ("UndoData", Convert.ToBase64String (undoData)) : null);
 		return header + "\r\n\r\n" + _source;
 	}
 

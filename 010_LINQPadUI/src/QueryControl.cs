@@ -31,6 +31,8 @@ internal partial class QueryControl : DockPanel, IDisposable
 		Query = query;
 		Editor = new QueryEditor (this);
 		Editor.Document.SetText (query.Source);
+		// The undo history saved with the query (refused when the text was changed since).
+		if (query.UndoData != null) UndoHistorySerializer.Deserialize (Editor.Document.UndoHistory, query.UndoData);
 		Editor.Document.TextChanged += (_, _) => Query.SetSource (Editor.Document.CurrentSnapshot.Text);
 		Query.Changed += (_, _) =>
 		{
@@ -118,6 +120,7 @@ internal partial class QueryControl : DockPanel, IDisposable
 
 	bool SaveTo (string path)
 	{
+		Query.UndoData = UndoHistorySerializer.Serialize (Editor.Document.UndoHistory)?.ToArray();
 		Query.SaveAs (path);
 		MRU.QueryNames.RegisterUse (Query.FilePath);
 		IsModified = false;

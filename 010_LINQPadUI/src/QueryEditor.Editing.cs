@@ -24,6 +24,10 @@ partial class QueryEditor
 	/// language services' languages, SQL its language definition's.</summary>
 	public void UpdateLanguage ()
 	{
+		// Indents (as typed or as line commenting rebuilds them) are spaces when the user chose so, and always in F#,
+		// which allows no tabs.
+		Document.AutoConvertTabsToSpaces = UserOptions.Instance.ConvertTabsToSpaces || QueryControl.Query.QueryKind.IsFSharp ();
+		Document.TabSize = UserOptions.Instance.TabSizeActual;
 		var kind = QueryControl.Query.QueryKind;
 		var key = kind.IsCSharp () ? "CSharp" : kind.IsFSharp () ? "FSharp" : kind.IsSql () ? "Sql" : null;
 		if (key == null || Document.Language?.Key == key) return;

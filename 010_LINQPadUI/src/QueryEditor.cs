@@ -14,6 +14,13 @@ internal partial class QueryEditor : CustomSyntaxEditor
 		EditorUndoRedo.Attach (Document.UndoHistory);
 		UpdateLanguage ();
 		queryControl.Query.Changed += (_, _) => UpdateLanguage ();
+		// What the user types reaches the language services (a typed '.' opens the completion list), behind the licence
+		// check of the autocompletion commands.
+		DocumentTextChanged += (_, e) =>
+		{
+			if (MainForm.Instance?.ShowLicensee == true)
+				Services?.NotifyTextChangedLate (new LINQPad.LanguageServices.TextChangeInfo (e.OldSnapshot, e.NewSnapshot, e.TextChange?.Type, e.TypedText, e.TextChange?.Operations));
+		};
 	}
 
 	public int CaretOffset

@@ -435,6 +435,8 @@ internal class SqlToLinqElement : Border
 
 	private void ProcessOutput(string reply, string modelName)
 	{
+		// The LINQ runs as the kind (expression or statements) that it compiled as.
+		QueryControl.Query.QueryKind = _agent.AssumedScriptKind;
 		QueryControl.ReplaceSourceNondestructively($"// SQL to LINQ conversion - final draft ({modelName})" + "\n\n" + reply);
 	}
 

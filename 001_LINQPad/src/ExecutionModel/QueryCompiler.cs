@@ -21,7 +21,8 @@ public abstract class QueryCompiler
 
 		/// <summary>
 		/// The kind that the text fits better when it fails to parse as a C# expression or statements: statements when an
-		/// expression ends with a semicolon, an expression when statements end with neither a semicolon nor a brace.
+		/// expression ends with a semicolon, an expression when statements end with neither a semicolon nor a brace that
+		/// closes a block (a brace after which the compiler expects the semicolon, as of <c>select new { … }</c>).
 		/// </summary>
 		public ScriptLanguage? SuggestedLanguageChange { get; init; }
 	}
@@ -54,7 +55,8 @@ public abstract class QueryCompiler
 		var end = System.Text.RegularExpressions.Regex.Replace (Query.Source, @"(//[^\n]*|/\*.*?\*/|\s)+$", "", System.Text.RegularExpressions.RegexOptions.Singleline);
 		var suggestion = !diagnostics.Any (d => d.IsError) || end.Length == 0 ? (ScriptLanguage?)null
 			: Query.QueryKind == ScriptLanguage.Expression && end.EndsWith (';') ? ScriptLanguage.Statements
-			: Query.QueryKind == ScriptLanguage.Statements && !end.EndsWith (';') && !end.EndsWith ('}') ? ScriptLanguage.Expression
+			: Query.QueryKind == ScriptLanguage.Statements && !end.EndsWith (';') && (!end.EndsWith ('}') || diagnostics.Any (d => d.ID == "CS1002"
+				&& d.Location?.Line == end.Count (c => c == '\n') && d.Location.Column == end.Length - end.LastIndexOf ('\n') - 1)) ? ScriptLanguage.Expression
 			: null;
 		return ParseResults = new ParseResult (program, diagnostics) { SuggestedLanguageChange = suggestion };
 	}

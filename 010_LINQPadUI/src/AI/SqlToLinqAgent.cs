@@ -551,7 +551,8 @@ Which tables/views does the SQL query use? List only table/view names, one per l
 	
 	async Task<(TextPosition, string)[]> GetNewCompilationErrorsBSync(ICodeDocument newDoc)
 	{
-		var testQuery = new RunnableQuery { Repository = Repository };
+		// Compiled as the kind assumed so far, so that the kind stays the one the code last compiled as.
+		var testQuery = new RunnableQuery { Repository = Repository, QueryKind = AssumedScriptKind };
 
 		var newCode = newDoc.CurrentSnapshot.GetText(LineTerminator.CarriageReturnNewline);
 		testQuery.Source = newCode;

@@ -2,9 +2,10 @@
 // whose text is held in immutable snapshots, each with its lines and (through the document's language) its tokens,
 // and the code document that keeps the result of its language's parser (ParseData). A text change (TextChange.cs)
 // makes the next snapshot and is kept, with the snapshot it came from, so that offsets and ranges move from one
-// snapshot to another; it also becomes a step of the undo history. Setting the language makes a new snapshot of the
-// same text. After each new snapshot the language's parser (if it has one) is asked for new parse data, through the
-// ambient parse-request dispatcher or, when none is set, at once on the calling thread.
+// snapshot to another; it also becomes a step of the undo history. A change with no operations does neither. Setting
+// the language makes a new snapshot of the same text. After each new snapshot the language's parser (if it has one)
+// is asked for new parse data, through the ambient parse-request dispatcher or, when none is set, at once on the
+// calling thread.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -175,7 +176,8 @@ namespace QuaneniaSoftware.Text
 		internal bool Apply (TextChange change)
 		{
 			lock (_sync) change.Resolve (_snapshot);
-			return Apply (change, record: true);
+			// A change with nothing to do makes no snapshot and no undo step.
+			return change.Operations.Count > 0 && Apply (change, record: true);
 		}
 
 		/// <summary>Applies a change whose operations are resolved against the current text, making the next snapshot.</summary>

@@ -71,7 +71,7 @@ namespace QuaneniaSoftware.Text
 		void DeleteText (TextRange range);
 		void ReplaceText (int offset, int length, string text);
 		void ReplaceText (TextRange range, string text);
-		/// <summary>Applies the operations to the document (once); false when it was applied before.</summary>
+		/// <summary>Applies the operations to the document (once); false when it was applied before or has none.</summary>
 		bool Apply ();
 		/// <summary>Applies the operations; the view that shows the ranges (a selection) moves them with the change.</summary>
 		bool Apply (ITextPositionRangeCollection positionRanges, TextRangeTrackingModes trackingModes);
