@@ -21,12 +21,26 @@ public class EditorLanguageTests
 	static ITextPositionRangeCollection Lines (int first, int last) => new TextPositionRangeCollection ([new (new TextPosition (first, 0), new TextPosition (last + 1, 0))]);
 
 	/// <summary>
-	/// F# lines are commented at their shared indent and uncommented again, SQL's with "--"; F# blocks in braces, XML elements and JSON
-	/// objects and arrays that span lines are outlined.
+	/// Toggle Comment (Ctrl+/, QueryEditor.ToggleCommentSelection) on C# lines: uncommenting lines that are not comments
+	/// leaves the snapshot and the undo history as they were, so the lines are commented; toggled again, uncommented.
+	/// F# lines are commented at their shared indent and uncommented again, SQL's with "--"; F# blocks in braces, XML
+	/// elements and JSON objects and arrays that span lines are outlined.
 	/// </summary>
 	[Fact]
 	public async Task Comment_toggling_and_outlining_of_the_editor_languages ()
 	{
+		var cs = new CodeDocument { Language = new RoslynSyntaxLanguage ("CSharp", new DocumentManager ()) };
+		cs.SetText ("var a = 1;\n  a.Dump ();\n");
+		var csCommenter = cs.Language.GetService<ILineCommenter> ();
+		var before = cs.CurrentSnapshot;
+		csCommenter.Uncomment (cs.CurrentSnapshot, Lines (0, 1), new TextChangeOptions ());
+		Assert.Same (before, cs.CurrentSnapshot);
+		Assert.False (cs.UndoHistory.CanUndo);
+		csCommenter.Comment (cs.CurrentSnapshot, Lines (0, 1), new TextChangeOptions ());
+		Assert.Equal ("//var a = 1;\n//  a.Dump ();\n", cs.CurrentSnapshot.Text);
+		csCommenter.Uncomment (cs.CurrentSnapshot, Lines (0, 1), new TextChangeOptions ());
+		Assert.Equal ("var a = 1;\n  a.Dump ();\n", cs.CurrentSnapshot.Text);
+
 		const string fsharp = "let f x =\n    seq {\n        yield x\n    }\n";
 		var fs = new CodeDocument { Language = new FSharpSyntaxLanguage (new DocumentManager ()), AutoConvertTabsToSpaces = true };
 		fs.SetText (fsharp);
@@ -50,5 +64,37 @@ public class EditorLanguageTests
 		Assert.Equal (["{\n        yield x\n    }"], await Outline (new FSharpSyntaxLanguage (new DocumentManager ()), fsharp));
 		Assert.Equal (["b>\n    x\n  </b", "a>\n  <b>\n    x\n  </b>\n</a"], await Outline (new XmlSyntaxLanguage (), "<a>\n  <b>\n    x\n  </b>\n</a>"));
 		Assert.Equal (["[\n    1,\n    2\n  ]", "{\n  \"a\": [\n    1,\n    2\n  ]\n}"], await Outline (new JsonSyntaxLanguage (), "{\n  \"a\": [\n    1,\n    2\n  ]\n}"));
+	}
+
+	/// <summary>
+	/// An F# program with a line commented out and back in, in a document as the query editor sets it for F# (indents of
+	/// spaces, as F# allows no tabs), still compiles and runs: first without the line's output, then with it. (It runs
+	/// here, not in a query process, which cannot load FSharp.Core yet: issue 22.)
+	/// </summary>
+	[Fact]
+	public async Task Commented_and_uncommented_FSharp_program_still_runs ()
+	{
+		var doc = new CodeDocument { Language = new FSharpSyntaxLanguage (new DocumentManager ()), AutoConvertTabsToSpaces = true };
+		doc.SetText ("let show x =\n    printfn \"%d\" x\n    printfn \"%d\" (x * 2)\nshow 21\n");
+		var query = new QueryCore { QueryKind = ScriptLanguage.FSharpProgram };
+		async Task<string> Run ()
+		{
+			query.SetSource (doc.CurrentSnapshot.Text);
+			var result = await query.GetCompiler (false, false).CompileAsync ();
+			Assert.True (result.Successful, string.Join ("\n", result.Diagnostics.Select (d => d.InvariantMessage)));
+			var entry = new System.Runtime.Loader.AssemblyLoadContext (null, true).LoadFromAssemblyPath (result.AssemblyPath).EntryPoint;
+			var (output, stdout) = (new StringWriter (), Console.Out);
+			Console.SetOut (output);
+			try { entry.Invoke (null, entry.GetParameters ().Length == 0 ? null : [Array.Empty<string> ()]); }
+			finally { Console.SetOut (stdout); }
+			return output.ToString ().ReplaceLineEndings ("\n");
+		}
+
+		var commenter = doc.Language.GetService<ILineCommenter> ();
+		commenter.Comment (doc.CurrentSnapshot, Lines (2, 2), new TextChangeOptions ());
+		Assert.Equal ("    //printfn \"%d\" (x * 2)", doc.CurrentSnapshot.Lines[2].Text);
+		Assert.Equal ("21\n", await Run ());
+		commenter.Uncomment (doc.CurrentSnapshot, Lines (2, 2), new TextChangeOptions ());
+		Assert.Equal ("21\n42\n", await Run ());
 	}
 }
