@@ -8,9 +8,10 @@ namespace LINQPad.GUI.Tests;
 public class UndoHistoryTests
 {
 	/// <summary>
-	/// A query's undo history is saved with its text and restored into a document with that text: typing is undone
-	/// step by step, and an AI edit made of two steps of one batch is undone as one, after typing's redo is kept.
-	/// Data that is not an undo history is refused.
+	/// A query's undo history is saved with its text in the query's file (as QueryControl.SaveTo does) and restored on
+	/// open into a document with that text (as QueryControl's constructor does): typing is undone step by step, and an AI
+	/// edit made of two steps of one batch is undone as one, after typing's redo is kept. Data that is not an undo
+	/// history is refused.
 	/// </summary>
 	[Fact]
 	public void Undo_history_is_saved_and_restored ()
@@ -23,11 +24,18 @@ public class UndoHistoryTests
 		doc.AppendText (CustomTextChangeType.ApplyAIChange, "\nwhere x = 1", new TextChangeOptions { CustomData = batch, CanMergeIntoPreviousChange = false });
 		doc.InsertText (TextChangeTypes.Typing, 0, "x", new TextChangeOptions { CanMergeIntoPreviousChange = false });
 		doc.UndoHistory.Undo ();   // the "x" goes to the redo stack
-		var data = UndoHistorySerializer.Serialize (doc.UndoHistory).ToArray ();
+		var path = Path.Combine (Path.GetTempPath (), "lp_undo_" + Guid.NewGuid ().ToString ("N") + ".linq");
+		var query = new QueryCore { QueryKind = ScriptLanguage.SQL };
+		query.SetSource (doc.CurrentSnapshot.Text);
+		query.UndoData = UndoHistorySerializer.Serialize (doc.UndoHistory).ToArray ();
+		query.SaveAs (path);
 
+		var opened = new QueryCore ();
+		opened.Open (path, false, true, null, null);
+		File.Delete (path);
 		var restored = new CodeDocument ();
-		restored.SetText (doc.CurrentSnapshot.Text);
-		Assert.True (UndoHistorySerializer.Deserialize (restored.UndoHistory, data));
+		restored.SetText (opened.Source);
+		Assert.True (UndoHistorySerializer.Deserialize (restored.UndoHistory, opened.UndoData));
 		Assert.Equal (CustomTextChangeType.ApplyAIChange, restored.UndoHistory.UndoStack.GetTextChange (0).Type);
 
 		restored.UndoHistory.Redo ();
