@@ -211,6 +211,30 @@ public class AIAgentTests : IDisposable
 		Assert.Contains ("Line 1: Customers.Select (c => c./*⟪Error⟫*/Nmae)   // 'Customer' does not contain a definition for 'Nmae'", (string)fix[3]["content"]);
 	}
 
+	/// <summary>
+	/// Job 5: the LINQ (query syntax, ending in an anonymous object) compiles as an expression with no fix request; placed
+	/// in a new tab as SqlToLinqElement.ProcessOutput places it (the agent's kind, then the text), it runs over the
+	/// connection and returns the rows.
+	/// </summary>
+	[Fact]
+	public async Task Sql_to_linq_result_runs_in_a_new_tab ()
+	{
+		AppHost.Instance ??= new GuiAppHost();
+		var cx = SqliteShop();
+		var agent = SqlAgent (cx, "```csharp\nfrom c in Customers\nwhere c.City == \"Oslo\"\nselect new { c.Name, c.City }\n```");
+
+		Assert.True ((await agent.GetResponseBSync()).If (out string reply));
+		Assert.DoesNotContain (_server.Requests, r => r.Body.Contains ("compilation errors"));
+		var tab = new QueryCore { Repository = cx, QueryKind = agent.AssumedScriptKind };
+		tab.SetSource ("// SQL to LINQ conversion - final draft (gpt-4.1)\n\n" + reply);
+		using var runner = new LINQPad.UI.QueryRunner (tab);
+		var result = await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (120));
+		Assert.True (result.Error == null, result.Error);
+		Assert.Contains ("Ann", result.Text);
+		Assert.Contains ("Oslo", result.Text);
+		Assert.DoesNotContain ("Bob", result.Text);
+	}
+
 	/// <summary>Reports as they happen (Progress&lt;T&gt; would post them later).</summary>
 	class Collector<T> (Action<T> onReport) : IProgress<T>
 	{
