@@ -155,6 +155,22 @@ public class QueryCompilerTests
 		Assert.Equal (expected, Run (result.AssemblyPath));
 	}
 
+	/// <summary>
+	/// A C# query that fails to parse gets the other kind suggested when its text looks like it: an expression that ends
+	/// with a semicolon is statements; statements that end with neither a semicolon nor a block's brace (an object's
+	/// brace, after which a semicolon is expected, doesn't count) are an expression.
+	/// </summary>
+	[Theory]
+	[InlineData ("Expression", "var a = 1;", "Statements")]
+	[InlineData ("Statements", "new[] { 1 }.Select (x => x)  // note", "Expression")]
+	[InlineData ("Statements", "from x in new[] { 1, 2 }\nselect new { x, y = x * 2 }", "Expression")]
+	[InlineData ("Statements", "if (true) { Console.WriteLine (1) }", null)]
+	public async Task TextOfTheOtherKindGetsItSuggested (string kind, string source, string suggested)
+	{
+		var parse = await TempFolder.Services.CreateQueryCompiler (Query (Enum.Parse<ScriptLanguage> (kind), source), null, null, new QueryCompilationOptions()).ParseAsync();
+		Assert.Equal (suggested, parse.SuggestedLanguageChange?.ToString());
+	}
+
 	[Fact]
 	public void SqlQueryGetsNoCompiler () =>
 		Assert.Null (TempFolder.Services.CreateQueryCompiler (Query (ScriptLanguage.SQL, "select 1"), null, null, new QueryCompilationOptions()));
