@@ -1,23 +1,25 @@
 using LINQPad.Drivers.EFCore;
 using System.Xml.Linq;
+using LINQPad.LanguageServices;
 using LINQPad.UI;
 using Microsoft.Data.Sqlite;
-using SqlParser;
 using SqlParser.Completion;
 
 namespace LINQPad.GUI.Tests;
 
 public class SqlCompletionTests
 {
-	static async Task<string[]> Complete (ISchemaProvider schema, string sql, CompletionItemKind kind)
+	static async Task<string[]> Complete (EditorServices services, string sql, CompletionItemKind kind)
 	{
-		var result = await new SqlCompletionService (SqlParserFactory.Create (DatabaseProvider.SQLite), schema).GetCompletionsAsync (sql.Replace ("^", ""), sql.IndexOf ('^'));
+		var result = await services.GetCompletionsAsync (sql.Replace ("^", ""), sql.IndexOf ('^'));
 		return result.Items.Where (i => i.Kind == kind).Select (i => i.Label).ToArray ();
 	}
 
 	/// <summary>
-	/// A SQL query over a SQLite connection of the EF Core driver: the editor's schema provider reads the explorer tree
-	/// that the driver builds, and the completion service offers its tables after FROM and a table's columns after "alias.".
+	/// A SQL query over a SQLite connection of the EF Core driver: the query editor's services (with the schema provider
+	/// that reads the explorer tree the driver builds, and the connection's dialect) offer its tables after FROM, and a
+	/// table's columns after "alias." as a typed '.' asks them (QueryEditor hands typed text to the services'
+	/// NotifyTextChangedLate behind the licence check, which opens the list at the caret).
 	/// </summary>
 	[Fact]
 	public async Task Completion_offers_the_connections_tables_and_columns ()
@@ -33,7 +35,9 @@ public class SqlCompletionTests
 		var cx = new Repository (new DynamicDriver ());
 		cx.DriverData.Add (new XElement ("EFProvider", "Microsoft.EntityFrameworkCore.Sqlite"));
 		cx.DatabaseInfo.AttachFileName = path;
-		var schema = new DynamicSchemaProvider (new QueryCore { QueryKind = ScriptLanguage.SQL, Repository = cx });
+		var query = new QueryCore { QueryKind = ScriptLanguage.SQL, Repository = cx };
+		var schema = EditorServices.Create (EditorLanguage.TSQLForCSharp, new EditorServiceOptions
+			{ SchemaProvider = new DynamicSchemaProvider (query), GetDatabaseDialect = () => query.Repository?.GetDialect () });
 
 		Assert.Equal (["author", "book"], (await Complete (schema, "SELECT * FROM ^", CompletionItemKind.Table)).Order ());
 		Assert.Equal (["long_books"], await Complete (schema, "SELECT * FROM ^", CompletionItemKind.View));

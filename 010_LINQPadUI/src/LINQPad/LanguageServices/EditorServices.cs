@@ -68,8 +68,7 @@ partial class EditorServices : IDisposable
 		var cancel = _cancel = new CancellationTokenSource();
 		var text = editor.Document.CurrentSnapshot.Text;
 		var caret = editor.ActiveView.Selection.CaretOffset;
-		var service = new SqlCompletionService (SqlParserFactory.Create (ToProvider (_options.GetDatabaseDialect?.Invoke())), _options.SchemaProvider);
-		var result = await service.GetCompletionsAsync (text, caret, cancel.Token);
+		var result = await GetCompletionsAsync (text, caret, cancel.Token);
 		if (cancel.IsCancellationRequested || result.Items.Count == 0) return;
 
 		var wordStart = caret;
@@ -94,6 +93,10 @@ partial class EditorServices : IDisposable
 		list.SelectedIndex = 0;
 		list.Focus();
 	}
+
+	/// <summary>The SQL completions at the caret: from the connection's schema, parsed in its dialect.</summary>
+	public Task<CompletionResult> GetCompletionsAsync (string text, int caret, CancellationToken cancelToken = default)
+		=> new SqlCompletionService (SqlParserFactory.Create (ToProvider (_options.GetDatabaseDialect?.Invoke())), _options.SchemaProvider).GetCompletionsAsync (text, caret, cancelToken);
 
 	/// <summary>SQL has no parameter lists to show.</summary>
 	public Task ShowParamsBSync () => Task.CompletedTask;
