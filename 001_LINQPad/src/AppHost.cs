@@ -36,6 +36,16 @@ class GuiAppHost : AppHost
 
 	/// <summary>The edition that the user's licence gives (Free until a licence is checked).</summary>
 	public AppEdition Edition { get; set; }
+
+	/// <summary>Shows a fault to the user (the GUI's error window, from which it can be reported).</summary>
+	public Action<Exception> ShowFault { get; set; }
+
+	/// <summary>Logs the fault, and shows it on the GUI thread.</summary>
+	public override void Fault (Exception ex)
+	{
+		base.Fault (ex);
+		if (ShowFault != null) PostToUIThread (() => ShowFault (ex));
+	}
 }
 
 static class LPUtil

@@ -14,7 +14,9 @@ internal static partial class AllCommands
 	static AllCommands()
 	{
 		var M = File = Menus.File;
+		NewScript = ForMain (M, "_New Query", null, (Key.N, Primary), mf => mf.NewQuery(), name: nameof (NewScript));
 		NewScriptSameProps = ForMain (M, "New Query, Same _Properties", null, (Key.N, Secondary), mf => mf.NewQuery (mf.CurrentQuery), name: nameof (NewScriptSameProps));
+		Open = ForMain (M, "_Open...", null, (Key.O, Primary), OpenQueryFiles, name: nameof (Open));
 		Clone = ForScript (M, "Clo_ne Query", null, null, qc => MainForm.Instance.NewQuery (qc.Query, qc.Query.Source), name: nameof (Clone));
 		Close = ForScript (M, "_Close", null, Multi ((Key.F4, Primary), (Key.W, Primary)), qc => MainForm.Instance.CloseQuery (qc), name: nameof (Close)).Separate();
 		CloseAll = ForMain (M, "Close _All", null, (Key.F4, Secondary), mf => mf.CloseAll(), name: nameof (CloseAll));
@@ -24,12 +26,16 @@ internal static partial class AllCommands
 			mf => mf.CloseAll (mf.GetQueryControlsWithCache().Where (qc => qc.Query.FilePath != null).Select (qc => qc.Query).ToArray()), name: nameof (CloseAllUntitled));
 		Save = ForScript (M, "_Save", null, (Key.S, Primary), qc => qc.Save(), name: nameof (Save)).Separate();
 		SaveAs = ForScript (M, "Save _As...", null, (Key.S, Secondary), qc => qc.SaveAs(), name: nameof (SaveAs));
+		Revert = ForScript (M, "Re_vert", null, null, qc => qc.Revert(), qc => qc.Query.FilePath != null && qc.IsModified, name: nameof (Revert));
 		RenameScript = ForScript (M, "_Rename...", null, null, qc => qc.Rename(), qc => qc.Query.FilePath != null, name: nameof (RenameScript));
 		UploadToShare = ForNone (M, "Upload to Share...", null, null, name: nameof (UploadToShare));
 		OpenFileInExplorer = ForScript (M, "Open Containing _Folder", null, null, qc => OpenContainingFolder (qc.Query.FilePath), qc => qc.Query.FilePath != null, name: nameof (OpenFileInExplorer));
 		OpenRecentlyUsedFile = ForNone (M, "Recently Used Files", null, null, name: nameof (OpenRecentlyUsedFile)).Separate().AlwaysHide();
 		SetMyScriptsFolder = ForMain (M, "Set My Queries _Folder...", null, null, mf => new OptionsWindow (null, "Folders").ShowDialog (true), name: nameof (SetMyScriptsFolder)).Separate();
 		AddConnection = ForMain (M, "Add C_onnection...", null, null, mf => { var cx = new Repository(); if (new LinqToSqlCxWindow (cx, true).ShowDialog (true) == true) mf.SchemaTree.AddRepository (cx); }, name: nameof (AddConnection));
+		RestartApplication = ForMain (M, "Restart", null, null, mf => mf.Restart(), name: nameof (RestartApplication)).Separate();
+		Exit = ForMain (M, "E_xit", null, null, mf => mf.Close(), name: nameof (Exit));
+		ExitAndShelve = ForNone (M, "Exit and Shelve", null, null, name: nameof (ExitAndShelve));
 
 		M = Menus.Edit;
 		Undo = External (M, ApplicationCommands.Undo, "_Undo", null, null);
@@ -51,6 +57,8 @@ internal static partial class AllCommands
 		GoToNextError = ForEditor (M, "Go to Next _Error", null, qc => qc.Editor.SmartTag.LocateNextDiagnosticBSync (false).ReportErrors(), name: nameof (GoToNextError));
 		GoToNextDiagnostic = ForEditor (M, "Go to Next _Diagnostic", null, qc => qc.Editor.SmartTag.LocateNextDiagnosticBSync (true).ReportErrors(), name: nameof (GoToNextDiagnostic));
 		NavigateForward = ForEditor (M, "Navigate _Forward", (Key.OemMinus, Secondary), qc => qc.Editor.Navigator.NavigateForward(), qc => qc.Editor.Navigator.CanNavigateForward, name: nameof (NavigateForward));
+		GoToLine = ForNone (M, "Go to _Line...", null, (Key.G, Primary), name: nameof (GoToLine));
+		NavigateToScript = ForNone (M, "Navigate to _Query...", null, (Key.OemComma, Primary | Shift), name: nameof (NavigateToScript));
 
 		M = Menus.EditFind;
 		Find = ForEditor (M, "_Find...", WpfImages.Search, (Key.F, Primary), qc => EditorCommands.Find.Execute (null, qc.Editor), name: nameof (Find));
@@ -60,16 +68,27 @@ internal static partial class AllCommands
 		FindNextSelection = ForEditor (M, "Find Next Selected", (Key.F3, Primary), qc => EditorCommands.FindNextSelected.Execute (null, qc.Editor), name: nameof (FindNextSelection));
 		FindPreviousSelection = ForEditor (M, "Find Previous Selected", (Key.F3, Secondary), qc => EditorCommands.FindPreviousSelected.Execute (null, qc.Editor), name: nameof (FindPreviousSelection));
 
+		M = Menus.Bookmarks;
+		SetBookmark1 = ForNone (M, "Set Bookmark 1", null, null, name: nameof (SetBookmark1));
+		SetBookmark2 = ForNone (M, "Set Bookmark 2", null, null, name: nameof (SetBookmark2));
+		SetBookmark3 = ForNone (M, "Set Bookmark 3", null, null, name: nameof (SetBookmark3));
+		SetBookmark4 = ForNone (M, "Set Bookmark 4", null, null, name: nameof (SetBookmark4));
+		SetBookmark5 = ForNone (M, "Set Bookmark 5", null, null, name: nameof (SetBookmark5));
+		SetBookmark6 = ForNone (M, "Set Bookmark 6", null, null, name: nameof (SetBookmark6));
+		SetBookmark7 = ForNone (M, "Set Bookmark 7", null, null, name: nameof (SetBookmark7));
+		SetBookmark8 = ForNone (M, "Set Bookmark 8", null, null, name: nameof (SetBookmark8));
+		SetBookmark9 = ForNone (M, "Set Bookmark 9", null, null, name: nameof (SetBookmark9));
+
 		// Autocompletion and the AI features need a paid licence: in the free edition these show the
 		// licence message (ForEditorPro) instead of reaching the editor services.
 		M = Menus.Autocompletion;
 		CompleteWord = ForEditorPro (M, "Complete _Word", null, (Key.Space, Primary), qc => qc.Editor.Services?.ShowMemberListBSync (LINQPad.LanguageServices.MemberListMode.CtrlSpace).ReportErrors(), name: nameof (CompleteWord));
-		CompleteParameters = ForEditorPro (M, "Parameter _Info", null, (Key.Space, Secondary), name: nameof (CompleteParameters));
+		CompleteParameters = ForNone (M, "Parameter _Info", null, (Key.Space, Secondary), name: nameof (CompleteParameters));
 		ShowCodeFixes = ForEditorPro (M, "Show Code _Fixes", null, (Key.OemPeriod, Primary), qc => qc.ActivateSmartTag (false, true), name: nameof (ShowCodeFixes));
 		QuickInfo = ForEditor (M, "_Quick Info", null, null, qc => qc.ShowQuickInfo (false), name: nameof (QuickInfo));
 
 		M = Menus.AI;
-		AIComplete = ForEditorPro (M, "AI _Complete", null, (Key.OemPeriod, Alt), name: nameof (AIComplete));
+		AIComplete = ForNone (M, "AI _Complete", null, (Key.OemPeriod, Alt), name: nameof (AIComplete));
 		AIEditorAgent = ForEditorPro (M, "AI _Edit...", null, (Key.I, Primary), qc => { if (QueryControl.ValidateAI (false)) qc.StartInlineInstruction(); }, name: nameof (AIEditorAgent));
 		// The AI commands check the licence (QueryControl.ValidateAI), which shows its message in the free edition.
 		AIChat = ForScript (M, "AI C_hat", null, (Key.I, Secondary), qc => qc.ActivateNewDefaultAiAssistant()?.ChatMessages.Last().FocusText(), name: nameof (AIChat));
@@ -111,6 +130,8 @@ internal static partial class AllCommands
 		SelectPreviousResultsPanel = ForNone (M, "Previous Results Panel", null, (Key.PageUp, Tertiary), name: nameof (SelectPreviousResultsPanel));
 		Submenu ("Results _Outlining", Menus.ResultsOutlining);
 		Submenu ("_Scroll Results", Menus.ScrollResults);
+		SelectNextTab = ForMain (M, "Next Tab", null, (Key.Tab, Control), mf => mf.CycleQueries (false), name: nameof (SelectNextTab)).Separate();
+		SelectPreviousTab = ForMain (M, "Previous Tab", null, (Key.Tab, Control | Shift), mf => mf.CycleQueries (true), name: nameof (SelectPreviousTab));
 
 		M = Menus.ResultsOutlining;
 		CollapseResultsToLevel0 = ForNone (M, "Collapse to Level 0", null, (Key.D0, FullHouse), name: nameof (CollapseResultsToLevel0));
@@ -149,9 +170,11 @@ internal static partial class AllCommands
 		M = Menus.Tools;
 		CustomizeKeyboardShortcuts = ForMain (M, "Customize _Keyboard Shortcuts...", null, null, mf => mf.OpenCustomKeyBindings (false, null), name: nameof (CustomizeKeyboardShortcuts));
 		ShowSettings = ForMain (M, "_Settings...", null, (Key.OemComma, Primary), mf => new OptionsWindow().ShowDialog (true), name: nameof (ShowSettings));
-		ShowProcessMonitor = ForMain (M, "_Process Monitor", null, null, _ => new ProcessMonitorWindow().Show(), name: nameof (ShowProcessMonitor));
+		ShowProcessMonitor = ForMain (M, "_Process Monitor", null, null, _ => ProcessMonitorWindow.ShowInstance(), name: nameof (ShowProcessMonitor));
 
 		M = Menus.Help;
+		SearchAllLINQPadFeatures = ForNone (M, "Search All Features...", null, (Key.Q, Primary), name: nameof (SearchAllLINQPadFeatures));
+		SearchCommands = ForMain (M, "Search _Commands...", null, null, mf => new AllCommandsWindow { Owner = mf }.Show(), name: nameof (SearchCommands));
 		CheckForUpdates = ForMain (M, "Check for _Updates...", null, null, _ => new CheckForUpdatesWindow().ShowDialog (true), name: nameof (CheckForUpdates));
 		ShowAboutDialog = ForMain (M, "_About LINQPad", null, null, mf => new AboutWindow().ShowDialog (true), name: nameof (ShowAboutDialog));
 
@@ -170,6 +193,20 @@ internal static partial class AllCommands
 		M = ListNavigation = new CommandGroup ("List Navigation");
 		NextItemInList = ForNone (M, "Next Item in List", null, MacOnly ((Key.N, MacControl)), name: nameof (NextItemInList));
 		PreviousItemInList = ForNone (M, "Previous Item in List", null, MacOnly ((Key.P, MacControl)), name: nameof (PreviousItemInList));
+
+		// Test faults: on the UI thread and on a background task they reach the error window; a terminal one ends the program.
+		M = Internal = new CommandGroup ("Internal");
+		FaultApplication = ForMain (M, "Fault Application", null, null, _ => throw new Exception ("User-initiated test fault"), name: nameof (FaultApplication));
+		FaultApplicationBackground = ForMain (M, "Fault Application in Background", null, null, _ => Task.Run (() => throw new Exception ("User-initiated test fault - background")).ReportErrors(), name: nameof (FaultApplicationBackground));
+		FaultApplicationterminal = ForMain (M, "Fault Application, Terminal", null, null, _ => throw new TerminalException(), name: nameof (FaultApplicationterminal));
+	}
+
+	/// <summary>Asks for query files (from the My Queries folder) and opens each in a tab.</summary>
+	static void OpenQueryFiles (MainForm mf)
+	{
+		var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "LINQPad Queries|*.linq|All files|*.*", Multiselect = true, InitialDirectory = QueryFolder.GetDefaultQueryFolder() };
+		if (dlg.ShowDialog (mf) == true)
+			foreach (var path in dlg.FileNames) mf.OpenQuery (path);
 	}
 
 	static void OpenContainingFolder (string path)

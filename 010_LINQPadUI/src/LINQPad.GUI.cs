@@ -40,6 +40,8 @@ namespace LINQPad.UI
 			Log.TraceExecution (".ctor");
 
 			Instance = this;
+			// A fault that no handler caught goes to the host, which shows the error window (a terminal test fault ends the program).
+			DispatcherUnhandledException += (_, e) => { if (e.Exception is TerminalException) return; e.Handled = true; Program.HandleException (e.Exception); };
 		}
 
 		protected override void OnStartup (StartupEventArgs e)
@@ -150,6 +152,10 @@ namespace LINQPad.UI
 				Log.TraceExecution (".ctor");
 
 				SetValue (NativeMenu.MenuProperty, menu);
+				miAbout.Click += (_, _) => AllCommands.ShowAboutDialog.Execute (null, MainForm.Instance);
+				miCheckForUpdates.Click += (_, _) => AllCommands.CheckForUpdates.Execute (null, MainForm.Instance);
+				miRestart.Click += (_, _) => AllCommands.RestartApplication.Execute (null, MainForm.Instance);
+				miSettings.Click += (_, _) => AllCommands.ShowSettings.Execute (null, MainForm.Instance);
 				
 				Log.TraceExecution (".ctor");
 			}

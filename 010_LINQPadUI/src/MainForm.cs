@@ -43,7 +43,7 @@ internal class MainForm : GuiWindow
 		Log.TraceExecution();
 		Instance = this;
 		MainWindow = this;
-		AppHost.Instance ??= new GuiAppHost { PostToUIThread = a => Dispatcher.BeginInvoke (a) };
+		AppHost.Instance ??= new GuiAppHost { PostToUIThread = a => Dispatcher.BeginInvoke (a), ShowFault = ex => new ErrorWindow (ex.GetType().FullName, ex.Message, ex.ToString(), null).ShowDialog() };
 		ThemerX.Init (false);
 
 		Title = "LINQPad";
@@ -59,7 +59,7 @@ internal class MainForm : GuiWindow
 		_explorerSplit.BottomPanelHeight = new GridLength (2, GridUnitType.Star);
 
 		_mainSplit.Panel1 = _explorerSplit;
-		_mainSplit.Panel2 = new DockPanel().AddChildren (_showExplorerButton.SetDock (Dock.Left), UpdatesAnnouncer.SetDock (Dock.Top), FrameworkUpdateAnnouncer.SetDock (Dock.Top), _tabs);
+		_mainSplit.Panel2 = new DockPanel().AddChildren (_showExplorerButton.SetDock (Dock.Left), UpdatesAnnouncer.SetDock (Dock.Top), FrameworkUpdateAnnouncer.SetDock (Dock.Top), new Grid().AddChildren (_tabs, _tabs.PlusButton));
 		UpdatesAnnouncer.btnRestart.Click += (_, _) => Restart();
 		UpdatesAnnouncer.btnDefer.Click += (_, _) => { UpdateManager.UpdatesDeferred = true; UpdatesAnnouncer.SetVisible (false); };
 		_mainSplit.Panel1Length = new GridLength (260);

@@ -116,6 +116,15 @@ internal partial class QueryControl : DockPanel, IDisposable
 		return path != null && SaveTo (path);
 	}
 
+	/// <summary>Reads the query's file again, dropping the changes made since it was saved.</summary>
+	public void Revert()
+	{
+		Query.Open (Query.FilePath, false, true, null, null);
+		Editor.Document.SetText (Query.Source);
+		IsModified = false;
+		Changed?.Invoke (this, EventArgs.Empty);
+	}
+
 	bool SaveTo (string path)
 	{
 		Query.SaveAs (path);

@@ -5,6 +5,16 @@ internal class QueryTabs : TabControl
 {
 	public IEnumerable<QueryTabPage> Pages => Items.OfType<QueryTabPage>();
 
+	/// <summary>The plus button, at the right end of the tab headers: it opens a new query.</summary>
+	public readonly PlusButton PlusButton = new() { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top };
+
+	public QueryTabs()
+	{
+		PlusButton.MouseLeftButtonUp += (_, _) => MainForm.Instance.NewQuery();
+		// No tabs are restored at start, so the button shows its plus at once.
+		PlusButton.SignalAsComplete();
+	}
+
 	/// <summary>The tab's close button (or a middle click on its header) closes its query.</summary>
 	public void OnCloseTabButtonClicked (QueryTabPage page) => MainForm.Instance.CloseQuery (page.QueryControl);
 
