@@ -265,12 +265,13 @@ public class QueryCore
 	/// <summary>
 	/// A compiler for the query in its language (null for SQL), for analysis (the editor's errors and
 	/// semantics) or for running. userObject: the compiled query is hosted as an object of the user's (no Main entry).
+	/// optimize, when given, overrides the query's own optimize setting.
 	/// </summary>
-	public QueryCompiler GetCompiler (bool forAnalysis, bool userObject)
+	public QueryCompiler GetCompiler (bool forAnalysis, bool userObject, bool? optimize = null)
 	{
 		var dcInfo = Repository == null ? null : DataContextManager.Get (Repository).CurrentDataContext;
 		var compiler = CompilationServices.CreateQueryCompiler (this, dcInfo, forAnalysis ? _lastAnalysisCompiler : _lastCompiler,
-			new QueryCompilationOptions { ForAnalysis = forAnalysis, UserObject = userObject });
+			new QueryCompilationOptions { ForAnalysis = forAnalysis, UserObject = userObject, Optimize = optimize });
 		if (forAnalysis) _lastAnalysisCompiler = compiler; else _lastCompiler = compiler;
 		return compiler;
 	}

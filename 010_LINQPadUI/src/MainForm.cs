@@ -51,7 +51,7 @@ internal class MainForm : GuiWindow
 		Height = 800;
 		WindowStartupLocation = WindowStartupLocation.CenterScreen;
 
-		MyQueriesSamples.Items.Add (new TabItem { Header = "My Queries" });
+		MyQueriesSamples.Items.Add (new TabItem { Header = "My Queries", Content = MyQueries.CreateTree (QueryFolder.DefaultQueryFolder) });
 		MyQueriesSamples.Items.Add (new TabItem { Header = "Samples" });
 		_explorerSplit.TopPanel = SchemaTree;
 		_explorerSplit.BottomPanel = MyQueriesSamples;
@@ -307,13 +307,17 @@ internal class MainForm : GuiWindow
 		Process.Start (new ProcessStartInfo (path) { UseShellExecute = true });
 	}
 
+	/// <summary>On exit, one question for all the modified queries (SaveChanges): save them, drop their changes, or stay.</summary>
 	protected override void OnClosing (System.ComponentModel.CancelEventArgs e)
 	{
-		foreach (var page in _tabs.Pages.ToArray())
-			if (page.QueryControl.IsModified && !CloseQuery (page.QueryControl))
+		var modified = GetQueryControlsWithCache().Where (qc => qc.IsModified).ToArray();
+		if (modified.Length > 0)
+			switch (new SaveChanges (modified.Select (qc => qc.DisplayName), true).ShowDialog (this))
 			{
-				e.Cancel = true;
-				return;
+				case SaveChangesResult.Yes: e.Cancel = !modified.All (qc => qc.Save()); break;
+				case SaveChangesResult.No: break;
+				// Shelving (keeping the changes for the next start) is not built: the program stays open, losing nothing.
+				default: e.Cancel = true; break;
 			}
 		base.OnClosing (e);
 	}

@@ -10,7 +10,6 @@ namespace LINQPad.UI;
 /// </summary>
 partial class QueryControl
 {
-	readonly SortedSet<int> _breakpoints = new();
 	readonly DebugTabControl _debugTabs = new();
 	readonly TextBox _debugMessages = new() { IsReadOnly = true, TextWrapping = TextWrapping.Wrap, BorderThickness = new Thickness(), VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
 	readonly ListBox _breakpointList = new() { BorderThickness = new Thickness() };
@@ -38,12 +37,18 @@ partial class QueryControl
 		SelectDebugPanel();
 	}
 
-	/// <summary>Sets or clears a breakpoint on the caret's line.</summary>
+	/// <summary>The lines that hold a breakpoint: those of the editor's breakpoint indicators, which move with the text.</summary>
+	int[] BreakpointLines => TagManager.Breakpoints.Select (r => r.VersionRange.Translate (Editor.Document.CurrentSnapshot).StartLine.Index).Distinct().Order().ToArray();
+
+	/// <summary>Sets or clears a breakpoint on the caret's line (its indicator in the editor).</summary>
 	public void ToggleBreakpoint()
 	{
-		int line = Editor.ActiveView.Selection.CaretPosition.Line;
-		if (!_breakpoints.Remove (line)) _breakpoints.Add (line);
-		_breakpointList.ItemsSource = _breakpoints.Select (l => "Line " + (l + 1)).ToArray();
+		var snapshot = Editor.Document.CurrentSnapshot;
+		var line = snapshot.Lines[Editor.ActiveView.Selection.CaretPosition.Line];
+		var existing = TagManager.Breakpoints.Where (r => r.VersionRange.Translate (snapshot).StartLine.Index == line.Index).ToArray();
+		foreach (var r in existing) TagManager.Breakpoints.Remove (r);
+		if (existing.Length == 0) TagManager.Breakpoints.Add (line, new EditorTagging.BreakpointIndicator (line.Index));
+		_breakpointList.ItemsSource = BreakpointLines.Select (l => "Line " + (l + 1)).ToArray();
 	}
 
 	/// <summary>

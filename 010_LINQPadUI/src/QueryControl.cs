@@ -166,7 +166,9 @@ internal partial class QueryControl : DockPanel, IDisposable
 		var lineOffset = selectedText == null ? 0 : Editor.Document.CurrentSnapshot.OffsetToPosition (selection.FirstOffset).Line;
 		ClearGrids();
 		ShowResults ("");
-		var result = await _runner.RunAsync (selectedText, UserOptions.Instance.ResultsInGrids, !withoutDebugger && (breakImmediately || _breakpoints.Count > 0), breakImmediately);
+		var breakpoints = BreakpointLines.Select (l => l - lineOffset).Where (l => l >= 0).ToArray();
+		_runner.Optimize = MainForm.OptimizeScripts;
+		var result = await _runner.RunAsync (selectedText, UserOptions.Instance.ResultsInGrids, !withoutDebugger && (breakImmediately || breakpoints.Length > 0), breakImmediately, breakpoints);
 		ShowResults (result.Text, result.Html);
 		if (selectedText == null) Editor.SetDiagnostics (_runner.Diagnostics);
 		if (result.Error != null)

@@ -32,12 +32,15 @@ class QueryRunner : IDisposable
 	/// <summary>The debugger attached to the running query's process, or null.</summary>
 	public DebugProcess DebugProcess { get; private set; }
 
+	/// <summary>Compile with optimizations (Compile with Optimizations); null: as the query's own setting says.</summary>
+	public bool? Optimize { get; set; }
+
 	/// <summary>
 	/// Compiles and runs the query (or selectedText, when given); a compile error comes back as the result's error. With debug,
 	/// the debugger attaches to the query process before the query starts (breakImmediately: it pauses at once); when it
-	/// can't, DebugError says why, and the query runs without it.
+	/// can't, DebugError says why, and the query runs without it. breakpoints: the lines (of the query, or of selectedText) where it stops.
 	/// </summary>
-	public async Task<QueryRunResult> RunAsync (string selectedText, bool resultsInGrids, bool debug = false, bool breakImmediately = false)
+	public async Task<QueryRunResult> RunAsync (string selectedText, bool resultsInGrids, bool debug = false, bool breakImmediately = false, int[] breakpoints = null)
 	{
 		EndProcess();
 		IsRunning = true;
@@ -49,7 +52,7 @@ class QueryRunner : IDisposable
 				query = _query.CloneForAnalysis();
 				query.SetSource (selectedText, false);
 			}
-			var compiler = query.GetCompiler (false, false);
+			var compiler = query.GetCompiler (false, false, Optimize);
 			var compiled = await compiler.CompileAsync();
 			Diagnostics = compiled.Diagnostics;
 			if (!compiled.Successful)
@@ -61,7 +64,7 @@ class QueryRunner : IDisposable
 			_process = ProcessClient.Start (query.FrameworkResolver, query.ToString());
 			_process.OutputReceived += (text, html) => OutputReceived?.Invoke (text, html);
 			_process.GridServerCreated += (_, args) => GridServerCreated?.Invoke (this, args);
-			if (debug) await AttachDebuggerAsync (query, breakImmediately, compiler.Program.Input.EditorStartLine);
+			if (debug) await AttachDebuggerAsync (query, breakImmediately, compiler.Program.Input.EditorStartLine, breakpoints ?? []);
 			return await _process.RunAsync (compiler, compiled, resultsInGrids);
 		}
 		finally
@@ -70,9 +73,9 @@ class QueryRunner : IDisposable
 		}
 	}
 
-	async Task AttachDebuggerAsync (QueryCore query, bool breakImmediately, int lineOffset)
+	async Task AttachDebuggerAsync (QueryCore query, bool breakImmediately, int lineOffset, int[] breakpoints)
 	{
-		var debugProcess = new DebugProcess (query, _process) { LineOffset = lineOffset };
+		var debugProcess = new DebugProcess (query, _process) { LineOffset = lineOffset, Breakpoints = breakpoints };
 		debugProcess.DebugError += (ex, showUser) => DebugError?.Invoke (ex, showUser);
 		if (await debugProcess.AttachAsync (breakImmediately))
 			DebugProcess = debugProcess;

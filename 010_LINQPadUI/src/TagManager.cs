@@ -21,6 +21,7 @@ class TagManager
 	public readonly InlineInstructionTagger InlineInstruction;
 	public readonly CollectionTagger<ClassificationTag> CodeFixTarget;
 	public readonly IndicatorTagger<BulbLineIndicator> BulbIndicator;
+	public readonly IndicatorTagger<BreakpointIndicator> Breakpoints;
 
 	public TagManager (QueryEditor editor)
 	{
@@ -34,6 +35,7 @@ class TagManager
 		InlineInstruction = new InlineInstructionTagger (view);
 		CodeFixTarget = new CollectionTagger<ClassificationTag> ("CodeFixTargetTagger", null, document, false);
 		BulbIndicator = new IndicatorTagger<BulbLineIndicator> ("BulbIndicatorTagger", document);
+		Breakpoints = new IndicatorTagger<BreakpointIndicator> ("BreakpointIndicatorTagger", document);
 
 		new DiffHeaderAdornmentManager (view);
 		new InsertionAdornmentManager (view);

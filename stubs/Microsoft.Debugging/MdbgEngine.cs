@@ -1,7 +1,9 @@
 // Stands in for MDbg's engine (namespace Microsoft.Debugging.MdbgEngine): attaching to a process, its threads,
 // frames, functions, breakpoints and values. The engine drives the runtime's debugging services, which are not
-// rebuilt: MDbgEngine.Attach reports that no debugging engine is available, so no process, thread or frame is ever
-// made here. MDbgValue can also be made by the program itself (a named value, or an error text with no value).
+// rebuilt: MDbgEngine.Attach gives the process, whose breakpoint set takes breakpoints by file and line, but every
+// request that reaches the runtime (binding a breakpoint, stopping, threads, modules …) reports that no debugging
+// engine is available, so no thread or frame is ever made here. MDbgValue can also be made by the program itself
+// (a named value, or an error text with no value).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -38,17 +40,18 @@ namespace Microsoft.Debugging.MdbgEngine
 
 		public MDbgOptions Options { get; } = new ();
 
-		/// <summary>Attaches to a running .NET process (by its ID) through the runtime's debugging services.</summary>
-		public MDbgProcess Attach (int processId) => throw EngineUnavailable ();
+		/// <summary>Attaches to a running .NET process (by its ID) through the runtime's debugging services (which its requests then reach).</summary>
+		public MDbgProcess Attach (int processId) => new (processId);
 	}
 
 	public class MDbgProcess
 	{
-		internal MDbgProcess () { }
+		internal MDbgProcess (int processId) => Id = processId;
+		public int Id { get; }
 		public CorProcess CorProcess => throw MDbgEngine.EngineUnavailable ();
 		public MDbgThreadCollection Threads => throw MDbgEngine.EngineUnavailable ();
 		public MDbgModuleCollection Modules => throw MDbgEngine.EngineUnavailable ();
-		public IEnumerable Breakpoints => throw MDbgEngine.EngineUnavailable ();
+		public MDbgBreakpointCollection Breakpoints { get; } = new ();
 		public IEnumerable<MDbgDebuggerVar> DebuggerVars => throw MDbgEngine.EngineUnavailable ();
 		/// <summary>Why the process last stopped (a *StopReason object).</summary>
 		public object StopReason => throw MDbgEngine.EngineUnavailable ();
@@ -131,9 +134,29 @@ namespace Microsoft.Debugging.MdbgEngine
 		public int EndColumn { get; internal set; }
 	}
 
+	/// <summary>The process's breakpoints: each is added, then bound to the code at its line through the engine.</summary>
+	public class MDbgBreakpointCollection : IEnumerable<MDbgBreakpoint>
+	{
+		readonly List<MDbgBreakpoint> _breakpoints = new ();
+		internal MDbgBreakpointCollection () { }
+
+		/// <summary>A breakpoint at the line (1-based) of the source file.</summary>
+		public MDbgBreakpoint CreateBreakpoint (string fileName, int lineNumber)
+		{
+			var breakpoint = new MDbgBreakpoint (fileName, lineNumber);
+			_breakpoints.Add (breakpoint);
+			throw MDbgEngine.EngineUnavailable ();
+		}
+
+		public IEnumerator<MDbgBreakpoint> GetEnumerator () => _breakpoints.GetEnumerator ();
+		IEnumerator IEnumerable.GetEnumerator () => GetEnumerator ();
+	}
+
 	public class MDbgBreakpoint
 	{
-		internal MDbgBreakpoint () { }
+		internal MDbgBreakpoint (string fileName, int lineNumber) => (FileName, LineNumber) = (fileName, lineNumber);
+		public string FileName { get; }
+		public int LineNumber { get; }
 		public bool Enabled { get => throw MDbgEngine.EngineUnavailable (); set => throw MDbgEngine.EngineUnavailable (); }
 		public bool IsBound => throw MDbgEngine.EngineUnavailable ();
 	}

@@ -62,6 +62,8 @@ internal class DebugProcess : IDebugProcess, IDisposable
 
 	/// <summary>Lines that the compiled source holds before the query's own first line.</summary>
 	public int LineOffset { get; set; }
+	/// <summary>The query's lines (0-based) that hold a breakpoint: set on the process when the debugger attaches.</summary>
+	public int[] Breakpoints { get; init; } = [];
 	public bool InStackOverflow { get; private set; }
 
 	/// <summary>The query's threads, and the threads of the program's own channel to the host.</summary>
@@ -112,6 +114,8 @@ internal class DebugProcess : IDebugProcess, IDisposable
 				Debugger = new MDbgEngine ();
 				UpdateDebuggerOptions ();
 				Process = Debugger.Attach (_processID);
+				// At their lines in the compiled source, 1-based as the debugger counts them.
+				foreach (var line in Breakpoints) Process.Breakpoints.CreateBreakpoint (Query.VirtualPath, line + LineOffset + 1);
 				if (breakImmediately) Process.AsyncStop ();
 			}
 			finally
