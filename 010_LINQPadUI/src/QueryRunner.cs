@@ -1,5 +1,6 @@
 using LINQPad.ExecutionModel;
 using LINQPad.ExecutionModel.Debugging;
+using LINQPad.LanguageServices;
 using LINQPad.RemoteGrid;
 
 namespace LINQPad.UI;
@@ -29,7 +30,7 @@ class QueryRunner : IDisposable
 	/// <summary>The errors and warnings of the last compile.</summary>
 	public LINQPad.LanguageServices.SourceDiagnostic[] Diagnostics { get; private set; } = [];
 
-	/// <summary>The debugger attached to the running query's process, or null.</summary>
+	/// <summary>The debugger of the running query's process (from when it starts to attach), or null.</summary>
 	public DebugProcess DebugProcess { get; private set; }
 
 	/// <summary>Compile with optimizations (Compile with Optimizations); null: as the query's own setting says.</summary>
@@ -64,7 +65,7 @@ class QueryRunner : IDisposable
 			_process = ProcessClient.Start (query.FrameworkResolver, query.ToString());
 			_process.OutputReceived += (text, html) => OutputReceived?.Invoke (text, html);
 			_process.GridServerCreated += (_, args) => GridServerCreated?.Invoke (this, args);
-			if (debug) await AttachDebuggerAsync (query, breakImmediately, compiler.Program.Input.EditorStartLine, breakpoints ?? []);
+			if (debug) await AttachDebuggerAsync (query, breakImmediately, compiler.Program, breakpoints ?? []);
 			return await _process.RunAsync (compiler, compiled, resultsInGrids);
 		}
 		finally
@@ -73,14 +74,22 @@ class QueryRunner : IDisposable
 		}
 	}
 
-	async Task AttachDebuggerAsync (QueryCore query, bool breakImmediately, int lineOffset, int[] breakpoints)
+	async Task AttachDebuggerAsync (QueryCore query, bool breakImmediately, UserProgram program, int[] breakpoints)
 	{
-		var debugProcess = new DebugProcess (query, _process) { LineOffset = lineOffset, Breakpoints = breakpoints };
+		var debugProcess = new DebugProcess (query, _process)
+		{
+			LineOffset = program.Input.EditorStartLine,
+			// C# maps the query's lines to a file of their own (#line, no generated lines before them); VB and F# keep them in the program's source.
+			SourcePath = program.Input.EditorStartLine == 0 ? ProgramLocation.ActiveQueryFileName + program.SourceFileExtension : Path.ChangeExtension (program.Input.AssemblyPath, program.SourceFileExtension),
+			Breakpoints = breakpoints
+		};
 		debugProcess.DebugError += (ex, showUser) => DebugError?.Invoke (ex, showUser);
-		if (await debugProcess.AttachAsync (breakImmediately))
-			DebugProcess = debugProcess;
-		else
+		DebugProcess = debugProcess;
+		if (!await debugProcess.AttachAsync (breakImmediately))
+		{
+			DebugProcess = null;
 			debugProcess.Dispose();
+		}
 	}
 
 	/// <summary>Cancels the run (the query process stops it and ends).</summary>

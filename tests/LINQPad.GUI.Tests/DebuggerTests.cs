@@ -31,6 +31,39 @@ public class DebuggerTests
 		Assert.Equal ("ran\n", result.Text.ReplaceLineEndings ("\n"));
 	}
 
+	/// <summary>
+	/// A breakpoint toggled on a line of the query (QueryControl.ToggleBreakpoint, the editor's indicator) is handed to the run
+	/// (QueryControl.Run → QueryRunner), and set on the debugger's process at that line of the compiled program: after the
+	/// generated lines (LineOffset) in VB's source, at the query's own line in C#'s (#line). Binding it needs the engine,
+	/// which reports that there is none, and the query runs on.
+	/// </summary>
+	[Theory]
+	[InlineData (ScriptLanguage.VBStatements, "Dim a = 1\nConsole.WriteLine (\"stop here\")")]
+	[InlineData (ScriptLanguage.Statements, "var a = 1;\nConsole.WriteLine (\"stop here\");")]
+	public async Task A_breakpoint_reaches_the_debugger_at_its_line_in_the_compiled_program (ScriptLanguage kind, string source)
+	{
+		AppHost.Instance ??= new GuiAppHost();
+		var query = new QueryCore { QueryKind = kind };
+		query.SetSource (source);
+		using var runner = new LINQPad.UI.QueryRunner (query);
+		MDbgBreakpoint[] breakpoints = null;
+		string reported = null;
+		runner.DebugError += (ex, _) => { reported = ex.Message; breakpoints = runner.DebugProcess?.Process.Breakpoints.ToArray(); };
+
+		var result = await runner.RunAsync (null, false, debug: true, breakpoints: [1]).WaitAsync (TimeSpan.FromSeconds (60));
+
+		Assert.Null (result.Error);
+		Assert.Equal (MDbgEngine.NoEngineMessage, reported);
+		var breakpoint = Assert.Single (breakpoints);
+		var program = query.LastRunCompiler.Program;
+		var lines = program.Input.EditorStartLine == 0 ? source.Split ('\n') : program.Input.Source.Split ('\n');
+		Assert.Equal (program.Input.EditorStartLine == 0 ? "LINQPadQuery.cs" : Path.ChangeExtension (program.Input.AssemblyPath, ".vb"), breakpoint.FileName);
+		Assert.Equal (kind == ScriptLanguage.VBStatements, program.Input.EditorStartLine > 0);
+		Assert.Equal (source.Split ('\n')[1], lines[breakpoint.LineNumber - 1].Trim());
+		Assert.Null (runner.DebugProcess);
+		Assert.Equal ("stop here\n", result.Text.ReplaceLineEndings ("\n"));
+	}
+
 	/// <summary>Watch expressions: parsed to a tree, and flagged when evaluating them would call code in the debuggee.</summary>
 	[Theory]
 	[InlineData ("customer.Name", false)]

@@ -62,6 +62,8 @@ internal class DebugProcess : IDebugProcess, IDisposable
 
 	/// <summary>Lines that the compiled source holds before the query's own first line.</summary>
 	public int LineOffset { get; set; }
+	/// <summary>The compiled program's source file (its path in the debug symbols), whose lines after LineOffset are the query's.</summary>
+	public string SourcePath { get; init; }
 	/// <summary>The query's lines (0-based) that hold a breakpoint: set on the process when the debugger attaches.</summary>
 	public int[] Breakpoints { get; init; } = [];
 	public bool InStackOverflow { get; private set; }
@@ -115,7 +117,7 @@ internal class DebugProcess : IDebugProcess, IDisposable
 				UpdateDebuggerOptions ();
 				Process = Debugger.Attach (_processID);
 				// At their lines in the compiled source, 1-based as the debugger counts them.
-				foreach (var line in Breakpoints) Process.Breakpoints.CreateBreakpoint (Query.VirtualPath, line + LineOffset + 1);
+				foreach (var line in Breakpoints) Process.Breakpoints.CreateBreakpoint (SourcePath, line + LineOffset + 1);
 				if (breakImmediately) Process.AsyncStop ();
 			}
 			finally
@@ -227,7 +229,7 @@ internal class DebugProcess : IDebugProcess, IDisposable
 
 	/// <summary>True for the query's own source (where the compiled query's positions are mapped back to the editor).</summary>
 	public bool IsSourceFilePath (string path) =>
-		path != null && Query.VirtualPath != null && string.Equals (Path.GetFullPath (path), Path.GetFullPath (Query.VirtualPath), StringComparison.OrdinalIgnoreCase);
+		path != null && SourcePath != null && string.Equals (Path.GetFullPath (path), Path.GetFullPath (SourcePath), StringComparison.OrdinalIgnoreCase);
 
 	/// <summary>The program's runtime assembly (LINQPad.Runtime) in the debuggee; with metadataOnly false, only when its code can be run.</summary>
 	public MDbgModule? GetLINQPadModule (CorValue value, bool metadataOnly = true)

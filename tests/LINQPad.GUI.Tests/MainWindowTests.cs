@@ -1,0 +1,171 @@
+using System.Net;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
+using System.Web;
+using ErrorReporting;
+using LINQPad.UI;
+
+namespace LINQPad.GUI.Tests;
+
+/// <summary>The main window's jobs, in their non-WPF parts. Points SpecialFolders at a temporary folder, so it runs with MruTests.</summary>
+[Collection (nameof (MruTests))]
+public class MainWindowTests
+{
+	/// <summary>
+	/// About (Help menu): its panel lays out each of its top children as a Control, the site's link label among them; the
+	/// runtime details that it lists are computed here as it computes them.
+	/// </summary>
+	[Fact]
+	public void About_lays_out_its_link_as_a_Control_and_computes_its_details ()
+	{
+		Assert.Contains ("System.Windows.Controls.ContentControl", BaseTypes ("LINQPad.UI.WpfLinkLabel"));
+
+		string[] details =
+		[
+			Settings.VersionInfo,
+			Settings.GetRunningNetCoreVersion(),
+			FrameworkResolver.Default.NetCoreVersion,
+			FrameworkResolver.Default.ReferenceAssemblyCoreVersion,
+			RoslynUtil.GetFullRoslynVersion(),
+			LINQPad.LanguageServices.FSharpProgram.FSharpServicesAssemblyVersion?.ToString(),
+		];
+		Assert.All (details, d => Assert.False (string.IsNullOrWhiteSpace (d)));
+		Assert.StartsWith (Environment.Version.Major + ".", details[1]);
+	}
+
+	/// <summary>The type's base types, by name, read from the built runtime UI assembly (its WPF bases can't be loaded here).</summary>
+	static List<string> BaseTypes (string typeName)
+	{
+		using var pe = new PEReader (File.OpenRead (Path.Combine (AppContext.BaseDirectory, "LINQPad.Runtime.UI.dll")));
+		var md = pe.GetMetadataReader();
+		var type = md.TypeDefinitions.Select (md.GetTypeDefinition).Single (t => md.GetString (t.Namespace) + "." + md.GetString (t.Name) == typeName);
+		var names = new List<string>();
+		var baseType = type.BaseType;
+		while (baseType.Kind == HandleKind.TypeDefinition)
+		{
+			var t = md.GetTypeDefinition ((TypeDefinitionHandle)baseType);
+			names.Add (md.GetString (t.Namespace) + "." + md.GetString (t.Name));
+			baseType = t.BaseType;
+		}
+		var reference = md.GetTypeReference ((TypeReferenceHandle)baseType);
+		names.Add (md.GetString (reference.Namespace) + "." + md.GetString (reference.Name));
+		return names;
+	}
+
+	/// <summary>
+	/// Open (File menu) reads your .linq into a tab's query (MainForm.OpenQuery → UIProgram.LoadQuery); Revert reads its file
+	/// again over the changes (QueryControl.Revert → QueryCore.Open with reset), giving back its text and properties.
+	/// </summary>
+	[Fact]
+	public void Open_reads_your_query_and_Revert_drops_the_changes ()
+	{
+		var saved = SpecialFolders.UserDataLINQPad;
+		var dir = SpecialFolders.UserDataLINQPad = Directory.CreateTempSubdirectory ("lp-open").FullName;
+		try
+		{
+			var file = Path.Combine (dir, "Mine.linq");
+			File.WriteAllText (file, "<Query Kind=\"Statements\">\n  <Namespace>System.Net</Namespace>\n</Query>\n\nvar x = 42;\nx.Dump();");
+			var query = UIProgram.LoadQuery (file);
+			query.SetSource ("// edited");
+			query.AdditionalNamespaces = ["System.Xml"];
+			query.QueryKind = ScriptLanguage.Program;
+
+			query.Open (query.FilePath, false, true, null, null);
+
+			Assert.Equal ("var x = 42;\nx.Dump();", query.Source);
+			Assert.Equal (["System.Net"], query.AdditionalNamespaces);
+			Assert.Equal (ScriptLanguage.Statements, query.QueryKind);
+		}
+		finally
+		{
+			SpecialFolders.UserDataLINQPad = saved;
+			Directory.Delete (dir, true);
+		}
+	}
+
+	/// <summary>
+	/// My Queries lists the query folder that you chose (QueryFolder, from its querypath.txt): subfolders first, then files,
+	/// by name, hidden (dot) entries left out; a folder that doesn't exist lists nothing.
+	/// </summary>
+	[Fact]
+	public void My_Queries_lists_your_query_folder ()
+	{
+		var saved = SpecialFolders.UserDataLINQPad;
+		var dir = SpecialFolders.UserDataLINQPad = Directory.CreateTempSubdirectory ("lp-myqueries").FullName;
+		try
+		{
+			var queries = Directory.CreateDirectory (Path.Combine (dir, "My Queries")).FullName;
+			File.WriteAllText (QueryFolder.CustomPathSourceFile, queries);
+			foreach (var name in new[] { "orders.linq", "Customers.linq", ".hidden", "Reports/by month.linq" })
+			{
+				Directory.CreateDirectory (Path.GetDirectoryName (Path.Combine (queries, name)));
+				File.WriteAllText (Path.Combine (queries, name), "1");
+			}
+			Directory.CreateDirectory (Path.Combine (queries, "Archive"));
+
+			var (folders, files) = MyQueries.List (QueryFolder.DefaultQueryFolder);
+			Assert.Equal (["Archive", "Reports"], folders);
+			Assert.Equal (["Customers.linq", "orders.linq"], files);
+			Assert.Equal (["by month.linq"], MyQueries.List (Path.Combine (queries, folders[1])).Files);
+			Assert.Empty (MyQueries.List (Path.Combine (queries, "missing")).Files);
+		}
+		finally
+		{
+			SpecialFolders.UserDataLINQPad = saved;
+			Directory.Delete (dir, true);
+		}
+	}
+
+	/// <summary>
+	/// A command that throws (CustomUICommand's binding, or a task's ReportErrors) goes to Program.HandleException, whose GUI
+	/// host shows it in the error window on the UI thread; the window's Submit posts the report (ErrorWindow.Accept) to the
+	/// error-report address, here a server on 127.0.0.1.
+	/// </summary>
+	[Fact]
+	public async Task A_fault_reaches_the_error_window_and_its_report_is_posted ()
+	{
+		var port = 5900 + Random.Shared.Next (500);
+		using var listener = new HttpListener();
+		listener.Prefixes.Add ($"http://127.0.0.1:{port}/");
+		listener.Start();
+		var posted = new TaskCompletionSource<System.Collections.Specialized.NameValueCollection>();
+		_ = Task.Run (async () =>
+		{
+			while (listener.IsListening)
+			{
+				var ctx = await listener.GetContextAsync();
+				if (ctx.Request.HttpMethod == "GET")
+					await ctx.Response.OutputStream.WriteAsync (System.Text.Encoding.UTF8.GetBytes ($"http://127.0.0.1:{port}/submit"));
+				else
+					posted.TrySetResult (HttpUtility.ParseQueryString (await new StreamReader (ctx.Request.InputStream).ReadToEndAsync()));
+				ctx.Response.Close();
+			}
+		});
+		Settings.ErrorReportAddress = $"http://127.0.0.1:{port}/feedbackuri.txt";
+
+		var shown = new TaskCompletionSource<Exception>();
+		var onUIThread = false;
+		var oldHost = AppHost.Instance;
+		AppHost.Instance = new GuiAppHost
+		{
+			PostToUIThread = a => { onUIThread = true; a(); onUIThread = false; },
+			ShowFault = ex => { if (ex.Message == "my command failed" && onUIThread) shown.TrySetResult (ex); }
+		};
+		try
+		{
+			Task.Run (() => throw new InvalidOperationException ("my command failed")).ReportErrors();
+			var fault = await shown.Task.WaitAsync (TimeSpan.FromSeconds (30));
+
+			// What the error window's Submit sends: the exception in full, with the user's notes and address.
+			await ErrorReporter.SubmitFeedbackAsync ("LINQPad Bug Report", "me@example.com", fault.ToString(), "It broke", false, null, false);
+			var form = await posted.Task.WaitAsync (TimeSpan.FromSeconds (30));
+			Assert.StartsWith ("LINQPad Bug Report - ", form["subject"]);
+			Assert.Contains ("System.InvalidOperationException: my command failed", form["feedback"]);
+			Assert.Contains ("Notes=It broke", form["feedback"]);
+		}
+		finally
+		{
+			AppHost.Instance = oldHost;
+		}
+	}
+}
