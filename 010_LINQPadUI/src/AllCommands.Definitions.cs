@@ -33,6 +33,7 @@ internal static partial class AllCommands
 		OpenRecentlyUsedFile = ForNone (M, "Recently Used Files", null, null, name: nameof (OpenRecentlyUsedFile)).Separate().AlwaysHide();
 		SetMyScriptsFolder = ForMain (M, "Set My Queries _Folder...", null, null, mf => new OptionsWindow (null, "Folders").ShowDialog (true), name: nameof (SetMyScriptsFolder)).Separate();
 		AddConnection = ForMain (M, "Add C_onnection...", null, null, mf => { var cx = new Repository(); if (new LinqToSqlCxWindow (cx, true).ShowDialog (true) == true) mf.SchemaTree.AddRepository (cx); }, name: nameof (AddConnection));
+		OpenMyExtensions = ForMain (M, "_My Extensions", null, null, mf => mf.OpenQuery (MyExtensionsManager.QueryFilePath), name: nameof (OpenMyExtensions));
 		RestartApplication = ForMain (M, "Restart", null, null, mf => mf.Restart(), name: nameof (RestartApplication)).Separate();
 		Exit = ForMain (M, "E_xit", null, null, mf => mf.Close(), name: nameof (Exit));
 		ExitAndShelve = ForNone (M, "Exit and Shelve", null, null, name: nameof (ExitAndShelve));
@@ -51,6 +52,7 @@ internal static partial class AllCommands
 		UncommentSelection = ForEditor (M, "Uncomment Selection", null, qc => EditorCommands.UncommentLines.Execute (null, qc.Editor), name: nameof (UncommentSelection));
 		Submenu ("_Find", Menus.EditFind).Separate();
 		Submenu ("_Autocompletion", Menus.Autocompletion);
+		Submenu ("_Refactoring", Menus.Refactoring);
 
 		M = Menus.Navigate;
 		NavigateBack = ForEditor (M, "Navigate _Backward", (Key.OemMinus, Primary), qc => qc.Editor.Navigator.NavigateBack(), qc => qc.Editor.Navigator.CanNavigateBack, name: nameof (NavigateBack));
@@ -78,6 +80,12 @@ internal static partial class AllCommands
 		SetBookmark7 = ForNone (M, "Set Bookmark 7", null, null, name: nameof (SetBookmark7));
 		SetBookmark8 = ForNone (M, "Set Bookmark 8", null, null, name: nameof (SetBookmark8));
 		SetBookmark9 = ForNone (M, "Set Bookmark 9", null, null, name: nameof (SetBookmark9));
+
+		M = Menus.Refactoring;
+		RenameSymbol = ForEditor (M, "_Rename Symbol", null, qc => qc.Editor.RenameSymbol(), name: nameof (RenameSymbol));
+		FormatDocument = ForEditor (M, "Format _Document", null, qc => qc.Editor.FormatCode (0, qc.Editor.DocumentLength), name: nameof (FormatDocument));
+		FormatSelection = ForEditor (M, "Format _Selection", null, qc => qc.Editor.FormatCode (qc.Editor.ActiveView.Selection.TextRange.StartOffset, qc.Editor.ActiveView.Selection.TextRange.Length),
+			qc => !qc.Editor.ActiveView.Selection.IsZeroLength, name: nameof (FormatSelection));
 
 		// Autocompletion and the AI features need a paid licence: in the free edition these show the
 		// licence message (ForEditorPro) instead of reaching the editor services.
@@ -132,6 +140,13 @@ internal static partial class AllCommands
 		Submenu ("_Scroll Results", Menus.ScrollResults);
 		SelectNextTab = ForMain (M, "Next Tab", null, (Key.Tab, Control), mf => mf.CycleQueries (false), name: nameof (SelectNextTab)).Separate();
 		SelectPreviousTab = ForMain (M, "Previous Tab", null, (Key.Tab, Control | Shift), mf => mf.CycleQueries (true), name: nameof (SelectPreviousTab));
+		ToggleDarkTheme = ForMain (M, "_Dark Theme", null, null, mf => mf.SetDarkTheme (!ThemerX.IsDark, 0), onMenuShow: (_, cmd) => cmd.IsChecked = ThemerX.IsDark, name: nameof (ToggleDarkTheme));
+		Submenu ("_Focus", Menus.Focus);
+
+		M = Menus.Focus;
+		FocusCodeEditor = ForScript (M, "Query Editor", null, null, qc => qc.FocusQuery(), name: nameof (FocusCodeEditor));
+		FocusSchemaExplorer = ForMain (M, "Connection Explorer", null, null, mf => { mf.IsExplorerVisible = true; mf.SchemaTree.Focus(); }, name: nameof (FocusSchemaExplorer));
+		FocusScriptTrees = ForMain (M, "My Queries and Samples", null, null, mf => { mf.IsExplorerVisible = true; mf.MyQueriesSamples.Focus(); }, name: nameof (FocusScriptTrees));
 
 		M = Menus.ResultsOutlining;
 		CollapseResultsToLevel0 = ForNone (M, "Collapse to Level 0", null, (Key.D0, FullHouse), name: nameof (CollapseResultsToLevel0));
@@ -153,10 +168,20 @@ internal static partial class AllCommands
 		ExecuteSelection = ForScript (M, "Execute _Selection", null, (Key.F5, Shift), qc => qc.Run (true), qc => !qc.IsRunning, name: nameof (ExecuteSelection));
 		Cancel = ForScript (M, "_Cancel", WpfImages.Stop, null, qc => qc.Cancel(), qc => qc.IsRunning, name: nameof (Cancel));
 		CancelAndKillProcess = ForScript (M, "Cancel All Threads and _Reset", null, (Key.F5, Secondary), qc => qc.CancelAndKillProcess(), name: nameof (CancelAndKillProcess));
+		ResetAllScripts = ForMain (M, "Reset All Queries", null, null, mf => { foreach (var qc in mf.GetQueryControlsWithCache()) qc.CancelAndKillProcess(); }, name: nameof (ResetAllScripts));
 		ToggleOptimizations = ForMain (M, "Compile with _Optimizations", null, (Key.O, Tertiary), _ => MainForm.OptimizeScripts = !MainForm.OptimizeScripts,
 			onMenuShow: (_, cmd) => cmd.IsChecked = MainForm.OptimizeScripts, name: nameof (ToggleOptimizations)).Separate();
 		ShowScriptProperties = ForNone (M, "Query _Properties...", null, Key.F4, name: nameof (ShowScriptProperties)).Separate();
 		ShowNuGetPackageManager = ForScript (M, "NuGet _Package Manager...", null, null, _ => NugetManagerWindow.ShowStandalone(), name: nameof (ShowNuGetPackageManager));
+		SetLanguageCSharpExpression = ForScript (M, "C# E_xpression", null, null, qc => qc.Query.QueryKind = ScriptLanguage.Expression, onMenuShow: (qc, cmd) => cmd.IsChecked = qc.Query.QueryKind == ScriptLanguage.Expression, name: nameof (SetLanguageCSharpExpression)).Separate();
+		SetLanguageCSharpStatements = ForScript (M, "C# _Statements", null, null, qc => qc.Query.QueryKind = ScriptLanguage.Statements, onMenuShow: (qc, cmd) => cmd.IsChecked = qc.Query.QueryKind == ScriptLanguage.Statements, name: nameof (SetLanguageCSharpStatements));
+		SetLanguageCSharpProgram = ForScript (M, "C# _Program", null, null, qc => qc.Query.QueryKind = ScriptLanguage.Program, onMenuShow: (qc, cmd) => cmd.IsChecked = qc.Query.QueryKind == ScriptLanguage.Program, name: nameof (SetLanguageCSharpProgram));
+		SetLanguageVBExpression = ForScript (M, "VB Expression", null, null, qc => qc.Query.QueryKind = ScriptLanguage.VBExpression, onMenuShow: (qc, cmd) => cmd.IsChecked = qc.Query.QueryKind == ScriptLanguage.VBExpression, name: nameof (SetLanguageVBExpression));
+		SetLanguageVBStatements = ForScript (M, "VB Statements", null, null, qc => qc.Query.QueryKind = ScriptLanguage.VBStatements, onMenuShow: (qc, cmd) => cmd.IsChecked = qc.Query.QueryKind == ScriptLanguage.VBStatements, name: nameof (SetLanguageVBStatements));
+		SetLanguageVBProgram = ForScript (M, "VB Program", null, null, qc => qc.Query.QueryKind = ScriptLanguage.VBProgram, onMenuShow: (qc, cmd) => cmd.IsChecked = qc.Query.QueryKind == ScriptLanguage.VBProgram, name: nameof (SetLanguageVBProgram));
+		SetLanguageSql = ForScript (M, "S_QL", null, null, qc => qc.Query.QueryKind = ScriptLanguage.SQL, onMenuShow: (qc, cmd) => cmd.IsChecked = qc.Query.QueryKind == ScriptLanguage.SQL, name: nameof (SetLanguageSql));
+		SetLanguageFSharpExpression = ForScript (M, "F# Expression", null, null, qc => qc.Query.QueryKind = ScriptLanguage.FSharpExpression, onMenuShow: (qc, cmd) => cmd.IsChecked = qc.Query.QueryKind == ScriptLanguage.FSharpExpression, name: nameof (SetLanguageFSharpExpression));
+		SetLanguageFSharpProgram = ForScript (M, "F# Program", null, null, qc => qc.Query.QueryKind = ScriptLanguage.FSharpProgram, onMenuShow: (qc, cmd) => cmd.IsChecked = qc.Query.QueryKind == ScriptLanguage.FSharpProgram, name: nameof (SetLanguageFSharpProgram));
 
 		// The debugger attaches to the query process when a query with breakpoints runs, or when stepping starts a run.
 		M = Menus.Debug;
