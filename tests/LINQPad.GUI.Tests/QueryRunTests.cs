@@ -22,6 +22,17 @@ public class QueryRunTests
 		return q;
 	}
 
+	/// <summary>Compile with Optimizations (MainForm.OptimizeScripts, handed to the runner by QueryControl.Run) is the compile's optimize option.</summary>
+	[Fact]
+	public async Task Compile_with_optimizations_reaches_the_compiled_query ()
+	{
+		using var runner = new QueryRunner (Query ("System.Reflection.Assembly.GetExecutingAssembly().GetCustomAttributes (typeof (DebuggableAttribute), false).Cast<DebuggableAttribute>().Single().IsJITOptimizerDisabled.Dump();"));
+		runner.Optimize = true;
+		Assert.Equal ("False\n", (await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (60))).Text.ReplaceLineEndings ("\n"));
+		runner.Optimize = false;
+		Assert.Equal ("True\n", (await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (60))).Text.ReplaceLineEndings ("\n"));
+	}
+
 	/// <summary>
 	/// Execute Selection runs the selected text alone, with the query's properties; a compile error comes back as the run's
 	/// error with its line; Cancel All Threads and Reset ends a running query's process, and the run ends as canceled.
