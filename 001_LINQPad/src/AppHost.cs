@@ -53,6 +53,16 @@ class GuiAppHost : AppHost
 		if (result.Error != null) throw new InvalidOperationException (query + ": " + result.Error);
 		return format == QueryResultFormat.Html ? result.Html : result.Text;
 	}
+
+	/// <summary>Shows a fault to the user (the GUI's error window, from which it can be reported).</summary>
+	public Action<Exception> ShowFault { get; set; }
+
+	/// <summary>Logs the fault, and shows it on the GUI thread.</summary>
+	public override void Fault (Exception ex)
+	{
+		base.Fault (ex);
+		if (ShowFault != null) PostToUIThread (() => ShowFault (ex));
+	}
 }
 
 static class LPUtil

@@ -119,6 +119,15 @@ internal partial class QueryControl : DockPanel, IDisposable
 		return path != null && SaveTo (path);
 	}
 
+	/// <summary>Reads the query's file again, dropping the changes made since it was saved.</summary>
+	public void Revert()
+	{
+		Query.Open (Query.FilePath, false, true, null, null);
+		Editor.Document.SetText (Query.Source);
+		IsModified = false;
+		Changed?.Invoke (this, EventArgs.Empty);
+	}
+
 	bool SaveTo (string path)
 	{
 		Query.UndoData = UndoHistorySerializer.Serialize (Editor.Document.UndoHistory)?.ToArray();
@@ -166,7 +175,9 @@ internal partial class QueryControl : DockPanel, IDisposable
 		ShowResults ("");
 		// Offers to download the packages that the query names and the package cache lacks.
 		await NuGetUIServices.PromptForMissingNuGetsBSync (NuGetInterop.NuGetPromptInfo.ForQuery (Query));
-		var result = await _runner.RunAsync (selectedText, UserOptions.Instance.ResultsInGrids, !withoutDebugger && (breakImmediately || _breakpoints.Count > 0), breakImmediately);
+		var breakpoints = BreakpointLines.Select (l => l - lineOffset).Where (l => l >= 0).ToArray();
+		_runner.Optimize = MainForm.OptimizeScripts;
+		var result = await _runner.RunAsync (selectedText, UserOptions.Instance.ResultsInGrids, !withoutDebugger && (breakImmediately || breakpoints.Length > 0), breakImmediately, breakpoints);
 		ShowResults (result.Text, result.Html);
 		_sqlPanel.Text = result.Sql ?? "";
 		if (selectedText == null) Editor.SetDiagnostics (_runner.Diagnostics);

@@ -149,6 +149,15 @@ public class QueryRunTests
 		using var cmd = db.CreateCommand();
 		cmd.CommandText = "select group_concat(id || ':' || title) from note";
 		Assert.Equal ("1:edited", cmd.ExecuteScalar());
+	/// <summary>Compile with Optimizations (MainForm.OptimizeScripts, handed to the runner by QueryControl.Run) is the compile's optimize option.</summary>
+	[Fact]
+	public async Task Compile_with_optimizations_reaches_the_compiled_query ()
+	{
+		using var runner = new QueryRunner (Query ("System.Reflection.Assembly.GetExecutingAssembly().GetCustomAttributes (typeof (DebuggableAttribute), false).Cast<DebuggableAttribute>().Single().IsJITOptimizerDisabled.Dump();"));
+		runner.Optimize = true;
+		Assert.Equal ("False\n", (await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (60))).Text.ReplaceLineEndings ("\n"));
+		runner.Optimize = false;
+		Assert.Equal ("True\n", (await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (60))).Text.ReplaceLineEndings ("\n"));
 	}
 
 	/// <summary>

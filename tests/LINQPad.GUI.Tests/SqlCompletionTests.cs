@@ -53,7 +53,7 @@ public class SqlCompletionTests
 	public async Task Completion_follows_the_querys_connection ()
 	{
 		var query = new QueryCore { QueryKind = ScriptLanguage.SQL, Repository = QueryRunTests.SqliteConnection ("create table author (id integer primary key);") };
-		var schema = new DynamicSchemaProvider (query);
+		var schema = EditorServices.Create (EditorLanguage.TSQLForCSharp, new EditorServiceOptions { SchemaProvider = new DynamicSchemaProvider (query) });
 		Assert.Equal (["author"], await Complete (schema, "SELECT * FROM ^", CompletionItemKind.Table));
 
 		query.Repository = QueryRunTests.PostgresConnection ("create table publisher (id int primary key);");
