@@ -149,6 +149,8 @@ public class QueryRunTests
 		using var cmd = db.CreateCommand();
 		cmd.CommandText = "select group_concat(id || ':' || title) from note";
 		Assert.Equal ("1:edited", cmd.ExecuteScalar());
+	}
+
 	/// <summary>Compile with Optimizations (MainForm.OptimizeScripts, handed to the runner by QueryControl.Run) is the compile's optimize option.</summary>
 	[Fact]
 	public async Task Compile_with_optimizations_reaches_the_compiled_query ()
