@@ -7,12 +7,30 @@ namespace LINQPad.GUI.Tests;
 public class ErrorReportTests
 {
 	/// <summary>
-	/// A report goes to the address that the error-report address (a setting) names; a stand-in on 127.0.0.1 records the
-	/// form it gets. Without notes or an email address, those fields are left out; a server that refuses it fails the submit.
+	/// A command that throws (CustomUICommand's binding, or a task's ReportErrors) goes to Program.HandleException, whose GUI
+	/// host shows it in the error window on the UI thread; the window's Submit (ErrorWindow.Accept) posts the report to the
+	/// address that the error-report address (a setting) names; a stand-in on 127.0.0.1 records the form it gets. Without
+	/// notes or an email address, those fields are left out; a server that refuses it fails the submit.
 	/// </summary>
 	[Fact]
-	public async Task Feedback_is_posted_to_the_address_that_the_setting_names ()
+	public async Task A_fault_reaches_the_error_window_and_its_report_is_posted_to_the_address_that_the_setting_names ()
 	{
+		var shown = new TaskCompletionSource<Exception>();
+		var onUIThread = false;
+		var oldHost = AppHost.Instance;
+		AppHost.Instance = new GuiAppHost
+		{
+			PostToUIThread = a => { onUIThread = true; a(); onUIThread = false; },
+			ShowFault = ex => { if (ex.Message == "my command failed" && onUIThread) shown.TrySetResult (ex); }
+		};
+		Exception fault;
+		try
+		{
+			Task.Run (() => throw new InvalidOperationException ("my command failed")).ReportErrors();
+			fault = await shown.Task.WaitAsync (TimeSpan.FromSeconds (30));
+		}
+		finally { AppHost.Instance = oldHost; }
+
 		var port = 5900 + Random.Shared.Next (500);
 		using var listener = new HttpListener();
 		listener.Prefixes.Add ($"http://127.0.0.1:{port}/");
@@ -36,7 +54,7 @@ public class ErrorReportTests
 		});
 		Settings.ErrorReportAddress = $"http://127.0.0.1:{port}/feedbackuri.txt";
 
-		await ErrorReporter.SubmitFeedbackAsync ("Bug Report", "me@example.com", "System.Exception: boom", "It broke", true, "S1", true);
+		await ErrorReporter.SubmitFeedbackAsync ("Bug Report", "me@example.com", fault.ToString(), "It broke", true, "S1", true);
 		await ErrorReporter.SubmitFeedbackAsync ("Bug Report", "", "System.Exception: boom", "", true, "S2", false);
 		status = 500;
 		await Assert.ThrowsAsync<HttpRequestException> (() => ErrorReporter.SubmitFeedbackAsync ("Bug Report", "", "x", "", true, "S3", false));
@@ -46,7 +64,7 @@ public class ErrorReportTests
 		Assert.EndsWith ("[AppTerminated]", forms[0]["subject"]);
 		Assert.Equal ("me@example.com", forms[0]["email"]);
 		Assert.Contains ("\r\nSession=S1\r\n", forms[0]["feedback"]);
-		Assert.EndsWith ("\r\nNotes=It broke\r\n\r\nSystem.Exception: boom", forms[0]["feedback"]);
+		Assert.Contains ("\r\nNotes=It broke\r\n\r\nSystem.InvalidOperationException: my command failed", forms[0]["feedback"]);
 		Assert.DoesNotContain ("[AppTerminated]", forms[1]["subject"]);
 		Assert.Null (forms[1]["email"]);
 		Assert.DoesNotContain ("Notes=", forms[1]["feedback"]);

@@ -1,8 +1,5 @@
-using System.Net;
 using System.Reflection.Metadata;
 using System.Reflection.PortableExecutable;
-using System.Web;
-using ErrorReporting;
 using LINQPad.UI;
 
 namespace LINQPad.GUI.Tests;
@@ -113,59 +110,6 @@ public class MainWindowTests
 		{
 			SpecialFolders.UserDataLINQPad = saved;
 			Directory.Delete (dir, true);
-		}
-	}
-
-	/// <summary>
-	/// A command that throws (CustomUICommand's binding, or a task's ReportErrors) goes to Program.HandleException, whose GUI
-	/// host shows it in the error window on the UI thread; the window's Submit posts the report (ErrorWindow.Accept) to the
-	/// error-report address, here a server on 127.0.0.1.
-	/// </summary>
-	[Fact]
-	public async Task A_fault_reaches_the_error_window_and_its_report_is_posted ()
-	{
-		var port = 5900 + Random.Shared.Next (500);
-		using var listener = new HttpListener();
-		listener.Prefixes.Add ($"http://127.0.0.1:{port}/");
-		listener.Start();
-		var posted = new TaskCompletionSource<System.Collections.Specialized.NameValueCollection>();
-		_ = Task.Run (async () =>
-		{
-			while (listener.IsListening)
-			{
-				var ctx = await listener.GetContextAsync();
-				if (ctx.Request.HttpMethod == "GET")
-					await ctx.Response.OutputStream.WriteAsync (System.Text.Encoding.UTF8.GetBytes ($"http://127.0.0.1:{port}/submit"));
-				else
-					posted.TrySetResult (HttpUtility.ParseQueryString (await new StreamReader (ctx.Request.InputStream).ReadToEndAsync()));
-				ctx.Response.Close();
-			}
-		});
-		Settings.ErrorReportAddress = $"http://127.0.0.1:{port}/feedbackuri.txt";
-
-		var shown = new TaskCompletionSource<Exception>();
-		var onUIThread = false;
-		var oldHost = AppHost.Instance;
-		AppHost.Instance = new GuiAppHost
-		{
-			PostToUIThread = a => { onUIThread = true; a(); onUIThread = false; },
-			ShowFault = ex => { if (ex.Message == "my command failed" && onUIThread) shown.TrySetResult (ex); }
-		};
-		try
-		{
-			Task.Run (() => throw new InvalidOperationException ("my command failed")).ReportErrors();
-			var fault = await shown.Task.WaitAsync (TimeSpan.FromSeconds (30));
-
-			// What the error window's Submit sends: the exception in full, with the user's notes and address.
-			await ErrorReporter.SubmitFeedbackAsync ("LINQPad Bug Report", "me@example.com", fault.ToString(), "It broke", false, null, false);
-			var form = await posted.Task.WaitAsync (TimeSpan.FromSeconds (30));
-			Assert.StartsWith ("LINQPad Bug Report - ", form["subject"]);
-			Assert.Contains ("System.InvalidOperationException: my command failed", form["feedback"]);
-			Assert.Contains ("Notes=It broke", form["feedback"]);
-		}
-		finally
-		{
-			AppHost.Instance = oldHost;
 		}
 	}
 }

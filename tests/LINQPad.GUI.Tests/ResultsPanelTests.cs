@@ -1,9 +1,6 @@
-using LINQPad.Drivers.EFCore;
 using LINQPad.ExecutionModel;
-using LINQPad.Extensibility.DataContext;
 using LINQPad.SyntaxVisualizer;
 using LINQPad.UI;
-using Microsoft.Data.Sqlite;
 
 namespace LINQPad.GUI.Tests;
 
@@ -25,18 +22,7 @@ public class ResultsPanelTests
 	[Fact]
 	public async Task Sql_of_a_query_over_a_SQLite_file_reaches_the_program ()
 	{
-		var file = Path.Combine (Path.GetTempPath(), "lp_panels_" + Guid.NewGuid().ToString ("N") + ".db");
-		using (var cx = new SqliteConnection ("Data Source=" + file))
-		{
-			cx.Open();
-			using var cmd = cx.CreateCommand();
-			cmd.CommandText = "create table city (id integer primary key, name text not null); insert into city values (1, 'Oslo'), (2, 'Lima');";
-			cmd.ExecuteNonQuery();
-		}
-		var repository = new Repository (new DynamicDriver());
-		repository.DriverData.SetElementValue ("EFProvider", "Microsoft.EntityFrameworkCore.Sqlite");
-		repository.DatabaseInfo.AttachFileName = file;
-		await DataContextManager.Get (repository).GetDataContextInfo();
+		var repository = QueryRunTests.SqliteConnection ("create table city (id integer primary key, name text not null); insert into city values (1, 'Oslo'), (2, 'Lima');");
 		var q = Query (ScriptLanguage.Expression, "Cities.Where (c => c.Name.StartsWith (\"L\")).Select (c => c.Name)");
 		q.Repository = repository;
 		using var runner = new QueryRunner (q);

@@ -1,8 +1,5 @@
-using LINQPad.Drivers.EFCore;
-using System.Xml.Linq;
 using LINQPad.LanguageServices;
 using LINQPad.UI;
-using Microsoft.Data.Sqlite;
 using SqlParser.Completion;
 
 namespace LINQPad.GUI.Tests;
@@ -24,17 +21,7 @@ public class SqlCompletionTests
 	[Fact]
 	public async Task Completion_offers_the_connections_tables_and_columns ()
 	{
-		var path = Path.Combine (Path.GetTempPath (), "lp_gui_" + Guid.NewGuid ().ToString ("N") + ".db");
-		using (var db = new SqliteConnection ("Data Source=" + path))
-		{
-			db.Open ();
-			using var cmd = db.CreateCommand ();
-			cmd.CommandText = "create table author (id integer primary key, name text not null); create table book (id integer primary key, title text, author_id int references author(id)); create view long_books as select title from book;";
-			cmd.ExecuteNonQuery ();
-		}
-		var cx = new Repository (new DynamicDriver ());
-		cx.DriverData.Add (new XElement ("EFProvider", "Microsoft.EntityFrameworkCore.Sqlite"));
-		cx.DatabaseInfo.AttachFileName = path;
+		var cx = QueryRunTests.SqliteConnection ("create table author (id integer primary key, name text not null); create table book (id integer primary key, title text, author_id int references author(id)); create view long_books as select title from book;");
 		var query = new QueryCore { QueryKind = ScriptLanguage.SQL, Repository = cx };
 		var schema = EditorServices.Create (EditorLanguage.TSQLForCSharp, new EditorServiceOptions
 			{ SchemaProvider = new DynamicSchemaProvider (query), GetDatabaseDialect = () => query.Repository?.GetDialect () });
