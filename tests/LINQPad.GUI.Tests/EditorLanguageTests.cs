@@ -1,3 +1,4 @@
+using LINQPad.UI;
 using LINQPad.UI.Lexers;
 using LINQPad.UI.Lexing;
 using QuaneniaSoftware.Text;
@@ -68,26 +69,22 @@ public class EditorLanguageTests
 
 	/// <summary>
 	/// An F# program with a line commented out and back in, in a document as the query editor sets it for F# (indents of
-	/// spaces, as F# allows no tabs), still compiles and runs: first without the line's output, then with it. (It runs
-	/// here, not in a query process, which cannot load FSharp.Core yet: issue 22.)
+	/// spaces, as F# allows no tabs), still compiles and runs in the query process: first without the line's output, then with it.
 	/// </summary>
 	[Fact]
 	public async Task Commented_and_uncommented_FSharp_program_still_runs ()
 	{
 		var doc = new CodeDocument { Language = new FSharpSyntaxLanguage (new DocumentManager ()), AutoConvertTabsToSpaces = true };
 		doc.SetText ("let show x =\n    printfn \"%d\" x\n    printfn \"%d\" (x * 2)\nshow 21\n");
+		AppHost.Instance ??= new GuiAppHost ();
 		var query = new QueryCore { QueryKind = ScriptLanguage.FSharpProgram };
+		using var runner = new QueryRunner (query);
 		async Task<string> Run ()
 		{
 			query.SetSource (doc.CurrentSnapshot.Text);
-			var result = await query.GetCompiler (false, false).CompileAsync ();
-			Assert.True (result.Successful, string.Join ("\n", result.Diagnostics.Select (d => d.InvariantMessage)));
-			var entry = new System.Runtime.Loader.AssemblyLoadContext (null, true).LoadFromAssemblyPath (result.AssemblyPath).EntryPoint;
-			var (output, stdout) = (new StringWriter (), Console.Out);
-			Console.SetOut (output);
-			try { entry.Invoke (null, entry.GetParameters ().Length == 0 ? null : [Array.Empty<string> ()]); }
-			finally { Console.SetOut (stdout); }
-			return output.ToString ().ReplaceLineEndings ("\n");
+			var result = await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (120));
+			Assert.Null (result.Error);
+			return result.Text.ReplaceLineEndings ("\n");
 		}
 
 		var commenter = doc.Language.GetService<ILineCommenter> ();
