@@ -51,6 +51,23 @@ public class ResultsPanelTests
 		Assert.Contains (">total<", html);
 	}
 
+	/// <summary>Show Native Disassembly after a run gives the x64 code of the query's methods, and the thread that made it ends without crashing the program.</summary>
+	[Fact]
+	public async Task Native_disassembly_after_a_run_shows_the_query_methods_code ()
+	{
+		using var runner = new QueryRunner (Query (ScriptLanguage.Program, "void Main() => Twice (21).Dump();\nint Twice (int n) => n * 2;"));
+		Assert.Null ((await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (60))).Error);
+
+		string html = null;
+		var thread = new Thread (() => html = runner.GetNativeDisassemblyHtml());
+		thread.Start();
+		thread.Join();
+
+		Assert.Contains ("<h4>UserQuery.Twice</h4>", html);
+		Assert.Contains ("<span class='opcode'", html);
+		Assert.Contains (">ret</span>", html);
+	}
+
 	/// <summary>Before any run, and after a run whose query did not compile, the IL panel says so.</summary>
 	[Fact]
 	public async Task IL_panel_before_a_run_or_after_a_compile_error_says_why_it_is_empty ()

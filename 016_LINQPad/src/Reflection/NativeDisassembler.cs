@@ -12,6 +12,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using Iced.Intel;
 
 using Microsoft.Diagnostics.Runtime;
@@ -41,6 +42,15 @@ namespace LINQPad.Reflection
 		public NativeDisassembler()
 		{
 		}
+
+		/// <summary>
+		/// Disposing a snapshot frees the runtime's DAC, which ClrMD loads into this process. On Linux
+		/// and macOS the DAC's PAL leaves a thread-exit handler on each thread that called it, so that
+		/// thread would crash as it ends; loading the DAC once more here keeps it loaded.
+		/// </summary>
+		static NativeDisassembler()
+			=> NativeLibrary.TryLoad (Path.Combine (RuntimeEnvironment.GetRuntimeDirectory(), OperatingSystem.IsWindows() ? "mscordaccore.dll"
+				: OperatingSystem.IsMacOS() ? "libmscordaccore.dylib" : "libmscordaccore.so"), out _);
 
 		/// <summary>
 		/// Returns HTML rows on success. On any failure it returns an escaped " ?" marker whose
