@@ -35,9 +35,9 @@ public class ResultsPanelTests
 		Assert.Contains ("LIKE 'L%'", result.Sql);
 	}
 
-	/// <summary>The IL panel decompiles the run's methods with the PDB: the locals keep their names, and each part links to its IL offset.</summary>
+	/// <summary>The IL panel decompiles the run's methods with the PDB: the locals keep their names, and each part links to its IL offset; Show Native Disassembly gives their x64 code.</summary>
 	[Fact]
-	public async Task IL_panel_shows_the_query_methods_with_their_IL_offsets ()
+	public async Task IL_panel_shows_the_query_methods_with_their_IL_offsets_and_native_code ()
 	{
 		using var runner = new QueryRunner (Query (ScriptLanguage.Program,
 			"void Main() => Sum (new[] { 1, 2 }).Dump();\nint Sum (int[] values)\n{\n\tint total = 0;\n\tforeach (var v in values) total += v;\n\treturn total;\n}"));
@@ -49,21 +49,12 @@ public class ResultsPanelTests
 		Assert.Contains ("<h4>UserQuery.Sum</h4>", html);
 		Assert.Matches ("data-il='[0-9]+'", html);
 		Assert.Contains (">total<", html);
-	}
 
-	/// <summary>Show Native Disassembly after a run gives the x64 code of the query's methods, and the thread that made it ends without crashing the program.</summary>
-	[Fact]
-	public async Task Native_disassembly_after_a_run_shows_the_query_methods_code ()
-	{
-		using var runner = new QueryRunner (Query (ScriptLanguage.Program, "void Main() => Twice (21).Dump();\nint Twice (int n) => n * 2;"));
-		Assert.Null ((await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (60))).Error);
-
-		string html = null;
+		// Show Native Disassembly: the x64 code of the same methods; the thread that made it ends without crashing the program.
 		var thread = new Thread (() => html = runner.GetNativeDisassemblyHtml());
 		thread.Start();
 		thread.Join();
-
-		Assert.Contains ("<h4>UserQuery.Twice</h4>", html);
+		Assert.Contains ("<h4>UserQuery.Sum</h4>", html);
 		Assert.Contains ("<span class='opcode'", html);
 		Assert.Contains (">ret</span>", html);
 	}
