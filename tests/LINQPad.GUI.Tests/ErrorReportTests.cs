@@ -4,6 +4,9 @@ using ErrorReporting;
 
 namespace LINQPad.GUI.Tests;
 
+// AppHost.Instance is shared: this test runs alone, so that no other test's host takes the fault.
+[CollectionDefinition (nameof (ErrorReportTests), DisableParallelization = true)]
+[Collection (nameof (ErrorReportTests))]
 public class ErrorReportTests
 {
 	/// <summary>
