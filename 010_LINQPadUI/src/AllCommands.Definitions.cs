@@ -87,7 +87,7 @@ internal static partial class AllCommands
 		FormatSelection = ForEditor (M, "Format _Selection", null, qc => qc.Editor.FormatCode (qc.Editor.ActiveView.Selection.TextRange.StartOffset, qc.Editor.ActiveView.Selection.TextRange.Length),
 			qc => !qc.Editor.ActiveView.Selection.IsZeroLength, name: nameof (FormatSelection));
 
-		// Autocompletion and the AI features need a paid licence: in the free edition these show the
+		// Complete Word, Code Fixes and AI Edit need a paid licence: in the free edition these show the
 		// licence message (ForEditorPro) instead of reaching the editor services.
 		M = Menus.Autocompletion;
 		CompleteWord = ForEditorPro (M, "Complete _Word", null, (Key.Space, Primary), qc => qc.Editor.Services?.ShowMemberListBSync (LINQPad.LanguageServices.MemberListMode.CtrlSpace).ReportErrors(), name: nameof (CompleteWord));
@@ -107,7 +107,7 @@ internal static partial class AllCommands
 		ApplyAIChanges = ForScript (M, "Apply AI Changes", null, null, qc => qc.ChangesPanel.AcceptAll(), qc => qc.HasAIChanges, name: nameof (ApplyAIChanges));
 		CopySelectedCodeToAIWindow = ForEditor (M, "Copy Selection to AI Chat", null, null, qc =>
 		{
-			if (!QueryControl.ValidateAI (false) || (qc.ChatPanel ?? qc.ActivateNewDefaultAiAssistant())?.ChatMessages.Last() is not { } message) return;
+			if ((qc.ChatPanel ?? qc.ActivateNewDefaultAiAssistant())?.ChatMessages.Last() is not { } message) return;
 			message.ChatText = (message.ChatText + "\n```\n" + qc.Editor.ActiveView.SelectedText + "\n```\n").TrimStart();
 			message.FocusText();
 		}, qc => !qc.Editor.ActiveView.Selection.IsZeroLength, name: nameof (CopySelectedCodeToAIWindow));

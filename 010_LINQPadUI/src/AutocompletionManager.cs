@@ -19,6 +19,6 @@ internal static class AutocompletionManager
 	/// <summary>The expression that a quick-info tip offers to watch in the debugger; a new tip clears it.</summary>
 	public static string CurrentWatchExpr { get; set; }
 
-	/// <summary>Typed before a word, it asks for completions from all namespaces (the options dialog sets it).</summary>
+	/// <summary>The options dialog's power-tick character.</summary>
 	public static char PowerTickCharacter { get; set; } = UserOptions.Instance.PowerTickCharacter;
 }

@@ -21,9 +21,6 @@ static class CapsLockRemapper
 			"\"Scancode Map\"=hex:00,00,00,00,00,00,00,00,02,00,00,00,01,00,3a,00,00,00,00,00\r\n");
 		File.WriteAllText (Path.Combine (Folder, "Restore CapsLock.reg"),
 			"Windows Registry Editor Version 5.00\r\n\r\n" + KeyboardLayoutKey + "\r\n\"Scancode Map\"=-\r\n");
-		File.WriteAllText (Path.Combine (Folder, "ReadMe.txt"),
-			"Double-click \"Map CapsLock to Escape.reg\" to make CAPS LOCK act as Escape, then restart Windows.\r\n" +
-			"\"Restore CapsLock.reg\" undoes it.\r\n");
 	}
 
 	public static void OpenFolder() =>

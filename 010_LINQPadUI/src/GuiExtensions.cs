@@ -65,13 +65,6 @@ namespace LINQPad.UI
 			element.BeginAnimation(UIElement.OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(0.3, 1, TimeSpan.FromMilliseconds(300))
 				{ RepeatBehavior = new System.Windows.Media.Animation.RepeatBehavior(3), BeginTime = TimeSpan.FromMilliseconds(200) });
 
-		/// <summary>Runs the action on the object (e.g. to wire up its events inside an expression) and returns the object.</summary>
-		public static T Also<T>(this T obj, Action<T> action)
-		{
-			action(obj);
-			return obj;
-		}
-
 		extension(LINQPad.LocalUserOptions options)
 		{
 			/// <summary>How modifier keys are read on macOS: the stored mode, with 0 (the default) read as CombinedSessionState.</summary>

@@ -16,8 +16,12 @@ class OutputWebBrowser : IResultsWebBrowser
 
 	public string Page
 	{
-		get { lock (_content) return "<!DOCTYPE html><html><head><meta charset=\"utf-8\">" + Dialogs.ResultsStyleWindow.CustomStyleElement + "</head><body>" + _content + "</body></html>"; }
+		get { lock (_content) return StyledPage (_content.ToString()); }
 	}
+
+	/// <summary>A page of the HTML, with the results' style sheet.</summary>
+	public static string StyledPage (string body) =>
+		"<!DOCTYPE html><html><head><meta charset=\"utf-8\">" + Dialogs.ResultsStyleWindow.CustomStyleElement + "</head><body>" + body + "</body></html>";
 
 	public void AppendContent (string html)
 	{

@@ -21,9 +21,13 @@ partial class QueryControl
 	/// <summary>Shows HTML in the results area (added to what is there when <paramref name="append"/>).</summary>
 	public void ShowDebugHtml (string html, bool append)
 	{
-		var text = Regex.Replace (System.Net.WebUtility.HtmlDecode (Regex.Replace (html ?? "", "<br ?/?>|</p>|</div>|</tr>", "\n")), "<[^>]*>", "");
+		var text = HtmlText (html);
 		ShowResults (append ? _results.Text + text : text, append ? _resultsHtml + html : html);
 	}
+
+	/// <summary>The text of HTML: a line for each break, paragraph, block, heading or row.</summary>
+	static string HtmlText (string html) =>
+		System.Net.WebUtility.HtmlDecode (Regex.Replace (Regex.Replace (html ?? "", "<br ?/?>|</p>|</div>|</h4>|</tr>", "\n"), "<[^>]*>", ""));
 
 	/// <summary>Scrolls the results area by lines, pages or steps sideways (back when not <paramref name="forward"/>), or to its
 	/// end (and its left edge).</summary>
@@ -48,7 +52,7 @@ partial class QueryControl
 		var text = Editor.Document.CurrentSnapshot.Text;
 		if (Query.QueryKind == ScriptLanguage.Program && text.Trim ().Length == 0)
 			Query.QueryKind = ScriptLanguage.Statements;
-		else if (Query.QueryKind is ScriptLanguage.Statements or ScriptLanguage.Expression && Regex.IsMatch (text, @"\bvoid\s+Main\s*\("))
+		else if (Query.QueryKind is ScriptLanguage.Statements or ScriptLanguage.Expression && HasMainMethod())
 			Query.QueryKind = ScriptLanguage.Program;
 	}
 }

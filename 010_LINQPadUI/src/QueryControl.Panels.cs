@@ -48,9 +48,9 @@ partial class QueryControl
 		tb.miResultFormattingPreferences.Click += (_, _) => new Dialogs.OptionsWindow (null, "Results").ShowDialog (true);
 		// The results' HTML, as a file that the browser, the spreadsheet or the word processor opens (with the results' style, or plain).
 		tb.miExportHtml.Click += (_, _) => ShowBrowserHtml();
-		tb.miExportExcel.Click += (_, _) => MainForm.DisplayHtmlFile (Encoding.UTF8.GetBytes (StyledResultsHtml), "Results.xls");
+		tb.miExportExcel.Click += (_, _) => MainForm.DisplayHtmlFile (Encoding.UTF8.GetBytes (OutputWebBrowser.StyledPage (_resultsHtml)), "Results.xls");
 		tb.miExportExcelNoFormat.Click += (_, _) => MainForm.DisplayHtmlFile (Encoding.UTF8.GetBytes (_resultsHtml), "Results.xls");
-		tb.miExportWordNoFormat.Click += (_, _) => MainForm.DisplayHtmlFile (Encoding.UTF8.GetBytes (StyledResultsHtml), "Results.doc");
+		tb.miExportWordNoFormat.Click += (_, _) => MainForm.DisplayHtmlFile (Encoding.UTF8.GetBytes (OutputWebBrowser.StyledPage (_resultsHtml)), "Results.doc");
 		tb.miExportWord.Click += (_, _) => MainForm.DisplayHtmlFile (Encoding.UTF8.GetBytes (_resultsHtml), "Results.doc");
 		tb.miOpenSQLQueryNewTab.Click += (_, _) => MainForm.Instance.NewQuery (Query, _sqlPanel.Text).Query.QueryKind = ScriptLanguage.SQL;
 		// No part holds these: the fluent-syntax translation (λ has its ForNone command), a search and zoom of the results,
@@ -60,8 +60,6 @@ partial class QueryControl
 		BindingOperations.SetBinding (_editorColumn, ColumnDefinition.WidthProperty, new Binding ("Height") { Source = _editorRow, Mode = BindingMode.TwoWay });
 		BindingOperations.SetBinding (_resultsColumn, ColumnDefinition.WidthProperty, new Binding ("Height") { Source = _resultsRow, Mode = BindingMode.TwoWay });
 	}
-
-	string StyledResultsHtml => "<!DOCTYPE html><html><head><meta charset=\"utf-8\">" + Dialogs.ResultsStyleWindow.CustomStyleElement + "</head><body>" + _resultsHtml + "</body></html>";
 
 	public void SelectResultsPanel() => SelectOutput (_outputToolBar.btnResults);
 	public void SelectSqlPanel() => SelectOutput (_outputToolBar.btnSql);
@@ -97,7 +95,7 @@ partial class QueryControl
 		string html;
 		try { html = await Task.Run (getHtml); }
 		catch (Exception ex) { html = "<p>" + System.Net.WebUtility.HtmlEncode (ex.Message) + "</p>"; }
-		_ilText.Text = System.Net.WebUtility.HtmlDecode (Regex.Replace (Regex.Replace (html, "<br ?/?>|</p>|</h4>|</tr>", "\n"), "<[^>]*>", ""));
+		_ilText.Text = HtmlText (html);
 		try
 		{
 			_ilBrowser ??= new BrowserPanel();

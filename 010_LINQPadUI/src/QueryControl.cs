@@ -158,7 +158,7 @@ internal partial class QueryControl : DockPanel, IDisposable
 	public bool IsRunning => _runner.IsRunning;
 
 	/// <summary>
-	/// Runs the query in a query process (with selectionOnly, just the editor's selected text, if there is one); its output
+	/// Runs the query in a query process (SQL: on its connection, here; with selectionOnly, just the editor's selected text, if there is one); its output
 	/// goes to the results, and the tables it dumps (with results in grids) to grids that the output toolbar selects. The
 	/// debugger attaches when the query has breakpoints, or with breakImmediately (it pauses at the start); not withoutDebugger.
 	/// </summary>

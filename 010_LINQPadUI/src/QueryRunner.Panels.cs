@@ -20,7 +20,7 @@ partial class QueryRunner
 	public (QueryCompiler Compiler, QueryCompiler.CompileResult Result)? LastCompile { get; private set; }
 
 	/// <summary>The query's methods as the IL panel shows them (HTML), or a message saying why there are none.</summary>
-	public string GetILHtml ()
+	public string GetILHtml()
 	{
 		if (GetRunAssembly (out var message) is not { } path) return message;
 		var html = new StringWriter();
@@ -36,7 +36,7 @@ partial class QueryRunner
 	}
 
 	/// <summary>The native code of the query's methods, JIT-compiled in this process (HTML), or why there is none.</summary>
-	public string GetNativeDisassemblyHtml ()
+	public string GetNativeDisassemblyHtml()
 	{
 		if (GetRunAssembly (out var message) is not { } path) return message;
 		var probingSet = new AssemblyProbingSet();
@@ -90,6 +90,6 @@ partial class QueryRunner
 	}
 
 	/// <summary>The Roslyn syntax tree of the query's text, as the Syntax panel shows it (null for a language that Roslyn doesn't parse).</summary>
-	public async Task<SyntaxNode> GetSyntaxRootAsync ()
+	public async Task<SyntaxNode> GetSyntaxRootAsync()
 		=> _query.GetCompiler (true, false).Program is RoslynProgram program ? (await program.GetSemanticDataAsync()).MainTree.GetRoot() : null;
 }

@@ -6,7 +6,7 @@ using LINQPad.RemoteGrid;
 namespace LINQPad.UI;
 
 /// <summary>
-/// Runs a QueryControl's query in a query process: compiles it (or, for Execute Selection, the selected text with the
+/// Runs a QueryControl's query in a query process (SQL: on its connection, here): compiles it (or, for Execute Selection, the selected text with the
 /// query's properties) and hands it to a ProcessClient, passing on what the query sends back. The process is kept after
 /// the run, because the run's grids are served from it, until the next run, Kill or Dispose. Output and grids arrive
 /// on the process's channel thread (QueryControl takes them to the UI thread). Touches no WPF.
@@ -28,7 +28,7 @@ partial class QueryRunner : IDisposable
 	public event Action<Exception, bool> DebugError;
 
 	/// <summary>The errors and warnings of the last compile.</summary>
-	public LINQPad.LanguageServices.SourceDiagnostic[] Diagnostics { get; private set; } = [];
+	public SourceDiagnostic[] Diagnostics { get; private set; } = [];
 
 	/// <summary>The debugger of the running query's process (from when it starts to attach), or null.</summary>
 	public DebugProcess DebugProcess { get; private set; }

@@ -41,13 +41,12 @@ namespace Microsoft.Debugging.MdbgEngine
 		public MDbgOptions Options { get; } = new ();
 
 		/// <summary>Attaches to a running .NET process (by its ID) through the runtime's debugging services (which its requests then reach).</summary>
-		public MDbgProcess Attach (int processId) => new (processId);
+		public MDbgProcess Attach (int processId) => new ();
 	}
 
 	public class MDbgProcess
 	{
-		internal MDbgProcess (int processId) => Id = processId;
-		public int Id { get; }
+		internal MDbgProcess () { }
 		public CorProcess CorProcess => throw MDbgEngine.EngineUnavailable ();
 		public MDbgThreadCollection Threads => throw MDbgEngine.EngineUnavailable ();
 		public MDbgModuleCollection Modules => throw MDbgEngine.EngineUnavailable ();

@@ -30,15 +30,15 @@ class QueryHostRelay : IQueryHost
 /// <summary>The host in a query process: what the query asks of the program goes to it over the channel (and its error comes back).</summary>
 class QueryProcessAppHost (ProcessChannel channel) : AppHost
 {
-	public override void OpenSample (string path, bool run) => Call (nameof (IQueryHost.OpenSample), path, run);
+	readonly Proxy<IQueryHost> _host = new (channel, QueryHostRelay.ObjectID);
+
+	public override void OpenSample (string path, bool run) => _host.Call (nameof (IQueryHost.OpenSample), path, run);
 
 	public override void OpenAndRunQuery (string query, QueryLanguage language, bool closeWhenComplete) =>
-		Call (nameof (IQueryHost.OpenAndRunQuery), query, language, closeWhenComplete);
+		_host.Call (nameof (IQueryHost.OpenAndRunQuery), query, language, closeWhenComplete);
 
 	public override Task<string> RunQueryAsync (string path, QueryResultFormat format, object[] args) =>
-		Task.Run (() => (string)Call (nameof (IQueryHost.RunQuery), path, format, (args ?? []).Select (a => a?.ToString ()).ToArray ()));
+		Task.Run (() => (string)_host.Call (nameof (IQueryHost.RunQuery), path, format, (args ?? []).Select (a => a?.ToString ()).ToArray ()));
 
-	public override string PromptForPassword (string name) => (string)Call (nameof (IQueryHost.PromptForPassword), name);
-
-	object Call (string method, params object[] args) => channel.Call (QueryHostRelay.ObjectID, typeof (IQueryHost).GetMethod (method), args);
+	public override string PromptForPassword (string name) => (string)_host.Call (nameof (IQueryHost.PromptForPassword), name);
 }

@@ -158,7 +158,7 @@ class AddKeyBindingWindow : WindowEx
 
 	/// <summary>The working area (without the task bar) of the screen that holds the window, in WPF units.</summary>
 	Rect GetCurrentScreenWorkArea() =>
-		DeviceBounds is { } bounds ? System.Windows.Forms.Screen.FromRectangle(bounds).GetWpfWorkingArea() : SystemParameters.WorkArea;
+		GetScreen()?.GetWpfWorkingArea() ?? SystemParameters.WorkArea;
 
 	KeyGesture[] GetDefaultGesturesForCurrentCommand()
 	{

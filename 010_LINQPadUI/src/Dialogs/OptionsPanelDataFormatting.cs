@@ -184,7 +184,7 @@ class OptionsPanelDataFormatting : OptionsPanel
 	/// <summary>
 	/// This hooks TextChanged to EnableControls, which is why it cannot be static.
 	/// </summary>
-	TextBox cnf() => new TextBox().SetMargin(top: controlVerticalPadding, bottom: controlVerticalPadding, left: 4).VerticallyCentered().Also(x => x.TextChanged += (_, _) => EnableControls());
+	TextBox cnf() => new TextBox().SetMargin(top: controlVerticalPadding, bottom: controlVerticalPadding, left: 4).VerticallyCentered().With(x => x.TextChanged += (_, _) => EnableControls());
 	/// <summary>
 	/// A read-only TextBox shows the sample and still lets the user select its text.
 	/// </summary>

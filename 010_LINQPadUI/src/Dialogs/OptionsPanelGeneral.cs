@@ -144,7 +144,7 @@ namespace LINQPad.UI.Dialogs
 			globalZoomSlider.PreviewMouseLeftButtonUp += (sender, args) =>
 			{
 				zoomSliderDown = false;
-				(window.Content as FrameworkElement)?.Also(p =>
+				(window.Content as FrameworkElement)?.With(p =>
 				{
 					p.LayoutTransform = ThemerX.GlobalZoomTransform;
 					// Ratio of new to previous zoom, so the window grows with its content. For
@@ -165,7 +165,7 @@ namespace LINQPad.UI.Dialogs
 				// While the thumb is held, only the zoom value and text settings update. The
 				// transform and resize wait for mouse-up, which uses the same lastZoom ratio.
 				if(!zoomSliderDown)
-					(window.Content as FrameworkElement)?.Also(p =>
+					(window.Content as FrameworkElement)?.With(p =>
 					{
 						p.LayoutTransform = ThemerX.GlobalZoomTransform;
 						var dif = ThemerX.GlobalZoom / lastZoom;

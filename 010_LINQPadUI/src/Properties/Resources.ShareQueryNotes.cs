@@ -3,7 +3,7 @@ namespace LINQPad.UI.Properties;
 static partial class Resources
 {
 	/// <summary>The page that the share dialog's "Tell me more" link shows.</summary>
-	public const string ShareQueryNotes = """
+	internal const string ShareQueryNotes = """
 		<html><head><meta charset="utf-8"><title>Instant Share</title></head><body>
 		<h2>Instant Share</h2>
 		<p>Upload to Share puts a copy of the current query on the share service, under a public address that anyone who has it can open.</p>

@@ -6,7 +6,7 @@ namespace LINQPad.UI;
 
 /// <summary>
 /// The NuGet manager dialog's model: the packages that the query references, the search over the package
-/// sources and the downloads in progress. The dialog shows it as its content.
+/// sources and the downloads in progress. The dialog shows it through NugetManagerView.
 /// </summary>
 public class NugetManager
 {
