@@ -20,7 +20,7 @@ namespace LINQPad.Runtime.Compilation.Tests;
 /// </summary>
 public class LocalFeed : IDisposable
 {
-	public readonly string Root = Path.Combine (Path.GetTempPath(), "lp-feed-tests", Guid.NewGuid().ToString ("N"));
+	readonly string _root = Path.Combine (Path.GetTempPath(), "lp-feed-tests", Guid.NewGuid().ToString ("N"));
 	readonly string _oldPackages = Environment.GetEnvironmentVariable ("NUGET_PACKAGES"), _oldSettings = LocalUserOptions.Instance.SettingsFolder;
 	readonly Dictionary<string, MetadataReference> _built = new();
 
@@ -52,10 +52,10 @@ public class LocalFeed : IDisposable
 		LocalUserOptions.Instance.SettingsFolder = _oldSettings;
 		NuGetOptions.Refresh();
 		NuGetClient.ClearCredentialCache();
-		try { Directory.Delete (Root, true); } catch { }
+		try { Directory.Delete (_root, true); } catch { }
 	}
 
-	public string File (string name) => Path.Combine (Root, name);
+	public string File (string name) => Path.Combine (_root, name);
 
 	public bool InCache (string id, string version) => Directory.Exists (File ($"cache/{id.ToLowerInvariant()}/{version}"));
 

@@ -20,8 +20,6 @@ public class NuGetTests : IDisposable
 		_tmp.Dispose();
 	}
 
-	bool InCache (string id, string version) => _feed.InCache (id, version);
-
 	[Fact]
 	public async Task SearchFindsAPackageAndInstallPutsItWithItsDependencyIntoThePackageCache ()
 	{
@@ -34,9 +32,9 @@ public class NuGetTests : IDisposable
 
 		var result = await manager.InstallAsync (new NuGetPackageRef ("Demo.Samples"));
 		Assert.True (result.Successful, result.ErrorMessage);
-		Assert.True (InCache ("Demo.Samples", "1.2.0"));
-		Assert.True (InCache ("Demo.Helpers", "1.0.0"));      // the lowest version the dependency allows
-		Assert.False (InCache ("Demo.Helpers", "1.1.0"));
+		Assert.True (_feed.InCache ("Demo.Samples", "1.2.0"));
+		Assert.True (_feed.InCache ("Demo.Helpers", "1.0.0"));      // the lowest version the dependency allows
+		Assert.False (_feed.InCache ("Demo.Helpers", "1.1.0"));
 		Assert.Equal ("Demo.Samples", Assert.Single (manager.NuGetReferences).ID);
 		Assert.Equal ("Demo.Samples", Assert.Single (result.PackagesRequiringAcceptance).ID);
 
@@ -48,7 +46,7 @@ public class NuGetTests : IDisposable
 
 		// Declining the licence takes the fetched packages out of the cache again.
 		result.RejectLicense();
-		Assert.False (InCache ("Demo.Samples", "1.2.0"));
+		Assert.False (_feed.InCache ("Demo.Samples", "1.2.0"));
 
 		// Remove takes the package out of the query's references.
 		manager.Remove (manager.NuGetReferences[0]);
