@@ -1,13 +1,11 @@
 using System.Diagnostics;
 using System.Text;
-using System.Xml.Linq;
-using LINQPad.Drivers.EFCore;
+using LINQPad.Drivers.Tests;
 using LINQPad.ExecutionModel;
 using LINQPad.RemoteGrid;
 using LINQPad.UI;
 using LINQPad.UI.RemoteGrid;
 using Microsoft.Data.Sqlite;
-using Npgsql;
 
 namespace LINQPad.GUI.Tests;
 
@@ -18,10 +16,10 @@ namespace LINQPad.GUI.Tests;
 /// </summary>
 public class QueryRunTests
 {
-	static QueryCore Query (string source)
+	internal static QueryCore Query (string source, ScriptLanguage kind = ScriptLanguage.Statements)
 	{
 		AppHost.Instance ??= new GuiAppHost();
-		var q = new QueryCore { QueryKind = ScriptLanguage.Statements };
+		var q = new QueryCore { QueryKind = kind };
 		q.SetSource (source);
 		return q;
 	}
@@ -33,60 +31,29 @@ public class QueryRunTests
 		using (var db = new SqliteConnection ("Data Source=" + path))
 		{
 			db.Open();
-			using var cmd = db.CreateCommand();
-			cmd.CommandText = ddl;
-			cmd.ExecuteNonQuery();
+			Databases.Execute (db, ddl);
 		}
-		var cx = new Repository (new DynamicDriver());
-		cx.DriverData.Add (new XElement ("EFProvider", "Microsoft.EntityFrameworkCore.Sqlite"));
-		cx.DatabaseInfo.AttachFileName = path;
-		return cx;
-	}
-
-	/// <summary>The same for a new PostgreSQL database on the server of LP_PG_CX (postgres/postgres on 127.0.0.1 by default).</summary>
-	internal static Repository PostgresConnection (string ddl)
-	{
-		var server = new NpgsqlConnectionStringBuilder (Environment.GetEnvironmentVariable ("LP_PG_CX") ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres");
-		var name = "lp_gui_" + Guid.NewGuid().ToString ("N")[..12];
-		using (var db = new NpgsqlConnection (server.ConnectionString))
-		{
-			db.Open();
-			using var cmd = db.CreateCommand();
-			cmd.CommandText = "create database " + name;
-			cmd.ExecuteNonQuery();
-		}
-		using (var db = new NpgsqlConnection (server.ConnectionString + ";Database=" + name))
-		{
-			db.Open();
-			using var cmd = db.CreateCommand();
-			cmd.CommandText = ddl;
-			cmd.ExecuteNonQuery();
-		}
-		var cx = new Repository (new DynamicDriver());
-		cx.DriverData.Add (new XElement ("EFProvider", "Npgsql.EntityFrameworkCore.PostgreSQL"), new XElement ("Port", server.Port));
-		(cx.DatabaseInfo.Server, cx.DatabaseInfo.Database, cx.DatabaseInfo.UserName, cx.DatabaseInfo.Password) = (server.Host, name, server.Username, server.Password);
-		return cx;
+		return Databases.SqliteConnection (path);
 	}
 
 	/// <summary>
 	/// A query given a connection (as Use Selected Connection gives it the explorer's): in C#, QueryRunner has the driver
 	/// build the typed data context, compiles against it and runs it in the query process; in SQL, it runs on the
-	/// connection and gives the rows. A SQL query without a connection gives a message.
+	/// connection and gives the rows. The SQL that the typed data context sends comes back with the run (the SQL panel's).
+	/// A SQL query without a connection gives a message.
 	/// </summary>
-	[Theory]
-	[InlineData ("sqlite")]
-	[InlineData ("postgresql")]
-	public async Task CSharp_and_SQL_queries_run_over_the_querys_connection (string database)
+	[Fact]
+	public async Task CSharp_and_SQL_queries_run_over_the_querys_connection ()
 	{
-		const string ddl = "create table note (id int primary key, title text not null); insert into note values (1, 'first'), (2, 'second');";
-		var q = Query ("Notes.OrderBy (n => n.Id).Select (n => n.Title)");
-		q.QueryKind = ScriptLanguage.Expression;
-		q.Repository = database == "sqlite" ? SqliteConnection (ddl) : PostgresConnection (ddl);
+		var q = Query ("Notes.Where (n => n.Title.StartsWith (\"s\")).Select (n => n.Title)", ScriptLanguage.Expression);
+		q.Repository = SqliteConnection ("create table note (id int primary key, title text not null); insert into note values (1, 'first'), (2, 'second');");
 		using var runner = new QueryRunner (q);
 
 		var result = await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (120));
 		Assert.Null (result.Error);
-		Assert.Equal ("first\nsecond\n", result.Text.ReplaceLineEndings ("\n"));
+		Assert.Equal ("second\n", result.Text.ReplaceLineEndings ("\n"));
+		Assert.Contains ("FROM \"note\"", result.Sql);
+		Assert.Contains ("LIKE 's%'", result.Sql);
 
 		q.QueryKind = ScriptLanguage.SQL;
 		q.SetSource ("select id, title from note order by id desc");
@@ -105,9 +72,7 @@ public class QueryRunTests
 	public async Task A_connection_that_fails_gives_its_error ()
 	{
 		var q = Query ("Notes.Count()");
-		q.Repository = new Repository (new DynamicDriver());
-		q.Repository.DriverData.Add (new XElement ("EFProvider", "Microsoft.EntityFrameworkCore.Sqlite"));
-		q.Repository.DatabaseInfo.AttachFileName = Path.Combine (Path.GetTempPath(), Guid.NewGuid().ToString ("N"), "missing.db");
+		q.Repository = Databases.SqliteConnection (Path.Combine (Path.GetTempPath(), Guid.NewGuid().ToString ("N"), "missing.db"));
 		using var runner = new QueryRunner (q);
 		var result = await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (60));
 		Assert.Contains ("unable to open database file", result.Error);

@@ -5,42 +5,18 @@ using LINQPad.UI;
 namespace LINQPad.GUI.Tests;
 
 /// <summary>
-/// The results panels besides Results (the output toolbar's SQL, IL and Syntax buttons, through AllCommands.SelectSqlPanel,
-/// SelectILPanel and SelectSyntaxTreePanel): what QueryControl shows in them comes from its QueryRunner.
+/// The results panels besides Results (the output toolbar's IL and Syntax buttons, through AllCommands.SelectILPanel and
+/// SelectSyntaxTreePanel; the SQL panel's text is checked with the run in QueryRunTests): what QueryControl shows in them
+/// comes from its QueryRunner.
 /// </summary>
 public class ResultsPanelTests
 {
-	static QueryCore Query (ScriptLanguage kind, string source)
-	{
-		AppHost.Instance ??= new GuiAppHost();
-		var q = new QueryCore { QueryKind = kind };
-		q.SetSource (source);
-		return q;
-	}
-
-	/// <summary>The SQL that the typed data context sends, over a SQLite file, comes back over the query's channel with the run.</summary>
-	[Fact]
-	public async Task Sql_of_a_query_over_a_SQLite_file_reaches_the_program ()
-	{
-		var repository = QueryRunTests.SqliteConnection ("create table city (id integer primary key, name text not null); insert into city values (1, 'Oslo'), (2, 'Lima');");
-		var q = Query (ScriptLanguage.Expression, "Cities.Where (c => c.Name.StartsWith (\"L\")).Select (c => c.Name)");
-		q.Repository = repository;
-		using var runner = new QueryRunner (q);
-
-		var result = await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (120));
-
-		Assert.Null (result.Error);
-		Assert.Equal ("Lima\n", result.Text.ReplaceLineEndings ("\n"));
-		Assert.Contains ("FROM \"city\"", result.Sql);
-		Assert.Contains ("LIKE 'L%'", result.Sql);
-	}
-
 	/// <summary>The IL panel decompiles the run's methods with the PDB: the locals keep their names, and each part links to its IL offset; Show Native Disassembly gives their x64 code.</summary>
 	[Fact]
 	public async Task IL_panel_shows_the_query_methods_with_their_IL_offsets_and_native_code ()
 	{
-		using var runner = new QueryRunner (Query (ScriptLanguage.Program,
-			"void Main() => Sum (new[] { 1, 2 }).Dump();\nint Sum (int[] values)\n{\n\tint total = 0;\n\tforeach (var v in values) total += v;\n\treturn total;\n}"));
+		using var runner = new QueryRunner (QueryRunTests.Query (
+			"void Main() => Sum (new[] { 1, 2 }).Dump();\nint Sum (int[] values)\n{\n\tint total = 0;\n\tforeach (var v in values) total += v;\n\treturn total;\n}", ScriptLanguage.Program));
 		Assert.Null ((await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (60))).Error);
 
 		var html = runner.GetILHtml();
@@ -63,7 +39,7 @@ public class ResultsPanelTests
 	[Fact]
 	public async Task IL_panel_before_a_run_or_after_a_compile_error_says_why_it_is_empty ()
 	{
-		using var runner = new QueryRunner (Query (ScriptLanguage.Statements, "undefinedName.Dump();"));
+		using var runner = new QueryRunner (QueryRunTests.Query ("undefinedName.Dump();"));
 		Assert.Equal ("<p>Run the query to see its IL.</p>", runner.GetILHtml());
 		Assert.Equal ("<p>Run the query to see its IL.</p>", runner.GetNativeDisassemblyHtml());
 
@@ -75,7 +51,7 @@ public class ResultsPanelTests
 	[Fact]
 	public async Task Syntax_panel_gets_the_query_syntax_tree ()
 	{
-		using var runner = new QueryRunner (Query (ScriptLanguage.Statements, "var greeting = \"hello\";\ngreeting.Dump();"));
+		using var runner = new QueryRunner (QueryRunTests.Query ("var greeting = \"hello\";\ngreeting.Dump();"));
 
 		var root = await runner.GetSyntaxRootAsync();
 

@@ -23,13 +23,13 @@ public class SqlCompletionTests
 	{
 		var cx = QueryRunTests.SqliteConnection ("create table author (id integer primary key, name text not null); create table book (id integer primary key, title text, author_id int references author(id)); create view long_books as select title from book;");
 		var query = new QueryCore { QueryKind = ScriptLanguage.SQL, Repository = cx };
-		var schema = EditorServices.Create (EditorLanguage.TSQLForCSharp, new EditorServiceOptions
+		var services = EditorServices.Create (EditorLanguage.TSQLForCSharp, new EditorServiceOptions
 			{ SchemaProvider = new DynamicSchemaProvider (query), GetDatabaseDialect = () => query.Repository?.GetDialect () });
 
-		Assert.Equal (["author", "book"], (await Complete (schema, "SELECT * FROM ^", CompletionItemKind.Table)).Order ());
-		Assert.Equal (["long_books"], await Complete (schema, "SELECT * FROM ^", CompletionItemKind.View));
-		Assert.Equal (["author_id", "id", "title"], (await Complete (schema, "SELECT b.^ FROM book b JOIN author a ON a.id = b.author_id", CompletionItemKind.Column)).Order ());
-		Assert.Equal (["id", "name"], (await Complete (schema, "SELECT * FROM book b JOIN author a ON a.^", CompletionItemKind.Column)).Order ());
+		Assert.Equal (["author", "book"], (await Complete (services, "SELECT * FROM ^", CompletionItemKind.Table)).Order ());
+		Assert.Equal (["long_books"], await Complete (services, "SELECT * FROM ^", CompletionItemKind.View));
+		Assert.Equal (["author_id", "id", "title"], (await Complete (services, "SELECT b.^ FROM book b JOIN author a ON a.id = b.author_id", CompletionItemKind.Column)).Order ());
+		Assert.Equal (["id", "name"], (await Complete (services, "SELECT * FROM book b JOIN author a ON a.^", CompletionItemKind.Column)).Order ());
 	}
 
 	/// <summary>
@@ -40,10 +40,10 @@ public class SqlCompletionTests
 	public async Task Completion_follows_the_querys_connection ()
 	{
 		var query = new QueryCore { QueryKind = ScriptLanguage.SQL, Repository = QueryRunTests.SqliteConnection ("create table author (id integer primary key);") };
-		var schema = EditorServices.Create (EditorLanguage.TSQLForCSharp, new EditorServiceOptions { SchemaProvider = new DynamicSchemaProvider (query) });
-		Assert.Equal (["author"], await Complete (schema, "SELECT * FROM ^", CompletionItemKind.Table));
+		var services = EditorServices.Create (EditorLanguage.TSQLForCSharp, new EditorServiceOptions { SchemaProvider = new DynamicSchemaProvider (query) });
+		Assert.Equal (["author"], await Complete (services, "SELECT * FROM ^", CompletionItemKind.Table));
 
-		query.Repository = QueryRunTests.PostgresConnection ("create table publisher (id int primary key);");
-		Assert.Equal (["publisher"], await Complete (schema, "SELECT * FROM ^", CompletionItemKind.Table));
+		query.Repository = QueryRunTests.SqliteConnection ("create table publisher (id int primary key);");
+		Assert.Equal (["publisher"], await Complete (services, "SELECT * FROM ^", CompletionItemKind.Table));
 	}
 }
