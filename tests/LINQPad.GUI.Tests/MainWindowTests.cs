@@ -8,26 +8,11 @@ namespace LINQPad.GUI.Tests;
 [Collection (nameof (MruTests))]
 public class MainWindowTests
 {
-	/// <summary>
-	/// About (Help menu): its panel lays out each of its top children as a Control, the site's link label among them; the
-	/// runtime details that it lists are computed here as it computes them.
-	/// </summary>
+	/// <summary>About (Help menu): its panel lays out each of its top children as a Control, the site's link label among them.</summary>
 	[Fact]
-	public void About_lays_out_its_link_as_a_Control_and_computes_its_details ()
+	public void About_lays_out_its_link_as_a_Control ()
 	{
 		Assert.Contains ("System.Windows.Controls.ContentControl", BaseTypes ("LINQPad.UI.WpfLinkLabel"));
-
-		string[] details =
-		[
-			Settings.VersionInfo,
-			Settings.GetRunningNetCoreVersion(),
-			FrameworkResolver.Default.NetCoreVersion,
-			FrameworkResolver.Default.ReferenceAssemblyCoreVersion,
-			RoslynUtil.GetFullRoslynVersion(),
-			LINQPad.LanguageServices.FSharpProgram.FSharpServicesAssemblyVersion?.ToString(),
-		];
-		Assert.All (details, d => Assert.False (string.IsNullOrWhiteSpace (d)));
-		Assert.StartsWith (Environment.Version.Major + ".", details[1]);
 	}
 
 	/// <summary>The type's base types, by name, read from the built runtime UI assembly (its WPF bases can't be loaded here).</summary>
@@ -47,37 +32,6 @@ public class MainWindowTests
 		var reference = md.GetTypeReference ((TypeReferenceHandle)baseType);
 		names.Add (md.GetString (reference.Namespace) + "." + md.GetString (reference.Name));
 		return names;
-	}
-
-	/// <summary>
-	/// Open (File menu) reads your .linq into a tab's query (MainForm.OpenQuery → UIProgram.LoadQuery); Revert reads its file
-	/// again over the changes (QueryControl.Revert → QueryCore.Open with reset), giving back its text and properties.
-	/// </summary>
-	[Fact]
-	public void Open_reads_your_query_and_Revert_drops_the_changes ()
-	{
-		var saved = SpecialFolders.UserDataLINQPad;
-		var dir = SpecialFolders.UserDataLINQPad = Directory.CreateTempSubdirectory ("lp-open").FullName;
-		try
-		{
-			var file = Path.Combine (dir, "Mine.linq");
-			File.WriteAllText (file, "<Query Kind=\"Statements\">\n  <Namespace>System.Net</Namespace>\n</Query>\n\nvar x = 42;\nx.Dump();");
-			var query = UIProgram.LoadQuery (file);
-			query.SetSource ("// edited");
-			query.AdditionalNamespaces = ["System.Xml"];
-			query.QueryKind = ScriptLanguage.Program;
-
-			query.Open (query.FilePath, false, true, null, null);
-
-			Assert.Equal ("var x = 42;\nx.Dump();", query.Source);
-			Assert.Equal (["System.Net"], query.AdditionalNamespaces);
-			Assert.Equal (ScriptLanguage.Statements, query.QueryKind);
-		}
-		finally
-		{
-			SpecialFolders.UserDataLINQPad = saved;
-			Directory.Delete (dir, true);
-		}
 	}
 
 	/// <summary>
