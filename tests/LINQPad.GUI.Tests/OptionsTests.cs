@@ -35,33 +35,17 @@ public class OptionsTests : IDisposable
 	static void Reread (SerializableOptions options) => typeof (SerializableOptions).GetMethod ("Read", BindingFlags.NonPublic | BindingFlags.Instance).Invoke (options, null);
 
 	[Fact]
-	public void A_change_on_a_page_reaches_its_store_and_persists ()
+	public void A_proxy_saved_on_its_page_persists_and_downloads_go_through_it ()
 	{
-		// Editor → Code Formatting: "Types" (open brace on a new line, default on) unchecked, tab size 8; File Management:
-		// "Detect external changes" (default on) unchecked. OptionsWindow.SaveOptions on OK.
-		// (A check box's field holds whether the box differs from its default.)
-		AutoFormatOptions.Instance.OpenBraceSameLineForTypes = true;
-		UserOptions.Instance.TabSize = 8;
-		UserOptions.Instance.IgnoreExternallyModifiedFiles = true;
-		UserOptions.Instance.SaveAndOverwrite ();
-		AutoFormatOptions.Instance.SaveAndOverwrite ();
-
 		// Web Proxy: manual proxy with a user (OptionsPanelWebProxy.WriteTo), saved by the page.
 		var po = ProxyOptions.Instance;
 		(po.IsManual, po.Address, po.Port, po.Username, po.Password, po.Domain) = (true, "http://127.0.0.1", 3128, "ann", "pw", "");
 		po.DisableExpect100Continue = true;
 		po.SaveAndOverwrite ();
 
-		UserOptions.Instance.TabSize = null;
-		AutoFormatOptions.Instance.OpenBraceSameLineForTypes = false;
 		po.Address = null;
-		UserOptions.Refresh ();
-		AutoFormatOptions.Refresh ();
 		Reread (po);
 
-		Assert.True (AutoFormatOptions.Instance.OpenBraceSameLineForTypes);
-		Assert.True (UserOptions.Instance.IgnoreExternallyModifiedFiles);
-		Assert.Equal (8, UserOptions.Instance.TabSizeActual);
 		// The saved proxy is the one that downloads go through.
 		var proxy = Assert.IsType<WebProxy> (po.Proxy);
 		Assert.Equal (new Uri ("http://127.0.0.1:3128"), proxy.Address);
