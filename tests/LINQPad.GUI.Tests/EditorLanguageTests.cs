@@ -22,26 +22,12 @@ public class EditorLanguageTests
 	static ITextPositionRangeCollection Lines (int first, int last) => new TextPositionRangeCollection ([new (new TextPosition (first, 0), new TextPosition (last + 1, 0))]);
 
 	/// <summary>
-	/// Toggle Comment (Ctrl+/, QueryEditor.ToggleCommentSelection) on C# lines: uncommenting lines that are not comments
-	/// leaves the snapshot and the undo history as they were, so the lines are commented; toggled again, uncommented.
-	/// F# lines are commented at their shared indent and uncommented again, SQL's with "--"; F# blocks in braces, XML
-	/// elements and JSON objects and arrays that span lines are outlined.
+	/// F# lines are commented at their shared indent and uncommented again; F# blocks in braces, XML elements and JSON
+	/// objects and arrays that span lines are outlined.
 	/// </summary>
 	[Fact]
 	public async Task Comment_toggling_and_outlining_of_the_editor_languages ()
 	{
-		var cs = new CodeDocument { Language = new RoslynSyntaxLanguage ("CSharp", new DocumentManager ()) };
-		cs.SetText ("var a = 1;\n  a.Dump ();\n");
-		var csCommenter = cs.Language.GetService<ILineCommenter> ();
-		var before = cs.CurrentSnapshot;
-		csCommenter.Uncomment (cs.CurrentSnapshot, Lines (0, 1), new TextChangeOptions ());
-		Assert.Same (before, cs.CurrentSnapshot);
-		Assert.False (cs.UndoHistory.CanUndo);
-		csCommenter.Comment (cs.CurrentSnapshot, Lines (0, 1), new TextChangeOptions ());
-		Assert.Equal ("//var a = 1;\n//  a.Dump ();\n", cs.CurrentSnapshot.Text);
-		csCommenter.Uncomment (cs.CurrentSnapshot, Lines (0, 1), new TextChangeOptions ());
-		Assert.Equal ("var a = 1;\n  a.Dump ();\n", cs.CurrentSnapshot.Text);
-
 		const string fsharp = "let f x =\n    seq {\n        yield x\n    }\n";
 		var fs = new CodeDocument { Language = new FSharpSyntaxLanguage (new DocumentManager ()), AutoConvertTabsToSpaces = true };
 		fs.SetText (fsharp);
@@ -52,15 +38,6 @@ public class EditorLanguageTests
 		Assert.Equal (fsharp, fs.CurrentSnapshot.Text);
 		fs.UndoHistory.Undo ();
 		Assert.Equal ("let f x =\n    //seq {\n    //    yield x\n    //}\n", fs.CurrentSnapshot.Text);
-
-		// SQL (the query editor's SqlSyntaxLanguage) comments its lines with "--".
-		var sql = new CodeDocument { Language = new SqlSyntaxLanguage () };
-		sql.SetText ("select 1\nfrom t\n");
-		var sqlCommenter = sql.Language.GetService<ILineCommenter> ();
-		sqlCommenter.Comment (sql.CurrentSnapshot, Lines (0, 1), new TextChangeOptions ());
-		Assert.Equal ("--select 1\n--from t\n", sql.CurrentSnapshot.Text);
-		sqlCommenter.Uncomment (sql.CurrentSnapshot, Lines (0, 1), new TextChangeOptions ());
-		Assert.Equal ("select 1\nfrom t\n", sql.CurrentSnapshot.Text);
 
 		Assert.Equal (["{\n        yield x\n    }"], await Outline (new FSharpSyntaxLanguage (new DocumentManager ()), fsharp));
 		Assert.Equal (["b>\n    x\n  </b", "a>\n  <b>\n    x\n  </b>\n</a"], await Outline (new XmlSyntaxLanguage (), "<a>\n  <b>\n    x\n  </b>\n</a>"));

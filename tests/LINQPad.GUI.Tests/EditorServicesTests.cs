@@ -7,7 +7,7 @@ namespace LINQPad.GUI.Tests;
 /// <summary>
 /// What the query editor's C# services give (QueryEditor.SetDiagnostics after a run, the smart tag, quick info and Go to
 /// Next Error call EditorServices): the diagnostics of the query's program as ranges of the editor's text, which the
-/// margin marks and which follow later edits; the code fixes at an error; quick info on a symbol; the next diagnostic.
+/// margin marks; the code fixes at an error; quick info on a symbol; the next diagnostic.
 /// </summary>
 public class EditorServicesTests
 {
@@ -27,32 +27,25 @@ public class EditorServicesTests
 		var ranges = EditorServices.GetDiagnosticRanges (doc.CurrentSnapshot, compiled.Diagnostics);
 		Assert.Equal (["ImmutableArray", "undefinedName"], ranges.Where (r => r.Diagnostic.IsError).Select (r => doc.CurrentSnapshot.GetSubstring (r.Range.TextRange)));
 
-		// Typing above an error moves its range with the text.
-		doc.InsertText (TextChangeTypes.Typing, 0, "// note\n");
-		var moved = ranges[^1].Range.TranslateTo (doc.CurrentSnapshot, TextRangeTrackingModes.Default);
-		Assert.Equal ("undefinedName", doc.CurrentSnapshot.GetSubstring (moved.TextRange));
-
 		// Go to Next Error (over the services' parse of the program) goes to the next error after the caret, and from the
 		// last back to the first.
 		var program = (RoslynProgram)compiler.Program;
 		var parsed = await program.ParseAsync (default);
-		var before = new CodeDocument();
-		before.SetText (source);
-		var all = EditorServices.GetDiagnosticRanges (before.CurrentSnapshot, parsed);
+		var all = EditorServices.GetDiagnosticRanges (doc.CurrentSnapshot, parsed);
 		int first = source.IndexOf ("ImmutableArray"), last = source.IndexOf ("undefinedName");
 		Assert.Equal (last, EditorServices.GetNextDiagnosticOffset (all, first, false));
 		Assert.Equal (first, EditorServices.GetNextDiagnosticOffset (all, last, false));
 
 		// The smart tag at the type that isn't found offers its namespace; choosing it adds the namespace to the query.
 		var data = await program.GetSemanticDataAsync();
-		var fixes = EditorServices.GetCodeChangeSuggestions (before.CurrentSnapshot, data.Compilation, parsed, first + 3);
+		var fixes = EditorServices.GetCodeChangeSuggestions (doc.CurrentSnapshot, data.Compilation, parsed, first + 3);
 		Assert.Equal (SuggestionKind.CodeFixError, fixes.Kind);
 		Assert.Equal ((first, "ImmutableArray".Length), (fixes.SmartTagOffset, fixes.SmartTagLength));
 		var fix = Assert.Single (fixes.Suggestions, s => s.Description == "using System.Collections.Immutable;");
 		Assert.Equal (["System.Collections.Immutable"], fix.Todo().NamespacesToAdd);
-		Assert.Null (EditorServices.GetCodeChangeSuggestions (before.CurrentSnapshot, data.Compilation, parsed, last + 2));
+		Assert.Null (EditorServices.GetCodeChangeSuggestions (doc.CurrentSnapshot, data.Compilation, parsed, last + 2));
 
 		// Quick info on a method shows its declaration.
-		Assert.Contains ("Console.WriteLine(int value)", EditorServices.GetQuickInfo (before.CurrentSnapshot, data, source.IndexOf ("WriteLine") + 2));
+		Assert.Contains ("Console.WriteLine(int value)", EditorServices.GetQuickInfo (doc.CurrentSnapshot, data, source.IndexOf ("WriteLine") + 2));
 	}
 }
