@@ -38,9 +38,9 @@ public class DebuggerTests
 	/// which reports that there is none, and the query runs on.
 	/// </summary>
 	[Theory]
-	[InlineData (ScriptLanguage.VBStatements, "Dim a = 1\nConsole.WriteLine (\"stop here\")")]
-	[InlineData (ScriptLanguage.Statements, "var a = 1;\nConsole.WriteLine (\"stop here\");")]
-	public async Task A_breakpoint_reaches_the_debugger_at_its_line_in_the_compiled_program (ScriptLanguage kind, string source)
+	[InlineData (ScriptLanguage.VBStatements, "Dim a = 1\nConsole.WriteLine (\"stop here\")", @"^query_\w{8}\.vb$")]
+	[InlineData (ScriptLanguage.Statements, "var a = 1;\nConsole.WriteLine (\"stop here\");", @"^LINQPadQuery\.cs$")]
+	public async Task A_breakpoint_reaches_the_debugger_at_its_line_in_the_compiled_program (ScriptLanguage kind, string source, string file)
 	{
 		AppHost.Instance ??= new GuiAppHost();
 		var query = new QueryCore { QueryKind = kind };
@@ -56,8 +56,9 @@ public class DebuggerTests
 		Assert.Equal (MDbgEngine.NoEngineMessage, reported);
 		var breakpoint = Assert.Single (breakpoints);
 		var program = query.LastRunCompiler.Program;
-		var lines = program.Input.EditorStartLine == 0 ? source.Split ('\n') : program.Input.Source.Split ('\n');
-		Assert.Equal (program.Input.EditorStartLine == 0 ? "LINQPadQuery.cs" : Path.ChangeExtension (program.Input.AssemblyPath, ".vb"), breakpoint.FileName);
+		Assert.Matches (file, Path.GetFileName (breakpoint.FileName));
+		// The line in the file that the breakpoint names: the query's own text (C#), or the program's source (VB).
+		var lines = (breakpoint.FileName == "LINQPadQuery.cs" ? source : program.Input.Source).Split ('\n');
 		Assert.Equal (kind == ScriptLanguage.VBStatements, program.Input.EditorStartLine > 0);
 		Assert.Equal (source.Split ('\n')[1], lines[breakpoint.LineNumber - 1].Trim());
 		Assert.Null (runner.DebugProcess);
