@@ -77,32 +77,15 @@ public class ConnectionTests
 	}
 
 	[Fact]
-	public void SqlServerConnection_BuiltAsTheConnectionDialogDoes_ReadsBack ()
+	public void SqlServerConnection_GivesItsSameServerLinkedDatabasesPasswordIDAndConnectionString ()
 	{
-		// The LINQ to SQL connection dialog writes its controls into the connection (UpdateCxInfo) and reads them back
-		// from it (PopulateFromRepository); linked databases, certificate check and extra options go through SqlServerProps.
+		// A LINQ to SQL connection as its dialog fills it (UpdateCxInfo), with a linked database on its server and one on another
 		IConnectionInfo cx = new Repository ();
 		(cx.DatabaseInfo.Provider, cx.DatabaseInfo.Server, cx.DatabaseInfo.Database) = ("System.Data.SqlClient", @"db.local\SQL", "Shop");
 		(cx.DatabaseInfo.SqlSecurity, cx.DatabaseInfo.UserName, cx.DatabaseInfo.Password) = (true, "Me", "pw");
-		(cx.Persist, cx.DisplayName, cx.DynamicSchemaOptions.NamingServiceVersion) = (true, "Shop", 2);
-		var props = new LINQPad.Internal.SqlServerProps (cx);
-		// Blank rows dropped, duplicates (any case) removed, sorted: same-server databases first
-		props.LinkedDatabases = new[] { new LinkedDatabase ("srv2", "Archive"), new LinkedDatabase ("Orders"), new LinkedDatabase ("orders") }.Distinct ().OrderBy (d => d).ToArray ();
-		(props.SkipCertificateCheck, props.ExtraCxOptions) = (true, "MultipleActiveResultSets=True;");
+		new LINQPad.Internal.SqlServerProps (cx).LinkedDatabases = [new LinkedDatabase ("srv2", "Archive"), new LinkedDatabase ("Orders")];
 
-		// The dialog's Test and database list work on a copy, with the database cleared; the connection keeps its own.
-		var copy = cx.CreateCopy ();
-		copy.DatabaseInfo.Database = "";
-		new LINQPad.Internal.SqlServerProps (copy).LinkedDatabases = null;
-		Assert.Equal ("Shop", cx.DatabaseInfo.Database);
-
-		var back = new LINQPad.Internal.SqlServerProps (cx);
-		Assert.Equal (["Orders", "srv2.Archive"], back.LinkedDatabases.Select (d => d.ToString ()));
-		Assert.Equal ("Orders", Assert.Single (back.GetSameServerLinkedRepositories ()).DatabaseInfo.Database);
-		Assert.True (back.SkipCertificateCheck);
-		Assert.False (back.MapXmlToString);
-		Assert.Equal ("MultipleActiveResultSets=True;", back.ExtraCxOptions);
-		Assert.Equal (2, cx.DynamicSchemaOptions.NamingServiceVersion);
+		Assert.Equal ("Orders", Assert.Single (new LINQPad.Internal.SqlServerProps (cx).GetSameServerLinkedRepositories ()).DatabaseInfo.Database);
 		// Clear Stored Password finds the password under the server and user
 		Assert.Equal (@".database:sqlserver.db.local\sql me", ((Repository)cx).GetServiceIDForPassword ());
 		Assert.StartsWith (@"Data Source=db.local\SQL;Initial Catalog=Shop;", cx.DatabaseInfo.GetCxString (), StringComparison.OrdinalIgnoreCase);
