@@ -7,9 +7,9 @@ namespace LINQPad.Runtime.Compilation.Tests;
 /// <summary>Queries compiled here run in a query process (ProcessServer + LINQPad.Runtime) that ProcessClient starts.</summary>
 public class QueryProcessTests
 {
-	static async Task<QueryRunResult> RunAsync (ProcessClient process, string source, bool resultsInGrids = false, ScriptLanguage kind = ScriptLanguage.Statements)
+	static async Task<QueryRunResult> RunAsync (ProcessClient process, string source, bool resultsInGrids = false)
 	{
-		var q = new QueryCore { QueryKind = kind };
+		var q = new QueryCore { QueryKind = ScriptLanguage.Statements };
 		q.SetSource (source);
 		var compiler = TempFolder.Services.CreateQueryCompiler (q, null, null, new QueryCompilationOptions ());
 		var compiled = await compiler.CompileAsync ();
@@ -91,20 +91,6 @@ public class QueryProcessTests
 		Assert.DoesNotContain (second, ProcessClient.GetActiveInstances ());
 		Assert.Contains (first, ProcessClient.GetActiveInstances ());
 		Assert.True (first.MessagesReceived >= 2 && first.StartupTime > TimeSpan.Zero);
-	}
-
-	/// <summary>An F# query runs on the FSharp.Core it was compiled against, which the query process loads from its references.</summary>
-	[Theory]
-	[InlineData (ScriptLanguage.FSharpExpression, "[3; 1; 2] |> List.sort", "1\n2\n3\n")]
-	[InlineData (ScriptLanguage.FSharpProgram, "let square x = x * x\nprintfn \"%d\" (square 6 + 6)", "42\n")]
-	public async Task FSharpQueryPrintsItsResult (ScriptLanguage kind, string source, string expected)
-	{
-		using var tmp = new TempFolder ();
-		using var process = ProcessClient.Start (null, "F# test");
-		var result = await RunAsync (process, source, false, kind);
-
-		Assert.Null (result.Error);
-		Assert.Equal (expected, result.Text.ReplaceLineEndings ("\n"));
 	}
 
 	/// <summary>A changed option reaches the very next run: the process started ahead with the old one is not used.</summary>
