@@ -48,83 +48,65 @@ public class UpdateAndShareTests : IDisposable
 		await Assert.ThrowsAsync<HttpRequestException> (() => UpdateManager.QueryLatestVersionAsync (true, null, UpdateManager.VersionKind.Optional));
 	}
 
+	/// <summary>
+	/// A script is shared under this machine's update key, found again and deleted. The key is kept in the store: the next
+	/// process of the program (here LINQPad.Runtime loaded afresh, with its own statics) reads the same key, so sharing
+	/// the script again from it finds it with the address to delete it through.
+	/// </summary>
 	[Fact]
 	public async Task A_script_is_shared_found_again_and_deleted ()
 	{
 		var script = Encoding.UTF8.GetBytes ("<Query Kind=\"Statements\" />\n\n" + string.Concat (Enumerable.Repeat ("\"shared\".Dump();\n", 40)));
-		var first = await InstantShare.UploadAsync (script, 42, default);
+		var key = UserOptionsLive.Instance.InstantShareUpdateKey;
+		var first = await InstantShare.UploadAsync (script, key, default);
 		Assert.False (first.AlreadyThere);
-		Assert.Contains ("updatekey=42", first.UpdateUri);
+		Assert.Contains ("updatekey=" + key, first.UpdateUri);
 		// The deflated upload arrived whole.
 		Assert.Equal (script, await new HttpClient().GetByteArrayAsync (first.ShareUri));
 
-		var again = await InstantShare.UploadAsync (script, 42, default);
+		var next = new AssemblyLoadContext ("next process", true).LoadFromAssemblyPath (typeof (UserOptionsLive).Assembly.Location).GetType ("LINQPad.UserOptionsLive");
+		var again = await InstantShare.UploadAsync (script, (long) next.GetProperty ("InstantShareUpdateKey").GetValue (next.GetProperty ("Instance").GetValue (null)), default);
 		Assert.True (again.AlreadyThere);
 		Assert.Equal (first.ShareUri, again.ShareUri);
 		// Shared from another machine (another key): no address to delete it through.
 		Assert.Null ((await InstantShare.UploadAsync (script, 7, default)).UpdateUri);
 
-		var wrongKey = await Assert.ThrowsAsync<HttpRequestException> (() => InstantShare.DeleteAsync (first.UpdateUri.Replace ("=42", "=7")));
+		var wrongKey = await Assert.ThrowsAsync<HttpRequestException> (() => InstantShare.DeleteAsync (again.UpdateUri.Replace ("=" + key, "=7")));
 		Assert.Equal (HttpStatusCode.Forbidden, wrongKey.StatusCode);
 		Assert.Contains ("doesn't match", wrongKey.Message);
-		await InstantShare.DeleteAsync (first.UpdateUri);
-		Assert.Equal (HttpStatusCode.NotFound, (await new HttpClient().GetAsync (first.ShareUri)).StatusCode);
-	}
-
-	/// <summary>
-	/// A script shared in one session is deleted from the next: the next process of the program (here LINQPad.Runtime
-	/// loaded afresh, with its own statics) reads the same update key from its store, so sharing the script again finds
-	/// it with the address to delete it through.
-	/// </summary>
-	[Fact]
-	public async Task A_script_shared_in_one_process_is_deleted_from_the_next ()
-	{
-		var script = Encoding.UTF8.GetBytes ("<Query Kind=\"Statements\" />\n\n\"kept\".Dump();");
-		var first = await InstantShare.UploadAsync (script, UserOptionsLive.Instance.InstantShareUpdateKey, default);
-
-		var next = new AssemblyLoadContext ("next process", true).LoadFromAssemblyPath (typeof (UserOptionsLive).Assembly.Location).GetType ("LINQPad.UserOptionsLive");
-		var options = next.GetProperty ("Instance").GetValue (null);
-		var again = await InstantShare.UploadAsync (script, (long) next.GetProperty ("InstantShareUpdateKey").GetValue (options), default);
-		Assert.True (again.AlreadyThere);
 		await InstantShare.DeleteAsync (again.UpdateUri);
 		Assert.Equal (HttpStatusCode.NotFound, (await new HttpClient().GetAsync (first.ShareUri)).StatusCode);
 	}
 
-	/// <summary>Upload to Share gathers My Extensions' references and packages (MyExtensionsManager) for the shared script.</summary>
+	/// <summary>
+	/// Upload to Share writes the query with My Extensions' references and packages (MyExtensionsManager), as the command
+	/// hands them to ShareUploadWindow: they go into the shared query's header, but for the packages it already names.
+	/// </summary>
 	[Fact]
-	public void Upload_to_Share_gathers_My_Extensions_references_and_packages ()
+	public void A_query_shared_with_My_Extensions_carries_their_references_and_packages ()
 	{
 		var saved = MyExtensionsManager.QueryFilePath;
 		MyExtensionsManager.QueryFilePath = Path.Combine (_folder, "Plugins", "MyExtensions.linq");
 		try
 		{
 			Directory.CreateDirectory (Path.Combine (_folder, "Plugins"));
-			File.WriteAllText (MyExtensionsManager.QueryFilePath, "<Query Kind=\"Program\">\n  <Reference>Helpers.dll</Reference>\n  <NuGetReference>Demo.Ext</NuGetReference>\n</Query>\n\nvoid Main() { }");
-			var (references, packages) = MyExtensionsManager.GetReferencesAndPackages();
-			Assert.Equal ([Path.Combine (_folder, "Plugins", "Helpers.dll")], references);
-			Assert.Equal (["Demo.Ext"], packages.Select (p => p.ID));
+			File.WriteAllText (MyExtensionsManager.QueryFilePath, "<Query Kind=\"Program\">\n  <Reference>Helpers.dll</Reference>\n  <NuGetReference>Demo.Ext</NuGetReference>\n  <NuGetReference>demo.own</NuGetReference>\n</Query>\n\nvoid Main() { }");
+			var query = new QueryCore { QueryKind = ScriptLanguage.Statements, NuGetReferences = [new NuGetPackageRef ("Demo.Own")] };
+			query.SetSource ("\"shared\".Dump();");
+			var path = Path.Combine (_folder, "Shared.linq");
+			var myExtensions = MyExtensionsManager.GetReferencesAndPackages();
+			using (var writer = new StreamWriter (path))
+				query.WriteTo (writer, query.FilePath, true, true, myExtensions.extensionPaths, myExtensions.packages);
+
+			var shared = new QueryCore();
+			shared.Open (path, false, true, null, null);
+			Assert.Equal (["Demo.Own", "Demo.Ext"], shared.NuGetReferences.Select (p => p.ID));
+			Assert.Equal ([Path.Combine (_folder, "Plugins", "Helpers.dll")], shared.AdditionalReferences);
+			Assert.Equal ("\"shared\".Dump();", shared.Source);
 		}
 		finally
 		{
 			MyExtensionsManager.QueryFilePath = saved;
 		}
-	}
-
-	[Fact]
-	public void A_query_written_with_My_Extensions_carries_their_references_and_packages ()
-	{
-		// QueryCore.WriteTo with My Extensions (what Upload to Share sends): their references and the packages that the
-		// query doesn't already name go into the query's header.
-		var query = new QueryCore { QueryKind = ScriptLanguage.Statements, NuGetReferences = [new NuGetPackageRef ("Demo.Own")] };
-		query.SetSource ("\"shared\".Dump();");
-		var path = Path.Combine (_folder, "Shared.linq");
-		using (var writer = new StreamWriter (path))
-			query.WriteTo (writer, query.FilePath, true, true, ["/ext/Helpers.dll"], [new NuGetPackageRef ("Demo.Ext"), new NuGetPackageRef ("demo.own")]);
-
-		var shared = new QueryCore();
-		shared.Open (path, false, true, null, null);
-		Assert.Equal (["Demo.Own", "Demo.Ext"], shared.NuGetReferences.Select (p => p.ID));
-		Assert.Equal (["/ext/Helpers.dll"], shared.AdditionalReferences);
-		Assert.Equal ("\"shared\".Dump();", shared.Source);
 	}
 }
