@@ -1,10 +1,7 @@
 using System.Reflection;
 using System.Text.Json.Nodes;
 using LINQPad.AI;
-using LINQPad.Drivers.EFCore;
-using System.Xml.Linq;
 using LINQPad.UI.AI;
-using Microsoft.Data.Sqlite;
 using QuaneniaSoftware.Text;
 
 namespace LINQPad.GUI.Tests;
@@ -148,25 +145,11 @@ public class AIAgentTests : IDisposable
 		Assert.Equal ((LINQPad.Patcher.PatchErrorType.OverlappingHunk, 7), (error.Type, error.FailedMatch.DiffLocation.StartLine));
 	}
 
-	static Repository SqliteShop ()
-	{
-		var path = Path.Combine (Path.GetTempPath(), "lp_ai_" + Guid.NewGuid().ToString ("N") + ".db");
-		using (var db = new SqliteConnection ("Data Source=" + path))
-		{
-			db.Open();
-			using var cmd = db.CreateCommand();
-			cmd.CommandText = """
-				create table customer (id integer primary key, name text not null, city text);
-				create table purchase (id integer primary key, customer_id int not null references customer(id), amount real);
-				insert into customer values (1, 'Ann', 'Oslo'), (2, 'Bob', 'Rome');
-				""";
-			cmd.ExecuteNonQuery();
-		}
-		var cx = new Repository (new DynamicDriver());
-		cx.DriverData.SetElementValue ("EFProvider", "Microsoft.EntityFrameworkCore.Sqlite");
-		cx.DatabaseInfo.AttachFileName = path;
-		return cx;
-	}
+	static Repository SqliteShop () => QueryRunTests.SqliteConnection ("""
+		create table customer (id integer primary key, name text not null, city text);
+		create table purchase (id integer primary key, customer_id int not null references customer(id), amount real);
+		insert into customer values (1, 'Ann', 'Oslo'), (2, 'Bob', 'Rome');
+		""");
 
 	const string Sql = "select c.name, sum(p.amount) from customer c join purchase p on p.customer_id = c.id group by c.name";
 
