@@ -16,6 +16,22 @@ public static class MyExtensionsManager
 		set => _queryFilePath = value == null ? null : Path.GetFullPath (value);
 	}
 
+	/// <summary>
+	/// Makes the My Extensions query file when there's none (as on a new installation), in its plainest form: a C# program
+	/// with an empty Main, beside which go the extensions. Gives its path.
+	/// </summary>
+	public static string CreateIfMissing ()
+	{
+		if (!File.Exists (QueryFilePath))
+		{
+			Directory.CreateDirectory (Path.GetDirectoryName (QueryFilePath));
+			var query = new QueryCore { QueryKind = ScriptLanguage.Program };
+			query.SetSource ("void Main()\r\n{\r\n}\r\n", false);
+			query.SaveAs (QueryFilePath);
+		}
+		return QueryFilePath;
+	}
+
 	/// <summary>True when there's no My Extensions file, or it has no code beyond an empty Main.</summary>
 	public static bool IsEmpty
 	{

@@ -62,6 +62,10 @@ internal class UserOptions : SerializableOptions
 	public bool AlwaysShelveOnExit, NeverShelveOnExit, IgnoreExternallyModifiedFiles, AutoReloadExternallyModifiedFiles, ProhibitReadOnlyOverwrite;
 	public bool AutoSaveFilesToggleSwitch, DoubleClickToOpenMyScripts, OpenMyScriptsInNewTab;
 
+	// Scripts
+	/// <summary>Scripts compile without optimizations at the start (the status bar's Optimize switch starts off).</summary>
+	public bool DisableOptimizationByDefault;
+
 	// Debugger, NuGet, start
 	public bool BreakWhenExceptionUnhandled, BreakWhenExceptionThrown, DontShowStartupLatencyMessage;
 	/// <summary>Package IDs whose vulnerability warnings are not shown.</summary>

@@ -33,7 +33,7 @@ internal static partial class AllCommands
 		OpenRecentlyUsedFile = ForNone (M, "Recently Used Files", null, null, name: nameof (OpenRecentlyUsedFile)).Separate().AlwaysHide();
 		SetMyScriptsFolder = ForMain (M, "Set My Queries _Folder...", null, null, mf => new OptionsWindow (null, "Folders").ShowDialog (true), name: nameof (SetMyScriptsFolder)).Separate();
 		AddConnection = ForMain (M, "Add C_onnection...", null, null, mf => { if (ChooseDriverWindow.NewConnection() is { } cx) mf.SchemaTree.AddRepository (cx); }, name: nameof (AddConnection));
-		OpenMyExtensions = ForMain (M, "_My Extensions", null, null, mf => mf.OpenQuery (MyExtensionsManager.QueryFilePath), name: nameof (OpenMyExtensions));
+		OpenMyExtensions = ForMain (M, "_My Extensions", null, null, mf => mf.OpenQuery (MyExtensionsManager.CreateIfMissing()), name: nameof (OpenMyExtensions));
 		RestartApplication = ForMain (M, "Restart", null, null, mf => mf.Restart(), name: nameof (RestartApplication)).Separate();
 		Exit = ForMain (M, "E_xit", null, null, mf => mf.Close(), name: nameof (Exit));
 		ExitAndShelve = ForNone (M, "Exit and Shelve", null, null, name: nameof (ExitAndShelve));

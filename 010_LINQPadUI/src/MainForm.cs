@@ -21,8 +21,8 @@ internal class MainForm : GuiWindow
 		public const int Premium = (int)AppEdition.Premium;
 	}
 
-	/// <summary>Whether scripts compile with optimizations; the status bar's Optimize switch sets it.</summary>
-	public static bool OptimizeScripts { get; set; } = true;
+	/// <summary>Whether scripts compile with optimizations: at the start as Settings' Scripts page says; the status bar's Optimize switch sets it.</summary>
+	public static bool OptimizeScripts { get; set; } = !UserOptions.Instance.DisableOptimizationByDefault;
 
 	readonly MainSplitContainer _mainSplit = new();
 	readonly SchemaQueriesSplitter _explorerSplit = new();
@@ -290,12 +290,13 @@ internal class MainForm : GuiWindow
 		AllCommands.OnThemeChanged();
 	}
 
-	/// <summary>Starts a new instance, which takes over from this one, and closes this one.</summary>
+	/// <summary>Closes this instance and, once it has closed (OnClosing may keep it open), starts a new one, which takes over from it.</summary>
 	public void Restart()
 	{
 		var args = GetQueryControlsWithCache().Select (qc => qc.Query.FilePath).Where (p => p != null).Take (1).Append ("-handover");
-		Process.Start (new ProcessStartInfo (Environment.ProcessPath, Environment.GetCommandLineArgs().Take (1).Where (a => a.EndsWith (".dll")).Concat (args)));
 		Close();
+		if (IsClosed)
+			Process.Start (new ProcessStartInfo (Environment.ProcessPath, Environment.GetCommandLineArgs().Take (1).Where (a => a.EndsWith (".dll")).Concat (args)));
 	}
 
 	/// <summary>Writes the HTML to a temporary file and shows it in the default browser.</summary>

@@ -31,12 +31,25 @@ class MainFormAppHost : GuiAppHost
 		if (closeWhenComplete) MainForm.Instance.CloseQuery (qc);
 	});
 
+	/// <summary>
+	/// Shows GetPasswordWindow for the name: answer gets the password on OK, or null on Cancel, just after the window
+	/// closes; closed runs as it closes, by any route (its title bar's X too).
+	/// </summary>
+	public Action<string, Action<string>, Action> ShowPasswordWindow { get; set; } = (name, answer, closed) =>
+	{
+		var window = new GetPasswordWindow (null, name, true, answer);
+		window.Closed += (_, _) => closed();
+		window.Show();
+	};
+
 	public override string PromptForPassword (string name)
 	{
 		var password = new TaskCompletionSource<string>();
 		PostToUIThread (() =>
 		{
-			try { new GetPasswordWindow (null, name, true, password.SetResult).Show(); }
+			// Closed with its X, the window gives no answer: the close answers as Cancel does, once the UI thread has run
+			// what follows the close (OK's answer).
+			try { ShowPasswordWindow (name, answer => password.TrySetResult (answer), () => PostToUIThread (() => password.TrySetResult (null))); }
 			catch (Exception ex) { password.SetException (ex); }
 		});
 		return password.Task.GetAwaiter().GetResult();

@@ -66,4 +66,34 @@ public class MainWindowTests
 			Directory.Delete (dir, true);
 		}
 	}
+
+	/// <summary>
+	/// My Extensions (File menu) on a new data folder: the command makes the file (MyExtensionsManager.CreateIfMissing) and
+	/// MainForm.OpenQuery reads it; an extension method then added to it is there for a query.
+	/// </summary>
+	[Fact]
+	public async Task My_Extensions_is_made_on_a_new_data_folder_and_queries_use_what_you_add ()
+	{
+		var (savedDocs, savedData) = (SpecialFolders.MyDocuments, SpecialFolders.UserDataLINQPad);
+		var dir = SpecialFolders.MyDocuments = SpecialFolders.UserDataLINQPad = Directory.CreateTempSubdirectory ("lp-myext").FullName;
+		MyExtensionsManager.QueryFilePath = null;
+		try
+		{
+			var query = UIProgram.LoadQuery (MyExtensionsManager.CreateIfMissing());
+			Assert.True (query.IsMyExtensions);
+			Assert.True (MyExtensionsManager.IsEmpty);
+
+			query.SetSource (query.Source + "\r\npublic static class MyExtensions\r\n{\r\n\tpublic static string Shout (this string s) => s.ToUpper() + \"!\";\r\n}\r\n");
+			query.SaveAs (query.FilePath);
+			using var runner = new QueryRunner (QueryRunTests.Query ("\"hello\".Shout().Dump();"));
+			var result = await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (60));
+			Assert.Equal ("HELLO!\n", result.Text.ReplaceLineEndings ("\n"));
+		}
+		finally
+		{
+			(SpecialFolders.MyDocuments, SpecialFolders.UserDataLINQPad) = (savedDocs, savedData);
+			MyExtensionsManager.QueryFilePath = null;
+			Directory.Delete (dir, true);
+		}
+	}
 }

@@ -67,4 +67,22 @@ public class OptionsTests : IDisposable
 		AutoFormatOptions.Refresh ();
 		Assert.False (AutoFormatOptions.Instance.ElseCatchFinallySameLine);
 	}
+
+	/// <summary>
+	/// Settings' Scripts page (the Optimize switch's right-click opens it; WPF, followed through the code): unchecking
+	/// "Compile scripts with optimizations" writes DisableOptimizationByDefault, which OK saves. A new start reads it,
+	/// MainForm.OptimizeScripts starts from it and QueryControl.Run hands that to the runner: queries compile without optimizations.
+	/// </summary>
+	[Fact]
+	public async Task Optimization_default_turned_off_compiles_queries_without_optimizations_after_a_new_start ()
+	{
+		UserOptions.Instance.DisableOptimizationByDefault = true;
+		UserOptions.Instance.SaveAndOverwrite ();
+		UserOptions.Instance.DisableOptimizationByDefault = false;
+		UserOptions.Refresh ();
+
+		using var runner = new LINQPad.UI.QueryRunner (QueryRunTests.Query ("System.Reflection.Assembly.GetExecutingAssembly().GetCustomAttributes (typeof (System.Diagnostics.DebuggableAttribute), false).Cast<System.Diagnostics.DebuggableAttribute>().Single().IsJITOptimizerDisabled.Dump();"))
+			{ Optimize = !UserOptions.Instance.DisableOptimizationByDefault };
+		Assert.Equal ("True\n", (await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (60))).Text.ReplaceLineEndings ("\n"));
+	}
 }

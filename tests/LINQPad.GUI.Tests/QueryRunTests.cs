@@ -252,4 +252,28 @@ public class QueryRunTests
 		}
 		finally { AppHost.Instance = host; }
 	}
+
+	/// <summary>
+	/// Util.GetPassword whose window is closed with its title bar's X (GetPasswordWindow's Closed, WPF, followed through the
+	/// code; the window gives no answer): the host answers as Cancel does, and the query goes on with null. OK answers just
+	/// after it closes the window, and its password still comes back.
+	/// </summary>
+	[Fact]
+	public async Task A_password_window_closed_with_its_X_answers_as_Cancel ()
+	{
+		var host = AppHost.Instance;
+		var uiThread = new object();
+		AppHost.Instance = new MainFormAppHost
+		{
+			PostToUIThread = a => ThreadPool.QueueUserWorkItem (_ => { lock (uiThread) a(); }),
+			ShowPasswordWindow = (name, answer, closed) => { closed(); if (name.StartsWith ("ok")) answer ("s3cret"); }
+		};
+		try
+		{
+			using var runner = new QueryRunner (Query ($"(Util.GetPassword (\"x {Guid.NewGuid()}\") ?? \"none\").Dump();\nUtil.GetPassword (\"ok {Guid.NewGuid()}\").Dump();"));
+			var result = await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (60));
+			Assert.Equal ("none\ns3cret\n", result.Text.ReplaceLineEndings ("\n"));
+		}
+		finally { AppHost.Instance = host; }
+	}
 }

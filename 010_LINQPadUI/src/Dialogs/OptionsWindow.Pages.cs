@@ -15,6 +15,7 @@ partial class OptionsWindow
 		new OptionsPanelResults(),
 		new OptionsPanelDataFormatting(),
 		new OptionsPanelExecution(),
+		new OptionsPanelScripts(),
 		new OptionsPanelDebugger(),
 		new OptionsPanelKeyboard(),
 		new OptionsPanelNuGet(),
