@@ -91,5 +91,5 @@ partial class QueryRunner
 
 	/// <summary>The Roslyn syntax tree of the query's text, as the Syntax panel shows it (null for a language that Roslyn doesn't parse).</summary>
 	public async Task<SyntaxNode> GetSyntaxRootAsync()
-		=> _query.GetCompiler (true, false).Program is RoslynProgram program ? (await program.GetSemanticDataAsync()).MainTree.GetRoot() : null;
+		=> _query.GetCompiler (true, false)?.Program is RoslynProgram program ? (await program.GetSemanticDataAsync()).MainTree.GetRoot() : null;
 }

@@ -90,17 +90,26 @@ partial class QueryRunner : IDisposable
 		}
 	}
 
-	/// <summary>Runs SQL on the connection and gives its rows (up to maxRows) as text and as an HTML table, or its error.</summary>
+	/// <summary>
+	/// Runs SQL on the connection, in batches split at GO lines (as the SQL panel's text ends each command), and gives the
+	/// last batch's rows (up to maxRows) as text and as an HTML table, or the error of the batch that fails.
+	/// </summary>
 	public static QueryRunResult ReadSql (Repository repository, string sql, int maxRows, CancellationToken cancel)
 	{
 		var text = new StringBuilder();
 		var html = new StringBuilder ("<table><tr>");
 		try
 		{
+			var batches = Regex.Split (sql, @"^[\t ]*GO[\t ]*\r?$", RegexOptions.Multiline | RegexOptions.IgnoreCase).Where (b => !string.IsNullOrWhiteSpace (b)).DefaultIfEmpty (sql).ToArray();
 			using var cx = repository.Driver.GetOpenConnection (repository);
 			using var cmd = cx.CreateCommand();
-			cmd.CommandText = sql;
 			using var _ = cancel.Register (cmd.Cancel);
+			foreach (var batch in batches[..^1])
+			{
+				cmd.CommandText = batch;
+				cmd.ExecuteNonQuery();
+			}
+			cmd.CommandText = batches[^1];
 			using var reader = cmd.ExecuteReader();
 			static string Format (object o) => o is DBNull ? "null" : Convert.ToString (o);
 			static string Encode (object o) => System.Net.WebUtility.HtmlEncode (Format (o));

@@ -39,7 +39,8 @@ public class QueryRunTests
 	/// <summary>
 	/// A query given a connection (as Use Selected Connection gives it the explorer's): in C#, QueryRunner has the driver
 	/// build the typed data context, compiles against it and runs it in the query process; in SQL, it runs on the
-	/// connection and gives the rows. The SQL that the typed data context sends comes back with the run (the SQL panel's).
+	/// connection and gives the rows. The SQL that the typed data context sends comes back with the run (the SQL panel's),
+	/// and that text (each command ending in a GO line), opened as a SQL query by Analyze SQL, gives the rows again.
 	/// A SQL query without a connection gives a message.
 	/// </summary>
 	[Fact]
@@ -56,6 +57,11 @@ public class QueryRunTests
 		Assert.Contains ("LIKE 's%'", result.Sql);
 
 		q.QueryKind = ScriptLanguage.SQL;
+		q.SetSource (result.Sql);
+		result = await runner.RunAsync (null, false);
+		Assert.Null (result.Error);
+		Assert.Equal ("title\nsecond\n", result.Text.ReplaceLineEndings ("\n"));
+
 		q.SetSource ("select id, title from note order by id desc");
 		result = await runner.RunAsync (null, false);
 		Assert.Null (result.Error);
@@ -65,6 +71,26 @@ public class QueryRunTests
 		q.Repository = null;
 		result = await runner.RunAsync (null, false);
 		Assert.StartsWith ("A SQL query needs a connection", result.Error);
+	}
+
+	/// <summary>A SQL query runs as batches split at GO lines, each on the connection in turn; the last one's rows are the results.</summary>
+	[Fact]
+	public async Task SQL_batches_split_at_GO_lines_all_run ()
+	{
+		var q = Query ("insert into note values (3, 'third');\ngo\nselect count(*) from note", ScriptLanguage.SQL);
+		q.Repository = SqliteConnection ("create table note (id int primary key, title text not null); insert into note values (1, 'first');");
+		using var runner = new QueryRunner (q);
+		Assert.Equal ("count(*)\n2\n", (await runner.RunAsync (null, false)).Text.ReplaceLineEndings ("\n"));
+	}
+
+	/// <summary>A SQL batch that fails gives its error as the run's.</summary>
+	[Fact]
+	public async Task A_SQL_batch_that_fails_gives_its_error ()
+	{
+		var q = Query ("select 1\r\nGO\r\nselect * from missing\r\nGO\r\nselect 2", ScriptLanguage.SQL);
+		q.Repository = SqliteConnection ("create table note (id int);");
+		using var runner = new QueryRunner (q);
+		Assert.Equal ("SQLite Error 1: 'no such table: missing'.", (await runner.RunAsync (null, false)).Error);
 	}
 
 	/// <summary>A C# query over a connection whose database can't be opened gives the driver's error as the run's.</summary>

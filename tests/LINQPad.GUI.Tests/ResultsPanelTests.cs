@@ -64,5 +64,13 @@ public class ResultsPanelTests
 		Assert.Contains ("ExpressionStatement: greeting.Dump();", statements);
 	}
 
+	/// <summary>A SQL query has no syntax tree, so the Syntax panel shows its own message for it.</summary>
+	[Fact]
+	public async Task Syntax_panel_of_a_SQL_query_has_no_tree ()
+	{
+		using var runner = new QueryRunner (QueryRunTests.Query ("select 1", ScriptLanguage.SQL));
+		Assert.Null (await runner.GetSyntaxRootAsync());
+	}
+
 	static IEnumerable<SyntaxWrapper> Descendants (SyntaxWrapper w) => w.Children.SelectMany (c => Descendants (c).Prepend (c));
 }
