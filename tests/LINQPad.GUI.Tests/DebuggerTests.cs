@@ -38,7 +38,7 @@ public class DebuggerTests
 	/// which reports that there is none, and the query runs on.
 	/// </summary>
 	[Theory]
-	[InlineData (ScriptLanguage.VBStatements, "Dim a = 1\nConsole.WriteLine (\"stop here\")", @"^query_\w{8}\.vb$")]
+	[InlineData (ScriptLanguage.VBStatements, "Dim a = 1\nConsole.WriteLine (\"stop here\")", @"^LINQPadQuery\.vb$")]
 	[InlineData (ScriptLanguage.Statements, "var a = 1;\nConsole.WriteLine (\"stop here\");", @"^LINQPadQuery\.cs$")]
 	public async Task A_breakpoint_reaches_the_debugger_at_its_line_in_the_compiled_program (ScriptLanguage kind, string source, string file)
 	{

@@ -160,6 +160,25 @@ public class QueryRunTests
 	}
 
 	/// <summary>
+	/// An F# compile error (a program's, an expression's, whose Dump call the compiler wraps it in) comes back as the run's
+	/// error with its editor line, and the margin (QueryControl.Run → QueryEditor.SetDiagnostics) marks the name it is about.
+	/// </summary>
+	[Theory]
+	[InlineData (ScriptLanguage.FSharpProgram, "let a = 1\nlet b : int = \"text\"\nprintfn \"%d\" b\n", 1, "\"text\"")]
+	[InlineData (ScriptLanguage.FSharpExpression, "[1; 2]\n|> List.map (fun x -> x + undefinedValue)", 1, "undefinedValue")]
+	public async Task FSharp_compile_errors_give_their_editor_line_in_the_results_and_the_margin (ScriptLanguage kind, string source, int line, string marked)
+	{
+		using var runner = new QueryRunner (Query (source, kind));
+		var result = await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (120));
+		Assert.NotNull (result.Error);
+		Assert.Equal (line, result.ErrorLine);
+		var doc = new QuaneniaSoftware.Text.CodeDocument();
+		doc.SetText (source);
+		var range = Assert.Single (LINQPad.LanguageServices.EditorServices.GetDiagnosticRanges (doc.CurrentSnapshot, runner.Diagnostics), d => d.Diagnostic.IsError).Range;
+		Assert.Equal (marked, doc.CurrentSnapshot.GetSubstring (range.TextRange));
+	}
+
+	/// <summary>
 	/// With results in grids, the text goes to the results and a dumped table to a grid: the grid's data source (as
 	/// GridClient makes it) reads the rows through the query process's grid server, sorts them, and the search and CSV
 	/// export run through the same proxy (as TextColumnEx and GridExporter call it). A dumped object becomes a detail grid.

@@ -7,9 +7,9 @@ namespace LINQPad.Runtime.Compilation.Tests;
 /// <summary>Queries compiled here run in a query process (ProcessServer + LINQPad.Runtime) that ProcessClient starts.</summary>
 public class QueryProcessTests
 {
-	static async Task<QueryRunResult> RunAsync (ProcessClient process, string source, bool resultsInGrids = false)
+	static async Task<QueryRunResult> RunAsync (ProcessClient process, string source, bool resultsInGrids = false, ScriptLanguage kind = ScriptLanguage.Statements)
 	{
-		var q = new QueryCore { QueryKind = ScriptLanguage.Statements };
+		var q = new QueryCore { QueryKind = kind };
 		q.SetSource (source);
 		var compiler = TempFolder.Services.CreateQueryCompiler (q, null, null, new QueryCompilationOptions ());
 		var compiled = await compiler.CompileAsync ();
@@ -91,6 +91,19 @@ public class QueryProcessTests
 		Assert.DoesNotContain (second, ProcessClient.GetActiveInstances ());
 		Assert.Contains (first, ProcessClient.GetActiveInstances ());
 		Assert.True (first.MessagesReceived >= 2 && first.StartupTime > TimeSpan.Zero);
+	}
+
+	/// <summary>VB and F# name the query's source as C# does, so an error thrown on the query's third line comes back with that line.</summary>
+	[Theory]
+	[InlineData (ScriptLanguage.VBStatements, "Dim a = 1\nDim b = a + 1\nThrow New InvalidOperationException (\"boom \" & b)", "InvalidOperationException: boom 2")]
+	[InlineData (ScriptLanguage.FSharpProgram, "let a = 1\nlet b = a + 1\nfailwithf \"boom %d\" b\n", "Exception: boom 2")]
+	public async Task VB_and_FSharp_errors_come_back_with_their_line (ScriptLanguage kind, string source, string error)
+	{
+		using var tmp = new TempFolder ();
+		using var process = ProcessClient.Start (null, "error line test");
+		var result = await RunAsync (process, source, kind: kind);
+		Assert.Equal (error, result.Error);
+		Assert.Equal (2, result.ErrorLine);
 	}
 
 	/// <summary>A changed option reaches the very next run: the process started ahead with the old one is not used.</summary>

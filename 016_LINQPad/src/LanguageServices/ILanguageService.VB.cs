@@ -56,11 +56,11 @@ namespace LINQPad.LanguageServices
         public override string ImportKeyword => "import";
 
         /// <summary>
-        /// The tree's path takes the assembly path with the extension swapped, so "q.dll" becomes
-        /// "q.vb"; diagnostics point at that name.
+        /// The tree's path is the query's file name in a folder named after the assembly, so "q.dll" gives
+        /// "q/LINQPadQuery.vb"; diagnostics and stack frames point at that name.
         /// </summary>
         protected internal override SyntaxTree CreateSyntaxTree(string source, string runtimeVersion, bool partialProgram, CancellationToken cancelToken) =>
-            VisualBasicSyntaxTree.ParseText(source, GetParseOptions(partialProgram), Path.ChangeExtension(Input.AssemblyPath, SourceFileExtension), Encoding.UTF8, cancelToken);
+            VisualBasicSyntaxTree.ParseText(source, GetParseOptions(partialProgram), Path.Combine(Path.ChangeExtension(Input.AssemblyPath, null), ProgramLocation.ActiveQueryFileName + SourceFileExtension), Encoding.UTF8, cancelToken);
 
         protected override CompilationOptions GetCompilationOptions()
         {

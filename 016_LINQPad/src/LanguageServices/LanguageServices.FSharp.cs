@@ -44,7 +44,7 @@ namespace LINQPad.LanguageServices
 		
 		public FSharpProgram(ProgramInput input, FSharpProgram? parent, HashSet<string>? lastCompiledAssemblyRefNames, bool isInteractive) : base(input)
 		{
-			InputFilePath = Path.ChangeExtension(input.AssemblyPath!, ".fs");
+			InputFilePath = Path.Combine(Path.ChangeExtension(input.AssemblyPath!, null), ProgramLocation.ActiveQueryFileName + ".fs");
 			_parseData    = new LazyTask<FSharpParseData>(ct => FSharpParseData.Parse(this, ct));
 
 			// Only interactive programs get one doc provider per reference, in reference order.
@@ -103,6 +103,7 @@ namespace LINQPad.LanguageServices
 		{
 			// Both compiler paths read the snippet from InputFilePath, so the source must be on
 			// disk before either runs.
+			Directory.CreateDirectory(Path.GetDirectoryName(InputFilePath)!);
 			File.WriteAllText(InputFilePath, Input.Source);
 
 			TraceListener[]? oldListeners = null;

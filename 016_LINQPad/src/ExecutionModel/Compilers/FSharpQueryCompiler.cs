@@ -37,8 +37,9 @@ public class FSharpQueryCompiler : QueryCompiler
 		foreach (var ns in ImportedNamespaces.Append ("LINQPad").Distinct())
 			header.Append ("open ").Append (ns).Append (nl);
 
+		if (Query.QueryKind == ScriptLanguage.FSharpExpression) header.Append ("LINQPad.Extensions.Dump (").Append (nl);
 		string source = Query.QueryKind == ScriptLanguage.FSharpExpression
-			? "LINQPad.Extensions.Dump (" + nl + Query.Source.TrimEnd() + nl + ") |> ignore"
+			? Query.Source.TrimEnd() + nl + ") |> ignore"
 			: Query.Source;
 		string headerText = header.ToString();
 
