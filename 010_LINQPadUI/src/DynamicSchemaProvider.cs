@@ -28,21 +28,32 @@ class DynamicSchemaProvider(QueryCore query) : ISchemaProvider, ISupplementarySc
 	public void Invalidate()
 		=> _schemaTask = null;
 
-	async Task<IEnumerable<ExplorerItem>?> GetSchemaAsync(Repository? repository)
+	/// <summary>
+	/// The connection's schema as its driver builds it (the explorer's items), as the SQL completion, the AI and the
+	/// connection's node in the explorer read it. A connection that can't be read gives one error item with the error's text.
+	/// </summary>
+	internal static async Task<IEnumerable<ExplorerItem>?> GetSchemaAsync(Repository? repository)
 	{
 		// No repository gives an empty schema rather than null, so the lookups below return empty
 		// lists instead of null.
 		if (repository == null) return [ ];
 
-		if (repository.DynamicSchema)
+		try
 		{
-			var manager = DataContextManager.Get(repository);
-			var dcInfo = await manager.GetDataContextInfo().CAF();
-			return dcInfo?.Schema ?? [ ];
+			if (repository.DynamicSchema)
+			{
+				var manager = DataContextManager.Get(repository);
+				var dcInfo = await manager.GetDataContextInfo().CAF();
+				return dcInfo?.Schema ?? [ ];
+			}
+			else // static schema
+			{
+				return await StaticDataContextManager.GetStaticSchemaExplorerItemsAsync(repository).CAF() ?? [ ];
+			}
 		}
-		else // static schema
+		catch (Exception ex)
 		{
-			return await StaticDataContextManager.GetStaticSchemaExplorerItemsAsync(repository).CAF() ?? [ ];
+			return [new ExplorerItem(ex.Message, ExplorerItemKind.Category, ExplorerIcon.ConnectionError)];
 		}
 	}
 

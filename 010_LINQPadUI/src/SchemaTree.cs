@@ -89,6 +89,24 @@ internal class RepositoryNode : BaseNode
 	{
 		Repository = repository;
 		ImageKey = "Connection";
+		// A child to show until the node is first expanded, which fetches the schema.
+		Nodes.Add (new BaseNode (schemaTree, "Loading..."));
+	}
+
+	bool _schemaFetched;
+
+	/// <summary>
+	/// On first expanding, the connection's schema as the query editor's schema provider fetches it becomes the child
+	/// nodes (an error item when the connection can't be read).
+	/// </summary>
+	protected override async void OnExpanded (RoutedEventArgs e)
+	{
+		base.OnExpanded (e);
+		if (_schemaFetched) return;
+		_schemaFetched = true;
+		var schema = await DynamicSchemaProvider.GetSchemaAsync (Repository);
+		Nodes.Clear();
+		Nodes.AddRange (schema.Select (item => new ExplorerItemNode (this, item)));
 	}
 
 	protected override void OnItemDrag() => DragDrop.DoDragDrop (this, new DataObject (typeof (RepositoryDragData), new RepositoryDragData (this)), DragDropEffects.Move);

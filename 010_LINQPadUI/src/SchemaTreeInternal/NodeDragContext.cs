@@ -38,6 +38,9 @@ namespace LINQPad.UI.SchemaTreeInternal
 			_sourceNode = _dragData.RepositoryNode;
 			_sourceGroupNode = _sourceNode?.Parent as GroupNode;
 
+			// An item of a connection's schema is dragged for its text (into a query); it moves no connection.
+			if (_dragData.DragText != null) return;
+
 			// Only connections without a parent repository can be moved. Others keep _canDrag
 			// false.
 			if (_sourceNode.Repository.Parent != null) return;

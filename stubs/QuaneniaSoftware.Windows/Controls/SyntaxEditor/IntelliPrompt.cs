@@ -3,8 +3,9 @@
 // a placement target), the base of quick-info providers (a language service that makes a context for the point the
 // pointer rests on and opens a session for it), the content providers that make a tip's content from plain text or
 // from simple HTML (text with <br/>, <b>, <i>, <u> and <span> elements and character entities), and the result of
-// hit-testing a view. When the pointer rests on a view's text, the view asks its document's language's quick-info
-// providers for a session, and closes theirs when the pointer leaves.
+// hit-testing a view (a point of its text area gives the offset between the characters nearest to it). When the
+// pointer rests on a view's text, the view asks its document's language's quick-info providers for a session, and
+// closes theirs when the pointer leaves.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -41,6 +42,12 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor
 		TextPosition Position { get; }
 		/// <summary>The margin at the point, when Type is ViewMargin.</summary>
 		IEditorViewMargin ViewMargin { get; }
+	}
+
+	public partial interface IEditorView
+	{
+		/// <summary>What is at the point (in VisualElement's coordinates).</summary>
+		IHitTestResult HitTest (Point point);
 	}
 }
 
@@ -97,6 +104,17 @@ namespace QuaneniaSoftware.Windows.Controls.SyntaxEditor.Primitives
 			var hit = new HitTestResult (HitTestResultType.TextArea, SyntaxEditor, this, offset, CurrentSnapshot.OffsetToPosition (offset), null);
 			foreach (var provider in QuickInfoProviders)
 				if (provider.OnPointerHover (hit)) return;
+		}
+
+		public IHitTestResult HitTest (Point point)
+		{
+			int offset = _textArea.GetCharacterIndexFromPoint (point, true);
+			if (offset < 0) return new HitTestResult (HitTestResultType.None, SyntaxEditor, this, -1, default, null);
+			// Past the middle of a character (not a line break), the point is after it.
+			if (offset < _textArea.Text.Length && _textArea.Text[offset] is not ('\r' or '\n')
+				&& point.X > (_textArea.GetRectFromCharacterIndex (offset).Left + _textArea.GetRectFromCharacterIndex (offset, true).Left) / 2)
+				offset++;
+			return new HitTestResult (HitTestResultType.TextArea, SyntaxEditor, this, offset, CurrentSnapshot.OffsetToPosition (offset), null);
 		}
 
 		void OnPointerLeave ()
