@@ -25,6 +25,9 @@ abstract class AppHost
 	public virtual Task<string> RunQueryAsync (string path, QueryResultFormat format, object[] args) =>
 		throw new NotSupportedException ("The query '" + path + "' can be run only from the program's window.");
 
+	/// <summary>The host's connection of the ID (the GUI's explorer's), which a query file that names the ID uses; null when it has none.</summary>
+	public virtual Repository FindConnection (Guid id) => null;
+
 	/// <summary>Asks the user for a password that isn't saved (a query's Util.GetPassword): the GUI shows its prompt; other hosts give null.</summary>
 	public virtual string PromptForPassword (string name) => null;
 }

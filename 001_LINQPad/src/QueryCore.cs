@@ -92,8 +92,11 @@ public class QueryCore
 	/// <summary>The .NET version the query compiles for (the running one unless set).</summary>
 	public FrameworkResolver FrameworkResolver { get; set; } = FrameworkResolver.Running;
 
-	/// <summary>The query's connection, or null.</summary>
-	public Repository Repository { get; set; }
+	/// <summary>The query's connection, or null (the file holds it: a change is a change of the query).</summary>
+	public Repository Repository { get => _repository; set => Set (ref _repository, value); }
+	Repository _repository;
+	/// <summary>Why Open left out the connection that the file names (the program doesn't have its driver), or null.</summary>
+	public string ConnectionError { get; private set; }
 	/// <summary>The program hosting the query.</summary>
 	internal AppHost AppHost { get => _appHost ?? AppHost.Instance; set => _appHost = value; }
 	AppHost _appHost;
@@ -144,7 +147,7 @@ public class QueryCore
 		_additionalReferences = _additionalReferences,
 		_nuGetReferences = _nuGetReferences,
 		FrameworkResolver = FrameworkResolver,
-		Repository = Repository,
+		_repository = _repository,
 		_appHost = _appHost,
 	};
 
@@ -213,6 +216,12 @@ public class QueryCore
 		_disableMyExtensions = header.Elements ("DisableMyExtensions").Any (e => e.Value.Trim().Equals ("true", StringComparison.OrdinalIgnoreCase));
 		_includeUncapsulator = header.Elements ("IncludeUncapsulator").Any (e => e.Value.Trim().Equals ("true", StringComparison.OrdinalIgnoreCase));
 		UndoData = header.Element ("UndoData") is { } undo ? Convert.FromBase64String (undo.Value.Trim()) : null;
+		// The file's connection: the host's connection of the same ID (the explorer's), else one made from the header.
+		_repository = null;
+		ConnectionError = null;
+		if (header.Element ("Connection") is { } connection)
+			try { _repository = AppHost?.FindConnection ((Guid)connection.Element ("ID")) ?? Repository.FromXElement (connection); }
+			catch (DisplayToUserException ex) { ConnectionError = ex.Message + " The query is opened without it."; }
 	}
 
 	/// <summary>The file text: the XML header (unless the file had none), with the undo history, and the query's text.</summary>
@@ -230,14 +239,15 @@ public class QueryCore
 			.Select (r => absoluteReferences && !string.IsNullOrEmpty (folder) && !Path.IsPathRooted (r) ? Path.GetFullPath (Path.Combine (folder, r)) : r)
 			.Concat (includeMyExtensions ? myExtensionsReferences ?? [] : []).Distinct (StringComparer.OrdinalIgnoreCase).ToArray();
 		var packages = _nuGetReferences.Concat ((includeMyExtensions ? myExtensionsPackages ?? [] : []).Where (p => !_nuGetReferences.Any (n => n.ID.Equals (p.ID, StringComparison.OrdinalIgnoreCase)))).ToArray();
-		// A file without a header gets one when there are references or packages to carry.
-		writer.Write (ToFileText (references, packages, references.Length + packages.Length > _additionalReferences.Length + _nuGetReferences.Length));
+		// A file without a header gets one when there are references or packages to carry. The connection goes without its login.
+		writer.Write (ToFileText (references, packages, references.Length + packages.Length > _additionalReferences.Length + _nuGetReferences.Length, withLogin: false));
 	}
 
-	string ToFileText (string[] references, NuGetPackageRef[] packages, bool withHeader = false, byte[] undoData = null)
+	string ToFileText (string[] references, NuGetPackageRef[] packages, bool withHeader = false, byte[] undoData = null, bool withLogin = true)
 	{
 		if (QueryFileLackedHeader && !withHeader) return _source;
 		var header = new XElement ("Query", new XAttribute ("Kind", _queryKind),
+			Repository?.ToXElement (withLogin),
 			packages.Select (n => new XElement ("NuGetReference", n.ID,
 				n.Version == null ? null : new XAttribute ("Version", n.Version), n.AllowPrerelease ? new XAttribute ("Prerelease", "true") : null)),
 			references.Select (r => new XElement ("Reference", r)),

@@ -93,6 +93,61 @@ namespace LINQPad
 		public string GetServiceIDForPassword () => string.IsNullOrWhiteSpace (DatabaseInfo.Server) || string.IsNullOrWhiteSpace (DatabaseInfo.UserName) ? null
 			: (".database:sqlserver." + DatabaseInfo.Server.Trim () + " " + DatabaseInfo.UserName).Trim ().ToLowerInvariant ();
 
+		/// <summary>
+		/// The connection as a query file's header and the file of remembered connections hold it: its ID, driver (by its
+		/// InternalID), display name, the settings of DatabaseInfo, CustomTypeInfo and DynamicSchemaOptions that differ from
+		/// their defaults, and DriverData. The password is never written; without withLogin (a shared query) neither are the
+		/// user name and a custom connection string.
+		/// </summary>
+		public XElement ToXElement (bool withLogin = true) => new ("Connection",
+			new XElement ("ID", ID),
+			new XElement ("Driver", DriverLoader.InternalID ?? Driver.GetType ().FullName),
+			string.IsNullOrEmpty (DisplayName) ? null : new XElement ("DisplayName", DisplayName),
+			string.IsNullOrEmpty (AppConfigPath) ? null : new XElement ("AppConfigPath", AppConfigPath),
+			IsProduction ? new XElement ("IsProduction", true) : null,
+			UseMicrosoftDataSqlClient ? null : new XElement ("UseMicrosoftDataSqlClient", false),
+			SettingsToXml (DatabaseInfo, new DatabaseInfo (), name => name != "Password" && (withLogin || name is not ("UserName" or "CustomCxString"))),
+			SettingsToXml (CustomTypeInfo, new CustomTypeInfo (), _ => true),
+			SettingsToXml (DynamicSchemaOptions, new DynamicSchemaOptions (), _ => true),
+			new XElement (DriverData));
+
+		/// <summary>
+		/// A connection as ToXElement wrote it, its driver found by ID among the program's drivers
+		/// (DCDriverLoader.InternalDriverLoaders). A driver that the program doesn't have gives a DisplayToUserException.
+		/// </summary>
+		public static Repository FromXElement (XElement e)
+		{
+			var driverID = (string)e.Element ("Driver");
+			DataContextDriver driver = null;
+			if (driverID != new DCDriverLoader (null).InternalID)
+				driver = DCDriverLoader.InternalDriverLoaders.FirstOrDefault (l => l.InternalID == driverID)?.CachedDriver
+					?? throw new DisplayToUserException ("The connection needs the driver '" + driverID + "', which this program doesn't have.");
+			var r = new Repository (driver)
+			{
+				ID = (Guid)e.Element ("ID"),
+				DisplayName = (string)e.Element ("DisplayName"),
+				AppConfigPath = (string)e.Element ("AppConfigPath"),
+				IsProduction = (bool?)e.Element ("IsProduction") ?? false,
+				UseMicrosoftDataSqlClient = (bool?)e.Element ("UseMicrosoftDataSqlClient") ?? true,
+			};
+			SettingsFromXml (e.Element (nameof (DatabaseInfo)), r.DatabaseInfo);
+			SettingsFromXml (e.Element (nameof (CustomTypeInfo)), r.CustomTypeInfo);
+			SettingsFromXml (e.Element (nameof (DynamicSchemaOptions)), r.DynamicSchemaOptions);
+			if (e.Element ("DriverData") is { } driverData) r.DriverData = new XElement (driverData);
+			return r;
+		}
+
+		static XElement SettingsToXml<T> (T settings, T defaults, Func<string, bool> include) => new (typeof (T).Name,
+			typeof (T).GetProperties ().Where (p => p.CanRead && p.CanWrite && include (p.Name) && !Equals (p.GetValue (settings), p.GetValue (defaults)))
+				.Select (p => new XElement (p.Name, p.GetValue (settings))));
+
+		static void SettingsFromXml<T> (XElement e, T settings)
+		{
+			foreach (var p in typeof (T).GetProperties ().Where (p => p.CanRead && p.CanWrite))
+				if (e?.Element (p.Name) is { } value)
+					p.SetValue (settings, Convert.ChangeType (value.Value, p.PropertyType, System.Globalization.CultureInfo.InvariantCulture));
+		}
+
 		public string GetFriendlyName () => !string.IsNullOrEmpty (DisplayName) ? DisplayName : Driver?.GetConnectionDescription (this) ?? DatabaseInfo.Server;
 
 		public override string ToString () => GetFriendlyName ();

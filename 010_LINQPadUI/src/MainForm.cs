@@ -192,6 +192,8 @@ internal class MainForm : GuiWindow
 		// An empty untitled query in the current tab makes way for the file.
 		var current = _tabs.SelectedItem as QueryTabPage;
 		var qc = AddQuery (UIProgram.LoadQuery (fullPath));
+		// The file's connection names a driver the program doesn't have: the query is open, without it.
+		if (qc.Query.ConnectionError != null) MBox.ShowError (qc.Query.ConnectionError);
 		if (current != null && current.Query.FilePath == null && current.Query.Source.Length == 0 && !current.QueryControl.IsModified)
 			_tabs.Items.Remove (current);
 		return qc;

@@ -1,4 +1,5 @@
 using LINQPad.UI.Dialogs;
+using LINQPad.UI.SchemaTreeInternal;
 
 namespace LINQPad.UI;
 
@@ -30,6 +31,9 @@ class MainFormAppHost : GuiAppHost
 		await qc.RunAsync (false);
 		if (closeWhenComplete) MainForm.Instance.CloseQuery (qc);
 	});
+
+	/// <summary>The explorer's connection of the ID.</summary>
+	public override Repository FindConnection (Guid id) => ConnectionStore.Repositories.FirstOrDefault (r => r.ID == id);
 
 	public override string PromptForPassword (string name)
 	{

@@ -9,7 +9,7 @@ namespace LINQPad.UI;
 internal partial class SchemaTree : DockPanel
 {
 	public readonly SchemaTreeView Tree = new();
-	readonly List<Repository> _repositories = new();
+	readonly List<Repository> _repositories = ConnectionStore.Repositories;
 
 	public TreeViewItemCollection Nodes => Tree.Nodes;
 
@@ -25,13 +25,13 @@ internal partial class SchemaTree : DockPanel
 		Tree.AllowDrop = true;
 		Tree.DragOver += (_, e) => new NodeDragContext (this, e).HandleDragOver();
 		Tree.Drop += (_, e) => new NodeDragContext (this, e).HandleDrop();
-		ConnectionGroup.LoadFromDisk();
+		ConnectionStore.LoadFromDisk();
+		RefreshOrderAndGroups();
 	}
 
 	public void AddRepository (Repository repository)
 	{
-		repository.SortOrder = _repositories.Count;
-		_repositories.Add (repository);
+		ConnectionStore.Add (repository);
 		RefreshOrderAndGroups();
 	}
 

@@ -73,7 +73,15 @@ public class ConnectionTests
 		var deps = new DriverDependencyInfo (Databases.SqliteConnection ("x.db"));
 		new DynamicDriver ().OverrideDriverDependencies (deps);
 		Assert.DoesNotContain (deps.NuGetPackages, p => p.ID == "Microsoft.EntityFrameworkCore.Design");
-		Assert.Contains (deps.NuGetPackages, p => p.ID == "LINQPad.Drivers.Common");
+		// The built-in driver (the host answers its InternalID) doesn't add the package of the drivers' shared code
+		Assert.DoesNotContain (deps.NuGetPackages, p => p.ID == "LINQPad.Drivers.Common");
+	}
+
+	/// <summary>Add Connection's list (ChooseDriverWindow) names the program's drivers by name, the static EF Core one too.</summary>
+	[Fact]
+	public void DriverList_NamesTheProgramsDrivers ()
+	{
+		Assert.Equal (["LINQ to SQL", "Entity Framework Core", "Entity Framework Core"], DCDriverLoader.InternalDriverLoaders.Select (l => new DCDriverInfo (l).Name));
 	}
 
 	[Fact]

@@ -1,8 +1,13 @@
 using System.Diagnostics;
 using LINQPad;
+using LINQPad.Drivers.Tests;
+using LINQPad.UI;
+using LINQPad.UI.SchemaTreeInternal;
 
 namespace LINQPad.GUI.Tests;
 
+/// <summary>Points SpecialFolders at a temporary folder, so it runs with MruTests.</summary>
+[Collection (nameof (MruTests))]
 public class StartTests
 {
 	static string RepoRoot => Path.GetFullPath (Path.Combine (AppContext.BaseDirectory, "../../../../../.."));
@@ -58,6 +63,74 @@ public class StartTests
 		finally
 		{
 			SpecialFolders.UserDataLINQPad = oldData;
+			Directory.Delete (dir, true);
+		}
+	}
+
+	/// <summary>
+	/// Your connections, remembered or not, and a query saved over each; then a restart, as the explorer loads ConnectionStore
+	/// at start and MainForm opens files (UIProgram.LoadQuery under its host): the remembered one is back, with its password
+	/// and in its group, the other not; each query opens with its connection (the explorer's of the same ID, else one made
+	/// from the file) and runs over the same database. The files hold no password, a shared query no user name either; a file
+	/// whose connection's driver the program doesn't have opens with its text and no connection, and says so.
+	/// </summary>
+	[Fact]
+	public async Task Remembered_connections_and_query_files_keep_their_connections_over_a_restart ()
+	{
+		var (data, localData, host) = (SpecialFolders.UserDataLINQPad, SpecialFolders.LocalUserDataLINQPad, AppHost.Instance);
+		var dir = SpecialFolders.UserDataLINQPad = SpecialFolders.LocalUserDataLINQPad = Directory.CreateTempSubdirectory ("lp-cx").FullName;
+		AppHost.Instance = new MainFormAppHost();
+		try
+		{
+			var pg = Databases.PostgresConnection (Databases.CreatePostgresShop());
+			pg.Persist = true;
+			var sqlite = Databases.SqliteConnection (Databases.CreateSqliteShop());
+			ConnectionStore.LoadFromDisk();
+			ConnectionStore.Add (pg);
+			ConnectionStore.Add (sqlite);
+			ConnectionGroup.Groups.Add (new ConnectionGroup ("Work", [pg.ID]));
+			ConnectionGroup.SaveToDisk();
+			var paths = new[] { pg, sqlite }.Select (cx =>
+			{
+				var q = QueryRunTests.Query ("Customers.Count()", ScriptLanguage.Expression);
+				q.Repository = cx;
+				q.SaveAs (Path.Combine (dir, cx.GetDialect() + ".linq"));
+				Assert.DoesNotContain ("Password", File.ReadAllText (q.FilePath));
+				return q.FilePath;
+			}).ToArray();
+
+			ConnectionStore.LoadFromDisk();
+			var remembered = Assert.Single (ConnectionStore.Repositories);
+			Assert.Equal ((pg.ID, pg.DatabaseInfo.Password), (remembered.ID, remembered.DatabaseInfo.Password));
+			Assert.Equal ("Work", ConnectionGroup.CreateLookup()[pg.ID]);
+			foreach (var path in paths)
+			{
+				var q = UIProgram.LoadQuery (path);
+				using var runner = new QueryRunner (q);
+				var result = await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (120));
+				Assert.Null (result.Error);
+				Assert.Equal ("2\n", result.Text.ReplaceLineEndings ("\n"));
+			}
+			Assert.Same (remembered, UIProgram.LoadQuery (paths[0]).Repository);
+			var fromFile = UIProgram.LoadQuery (paths[1]).Repository;
+			Assert.Equal ((sqlite.ID, sqlite.DatabaseInfo.AttachFileName), (fromFile.ID, fromFile.DatabaseInfo.AttachFileName));
+
+			var shared = new StringWriter();
+			UIProgram.LoadQuery (paths[0]).WriteTo (shared, paths[0], true, false, null, null);
+			Assert.Contains (pg.DatabaseInfo.Database, shared.ToString());
+			Assert.DoesNotContain ("UserName", shared.ToString());
+			Assert.DoesNotContain ("Password", shared.ToString());
+
+			File.WriteAllText (paths[1], File.ReadAllText (paths[1]).Replace (typeof (LINQPad.Drivers.EFCore.DynamicDriver).FullName, "Acme.MongoDriver"));
+			var orphan = UIProgram.LoadQuery (paths[1]);
+			Assert.Null (orphan.Repository);
+			Assert.Equal ("Customers.Count()", orphan.Source);
+			Assert.Equal ("The connection needs the driver 'Acme.MongoDriver', which this program doesn't have. The query is opened without it.", orphan.ConnectionError);
+		}
+		finally
+		{
+			(SpecialFolders.UserDataLINQPad, SpecialFolders.LocalUserDataLINQPad, AppHost.Instance) = (data, localData, host);
+			ConnectionStore.Repositories.Clear();
 			Directory.Delete (dir, true);
 		}
 	}

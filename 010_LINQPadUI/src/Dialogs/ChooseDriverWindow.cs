@@ -20,12 +20,7 @@ class ChooseDriverWindow : DialogWindow
 			new Label { Content = "Build data context automatically, or use a typed data context from your own assembly:", Padding = new Thickness (0, 0, 0, 4) },
 			_list,
 			ButtonPanel.OKCancel());
-		_list.Drivers =
-		[
-			new (DCDriverLoader.LinqToSqlDriverLoader),
-			new (new DCDriverLoader (new LINQPad.Drivers.EFCore.DynamicDriver())),
-			new (new DCDriverLoader (new LINQPad.Drivers.EFCore.StaticDriver())),
-		];
+		_list.Drivers = DCDriverLoader.InternalDriverLoaders.Select (loader => new DCDriverInfo (loader)).ToArray();
 		_list.ItemActivated += (_, _) => Accept();
 		Loaded += (_, _) => _list.FocusList();
 	}

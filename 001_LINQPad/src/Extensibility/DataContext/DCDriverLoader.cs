@@ -29,6 +29,16 @@ public class DCDriverLoader
 	public static DCDriverLoader LinqToSqlDriverLoader => _linqToSqlDriverLoader ??=
 		new ((DataContextDriver)Activator.CreateInstance (Type.GetType ("LINQPad.Drivers.SqlServer.StaticDriver, LINQPad.Drivers.LinqToSql", true)));
 
+	static DCDriverLoader[] _internalDriverLoaders;
+
+	/// <summary>
+	/// The drivers built into the program, as Add Connection lists them: LINQ to SQL, then EF Core's dynamic and static
+	/// drivers (loaded by name, as the LINQ to SQL driver is). A connection names its driver by InternalID among these.
+	/// </summary>
+	public static DCDriverLoader[] InternalDriverLoaders => _internalDriverLoaders ??= [LinqToSqlDriverLoader,
+		.. new[] { "DynamicDriver", "StaticDriver" }.Select (name => new DCDriverLoader ((DataContextDriver)Activator.CreateInstance (
+			Type.GetType ("LINQPad.Drivers.EFCore." + name + ", LINQPad.Drivers.EFCore", true))))];
+
 	/// <summary>
 	/// A proxy that runs calls on this loader's driver for a connection. The program names the process that isolates
 	/// them (processName); here the proxy runs them in-process, its plainest working form: nothing that the connection

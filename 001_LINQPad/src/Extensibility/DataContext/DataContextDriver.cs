@@ -116,6 +116,7 @@ namespace LINQPad.Extensibility.DataContext
 		public object InvokeCustomOption (string optionName, params object[] data)
 		{
 			if (CustomOptionHandler != null) return CustomOptionHandler (this, optionName, data);
+			if (optionName == "InternalID") return new DCDriverLoader (this).InternalID;
 			if (optionName == "TokenizePath" && data?.FirstOrDefault () is string path)
 			{
 				var home = Environment.GetFolderPath (Environment.SpecialFolder.UserProfile);
