@@ -1,4 +1,5 @@
 using LINQPad.UI.Dialogs;
+using LINQPad.UI.SchemaTreeInternal;
 
 namespace LINQPad.UI;
 
@@ -41,6 +42,9 @@ class MainFormAppHost : GuiAppHost
 		window.Closed += (_, _) => closed();
 		window.Show();
 	};
+
+	/// <summary>The explorer's connection of the ID.</summary>
+	public override Repository FindConnection (Guid id) => ConnectionStore.Repositories.FirstOrDefault (r => r.ID == id);
 
 	public override string PromptForPassword (string name)
 	{
