@@ -96,8 +96,8 @@ namespace LINQPad
 		/// <summary>
 		/// The connection as a query file's header and the file of remembered connections hold it: its ID, driver (by its
 		/// InternalID), display name, the settings of DatabaseInfo, CustomTypeInfo and DynamicSchemaOptions that differ from
-		/// their defaults, and DriverData. The password is never written; without withLogin (a shared query) neither are the
-		/// user name and a custom connection string.
+		/// their defaults, and DriverData. The password is never written, nor a connection string to be kept encrypted; without
+		/// withLogin (a shared query) neither are the user name and a custom connection string.
 		/// </summary>
 		public XElement ToXElement (bool withLogin = true) => new ("Connection",
 			new XElement ("ID", ID),
@@ -106,7 +106,8 @@ namespace LINQPad
 			string.IsNullOrEmpty (AppConfigPath) ? null : new XElement ("AppConfigPath", AppConfigPath),
 			IsProduction ? new XElement ("IsProduction", true) : null,
 			UseMicrosoftDataSqlClient ? null : new XElement ("UseMicrosoftDataSqlClient", false),
-			SettingsToXml (DatabaseInfo, new DatabaseInfo (), name => name != "Password" && (withLogin || name is not ("UserName" or "CustomCxString"))),
+			SettingsToXml (DatabaseInfo, new DatabaseInfo (), name => name != "Password" && !(name == "CustomCxString" && DatabaseInfo.EncryptCustomCxString)
+				&& (withLogin || name is not ("UserName" or "CustomCxString"))),
 			SettingsToXml (CustomTypeInfo, new CustomTypeInfo (), _ => true),
 			SettingsToXml (DynamicSchemaOptions, new DynamicSchemaOptions (), _ => true),
 			new XElement (DriverData));

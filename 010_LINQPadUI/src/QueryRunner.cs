@@ -139,7 +139,7 @@ partial class QueryRunner : IDisposable
 		{
 			LineOffset = program.Input.EditorStartLine,
 			// C# maps the query's lines to a file of their own (#line, no generated lines before them); VB and F# keep them in the program's source.
-			SourcePath = program.Input.EditorStartLine == 0 ? ProgramLocation.ActiveQueryFileName + program.SourceFileExtension : Path.Combine (Path.ChangeExtension (program.Input.AssemblyPath, null), ProgramLocation.ActiveQueryFileName + program.SourceFileExtension),
+			SourcePath = program.Input.EditorStartLine == 0 ? ProgramLocation.ActiveQueryFileName + program.SourceFileExtension : program.QuerySourcePath,
 			Breakpoints = breakpoints
 		};
 		debugProcess.DebugError += (ex, showUser) => DebugError?.Invoke (ex, showUser);

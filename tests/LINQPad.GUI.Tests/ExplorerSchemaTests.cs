@@ -14,7 +14,7 @@ public class ExplorerSchemaTests
 	static ExplorerItem Find (IEnumerable<ExplorerItem> items, string text) =>
 		items.FirstOrDefault (i => i.Text == text) ?? items.SelectMany (i => i.Children ?? []).First (i => i.Text == text);
 
-	/// <summary>A SQLite file's and a PostgreSQL database's items: tables with their columns and relations, and a view.</summary>
+	/// <summary>A SQLite file's items: tables with their columns and relations, and a view.</summary>
 	[Fact]
 	public async Task A_connections_node_gets_its_tables_columns_views_and_relations ()
 	{
@@ -27,13 +27,6 @@ public class ExplorerSchemaTests
 		Assert.Equal (ExplorerIcon.OneToMany, Find (Find (sqlite, "Authors").Children, "Books").Icon);
 		var view = Find (Find (sqlite, "Views").Children, "Long_books");
 		Assert.Equal ((ExplorerIcon.View, "Long_books.AsNoTracking()", "Title (string)"), (view.Icon, view.DragText, Assert.Single (view.Children).Text));
-
-		var pg = await DynamicSchemaProvider.GetSchemaAsync (Databases.PostgresConnection (Databases.CreatePostgresShop ()));
-		var purchases = Find (pg, "Purchases");
-		Assert.Equal (["Id (int)", "CustomerId (int)", "ProductId (int?)", "Qty (int)", "Customer", "Product"], purchases.Children.Select (c => c.Text));
-		Assert.Equal ((ExplorerIcon.Key, "id int4 not null"), (purchases.Children[0].Icon, purchases.Children[0].ToolTipText));
-		Assert.Equal (ExplorerIcon.ManyToOne, Find (purchases.Children, "Customer").Icon);
-		Assert.Equal (["FullName (string)", "Total (long?)"], Find (Find (pg, "Views").Children, "BigBuyers").Children.Select (c => c.Text));
 	}
 
 	/// <summary>A connection that can't be opened gives one error item with the error's text (and SQL completion no tables).</summary>

@@ -131,6 +131,7 @@ public class StartTests
 		{
 			(SpecialFolders.UserDataLINQPad, SpecialFolders.LocalUserDataLINQPad, AppHost.Instance) = (data, localData, host);
 			ConnectionStore.Repositories.Clear();
+			ConnectionGroup.Groups.Clear();
 			Directory.Delete (dir, true);
 		}
 	}

@@ -97,7 +97,7 @@ public class QueryProcessTests
 	[Theory]
 	[InlineData (ScriptLanguage.VBStatements, "Dim a = 1\nDim b = a + 1\nThrow New InvalidOperationException (\"boom \" & b)", "InvalidOperationException: boom 2")]
 	[InlineData (ScriptLanguage.FSharpProgram, "let a = 1\nlet b = a + 1\nfailwithf \"boom %d\" b\n", "Exception: boom 2")]
-	public async Task VB_and_FSharp_errors_come_back_with_their_line (ScriptLanguage kind, string source, string error)
+	public async Task VBAndFSharpErrorsComeBackWithTheirLine (ScriptLanguage kind, string source, string error)
 	{
 		using var tmp = new TempFolder ();
 		using var process = ProcessClient.Start (null, "error line test");

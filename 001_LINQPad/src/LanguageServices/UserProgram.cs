@@ -20,6 +20,12 @@ public abstract class UserProgram
 
 	public abstract string SourceFileExtension { get; }
 
+	/// <summary>
+	/// Where VB and F# give the query's source: the query's file name in a folder named after the assembly, so that
+	/// diagnostics and stack frames point at the query.
+	/// </summary>
+	public string QuerySourcePath => Path.Combine (Path.ChangeExtension (Input.AssemblyPath, null), ProgramLocation.ActiveQueryFileName + SourceFileExtension);
+
 	/// <summary>The keyword that imports a namespace.</summary>
 	public virtual string ImportKeyword => "using";
 

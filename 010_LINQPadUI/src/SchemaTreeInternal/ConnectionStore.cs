@@ -5,7 +5,8 @@ namespace LINQPad.UI.SchemaTreeInternal;
 /// <summary>
 /// The connections of the explorer. Those that the user chose to remember (Repository.Persist) are kept in Connections.xml
 /// in the user's data folder, each in the form that a query file's header holds its connection (Repository.ToXElement), and
-/// are loaded at start. Their passwords are kept by the password store (PasswordManager), under the connection's name there.
+/// are loaded at start. Their passwords (and a connection string to be kept encrypted) are kept by the password store
+/// (PasswordManager), under the connection's ID.
 /// </summary>
 static class ConnectionStore
 {
@@ -25,7 +26,8 @@ static class ConnectionStore
 			{
 				var repository = Repository.FromXElement (element);
 				repository.Persist = true;
-				if (repository.GetServiceIDForPassword() is { } name) repository.DatabaseInfo.Password = PasswordManager.Instance.GetPassword (name) ?? "";
+				repository.DatabaseInfo.Password = PasswordManager.Instance.GetPassword (SecretName (repository, "Password")) ?? "";
+				if (repository.DatabaseInfo.EncryptCustomCxString) repository.DatabaseInfo.CustomCxString = PasswordManager.Instance.GetPassword (SecretName (repository, "CustomCxString")) ?? "";
 				Add (repository, false);
 			}
 			catch (DisplayToUserException ex) { Log.Write (ex.Message); }
@@ -46,10 +48,14 @@ static class ConnectionStore
 	{
 		var remembered = Repositories.Where (r => r.Persist).ToArray();
 		foreach (var r in remembered)
-			if (!string.IsNullOrEmpty (r.DatabaseInfo.Password) && r.GetServiceIDForPassword() is { } name)
-				PasswordManager.Instance.SetPassword (name, r.DatabaseInfo.Password);
+		{
+			if (!string.IsNullOrEmpty (r.DatabaseInfo.Password)) PasswordManager.Instance.SetPassword (SecretName (r, "Password"), r.DatabaseInfo.Password);
+			if (r.DatabaseInfo.EncryptCustomCxString) PasswordManager.Instance.SetPassword (SecretName (r, "CustomCxString"), r.DatabaseInfo.CustomCxString);
+		}
 		var doc = new XElement ("Connections", remembered.Select (r => r.ToXElement()));
 		Directory.CreateDirectory (SpecialFolders.UserDataLINQPad);
 		Retry.LocalFileIO (() => doc.Save (FilePath), 3);
 	}
+
+	static string SecretName (Repository repository, string setting) => ".connection:" + repository.ID + " " + setting;
 }

@@ -60,7 +60,7 @@ namespace LINQPad.LanguageServices
         /// "q/LINQPadQuery.vb"; diagnostics and stack frames point at that name.
         /// </summary>
         protected internal override SyntaxTree CreateSyntaxTree(string source, string runtimeVersion, bool partialProgram, CancellationToken cancelToken) =>
-            VisualBasicSyntaxTree.ParseText(source, GetParseOptions(partialProgram), Path.Combine(Path.ChangeExtension(Input.AssemblyPath, null), ProgramLocation.ActiveQueryFileName + SourceFileExtension), Encoding.UTF8, cancelToken);
+            VisualBasicSyntaxTree.ParseText(source, GetParseOptions(partialProgram), QuerySourcePath, Encoding.UTF8, cancelToken);
 
         protected override CompilationOptions GetCompilationOptions()
         {

@@ -44,7 +44,7 @@ namespace LINQPad.LanguageServices
 		
 		public FSharpProgram(ProgramInput input, FSharpProgram? parent, HashSet<string>? lastCompiledAssemblyRefNames, bool isInteractive) : base(input)
 		{
-			InputFilePath = Path.Combine(Path.ChangeExtension(input.AssemblyPath!, null), ProgramLocation.ActiveQueryFileName + ".fs");
+			InputFilePath = QuerySourcePath;
 			_parseData    = new LazyTask<FSharpParseData>(ct => FSharpParseData.Parse(this, ct));
 
 			// Only interactive programs get one doc provider per reference, in reference order.
@@ -145,10 +145,10 @@ namespace LINQPad.LanguageServices
 					Trace.Listeners.AddRange(oldListeners);
 				}
 				
-				// The temporary source file is kept when the snippet contains "Debugger.Launch"
+				// The temporary source file (and its folder) is kept when the snippet contains "Debugger.Launch"
 				// and removed otherwise, with any delete failure passed to Util.Try.
 				if (!Input.Source.Contains("Debugger.Launch")) 
-					Util.Try(() => File.Delete(InputFilePath));
+					Util.Try(() => { File.Delete(InputFilePath); Directory.Delete(Path.GetDirectoryName(InputFilePath)!); });
 			}
 		}
 		
