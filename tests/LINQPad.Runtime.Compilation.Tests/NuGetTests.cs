@@ -78,6 +78,31 @@ public class NuGetTests : IDisposable
 		Assert.Equal ("hi from helper\nhelper\nran\n", run.Text.ReplaceLineEndings ("\n"));
 	}
 
+	/// <summary>A package with ref/ and lib/ that only a #load-ed query, or only My Extensions, names runs with its lib assembly too.</summary>
+	[Fact]
+	public async Task PackagesOfLoadedQueriesAndMyExtensionsRunWithTheirLibAssemblies ()
+	{
+		var manager = new NugetManager();
+		manager.Initialize (false, "10.0");
+		Assert.True ((await manager.InstallAsync (new NuGetPackageRef ("Demo.Split"))).Successful);
+		const string header = "<Query Kind=\"Program\">\n  <NuGetReference>Demo.Split</NuGetReference>\n</Query>\n\nvoid Main () { }\n";
+		_tmp.Write ("Loaded.linq", header + "public static class Loaded { public static string Run () => \"load \" + Demo.Split.Run (); }");
+		Assert.Equal ("load ran\n", await RunAsync ("#load \"Loaded.linq\"\nLoaded.Run ().Dump();"));
+		_tmp.Write (Path.Combine ("Plugins", "MyExtensions.linq"), header + "public static class MyExtensions { public static string Ext (this string s) => s + Demo.Split.Run (); }");
+		Assert.Equal ("ext ran\n", await RunAsync ("\"ext \".Ext ().Dump();"));
+
+		async Task<string> RunAsync (string source)
+		{
+			var compiler = TempFolder.Open (_tmp.Write ("Query.linq", "<Query Kind=\"Statements\" />\n\n" + source)).GetCompiler (false, false);
+			var compiled = await compiler.CompileAsync();
+			Assert.True (compiled.Successful, string.Join ("\n", compiled.Diagnostics));
+			using var process = ProcessClient.Start (null, "NuGet test");
+			var run = await process.RunAsync (compiler, compiled).WaitAsync (TimeSpan.FromSeconds (60));
+			Assert.Null (run.Error);
+			return run.Text.ReplaceLineEndings ("\n");
+		}
+	}
+
 	[Fact]
 	public async Task AQueryReferencingPackagesNotDownloadedYieldsThePromptInfo ()
 	{

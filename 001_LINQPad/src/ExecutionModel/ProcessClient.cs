@@ -149,8 +149,8 @@ public class ProcessClient : IDisposable
 		_channel.Send ("run", new RunRequest
 		{
 			AssemblyPath = compiled.AssemblyPath,
-			// The query's packages run with their lib assemblies (after the ref assemblies compiled against, so they win).
-			References = [.. compiler.Program.Input.References, .. ReferenceSet.ForNuGetPackages (compiler.Query.FrameworkResolver.MajorMinorString, false, compiler.Query.NuGetReferences).RuntimePaths],
+			// The program's packages run with their lib assemblies (after the ref assemblies compiled against, so they win).
+			References = [.. compiler.Program.Input.References, .. ReferenceSet.ForNuGetPackages (compiler.Query.FrameworkResolver.MajorMinorString, false, compiler.NuGetReferences).RuntimePaths],
 			Connection = ConnectionData.From (compiler.Query.Repository),
 			ResultsInGrids = resultsInGrids,
 			EditorStartLine = compiler.Program.Input.EditorStartLine,

@@ -45,6 +45,9 @@ public abstract class QueryCompiler
 
 	protected abstract UserProgram CreateProgram ();
 
+	/// <summary>The program's NuGet packages: the query's own (and in C# those of its #load-ed queries and My Extensions).</summary>
+	public virtual NuGetPackageRef[] NuGetReferences => Query.NuGetReferences;
+
 	/// <summary>The last parse's result (no program before the first parse).</summary>
 	public ParseResult ParseResults { get; private set; } = new (null, []);
 

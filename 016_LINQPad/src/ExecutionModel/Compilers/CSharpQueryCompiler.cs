@@ -23,6 +23,8 @@ public class CSharpQueryCompiler : QueryCompiler
 	/// <summary>The #load-ed scripts (and My Extensions) that the last program took in.</summary>
 	public LinqReference[] LinqReferences { get; private set; } = [];
 
+	public override NuGetPackageRef[] NuGetReferences => [.. NuGetPackageRef.Combine (Query.NuGetReferences, LinqReferences.SelectMany (r => r.Query.NuGetReferences))];
+
 	public CSharpQueryCompiler (QueryCore query, DataContextInfo dcInfo, CSharpQueryCompiler lastCompiler, QueryCompilationOptions options)
 		: base (query, dcInfo, options)
 	{
