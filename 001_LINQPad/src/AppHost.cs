@@ -48,6 +48,10 @@ class GuiAppHost : AppHost
 	{
 		var query = new QueryCore ();
 		query.Open (path, true, true, null, null);
+		// A query over a connection compiles against its typed data context, which the driver builds on first use.
+		if (query.Repository != null)
+			try { await ExecutionModel.DataContextManager.Get (query.Repository).GetDataContextInfo (); }
+			catch (Exception ex) { throw new InvalidOperationException (query + ": " + ex.GetBaseException ().Message); }
 		var compiler = query.GetCompiler (false, false);
 		var compiled = await compiler.CompileAsync ();
 		if (!compiled.Successful) throw new InvalidOperationException (query + ": " + compiled.Diagnostics.First (d => d.IsError).LocalizedMessage);

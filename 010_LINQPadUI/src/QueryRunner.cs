@@ -15,6 +15,7 @@ partial class QueryRunner : IDisposable
 {
 	readonly QueryCore _query;
 	ProcessClient _process;
+	CancellationTokenSource _sqlCancel;
 
 	public QueryRunner (QueryCore query) => _query = query;
 
@@ -57,7 +58,7 @@ partial class QueryRunner : IDisposable
 			if (query.QueryKind.IsSql())
 				return query.Repository?.Driver == null
 					? new QueryRunResult { Text = "", Html = "", Grids = [], Error = "A SQL query needs a connection: select one in the connections explorer and choose Use Selected Connection." }
-					: await Task.Run (() => ReadSql (query.Repository, query.Source, UserOptions.Instance.MaxQueryRowsForGrid ?? int.MaxValue, default));
+					: await Task.Run (() => ReadSql (query.Repository, query.Source, UserOptions.Instance.MaxQueryRowsForGrid ?? int.MaxValue, (_sqlCancel = new()).Token));
 			// A query over a connection compiles against its typed data context, which the driver builds on first use.
 			if (query.Repository != null)
 				try
@@ -92,7 +93,7 @@ partial class QueryRunner : IDisposable
 
 	/// <summary>
 	/// Runs SQL on the connection, in batches split at GO lines (as the SQL panel's text ends each command), and gives the
-	/// last batch's rows (up to maxRows) as text and as an HTML table, or the error of the batch that fails.
+	/// last batch's rows (up to maxRows) as text and as an HTML table, or the error of the batch that fails, or Canceled (cancel stops the running command).
 	/// </summary>
 	public static QueryRunResult ReadSql (Repository repository, string sql, int maxRows, CancellationToken cancel)
 	{
@@ -129,7 +130,7 @@ partial class QueryRunner : IDisposable
 		}
 		catch (Exception ex)
 		{
-			return new QueryRunResult { Text = "", Html = "", Grids = [], Error = ex.Message, Canceled = cancel.IsCancellationRequested };
+			return new QueryRunResult { Text = "", Html = "", Grids = [], Error = cancel.IsCancellationRequested ? null : ex.Message, Canceled = cancel.IsCancellationRequested };
 		}
 	}
 
@@ -151,11 +152,19 @@ partial class QueryRunner : IDisposable
 		}
 	}
 
-	/// <summary>Cancels the run (the query process stops it and ends).</summary>
-	public void Cancel() => _process?.Cancel();
+	/// <summary>Cancels the run (the query process stops it and ends; SQL: its command stops).</summary>
+	public void Cancel()
+	{
+		_process?.Cancel();
+		_sqlCancel?.Cancel();
+	}
 
-	/// <summary>Ends the query process at once, running or not (its grids go with it).</summary>
-	public void Kill() => _process?.Kill();
+	/// <summary>Ends the query process at once, running or not (its grids go with it), and stops a running SQL command.</summary>
+	public void Kill()
+	{
+		_process?.Kill();
+		_sqlCancel?.Cancel();
+	}
 
 	void EndProcess()
 	{

@@ -93,6 +93,21 @@ public class QueryRunTests
 		Assert.Equal ("SQLite Error 1: 'no such table: missing'.", (await runner.RunAsync (null, false)).Error);
 	}
 
+	/// <summary>Cancel during a SQL query stops its command on the server (PostgreSQL's): the run ends at once as canceled, without the provider's error.</summary>
+	[Fact]
+	public async Task Cancel_stops_a_running_SQL_command ()
+	{
+		var q = Query ("select pg_sleep(20)", ScriptLanguage.SQL);
+		q.Repository = Databases.PostgresConnection ("postgres");
+		using var runner = new QueryRunner (q);
+		var run = runner.RunAsync (null, false);
+		await Task.Delay (2000);
+		runner.Cancel();
+		var result = await run.WaitAsync (TimeSpan.FromSeconds (5));
+		Assert.True (result.Canceled);
+		Assert.Null (result.Error);
+	}
+
 	/// <summary>A C# query over a connection whose database can't be opened gives the driver's error as the run's.</summary>
 	[Fact]
 	public async Task A_connection_that_fails_gives_its_error ()
@@ -267,6 +282,25 @@ public class QueryRunTests
 		Assert.Equal ("Hello Ann\n\n", result.Text.ReplaceLineEndings ("\n"));
 		Assert.Equal ($"Exception: Could not find file '{Path.Combine (dir, "Missing.linq")}'.", result.Error);
 		Assert.Equal (1, result.ErrorLine);
+	}
+
+	/// <summary>Util.Run of a query file over a connection: the driver builds the typed data context first, and the query gives its rows; a connection that can't be opened gives its error.</summary>
+	[Fact]
+	public async Task Util_Run_of_a_query_over_a_connection_gives_its_rows_or_the_connections_error ()
+	{
+		var dir = Directory.CreateTempSubdirectory().FullName;
+		var paths = new[] { Databases.CreateSqliteShop(), Path.Combine (dir, "missing", "missing.db") }.Select ((db, i) =>
+		{
+			var q = Query ("Customers.Count()", ScriptLanguage.Expression);
+			q.Repository = Databases.SqliteConnection (db);
+			q.SaveAs (Path.Combine (dir, i + ".linq"));
+			return q.FilePath;
+		}).ToArray();
+		using var runner = new QueryRunner (Query ($"(await Util.Run (@\"{paths[0]}\", QueryResultFormat.Text)).Dump();\nawait Util.Run (@\"{paths[1]}\", QueryResultFormat.Text);"));
+		var result = await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (180));
+		Directory.Delete (dir, true);
+		Assert.Equal ("2\n\n", result.Text.ReplaceLineEndings ("\n"));
+		Assert.Contains ("unable to open database file", result.Error);
 	}
 
 	/// <summary>
