@@ -43,7 +43,7 @@ internal class MainForm : GuiWindow
 		Log.TraceExecution();
 		Instance = this;
 		MainWindow = this;
-		AppHost.Instance ??= new MainFormAppHost { PostToUIThread = a => Dispatcher.BeginInvoke (a), ShowFault = ex => new ErrorWindow (ex.GetType().FullName, ex.Message, ex.ToString(), null).ShowDialog() };
+		AppHost.Instance ??= new MainFormAppHost { PostToUIThread = a => Dispatcher.BeginInvoke (a), OnUIThread = Dispatcher.CheckAccess, ShowFault = ex => new ErrorWindow (ex.GetType().FullName, ex.Message, ex.ToString(), null).ShowDialog() };
 		ThemerX.Init (false);
 
 		Title = "LINQPad";

@@ -293,6 +293,8 @@ namespace LINQPad.Drivers.EFCore
 			var cx = (IDbConnection)Activator.CreateInstance(type);
 
 			var cxString = cxInfo.EFDynamicProps().GetCxString(false, false);
+			// No string: the password was asked for and not given.
+			if (cxString.Value is null) throw new DisplayToUserException("The password for " + cxInfo.DatabaseInfo.UserName + " on " + cxInfo.DatabaseInfo.Server + " wasn't given.");
 			try
 			{
 				cx.ConnectionString = cxString;

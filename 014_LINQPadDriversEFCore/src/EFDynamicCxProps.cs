@@ -351,8 +351,9 @@ namespace LINQPad.Drivers.EFCore
 					if (hidePassword) return "(managed)";
 
 					var serviceID = GetServiceIDForPassword();
-					// A null from the lookup flows on and later makes the method return default.
-					return String.IsNullOrEmpty(serviceID) ? "" : Util.GetPassword(serviceID);
+					// A null from the lookup (none given) flows on and later makes the method return default. One given is
+					// kept on the connection (in memory: its files never hold it), so that it is asked for once.
+					return String.IsNullOrEmpty(serviceID) ? "" : DatabaseInfo.Password = Util.GetPassword(serviceID);
 				}
 
 				return hidePassword ? "".PadRight(password.Length, '*') : password;

@@ -135,4 +135,43 @@ public class StartTests
 			Directory.Delete (dir, true);
 		}
 	}
+
+	/// <summary>
+	/// A saved query over your PostgreSQL connection that isn't remembered (its file holds no password), opened afresh: its run
+	/// asks the host for the password once (off the UI thread; GetPasswordWindow followed through the code) and gives the rows;
+	/// Cancel at the prompt ends the run saying so. On the UI thread the window is modal: closed with its X, it answers at once.
+	/// </summary>
+	[Fact]
+	public async Task A_password_that_isnt_kept_is_asked_for_once_through_the_host ()
+	{
+		var (data, localData, host) = (SpecialFolders.UserDataLINQPad, SpecialFolders.LocalUserDataLINQPad, AppHost.Instance);
+		var dir = SpecialFolders.UserDataLINQPad = SpecialFolders.LocalUserDataLINQPad = Directory.CreateTempSubdirectory ("lp-pw").FullName;
+		var pg = Databases.PostgresConnection (Databases.CreatePostgresShop());
+		var (asked, answer, uiThread) = (0, pg.DatabaseInfo.Password, new object());
+		AppHost.Instance = new MainFormAppHost
+		{
+			PostToUIThread = a => ThreadPool.QueueUserWorkItem (_ => { lock (uiThread) a(); }),
+			ShowPasswordWindow = (name, give, closed) => { asked++; closed(); give (answer); }
+		};
+		try
+		{
+			var q = QueryRunTests.Query ("Customers.Count()", ScriptLanguage.Expression);
+			q.Repository = pg;
+			q.SaveAs (Path.Combine (dir, "pg.linq"));
+			foreach (var (given, expected) in new[] { (answer, "2\n"), (null, $"The password for {pg.DatabaseInfo.UserName} on {pg.DatabaseInfo.Server} wasn't given.") })
+			{
+				(asked, answer) = (0, given);
+				using var runner = new QueryRunner (UIProgram.LoadQuery (q.FilePath));
+				var result = await runner.RunAsync (null, false).WaitAsync (TimeSpan.FromSeconds (120));
+				Assert.Equal ((1, expected), (asked, result.Error ?? result.Text.ReplaceLineEndings ("\n")));
+			}
+			var onUIThread = new MainFormAppHost { OnUIThread = () => true, PostToUIThread = _ => { }, ShowPasswordWindow = (_, _, closed) => closed() };
+			Assert.Null (onUIThread.PromptForPassword ("x"));
+		}
+		finally
+		{
+			(SpecialFolders.UserDataLINQPad, SpecialFolders.LocalUserDataLINQPad, AppHost.Instance) = (data, localData, host);
+			Directory.Delete (dir, true);
+		}
+	}
 }

@@ -148,8 +148,8 @@ namespace LINQPad
 		/// <summary>The typed data context of the running query, if any.</summary>
 		public static object CurrentDataContext { get; set; }
 
-		/// <summary>The password saved under name in the program's password store; if none, a query asks the program to prompt for it (null if none is given).</summary>
-		public static string GetPassword (string name) => PasswordManager.Instance.GetPassword (name) ?? (AppHost.Instance as ExecutionModel.QueryProcessAppHost)?.PromptForPassword (name);
+		/// <summary>The password saved under name in the program's password store; if none, the host prompts for it (a query asks the program to; null if none is given).</summary>
+		public static string GetPassword (string name) => PasswordManager.Instance.GetPassword (name) ?? AppHost.Instance?.PromptForPassword (name);
 
 		/// <summary>Saves the password under name in the program's password store; null deletes it.</summary>
 		public static void SetPassword (string name, string password) => PasswordManager.Instance.SetPassword (name, password);
