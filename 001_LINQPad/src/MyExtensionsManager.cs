@@ -2,7 +2,7 @@ namespace LINQPad;
 
 /// <summary>
 /// The 'My Extensions' query: a program whose types every query can use (unless it disables them).
-/// It lives in the plugins folder under the user's documents, or where LINQPAD_MYEXTENSIONS points.
+/// It lives in the plug-ins folder that Settings → Folders sets (else its default), or where LINQPAD_MYEXTENSIONS points.
 /// </summary>
 public static class MyExtensionsManager
 {
@@ -11,8 +11,8 @@ public static class MyExtensionsManager
 	/// <summary>The path of the My Extensions query file (which needn't exist).</summary>
 	public static string QueryFilePath
 	{
-		get => _queryFilePath ??= Environment.GetEnvironmentVariable ("LINQPAD_MYEXTENSIONS") is { Length: > 0 } env ? Path.GetFullPath (env)
-			: Path.Combine (SpecialFolders.MyDocuments, "LINQPad Plugins", "MyExtensions.linq");
+		get => _queryFilePath ?? (Environment.GetEnvironmentVariable ("LINQPAD_MYEXTENSIONS") is { Length: > 0 } env ? Path.GetFullPath (env)
+			: Path.Combine (!string.IsNullOrWhiteSpace (LocalUserOptions.Instance.PluginsFolder) ? LocalUserOptions.Instance.PluginsFolder : LocalUserOptions.GetDefaultPluginsFolder (), "MyExtensions.linq"));
 		set => _queryFilePath = value == null ? null : Path.GetFullPath (value);
 	}
 

@@ -229,11 +229,12 @@ public class QueryCore
 
 	/// <summary>
 	/// Writes the file text. absoluteReferences: references relative to filePath's folder are written as full paths;
-	/// includeMyExtensions: the references and NuGet packages of My Extensions are added, so that the text stands alone
-	/// (as it's shared).
+	/// includeMyExtensions: the references and NuGet packages of My Extensions are added (unless the query disables them),
+	/// so that the text stands alone (as it's shared).
 	/// </summary>
 	public void WriteTo (TextWriter writer, string filePath, bool absoluteReferences, bool includeMyExtensions, string[] myExtensionsReferences, NuGetPackageRef[] myExtensionsPackages)
 	{
+		includeMyExtensions &= !_disableMyExtensions;
 		var folder = Path.GetDirectoryName (filePath ?? "");
 		var references = _additionalReferences
 			.Select (r => absoluteReferences && !string.IsNullOrEmpty (folder) && !Path.IsPathRooted (r) ? Path.GetFullPath (Path.Combine (folder, r)) : r)

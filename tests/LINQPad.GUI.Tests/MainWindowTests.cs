@@ -68,18 +68,29 @@ public class MainWindowTests
 	}
 
 	/// <summary>
-	/// My Extensions (File menu) on a new data folder: the command makes the file (MyExtensionsManager.CreateIfMissing) and
+	/// My Extensions (File menu) on a new data folder: the command makes the file (MyExtensionsManager.CreateIfMissing) in
+	/// the Folders page's default plug-ins folder, or in the one the page saved (read back as a new start does), and
 	/// MainForm.OpenQuery reads it; an extension method then added to it is there for a query.
 	/// </summary>
 	[Fact]
-	public async Task My_Extensions_is_made_on_a_new_data_folder_and_queries_use_what_you_add ()
+	public async Task My_Extensions_is_made_in_the_plugins_folder_and_queries_use_what_you_add ()
 	{
-		var (savedDocs, savedData) = (SpecialFolders.MyDocuments, SpecialFolders.UserDataLINQPad);
-		var dir = SpecialFolders.MyDocuments = SpecialFolders.UserDataLINQPad = Directory.CreateTempSubdirectory ("lp-myext").FullName;
+		var (savedDocs, savedData, savedLocal, savedPlugins) = (SpecialFolders.MyDocuments, SpecialFolders.UserDataLINQPad, SpecialFolders.LocalUserDataLINQPad, LocalUserOptions.Instance.PluginsFolder);
+		var dir = SpecialFolders.MyDocuments = SpecialFolders.UserDataLINQPad = SpecialFolders.LocalUserDataLINQPad = Directory.CreateTempSubdirectory ("lp-myext").FullName;
 		MyExtensionsManager.QueryFilePath = null;
 		try
 		{
+			var made = MyExtensionsManager.CreateIfMissing();
+			Assert.Equal (Path.Combine (LocalUserOptions.GetDefaultPluginsFolder(), "MyExtensions.linq"), made);
+			Assert.True (File.Exists (made));
+
+			// The Folders page's WriteControls sets the folder, OK saves it; a new start reads it.
+			LocalUserOptions.Instance.PluginsFolder = Path.Combine (dir, "My Plugins");
+			LocalUserOptions.Instance.SaveAndOverwrite();
+			LocalUserOptions.Instance.PluginsFolder = null;
+			OptionsTests.Reread (LocalUserOptions.Instance);
 			var query = UIProgram.LoadQuery (MyExtensionsManager.CreateIfMissing());
+			Assert.Equal (Path.Combine (dir, "My Plugins", "MyExtensions.linq"), query.FilePath);
 			Assert.True (query.IsMyExtensions);
 			Assert.True (MyExtensionsManager.IsEmpty);
 
@@ -91,7 +102,8 @@ public class MainWindowTests
 		}
 		finally
 		{
-			(SpecialFolders.MyDocuments, SpecialFolders.UserDataLINQPad) = (savedDocs, savedData);
+			LocalUserOptions.Instance.PluginsFolder = savedPlugins;
+			(SpecialFolders.MyDocuments, SpecialFolders.UserDataLINQPad, SpecialFolders.LocalUserDataLINQPad) = (savedDocs, savedData, savedLocal);
 			MyExtensionsManager.QueryFilePath = null;
 			Directory.Delete (dir, true);
 		}

@@ -32,7 +32,7 @@ public class OptionsTests : IDisposable
 		Directory.Delete (_root, true);
 	}
 
-	static void Reread (SerializableOptions options) => typeof (SerializableOptions).GetMethod ("Read", BindingFlags.NonPublic | BindingFlags.Instance).Invoke (options, null);
+	internal static void Reread (SerializableOptions options) => typeof (SerializableOptions).GetMethod ("Read", BindingFlags.NonPublic | BindingFlags.Instance).Invoke (options, null);
 
 	[Fact]
 	public void A_proxy_saved_on_its_page_persists_and_downloads_go_through_it ()

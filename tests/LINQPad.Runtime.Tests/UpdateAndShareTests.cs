@@ -80,7 +80,8 @@ public class UpdateAndShareTests : IDisposable
 
 	/// <summary>
 	/// Upload to Share writes the query with My Extensions' references and packages (MyExtensionsManager), as the command
-	/// hands them to ShareUploadWindow: they go into the shared query's header, but for the packages it already names.
+	/// hands them to ShareUploadWindow: they go into the shared query's header, but for the packages it already names;
+	/// a query with My Extensions turned off goes without them.
 	/// </summary>
 	[Fact]
 	public void A_query_shared_with_My_Extensions_carries_their_references_and_packages ()
@@ -103,6 +104,14 @@ public class UpdateAndShareTests : IDisposable
 			Assert.Equal (["Demo.Own", "Demo.Ext"], shared.NuGetReferences.Select (p => p.ID));
 			Assert.Equal ([Path.Combine (_folder, "Plugins", "Helpers.dll")], shared.AdditionalReferences);
 			Assert.Equal ("\"shared\".Dump();", shared.Source);
+
+			query.DisableMyExtensions = true;
+			using (var writer = new StreamWriter (path))
+				query.WriteTo (writer, query.FilePath, true, true, myExtensions.extensionPaths, myExtensions.packages);
+			shared.Open (path, false, true, null, null);
+			Assert.Equal (["Demo.Own"], shared.NuGetReferences.Select (p => p.ID));
+			Assert.Empty (shared.AdditionalReferences);
+			Assert.True (shared.DisableMyExtensions);
 		}
 		finally
 		{
