@@ -119,6 +119,8 @@ public class QueryCompilerTests
 		var parse = await compiler.ParseAsync();
 		var error = parse.Diagnostics.First (d => d.IsError);
 		Assert.InRange (error.Location.Line, 1, 2);
+		// Parsing writes no file, so it leaves no folder for one.
+		Assert.False (Directory.Exists (Path.GetDirectoryName (compiler.Program.QuerySourcePath)));
 	}
 
 	/// <summary>Runs a compiled query (UserQuery.Main, or F#'s entry point) and returns what it wrote.</summary>

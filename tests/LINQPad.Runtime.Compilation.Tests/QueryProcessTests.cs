@@ -93,17 +93,24 @@ public class QueryProcessTests
 		Assert.True (first.MessagesReceived >= 2 && first.StartupTime > TimeSpan.Zero);
 	}
 
-	/// <summary>VB and F# name the query's source as C# does, so an error thrown on the query's third line comes back with that line.</summary>
+	/// <summary>
+	/// VB and F# name the query's source as C# does, so an error thrown on the query's third line comes back with that line; an
+	/// expression's error that the runtime places on its whole statement comes back on the expression's first line.
+	/// </summary>
 	[Theory]
-	[InlineData (ScriptLanguage.VBStatements, "Dim a = 1\nDim b = a + 1\nThrow New InvalidOperationException (\"boom \" & b)", "InvalidOperationException: boom 2")]
-	[InlineData (ScriptLanguage.FSharpProgram, "let a = 1\nlet b = a + 1\nfailwithf \"boom %d\" b\n", "Exception: boom 2")]
-	public async Task VBAndFSharpErrorsComeBackWithTheirLine (ScriptLanguage kind, string source, string error)
+	[InlineData (ScriptLanguage.VBStatements, "Dim a = 1\nDim b = a + 1\nThrow New InvalidOperationException (\"boom \" & b)", "InvalidOperationException: boom 2", 2)]
+	[InlineData (ScriptLanguage.FSharpProgram, "let a = 1\nlet b = a + 1\nfailwithf \"boom %d\" b\n", "Exception: boom 2", 2)]
+	[InlineData (ScriptLanguage.Program, "void Main ()\n{\n\tthrow new InvalidOperationException (\"boom\");\n}", "InvalidOperationException: boom", 2)]
+	[InlineData (ScriptLanguage.Expression, "new int[0]\n\t.First ()", "InvalidOperationException: Sequence contains no elements", 0)]
+	[InlineData (ScriptLanguage.FSharpExpression, "failwith \"adrift\"", "Exception: adrift", 0)]
+	[InlineData (ScriptLanguage.FSharpExpression, "List.head\n  ([] : int list)", "ArgumentException: The input list was empty. (Parameter 'list')", 0)]
+	public async Task ErrorsComeBackWithTheirLine (ScriptLanguage kind, string source, string error, int line)
 	{
 		using var tmp = new TempFolder ();
 		using var process = ProcessClient.Start (null, "error line test");
 		var result = await RunAsync (process, source, kind: kind);
 		Assert.Equal (error, result.Error);
-		Assert.Equal (2, result.ErrorLine);
+		Assert.Equal (line, result.ErrorLine);
 	}
 
 	/// <summary>A changed option reaches the very next run: the process started ahead with the old one is not used.</summary>

@@ -96,10 +96,11 @@ class Server
 		{
 			while (ex is TargetInvocationException { InnerException: { } inner }) ex = inner;
 			result.Error = ex.GetType ().Name + ": " + ex.Message;
-			// The compilers give the query's own text its file name, so the first frame there is the line of the error.
+			// The compilers give the query's own text its file name, so the first frame there is the line of the error. F# places
+			// an expression's whole statement on the Dump line above the query's text: that is the query's first line.
 			if (new StackTrace (ex, true).GetFrames ().FirstOrDefault (f => ProgramLocation.IsActiveQueryPath (f.GetFileName (), true)) is { } frame)
 			{
-				result.ErrorLine = frame.GetFileLineNumber () - 1 - _request.EditorStartLine;
+				result.ErrorLine = Math.Max (0, frame.GetFileLineNumber () - 1 - _request.EditorStartLine);
 				result.ErrorColumn = Math.Max (0, frame.GetFileColumnNumber () - 1);
 			}
 		}

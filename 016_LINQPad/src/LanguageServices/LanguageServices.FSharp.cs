@@ -339,9 +339,6 @@ namespace LINQPad.LanguageServices
 		
 		static FSharpParseData ParseCore(FSharpProgram program, CancellationToken cancelToken)
 		{
-			var wd = Path.GetDirectoryName(program.InputFilePath)!;
-			if (!Directory.Exists(wd)) Directory.CreateDirectory(wd);
-
 			FSharpChecker checker;
 			FSharpParsingOptions parsingOptions;
 			FSharpProjectOptions projectOptions;

@@ -154,8 +154,9 @@ public class CSharpQueryCompiler : QueryCompiler
 		}
 		else
 		{
-			// An expression is dumped: the call opens on a line of its own, so that the query's first line keeps its columns.
-			var dumpOpen = Query.QueryKind == ScriptLanguage.Expression ? "LINQPad.Extensions.Dump (" + nl : "";
+			// An expression is dumped: the call opens on a line of its own, so that the query's first line keeps its columns,
+			// mapped to the query's first line, where a run-time error in the statement as a whole is placed.
+			var dumpOpen = Query.QueryKind == ScriptLanguage.Expression ? $"#line 1 {queryPath}{nl}LINQPad.Extensions.Dump ({nl}" : "";
 			if (Query.QueryKind == ScriptLanguage.Expression)
 				content += nl + ");";
 			content = ExtractOuterConstructsForStatements (content, queryPath, runtime, nl, out string imports, out externalized);
