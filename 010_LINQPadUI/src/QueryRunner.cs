@@ -45,6 +45,7 @@ partial class QueryRunner : IDisposable
 	public async Task<QueryRunResult> RunAsync (string selectedText, bool resultsInGrids, bool debug = false, bool breakImmediately = false, int[] breakpoints = null)
 	{
 		EndProcess();
+		_sqlCancel = new();
 		IsRunning = true;
 		try
 		{
@@ -58,7 +59,7 @@ partial class QueryRunner : IDisposable
 			if (query.QueryKind.IsSql())
 				return query.Repository?.Driver == null
 					? new QueryRunResult { Text = "", Html = "", Grids = [], Error = "A SQL query needs a connection: select one in the connections explorer and choose Use Selected Connection." }
-					: await Task.Run (() => ReadSql (query.Repository, query.Source, UserOptions.Instance.MaxQueryRowsForGrid ?? int.MaxValue, (_sqlCancel = new()).Token));
+					: await Task.Run (() => ReadSql (query.Repository, query.Source, UserOptions.Instance.MaxQueryRowsForGrid ?? int.MaxValue, _sqlCancel.Token));
 			// A query over a connection compiles against its typed data context, which the driver builds on first use.
 			if (query.Repository != null)
 				try
@@ -105,6 +106,7 @@ partial class QueryRunner : IDisposable
 			using var cx = repository.Driver.GetOpenConnection (repository);
 			using var cmd = cx.CreateCommand();
 			using var _ = cancel.Register (cmd.Cancel);
+			cancel.ThrowIfCancellationRequested();
 			foreach (var batch in batches[..^1])
 			{
 				cmd.CommandText = batch;

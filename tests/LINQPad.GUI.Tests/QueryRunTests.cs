@@ -193,7 +193,8 @@ public class QueryRunTests
 		q.SetSource ("\"started\".Dump();\nSystem.Threading.Thread.Sleep (60000);");
 		var run = runner.RunAsync (null, false);
 		Assert.True (runner.IsRunning);
-		while (output.ToString().Contains ("started") == false) await Task.Delay (50);
+		bool Started() { lock (output) return output.ToString().Contains ("started"); }
+		while (!Started()) await Task.Delay (50);
 		runner.Kill();
 		result = await run.WaitAsync (TimeSpan.FromSeconds (30));
 		Assert.True (result.Canceled);

@@ -147,11 +147,11 @@ public class StartTests
 		var (data, localData, host) = (SpecialFolders.UserDataLINQPad, SpecialFolders.LocalUserDataLINQPad, AppHost.Instance);
 		var dir = SpecialFolders.UserDataLINQPad = SpecialFolders.LocalUserDataLINQPad = Directory.CreateTempSubdirectory ("lp-pw").FullName;
 		var pg = Databases.PostgresConnection (Databases.CreatePostgresShop());
-		var (asked, answer, uiThread) = (0, pg.DatabaseInfo.Password, new object());
+		var (asked, answer) = (0, pg.DatabaseInfo.Password);
 		AppHost.Instance = new MainFormAppHost
 		{
-			PostToUIThread = a => ThreadPool.QueueUserWorkItem (_ => { lock (uiThread) a(); }),
-			ShowPasswordWindow = (name, give, closed) => { asked++; closed(); give (answer); }
+			PostToUIThread = a => a(),
+			ShowPasswordWindow = (_, give, _) => { asked++; give (answer); }
 		};
 		try
 		{
@@ -166,7 +166,7 @@ public class StartTests
 				Assert.Equal ((1, expected), (asked, result.Error ?? result.Text.ReplaceLineEndings ("\n")));
 			}
 			var onUIThread = new MainFormAppHost { OnUIThread = () => true, PostToUIThread = _ => { }, ShowPasswordWindow = (_, _, closed) => closed() };
-			Assert.Null (onUIThread.PromptForPassword ("x"));
+			Assert.Null (await Task.Run (() => onUIThread.PromptForPassword ("x")).WaitAsync (TimeSpan.FromSeconds (10)));
 		}
 		finally
 		{

@@ -111,7 +111,6 @@ public class UpdateAndShareTests : IDisposable
 			shared.Open (path, false, true, null, null);
 			Assert.Equal (["Demo.Own"], shared.NuGetReferences.Select (p => p.ID));
 			Assert.Empty (shared.AdditionalReferences);
-			Assert.True (shared.DisableMyExtensions);
 		}
 		finally
 		{

@@ -38,16 +38,19 @@ static class ConnectionStore
 	{
 		repository.SortOrder = Repositories.Count;
 		// A driver that saves a changed password changes the connection.
-		repository.PasswordSaved = _ => SaveToDisk();
+		repository.PasswordSaved = _ => SaveToDisk (repository);
 		Repositories.Add (repository);
-		if (save) SaveToDisk();
+		if (save) SaveToDisk (repository);
 	}
 
-	/// <summary>Writes the remembered connections, their passwords to the password store.</summary>
-	public static void SaveToDisk()
+	/// <summary>
+	/// Writes the remembered connections, and the passwords of changed (added, or its driver saved one) to the password store.
+	/// The others' are there already, and a password that was asked for and not to be saved stays out.
+	/// </summary>
+	public static void SaveToDisk (Repository changed)
 	{
 		var remembered = Repositories.Where (r => r.Persist).ToArray();
-		foreach (var r in remembered)
+		if (changed is { Persist: true } r)
 		{
 			if (!string.IsNullOrEmpty (r.DatabaseInfo.Password)) PasswordManager.Instance.SetPassword (SecretName (r, "Password"), r.DatabaseInfo.Password);
 			if (r.DatabaseInfo.EncryptCustomCxString) PasswordManager.Instance.SetPassword (SecretName (r, "CustomCxString"), r.DatabaseInfo.CustomCxString);
