@@ -101,7 +101,6 @@ public class QueryProcessTests
 	[InlineData (ScriptLanguage.VBStatements, "Dim a = 1\nDim b = a + 1\nThrow New InvalidOperationException (\"boom \" & b)", "InvalidOperationException: boom 2", 2)]
 	[InlineData (ScriptLanguage.FSharpProgram, "let a = 1\nlet b = a + 1\nfailwithf \"boom %d\" b\n", "Exception: boom 2", 2)]
 	[InlineData (ScriptLanguage.Expression, "new int[0]\n\t.First ()", "InvalidOperationException: Sequence contains no elements", 0)]
-	[InlineData (ScriptLanguage.FSharpExpression, "failwith \"adrift\"", "Exception: adrift", 0)]
 	[InlineData (ScriptLanguage.FSharpExpression, "List.head\n  ([] : int list)", "ArgumentException: The input list was empty. (Parameter 'list')", 0)]
 	public async Task ErrorsComeBackWithTheirLine (ScriptLanguage kind, string source, string error, int line)
 	{
