@@ -59,14 +59,23 @@ internal class FastAssemblyReader : IDisposable
 	public FastAssemblyReader(string path)
 	{
 		_stream = File.OpenRead(path);
-		_peReader = new PEReader(_stream);
+		try
+		{
+			_peReader = new PEReader(_stream);
 
-		// IsManaged opens the file a second time by path; HasMetadata can throw on a malformed
-		// image, so that failure is turned into false.
-		HasMetadata = IsManaged(path) && UtilCore.Try(() => _peReader.HasMetadata, false);
+			// IsManaged opens the file a second time by path; HasMetadata can throw on a malformed
+			// image, so that failure is turned into false.
+			HasMetadata = IsManaged(path) && UtilCore.Try(() => _peReader.HasMetadata, false);
 
-		if (HasMetadata)
-			_reader = _peReader.GetMetadataReader();
+			if (HasMetadata)
+				_reader = _peReader.GetMetadataReader();
+		}
+		catch
+		{
+			_peReader?.Dispose();
+			_stream.Dispose();
+			throw;
+		}
 	}
 
 	public FastAssemblyReader(Stream stream, bool disposeStream)
@@ -121,7 +130,7 @@ internal class FastAssemblyReader : IDisposable
 		if (_reader != null)
 			return _reader.TypeDefinitions
 				.Select(t => _reader.GetTypeDefinition(t))
-				.Where(t => (t.Attributes & TypeAttributes.Public) > 0)
+				.Where(t => (t.Attributes & TypeAttributes.VisibilityMask) == TypeAttributes.Public)
 				.Where(t => !Literal(t.Name).StartsWith("<"))
 				.Any();
 
@@ -410,7 +419,7 @@ internal class FastAssemblyReader : IDisposable
 
 			// Rejects offsets that leave under 0x100 bytes after them, so the later fixed-offset
 			// reads stay inside the file.
-			if (((ulong)rvaExeHeader > (ulong)(stream.Length - 0x100)))
+			if (((long)rvaExeHeader > stream.Length - 0x100))
 				return false;
 
 			stream.Position = rvaExeHeader;
