@@ -223,7 +223,20 @@ namespace LINQPad.Loader
 				if (!Directory.Exists(cacheFolder))
 					Directory.CreateDirectory(cacheFolder);
 
-				File.WriteAllBytes(cachePath, bytes);
+				// The bytes go to a private temporary file first and are then moved into place, so
+				// a partly written file is never seen under the cache name.
+				var tempPath = cachePath + "." + Guid.NewGuid().ToString("N") + ".tmp";
+				File.WriteAllBytes(tempPath, bytes);
+
+				try
+				{
+					File.Move(tempPath, cachePath);
+				}
+				catch (IOException) when (File.Exists(cachePath))
+				{
+					// Another process placed the file first; its copy is complete and is used.
+					File.Delete(tempPath);
+				}
 			}
 			
 			AssemblyLog.Log("Resolving native: " + name + " " + cachePath);
