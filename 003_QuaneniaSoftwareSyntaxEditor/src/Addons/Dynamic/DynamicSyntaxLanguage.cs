@@ -53,6 +53,7 @@ namespace QuaneniaSoftware.SyntaxEditor.Addons.Dynamic {
 		/// <param name="encryptionKey">The encryption key to use, or zero for no encryption.</param>
 		protected DynamicSyntaxLanguage(Assembly assembly, string manifestResourceName, int encryptionKey) : this() {
 			Stream stream = assembly.GetManifestResourceStream(manifestResourceName);
+			if (stream == null) throw new FileNotFoundException("The dynamic language XML definition '" + manifestResourceName + "' was not found.");
 			try {
 				// Passing this as the target makes the serializer fill the instance being
 				// constructed rather than return a separate language.
@@ -141,7 +142,12 @@ namespace QuaneniaSoftware.SyntaxEditor.Addons.Dynamic {
 					}
 					
 					// Assembly not loaded, try to load it
-					Assembly loadedAssembly = Assembly.Load(parts[0]);
+					Assembly loadedAssembly = null;
+					try {
+						loadedAssembly = Assembly.Load(parts[0]);
+					}
+					catch (FileNotFoundException) {
+					}
 					if (loadedAssembly != null) return loadedAssembly.GetManifestResourceStream(parts[1].Trim());
 				}
 			}
