@@ -10,23 +10,20 @@ namespace QuaneniaSoftware.SyntaxEditor.Addons.PlainText {
 		// Private Methods (2) 
 
 		private int ParseIdentifier(ITextBufferReader reader, char ch) {
-			char nextChar;
-			do {
-				// The loop always reads one character past the identifier before its condition
-				// fails.
-				nextChar = reader.Read();
-			} while ((Char.IsLetterOrDigit(nextChar)) || (nextChar == '_'));
-			// That extra character is given back unless the reader is at the end, where there is
-			// nothing to give back.
-			if (!reader.IsAtEnd) reader.ReadReverse();
+			char nextChar = reader.Peek();
+			// The loop looks one character ahead and stops before the first character that is not
+			// part of the identifier, so nothing needs to be given back.
+			while ((Char.IsLetterOrDigit(nextChar)) || (nextChar == '_')) {
+				reader.Read();
+				nextChar = reader.Peek();
+			}
 			return PlainTextTokenID.Identifier;
 		}
 
 		private int ParseNumber(ITextBufferReader reader, char ch) {
 			// Only digits are accepted, so "12.5" lexes as Number "12", Default "." and Number
 			// "5".
-			while (Char.IsDigit(reader.Read())) { }
-			if (!reader.IsAtEnd) reader.ReadReverse();
+			while (Char.IsDigit(reader.Peek())) reader.Read();
 			return PlainTextTokenID.Number;
 		}
 
