@@ -101,7 +101,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 					item.Author = codeSnippetNode.SelectSingleNode("cs:Header/cs:Author", namespaceManager).InnerText;
 
 				if (codeSnippetNode.SelectSingleNode("cs:Header/cs:Description", namespaceManager) != null)
-					item.Description = codeSnippetNode.SelectSingleNode("cs:Header/cs:Description", namespaceManager).InnerXml;
+					item.Description = codeSnippetNode.SelectSingleNode("cs:Header/cs:Description", namespaceManager).InnerText;
 
 				if (codeSnippetNode.SelectSingleNode("cs:Header/cs:HelpUrl", namespaceManager) != null)
 					item.HelpUrl = codeSnippetNode.SelectSingleNode("cs:Header/cs:HelpUrl", namespaceManager).InnerText;
@@ -545,19 +545,25 @@ namespace QuaneniaSoftware.SyntaxEditor
 		public void SaveToXml(string path)
 		{
 			XmlTextWriter writer = new XmlTextWriter(path, null);
-			writer.Formatting = Formatting.Indented;
-			writer.IndentChar = '\t';
-			writer.Indentation = 1;
+			try
+			{
+				writer.Formatting = Formatting.Indented;
+				writer.IndentChar = '\t';
+				writer.Indentation = 1;
 
-			writer.WriteStartDocument();
-			writer.WriteStartElement("CodeSnippets");
-			writer.WriteAttributeString("xmlns", XmlNS);
+				writer.WriteStartDocument();
+				writer.WriteStartElement("CodeSnippets");
+				writer.WriteAttributeString("xmlns", XmlNS);
 
-			this.SaveToXmlCore(writer);
+				this.SaveToXmlCore(writer);
 
-			writer.WriteEndDocument();
-			writer.Flush();
-			writer.Close();
+				writer.WriteEndDocument();
+				writer.Flush();
+			}
+			finally
+			{
+				writer.Close();
+			}
 		}
 		
 		/// <summary>
@@ -598,21 +604,27 @@ namespace QuaneniaSoftware.SyntaxEditor
 		public static void SaveToXml(CodeSnippet[] codeSnippets, string path)
 		{
 			XmlTextWriter writer = new XmlTextWriter(path, null);
-			writer.Formatting = Formatting.Indented;
-			writer.IndentChar = '\t';
-			writer.Indentation = 1;
+			try
+			{
+				writer.Formatting = Formatting.Indented;
+				writer.IndentChar = '\t';
+				writer.Indentation = 1;
 
-			writer.WriteStartDocument();
-			writer.WriteStartElement("CodeSnippets");
-			writer.WriteAttributeString("xmlns", XmlNS);
+				writer.WriteStartDocument();
+				writer.WriteStartElement("CodeSnippets");
+				writer.WriteAttributeString("xmlns", XmlNS);
 
-			// An empty array yields a CodeSnippets root with no children.
-			foreach (CodeSnippet codeSnippet in codeSnippets)
-				codeSnippet.SaveToXmlCore(writer);
+				// An empty array yields a CodeSnippets root with no children.
+				foreach (CodeSnippet codeSnippet in codeSnippets)
+					codeSnippet.SaveToXmlCore(writer);
 
-			writer.WriteEndDocument();
-			writer.Flush();
-			writer.Close();
+				writer.WriteEndDocument();
+				writer.Flush();
+			}
+			finally
+			{
+				writer.Close();
+			}
 		}
 
 		/// <summary>
