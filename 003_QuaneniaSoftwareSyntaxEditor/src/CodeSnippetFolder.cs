@@ -338,7 +338,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 					if (this.nestingDepth < CodeSnippetFolder.MaximumNestingDepth)
 					{
 						// Load and add folder
-						CodeSnippetFolder codeSnippetFolder = new CodeSnippetFolder(System.IO.Path.GetFileNameWithoutExtension(directory), directory, this.searchPattern, headerOnly, this.nestingDepth + 1);
+						CodeSnippetFolder codeSnippetFolder = new CodeSnippetFolder(System.IO.Path.GetFileName(directory), directory, this.searchPattern, headerOnly, this.nestingDepth + 1);
 						this.childFolders.Add(codeSnippetFolder);
 					}
 				}
