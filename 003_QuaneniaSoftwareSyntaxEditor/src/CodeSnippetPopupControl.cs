@@ -525,6 +525,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				}
 				if (memberListPopup != null) {
 					memberListPopup.Hidden -= new EventHandler(this.memberListPopup_Hidden);
+					memberListPopup.Dispose();
 					memberListPopup = null;
 				}
 				rootFolder = null;
