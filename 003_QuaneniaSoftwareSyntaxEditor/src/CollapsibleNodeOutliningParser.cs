@@ -266,12 +266,12 @@ namespace QuaneniaSoftware.SyntaxEditor {
 						// Searches upward for the open node with the same key; after a language
 						// transition it moves further up to the nearest transition node.
 						while (!matchingOpenNode.IsRoot) {
-							if (matchingOpenNode.ParseData.Key == nodeData.Node.Key) {
+							if ((matchingOpenNode.ParseData != null) && (matchingOpenNode.ParseData.Key == nodeData.Node.Key)) {
 
 								// Check for non-matching language transition
 								if (lastOutlineWasLanguageTransition) {
 									while (!matchingOpenNode.IsRoot) {
-										if (matchingOpenNode.ParseData.IsLanguageTransition) break;
+										if ((matchingOpenNode.ParseData != null) && (matchingOpenNode.ParseData.IsLanguageTransition)) break;
 										matchingOpenNode = matchingOpenNode.ParentNode;
 									}
 								}
@@ -365,6 +365,8 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				position = Math.Max(position, Math.Min(nodeData != null ? nodeData.Offset : int.MaxValue, nextNodePosition) - 1);
 
 			}
+
+			this.nodeDataList.Clear();
 
 			// Return the updated range
 			return new TextRange(firstUpdateLineResult, Math.Max(position, lastUpdateLineResult));
