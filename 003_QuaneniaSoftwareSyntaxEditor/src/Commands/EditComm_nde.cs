@@ -265,7 +265,7 @@ namespace QuaneniaSoftware.SyntaxEditor.Commands
     {
         public override void Execute(EditCommandContext context)
         {
-            int line = context.View.FirstVisibleDisplayLineIndex + (context.View.VisibleDisplayLineCount / 2) - 1;
+            int line = Math.Max(context.View.FirstVisibleDisplayLineIndex, context.View.FirstVisibleDisplayLineIndex + (context.View.VisibleDisplayLineCount / 2) - 1);
             if (context.SyntaxEditor.VirtualSpaceAtDocumentEndEnabled == false)
                 line = Math.Min(context.View.DisplayLines.Count - 1, line);
 
