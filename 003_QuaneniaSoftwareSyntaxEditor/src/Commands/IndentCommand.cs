@@ -137,9 +137,9 @@ namespace QuaneniaSoftware.SyntaxEditor.Commands
 
                 // Select text
                 if (originalStartOffset <= originalEndOffset)
-                    context.Selection.SelectRange(new TextRange(originalStartOffset + (atFirstLineStart ? 0 : 1), originalEndOffset + indentationLength));
+                    context.Selection.SelectRange(new TextRange(originalStartOffset + (atFirstLineStart ? 0 : (context.Document.AutoConvertTabsToSpaces ? context.Document.TabSize : 1)), originalEndOffset + indentationLength));
                 else
-                    context.Selection.SelectRange(new TextRange(originalStartOffset + indentationLength, originalEndOffset + (atFirstLineStart ? 0 : 1)));
+                    context.Selection.SelectRange(new TextRange(originalStartOffset + indentationLength, originalEndOffset + (atFirstLineStart ? 0 : (context.Document.AutoConvertTabsToSpaces ? context.Document.TabSize : 1))));
             }
             finally
             {
