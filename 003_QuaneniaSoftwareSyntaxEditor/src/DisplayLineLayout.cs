@@ -210,7 +210,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 				if (relativeX < 0) 
 					return this.charLayoutData.Count;
 				else
-					return this.charLayoutData.Count + (relativeX / this.virtualCharWidth) + 1;
+					return this.charLayoutData.Count + Math.Max(0, (x - this.EndCharRightX - this.lineEndCharWidth + (this.virtualCharWidth / 2)) / this.virtualCharWidth) + 1;
 			}
 
 			int min = 0;
