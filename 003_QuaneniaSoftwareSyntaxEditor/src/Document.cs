@@ -638,8 +638,11 @@ namespace QuaneniaSoftware.SyntaxEditor
 			}
 			
 			// Search from document start
-			if (layer.Count > 0)
-				return layer[0];
+			for (int i = 0; i < layer.Count; i++) {
+				SpanIndicator indicator = layer[i];
+				if ((ignoreNavigationFlag) || (indicator.CanNavigateTo))
+					if (indicator.Name == name) return indicator;
+			}
 			
 			return null;
 		}
@@ -683,7 +686,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 		internal SpanIndicator FindPreviousSpanIndicatorCore(SpanIndicatorLayer layer, int startOffset, string name, bool ignoreNavigationFlag) {
 			int index = layer.BinarySearch(startOffset);
 			if (index < 0) index = ~index;
-			for (int i = index; i >= 0; i--) {
+			for (int i = Math.Min(index, layer.Count - 1); i >= 0; i--) {
 				SpanIndicator indicator = layer[i];
 				if (indicator.TextRange.EndOffset < startOffset) {
 					if ((ignoreNavigationFlag) || (indicator.CanNavigateTo))
@@ -692,8 +695,11 @@ namespace QuaneniaSoftware.SyntaxEditor
 			}
 			
 			// Search from document end
-			if (layer.Count > 0)
-				return layer[layer.Count - 1];
+			for (int i = layer.Count - 1; i >= 0; i--) {
+				SpanIndicator indicator = layer[i];
+				if ((ignoreNavigationFlag) || (indicator.CanNavigateTo))
+					if (indicator.Name == name) return indicator;
+			}
 			
 			return null;
 		}
@@ -707,8 +713,8 @@ namespace QuaneniaSoftware.SyntaxEditor
 		/// <param name="font">The font to use within the HTML.</param>
 		/// <returns>A string that contains the HTML clipboard data.</returns>
 		public virtual string GetSubstringAsHtmlForClipboard(int offset, int length, Font font) {
-			// Both selection markers reuse the StartFragment placeholder.
-			string texthtmlHeader = "Format:HTML Format\r\nVersion:1.0\r\nStartHTML:<<<<<<<1\r\nEndHTML:<<<<<<<2\r\nStartFragment:<<<<<<<3\r\nEndFragment:<<<<<<<4\r\nStartSelection:<<<<<<<3\r\nEndSelection:<<<<<<<3\r\n";
+			// The selection markers reuse the StartFragment and EndFragment placeholders.
+			string texthtmlHeader = "Format:HTML Format\r\nVersion:1.0\r\nStartHTML:<<<<<<<1\r\nEndHTML:<<<<<<<2\r\nStartFragment:<<<<<<<3\r\nEndFragment:<<<<<<<4\r\nStartSelection:<<<<<<<3\r\nEndSelection:<<<<<<<4\r\n";
 			string htmlSelectionTitle = "SyntaxEditor Code Snippet";
 			string rawBeforeHtml = "<!DOCTYPE HTML PUBLIC \"-//W3C//DTD HTML 4.0 Transitional//EN\">\r\n<HTML><HEAD><TITLE>" + htmlSelectionTitle + "</TITLE></HEAD><BODY><!--StartFragment-->";
 			string rawAfterHtml = "<!--EndFragment--></BODY></HTML>";
