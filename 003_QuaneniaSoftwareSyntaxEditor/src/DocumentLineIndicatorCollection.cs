@@ -148,6 +148,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				// Remove all indicators in the deletion range (the whole lines, not just where the text deleted)
 				while (index < this.list.Count) {
 					if (this[index].DocumentLineIndex >= e.Modification.DeletionEndLineIndex) break;
+					if (this[index].DocumentLineIndex == e.Modification.StartLineIndex) { index++; continue; }
 					this.RemoveAt(index);
 				}
 
@@ -196,9 +197,10 @@ namespace QuaneniaSoftware.SyntaxEditor {
 			indicator.SetDocumentLineIndex(documentLineIndex);
 
 			int index = this.BinarySearch(documentLineIndex);
-			// Inserting at the first index of an existing run places the new indicator ahead of
+			// Inserting after the last index of an existing run places the new indicator behind
 			// others on that line.
 			if (index < 0) index = ~index;
+			else while ((index < this.list.Count) && (this[index].DocumentLineIndex == documentLineIndex)) index++;
 			this.list.Insert(index, indicator);
 
 			// The added event fires after the list is updated, so handlers see the indicator in
