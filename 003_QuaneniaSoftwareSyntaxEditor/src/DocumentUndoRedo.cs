@@ -745,7 +745,10 @@ namespace QuaneniaSoftware.SyntaxEditor
 		{
 			object[] items = (object[])info.GetValue("groups", typeof(object[]));
 			if (items != null)
-				this.groups = new Stack();
+			{
+				Array.Reverse(items);
+				this.groups = new Stack(items);
+			}
 			this.undoStack = (UndoableModificationStack)info.GetValue("undoStack", typeof(UndoableModificationStack));
 			this.undoStackCapacity = info.GetInt32("undoStackCapacity");
 			this.redoStack = (UndoableModificationStack)info.GetValue("redoStack", typeof(UndoableModificationStack));
@@ -862,6 +865,8 @@ namespace QuaneniaSoftware.SyntaxEditor
 					if (savePointType == SavePointType.Original)
 						savePointType = SavePointType.None;
 				redoStack.Clear();
+				if (savePointType == SavePointType.RedoModification)
+					savePointType = SavePointType.None;
 
 				this.document.OnUndoRedoStateChanged(new UndoRedoStateChangedEventArgs(this.document, undoableModification, changeType, enabledStatesChanged));
 			}
@@ -1254,6 +1259,8 @@ namespace QuaneniaSoftware.SyntaxEditor
 					else if (this.undoStack.Push(group))
 						this.UpdateSavePointForUndoStackChange();
 					this.redoStack.Clear();
+					if (savePointType == SavePointType.RedoModification)
+						savePointType = SavePointType.None;
 				}
 
 				// Call event
