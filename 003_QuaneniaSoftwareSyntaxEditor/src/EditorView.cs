@@ -439,7 +439,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 					int startOffset = selection.FirstOffset;
 					int selectionEndOffset = 0;
 					// With smart indentation and non-whitespace after the caret, only the typed
-					// text goes in here. The indent is applied after the finally block, so it
+					// text goes in here. The indent is applied later, before the finally block, so it
 					// replaces autoLength characters at the new selection end as a separate
 					// AutoIndent modification inside the same undo group.
 					if ((doAutoIndent) && (type == DocumentModificationType.Enter)) {	// Insert the text now and the indent afterwards
@@ -449,7 +449,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 					else {	// Otherwise...
 
 						// Insert the text
-						selectionEndOffset = (virtualCharFillString.Length + text.Length + autoIndent.Length);
+						selectionEndOffset = (virtualCharFillString.Length + ((text != null) ? text.Length : 0) + autoIndent.Length);
 						// Without smart indentation, the auto-indent text is inserted together
 						// with the typed text, and the autoLength whitespace characters after the
 						// selection are replaced as well. For example, a selection followed by "
@@ -498,14 +498,15 @@ namespace QuaneniaSoftware.SyntaxEditor {
 
 					return true;
 				}
+
+				// Auto-indent
+				if ((doAutoIndent) && (!syntaxEditor.Document.ReplaceText(DocumentModificationType.AutoIndent, selection.EndOffset, autoLength, autoIndent, options, new WeakReference(this)))) return false;
 			}
 			finally {
 				if (groupActions) syntaxEditor.Document.UndoRedo.EndGroup();
 				if (isBlockSelection) syntaxEditor.Document.ResumeParsing();
 				selection.ResumeEvents();
 			}
-			// Auto-indent
-			if ((doAutoIndent) && (!syntaxEditor.Document.ReplaceText(DocumentModificationType.AutoIndent, selection.EndOffset, autoLength, autoIndent, options, new WeakReference(this)))) return false;
 
 			return true;
 		}
