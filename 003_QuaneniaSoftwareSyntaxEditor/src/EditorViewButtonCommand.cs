@@ -177,11 +177,12 @@ namespace QuaneniaSoftware.SyntaxEditor {
 							new float[] {0, 0, 0, .5f, 0},                       
 							new float[] {0, 0, 0, 0, 1f}
 						});
-					ImageAttributes ia = new ImageAttributes();
-					ia.SetColorMatrix(cm);
-					// This overload is used because it accepts ImageAttributes. The source
-					// rectangle is the whole image, drawn at its own size with no scaling.
-					e.Graphics.DrawImage(this.Image, new Rectangle(x, y, this.Image.Width, this.Image.Height), 0, 0, this.Image.Width, this.Image.Height, System.Drawing.GraphicsUnit.Pixel, ia);
+					using (ImageAttributes ia = new ImageAttributes()) {
+						ia.SetColorMatrix(cm);
+						// This overload is used because it accepts ImageAttributes. The source
+						// rectangle is the whole image, drawn at its own size with no scaling.
+						e.Graphics.DrawImage(this.Image, new Rectangle(x, y, this.Image.Width, this.Image.Height), 0, 0, this.Image.Width, this.Image.Height, System.Drawing.GraphicsUnit.Pixel, ia);
+					}
 				}
 			}
 		}
