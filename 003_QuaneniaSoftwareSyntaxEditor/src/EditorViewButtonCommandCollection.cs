@@ -84,8 +84,10 @@ namespace QuaneniaSoftware.SyntaxEditor {
 		/// Disposes of all the items in the collection.
 		/// </summary>
 		public void Dispose() {
-			// Only drops the editor reference. Commands keep their Invalidate subscriptions, and
-			// their links stay in the views.
+			// Clears the commands, which detaches their Invalidate handlers and removes their links
+			// from the views, then drops the editor reference.
+			if (this.syntaxEditor != null)
+				this.Clear();
 			this.syntaxEditor = null;
 		}
 
@@ -169,14 +171,16 @@ namespace QuaneniaSoftware.SyntaxEditor {
 		/// <param name="value">The value of the element to remove from <i>index</i>.</param>
 		protected override void OnRemoveComplete(int index, object value) {
 			((EditorViewButtonCommand)value).Invalidate -= new EditorViewButtonLinkEventHandler(this.command_Invalidate);
-			// Removes every link bound to this command in each view, matched by reference, even if
-			// a duplicate entry is still in the list. Walking backward keeps indices valid while
-			// removing.
+			// Removes one link bound to this command in each view, matched by reference, so a
+			// duplicate entry still in the list keeps its link. Walking backward keeps indices valid
+			// while removing.
 			foreach (EditorView view in this.syntaxEditor.Views) {
 				for (int i = view.Children.Count - 1; i >= 0; i--) {
 					object child = view.Children[i];
-					if ((child is EditorViewButtonLink) && (((EditorViewButtonLink)child).Command == value))
+					if ((child is EditorViewButtonLink) && (((EditorViewButtonLink)child).Command == value)) {
 						view.Children.Remove(child);
+						break;
+					}
 				}
 			}
 			this.syntaxEditor.ExecuteUserInterfaceCommand(UserInterfaceCommands.InvalidateAll);
