@@ -337,9 +337,9 @@ namespace QuaneniaSoftware.SyntaxEditor
 		internal void ResetCurrent()
 		{
 			this.currentInfo.text = string.Empty;
+			this.currentInfo.foreColor = Color.Empty;
 			this.currentInfo.backColor = Color.Empty;
-			// Font fields go back to the defaults only when they were changed. foreColor is not
-			// cleared here, so it carries over until it is set again.
+			// Font fields go back to the defaults only when they were changed.
 			if (this.currentInfo.hasBoldItalicChange)
 			{
 				this.currentInfo.bold = this.defaultFontBold;
