@@ -734,6 +734,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 			
 			// Remove "selected" within the code
 			string selectedText = intelliPrompt.SyntaxEditor.SelectedView.SelectedText.Replace("\r", string.Empty);
+			string unindentedSelectedText = selectedText;
 			int selectedIndex = Extensions.IndexOfOrdinal(code, "$selected$", 0);
 			while (selectedIndex != -1) {
 
@@ -764,7 +765,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 					}
 				}
 				if (autoIndentString.Length > 0) {
-					selectedText = AutoIndent(selectedText, autoIndentString);
+					selectedText = AutoIndent(unindentedSelectedText, autoIndentString);
 				}
 				
 				// Replace the 'selected' text within the source code to the actual value of "selected" in the previous control if any text was selected
