@@ -268,8 +268,9 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				(intelliPrompt.SyntaxEditor.Caret.Offset == offset + length)) {
 
 				new KeyTypedEventArgs(Keys.None, e.KeyChar, false, new QuaneniaSoftware.SyntaxEditor.Commands.TypingCommand(e.KeyChar, false));
+				int typedLength = length;
 				intelliPrompt.SyntaxEditor.Document.InsertText(DocumentModificationType.Typing, intelliPrompt.SyntaxEditor.Caret.Offset, e.KeyChar.ToString(), DocumentModificationOptions.RetainSelection);
-				length ++;
+				length = typedLength;
 				
 				// Starts an AutoComplete undo group so the replace below is grouped with the typed
 				// char. UndoRedoGroupPending marks the group as open.
