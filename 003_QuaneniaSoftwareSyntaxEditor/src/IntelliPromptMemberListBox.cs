@@ -244,7 +244,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 
             // Nothing matched, so the first item becomes a tentative selection.
             this.VirtualSelectedIndex = 0;
-            if ((0 != oldTopIndex) || (!this.virtualSelection))
+            if ((0 != oldTopIndex) || (!oldIsSelectionvirtual))
                 this.Invalidate();
 
             return multipleMatches;
