@@ -83,9 +83,12 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				return lexicalStateTransition;
 			}
 			set {
-				// Only stores the reference. The transition's parent is not set to this scope
-				// here.
+				// Stores the reference and sets the transition's parent to this scope.
+				if (lexicalStateTransition != null)
+					lexicalStateTransition.Parent = null;
 				lexicalStateTransition = value;
+				if (lexicalStateTransition != null)
+					lexicalStateTransition.Parent = this;
 			}
 		}
 		#endregion
