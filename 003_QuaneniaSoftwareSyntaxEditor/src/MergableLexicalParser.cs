@@ -126,7 +126,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 					ILexicalScope scopeForStack;
 					// A scope that switched state through a transition is restored as its child
 					// scope and state, so parsing resumes inside the embedded language.
-					if (parentToken.LexicalScope.LexicalStateTransition != null)
+					if ((parentToken.LexicalScope != null) && (parentToken.LexicalScope.LexicalStateTransition != null))
 						scopeForStack = parentToken.LexicalScope.LexicalStateTransition.ChildLexicalScope;
 					else
 						scopeForStack = parentToken.LexicalScope;
