@@ -84,8 +84,12 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				if (match.StartOffset >= reader.Offset) {
 					while (reader.Offset < match.EndOffset)
 						reader.Read();
-					if (!reader.HasStackEntries)
+					if (!reader.HasStackEntries) {
 						lookAheadTokenStack.RemoveAt(0);
+						lastToken = match;
+						if (match.HasFlag(LexicalParseFlags.LanguageChange) && !match.HasFlag(LexicalParseFlags.LanguageStart))
+							languageEndOffset = Math.Min(match.EndOffset, languageEndOffset);
+					}
 					return match;
 				}
 			}
