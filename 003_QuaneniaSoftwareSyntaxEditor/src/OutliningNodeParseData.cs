@@ -46,9 +46,8 @@ namespace QuaneniaSoftware.SyntaxEditor {
 		/// </summary>
 		[SuppressMessage("Microsoft.Usage", "CA1303")]
 		public override int GetHashCode() {
-			// The hash is based on the reference while Equals compares keys, so equal instances
-			// can still have different hash codes.
-			return base.GetHashCode();
+			// The hash is based on the key, matching Equals, so equal instances share a hash code.
+			return (this.key == null ? 0 : this.key.GetHashCode());
 		}
 
 		/// <summary>
