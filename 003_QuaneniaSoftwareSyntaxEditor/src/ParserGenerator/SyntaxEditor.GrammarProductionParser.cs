@@ -120,7 +120,7 @@ namespace QuaneniaSoftware.SyntaxEditor.ParserGenerator {
             char read;
             GrammarNode node;
             // With processOne set, the loop stops after one character has been handled. Whitespace
-            // also counts as that one character, so "| 'a'" yields no operand.
+            // is skipped and does not count as that one character.
             bool done = processOne;
             while (!this.IsEnd) {
                 // startIndex is reused to hold the offset of the character being read. Child nodes
@@ -215,6 +215,10 @@ namespace QuaneniaSoftware.SyntaxEditor.ParserGenerator {
                         // "<?" is treated as an alternation condition only inside a single-operand
                         // parse, that is, right after '|'. Its guarded operand is then parsed and
                         // attached as its child.
+                        if (this.IsEnd)
+                            throw new InvalidGrammarException(this.nonTerminalKey, this.productionPosition, 
+                                string.Format("Unexpected end in a semantic code block specification in the '{0}' production near:\r\n{1}", 
+                                this.nonTerminalKey, this.GetCurrentProductionContext()));
                         bool isAlternationCondition = (this.Peek() == '?') && processOne;
                         result.Children.Add(this.ProcessSemanticCode(isAlternationCondition));
                         if (isAlternationCondition)
@@ -247,7 +251,7 @@ namespace QuaneniaSoftware.SyntaxEditor.ParserGenerator {
                     case '\t':
                     case '\n':
                     case '\r':
-                        break;
+                        continue;
                     default:
                         throw new InvalidGrammarException(this.nonTerminalKey, this.productionPosition, 
                             string.Format("An invalid character '{0}' was found in the '{1}' production near:\r\n{2}", 
@@ -256,6 +260,12 @@ namespace QuaneniaSoftware.SyntaxEditor.ParserGenerator {
                 if (done)
                     break;
             }
+
+            // A level opened with a delimiter must be closed by it
+            if ((endDelimiter != '\0') && (!done))
+                throw new InvalidGrammarException(this.nonTerminalKey, this.productionPosition,
+                    string.Format("Missing closing character '{0}' in the '{1}' production near:\r\n{2}",
+                    endDelimiter, this.nonTerminalKey, this.GetCurrentProductionContext()));
 
             // Make sure there was something as a production
             if (result.Children.Count == 0)
