@@ -183,13 +183,13 @@ namespace QuaneniaSoftware.SyntaxEditor.ParserGenerator {
 
 			int nonEditableLanguageCount = 0;
 			while (!this.peekToken.IsDocumentEnd) {
-				if (this.lookAheadToken.HasFlag(LexicalParseFlags.LanguageStart))
+				if (this.peekToken.HasFlag(LexicalParseFlags.LanguageStart))
 					nonEditableLanguageCount++;
-				else if (this.lookAheadToken.HasFlag(LexicalParseFlags.LanguageChange))
+				else if (this.peekToken.HasFlag(LexicalParseFlags.LanguageChange))
 					nonEditableLanguageCount--;
 
 				// Loop if a lexical transition token
-				if ((((nonEditableLanguageCount <= 0) && (this.peekToken.LexicalState == null))) || (this.peekToken.LexicalState.LexicalStateTransitionLexicalState == null))
+				if ((nonEditableLanguageCount <= 0) && ((this.peekToken.LexicalState == null) || (this.peekToken.LexicalState.LexicalStateTransitionLexicalState == null)))
 					break;
 				else
 					this.peekToken = this.GetNextTokenCore();
