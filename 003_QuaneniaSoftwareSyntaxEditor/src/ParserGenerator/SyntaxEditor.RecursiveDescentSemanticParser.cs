@@ -102,9 +102,8 @@ namespace QuaneniaSoftware.SyntaxEditor.ParserGenerator {
 			// start/end pairs are balanced, so in "( ( ) )" it stops at the final ')'.
 			int level = 1;
 			
-			// Unlike the other overloads, this one does not stop at language-change tokens.
-			// However, TokenIs never matches such a token.
-			while (!this.lexicalParser.IsAtEnd) {
+			// Like the other overloads, this one stops at language-change tokens.
+			while (!this.lexicalParser.IsAtEnd && !this.TokenIsLanguageChange(this.lexicalParser.LookAheadToken)) {
 				if (this.TokenIs(this.lexicalParser.LookAheadToken, startTokenID))
 					level++;
 				else if (this.TokenIs(this.lexicalParser.LookAheadToken, endTokenID))
