@@ -172,10 +172,9 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				int totalDisplayLineCount = printView.DisplayLines.Count;
 				if (printDocument.PrinterSettings.PrintRange == PrintRange.Selection)
 					totalDisplayLineCount = printView.DisplayLines.IndexOf(Math.Max(0, printSelectionTextRange.EndOffset - 1)) - printView.DisplayLines.IndexOf(printSelectionTextRange.StartOffset) + 1;
-				// Integer division plus one, so a partial last page is counted. It also adds a
-				// page when the lines divide evenly: 100 lines at 50 per page gives 3. A zero
-				// lines-per-page count is treated as 1 to avoid dividing by zero.
-				totalPageCount = (totalDisplayLineCount / ((printView.VisibleDisplayLineCount == 0) ? 1 : printView.VisibleDisplayLineCount)) + 1;
+				// Rounded up, so a partial last page is counted: 100 lines at 50 per page gives 2,
+				// 101 gives 3. A zero lines-per-page count is treated as 1 to avoid dividing by zero.
+				totalPageCount = (totalDisplayLineCount + ((printView.VisibleDisplayLineCount == 0) ? 1 : printView.VisibleDisplayLineCount) - 1) / ((printView.VisibleDisplayLineCount == 0) ? 1 : printView.VisibleDisplayLineCount);
 			}
 
 			// Draw the page number on the page
@@ -185,6 +184,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 			e.Graphics.DrawString(String.Format(pageTextFormat, printPageNumber++, totalPageCount), normalFont, SystemBrushes.WindowText, pageNumberBounds, sf);
 
 			sf.Dispose();
+			normalFont.Dispose();
 		}
 		
 		/// <summary>
@@ -328,9 +328,11 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				printView.DisplayLines.SetAvailableWidth((wordWrap == WordWrapType.None) ? Int32.MaxValue : printView.TextAreaBounds.Width);
 				printView.DisplayLines.Invalidate();
 
-				// Same rounding as during printing: whole pages plus one, with a zero
+				// Same rounding as during printing: rounded up to whole pages, with a zero
 				// lines-per-page count treated as 1.
-				return (printView.DisplayLines.Count / ((printView.VisibleDisplayLineCount == 0) ? 1 : printView.VisibleDisplayLineCount)) + 1;
+				int pageCount = (printView.DisplayLines.Count + ((printView.VisibleDisplayLineCount == 0) ? 1 : printView.VisibleDisplayLineCount) - 1) / ((printView.VisibleDisplayLineCount == 0) ? 1 : printView.VisibleDisplayLineCount);
+				((DisposableObject)printView).Dispose();
+				return pageCount;
 			}
 		}
 
