@@ -52,6 +52,12 @@ namespace QuaneniaSoftware
 
         protected override void OnCheckedChanged (EventArgs e)
         {
+            if (Settings.IsWine == false)
+            {
+                base.OnCheckedChanged (e);
+                return;
+            }
+
             ((EventHandler) Events [CheckChangedEvent])?.Invoke (this, e);
         }
     }
@@ -427,7 +433,7 @@ namespace LINQPad {
 			var count = reader.ReadInt32();
 			var paramType = Enumerable.Range (0, count).Select (_ => DeserializeType (reader)).ToArray();
 
-			var mi = type.GetMethod (name, Flags, null, paramType, null);
+			var mi = type.GetMethod (name, Flags | BindingFlags.Static, null, paramType, null);
 			
 			if (mi == null)
 				throw new InvalidOperationException ("Cannot resolve method " + name + " " + string.Join (",", paramType.Select (t => t.ToString())) + " in type " + typeName + ".");
@@ -452,6 +458,7 @@ namespace LINQPad {
 			var type   = DeserializeType (reader);
 			var length = reader.ReadInt32();
 			var array  = Array.CreateInstance (type, length);
+			if (!isList && id > 0) graph.AddObject (id, array);
 			
 			for (var i = 0; i < length; i++)
 				array.SetValue (DeserializeValueInternal (reader, null, graph), i);
@@ -460,7 +467,6 @@ namespace LINQPad {
 			
 			if (isList)
 				aResult = Enumerable.ToList ((dynamic) array);
-			else if (id > 0) graph.AddObject (id, aResult);
 
 			return aResult;
 		}
@@ -550,7 +556,7 @@ namespace LINQPad {
 		
 		static Type ResolveType (string name) {
 			name = name.Replace ("~~.", "QuaneniaSoftware.SyntaxEditor.");
-			var ix = name.IndexOf (',');
+			var ix = name.IndexOf (',', name.LastIndexOf (']') + 1);
 			if (ix == -1) return Type.GetType (name);
 
 			var assemblyFullName = name.Substring (ix + 1).Trim();
