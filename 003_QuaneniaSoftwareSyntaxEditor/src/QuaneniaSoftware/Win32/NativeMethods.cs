@@ -261,7 +261,7 @@ namespace QuaneniaSoftware.Win32
 		internal const int DT_MODIFYSTRING = 0x00010000;
 		internal const int DT_RTLREADING = 0x00020000;
 		internal const int DT_WORD_ELLIPSIS = 0x00040000;
-		internal const int LB_SETTOPINDEX = 0x019f;
+		internal const int LB_SETTOPINDEX = 0x0197;
 		/// <summary>
 		/// Background modes passed to SetBkMode.
 		/// </summary>
@@ -299,10 +299,10 @@ namespace QuaneniaSoftware.Win32
 		/// </remarks>
 		internal static void DrawText(IntPtr hdc, string lpStr, int nCount, RECT lpRect, int wFormat, float xScale, float yScale)
 		{
-			if (xScale != 1.0f)
+			if (xScale != 1.0f || yScale != 1.0f)
 			{
-				// Only xScale is tested, so a call with xScale 1.0 and any other yScale leaves the
-				// whole rectangle unscaled. Ceiling rounds every edge up: at 0.5 a left edge of 21
+				// The rectangle is scaled when either factor differs from 1.0. Ceiling rounds
+				// every edge up: at 0.5 a left edge of 21
 				// becomes 11, not 10.
 				lpRect.left = (int)Math.Ceiling(lpRect.left * xScale);
 				lpRect.top = (int)Math.Ceiling(lpRect.top * yScale);
@@ -330,10 +330,10 @@ namespace QuaneniaSoftware.Win32
 		/// </remarks>
 		internal static void FillRect(IntPtr hdc, RECT lpRect, IntPtr hBrush, float xScale, float yScale)
 		{
-			if (xScale != 1.0f)
+			if (xScale != 1.0f || yScale != 1.0f)
 			{
-				// Same rule as the DrawText wrapper: yScale is ignored unless xScale differs from
-				// 1.0, and each edge is rounded up with Math.Ceiling.
+				// Same rule as the DrawText wrapper: the rectangle is scaled when either factor
+				// differs from 1.0, and each edge is rounded up with Math.Ceiling.
 				lpRect.left = (int)Math.Ceiling(lpRect.left * xScale);
 				lpRect.top = (int)Math.Ceiling(lpRect.top * yScale);
 				lpRect.right = (int)Math.Ceiling(lpRect.right * xScale);
