@@ -403,7 +403,8 @@ namespace QuaneniaSoftware.SyntaxEditor {
                 Seek(3);
                 continue;
               }
-              PushInt(PopInt(), count - 1);
+              PopInt();
+              PushInt(position, count - 1);
               break;
             }
 
@@ -419,9 +420,12 @@ namespace QuaneniaSoftware.SyntaxEditor {
             continue;
 
           case 34:
-            TextAdvance();
-            Seek(1);
-            continue;
+            if (TextLengthRemaining() > 0) {
+              TextAdvance();
+              Seek(1);
+              continue;
+            }
+            break;
 
           case 40:
             if (TextLengthRemaining() > 0 && "0123456789ABCDEF".IndexOf(TextChar().ToString(), System.StringComparison.OrdinalIgnoreCase) != -1) {
