@@ -25,9 +25,8 @@ namespace QuaneniaSoftware.SyntaxEditor {
       string[] stringArray = new string[stringTable.Count];
       codes.CopyTo(codeArray);
       stringTable.CopyTo(stringArray);
-      // Uses the compiler's direction field, which lookaround handling resets to false after a
-      // lookaround closes.
-      RegexCode code = new RegexCode(codeArray, stringArray, this.rightToLeft, captureCount);
+      // Uses the direction requested by the caller for the whole pattern.
+      RegexCode code = new RegexCode(codeArray, stringArray, isRightToLeft, captureCount);
 
       // Clean-up
       if (codes.Count > 0)
@@ -168,13 +167,14 @@ namespace QuaneniaSoftware.SyntaxEditor {
           EmitOp(25);
           EmitOp(31);
           EmitOp(22);
+          PushInt(rightToLeft ? 1 : 0);
           rightToLeft = true;
           break;
         case 23 | AfterChild:
           EmitOp(24);
           EmitOp(30);
           EmitOp(27);
-          rightToLeft = false;
+          rightToLeft = PopInt() != 0;
           break;
         case 22 | BeforeChild:
           EmitOp(25);
@@ -191,16 +191,17 @@ namespace QuaneniaSoftware.SyntaxEditor {
           PushInt(codePosition);
           EmitOp(31);
           EmitOp(16, 0);
+          PushInt(rightToLeft ? 1 : 0);
           rightToLeft = true;
           break;
         case 24 | AfterChild:
           EmitOp(26);
+          rightToLeft = PopInt() != 0;
           // +2 skips op 31, which has no argument, to reach the fallback argument of the following
           // op 16.
           codes[PopInt() + 2] = codePosition;
           EmitOp(30);
           EmitOp(27);
-          rightToLeft = false;
           break;
         case 5:
         case 6:
