@@ -455,7 +455,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				else {
 
 					// Check for a range (not at the end of the string and followed by -)
-					if ((this.IsEnd == false) && (this.Peek() == '-')) {
+					if ((this.IsEnd == false) && (this.Peek() == '-') && (this.Peek(2) != "-]")) {
 
 						// The '-' is consumed here. The next character, which may be escaped, is
 						// the inclusive end of the range.
@@ -1028,14 +1028,14 @@ namespace QuaneniaSoftware.SyntaxEditor {
 
 			}
 
-			// Digits are collected until the first non-digit or '0', so "$12" names group "12".
+			// Digits are collected until the first non-digit, so "$12" names group "12".
 			while (!this.IsEnd) {
 
 				// Get the character
 				ch = this.Peek();
 
 				// Check if it's not a valid number
-				if ((char.IsDigit(ch) == false) || (ch == '0')) break;
+				if ((char.IsDigit(ch) == false) || ((ch == '0') && (substitutionText.Length == 0))) break;
 
 				// Pop the character
 				this.Pop();
