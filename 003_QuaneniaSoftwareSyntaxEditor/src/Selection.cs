@@ -843,7 +843,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 			// cover everything, so the outer resume repaints all of it.
 			if (this.EventsSuspended) 
 			{
-				if (this.cachedEditPositionRange.IsEmpty) 
+				if (forceEvent) 
 					this.cachedEditPositionRange = new EditPositionRange(0, 0, 0x7FFFFFFF, 0x7FFF);
 			}
 			else 
