@@ -159,35 +159,38 @@ namespace QuaneniaSoftware.SyntaxEditor {
 			lock (mainThreadSync)
 				request.SyncRoot = mainThreadSync;
 				
-			// Initialize the text buffer reader
-			request.InitializeTextBufferReader();
+			try {
+				// Initialize the text buffer reader
+				request.InitializeTextBufferReader();
 
-			// The measured time covers only the processor call, not building the text reader.
-			DateTime parseStartTimestamp = DateTime.Now;
+				// The measured time covers only the processor call, not building the text reader.
+				DateTime parseStartTimestamp = DateTime.Now;
 
-			// Call the parse processor
-			if (request.Processor != null)
-				request.Processor.Process(request);
+				// Call the parse processor
+				if (request.Processor != null)
+					request.Processor.Process(request);
 
-			request.SetParseTimeSpan(DateTime.Now - parseStartTimestamp);
+				request.SetParseTimeSpan(DateTime.Now - parseStartTimestamp);
 
-			// Fire the semantic parse complete event
-			if (request.SemanticParseDataTarget != null)
-				request.SemanticParseDataTarget.NotifySemanticParseComplete(request);
-
-			// Handle thread synchronization
-			lock (parseQueue) {
-				// The completion time starts the repeat pause window for this key.
-				currentParseHashKey = null;
-				lastParseHashKey = request.ParseHashKey;
-				lastParseDateTime = DateTime.Now;
+				// Fire the semantic parse complete event
+				if (request.SemanticParseDataTarget != null)
+					request.SemanticParseDataTarget.NotifySemanticParseComplete(request);
 			}
+			finally {
+				// Handle thread synchronization
+				lock (parseQueue) {
+					// The completion time starts the repeat pause window for this key.
+					currentParseHashKey = null;
+					lastParseHashKey = request.ParseHashKey;
+					lastParseDateTime = DateTime.Now;
+				}
 
-			// Handle thread synchronization
-			lock (mainThreadSync) {
-				// Pulse wakes only one WaitForParse caller; any others wait out their timeout.
-				request.SyncRoot = null;
-				Monitor.Pulse(mainThreadSync);
+				// Handle thread synchronization
+				lock (mainThreadSync) {
+					// Pulse wakes only one WaitForParse caller; any others wait out their timeout.
+					request.SyncRoot = null;
+					Monitor.Pulse(mainThreadSync);
+				}
 			}
 		}
 		
@@ -196,7 +199,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 		/// </summary>
 		private static void ProcessParseQueue() {
 			SemanticParserServiceRequest request = null;
-			while (IsRunning) {
+			while ((IsRunning) && (parserThread == Thread.CurrentThread)) {
 
 				// First look for an item with no repeated request pause
 				bool hasItems;
@@ -248,18 +251,22 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				else {
 					// Reached with an empty queue, or with a request taken from the queue.
 					if (request != null) {
-						ParseCore(request);
+						try {
+							ParseCore(request);
+						}
+						catch (Exception) {
+							// A failed request is dropped so that the worker keeps serving the queue.
+						}
 						request = null;
 					}
 					
 					// Handle thread synchronization
-					lock (parseQueue)
-						hasItems = parseQueue.Count > 0;
+					lock (parserThreadSync) {
+						lock (parseQueue)
+							hasItems = parseQueue.Count > 0;
 
-					// If there are no more items wait for a request to be submitted
-					if (!hasItems) {
-						// Handle thread synchronization
-						lock (parserThreadSync)
+						// If there are no more items wait for a request to be submitted
+						if ((!hasItems) && (parserThread == Thread.CurrentThread))
 							Monitor.Wait(parserThreadSync);
 					}
 				}
@@ -295,9 +302,6 @@ namespace QuaneniaSoftware.SyntaxEditor {
 			// Handle thread synchronization
 			lock (parseQueue) {
 				if (parserThread != null) {
-					// Wake the thread so that it notices the service is disabled and exits
-					lock (parserThreadSync)
-						Monitor.Pulse(parserThreadSync);
 					// The enabled flag is already false here, so the woken thread's loop exits.
 					parserThread = null;
 				}
@@ -305,6 +309,10 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				// Clear all parse data
 				parseQueue.Clear();
 			}
+
+			// Wake the thread so that it notices the service is disabled and exits
+			lock (parserThreadSync)
+				Monitor.Pulse(parserThreadSync);
 		}
 
 		/// <summary>
