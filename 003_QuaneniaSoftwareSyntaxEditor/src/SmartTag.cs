@@ -820,9 +820,8 @@ namespace QuaneniaSoftware.SyntaxEditor
 		public int AutoHideTimeout {
 			get { return this.autoHideTimeout; }
 			set { 
-				// The check reads the current field, not value, so a new value outside 0 to 60000
-				// is stored anyway.
-				if ((autoHideTimeout < 0) || (autoHideTimeout > 60000))
+				// The check reads the new value, so a value outside 0 to 60000 is rejected.
+				if ((value < 0) || (value > 60000))
 					throw new ArgumentOutOfRangeException("The smart tag auto-hide timeout must be between 0 and 60000.");
 				else
 					this.autoHideTimeout = value; 
