@@ -114,6 +114,10 @@ internal class StringUtils
                 }
             }
 
+            // Append any uncommitted spaces left at the end of the line
+            if (spaceCount > 0)
+                lineBuffer.Append(new string(' ', spaceCount));
+
             lines[lineIndex] = lineBuffer.ToString();
         }
 
