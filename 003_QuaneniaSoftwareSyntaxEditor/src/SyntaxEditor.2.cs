@@ -386,9 +386,10 @@ namespace QuaneniaSoftware.SyntaxEditor {
 		public void PrintPreview() {
 			// The preview uses the same PrintDocument as Print, so both share the same print
 			// settings.
-			PrintPreviewDialog printPreviewDialog = new PrintPreviewDialog();
-			printPreviewDialog.Document = this.printSettings.PrintDocument;
-			printPreviewDialog.ShowDialog();
+			using (PrintPreviewDialog printPreviewDialog = new PrintPreviewDialog()) {
+				printPreviewDialog.Document = this.printSettings.PrintDocument;
+				printPreviewDialog.ShowDialog();
+			}
 		}
 
 		/// <summary>
