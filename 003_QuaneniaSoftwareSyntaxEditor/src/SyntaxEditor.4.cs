@@ -172,7 +172,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 
 					bool moveHandled = false;
 					if ((e.Effect == DragDropEffects.Move) || (e.Effect == DragDropEffects.Copy)) {
-						if (dragDropMove || (dragView != null)) {
+						if (dragDropMove && (dragView != null)) {
 							dropView.DoDragDropMove(dragView, dragDropAction.TextRange, dropEditPosition, e.Effect == DragDropEffects.Move, isBlock, dragDropTextReselectEnabled);
 							// After the move has been done here, the effect is reported as Copy.
 							// This stops a source that honors Move from deleting the original text
