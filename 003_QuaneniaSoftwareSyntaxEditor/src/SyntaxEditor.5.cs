@@ -775,7 +775,9 @@ namespace QuaneniaSoftware.SyntaxEditor {
 			dialog.Document = this.printSettings.PrintDocument;
 			
 			// Show dialog box
-			return dialog.ShowDialog(owner);
+			DialogResult result = dialog.ShowDialog(owner);
+			dialog.Dispose();
+			return result;
 
 		}
 
@@ -946,7 +948,8 @@ namespace QuaneniaSoftware.SyntaxEditor {
 		public bool ShouldSerializeUserMarginFont() {
 			// Font.Equals compares the font attributes, so any 10 point Courier New font counts as
 			// the default and is not serialized.
-			return (!this.UserMarginFont.Equals(new Font("Courier New", 10)));
+			using (Font defaultFont = new Font("Courier New", 10))
+				return (!this.UserMarginFont.Equals(defaultFont));
 		}
 
 		#endregion
