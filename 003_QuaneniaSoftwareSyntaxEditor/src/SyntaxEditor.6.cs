@@ -602,8 +602,8 @@ namespace QuaneniaSoftware.SyntaxEditor {
                 // destroyed. With no views at all, a Default view is created instead.
                 if (this.ViewExists(EditorViewLocation.Upper))
                     this.DestroyView(EditorViewLocation.Upper);
-                if (this.ViewExists(EditorViewLocation.Default))
-                    this.DestroyView(EditorViewLocation.Default);
+                if (this.ViewExists(EditorViewLocation.Left))
+                    this.DestroyView(EditorViewLocation.Left);
                 if (this.ViewExists(EditorViewLocation.UpperLeft))
                     this.DestroyView(EditorViewLocation.UpperLeft);
             }
