@@ -593,7 +593,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 					if (!node.Expanded)
 					{
 						// Can't expand outlining via a simple delete
-						if ((node.StartOffset != e.Modification.StartOffset) || (!e.Modification.HasFlag(DocumentModificationFlags.TextReplacement)))
+						if ((node.StartOffset != e.Modification.StartOffset) || (e.Modification.HasFlag(DocumentModificationFlags.TextReplacement)))
 							node.Expanded = true;
 					}
 
