@@ -570,8 +570,8 @@ namespace QuaneniaSoftware.SyntaxEditor
 			if (highlightingStyle.HasFontChange)
 				highlightingStyle.UpdateFont(hsr);
 			
-			// Unlike GetFontInfoAtOffset, this assumes the indicator list is not null.
-			if (indicators.Count > 0)
+			// As in GetFontInfoAtOffset, a line may have no indicator list.
+			if ((indicators != null) && (indicators.Count > 0))
 			{
 				foreach (SpanIndicator spanIndicator in indicators)
 					if ((spanIndicator.Layer == null || spanIndicator.Layer.Visible) && 
