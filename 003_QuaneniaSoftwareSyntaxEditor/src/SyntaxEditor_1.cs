@@ -280,7 +280,9 @@ namespace QuaneniaSoftware.SyntaxEditor
             printDialog.PrinterSettings.ToPage = printSettings.TotalPageCount;
             if (useExtendedDialog != DefaultableBoolean.Default)
                 printDialog.UseEXDialog = (useExtendedDialog == DefaultableBoolean.True);
-            return (printDialog.ShowDialog() != DialogResult.Cancel);
+            bool result = (printDialog.ShowDialog() != DialogResult.Cancel);
+            printDialog.Dispose();
+            return result;
             
         }
 
