@@ -156,10 +156,10 @@ namespace QuaneniaSoftware.SyntaxEditor {
 									}
 									else
 										errorIndicator.Tag = error;
-									// The outer loop still visits the duplicates that were just
-									// grouped, so a run of n equal ranges adds n indicators with
-									// shrinking tags (n, n-1, ... 1 errors).
+									// The outer loop skips the duplicates that were just grouped,
+									// so a run of n equal ranges adds a single indicator.
 									layer.Add(errorIndicator, error.TextRange, false);
+									i += dupCount;
 								}
 							}
 						}
