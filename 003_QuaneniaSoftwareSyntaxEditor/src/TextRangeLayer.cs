@@ -129,8 +129,18 @@ internal class TextRangeLayer : TextRangeLayerBase
                     break;
                 }
 
+                // Take the part of the last gap that the next ITextRange already covers out of the gaps
+                if (gaps.Count > 0) {
+                    TextRange lastGap = (TextRange)gaps[gaps.Count - 1];
+                    gaps.RemoveAt(gaps.Count - 1);
+                    if (nextTextRange.TextRange.StartOffset > lastGap.StartOffset)
+                        gaps.Add(new TextRange(lastGap.StartOffset, Math.Min(nextTextRange.TextRange.StartOffset, lastGap.EndOffset)));
+                    if (nextTextRange.TextRange.EndOffset < lastGap.EndOffset)
+                        gaps.Add(new TextRange(nextTextRange.TextRange.EndOffset, lastGap.EndOffset));
+                }
+
                 // Adjust the current ITextRange to encompass the total range of all previous overlapping ITextRanges
-                currTextRange.TextRange = new TextRange(currTextRange.TextRange.StartOffset, nextTextRange.TextRange.EndOffset);
+                currTextRange.TextRange = new TextRange(currTextRange.TextRange.StartOffset, Math.Max(currTextRange.TextRange.EndOffset, nextTextRange.TextRange.EndOffset));
                 
                 // Remove the overlapping ITextRange from the list
                 RemoveAtInternal(index);
@@ -184,9 +194,9 @@ internal class TextRangeLayer : TextRangeLayerBase
                 break;
             
             // The TextRange overlaps the ITextRange
-            if (textRange.TextRange.StartOffset < currTextRange.TextRange.StartOffset) {
+            if (textRange.TextRange.StartOffset <= currTextRange.TextRange.StartOffset) {
 
-                // The TextRange starts before the current ITextRange (on account of the condition of the if statement
+                // The TextRange starts at or before the current ITextRange (on account of the condition of the if statement
                 //    earlier it can be assumed that the TextRange also ends at some point during the current ITextRange
 
                 if (textRange.TextRange.EndOffset >= currTextRange.TextRange.EndOffset) {
