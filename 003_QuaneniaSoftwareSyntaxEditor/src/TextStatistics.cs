@@ -489,6 +489,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 
 			// Show the dialog
 			dialog.ShowDialog(owner);
+			dialog.Dispose();
 		}
 
 		/// <summary>
