@@ -134,7 +134,9 @@ namespace QuaneniaSoftware.SyntaxEditor {
         protected virtual bool ShouldSerializeFont() {
             // A new Font is built on every call and compared with Equals, so the value is
             // compared, not the reference.
-            return ((this.Font == null) || (!this.Font.Equals(new Font("Courier New", 10))));
+            using (Font defaultFont = new Font("Courier New", 10)) {
+                return ((this.Font == null) || (!this.Font.Equals(defaultFont)));
+            }
         }
 
         #endregion
