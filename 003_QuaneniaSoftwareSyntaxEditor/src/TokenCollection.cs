@@ -145,7 +145,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				// Otherwise the following token keeps its end offset and its start moves to the
 				// new token's end. Length must be computed before StartOffset changes, since
 				// EndOffset depends on it.
-				nextToken.Length = nextToken.EndOffset - (newToken.StartOffset + length) + 1;
+				nextToken.Length = nextToken.EndOffset - (newToken.StartOffset + length);
 				nextToken.StartOffset = newToken.StartOffset + length;
 			}
 
