@@ -98,7 +98,7 @@ namespace LINQPad.Reflection
 		public bool HasPublicTypes ()
 		{
 			// Names starting with "<" are compiler-generated and do not count as public types.
-			return _reader?.TypeDefinitions.Select (t => _reader.GetTypeDefinition (t)).Where (t => (t.Attributes & TypeAttributes.Public) > 0).Where (t => !Literal (t.Name).StartsWith ("<")).Any () ?? false;
+			return _reader?.TypeDefinitions.Select (t => _reader.GetTypeDefinition (t)).Where (t => (t.Attributes & TypeAttributes.VisibilityMask) == TypeAttributes.Public).Where (t => !Literal (t.Name).StartsWith ("<")).Any () ?? false;
 		}
 
 		public IEnumerable<string> GetTypesWithAttribute (Func<string, bool> attributeNamePredicate, Func<TypeAttributes, bool> typeAttributesPredicate = null)
