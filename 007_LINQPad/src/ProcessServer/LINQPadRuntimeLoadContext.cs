@@ -21,9 +21,9 @@ class LINQPadRuntimeLoadContext : AssemblyLoadContext
 
 	protected override Assembly Load(AssemblyName assemblyName)
 	{
-		// Resolution runs only on runtime major version 5; on any other version every request is
+		// Resolution runs only on runtime major version 5 or later; on earlier versions every request is
 		// deferred by returning null.
-		if (Environment.Version.Major != 5) return null;
+		if (Environment.Version.Major < 5) return null;
 
 		try
 		{
