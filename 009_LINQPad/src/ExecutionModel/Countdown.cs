@@ -17,7 +17,7 @@ namespace LINQPad.ExecutionModel
 				_value += amount;
 				// Pulse only when the count drops to zero or below; waiters check again in their
 				// loop.
-				if (_value <= 0) Monitor.Pulse (_locker);
+				if (_value <= 0) Monitor.PulseAll (_locker);
 			}
 		}
 
