@@ -39,8 +39,7 @@ namespace LINQPad.Interop.NuGet
 		}
 
 		/// <summary>
-		/// Holds one lookup task per source string. Reads go through TryGetValue outside the lock,
-		/// and writes happen under it.
+		/// Holds one lookup task per source string. Reads and writes both happen under its lock.
 		/// </summary>
 		static Dictionary<string, Task<string>> _listEndPointTasks = new Dictionary<string, Task<string>>();
 		static bool _proxySetupDone;
@@ -51,10 +50,10 @@ namespace LINQPad.Interop.NuGet
 
 			// A cached task is reused unless it has faulted or been cancelled, so a failed lookup
 			// is retried on the next call instead of staying stuck.
-			if (_listEndPointTasks.TryGetValue(source, out task) && task.Exception == null && !task.IsCanceled)
-				res = task;
-			else
-				lock (_listEndPointTasks)
+			lock (_listEndPointTasks)
+				if (_listEndPointTasks.TryGetValue(source, out task) && task.Exception == null && !task.IsCanceled)
+					res = task;
+				else
 					res = _listEndPointTasks[source] = Task.Run(() => GetListEndpointAsyncCore(source));
 
 			return res;
@@ -70,10 +69,11 @@ namespace LINQPad.Interop.NuGet
 			var repo = RepositoryProvider.CreateRepository(pkgSource);
 			// The token cancels after 32 seconds and the wait gives up after 35, so either limit
 			// can end the lookup. The result is null when the feed has no list resource.
-			var cts = new CancellationTokenSource(32000);
-
-			var listCmd = await repo.GetResourceAsync<ListResource>(cts.Token).WithTimeout(35000).CAF();
-			return listCmd?.Source;
+			using (var cts = new CancellationTokenSource(32000))
+			{
+				var listCmd = await repo.GetResourceAsync<ListResource>(cts.Token).WithTimeout(35000).CAF();
+				return listCmd?.Source;
+			}
 		}
 
 		public async Task Download(NuGetRepositoryRoot root, CancellationToken cancelToken, Action<string> packageProgress, IList<string> errors, IList<string> warnings)
