@@ -81,6 +81,7 @@ namespace LINQPad
 			});
 
 			var packageManager = new PackageManager(nuGetRepos, Folder);
+			packageManager.Logger = log;
 			packageManager.PackageInstalling += (sender, args) =>
 			{
 				if(cancelToken.IsCancellationRequested)
@@ -392,9 +393,9 @@ namespace LINQPad
 
 			public PackageInfo(string folder, IPackage p, string[] frameworkVersions)
 			{
-				// Here the folder is the repository root, so freshly built entries and reloaded
-				// ones resolve paths against different bases.
-				_folder = folder;
+				// Here the folder is the repository root, so the package's own ID.Version subfolder
+				// is appended as for reloaded entries.
+				_folder = Path.Combine(folder, p.Id + "." + p.Version);
 				ID = p.Id;
 				Version = p.Version;
 				FrameworkVersions = frameworkVersions;
