@@ -49,6 +49,7 @@ and colChild.ORDINAL_POSITION = colParent.ORDINAL_POSITION";
 			var cmd = Cx.CreateCommand();
 			cmd.CommandText = sql;
 			
+			using (cmd)
 			using (var reader = cmd.ExecuteReader())
 			{
 				while (reader.Read())
