@@ -27,7 +27,7 @@ namespace LINQPad.UI
 			if (existingRepos == null)			// Totally new connection
 			{
 				// Default to the most recently used server, else the local SQLEXPRESS instance.
-				existingRepos = new Repository {
+				_repository = existingRepos = new Repository {
 					Server = recentServers.Length == 0 ? @".\SQLEXPRESS" : recentServers[0],
 					Persist = true
 				};
