@@ -99,7 +99,7 @@ partial class AIAgent
 
 				// Accept the retry only when it leaves fewer errors; otherwise the earlier diff is
 				// returned.
-				if (errs2 == null || errs2.ErrorCount < errs.ErrorCount)
+				if (errs2 == null || (!errs2.IsDiffError && errs2.ErrorCount < errs.ErrorCount))
 				{
 					if (errs2 == null)
 						ReportStep("Errors successfully fixed.");
