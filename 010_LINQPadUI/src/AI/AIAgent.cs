@@ -365,7 +365,7 @@ partial class AIAgent
 
             var secondExtraction = ExtractCode(secondTryText) with { Explanation = extraction.Explanation };
 
-            if (secondExtraction is not null)
+            if (!string.IsNullOrEmpty(secondExtraction.Code))
             {
                 var newErrors2 = await GetIntroducedCompilationErrorsBSync(secondExtraction.Code);
 
