@@ -265,6 +265,8 @@ partial class CSharpSourceFilter(bool automatic, SyntaxTree tree, int caretOffse
 		{
 			// Only direct members count. Members with no modifier, which default to private, are
 			// removed. `private protected` is kept because it contains `protected`.
+			// Enum and interface members are public without modifiers, so these are kept whole.
+			if (node is EnumDeclarationSyntax or InterfaceDeclarationSyntax) return node;
 			var privates = node.ChildNodes()
 				.OfType<MemberDeclarationSyntax>()
 				.Where(m => !m.Modifiers.Any(a => a.Text is "public" or "internal" or "protected")).ToArray();
@@ -336,8 +338,8 @@ partial class CSharpSourceFilter(bool automatic, SyntaxTree tree, int caretOffse
 
 					if (trivia.IsKind(SingleLineCommentTrivia)) runCommentLn++;
 					if (trivia.IsKind(EndOfLineTrivia)) runLineCount++;
-					// A `///` trivia carries its own line end, so it counts as a line itself.
-					if (trivia.IsKind(SingleLineDocumentationCommentTrivia)) { runCommentLn++; runLineCount++; }
+					// A `///` block is one trivia that carries its own line ends, so each of them counts as a line.
+					if (trivia.IsKind(SingleLineDocumentationCommentTrivia)) { var docLines = Math.Max(1, trivia.ToFullString().Count(c => c == '\n')); runCommentLn += docLines; runLineCount += docLines; }
 				}
 				else
 				{
