@@ -250,7 +250,7 @@ class ModelSelectorProps : INotifyPropertyChanged {
 		
 		// Order: exact ID match, then case-insensitive match, then the saved last provider, then
 		// the first provider.
-		if (SelectedProvider is null && AISettings.Instance.Providers.Any()) {
+		if ((SelectedProvider is null || !AISettings.Instance.Providers.Contains(SelectedProvider)) && AISettings.Instance.Providers.Any()) {
 			if (oldProviderName is { })
 				SelectedProvider = AISettings.Instance.Providers.FirstOrDefault(p => p.ID == oldProviderName)
 				                   ?? AISettings.Instance.Providers.FirstOrDefault(p => p.ID.EqualsNoCaseOrdinal(oldProviderName));
