@@ -133,21 +133,24 @@ sealed class OpenRouterWebWindow : DialogWindow
 				.SetMargin(12));
 
 		string model = null;
+		bool closed = false;
+		Closed += (_, _) => closed = true;
 
 		Loaded += async (_, _) =>
 		{
 			// Polls the clipboard every 100 ms and treats any text containing "/" as the model
 			// name. If the dialog is closed first, model stays null.
-			while (true)
+			while (!closed)
 			{
 				await Task.Delay(100);
+				if (closed) break;
 				var txt = Clipboard.GetText();
 
 				if (txt.Contains("/"))
 				{
 					model = txt;
 					await Task.Delay(200);
-					Accept();
+					if (!closed) Accept();
 					break;
 				}
 			}
@@ -216,7 +219,7 @@ sealed class OpenRouterWebWindow : DialogWindow
 	/// </summary>
 	async Task<string> SwapKeyBSync(string code, string codeVerifier)
 	{
-		var client = new HttpClient();
+		using var client = new HttpClient();
 
 		var requestBody = new 
 		{
@@ -226,14 +229,14 @@ sealed class OpenRouterWebWindow : DialogWindow
 		};
 
 		var json = JsonSerializer.Serialize(requestBody);
-		var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
-
-		var response = await client.PostAsync("https://openrouter.ai/api/v1/auth/keys", content);
-		
-		var responseJson = await response.Content.ReadAsStringAsync();
+		using var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
 		try
 		{
+			using var response = await client.PostAsync("https://openrouter.ai/api/v1/auth/keys", content);
+		
+			var responseJson = await response.Content.ReadAsStringAsync();
+
 			var responseData = JsonSerializer.Deserialize<JsonElement>(responseJson);
 			return responseData.GetProperty("key").GetString();
 		}
