@@ -188,7 +188,7 @@ class SqlToLinqAgent(ModelSelectorProps modelSelectorProps, string sql, string i
 		if (canReason)
 		{
 			// Now move to full reasoning mode
-			SetReasoningEffort(prelimResults.Difficulty, true);
+			SetReasoningEffort(prelimResults.Difficulty, struggling);
 			ReportStep((postedDraft ? "Completed first draft. Refining response... " : "") + "Setting reasoning effort to " +
 					   ModelSelectorProps.EffortDescription);
 		}
@@ -518,13 +518,13 @@ Which tables/views does the SQL query use? List only table/view names, one per l
 			.Where(x => x.LLMCollectionPropertyName != null && x.LLMMapsTo != null);
 
 		// LINQ to XML skips null content, so absent relations or disabled options add no
-		// attribute. ParentTables come from OneToMany icons, and ChildTables from ManyToOne and
+		// attribute. ParentTables come from ManyToOne icons, and ChildTables from OneToMany and
 		// ManyToMany icons.
 		var rootNodes = new XElement("DatabaseTables",
 			from q in collectionProperties
 			let relatedTo = q.Children.Where(c => !string.IsNullOrEmpty(c.HyperlinkTarget?.LLMTypeName) && !string.IsNullOrEmpty(c?.HyperlinkTarget.LLMMapsTo)).ToArray()
-			let parents = relatedTo.Where(c => c.Icon == ExplorerIcon.OneToMany).ToArray()
-			let children = relatedTo.Where(c => c.Icon == ExplorerIcon.ManyToOne || c.Icon == ExplorerIcon.ManyToMany).ToArray()
+			let parents = relatedTo.Where(c => c.Icon == ExplorerIcon.ManyToOne).ToArray()
+			let children = relatedTo.Where(c => c.Icon == ExplorerIcon.OneToMany || c.Icon == ExplorerIcon.ManyToMany).ToArray()
 			let oneToOnes = relatedTo.Where(c => c.Icon == ExplorerIcon.OneToOne).ToArray()
 			select new XElement("Table",
 				new XAttribute("SqlName", q.LLMMapsTo),
