@@ -279,6 +279,7 @@ internal static partial class AllCommands
 		{
 			MBox.Show("That file no longer exists.");
 			MRU.QueryNames.Unregister(path);
+			return;
 		}
 
 		MainForm.Instance.OpenQuery(path);
