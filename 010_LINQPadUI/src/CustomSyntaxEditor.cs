@@ -174,7 +174,7 @@ namespace LINQPad.UI
 			// switches them.
 			if (FontZoomManager.IsLowDpi(VisualTreeHelper.GetDpi(this))) // Disable built-in fractional font zooming in low DPI mode
 			{
-				FontSize = ThemerX.EditorFontSize * ZoomLevelVirtual;
+				FontSize = Math.Round(ThemerX.EditorFontSize * ZoomLevelVirtual, 0);
 				ZoomModesAllowed = (ZoomModes)3;
 			}
 			else
@@ -568,7 +568,7 @@ namespace LINQPad.UI
 		/// <summary>
 		/// Focus may sit on the control itself or on the active view's element; either one counts.
 		/// </summary>
-		public bool IsFocusedForReal => IsFocused || ActiveView.VisualElement.IsFocused;
+		public bool IsFocusedForReal => IsFocused || (ActiveView is { VisualElement: {} ve } && ve.IsFocused);
 
 		/// <summary>
 		/// Keyboard focus can land on the outer control rather than the text view, so focus is
