@@ -275,7 +275,7 @@ class AddKeyBindingWindow : WindowEx
 
 	void Assign()
 	{
-		if (txtKeyCapture.CapturedGesture == null)
+		if (txtKeyCapture.CapturedGesture == null || lvCommands.SelectedItem == null)
 			return;
 
 		var customBinding = txtKeyCapture.GetGestureName() + ": " + ((ICommandItem)lvCommands.SelectedItem)?.Name;
@@ -287,6 +287,7 @@ class AddKeyBindingWindow : WindowEx
 		if (lvCommands.Items.Count == 1)
 			txtSearch.TextBox.Text = "";
 
+		txtKeyCapture.CapturedGesture = null;
 		txtKeyCapture.Text = "";
 		txtKeyCapture.Focus();
 	}
