@@ -101,6 +101,7 @@ namespace LINQPad.UI.Dialogs
 			catch (Exception ex)
 			{
 				Log.Write (ex);
+				if (token.IsCancellationRequested) return;
 				lblMessage.Text = ex.GetBaseException().Message;
 				return;
 			}
