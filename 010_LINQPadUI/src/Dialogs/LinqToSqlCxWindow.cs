@@ -546,7 +546,7 @@ namespace LINQPad.UI.Dialogs
 			cxInfo.DynamicSchemaOptions.TablesToIncludeRegex = null;
 
 			// Friendly name
-			_cxInfo.DisplayName = LINQPad.StringUtil.NullIfEmpty (txtFriendlyName.Text.Trim());
+			cxInfo.DisplayName = LINQPad.StringUtil.NullIfEmpty (txtFriendlyName.Text.Trim());
 		}
 
 		/// <summary>
