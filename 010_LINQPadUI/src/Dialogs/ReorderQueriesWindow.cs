@@ -140,7 +140,10 @@ class ReorderQueriesWindow : DialogWindow
             // With no items, no data is set. OnDragOver then sees the format is missing and
             // rejects the drop.
             if (output.Length > 0)
+            {
                 dataObject.SetData("QuaneniaSoftware.TreeListBox.Items", output.ToString());
+                dataObject.SetData("QuaneniaSoftware.TreeListBox.Source", sourceControl);
+            }
 
             return DragDropEffects.Move;
         }
@@ -267,6 +270,14 @@ class ReorderQueriesWindow : DialogWindow
 
                     if (dropObjects.Count > 0)
                     {
+                        // Paths are item names, so a path can resolve in the other list; the source
+                        // control must be this one.
+                        if (!ReferenceEquals(e.Data.GetData("QuaneniaSoftware.TreeListBox.Source"), targetControl))
+                        {
+                            MessageBox.Show("Cannot drop from a different control.", "Drag and Drop", MessageBoxButton.OK);
+                            return;
+                        }
+
                         // Can all the dropped source items be dropped into the target collection?
                         foreach (var objToDrop in dropObjects)
                         {
