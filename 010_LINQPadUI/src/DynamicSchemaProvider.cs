@@ -181,7 +181,7 @@ class DynamicSchemaProvider(QueryCore query) : ISchemaProvider, ISupplementarySc
 
 		if (schema == null || cancellationToken.IsCancellationRequested) return null;
 
-		var funcs = GetEligibleChildren(schema).Where(x => x.IsEnumerable && (x.Icon == ExplorerIcon.TableFunction || x.Icon == ExplorerIcon.ScalarFunction)).ToArray();
+		var funcs = GetEligibleChildren(schema).Where(x => (x.IsEnumerable && x.Icon == ExplorerIcon.TableFunction) || x.Icon == ExplorerIcon.ScalarFunction).ToArray();
 		// Only functions with at least one parameter match, so a parameterless function also
 		// yields an empty list.
 		var func = funcs.FirstOrDefault(x => x.Children.Any(c => c.Kind == ExplorerItemKind.Parameter) && SchemaMatches(schemaName, x.SqlSchemaName) && functionName.EqualsNoCaseOrdinal(x.SqlName));
