@@ -452,8 +452,8 @@ namespace LINQPad.UI.EditorTagging
 					editor.Document.AppendText(TextChangeTypes.Custom, "\n", new TextChangeOptions { CustomData = new CustomUndoBatch(batchKey) });
 			}
 
-			var offset1 = TextSnapshot.Lines[lineIndex].TextRange.StartOffset;
-			var offset2 = TextSnapshot.Lines[lineIndex+deletedLineCount].TextRange.StartOffset;
+			var offset1 = lineIndex < TextSnapshot.Lines.Count ? TextSnapshot.Lines[lineIndex].TextRange.StartOffset : TextSnapshot.Length;
+			var offset2 = lineIndex+deletedLineCount < TextSnapshot.Lines.Count ? TextSnapshot.Lines[lineIndex+deletedLineCount].TextRange.StartOffset : TextSnapshot.Length;
 			var insertionStart = offset1;
 			var insertionEnd = offset1 + insertedText.Length;
 			var oldText = new TextRange(offset1, offset2);
