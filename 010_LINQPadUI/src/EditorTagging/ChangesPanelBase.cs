@@ -128,7 +128,7 @@ abstract class ChangesPanelBase : Border
 						.SetMargin(right: 10).SetDock(Dock.Left),
 
 				  btnDiscuss = new ToolButton("Discuss", 3, WpfImages.MagicWand.ToImage(size: 14)).SetMargin(right: 1).AddClickHandler(_ => DiscussionAction()).SetDock(Dock.Left)
-					.SetMargin(right: 10).SetDock(Dock.Left).SetVisible(false),
+					.SetMargin(right: 10).SetDock(Dock.Left).SetVisible(_discussionAction != null),
 				  this is ChangesPanel ?
 				  "Text in green is editable".ToTextBlock(true, false, null, false)
 					.AdjustPadding().VerticallyCentered()
