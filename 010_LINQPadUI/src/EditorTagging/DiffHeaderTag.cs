@@ -196,9 +196,9 @@ class DiffHeaderTag : DependencyObject, IDiffHeader, IIntraLineSpacerTag
 			else ((UIElement)View.SyntaxEditor).Focus();
 		}
 
-		// Scrolling is skipped when every line, plus the inserted lines and one spare, fits in the
+		// Scrolling is skipped when every line, plus the deleted lines and one spare, fits in the
 		// viewport. Example: 400px / 20px = 20 lines, and 15 + 3 + 1 = 19, so no scroll.
-		if (View.VisualElement.ActualHeight > 0 && View.VisualElement.ActualHeight / View.DefaultLineHeight > View.CurrentSnapshot.Lines.Count + LinesInserted + 1)
+		if (View.VisualElement.ActualHeight > 0 && View.VisualElement.ActualHeight / View.DefaultLineHeight > View.CurrentSnapshot.Lines.Count + LinesDeleted + 1)
 			return Task.CompletedTask; // Already visible, don't scroll
 
 		// The view keeps three lines of context above the change.
