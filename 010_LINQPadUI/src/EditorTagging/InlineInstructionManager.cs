@@ -429,6 +429,9 @@ class InlineInstructionTag : INotifyPropertyChanged, IIntraLineSpacerTag
 
 		var result = await context.GetResponseBSync().OnCancellation(null);
 
+		// A cancelled run leaves IsRunning alone, since a newer run may now own it.
+		if (token.IsCancellationRequested) return;
+
 		// Cleared before the result is handled, so controls reset on every outcome, errors
 		// included.
 		IsRunning = false;
