@@ -209,6 +209,8 @@ class ProposedChangesPanel : ChangesPanelBase {
 				if (tag.FullRange.Translate (editor.ActiveView.CurrentSnapshot).EndLine.Index == lineNumber) {
 					tag.TextToInsert += insertedText;
 					RaiseTagsChanged (new TagsChangedEventArgs (Editor.Document.CurrentSnapshot.SnapshotRange));
+					_suppressUpdate = false;
+					UpdateControls();
 					return tag;
 				}
 			}
