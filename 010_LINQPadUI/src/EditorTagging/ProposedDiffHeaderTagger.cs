@@ -27,6 +27,7 @@ namespace LINQPad.UI.EditorTagging
 	{
 		public ProposedDiffHeaderTagger(IEditorView view) : base("ProposedDiffHeaderTagger", null, view?.SyntaxEditor.Document, false)
 		{
+			View = view;
 		}
 
 		public IEditorView View { get; private set; }
