@@ -35,8 +35,6 @@ namespace LINQPad.UI.EditorTagging {
 	}
 
 	class TipAdornmentManager : IntraLineAdornmentManagerBase<IEditorView, TipTag> {
-		bool _removed;
-
 		static AdornmentLayerDefinition layerDefinition = new("TipAdornmentManager",
 			new Ordering(AdornmentLayerDefinitions.Caret.Key, OrderPlacement.Before));
 
@@ -82,21 +80,21 @@ namespace LINQPad.UI.EditorTagging {
 				.SetMargin(3);
 
 			tagRange.Tag.UI = txt;
+			bool removed = false;
 
 			AdornmentLayer.AddAdornment(
 				AdornmentChangeReason.TextChanged,
 				txt,
 				location,
-				tagRange.Tag, viewLine, tagRange.SnapshotRange, TextRangeTrackingModes.DoNotTrackOrDelete, OnAdornmentRemoved);
+				tagRange.Tag, viewLine, tagRange.SnapshotRange, TextRangeTrackingModes.DoNotTrackOrDelete, _ => removed = true);
 
 			await Task.Delay(1000);
 
 			// Four steps of .2 raise Opacity from 0 to .8 over about 400 ms, starting one second
 			// after the tip is added.
 			for (int i = 0; i < 4; i++) {
-				// _removed is shared by every adornment of this manager and never reset, so any
-				// removal stops all running fades.
-				if (_removed)
+				// removed belongs to this adornment only, so only its own removal stops this fade.
+				if (removed)
 					return;
 				txt.Opacity += .2;
 				await Task.Delay(100);
@@ -110,20 +108,18 @@ namespace LINQPad.UI.EditorTagging {
 			// Four steps of .15 lower Opacity from .8 to .2; the final assignment below then hides
 			// it fully.
 			for (int i = 0; i < 4; i++) {
-				if (_removed)
+				if (removed)
 					return;
 
 				txt.Opacity -= .15;
 				await Task.Delay(100);
 			}
 
-			if (_removed)
+			if (removed)
 				return;
 
 			txt.Opacity = 0;
 		}
-
-		void OnAdornmentRemoved(IAdornment adornment) => _removed = true;
 
 		protected override void OnClosed() {
 			View.TextAreaLayout -= OnViewTextAreaLayout;
