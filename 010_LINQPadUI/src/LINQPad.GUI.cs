@@ -165,7 +165,7 @@ namespace LINQPad.UI
 				activatableLifetime.Deactivated += (sender, args) =>
 				{
 					Log.TraceExecution ("IActivatableLifetime->Deactivated");
-					MainForm.Instance.CurrentQueryControl?.CloseAllPopups();
+					MainForm.Instance?.CurrentQueryControl?.CloseAllPopups();
 				};
 				
 				activatableLifetime.Activated += (sender, args) =>
