@@ -42,7 +42,9 @@ internal abstract class AsyncDebugVariable : DebugVariable
 					// Either the debugger's token or the first caller's token cancels the
 					// evaluation. Later callers' tokens have no effect on the cached task.
 					var cts = CancellationTokenSource.CreateLinkedTokenSource(ct, cancelToken);
-					return GetValueCore(cts.Token);
+					var task = GetValueCore(cts.Token);
+					task.ContinueWith(_ => cts.Dispose(), TaskScheduler.Default);
+					return task;
 				}
 			);
 		}
