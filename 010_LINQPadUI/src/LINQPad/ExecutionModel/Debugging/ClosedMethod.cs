@@ -117,6 +117,7 @@ class ClosedMethod
 					}
 					catch (COMException)
 					{
+						MetadataMethodInfo.BackingFieldToken = 0;
 					}
 				}
 
@@ -132,7 +133,7 @@ class ClosedMethod
 					.FirstOrDefault(f => f.MetadataToken == backingToken);
 
 				// If no field matches the token, the method is invoked normally.
-				if (fld != null)
+				if (fld != null && MValue != null)
 					return MValue.GetField(fld.Name)?.CorValue;
 			}
 		}
