@@ -258,7 +258,7 @@ namespace LINQPad.ExecutionModel.Debugging
 			// stops quietly and callers get fewer elements.
 			var finish = DateTime.UtcNow.AddSeconds(4); // really don't want to block the debugee for long
 
-			for (int x = 0; x < dims[0]; x++)
+			for (int x = 0, count = dims.Aggregate((a, b) => a * b); x < count; x++)
 			{
 				if (ct.IsCancellationRequested || DateTime.UtcNow > finish) yield break;
 				yield return new MDbgValue(v.Process, "[" + x + "]", arr.GetElementAtPosition(x));
