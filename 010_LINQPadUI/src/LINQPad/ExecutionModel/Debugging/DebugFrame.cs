@@ -93,6 +93,7 @@ internal class DebugFrame
 		var c = DebugThread.RawFrames;
 		_mFrame = c != null && c.Length > IndexFromBottom ? c[c.Length - IndexFromBottom - 1] : null;
 		_mLocals = null;
+		_locals = null;
 	}
 
 	public bool IsActiveFrame => DebugThread?.ActiveFrame == this;
