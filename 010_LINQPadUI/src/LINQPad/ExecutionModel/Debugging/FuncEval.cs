@@ -34,6 +34,7 @@ internal class FuncEval : IDisposable
 	bool _aborted;
 	bool _successful;
 	int _crossThreadNotications;
+	MDbgThread? _pendingRestoreThread;
 
 	public readonly CorEval CorEval;
 	public readonly string Name;
@@ -157,6 +158,7 @@ internal class FuncEval : IDisposable
 
 		// Lets a stop caused by other threads surface as a CrossThreadStopReason rather than
 		// hanging the evaluation. It is switched off again after the evaluation.
+		_pendingRestoreThread = feThread;
 		_debugProcess.EnableCrossThreadNotification(true);
 
 		if (!UseAllThreads)
@@ -397,6 +399,7 @@ internal class FuncEval : IDisposable
 		_debugProcess.UpdateDebuggerOptions();
 
 		Process.CorProcess.SetAllThreadsDebugState(CorDebugThreadState.THREAD_RUN, (_debugProcess.BespokeFuncEvalThread ?? feThread).CorThread);
+		_pendingRestoreThread = null;
 
 		// A failure to restore the active thread is ignored.
 		if (usingBespokeThread && activeThread != null)
@@ -470,6 +473,16 @@ internal class FuncEval : IDisposable
 			return;
 
 		IsDisposed = true;
+
+		if (_pendingRestoreThread != null)
+		{
+			var restoreThread = _pendingRestoreThread;
+			_pendingRestoreThread = null;
+			Util.Try(() => _debugProcess.EnableCrossThreadNotification(false));
+			Util.Try(() => _debugProcess.UpdateDebuggerOptions());
+			Util.Try(() => Process.CorProcess.SetAllThreadsDebugState(CorDebugThreadState.THREAD_RUN, (_debugProcess.BespokeFuncEvalThread ?? restoreThread).CorThread));
+			Util.Try(() => _debugProcess.UpdateFuncEvalThreadState());
+		}
 
 		_debugProcess.InternalRegisterFuncEvalEnd(this);
 
