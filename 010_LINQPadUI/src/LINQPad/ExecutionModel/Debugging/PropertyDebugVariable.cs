@@ -51,9 +51,9 @@ internal class PropertyDebugVariable : AsyncDebugVariable
 			// re-resolved before it is evaluated.
 			if (_debugProcess.TotalStopCount != _lastStopCount)
 			{
-				// The stop count is recorded before the refresh runs. A refresh that fails or is
-				// cancelled is therefore not retried on the next call.
-				_lastStopCount = _debugProcess.TotalStopCount;
+				// The stop count is recorded once the refresh succeeds. A refresh that fails or is
+				// cancelled is therefore retried on the next call.
+				var stopCount = _debugProcess.TotalStopCount;
 				var newMethod = await _refreshFunc(cancelToken);
 
 				if (cancelToken.IsCancellationRequested)
@@ -62,7 +62,10 @@ internal class PropertyDebugVariable : AsyncDebugVariable
 				if (newMethod == null || newMethod.Method == null)
 					return Error("Method no longer exists");
 				else
+				{
 					_method = newMethod;
+					_lastStopCount = stopCount;
+				}
 			}
 
 			TimedOut = false;
