@@ -309,12 +309,14 @@ class KeyboardManager
             if (str.Length == 0 || str[0] == '#' || !str.Contains (':')) continue;
 
             if (str.Contains ('#')) str = str.Substring (0, str.IndexOf ('#')).Trim ();
+            if (!str.Contains (':')) continue;
 
             // Get key
             var left = str.Substring (0, str.IndexOf (':')).Trim ();
             // Space, plus and minus all separate tokens. The last token is the key and the rest
             // are modifiers, so "Ctrl+Shift+F5" gives modifiers Ctrl, Shift and key F5.
             string[] parts = left.Split ([' ', '+', '-'], StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 0) continue;
             var keyName = parts.Last ();
             var key = keyName.ParseKeyName ();
             if (key == null)
