@@ -64,7 +64,7 @@ class MainSplitContainer : Grid, IApplyTheme
 
 		SplitterVisible = true;
 
-		var dpd = DependencyPropertyDescriptor.FromProperty(ColumnDefinition.WidthProperty, typeof(ItemsControl));
+		var dpd = DependencyPropertyDescriptor.FromProperty(ColumnDefinition.WidthProperty, typeof(ColumnDefinition));
 
 		// Only width changes on the second column raise SplitterDistanceChanged.
 		dpd.AddValueChanged(_col2, (sender, args) => SplitterDistanceChanged?.Invoke(this, EventArgs.Empty));
