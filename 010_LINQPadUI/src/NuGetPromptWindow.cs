@@ -139,6 +139,8 @@ namespace LINQPad.UI
         void FetchSafetyInfo()
         {
             var cacheContext = new SourceCacheContext();
+            // Starts at one so the context stays open until the loop below has started every lookup.
+            int pending = 1;
 
             // Union drops repeated IDs, so each package is queried once.
             var allPackages = _missing.DirectReferences.Select(p => p.MainPackageRef.ID)
@@ -146,9 +148,12 @@ namespace LINQPad.UI
 
             foreach (var id in allPackages)
             {
-                if (IsClosed) return;
+                if (IsClosed) break;
+                pending++;
                 FetchOne(id);
             }
+
+            if (--pending == 0) cacheContext.Dispose();
 
             // Each lookup runs independently, so rows fill in as results arrive, in any order.
             async void FetchOne(string id)
@@ -156,6 +161,7 @@ namespace LINQPad.UI
                 // Any lookup error becomes null, which is replaced below by a "?" entry so that
                 // row stops showing "querying...".
                 var pi = await NuGetClient.Default.GetPackageSafetyInfoAsync(id, cacheContext).OnAnyError(null);
+                if (--pending == 0) cacheContext.Dispose();
                 // A result that arrives after the window has closed is dropped without rebuilding
                 // the grid.
                 if (IsClosed) return;
