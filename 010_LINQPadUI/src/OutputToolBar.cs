@@ -396,7 +396,7 @@ class OutputToolBar : Border, IApplyTheme
 		SetToolElementHeight(button);
 
 		var selectedButton = GetSelectedPanelButton();
-		var currentIndex = _gridButtons.IndexOf(selectedButton);
+		var currentIndex = selectedButton is GridButton selectedGridButton ? _gridButtons.IndexOf(selectedGridButton) : -1;
 		var visibleIndex = _left.Children.IndexOf(selectedButton);
 		if (currentIndex < 0 || visibleIndex < 0)
 		{
