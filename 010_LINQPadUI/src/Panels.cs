@@ -125,7 +125,7 @@ internal class PivotableSplitContainer : Grid
 		else if (IsFirstPanelVisible == false && IsSecondPanelVisible)
 		{
 			_border1.SetVisible(false);
-			_border2.SetVisible(true).SetRowColumn(0, 0);
+			_border2.SetVisible(true).SetRowColumn(0, 0).SetMargin(null, 0, null, null);
 			GridSplitter.SetVisible(false);
 		}
 		else if(IsSecondPanelVisible == false && IsFirstPanelVisible)
