@@ -137,7 +137,9 @@ partial class QuickInfoProvider : QuickInfoProviderBase
 
 				// Hide if the editor pane disappears
 
-				fe.Unloaded += (_, _) => session.Close(true);
+				RoutedEventHandler onUnloaded = (_, _) => session.Close(true);
+				fe.Unloaded += onUnloaded;
+				session.Closed += (_, _) => fe.Unloaded -= onUnloaded;
 			}
 
 			Editor.QuickInfoSession.Open(View, PlacementMode, PlacementTarget, placementRectangle);
