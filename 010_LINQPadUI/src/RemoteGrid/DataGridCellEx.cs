@@ -34,7 +34,7 @@ namespace LINQPad.UI.RemoteGrid
 
 		protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
 		{
-			if ((e.Property == DataContextProperty || e.Property == ColumnProperty) && Column != null && DataContextProperty != null)
+			if ((e.Property == DataContextProperty || e.Property == ColumnProperty) && Column != null && DataContext is VirtualRowBase)
 				UpdateBackground();
 			
 			base.OnPropertyChanged(e);
