@@ -40,7 +40,7 @@ class FlexColumn : DataGridBoundColumn, IDataGridColumn {
 							break;
 						}
 						default: {
-							elem = _textElement ??= GetElement(row);
+							elem = _textElement ??= GetTextElement(row);
 							break;
 						}
 					}
@@ -51,6 +51,12 @@ class FlexColumn : DataGridBoundColumn, IDataGridColumn {
 		}
 
 		private FrameworkElement GetElement (VirtualRowBase row) => _column.GetParentColumn(row).GenerateElement(null, row);
+
+		private FrameworkElement GetTextElement (VirtualRowBase row) {
+			IDataGridColumn col = _column._textColumn;
+			col.Binding = _column.Binding;
+			return col.GenerateElement(null, row);
+		}
 	}
 
 	public readonly GridClient GridClient;
