@@ -320,11 +320,11 @@ internal abstract class GridClient : IGridClient, IMarshalAs
 				if (tb.CaretIndex == tb.Text.Length)
 					tb.AppendText("\r\n");
 				else
-					tb.Text = tb.Text.Insert(tb.CaretIndex + 1, "\r\n");
+					tb.Text = tb.Text.Insert(tb.CaretIndex, "\r\n");
 				break;
 			case QuaneniaCellEditor ae:
 				if (!ae.Document.IsReadOnly)
-					ae.Document.InsertText(TextChangeTypes.Typing, ae.ActiveView.Selection.CaretOffset + 1, "\n");
+					ae.Document.InsertText(TextChangeTypes.Typing, ae.ActiveView.Selection.CaretOffset, "\n");
 				break;
 		}
 	}
@@ -402,7 +402,7 @@ internal abstract class GridClient : IGridClient, IMarshalAs
 			{
 				if (CurrentVirtualRow is { } row && CurrentIColumn is { } column)
 				{
-					Grid.EndInit();
+					Grid.CancelEdit();
 					row.SetValue(column.ColumnIndex, null, true, true);
 					Grid.BeginEdit();
 				}
