@@ -125,9 +125,11 @@ class GridContainer : Border
 
 		return Disposable.Create(() =>
 		{
-			Grid.IsEnabled = true;
 			if (--_processingCount == 0)
+			{
+				Grid.IsEnabled = true;
 				tbProcessing.SetVisible(false);
+			}
 		});
 	}
 
