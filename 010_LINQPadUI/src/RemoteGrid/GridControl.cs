@@ -330,7 +330,7 @@ namespace LINQPad.UI.RemoteGrid
 					if (pos.X < edgeTolerance)
 						scroller.ScrollToHorizontalOffset(scroller.HorizontalOffset - ((edgeTolerance - pos.X) / 4).Constrain(5, 20));
 					else if (pos.X > scroller.ViewportWidth - edgeTolerance)
-						scroller.ScrollToHorizontalOffset(scroller.HorizontalOffset + ((pos.X - scroller.ViewportWidth - edgeTolerance) / 3).Constrain(5, 20));
+						scroller.ScrollToHorizontalOffset(scroller.HorizontalOffset + ((pos.X - scroller.ViewportWidth + edgeTolerance) / 3).Constrain(5, 20));
 				}
 			}
 
