@@ -61,7 +61,7 @@ class GridSelector
 	
 	public UIGridSelection GetUIGridSelection (bool selectAll, bool includeHeaders)
 	{
-		if (selectAll) return new UIGridSelection(0, _grid.Items.Count - 1, Enumerable.Range(0, _grid.Columns.Count).ToArray(), true);
+		if (selectAll) return new UIGridSelection(0, _grid.Items.Count - 1, Enumerable.Range(0, _grid.Columns.Count).ToArray(), includeHeaders);
 		
 		// Without a rectangle the columns are picked by flags and span all rows.
 		var rowStart = RectangularSelection?.RowStart ?? 0;
