@@ -162,11 +162,11 @@ class TabularGridClient : GridClient
 			int i = 0;
 
 			// OrderBy is stable, so fields with equal header text keep their field order.
-			foreach (var r in Metadata.Fields.OrderBy(f => f.HeaderText)) Grid.Columns[r.Index].DisplayIndex = i++;
+			foreach (var r in Metadata.Fields.Where(f => f.Index < Grid.Columns.Count).OrderBy(f => f.HeaderText)) Grid.Columns[r.Index].DisplayIndex = i++;
 		}
 		else
 		{
-			foreach (var r in Metadata.Fields) Grid.Columns[r.Index].DisplayIndex = r.Index;
+			foreach (var r in Metadata.Fields.Where(f => f.Index < Grid.Columns.Count)) Grid.Columns[r.Index].DisplayIndex = r.Index;
 		}
 	}
 
