@@ -130,7 +130,7 @@ namespace LINQPad.UI.RemoteGrid
 			
 			// Every modified row is attempted even after a failure. The result is true only if all
 			// of them save.
-			foreach (var row in _modifiedRows)
+			foreach (var row in _modifiedRows.ToArray())
 				succeeded &= await row.SaveEditsAsync();
 
 			return succeeded;
@@ -143,7 +143,7 @@ namespace LINQPad.UI.RemoteGrid
 
 			// Discarding can change the row count. A Reset is raised only when it does.
 			var count = TypedItems.Count;
-			foreach (var row in _modifiedRows)
+			foreach (var row in _modifiedRows.ToArray())
 				row.DiscardEdits();
 
 			if (count != TypedItems.Count)
@@ -165,6 +165,7 @@ namespace LINQPad.UI.RemoteGrid
 				// After an exception the local rows may not match the server, so they are rebuilt
 				// from its count.
 				CreateRows (await GridServer.Eval (s => s.GetItemCount()));
+				FireCollectionChanged ();
 				return ex.GetBaseException().Message;
 			}
 
