@@ -56,7 +56,7 @@ class SchemaQueriesSplitter : Grid
 		Grid.SetRowSpan(_panelMiddle, 2);
 		_panelMiddle.Padding = new(0, 3, 0, 0);
 
-		var dpd = DependencyPropertyDescriptor.FromProperty(RowDefinition.HeightProperty, typeof(ItemsControl));
+		var dpd = DependencyPropertyDescriptor.FromProperty(RowDefinition.HeightProperty, typeof(RowDefinition));
 
 		// Only height changes on the last row raise SplitterDistanceChanged.
 		dpd.AddValueChanged(row2, (sender, args) => SplitterDistanceChanged?.Invoke(this, EventArgs.Empty));
