@@ -112,8 +112,14 @@ class SimpleWebBrowser2 : WebView2, ISimpleWebBrowser, IDisposable, IApplyTheme
 	{
 		if (this.IsDisposed) return;
 		SuppressNavigationIntercept = true;
-		await NavigateAndAwaitBSync(() => CoreWebView2.NavigateToString(html));
-		SuppressNavigationIntercept = false;
+		try
+		{
+			await NavigateAndAwaitBSync(() => CoreWebView2.NavigateToString(html));
+		}
+		finally
+		{
+			SuppressNavigationIntercept = false;
+		}
 	}
 
 	public virtual void ApplyTheme(bool init)
@@ -156,7 +162,7 @@ class SimpleWebBrowser2 : WebView2, ISimpleWebBrowser, IDisposable, IApplyTheme
 
 		var env = await CoreWebView2Environment.CreateAsync(exe, data).WithTimeout(6000, true);
 		await EnsureCoreWebView2Async(env);
-		this.Environment = env;
+		SetEnvironment(env);
 	}
 
 	async Task InitOnUIThreadBSync()
@@ -183,6 +189,11 @@ class SimpleWebBrowser2 : WebView2, ISimpleWebBrowser, IDisposable, IApplyTheme
 			throw;
 		}
 
+		SetEnvironment(env);
+	}
+
+	void SetEnvironment(CoreWebView2Environment env)
+	{
 		this.Environment = env;
 		CoreWebView2.ProcessFailed += (sender, args) =>
 		{
