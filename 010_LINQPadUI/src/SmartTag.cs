@@ -147,10 +147,10 @@ internal class SmartTag
 		// Cancels any earlier caret check and replaces the source, so only the latest caret move
 		// can place a bulb.
 		_caretCancelSource.CancelAsync().ReportErrors();
-		_caretCancelSource = new ();
+		var cancelSource = _caretCancelSource = new CancellationTokenSource();
 
 		// When the debouncer returns false or this call was cancelled meanwhile, nothing is shown.
-		if (!await _throttler.WaitBSync() || _caretCancelSource.IsCancellationRequested)
+		if (!await _throttler.WaitBSync() || cancelSource.IsCancellationRequested)
 			return;
 
 		// Re-checked after the await because the editor can be closed while waiting.
@@ -160,7 +160,7 @@ internal class SmartTag
 
 		var caretOffset = Editor.CaretOffset;
 
-		await CheckCodeChangeSuggestionsSmartTagAtOffsetAsync (caretOffset, _caretCancelSource.Token).CAF();
+		await CheckCodeChangeSuggestionsSmartTagAtOffsetAsync (caretOffset, cancelSource.Token).CAF();
 	}
 
 	/// <summary>
