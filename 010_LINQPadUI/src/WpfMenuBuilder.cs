@@ -36,7 +36,7 @@ internal class WpfMenuBuilder<TTarget> : WpfMenuBuilder where TTarget : UIElemen
 			var menu = (ContextMenu)mi.Parent;
 			var target = (TTarget)menu.PlacementTarget;
 			
-			onClick((TTarget)target);
+			onClick?.Invoke((TTarget)target);
 		};
 
 		FiddleItem(mi);
