@@ -291,6 +291,8 @@ class TreeViewItemEx : System.Windows.Controls.TreeViewItem
         }
 
         scrollViewer.ScrollChanged += Scroll;
+        void Detach() => scrollViewer.ScrollChanged -= Scroll;
+        DispatcherExtensions.RunBackground(Detach);
     }
 
     /// <summary>
@@ -385,6 +387,10 @@ class TreeViewItemEx : System.Windows.Controls.TreeViewItem
 		if (_image.Source == WpfImages.FolderClosed || _image.Source == WpfImages.FolderOpened) {
 			_panel.Margin = new Thickness(0,0,0,0.5);
 			_image.Height = _image.Width = 16;
+		}
+		else {
+			_panel.Margin = new Thickness(0,0.5,0,1);
+			_image.Height = _image.Width = 15;
 		}
 	}
 
