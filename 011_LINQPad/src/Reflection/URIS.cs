@@ -146,7 +146,7 @@ namespace LINQPad.Reflection {
 
 					string mapAttrs = il != null ? $"data-kind='asm' data-metatoken='{method.MetadataToken}' data-il='{il}'" : "";
 
-					if (mapsA)
+					if (mapsA && instruction.IP == mapsE.Current.StartAddress)
 						mapsI = mapsE.Current;
 
 					writer.Write("<tr class='ilElement' ");
