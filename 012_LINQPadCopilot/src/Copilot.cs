@@ -287,7 +287,13 @@ public class Copilot : ICopilot
 			var client = new CopilotClient(options);
 
 			// Wrap in Task.Run to avoid a sync context deadlock during startup.
-			await Task.Run(() => client.StartAsync(cancelToken)).CAF();
+			try { await Task.Run(() => client.StartAsync(cancelToken)).CAF(); }
+			catch
+			{
+				try { await client.DisposeAsync().CAF(); }
+				catch { /* client may have already exited */ }
+				throw;
+			}
 
 			// The client and token are cached only after StartAsync succeeds; if it throws,
 			// nothing is cached and the lock is still released.
