@@ -170,8 +170,17 @@ class CopilotChatClient(Copilot copilot, AIProvider provider) : AI.IChatClient
 
       // A resume that yields no events is treated as unusable; the session is disposed before null
       // is returned so the caller can fall back.
-      var events = await session.GetEventsAsync(cancelToken).CAF();
-      if (events.Count == 0)
+      int eventCount;
+      try
+      {
+         eventCount = (await session.GetEventsAsync(cancelToken).CAF()).Count;
+      }
+      catch
+      {
+         await session.DisposeAsync().CAF();
+         throw;
+      }
+      if (eventCount == 0)
       {
          LogCore.Write("ResumeSessionAsync returned a session with empty history", null);
          LogCore.BreakIfDev();
