@@ -264,12 +264,12 @@ end;",
 
 		private IEnumerable<Column> GetColumns(DbDataReader reader, Constraint[] constraints, HashSet<string> viewNames)
 		{
-			// Primary key columns are keyed only by table name and column name. TableColumn is a
+			// Primary key columns are keyed by schema.table name and column name. TableColumn is a
 			// struct, so equality compares both fields.
 			var pkTableColumns = new HashSet<TableColumn>(
 				from c in constraints
 				where c.ConstraintType == "P"
-				select new TableColumn(c.Table, c.Column));
+				select new TableColumn(c.Schema + "." + c.Table, c.Column));
 
 			int defaultId = -1;
 			foreach (IDataRecord dr in reader)
@@ -325,7 +325,7 @@ end;",
 				// ReduceSchemaName.
 				c.ObjectKind      = viewNames.Contains (c.SchemaName + "." + c.ObjectName) ? DbObjectKind.View : DbObjectKind.Table;
 
-				if (pkTableColumns.Contains(new TableColumn(c.ObjectName, c.ColumnName)))
+				if (pkTableColumns.Contains(new TableColumn(c.SchemaName + "." + c.ObjectName, c.ColumnName)))
 					c.IsKey = true;
 
 				var typeName   = ((string) dr["DataType"]).Trim();
