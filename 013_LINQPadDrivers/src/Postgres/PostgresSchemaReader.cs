@@ -229,12 +229,12 @@ WHERE con.contype = 'p'
         {
             // Check version-specific features
             var hasIdentityColums = _dbVersion >= new Version(10, 0); // PG 10+
-            // On older servers an empty char constant with the same alias replaces the missing
+            // On older servers a null or empty char constant with the same alias replaces the missing
             // catalog column. This keeps the column count and positions unchanged for ReadColumns,
             // which reads by position.
             var hasGeneratedColumns = _dbVersion >= new Version(12, 0); // PG 12+
 
-            var identityField = hasIdentityColums ? "a.attidentity" : "''::char as attidentity";
+            var identityField = hasIdentityColums ? "a.attidentity" : "NULL::char as attidentity";
             var generatedField = hasGeneratedColumns ? "a.attgenerated" : "''::char as attgenerated";
 
             // Covers tables, views, materialized views, foreign and partitioned tables; attnum > 0
