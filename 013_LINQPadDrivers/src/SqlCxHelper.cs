@@ -18,6 +18,7 @@ namespace LINQPad.Drivers
         static DbConnection _lastSqlCx;
         static IConnectionInfo _lastSqlCxInfo;
         static bool _lastSqlCxUsedCachedToken;
+        static readonly object _lastSqlCxLocker = new object();
 
 
         public static void Reauthenticate(IConnectionInfo cxInfo)
@@ -37,11 +38,12 @@ namespace LINQPad.Drivers
                 var usedCachedToken = PopulateAccessToken(sqlServices, cx, cxInfo, false, isOnStartup);
 
                 if (!isOnStartup)
-                {
-                    _lastSqlCx = cx;
-                    _lastSqlCxInfo = cxInfo;
-                    _lastSqlCxUsedCachedToken = usedCachedToken;
-                }
+                    lock (_lastSqlCxLocker)
+                    {
+                        _lastSqlCx = cx;
+                        _lastSqlCxInfo = cxInfo;
+                        _lastSqlCxUsedCachedToken = usedCachedToken;
+                    }
                 timerPopulateToken.Stop();
             }
 
@@ -55,11 +57,17 @@ namespace LINQPad.Drivers
         {
             // Read before the checks so the info used matches the connection read from the same
             // statics.
-            var lastCxInfo = _lastSqlCxInfo;
+            IConnectionInfo lastCxInfo;
+            bool useFullOpen;
+            lock (_lastSqlCxLocker)
+            {
+                lastCxInfo = _lastSqlCxInfo;
+                useFullOpen = ReferenceEquals(_lastSqlCx, cx) && _lastSqlCxUsedCachedToken;
+            }
             // Only a connection last created by GetConnection, outside startup, that was given a
             // cached token goes through the full Open path. This lets it recover from an expired
             // cached token. Any other connection is simply opened.
-            if (ReferenceEquals(_lastSqlCx, cx) && _lastSqlCxUsedCachedToken)
+            if (useFullOpen)
                 Open(sqlServices, cx, lastCxInfo);
             else
                 OpenCore(cx);
@@ -182,7 +190,17 @@ namespace LINQPad.Drivers
                 var owner = new NativeWindow();
                 owner.AssignHandle(LINQPad.Util.HostWindowHandle);
 
-                if (dlg.ShowDialog(owner) == DialogResult.OK)
+                DialogResult result;
+                try
+                {
+                    result = dlg.ShowDialog(owner);
+                }
+                finally
+                {
+                    owner.ReleaseHandle();
+                }
+
+                if (result == DialogResult.OK)
                 {
                     try
                     {
