@@ -207,7 +207,7 @@ namespace LINQPad.Drivers.Sqlite
 			{
 				var meta = cols[i];
 				// Nullability is reported only for resolved columns; an unresolved column is
-				// treated as non-nullable whatever its NotNull flag.
+				// treated as nullable whatever its NotNull flag.
 				var c = new Column
 				{
 					ObjectName = viewName,
@@ -215,7 +215,7 @@ namespace LINQPad.Drivers.Sqlite
 					ColumnID = i,
 					ColumnOrdinal = i,
 					ColumnName = meta.Name,
-					IsNullable = meta.Resolved && !meta.NotNull,
+					IsNullable = !meta.Resolved || !meta.NotNull,
 					IsAutoGen = false,
 					IsKey = meta.IsKey,
 				};
@@ -480,7 +480,7 @@ namespace LINQPad.Drivers.Sqlite
 					ColumnID = int.Parse(row["ColumnOrdinal"].ToString()),
 					ColumnOrdinal = int.Parse(row["ColumnOrdinal"].ToString()),
 					ColumnName = (string)row["ColumnName"],
-					IsNullable = row["AllowDBNull"] is bool an && an,
+					IsNullable = row["AllowDBNull"] is not false,
 					IsAutoGen = row["IsAutoIncrement"] is bool ai && ai,
 					IsKey = row["IsKey"] is bool ik && ik,
 				};
