@@ -121,6 +121,7 @@ namespace LINQPad.Drivers.EFCore
 				// The watcher covers only the assembly file itself. Rebuilding it (Changed or
 				// Created) re-runs the constructor probe.
 				_watcher = new FileSystemWatcher (Path.GetDirectoryName (file), Path.GetFileName (file));
+				_watcher.SynchronizingObject = this;
 				FileSystemEventHandler handler = (sender, args) => 
 					PopulateInstantiationOptions();
 				_watcher.Disposed += (sender, args) =>
@@ -644,7 +645,7 @@ namespace LINQPad.Drivers.EFCore
 		string GetAssemblyRequirementsError()
 		{
 			var requirementsError = RequirementChecker.GetAssemblyRequirementsError(_cxInfo);
-			if (requirementsError != null)
+			if (requirementsError != null && !requirementsError.StartsWith ("Warning"))
 				requirementsError = "Error: " + requirementsError;
 			return requirementsError;
 		}
