@@ -628,6 +628,12 @@ namespace LINQPad.Drivers.EFCore
             _nuGetCancel.Cancel();
 
             base.OnClosing(e);
+
+            if (!e.Cancel)
+            {
+                Util.Try(() => _watcher?.Dispose());
+                _watcher = null;
+            }
         }
 
         /// <summary>
