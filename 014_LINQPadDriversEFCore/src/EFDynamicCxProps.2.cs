@@ -335,7 +335,7 @@ internal class EFDynamicCxProps
                 OracleProps.ConnectAs = value;
                 EFProvider = LINQPad.Drivers.EFCore.EFProvider.All.FirstOrDefault(x => x.Database.IsOracle())?.ProviderID ?? "";
             }
-            else if (key == "integrated security" && value.ToUpperInvariant() != "YES" || key == "trusted_connection")
+            else if (key is "integrated security" or "trusted_connection" && value.ToUpperInvariant() is "TRUE" or "YES" or "SSPI")
             {
                 EFProvider = LINQPad.Drivers.EFCore.EFProvider.All.FirstOrDefault(x => x.Database.IsSqlServer())?.ProviderID ?? "";
                 DatabaseInfo.SqlSecurity = false;
