@@ -604,10 +604,9 @@ namespace LINQPad.Drivers.EFCore
 						OracleProps.ConnectAs = textValue;
 						provider = LINQPad.Drivers.EFCore.EFProvider.All.FirstOrDefault(x => x.Database.IsOracle())?.ProviderID ?? "";
 						break;
-					// Trusted_Connection with any value, or Integrated Security with any value but
-					// yes, picks SQL Server and turns SQL login off.
-					case "integrated security" when textValue.ToUpperInvariant() != "YES":
-					case "trusted_connection":
+					// Trusted_Connection or Integrated Security set to true, yes or sspi picks SQL Server
+					// and turns SQL login off.
+					case "integrated security" or "trusted_connection" when textValue.ToUpperInvariant() is "TRUE" or "YES" or "SSPI":
 						provider = LINQPad.Drivers.EFCore.EFProvider.All.FirstOrDefault(x => x.Database.IsSqlServer())?.ProviderID ?? "";
 						DatabaseInfo.SqlSecurity = false;
 						break;
