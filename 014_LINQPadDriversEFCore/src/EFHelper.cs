@@ -72,9 +72,9 @@ namespace LINQPad.Drivers.EFCore
 		}
 		static bool IsCollectionLegacy(INavigation nav, bool inverse)
 		{
-			// With inverse set, the other end of the relationship is tested; a navigation with no
-			// inverse is tested itself.
-			if(inverse)	nav = nav.Inverse ?? nav;
+			// With inverse set, the other end of the relationship is tested; with no inverse, it is
+			// treated as a reference.
+			if(inverse)	return nav.Inverse?.IsCollection ?? false;
 			return nav.IsCollection;
 		}
 		static bool IsCollectionNew(object nav, bool inverse)
@@ -84,9 +84,12 @@ namespace LINQPad.Drivers.EFCore
 			string typeName = nav.GetType().GetInterface("INavigation") != null ? "INavigation" : "ISkipNavigation";
 			dynamic navD = nav.Uncapsulate(true, true).CastTo(typeName);
 			
-			// Falls back to the navigation itself when there is no inverse, matching the legacy
-			// path.
-			if(inverse && !(bool)navD.Inverse.IsNull()) navD = navD.Inverse;
+			// With no inverse, the other end of the relationship is treated as a reference.
+			if(inverse)
+			{
+				if((bool)navD.Inverse.IsNull()) return false;
+				navD = navD.Inverse;
+			}
 			return (bool)navD.IsCollection;
 		}
 		
