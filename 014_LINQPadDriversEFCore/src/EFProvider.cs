@@ -248,7 +248,7 @@ namespace LINQPad.Drivers.EFCore
 			else if (packageID == "Npgsql.EntityFrameworkCore.PostgreSQL")
 				return new EFProvider(KnownDatabase.Postgres, "PostgreSQL (Npgsql)", packageID,
 					providerVersion, efCoreVersion, securityPatches, "Npgsql.dll", "Npgsql.NpgsqlConnection",
-					"Npgsql.EntityFrameworkCore.PostgreSQL.dll", (p, db) => "optionsBuilder.UseNpgsql({0})");
+					"Npgsql.EntityFrameworkCore.PostgreSQL.dll", (p, db) => "optionsBuilder.UseNpgsql({0});");
 			else if (packageID == "Microsoft.EntityFrameworkCore.SqlServer")
 				return new EFProvider(KnownDatabase.SQLServer, "SQL Server (Microsoft)", packageID,
 					providerVersion, efCoreVersion, securityPatches, "Microsoft.Data.SqlClient.dll",
