@@ -26,6 +26,8 @@ namespace LINQPad.Drivers.EFCore;
 
 internal class EFScaffolder
 {
+	private static readonly object _scaffoldLock = new object();
+
 	public static void Verify()
 	{
 		var cxAssemblyName = typeof(DbContext).Assembly.FullName;
@@ -108,10 +110,13 @@ internal class EFScaffolder
 			cfg["useDatabaseNames"] = false;
 
 			var handler = new OperationResultHandler();
-			Pluralizer.EnablePluralize = !cxInfo.DynamicSchemaOptions.NoPluralization;
-			Pluralizer.EnableSingularize = props.Singularize;
+			lock (_scaffoldLock)
+			{
+				Pluralizer.EnablePluralize = !cxInfo.DynamicSchemaOptions.NoPluralization;
+				Pluralizer.EnableSingularize = props.Singularize;
 
-			var scaffolder = new OperationExecutor.ScaffoldContext(p, handler, cfg);
+				var scaffolder = new OperationExecutor.ScaffoldContext(p, handler, cfg);
+			}
 			if (handler.ErrorMessage != null)
 			{
 				// A missing SQLite file becomes an exception flagged IsUserError, so it can be
