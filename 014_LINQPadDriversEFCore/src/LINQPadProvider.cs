@@ -73,6 +73,8 @@ class EFLINQPadlogger : ILogger
 	private void Write(IEnumerable<KeyValuePair<string, object>> data)
 	{
 		if(data == null) return;
+		var TextWriter = EFLINQPadlogger.TextWriter;
+		if(TextWriter == null) return;
 		
 		var parameters = data.FirstOrDefault(x => x.Key == "parameters").Value as string;
 		// `as CommandType?` unboxes a boxed enum value, and gives null when the key is missing or
@@ -376,7 +378,7 @@ class EFProvider
 	{
 		// Empty lines are removed. The first remaining line is the timestamp, and every later line
 		// needs at least three words separated by whitespace.
-		var fileLines = text.Split("\n", StringSplitOptions.RemoveEmptyEntries);
+		var fileLines = text.Split("\n", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
 		var timestamp = DateTime.Parse(fileLines[0]);
 		
