@@ -15,14 +15,14 @@ namespace LINQPad.Drivers.EFCore.MySql
 	class EFMySqlTypeMap : EFTypeMap
 	{
 		/// <summary>
-		/// Bit gives bool, Bool and Boolean give byte, and TinyInt gives sbyte. Year gives short,
+		/// Bit, Bool and Boolean give bool, and TinyInt gives sbyte. Year gives short,
 		/// and Time gives TimeSpan rather than a time-of-day type.
 		/// </summary>
 		EFMySqlTypeMap() : base(
 			new DbTypeInfo("Bit",          typeof(bool)),
 			new DbTypeInfo("TinyInt",      typeof(sbyte)),
-			new DbTypeInfo("Bool",         typeof(byte)),
-			new DbTypeInfo("Boolean",      typeof(byte)),
+			new DbTypeInfo("Bool",         typeof(bool)),
+			new DbTypeInfo("Boolean",      typeof(bool)),
 			new DbTypeInfo("SmallInt",     typeof(short)),
 			new DbTypeInfo("MediumInt",    typeof(int)),
 			new DbTypeInfo("Int",          typeof(int)),
