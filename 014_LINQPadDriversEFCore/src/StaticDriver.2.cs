@@ -61,7 +61,7 @@ namespace LINQPad.Drivers.EFCore
             var efCoreVersion = _getMaximumSupportedFrameworkVersion(path);
 
 			// Old EF Core builds that can't run on .NET 6 or later cap the query at .NET 5.
-			if (IsRestrictedToNet5(efCoreVersion!))
+			if (efCoreVersion != null && IsRestrictedToNet5(efCoreVersion))
 				return "5.0.999";
 
 			return null; // Unlimited
@@ -279,7 +279,7 @@ namespace LINQPad.Drivers.EFCore
 
         public override DbProviderFactory? GetProviderFactory(IConnectionInfo cxInfo)
         {
-            var ctx = (DbContext)InstantiateBaseContext(cxInfo);
+            using var ctx = (DbContext)InstantiateBaseContext(cxInfo);
             var db = ctx.Database.GetService<IRelationalConnection>();
 			
 			return DbProviderFactories.GetFactory(db.DbConnection);
@@ -287,7 +287,7 @@ namespace LINQPad.Drivers.EFCore
 		
 		public override IDbConnection GetIDbConnection(IConnectionInfo cxInfo)
 		{
-			var ctx = (DbContext)InstantiateBaseContext(cxInfo);
+			using var ctx = (DbContext)InstantiateBaseContext(cxInfo);
 			var db = ctx.Database.GetService<IRelationalConnection>();
 			var factory = DbProviderFactories.GetFactory(db.DbConnection);
 			// A fresh connection built from the context's provider factory and connection string,
@@ -326,9 +326,9 @@ namespace LINQPad.Drivers.EFCore
 			catch (TypeLoadException)
 			{
 				// Loading all types works around user assemblies whose GetType fails where
-				// GetTypes succeeds; no options are reported in that case.
+				// GetTypes succeeds; the type lookup is then retried.
 				_ = assembly.GetTypes(); // Workaround for user assemblies that fail on GetType but succeed on GetTypes
-				return (int)options;
+				type = assembly.GetType(typeInfo.CustomTypeName, true);
 			}
 			
 			var constructors = type!.GetConstructors(BindingFlags.Instance | BindingFlags.Public |
