@@ -271,14 +271,15 @@ public class StaticDriver : StaticDataContextDriver
 		}
         catch
 		{
+			string? er = null;
 			try
 			{
-				var er = RequirementChecker.GetAssemblyRequirementsError(cxInfo);
-				if (er != null)
-					throw new Exception(er);
+				er = RequirementChecker.GetAssemblyRequirementsError(cxInfo);
 			}
 			catch
 			{ }
+			if (er != null)
+				throw new Exception(er);
 			// The bare throw rethrows the original schema exception with its stack trace.
 			throw;
 		}
@@ -300,7 +301,7 @@ public class StaticDriver : StaticDataContextDriver
 
 	public override DbProviderFactory? GetProviderFactory(IConnectionInfo cxInfo)
 	{
-		var context = (DbContext)InstantiateBaseContext(cxInfo);
+		using var context = (DbContext)InstantiateBaseContext(cxInfo);
 
 		var conn = context.Database.GetService<IRelationalConnection>();
 
@@ -312,7 +313,7 @@ public class StaticDriver : StaticDataContextDriver
 
 	public override IDbConnection? GetIDbConnection(IConnectionInfo cxInfo)
 	{
-		var context = (DbContext)InstantiateBaseContext(cxInfo);
+		using var context = (DbContext)InstantiateBaseContext(cxInfo);
 
 		var conn = context.Database.GetService<IRelationalConnection>();
 
