@@ -48,13 +48,14 @@ class LinqReferenceResolver
 				if (directives.Contains ("nonest"))
 					noNest = true;
 
-				// These are else-ifs, so "checked+" is only honoured when the same directive line
-				// has no optimize flag.
+				// The optimize flags are else-ifs; "checked+" is tested on its own, so it is honoured
+				// alongside an optimize flag on the same directive line.
 				if (directives.Contains ("optimize+"))
 					optimize = true;
 				else if (directives.Contains ("optimize-"))
 					optimize = false;
-				else if (directives.Contains ("checked+"))
+
+				if (directives.Contains ("checked+"))
 					checkOverflow = true;
 
 				return "//";
