@@ -535,7 +535,8 @@ namespace LINQPad.ExecutionModel.SelfContained
                     // file-scoped namespace has no close line, so it has no upper bound.
                     if (unit.IsNamespace)
                         foreach (var u in _shellUsingLines)
-                            if (u.Start > unit.HeaderEndLine && u.End < (unit.CloseLine ?? int.MaxValue))
+                            if (u.Start > unit.HeaderEndLine && u.End < (unit.CloseLine ?? int.MaxValue)
+                                && !Units.Any(v => v.Parent == unit && v.IsNamespace && u.Start > v.HeaderEndLine && u.End < (v.CloseLine ?? int.MaxValue)))
                                 Fill(keep, u.Start, u.End);
                 }
                 else
