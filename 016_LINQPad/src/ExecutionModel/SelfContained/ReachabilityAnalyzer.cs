@@ -393,11 +393,13 @@ internal class ReachabilityAnalyzer
 	// records unqualified names in embedded blocks that depend on a namespace: top-level types, and reduced extension methods
 	void RecordImportDependency (SimpleNameSyntax name, SemanticModel model)
 	{
-		// Only the leftmost part of a dotted name can depend on an import.
-		if (IsQualified(name))
+		var symbol = model.GetSymbolInfo(name).Symbol;
+
+		// Only the leftmost part of a dotted name can depend on an import, except an extension
+		// method called on a receiver, whose namespace must still be imported.
+		if (IsQualified(name) && symbol is not IMethodSymbol { ReducedFrom: not null })
 			return;
 
-		var symbol = model.GetSymbolInfo(name).Symbol;
 		// The identifier's span is used, so type arguments after the name don't shift the recorded
 		// position.
 		var span = name.SyntaxTree.GetMappedLineSpan(name.Identifier.Span);
