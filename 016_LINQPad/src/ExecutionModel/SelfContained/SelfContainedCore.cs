@@ -185,9 +185,9 @@ namespace LINQPad.ExecutionModel.SelfContained
 					lines.Add(partsText == null ? $"'{b.Name}' inlined (nothing was needed)." : $"'{b.Name}' inlined ({partsText}).");
 			}
 
-			// This covers the case where 'My Extensions' was switched off but no block was
-			// inlined, so no per-block line mentions it.
-			if (Blocks.Count == 0 && DisableMyExtensions)
+			// This covers the case where 'My Extensions' was switched off but no 'My Extensions'
+			// block was inlined, so no per-block line mentions it.
+			if (!Blocks.Any(b => b.IsMyExtensions) && DisableMyExtensions)
 				lines.Add("'My Extensions' has now been disabled for this script.");
 
 			// Plural returns null for a count of zero, so only non-empty categories reach the
