@@ -116,9 +116,9 @@ class FSharpParseData : InstanceTrackedObject
 				null);
 		}
 
-		var filename = Path.GetFileName (sourcePathForFSharp);
+		var filename = sourcePathForFSharp;
 		var source = SourceText.ofString (program.Input.Source);
-		// The parse is given only the file name, while the type check below uses the full path.
+		// The parse is given the same full path as the type check below.
 		// Both must match the source file named in the options.
 		var parseResults = FSharpAsync.RunSynchronously (checker.ParseFile (filename, source, parsingOptions, null, null), null, null);
 
