@@ -96,15 +96,20 @@ class FSharpProgram : UserProgram
 				.ToArray ();
 
 			// Trace listeners are detached while the in-process compiler runs and restored
-			// afterwards. If the compile throws, they are not restored.
+			// afterwards, even if the compile throws.
 			var listeners = new TraceListener [Trace.Listeners.Count];
 			Trace.Listeners.CopyTo (listeners, 0);
 			Trace.Listeners.Clear ();
 
-			var result = await Task.Run (() => EmitWithInternalCompiler (compilationOptions)).CAF ();
-
-			Trace.Listeners.AddRange (listeners);
-			return result;
+			try
+			{
+				var result = await Task.Run (() => EmitWithInternalCompiler (compilationOptions)).CAF ();
+				return result;
+			}
+			finally
+			{
+				Trace.Listeners.AddRange (listeners);
+			}
 		}
 		finally
 		{
@@ -165,10 +170,11 @@ class FSharpProgram : UserProgram
 			psi.ArgumentList.Add (option);
 
 		var sw = Stopwatch.StartNew ();
-		var process = Process.Start (psi);
+		using var process = Process.Start (psi);
 		// Standard error is read to the end before ExitCode is read. ReadToEnd returns only after
 		// the process closes the stream, and only stderr is redirected.
 		var err = process.StandardError.ReadToEnd ();
+		process.WaitForExit ();
 		sw.Stop ();
 
 		var success = process.ExitCode == 0;
