@@ -215,6 +215,7 @@ namespace LINQPad.LanguageServices
 			
 			// Only standard error is redirected and read; standard output is not captured.
 			var errors = proc.StandardError.ReadToEnd();
+			proc.WaitForExit();
 			
 			sw.Stop();
 
@@ -240,7 +241,7 @@ namespace LINQPad.LanguageServices
 						(\d+) \s* , \s* (\d+)
 					\)
 					\s* : \s* (error|warning) \s+ (.+?): \s+ (.*)", RegexOptions.IgnorePatternWhitespace))
-			                    .Where(m => m.Groups.Count == 6).ToArray();
+			                    .Where(m => m.Success).ToArray();
 
 			// When no blocks remain, the whole trimmed output becomes one diagnostic without a
 			// location.
