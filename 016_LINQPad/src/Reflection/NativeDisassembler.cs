@@ -213,7 +213,7 @@ namespace LINQPad.Reflection
 					// IL.
 					string attr = ilMapping == null ? "" : "data-kind='asm' data-metatoken='" + method.MetadataToken + "' data-il='" + ilMapping + "'";
 
-					if (hasNext)
+					if (hasNext && (ins.IP == nativeCodes.Current.StartAddress))
 						lastHotColdRegion = nativeCodes.Current;
 
 					writer.Write ("<tr class='ilElement' " + attr + ">");
