@@ -109,9 +109,9 @@ namespace LINQPad
 						_recentTraceStrings.Enqueue(new ("\t" + trace));
 						_recentTraceStrings.Enqueue(new ("\t" + ftrace));
 
-						// Two entries are enqueued per sample but only one is dequeued, so the
-						// queue grows past 500 over time.
-						if (_recentTraceStrings.Count > 500)
+						// Two entries are enqueued per sample, so old entries are dequeued until
+						// the queue holds at most 500.
+						while (_recentTraceStrings.Count > 500)
 							_recentTraceStrings.Dequeue();
 					}
 
@@ -213,7 +213,7 @@ namespace LINQPad
 			lock (_recentTraceStrings)
 			{
 				var longWaits =
-					_recentTraceStrings.Where(s => s.Time > from && s.Time < to && !IsWindowsMessageLoopMethod(s.Data)).GroupBy(s => s.Data).Select
+					_recentTraceStrings.Where(s => s.Time > from && s.Time < to && !IsWindowsMessageLoopMethod(TopFrame(s.Data))).GroupBy(s => s.Data).Select
 						(s => new { Count = s.Count(), Trace = s.First().Data }).Where(g => g.Count >= 2).OrderByDescending(g => g.Trace.Contains("Function:")).ThenByDescending(g => g.Count).ToArray();
 
 				// The non-short-circuit | still evaluates the left side, but a focused critical
@@ -224,6 +224,15 @@ namespace LINQPad
 						
 				return null;
 			}
+		}
+
+		static string TopFrame(string entry)
+		{
+			var s = entry.TrimStart('\t').TrimStart(BlockedSymbol, UnblockedSymbol).TrimStart();
+			if (s.StartsWith("Function: ")) s = s.Substring("Function: ".Length);
+			if (s.StartsWith("→ ")) s = s.Substring("→ ".Length);
+			int i = s.IndexOf("\r\n");
+			return i < 0 ? s : s.Substring(0, i);
 		}
 
 		/// <summary>
