@@ -47,7 +47,7 @@ public class RoslynUtil
 	{
 		// Each call builds a new workspace with one project and one document, so nothing carries
 		// over between calls.
-		var workspace = LanguageServices.RoslynProgram.WorkspaceFactory(vb ? LanguageServices.EditorLanguage.VB : LanguageServices.EditorLanguage.CSharp);
+		using var workspace = LanguageServices.RoslynProgram.WorkspaceFactory(vb ? LanguageServices.EditorLanguage.VB : LanguageServices.EditorLanguage.CSharp);
 
 		var document = workspace.AddProject("Main", vb ? "Visual Basic" : "C#").AddDocument("Test", source);
 
