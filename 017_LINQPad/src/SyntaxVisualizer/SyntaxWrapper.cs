@@ -22,7 +22,7 @@ using System.Runtime.CompilerServices;
 
 namespace LINQPad.SyntaxVisualizer
 {
-	abstract class SyntaxWrapper
+	abstract class SyntaxWrapper : INotifyPropertyChanged
 	{
 		/// <summary>
 		/// Held as dynamic so members such as GetDiagnostics, Language and IsNode bind at runtime
@@ -124,7 +124,7 @@ namespace LINQPad.SyntaxVisualizer
 		{
 			// A null property name tells WPF bindings that every property changed. The recursion
 			// walks GetChildren afresh rather than the cached Children array.
-			PropertyChanged?.Invoke(null, new PropertyChangedEventArgs(null));
+			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(null));
 			if (recursively)
 				foreach (var w in GetChildren()) (w as SyntaxWrapper)?.FirePropertyChanged( true );
 		}
