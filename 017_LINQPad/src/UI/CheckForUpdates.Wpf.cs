@@ -271,7 +271,7 @@ internal class SimpleSyntaxEditor : Border
 		Init();
 
 		if (initWPF)
-			Server.ThemeChanged += (s, e) => UpdateTheme();
+			Server.ThemeChangedWeak += (s, e) => UpdateTheme();
 	}
 
 	/// <summary>
