@@ -105,6 +105,7 @@ namespace LINQPad.UI
 				return _lastMatch;
 
 			_lastInputEventArgs = inputEventArgs;
+			_lastMatch = false;
 
 			if (keyArgs.IsRepeat)
 				return false;
