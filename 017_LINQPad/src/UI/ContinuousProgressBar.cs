@@ -17,6 +17,7 @@ namespace LINQPad.UI
 		const int MaxAnimationPhase = 7;
 
 		bool _animating;
+		int _animationGeneration;
 		int _animationPhase = MinAnimationPhase;
 
 		string _text;
@@ -52,6 +53,7 @@ namespace LINQPad.UI
 				return;
 			
 			_animating = true;
+			int generation = ++_animationGeneration;
 			_animationPhase = MinAnimationPhase;
 
 			while (true)
@@ -59,7 +61,7 @@ namespace LINQPad.UI
 				await Task.Delay (750);
 				
 				// StopAnimation only clears the flag; the loop ends at its next tick.
-				if (!_animating) return;
+				if (!_animating || generation != _animationGeneration) return;
 
 				// After 7 dots the count wraps back to 3.
 				if (++_animationPhase > MaxAnimationPhase)
