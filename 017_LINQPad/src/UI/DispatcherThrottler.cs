@@ -51,6 +51,7 @@ namespace LINQPad.UI
 				return;
 			}
 
+			lock (_locker)
 			if (_timer == null)
 			{
 				// The timer is created on the first call and tied to that call's dispatcher; later
