@@ -14,7 +14,7 @@ namespace QuaneniaSoftware.SyntaxEditor.Commands
 		public override void Execute(EditCommandContext context)
 		{
 			// Expand range so that entire lines are selected
-			TextRange textRange = new TextRange(context.View.DisplayLines[context.Selection.FirstEditPosition.Line].StartOffset, context.View.DisplayLines[context.Selection.EndEditPosition.Line].EndOffset);
+			TextRange textRange = new TextRange(context.View.DisplayLines[context.Selection.FirstEditPosition.Line].StartOffset, context.View.DisplayLines[context.Selection.LastEditPosition.Line].EndOffset);
 			// An empty range has no text to convert, so the command stops before anything is
 			// changed.
 			if (textRange.IsZeroLength)
