@@ -79,6 +79,18 @@ namespace QuaneniaSoftware.SyntaxEditor.Tests {
 		}
 
 		[Fact]
+		public void SpanIndicatorSearchWrapsToAnIndicatorOfTheGivenName() {
+			Document document = new Document();
+			document.Text = "one two three";
+			SpanIndicatorLayer layer = new SpanIndicatorLayer("Marks", 0);
+			document.SpanIndicatorLayers.Add(layer);
+			layer.Add(new SpellingErrorSpanIndicator(), 0, 3);
+			SpanIndicator error = layer.Add(new SyntaxErrorSpanIndicator(), 4, 3);
+			Assert.Same(error, document.FindPreviousSpanIndicator(layer, 12, error.Name));
+			Assert.Same(error, document.FindNextSpanIndicator(layer, 6, error.Name));
+		}
+
+		[Fact]
 		public void SaveAndLoadKeepTheText() {
 			string path = Path.Combine(Path.GetTempPath(), "syntaxeditor-test-" + Guid.NewGuid().ToString("N") + ".cs");
 			try {

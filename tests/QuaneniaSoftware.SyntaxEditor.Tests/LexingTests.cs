@@ -91,6 +91,16 @@ namespace QuaneniaSoftware.SyntaxEditor.Tests {
 		}
 
 		[Fact]
+		public void PlainTextWordsAndNumbersStopBeforeAFinalCharacter() {
+			Document words = new Document();
+			words.Text = "end.";
+			Assert.Equal(3, words.Tokens.GetTokenAtOffset(0).Length);
+			Document numbers = new Document();
+			numbers.Text = "12.";
+			Assert.Equal(2, numbers.Tokens.GetTokenAtOffset(0).Length);
+		}
+
+		[Fact]
 		public void UnknownLanguageNameIsRefused() {
 			Assert.Throws<ArgumentException>(() => DynamicLanguageLoader.GetDynamicLanguage("Cobol", 1f));
 		}
