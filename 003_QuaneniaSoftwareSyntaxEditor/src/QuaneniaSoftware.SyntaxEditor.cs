@@ -438,7 +438,8 @@ namespace QuaneniaSoftware.SyntaxEditor {
         public bool ShouldSerializeFont() {
             // Serialized only when it differs from the Courier New 10 that ResetFont applies, so
             // the default font stays out of designer code.
-            return !this.Font.Equals(new Font("Courier New", 10));
+            using (Font defaultFont = new Font("Courier New", 10))
+                return !this.Font.Equals(defaultFont);
         }
 
         /// <summary>
@@ -961,7 +962,8 @@ namespace QuaneniaSoftware.SyntaxEditor {
         /// </returns>
         public bool ShouldSerializeLineNumberMarginFont() {
             // Uses the same Courier New 10 default as ResetLineNumberMarginFont.
-            return !this.LineNumberMarginFont.Equals(new Font("Courier New", 10));
+            using (Font defaultFont = new Font("Courier New", 10))
+                return !this.LineNumberMarginFont.Equals(defaultFont);
         }
 
         /// <summary>
