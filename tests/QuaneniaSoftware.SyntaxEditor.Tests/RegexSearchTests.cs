@@ -25,6 +25,7 @@ namespace QuaneniaSoftware.SyntaxEditor.Tests {
 		[InlineData("one\ntwo", "^two", "two")]
 		[InlineData("cat concat", "\\bcat\\b", "cat")]
 		[InlineData("x = 10.5;", "\\d+ (\\. \\d+)?", "10.5")]
+		[InlineData("x a-b", "[a-]+", "a-")]
 		public void PatternsMatchAsTheEngineDefines(string text, string pattern, string expected) {
 			Assert.Equal(expected, Find(text, pattern));
 		}
