@@ -245,6 +245,7 @@ public class DiffHeaderTagger : CollectionTagger<IIntraLineSpacerTag>
 
 	public DiffHeaderTagger(IEditorView view) : base("DiffHeaderTagger", null, view?.SyntaxEditor.Document, false)
 	{
+		View = view;
 	}
 
 	private void OnViewSizeChanged(object sender, SizeChangedEventArgs e)
