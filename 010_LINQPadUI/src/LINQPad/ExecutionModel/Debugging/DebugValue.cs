@@ -92,7 +92,13 @@ internal class DebugValue
 	public Task<DebugVariable[]?> GetSubItemsSafe (CancellationToken cancelToken)
 	{
 		DebugProcess.AssertSafe ();
-		return _debugProcess.EvalOnDebugger ("GetSubItems", (DebugVariable[]?)null, ct => GetSubItems (CancellationTokenSource.CreateLinkedTokenSource (ct, cancelToken).Token));
+		return _debugProcess.EvalOnDebugger ("GetSubItems", (DebugVariable[]?)null, ct =>
+		{
+			var cts = CancellationTokenSource.CreateLinkedTokenSource (ct, cancelToken);
+			var task = GetSubItems (cts.Token);
+			task.ContinueWith (_ => cts.Dispose (), TaskScheduler.Default);
+			return task;
+		});
 	}
 
 	/// <summary>The value as text (its ToString in the debuggee where it has one).</summary>
@@ -101,7 +107,10 @@ internal class DebugValue
 		DebugProcess.AssertSafe ();
 		if (Text != null) return Task.FromResult<string?> (Text);
 		return _debugProcess.EvalOnDebugger ("GetText", (string?)null, async ct =>
-			await GetMValue (ct) is { } mv ? await mv.GetPrettyString (_debugProcess, CancellationTokenSource.CreateLinkedTokenSource (ct, cancelToken).Token).DebuggerUnsafeErrorToText () : null);
+		{
+			using var cts = CancellationTokenSource.CreateLinkedTokenSource (ct, cancelToken);
+			return await GetMValue (ct) is { } mv ? await mv.GetPrettyString (_debugProcess, cts.Token).DebuggerUnsafeErrorToText () : null;
+		});
 	}
 
 	public override string ToString () => Variable.Name + " = " + (Text ?? TypeName);
