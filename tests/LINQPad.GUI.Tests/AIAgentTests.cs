@@ -130,6 +130,20 @@ public class AIAgentTests : IDisposable
 		Assert.Equal (Script, query.Source);
 	}
 
+	/// <summary>New code that doesn't compile goes back to the model with its errors; its answer (no code) keeps the first code.</summary>
+	[Fact]
+	public async Task Editor_agent_keeps_its_code_when_the_fix_brings_no_code ()
+	{
+		var query = new QueryCore { QueryKind = ScriptLanguage.Statements };
+		query.SetSource ("");
+		var agent = EditorAgent (query, "```linqpad\nvar total = price * 2;\n```");
+
+		var response = await agent.GetResponseBSync();
+
+		Assert.Contains ("Fixing errors...", _steps);
+		Assert.Equal ("var total = price * 2;", Assert.IsType<AIAgent.NewCode> (response.Value).Code?.Trim());
+	}
+
 	/// <summary>The patcher's rules: headers are only hints, the nearest match wins, hunks apply in order, line ends are kept.</summary>
 	[Fact]
 	public void Patch_hunks_match_by_context_nearest_their_header_in_order ()
