@@ -104,8 +104,14 @@ class SimpleWebBrowser2 : WebView2, ISimpleWebBrowser, IDisposable, IApplyTheme
 	{
 		if (this.IsDisposed) return;
 		SuppressNavigationIntercept = true;
-		await NavigateAndAwaitBSync(() => CoreWebView2.Navigate(uri.ToString()));
-		SuppressNavigationIntercept = false;
+		try
+		{
+			await NavigateAndAwaitBSync(() => CoreWebView2.Navigate(uri.ToString()));
+		}
+		finally
+		{
+			SuppressNavigationIntercept = false;
+		}
 	}
 
 	public virtual async Task SetDocumentTextBSync(string html)
