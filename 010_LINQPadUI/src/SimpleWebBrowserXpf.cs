@@ -52,15 +52,27 @@ class SimpleWebBrowserXpf : NativeWebView, ISimpleWebBrowser, IDisposable, IAppl
 	public async Task NavigateToUriBSync(Uri uri)
 	{
 		SuppressNavigationIntercept = true;
-		await NavigateAndAwaitBSync(() => Navigate(uri));
-		SuppressNavigationIntercept = false;
+		try
+		{
+			await NavigateAndAwaitBSync(() => Navigate(uri));
+		}
+		finally
+		{
+			SuppressNavigationIntercept = false;
+		}
 	}
 
 	public async virtual Task SetDocumentTextBSync(string html)
 	{
 		SuppressNavigationIntercept = true;
-		await NavigateAndAwaitBSync(() => NavigateToString(html));
-		SuppressNavigationIntercept = false;
+		try
+		{
+			await NavigateAndAwaitBSync(() => NavigateToString(html));
+		}
+		finally
+		{
+			SuppressNavigationIntercept = false;
+		}
 	}
 
 	/// <summary>
