@@ -76,8 +76,14 @@ class SimpleWebBrowser : System.Windows.Forms.WebBrowser, ISimpleWebBrowser, IDi
 	public async Task NavigateToUriBSync(Uri uri)
 	{
 		SuppressNavigationIntercept = true;
-		await NavigateAndAwaitBSync(() => Url = uri);
-		SuppressNavigationIntercept = false;
+		try
+		{
+			await NavigateAndAwaitBSync(() => Url = uri);
+		}
+		finally
+		{
+			SuppressNavigationIntercept = false;
+		}
 	}
 
 	/// <summary>
