@@ -34,4 +34,12 @@ public class NuGetPromptTests
 		Assert.Null (result.Error);
 		Assert.Equal ("hi from helper\n", result.Text.ReplaceLineEndings ("\n"));
 	}
+
+	/// <summary>Pasted code's NuGet directives (QueryControl.ProcessPastedNuGets): one that lists packages after commas and spaces gives each package, trimmed.</summary>
+	[Fact]
+	public void A_pasted_directive_listing_packages_gives_each_package ()
+	{
+		LINQPad.UI.NuGetUI.NuGetDirectiveExtractor.ExtractNuGetDirectives ("#r \"nuget: Dapper, Newtonsoft.Json@13.0.1\"\nx", out var packages);
+		Assert.Equal (["Dapper", "Newtonsoft.Json 13.0.1"], packages.Select (p => p.ToString()));
+	}
 }
