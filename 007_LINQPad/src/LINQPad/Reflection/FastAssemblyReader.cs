@@ -41,14 +41,23 @@ namespace LINQPad.Reflection
 		public FastAssemblyReader (string path)
 		{
 			_stream		= File.OpenRead (path);
-			_peReader	= new PEReader (_stream);
+			try
+			{
+				_peReader	= new PEReader (_stream);
 
-			// Opening the file twice: IsManaged uses its own FileStream while _stream stays open
-			// for PEReader.
-			HasMetadata = IsManaged (path) && Util.Try (() => _peReader.HasMetadata, false);
+				// Opening the file twice: IsManaged uses its own FileStream while _stream stays open
+				// for PEReader.
+				HasMetadata = IsManaged (path) && Util.Try (() => _peReader.HasMetadata, false);
 
-			if (HasMetadata)
-				_reader = _peReader.GetMetadataReader ();
+				if (HasMetadata)
+					_reader = _peReader.GetMetadataReader ();
+			}
+			catch
+			{
+				_peReader?.Dispose ();
+				_stream.Dispose ();
+				throw;
+			}
 		}
 		
 		public FastAssemblyReader (Stream stream, bool disposeStream)
