@@ -273,7 +273,18 @@ internal static class RuntimeAssemblyResolver
 
 			if (!Directory.Exists(outputDir))
 				Directory.CreateDirectory(outputDir);
-			File.WriteAllBytes(localFile, deflated);
+			// Written under a temporary name and moved into place, so no partly written file is seen.
+			var tempPath = localFile + "." + Guid.NewGuid().ToString("N") + ".tmp";
+			File.WriteAllBytes(tempPath, deflated);
+			try
+			{
+				File.Move(tempPath, localFile);
+			}
+			catch (IOException) when (File.Exists(localFile))
+			{
+				// Another process placed the file first; its copy is complete and is used.
+				File.Delete(tempPath);
+			}
 		}
 		AssemblyLog.Log("Resolved native: " + name + " " + localFile);
 		return NativeLibrary.Load(localFile);
