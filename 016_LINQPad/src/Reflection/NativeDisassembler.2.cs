@@ -166,7 +166,7 @@ namespace LINQPad.Reflection
 					
 					var ilAttr = il == null ? "" : $"data-kind='asm' data-metatoken='{method.MetadataToken}' data-il='{il}'";
 
-					if (hasNext) current = i.Current;
+					if (hasNext && inst.IP == i.Current.StartAddress) current = i.Current;
 					
 					writer.Write ($"<tr class='ilElement' {ilAttr}>");
 					writer.Write ("<td>L");
