@@ -241,7 +241,7 @@ end;";
 		{
 			var keyTableColumns = constraints
 				.Where(c => c.ConstraintType == "P")
-				.Select(c => new TableColumn(c.Table, c.Column))
+				.Select(c => new TableColumn(c.Schema + "." + c.Table, c.Column))
 				.ToHashSet();
 
 			int rawColumnIndex = -1;
@@ -294,7 +294,7 @@ end;";
 				c.ObjectKind = viewNames.Contains(c.SchemaName + "." + c.ObjectName) ? DbObjectKind.View : DbObjectKind.Table;
 
 				//Indicate Key Columns
-				bool isKey = keyTableColumns.Contains(new TableColumn(c.ObjectName, c.ColumnName));
+				bool isKey = keyTableColumns.Contains(new TableColumn(c.SchemaName + "." + c.ObjectName, c.ColumnName));
 				if (isKey)
 					c.IsKey = true;
 
