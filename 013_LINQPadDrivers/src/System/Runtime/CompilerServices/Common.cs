@@ -324,6 +324,7 @@ ByName.TryGetValue(dbTypeName, out var x) ? x : null;
 		static DbConnection _lastSqlCx;
 		static IConnectionInfo _lastSqlCxInfo;
 		static bool _lastSqlCxUsedCachedToken;
+		static readonly object _lastSqlCxLocker = new object();
 
 		/// <summary>
 		/// Serialises password-change prompts across threads.
@@ -359,11 +360,12 @@ ByName.TryGetValue(dbTypeName, out var x) ? x : null;
 				// Startup connections are not recorded, so the forced re-login path in Open never
 				// applies to them.
 				if (!isOnStartup)
-				{
-					_lastSqlCx = result;
-					_lastSqlCxInfo = cxInfo;
-					_lastSqlCxUsedCachedToken = wasUsedCachedToken;
-				}
+					lock (_lastSqlCxLocker)
+					{
+						_lastSqlCx = result;
+						_lastSqlCxInfo = cxInfo;
+						_lastSqlCxUsedCachedToken = wasUsedCachedToken;
+					}
 
 				sw.Stop();
 			}
@@ -379,8 +381,14 @@ ByName.TryGetValue(dbTypeName, out var x) ? x : null;
 		/// </summary>
 		public static void Open(ISqlServices sqlServices, DbConnection cx)
 		{
-			var lastCxInfo = _lastSqlCxInfo;
-			if (_lastSqlCx == cx && _lastSqlCxUsedCachedToken)
+			IConnectionInfo lastCxInfo;
+			bool useFullOpen;
+			lock (_lastSqlCxLocker)
+			{
+				lastCxInfo = _lastSqlCxInfo;
+				useFullOpen = _lastSqlCx == cx && _lastSqlCxUsedCachedToken;
+			}
+			if (useFullOpen)
 				Open(sqlServices, cx, lastCxInfo);
 			else
 				OpenCore(cx);
