@@ -33,5 +33,9 @@ public class FastAssemblyReaderTests
 		Assert.False(FastAssemblyReader.IsManaged(elf));
 		Assert.False(FastAssemblyReader.IsNativeWindows(elf, true));
 		Assert.False(FastAssemblyReader.IsNativeWindows(Fixture, true));
+		var small = Path.GetTempFileName();
+		File.WriteAllBytes(small, new byte[100]);
+		Assert.False(FastAssemblyReader.IsManaged(small));
+		File.Delete(small);
 	}
 }
