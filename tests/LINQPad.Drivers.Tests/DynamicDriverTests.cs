@@ -42,7 +42,13 @@ public class DynamicDriverTests
 	[Fact]
 	public void Sqlite_BuildTypedContextAndQuery ()
 	{
-		var (context, schema, sql) = BuildAndCreate (Databases.SqliteConnection (Databases.CreateSqliteShop ()));
+		var path = Databases.CreateSqliteShop ();
+		using (var db = new SqliteConnection ("Data Source=" + path))
+		{
+			db.Open ();
+			Databases.Execute (db, "insert into customer values (3, 'Cy', null); create view max_qtys as select c.name, max(p.qty) as qty from customer c left join purchase p on p.customer_id = c.id group by c.name;");
+		}
+		var (context, schema, sql) = BuildAndCreate (Databases.SqliteConnection (path));
 		using var _ = (IDisposable)context;
 
 		Assert.Contains (schema, i => i.Text == "Customers" && i.DragText == "Customers");
@@ -56,6 +62,8 @@ public class DynamicDriverTests
 		Assert.Contains (schema.Single (i => i.Text == "Views").Children, v => v.DragText == "Customer_totals.AsNoTracking()");
 		var bob = Assert.Single (Where (context, "Customer_totals", "Name", "Bob"));
 		Assert.Equal (1L, (long)bob.Purchases);
+		// A view column computed over an outer join is nullable
+		Assert.Null ((long?)Assert.Single (Where (context, "Max_qtys", "Name", "Cy")).Qty);
 	}
 
 	[Fact]
