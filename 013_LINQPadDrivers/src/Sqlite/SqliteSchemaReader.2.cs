@@ -111,7 +111,7 @@ class SqliteSchemaReader : IDbSchemaReader
 			ColumnOrdinal = int.Parse(dr["ColumnOrdinal"].ToString()),
 			ColumnName = (string) dr["ColumnName"],
 
-			IsNullable = dr["AllowDBNull"] is bool ab && (bool) ab,
+			IsNullable = dr["AllowDBNull"] is not false,
 			IsAutoGen = dr["IsAutoIncrement"] is bool autoGen && (bool) autoGen,
 			IsKey = dr["IsKey"] is bool bool1 && (bool) bool1,
 		};
