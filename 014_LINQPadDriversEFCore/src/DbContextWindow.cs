@@ -813,9 +813,9 @@ namespace LINQPad.Drivers.EFCore
 
         string GetAssemblyRequirementsError()
         {
-            // A message reported by the checker is prefixed with "Error: ".
+            // A message reported by the checker is prefixed with "Error: ", unless it is a warning.
             string error = RequirementChecker.GetAssemblyRequirementsError (_cxInfo);
-            if (error != null)
+            if (error != null && !error.StartsWith("Warning"))
                 error = "Error: " + error;
             return error;
         }
