@@ -19,6 +19,8 @@ namespace LINQPad.Drivers.EFCore
 	/// </summary>
 	internal class EFScaffolder
 	{
+		static readonly object _scaffoldLock = new object();
+
 		public static void Verify()
 		{
 			var efCoreAssemblyName = typeof(DbContext).Assembly.FullName;
@@ -92,13 +94,16 @@ namespace LINQPad.Drivers.EFCore
 
 				// Pluralizer settings are static, so they must be set before scaffolding starts
 				// for the generated names to follow this connection's options.
-				Pluralizer.EnablePluralize = !cxInfo.DynamicSchemaOptions.NoPluralization;
-				Pluralizer.EnableSingularize = props.Singularize;
+				lock (_scaffoldLock)
+				{
+					Pluralizer.EnablePluralize = !cxInfo.DynamicSchemaOptions.NoPluralization;
+					Pluralizer.EnableSingularize = props.Singularize;
 
-				// Constructing the scaffold context runs the scaffolding itself; failures surface
-				// through the result handler and the error reporter rather than as exceptions, so
-				// both are checked below.
-				var scaffoldingContext = (OperationExecutor.ScaffoldContext)Activator.CreateInstance(typeof(OperationExecutor.ScaffoldContext), new object[] { executor, handler, args2 })!;
+					// Constructing the scaffold context runs the scaffolding itself; failures surface
+					// through the result handler and the error reporter rather than as exceptions, so
+					// both are checked below.
+					var scaffoldingContext = (OperationExecutor.ScaffoldContext)Activator.CreateInstance(typeof(OperationExecutor.ScaffoldContext), new object[] { executor, handler, args2 })!;
+				}
 				
 				if (handler.ErrorMessage != null)
 					throw new Exception("Unable to scaffold data context: " + handler.ErrorMessage + LINQPad.GlobalConstants.NewLine + handler.ErrorStackTrace);
