@@ -202,7 +202,7 @@ class FSharpProgram : UserProgram
 						(\d+) \s* , \s* (\d+)
 					\)
 					\s* : \s* (error|warning) \s+ (.+?): \s+ (.*)", RegexOptions.IgnorePatternWhitespace))
-			.Where (m => m.Groups.Count == 6)
+			.Where (m => m.Success)
 			.ToArray ();
 
 		// If no block matches the expected format, the whole raw output becomes a single
