@@ -75,13 +75,13 @@ namespace LINQPad.ExecutionModel
 					// #LINQPad options can be sprinkled throughout a script.
 					if (trimLine.StartsWith("#LINQPad"))
 					{	trimLine = trimLine.Substring (8).ToLowerInvariant();
-						// Matches by substring on the lowercased rest of the line. Of optimize+,
-						// optimize- and checked+, only the first match in that order applies on a
-						// given line.
+						// Matches by substring on the lowercased rest of the line. Of optimize+ and
+						// optimize-, only the first applies on a given line; checked+ is tested on
+						// its own.
 						if (trimLine.Contains ("nonest")) noNest = true;
 						if      (trimLine.Contains ("optimize+")) optimize = true;
 						else if (trimLine.Contains ("optimize-")) optimize = false;
-						else if (trimLine.Contains ("checked+")) checkOverflow = true;
+						if (trimLine.Contains ("checked+")) checkOverflow = true;
 
 						return "//";    // Blank out #LINQPad lines.
 					}
