@@ -68,7 +68,7 @@ public class CSharpQueryCompiler : QueryCompiler
 				if (options.Contains ("nonest")) noNest = true;
 				if (options.Contains ("optimize+")) optimize = true;
 				else if (options.Contains ("optimize-")) optimize = false;
-				else if (options.Contains ("checked+")) checkOverflow = true;
+				if (options.Contains ("checked+")) checkOverflow = true;
 				return "";
 			}
 			if (!Query.IsCsFile && (trim.StartsWith ("#define") || trim.StartsWith ("#undef")))
