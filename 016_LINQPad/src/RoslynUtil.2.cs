@@ -46,7 +46,7 @@ public class RoslynUtil
 	
 	public static string AutoFormatRoslyn (string source, bool vb)
 	{
-		var workspace = WorkspaceFactory (vb ? LINQPad.LanguageServices.EditorLanguage.VB : LINQPad.LanguageServices.EditorLanguage.CSharp);
+		using var workspace = WorkspaceFactory (vb ? LINQPad.LanguageServices.EditorLanguage.VB : LINQPad.LanguageServices.EditorLanguage.CSharp);
 
 		var document = workspace
 			.AddProject ("Main", vb ? LanguageNames.VisualBasic : LanguageNames.CSharp)
