@@ -148,6 +148,8 @@ public class QueryCompilerTests
 	// An object's public members, down to the depth given
 	[InlineData ("Statements", "new { Name = \"Ann\", Tags = new[] { \"a\" }, Next = new { Tags = new[] { \"b\" } } }.Dump (\"people\", 2);",
 		"people\n{ Name = Ann, Tags = [a], Next = { Tags = System.String[] } }\n")]
+	// checked+ is honoured beside an optimize flag on the same directive line
+	[InlineData ("Statements", "#LINQPad optimize+ checked+\nvar x = int.MaxValue;\ntry { x++; } catch (OverflowException) { Console.WriteLine (\"overflow\"); }", "overflow\n")]
 	public async Task QueryDumpsWhatItReturns (string kind, string source, string expected)
 	{
 		using var tmp = new TempFolder();
