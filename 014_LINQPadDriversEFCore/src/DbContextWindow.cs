@@ -628,6 +628,12 @@ namespace LINQPad.Drivers.EFCore
             _nuGetCancel.Cancel();
 
             base.OnClosing(e);
+
+            if (!e.Cancel)
+            {
+                Util.Try(() => _watcher?.Dispose());
+                _watcher = null;
+            }
         }
 
         /// <summary>
@@ -807,9 +813,9 @@ namespace LINQPad.Drivers.EFCore
 
         string GetAssemblyRequirementsError()
         {
-            // A message reported by the checker is prefixed with "Error: ".
+            // A message reported by the checker is prefixed with "Error: ", unless it is a warning.
             string error = RequirementChecker.GetAssemblyRequirementsError (_cxInfo);
-            if (error != null)
+            if (error != null && !error.StartsWith("Warning"))
                 error = "Error: " + error;
             return error;
         }

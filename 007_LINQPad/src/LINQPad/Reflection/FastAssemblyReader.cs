@@ -41,14 +41,23 @@ namespace LINQPad.Reflection
 		public FastAssemblyReader (string path)
 		{
 			_stream		= File.OpenRead (path);
-			_peReader	= new PEReader (_stream);
+			try
+			{
+				_peReader	= new PEReader (_stream);
 
-			// Opening the file twice: IsManaged uses its own FileStream while _stream stays open
-			// for PEReader.
-			HasMetadata = IsManaged (path) && Util.Try (() => _peReader.HasMetadata, false);
+				// Opening the file twice: IsManaged uses its own FileStream while _stream stays open
+				// for PEReader.
+				HasMetadata = IsManaged (path) && Util.Try (() => _peReader.HasMetadata, false);
 
-			if (HasMetadata)
-				_reader = _peReader.GetMetadataReader ();
+				if (HasMetadata)
+					_reader = _peReader.GetMetadataReader ();
+			}
+			catch
+			{
+				_peReader?.Dispose ();
+				_stream.Dispose ();
+				throw;
+			}
 		}
 		
 		public FastAssemblyReader (Stream stream, bool disposeStream)
@@ -98,7 +107,7 @@ namespace LINQPad.Reflection
 		public bool HasPublicTypes ()
 		{
 			// Names starting with "<" are compiler-generated and do not count as public types.
-			return _reader?.TypeDefinitions.Select (t => _reader.GetTypeDefinition (t)).Where (t => (t.Attributes & TypeAttributes.Public) > 0).Where (t => !Literal (t.Name).StartsWith ("<")).Any () ?? false;
+			return _reader?.TypeDefinitions.Select (t => _reader.GetTypeDefinition (t)).Where (t => (t.Attributes & TypeAttributes.VisibilityMask) == TypeAttributes.Public).Where (t => !Literal (t.Name).StartsWith ("<")).Any () ?? false;
 		}
 
 		public IEnumerable<string> GetTypesWithAttribute (Func<string, bool> attributeNamePredicate, Func<TypeAttributes, bool> typeAttributesPredicate = null)
