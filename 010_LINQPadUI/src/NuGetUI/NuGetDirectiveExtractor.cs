@@ -74,7 +74,7 @@ static class NuGetDirectiveExtractor
 	{
 		// Split on commas or semicolons, but make the spec for each package easy to parse.
 
-		var tokens = spec.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries).Select(t => t.Trim()).Where(t => t.Length > 0).ToArray();
+		var tokens = spec.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
 		for (var i = 0; i < tokens.Length; i++)
 		{
