@@ -287,8 +287,6 @@ namespace LINQPad.UI
             }
 
             AllowUserToOrderColumns = true;
-
-            _headerContextMenu = CreateColumnHeaderContextMenu();
         }
 
         protected override void OnKeyDown(KeyEventArgs e)
@@ -494,6 +492,9 @@ namespace LINQPad.UI
             // Auto-alphabetizing can only turn alphabetizing on, never off, so a user's earlier
             // choice still holds.
             if (_autoAlphabetizeColumns) _alphabetizeColumns |= TypeUtil.ShouldAlphabetizeMembers(_elementType, false);
+
+            // The header menu's items depend on _isBound, final here; Populate hands it to the columns.
+            _headerContextMenu = CreateColumnHeaderContextMenu();
 
             Populate();
 
@@ -1899,7 +1900,7 @@ namespace LINQPad.UI
             if (!style.Contains("background")) return null;
             // A space is appended so the pattern's closing whitespace or semicolon matches at the
             // end of the style string.
-            return System.Text.RegularExpressions.Regex.Match(style + " ", @"background(-color)?\s*:\s*(.+)[\s;]").Groups[2].Value;
+            return System.Text.RegularExpressions.Regex.Match(style + " ", @"background(-color)?\s*:\s*([^;]+)[\s;]").Groups[2].Value.Trim();
         }
 
         protected override void OnKeyPress(KeyPressEventArgs e)
@@ -2099,7 +2100,8 @@ namespace LINQPad.UI
                         _rowBeingEdited = 0;
                         _originalEditValues = new Dictionary<int, object>();
                     }
-                    _originalEditValues[e.RowIndex] = GetRealValue(e.ColumnIndex, e.RowIndex);
+                    if (!_originalEditValues.ContainsKey(e.RowIndex))
+                        _originalEditValues[e.RowIndex] = GetRealValue(e.ColumnIndex, e.RowIndex);
 
                     // In detail view each member is a row, so setters are indexed by row and the
                     // object is always at index 0.
@@ -2117,7 +2119,8 @@ namespace LINQPad.UI
                         DirtyRow = Rows[e.RowIndex];
                     }
 
-                    _originalEditValues[e.ColumnIndex] = GetRealValue(e.ColumnIndex, e.RowIndex);
+                    if (!_originalEditValues.ContainsKey(e.ColumnIndex))
+                        _originalEditValues[e.ColumnIndex] = GetRealValue(e.ColumnIndex, e.RowIndex);
                     actuallyPushValue = () => _cellValueSetters[e.ColumnIndex](e.RowIndex, e.Value);
                 }
 
@@ -3041,12 +3044,12 @@ namespace LINQPad.UI
         }
 
         /// <summary>
-        /// This item is only added for bound grids; it changes the static default so later grids
+        /// This item is only added for non-bound grids; it changes the static default so later grids
         /// start the same way.
         /// </summary>
         private void AddAlphabetizeColumnsMenuItem(ContextMenuStrip menu)
         {
-            if (!_isBound) return;
+            if (_isBound) return;
 
             menu.Items.Add("-");
             menu.Items.Add("Show columns in alphabetical order",
@@ -3066,7 +3069,7 @@ namespace LINQPad.UI
 
         private void AddShowPrivateMenuItem(ContextMenuStrip menu)
         {
-            if (!_isBound) return;
+            if (_isBound) return;
 
             menu.Items.Add("-");
             menu.Items.Add(" ",
