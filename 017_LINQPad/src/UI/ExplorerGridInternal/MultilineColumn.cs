@@ -304,8 +304,8 @@ namespace LINQPad.UI.ExplorerGridInternal
 		{
 			// Two characters are reserved for the CRLF; a MaxLength of zero or less means no
 			// limit.
-			if (_txt.MaxLength <= 0 || _txt.TextLength + 2 < MaxLength)
-				_txt.SelectedText += "\r\n";
+			if (_txt.MaxLength <= 0 || _txt.TextLength + 2 - _txt.SelectionLength < MaxLength)
+				_txt.SelectedText = "\r\n";
 		}
 		
 		class MultilineTextBox : TextBox
