@@ -86,9 +86,8 @@ class JsonOutliningSource : RangeOutliningSourceBase, IParseData
 			}
 		}
 
-		// Only the innermost unclosed opener becomes an open node; any outer unclosed openers get
-		// no node.
-		if (stack.Count > 0)
+		// Every unclosed opener becomes an open node.
+		while (stack.Count > 0)
 		{
 			var openOffset = stack.Pop();
 			AddOpenNode(openOffset, braceDefinition);
