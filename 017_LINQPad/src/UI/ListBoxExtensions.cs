@@ -351,12 +351,12 @@ static class ListBoxExtensions
 
 							if (sourceIndex >= 0 && targetIndex >= 0 && sourceIndex != targetIndex)
 							{
-								// Example: dragging A onto C in [A,B,C,D] removes A, steps the
-								// target from 2 down to 1, and inserts to give [B,A,C,D].
+								// Example: dragging A onto C in [A,B,C,D] removes A, finds C
+								// again at 1, adds one to get 2, and inserts to give [B,C,A,D].
 								removeMethod.Invoke(itemsSource, new object[] { droppedData });
-								var newTargetIndex = targetIndex;
+								var newTargetIndex = GetIndexOf(itemsSource, targetItem.DataContext);
 								if (sourceIndex < targetIndex)
-									newTargetIndex--;
+									newTargetIndex++;
 								insertMethod.Invoke(itemsSource, new object[] { newTargetIndex, droppedData });
 							}
 						}
