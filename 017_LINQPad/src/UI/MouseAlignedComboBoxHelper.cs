@@ -80,7 +80,8 @@ static class MouseAlignedComboBoxHelper
         // mouse press set it.
         state.KeyDownHandler = (s, e) =>
         {
-            if (e.Key == Key.F4 || (e.Key == Key.Down && (Keyboard.Modifiers & ModifierKeys.Alt) == ModifierKeys.Alt))
+            var key = e.Key == Key.System ? e.SystemKey : e.Key;
+            if (key == Key.F4 || (key == Key.Down && (Keyboard.Modifiers & ModifierKeys.Alt) == ModifierKeys.Alt))
                 state.OpenedByMouse = false;
         };
 
@@ -117,7 +118,7 @@ static class MouseAlignedComboBoxHelper
         state.UnloadedHandler = (s, e) => Remove (combo);
 
         combo.PreviewMouseDown += state.PreviewMouseDownHandler;
-        combo.KeyDown          += state.KeyDownHandler;
+        combo.PreviewKeyDown   += state.KeyDownHandler;
         combo.DropDownOpened   += state.DropDownOpenedHandler;
         combo.DropDownClosed   += state.DropDownClosedHandler;
         // Because Unloaded calls Remove, a combo that is unloaded and loaded again must be
@@ -135,7 +136,7 @@ static class MouseAlignedComboBoxHelper
         if (!_states.TryGetValue (combo, out var state)) return;
 
         combo.PreviewMouseDown -= state.PreviewMouseDownHandler;
-        combo.KeyDown -=         state.KeyDownHandler;
+        combo.PreviewKeyDown -=  state.KeyDownHandler;
         combo.DropDownOpened -=  state.DropDownOpenedHandler;
         combo.DropDownClosed -=  state.DropDownClosedHandler;
         combo.Unloaded -=        state.UnloadedHandler;
