@@ -8,7 +8,7 @@ namespace LINQPad.UI {
 	class PluginUtil {
 		public static bool IsPluginJustInFront (IntPtr pluginHandle, IntPtr parentHandle)
 		{
-			Native.GetWindowThreadProcessId (pluginHandle, out var hostPid);
+			Native.GetWindowThreadProcessId (parentHandle, out var hostPid);
 			Native.GetWindowThreadProcessId (pluginHandle, out var plugPid);
 
 			var hwnd = pluginHandle;
