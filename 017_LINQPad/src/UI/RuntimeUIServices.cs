@@ -422,7 +422,7 @@ class RuntimeUIServices : IRuntimeUIServices
 		// Existing local directories (not on macOS) and an MSIE engine setting use the Windows
 		// Forms WebBrowser; everything else uses WebView2. An error in the directory check counts
 		// as false.
-		if ((!GlobalConstants.IsMac && uri != null && uri.IsFile && UtilCore.Try(() => Directory.Exists(uri.AbsolutePath), false, 1)) || Util.BrowserEngine.IsMSIE)
+		if ((!GlobalConstants.IsMac && uri != null && uri.IsFile && UtilCore.Try(() => Directory.Exists(uri.LocalPath), false, 1)) || Util.BrowserEngine.IsMSIE)
 			ShowWebBrowser(uri, title, html);
 		else
 			ShowWebView2(uri, title, html);
@@ -633,6 +633,7 @@ class RuntimeUIServices : IRuntimeUIServices
 	/// Created on the first clipboard call from an MTA thread and kept for the life of the process.
 	/// </summary>
 	static SyncPCQ _clipboardWindowsPCQ;
+	static readonly object _clipboardLock = new object();
 
 	/// <summary>
 	/// The WPF clipboard needs an STA thread. On macOS the action goes through the application
@@ -650,10 +651,13 @@ class RuntimeUIServices : IRuntimeUIServices
 		}
 		else if (Thread.CurrentThread.GetApartmentState() == ApartmentState.MTA)
 		{
-			if (_clipboardWindowsPCQ == null)
+			lock (_clipboardLock)
 			{
-				_clipboardWindowsPCQ = new SyncPCQ();
-				_clipboardWindowsPCQ.Start(true, "Clipboard manager");
+				if (_clipboardWindowsPCQ == null)
+				{
+					_clipboardWindowsPCQ = new SyncPCQ();
+					_clipboardWindowsPCQ.Start(true, "Clipboard manager");
+				}
 			}
 			_clipboardWindowsPCQ.Enqueue(a).WaitEx();
 		}
