@@ -496,6 +496,11 @@ static class ThemerX
             return;
         }
 
+        // With OnExplicitShutdown, the created Application keeps running until Shutdown is
+        // called, however many windows close.
+        if (Application.Current == null)
+            new Application { ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown };
+
         // Drops all previous resources, including styles wrapped by an earlier build, so
         // UpdateResourceStyle starts again from the theme's own styles.
         Application.Current.Resources.Clear();
@@ -574,11 +579,6 @@ static class ThemerX
 
             ThemeManager.RegisterThemeDefinition(_lightThemeDefinitionHC);
             ThemeManager.RegisterThemeDefinition(_darkThemeDefinitionHC);
-
-            // With OnExplicitShutdown, the created Application keeps running until Shutdown is
-            // called, however many windows close.
-            if (Application.Current == null)
-                new Application { ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown };
         }
 
         // This WPF compatibility switch governs how text box selection is drawn; it is set here,
