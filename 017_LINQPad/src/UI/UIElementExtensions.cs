@@ -232,6 +232,7 @@ namespace LINQPad.UI
 			// ScrollIntoView moves only as far as it needs to. Jumping to the bottom first makes
 			// the row come in from below, so it ends up at the top edge of the viewport.
 			viewer.ScrollToBottom();
+			viewer.UpdateLayout();
 			dataGrid.ScrollIntoView(item);
 		}
 
