@@ -112,7 +112,7 @@ static class WheelerDealer
 		}
 
 		// At the left edge, a vertical gesture drops any horizontal part below 0.3.
-		if( hOffset == 0 && vDelta != 0 && hDelta < 0.3 )
+		if( hOffset == 0 && vDelta != 0 && Math.Abs( hDelta ) < 0.3 )
 			hDelta = 0;
 
 		// One axis is dropped when the other is over three times larger: hDelta 0.5 with vDelta 2
