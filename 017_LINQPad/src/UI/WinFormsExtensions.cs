@@ -184,9 +184,9 @@ namespace LINQPad.UI
         }
 
 		/// <summary>
-		/// For example, with Panel1MinSize 25, a width of 300 and Panel2MinSize 25, the maximum is
-		/// 275, so 400 becomes 275. At a width of 40 the maximum is 15, below Panel1MinSize, so
-		/// nothing is assigned. Assigning an out-of-range SplitterDistance would throw.
+		/// For example, with Panel1MinSize 25, a width of 300, Panel2MinSize 25 and SplitterWidth 4,
+		/// the maximum is 271, so 400 becomes 271. At a width of 40 the maximum is 11, below
+		/// Panel1MinSize, so nothing is assigned. Assigning an out-of-range SplitterDistance would throw.
 		/// </summary>
 		public static void SetSplitterDistanceSafe(this SplitContainer splitContainer, int value) {
 			if (value < splitContainer.Panel1MinSize)
@@ -194,7 +194,7 @@ namespace LINQPad.UI
 		
 			var max = splitContainer.Orientation == Orientation.Vertical ?
 				splitContainer.ClientSize.Width : splitContainer.ClientSize.Height;
-			max -= splitContainer.Panel2MinSize;
+			max -= splitContainer.Panel2MinSize + splitContainer.SplitterWidth;
 
 			if (value > max)
 				value = max;
