@@ -307,7 +307,7 @@ internal sealed class SqlKeywordSuggester
         // After JOIN without ON
         else if ((upperSql.Contains("JOIN") || upperSql.Contains("INNER") ||
                   upperSql.Contains("LEFT") || upperSql.Contains("RIGHT")) &&
-                 HasTableAfterJoinCore(contextSql) && !upperSql.Contains(" ON "))
+                 HasTableAfterJoinCore(contextSql) && !(upperSql + " ").Contains(" ON "))
         {
             // Needs a join keyword, a table after the last join, and no " ON " yet. For "SELECT *
             // FROM a LEFT JOIN b" this adds ON and the other join follow-ups.
