@@ -49,13 +49,13 @@ internal sealed class PostgreSQLTextAnalyzer
 
         var upperSql = innermostSql.ToUpperInvariant();
 
-        var lastSelect = upperSql.LastIndexOf("SELECT");
-        var lastInsert = upperSql.LastIndexOf("INSERT");
-        var lastUpdate = upperSql.LastIndexOf("UPDATE");
-        var lastDelete = upperSql.LastIndexOf("DELETE");
-        var lastCreate = upperSql.LastIndexOf("CREATE");
-        var lastDrop = upperSql.LastIndexOf("DROP");
-        var lastAlter = upperSql.LastIndexOf("ALTER");
+        var lastSelect = LastIndexOfWord(upperSql, "SELECT");
+        var lastInsert = LastIndexOfWord(upperSql, "INSERT");
+        var lastUpdate = LastIndexOfWord(upperSql, "UPDATE");
+        var lastDelete = LastIndexOfWord(upperSql, "DELETE");
+        var lastCreate = LastIndexOfWord(upperSql, "CREATE");
+        var lastDrop = LastIndexOfWord(upperSql, "DROP");
+        var lastAlter = LastIndexOfWord(upperSql, "ALTER");
 
         var lastKeywordPos = Math.Max(lastSelect,
             Math.Max(lastInsert,
@@ -149,7 +149,7 @@ internal sealed class PostgreSQLTextAnalyzer
         var lastJoinPos = FindLastJoinKeyword(upperSql);
         var lastFromPos = upperSql.LastIndexOf("FROM");
         var lastSelectPos = upperSql.LastIndexOf("SELECT");
-        var lastSetPos = upperSql.LastIndexOf("SET");
+        var lastSetPos = LastIndexOfWord(upperSql, "SET");
         var lastValuesPos = upperSql.LastIndexOf("VALUES");
         var lastIntoPos = upperSql.LastIndexOf("INTO");
 
@@ -483,6 +483,30 @@ internal sealed class PostgreSQLTextAnalyzer
         }
 
         return null;
+    }
+
+    private static int LastIndexOfWord(string text, string word)
+    {
+        var pos = text.LastIndexOf(word, StringComparison.Ordinal);
+        while (pos >= 0)
+        {
+            var end = pos + word.Length;
+            var startsWord = pos == 0 || !IsIdentifierChar(text[pos - 1]);
+            var endsWord = end >= text.Length || !IsIdentifierChar(text[end]);
+            if (startsWord && endsWord)
+            {
+                return pos;
+            }
+
+            if (pos == 0)
+            {
+                return -1;
+            }
+
+            pos = text.LastIndexOf(word, pos - 1, StringComparison.Ordinal);
+        }
+
+        return -1;
     }
 
     private static bool IsIdentifierChar(char c)
