@@ -173,7 +173,8 @@ namespace SqlParser.Providers.SQLite
                 if (current is ParserRuleContext context)
                 {
                     string? nodeType = context.GetType().Name;
-                    if (nodeType.Contains("subquery", System.StringComparison.OrdinalIgnoreCase))
+                    if (nodeType != "Table_or_subqueryContext" &&
+                        nodeType.Contains("subquery", System.StringComparison.OrdinalIgnoreCase))
                     {
                         return true;
                     }
@@ -262,30 +263,32 @@ namespace SqlParser.Providers.SQLite
             string beforeCursor = sql.Substring(0, Math.Min(position, sql.Length)).ToUpperInvariant();
 
             int depth = 0;
-            int maxDepth = 0;
+            var selectDepths = new Stack<int>();
             for (int i = 0; i < beforeCursor.Length; i++)
             {
                 if (beforeCursor[i] == '(')
                 {
-                    // Every parenthesis raises depth, but only one that opens a SELECT can set
-                    // maxDepth. For SELECT * FROM (SELECT * FROM (SELECT the two openings reach
+                    // Every parenthesis raises depth, but only one that opens a SELECT is
+                    // recorded. For SELECT * FROM (SELECT * FROM (SELECT the two openings reach
                     // depths 1 and 2, so 2 is returned. In F((SELECT only the inner opening, at
                     // depth 2, is followed by SELECT, which also gives 2.
                     depth++;
                     // Check if this is a subquery (followed by SELECT, possibly with whitespace)
                     if (beforeCursor.Substring(i + 1).TrimStart().StartsWith("SELECT"))
                     {
-                        maxDepth = Math.Max(maxDepth, depth);
+                        selectDepths.Push(depth);
                     }
                 }
                 else if (beforeCursor[i] == ')')
                 {
+                    if (selectDepths.Count > 0 && selectDepths.Peek() == depth)
+                        selectDepths.Pop();
                     depth--;
                 }
             }
 
-            // The largest depth reached is returned, not the depth at the cursor.
-            return maxDepth;
+            // The depth of the innermost SELECT still open at the cursor is returned.
+            return selectDepths.Count > 0 ? selectDepths.Peek() : 0;
         }
 
         /// <summary>
