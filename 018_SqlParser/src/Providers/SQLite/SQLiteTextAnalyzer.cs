@@ -43,13 +43,13 @@ internal sealed class SQLiteTextAnalyzer
 
         // Example: for INSERT INTO t SELECT a FROM s, SELECT starts at 14, after INSERT at 0, so
         // the result is Select.
-        var selectIndex = upperText.LastIndexOf("SELECT");
-        var insertIndex = upperText.LastIndexOf("INSERT");
-        var updateIndex = upperText.LastIndexOf("UPDATE");
-        var deleteIndex = upperText.LastIndexOf("DELETE");
-        var createIndex = upperText.LastIndexOf("CREATE");
-        var dropIndex = upperText.LastIndexOf("DROP");
-        var alterIndex = upperText.LastIndexOf("ALTER");
+        var selectIndex = LastIndexOfWord(upperText, "SELECT");
+        var insertIndex = LastIndexOfWord(upperText, "INSERT");
+        var updateIndex = LastIndexOfWord(upperText, "UPDATE");
+        var deleteIndex = LastIndexOfWord(upperText, "DELETE");
+        var createIndex = LastIndexOfWord(upperText, "CREATE");
+        var dropIndex = LastIndexOfWord(upperText, "DROP");
+        var alterIndex = LastIndexOfWord(upperText, "ALTER");
 
         var maxIndex = Math.Max(selectIndex, Math.Max(insertIndex, Math.Max(updateIndex,
             Math.Max(deleteIndex, Math.Max(createIndex, Math.Max(dropIndex, alterIndex))))));
@@ -92,7 +92,7 @@ internal sealed class SQLiteTextAnalyzer
         var joinIndex = FindLastJoinKeyword(upperText);
         var fromIndex = upperText.LastIndexOf("FROM");
         var selectIndex = upperText.LastIndexOf("SELECT");
-        var setIndex = upperText.LastIndexOf("SET");
+        var setIndex = LastIndexOfWord(upperText, "SET");
         var valuesIndex = upperText.LastIndexOf("VALUES");
         var intoIndex = upperText.LastIndexOf("INTO");
         var limitIndex = upperText.LastIndexOf("LIMIT");
@@ -123,6 +123,23 @@ internal sealed class SQLiteTextAnalyzer
             return null;
 
         return bestMatch.Item2;
+    }
+
+    private static int LastIndexOfWord(string text, string word)
+    {
+        var index = text.LastIndexOf(word, StringComparison.Ordinal);
+        while (index >= 0)
+        {
+            var end = index + word.Length;
+            if ((index == 0 || !IsIdentifierChar(text[index - 1])) &&
+                (end >= text.Length || !IsIdentifierChar(text[end])))
+                return index;
+            if (index == 0)
+                return -1;
+            index = text.LastIndexOf(word, index + word.Length - 2, StringComparison.Ordinal);
+        }
+
+        return -1;
     }
 
     private static int FindLastOnKeyword(string upperSql)
