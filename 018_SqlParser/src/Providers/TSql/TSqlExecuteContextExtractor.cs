@@ -47,11 +47,11 @@ internal static partial class TSqlExecuteContextExtractor
     private static partial Regex ReturnVariablePattern();
 
     /// <summary>Matches a schema-qualified name: [schema].[proc_name] or schema.proc_name</summary>
-    [GeneratedRegex(@"^(\[(?<schema>[^\]]+)\]|(?<schema>@?[\w]+))\.(\[(?<proc>[^\]]*)\]|(?<proc>@?[\w]*))(\s*)(.*)$", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^(\[(?<schema>[^\]]+)\]|(?<schema>@?[\w]+))\.(\[(?<proc>[^\]]*)\]|(?<proc>@?[\w]*))(\s*)(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
     private static partial Regex SchemaQualifiedNamePattern();
 
     /// <summary>Matches an unqualified procedure name.</summary>
-    [GeneratedRegex(@"^(\[(?<name>[^\]]+)\]|(?<name>@?[\w]+))(\s*)(.*)$", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^(\[(?<name>[^\]]+)\]|(?<name>@?[\w]+))(\s*)(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
     private static partial Regex UnqualifiedNamePattern();
 
     /// <summary>Matches an optional bracketed/partial identifier (after a dot or at start).</summary>
@@ -300,9 +300,17 @@ internal static partial class TSqlExecuteContextExtractor
 
         if (string.IsNullOrEmpty(procName))
         {
+            // An unclosed bracket after the dot is a procedure name still being typed.
+            if (fullProcMatch.Length == 0 && match.Groups[4].Value.StartsWith('['))
+                return ExpectingProcedureName(isExplicit, confidence, schema: schema, procedureName: match.Groups[4].Value[1..], isCursorInProcedureName: true, isAfterSchemaDot: true, returnVariable: returnVariable);
+
             // Schema and dot but no procedure name yet — expecting a proc name after the dot.
             return ExpectingProcedureName(isExplicit, confidence, schema: schema, isAfterSchemaDot: true, returnVariable: returnVariable);
         }
+
+        // A further dot means the first part was a database (or server) name; parse the rest.
+        if (match.Groups[4].Value.StartsWith('.'))
+            return ParseProcedureReference(match.Value[match.Groups[2].Index..], baseOffset + match.Groups[2].Index, returnVariable, cursorPosition, isExplicit);
 
         // Compute where procedure name ends in original text
         var procEndInOriginal = baseOffset + fullSchemaMatch.Length + 1 + fullProcMatch.Length;
@@ -347,7 +355,7 @@ internal static partial class TSqlExecuteContextExtractor
         if (afterName.StartsWith('.'))
         {
             var afterDot = afterName[1..];
-            return ParseSchemaWithDot(procName, fullMatch, afterDot, baseOffset, returnVariable, cursorPosition, isExplicit, confidence);
+            return ParseSchemaWithDot(procName, fullMatch + match.Groups[2].Value, afterDot, baseOffset, returnVariable, cursorPosition, isExplicit, confidence);
         }
 
         // Compute where proc name ends in original text
@@ -400,8 +408,9 @@ internal static partial class TSqlExecuteContextExtractor
             return ExpectingProcedureName(isExplicit, confidence, schema: schema, isAfterSchemaDot: true, returnVariable: returnVariable);
         }
 
-        // The sum counts the schema text as written, one character for the dot and the proc text
-        // as written, the same arithmetic as ParseSchemaQualifiedName.
+        // The sum counts the schema text as written with any whitespace before the dot, one
+        // character for the dot and the proc text as written, the same arithmetic as
+        // ParseSchemaQualifiedName.
         var procEndInOriginal = baseOffset + fullSchemaMatch.Length + 1 + fullProcMatch.Length;
 
         if (cursorPosition <= procEndInOriginal)
