@@ -42,6 +42,8 @@ internal class TSqlTextAnalyzer : SqlTextAnalyzerBase
             text,
             @"\bELSE\b",
             RegexOptions.IgnoreCase | RegexOptions.RightToLeft);
+        while (elseMatch.Success && IsInsideCase(text, elseMatch.Index))
+            elseMatch = elseMatch.NextMatch();
         // The boundary is the last letter of ELSE, not its start: in "IF @x=1 SELECT 1 ELSE SEL"
         // ELSE spans 17 to 20, so 20 is used and the statement after it starts at "SEL".
         int lastElse = elseMatch.Success ? elseMatch.Index + elseMatch.Length - 1 : -1;
@@ -65,6 +67,30 @@ internal class TSqlTextAnalyzer : SqlTextAnalyzerBase
         // Kinds that were not found contribute -1, so the result is -1 only when the text has no
         // semicolon, ELSE or GO line.
         return Math.Max(Math.Max(lastSemicolon, lastElse), lastGo);
+    }
+
+    /// <summary>True when index lies within an unclosed CASE expression.</summary>
+    private static bool IsInsideCase(string text, int index)
+    {
+        var stack = new Stack<bool>();
+        foreach (Match m in Regex.Matches(
+            text.Substring(0, index),
+            @"'[^']*'|\[[^\]]*\]|\b(CASE|END|BEGIN(?!\s+(TRAN|TRANSACTION|DISTRIBUTED)\b))\b",
+            RegexOptions.IgnoreCase))
+        {
+            // Strings and bracketed names are matched only to be skipped.
+            if (!m.Groups[1].Success)
+                continue;
+            if (m.Value.Equals("END", StringComparison.OrdinalIgnoreCase))
+            {
+                if (stack.Count > 0) stack.Pop();
+            }
+            else
+            {
+                stack.Push(m.Value.Equals("CASE", StringComparison.OrdinalIgnoreCase));
+            }
+        }
+        return stack.Count > 0 && stack.Peek();
     }
 
     /// <summary>
