@@ -38,7 +38,7 @@ internal static class TSqlTextPatternTableExtractor
 
         // FROM, JOIN, APPLY, UPDATE, INSERT INTO patterns
         string[] patterns = [
-            @"(?:FROM|JOIN)\s+(\[?[\w]+\]?(?:\.\[?[\w]+\]?){0,2})\s*(?:AS\s+)?(\[?[\w]+\]?)?",
+            @"(?:FROM|JOIN)\s+(\[?[\w]+\]?(?:\.\[?[\w]+\]?){0,2})\s*(?:AS\s+)?(?:(?!JOIN\b)(\[?[\w]+\]?))?",
             @"(?:CROSS|OUTER)\s+APPLY\s+(\[?[\w]+\]?(?:\.\[?[\w]+\]?){0,2})\s*(?:AS\s+)?(\[?[\w]+\]?)?",
             @"UPDATE\s+(\[?[\w]+\]?(?:\.\[?[\w]+\]?){0,2})",
             @"INSERT\s+INTO\s+(\[?[\w]+\]?(?:\.\[?[\w]+\]?){0,2})",
@@ -71,7 +71,7 @@ internal static class TSqlTextPatternTableExtractor
                 // The alias group cannot start at '(', so for "FROM dbo.fn(1) f" the match ends
                 // after "dbo.fn" and the rest starts with '('; such calls were already recorded by
                 // ExtractTvfsFromText and are skipped here.
-                if (remainingText.StartsWith("(", StringComparison.Ordinal)) continue;
+                if (remainingText.StartsWith("(", StringComparison.Ordinal) && !pattern.StartsWith("INSERT", StringComparison.Ordinal)) continue;
 
                 if (string.IsNullOrWhiteSpace(tableFullName))
                     continue;
@@ -170,6 +170,7 @@ internal static class TSqlTextPatternTableExtractor
         foreach (Match m in namePattern.Matches(fromClause))
         {
             if (!m.Success) continue;
+            if (fromClause[..m.Index].Count(ch => ch == '(') > fromClause[..m.Index].Count(ch => ch == ')')) continue;
 
             string tableFullName = m.Groups[1].Value.Trim();
             if (IsKeyword(tableFullName))
@@ -445,13 +446,13 @@ internal static class TSqlTextPatternTableExtractor
 
     /// <summary>
     /// Only the first WITH is read, and its definitions end at the first SELECT, INSERT, UPDATE,
-    /// DELETE or MERGE keyword.
+    /// DELETE or MERGE outside parentheses, or at the end of the text.
     /// </summary>
     private static void ExtractCtesFromText(string sql, List<TableReference> tables)
     {
         // Look for WITH clause preceding SELECT/INSERT/UPDATE/DELETE/MERGE
         var withRegex = new Regex(
-            @"\bWITH\s+(.*?)(?=\bSELECT\b|\bINSERT\b|\bUPDATE\b|\bDELETE\b|\bMERGE\b)",
+            @"\bWITH\s+((?:[^()]|\((?<d>)|\)(?<-d>)?)*?)(?=(?(d)(?!))(?:\bSELECT\b|\bINSERT\b|\bUPDATE\b|\bDELETE\b|\bMERGE\b)|\z)",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
         var match = withRegex.Match(sql);
@@ -513,6 +514,7 @@ internal static class TSqlTextPatternTableExtractor
         string upper = text.ToUpperInvariant();
         return upper is "WHERE" or "ORDER" or "GROUP" or "JOIN" or "INNER" or "LEFT" or "RIGHT" or "OUTER" or "CROSS" or "FULL"
             or "APPLY" or "ON" or "AS" or "SELECT" or "FROM" or "AND" or "OR" or "HAVING"
-            or "VALUES" or "INSERT" or "UPDATE" or "DELETE" or "MERGE" or "WITH" or "SET";
+            or "VALUES" or "INSERT" or "UPDATE" or "DELETE" or "MERGE" or "WITH" or "SET"
+            or "UNION" or "EXCEPT" or "INTERSECT";
     }
 }
