@@ -114,9 +114,9 @@ internal static partial class TSqlTriggerContextExtractor
 
     private static TriggerContext ExtractFromTriggerStatement(string statementBeforeCursor, string fullSql, int position)
     {
-        // True whenever CREATE occurs anywhere in the fragment; otherwise the statement is treated
-        // as ALTER.
-        var isCreate = statementBeforeCursor.Contains("CREATE", StringComparison.OrdinalIgnoreCase);
+        // True when the fragment begins with CREATE (including CREATE OR ALTER); otherwise the
+        // statement is treated as ALTER.
+        var isCreate = statementBeforeCursor.StartsWith("CREATE", StringComparison.OrdinalIgnoreCase);
 
         string? triggerName = null;
         string? triggerSchema = null;
@@ -151,29 +151,14 @@ internal static partial class TSqlTriggerContextExtractor
             };
         }
 
-        var operations = TriggerOperation.None;
-        // Every INSERT, UPDATE or DELETE word up to the cursor is ORed in, so "AFTER INSERT,
-        // UPDATE" gives Insert | Update.
-        foreach (Match match in OperationPattern().Matches(statementBeforeCursor))
-        {
-            var opText = match.Groups[1].Value.ToUpperInvariant();
-            operations |= opText switch
-            {
-                "INSERT" => TriggerOperation.Insert,
-                "UPDATE" => TriggerOperation.Update,
-                "DELETE" => TriggerOperation.Delete,
-                _ => TriggerOperation.None
-            };
-        }
-
-        // The first AS counts as the body start only when it follows ON and also follows the
-        // timing keyword, if there is one. For "ON t AFTER INSERT AS SEL", ON is at 0, AFTER at 5
+        // The first AS that follows ON and also follows the timing keyword, if there is one,
+        // counts as the body start. For "ON t AFTER INSERT AS SEL", ON is at 0, AFTER at 5
         // and AS at 18, so the cursor is in the body. An AS at or before the timing keyword, as in
         // WITH EXECUTE AS OWNER, does not count. With no timing keyword, timingPosition is -1 and
         // any AS after ON qualifies.
         var isInTriggerBody = false;
-        var asMatch = AsKeywordPattern().Match(statementBeforeCursor);
-        if (asMatch.Success)
+        var bodyStart = -1;
+        foreach (Match asMatch in AsKeywordPattern().Matches(statementBeforeCursor))
         {
             var asIndex = asMatch.Index;
 
@@ -187,8 +172,30 @@ internal static partial class TSqlTriggerContextExtractor
                 if (!isOperationAs)
                 {
                     isInTriggerBody = true;
+                    bodyStart = asIndex;
+                    break;
                 }
             }
+        }
+
+        var operations = TriggerOperation.None;
+        // Every INSERT, UPDATE or DELETE word before the body AS (or up to the cursor when no
+        // body has begun) is ORed in, so "AFTER INSERT, UPDATE" gives Insert | Update.
+        foreach (Match match in OperationPattern().Matches(statementBeforeCursor))
+        {
+            if (bodyStart >= 0 && match.Index > bodyStart)
+            {
+                break;
+            }
+
+            var opText = match.Groups[1].Value.ToUpperInvariant();
+            operations |= opText switch
+            {
+                "INSERT" => TriggerOperation.Insert,
+                "UPDATE" => TriggerOperation.Update,
+                "DELETE" => TriggerOperation.Delete,
+                _ => TriggerOperation.None
+            };
         }
 
         return new TriggerContext
