@@ -44,6 +44,11 @@ public class EditorLanguageTests
 		Assert.Equal (["[\n    1,\n    2\n  ]", "{\n  \"a\": [\n    1,\n    2\n  ]\n}"], await Outline (new JsonSyntaxLanguage (), "{\n  \"a\": [\n    1,\n    2\n  ]\n}"));
 	}
 
+	/// <summary>JSON left unclosed at the end outlines every open object and array, not only the innermost.</summary>
+	[Fact]
+	public async Task Unclosed_JSON_outlines_every_open_opener () =>
+		Assert.Equal (["[\n    1", "{\n  \"a\": [\n    1"], await Outline (new JsonSyntaxLanguage (), "{\n  \"a\": [\n    1"));
+
 	/// <summary>
 	/// An F# program with a line commented out and back in, in a document as the query editor sets it for F# (indents of
 	/// spaces, as F# allows no tabs), still compiles and runs in the query process: first without the line's output, then with it.
