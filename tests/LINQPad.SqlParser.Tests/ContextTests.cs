@@ -81,6 +81,16 @@ public class ContextTests
 	}
 
 	[Theory]
+	[InlineData(DatabaseProvider.PostgreSQL, "SELECT updated_at FROM t WHERE ^", SqlClause.Where)]
+	[InlineData(DatabaseProvider.PostgreSQL, "SELECT * FROM t ORDER BY a OFFSET ^", SqlClause.OrderBy)]
+	public void Keywords_inside_words_do_not_count(DatabaseProvider dialect, string marked, SqlClause clause)
+	{
+		var ctx = ContextAt(dialect, marked);
+		Assert.Equal(StatementType.Select, ctx.StatementType);
+		Assert.Equal(clause, ctx.CurrentClause);
+	}
+
+	[Theory]
 	[InlineData(DatabaseProvider.TSql, "SELECT * FROM Orders WHERE", true)]
 	[InlineData(DatabaseProvider.TSql, "SELECT * FROM Orders WHERE Id = = 1", false)]
 	[InlineData(DatabaseProvider.SQLite, "SELECT * FROM", true)]
