@@ -83,6 +83,8 @@ public class ContextTests
 	[Theory]
 	[InlineData(DatabaseProvider.PostgreSQL, "SELECT updated_at FROM t WHERE ^", SqlClause.Where)]
 	[InlineData(DatabaseProvider.PostgreSQL, "SELECT * FROM t ORDER BY a OFFSET ^", SqlClause.OrderBy)]
+	[InlineData(DatabaseProvider.SQLite, "SELECT created FROM t WHERE ^", SqlClause.Where)]
+	[InlineData(DatabaseProvider.SQLite, "SELECT * FROM t LIMIT 1 OFFSET ^", SqlClause.OrderBy)]
 	public void Keywords_inside_words_do_not_count(DatabaseProvider dialect, string marked, SqlClause clause)
 	{
 		var ctx = ContextAt(dialect, marked);
