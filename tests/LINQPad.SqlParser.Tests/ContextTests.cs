@@ -81,6 +81,17 @@ public class ContextTests
 	}
 
 	[Theory]
+	[InlineData("SELECT * FROM Orders^", false, 0)]
+	[InlineData("SELECT * FROM (SELECT Id FROM Orders) a WHERE a.^", false, 0)]
+	[InlineData("DELETE FROM Orders WHERE Id IN (SELECT I^d FROM Customers)", true, 1)]
+	public void SQLite_subquery_flag_and_depth_follow_the_cursor(string marked, bool inSubquery, int depth)
+	{
+		var ctx = ContextAt(DatabaseProvider.SQLite, marked);
+		Assert.Equal(inSubquery, ctx.IsInSubquery);
+		Assert.Equal(depth, ctx.SubqueryDepth);
+	}
+
+	[Theory]
 	[InlineData(DatabaseProvider.PostgreSQL, "SELECT updated_at FROM t WHERE ^", SqlClause.Where)]
 	[InlineData(DatabaseProvider.PostgreSQL, "SELECT * FROM t ORDER BY a OFFSET ^", SqlClause.OrderBy)]
 	[InlineData(DatabaseProvider.SQLite, "SELECT created FROM t WHERE ^", SqlClause.Where)]
