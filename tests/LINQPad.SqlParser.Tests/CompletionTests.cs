@@ -105,6 +105,13 @@ public class CompletionTests
 	}
 
 	[Fact]
+	public async Task On_is_not_offered_again_after_on()
+	{
+		var items = await Complete(DatabaseProvider.TSql, "SELECT * FROM Orders o JOIN Customers c ON ^");
+		Assert.DoesNotContain(items, i => i.Kind == CompletionItemKind.Keyword && i.Label == "ON");
+	}
+
+	[Fact]
 	public async Task Extract_argument_is_not_a_table_position()
 	{
 		var items = await Complete(DatabaseProvider.PostgreSQL, "SELECT EXTRACT(YEAR FROM ^");
