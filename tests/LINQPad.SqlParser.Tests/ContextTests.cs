@@ -59,6 +59,16 @@ public class ContextTests
 	}
 
 	[Fact]
+	public void TSql_columns_are_unbracketed_without_wildcards_or_operator_aliases()
+	{
+		var select = ContextAt(DatabaseProvider.TSql, "SELECT [o].[Name], o.* FROM Orders o WHERE ^");
+		Assert.Equal(["o.Name"], select.AvailableColumns.Select(c => c.Table?.Name + "." + c.Name).Distinct());
+
+		var update = ContextAt(DatabaseProvider.TSql, "UPDATE Orders SET Total = 0 WHERE ^");
+		Assert.Null(Assert.Single(update.AvailableColumns).Alias);
+	}
+
+	[Fact]
 	public void SQLite_and_PostgreSQL_contexts_read_ctes_derived_tables_and_joins()
 	{
 		var sqlite = ContextAt(DatabaseProvider.SQLite, "WITH c(x) AS (SELECT 1) SELECT o.Id FROM main.Orders o JOIN c ON 1 = 1 WHERE o.^");
