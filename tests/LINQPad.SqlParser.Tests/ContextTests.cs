@@ -68,6 +68,20 @@ public class ContextTests
 		Assert.Null(Assert.Single(update.AvailableColumns).Alias);
 	}
 
+	[Theory]
+	[InlineData("EXEC dbo.GetOrders\n  @id = 1,\n  ^", "dbo", "GetOrders", true)]
+	[InlineData("EXEC dbo.[Get Or^", "dbo", "Get Or", false)]
+	[InlineData("EXEC Sales.dbo.GetOrders ^", "dbo", "GetOrders", true)]
+	[InlineData("EXEC dbo .GetOr^", "dbo", "GetOr", false)]
+	public void TSql_exec_context_reads_procedure_name(string marked, string schema, string procedure, bool expectingParameters)
+	{
+		var exec = ContextAt(DatabaseProvider.TSql, marked).ExecuteContext!;
+		Assert.Equal(schema, exec.Schema);
+		Assert.Equal(procedure, exec.ProcedureName);
+		Assert.Equal(expectingParameters, exec.IsExpectingParameters);
+		Assert.Equal(!expectingParameters, exec.IsCursorInProcedureName);
+	}
+
 	[Fact]
 	public void SQLite_and_PostgreSQL_contexts_read_ctes_derived_tables_and_joins()
 	{
