@@ -83,6 +83,12 @@ public class ContextTests
 	}
 
 	[Fact]
+	public void TSql_function_call_context_reads_left()
+	{
+		Assert.Equal("LEFT", ContextAt(DatabaseProvider.TSql, "SELECT LEFT(Name, ^) FROM Customers").FunctionCallContext!.FunctionName);
+	}
+
+	[Fact]
 	public void SQLite_and_PostgreSQL_contexts_read_ctes_derived_tables_and_joins()
 	{
 		var sqlite = ContextAt(DatabaseProvider.SQLite, "WITH c(x) AS (SELECT 1) SELECT o.Id FROM main.Orders o JOIN c ON 1 = 1 WHERE o.^");
