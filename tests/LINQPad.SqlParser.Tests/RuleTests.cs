@@ -23,6 +23,8 @@ public class RuleTests
 	[InlineData("SELECT 1;\nGO\n^dbo.GetUser @id = 1", StatementType.Execute)]
 	[InlineData("DECLARE @x int; SET @x = 1; UPD^", StatementType.Execute)]
 	[InlineData("INSERT INTO t SELECT a^", StatementType.Insert)]
+	[InlineData("SELECT CASE WHEN a = 1 THEN 1 ELSE 2 END FROM t WHERE ^", StatementType.Select)]
+	[InlineData("IF @x = 1 SELECT [Case] FROM t ELSE INSERT INTO t SELECT a^", StatementType.Insert)]
 	public void Statement_detection_starts_after_the_boundary(string marked, StatementType expected)
 	{
 		var (sql, caret) = TestSchema.At(marked);
