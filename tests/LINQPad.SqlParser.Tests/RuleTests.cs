@@ -39,6 +39,15 @@ public class RuleTests
 		=> Assert.Equal(parts, TSqlParseTreeUtilities.ParseFullTableName(name));
 
 	[Theory]
+	[InlineData("SELECT * FROM a JOIN b ON a.x = b.x", "a, b")]
+	[InlineData("INSERT INTO t (x) VALUES (1)", "t")]
+	[InlineData("SELECT * FROM a, dbo.fn(1, 2) f", "a, dbo.fn f")]
+	[InlineData("WITH a AS (SELECT 1 x UNION ALL SELECT 2), b AS (SELECT 3) SELECT * FROM a", "a, b")]
+	[InlineData("SELECT * FROM a UNION SELECT * FROM b", "a, b")]
+	public void Text_tables_are_read_from_from_join_insert_and_with(string sql, string expected)
+		=> Assert.Equal(expected, string.Join(", ", TSqlTextPatternTableExtractor.ExtractTablesFromSqlText(sql).Select(t => t.FullyQualifiedName + (t.Alias != null ? " " + t.Alias : ""))));
+
+	[Theory]
 	[InlineData("SELECT a FROM t WHERE b", SqlClause.Where)]
 	[InlineData("SELECT a FROM t WHERE b IN (SELECT c FROM u ORDER BY ", SqlClause.OrderBy)]
 	[InlineData("SELECT ROW_NUMBER() OVER (PARTITION BY ", SqlClause.Partition)]
