@@ -48,6 +48,16 @@ public class RuleTests
 		=> Assert.Equal(expected, string.Join(", ", TSqlTextPatternTableExtractor.ExtractTablesFromSqlText(sql).Select(t => t.FullyQualifiedName + (t.Alias != null ? " " + t.Alias : ""))));
 
 	[Theory]
+	[InlineData("ALTER TRIGGER t ON o AFTER INSERT AS\nCREATE TABLE #x (i int); SELECT * FROM ", false, TriggerOperation.Insert, true)]
+	[InlineData("CREATE TRIGGER t ON o AFTER INSERT AS\nDELETE FROM ", true, TriggerOperation.Insert, true)]
+	[InlineData("CREATE TRIGGER t ON o WITH EXECUTE AS OWNER AFTER INSERT AS\nSELECT * FROM ", true, TriggerOperation.Insert, true)]
+	public void Trigger_header_is_read_before_the_body(string sql, bool isCreate, TriggerOperation operations, bool inBody)
+	{
+		var trigger = TSqlTriggerContextExtractor.Extract(sql, sql.Length)!;
+		Assert.Equal((isCreate, operations, inBody), (trigger.IsCreate, trigger.Operations, trigger.IsInTriggerBody));
+	}
+
+	[Theory]
 	[InlineData("SELECT a FROM t WHERE b", SqlClause.Where)]
 	[InlineData("SELECT a FROM t WHERE b IN (SELECT c FROM u ORDER BY ", SqlClause.OrderBy)]
 	[InlineData("SELECT ROW_NUMBER() OVER (PARTITION BY ", SqlClause.Partition)]
