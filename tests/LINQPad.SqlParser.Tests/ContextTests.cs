@@ -59,6 +59,36 @@ public class ContextTests
 	}
 
 	[Fact]
+	public void TSql_columns_are_unbracketed_without_wildcards_or_operator_aliases()
+	{
+		var select = ContextAt(DatabaseProvider.TSql, "SELECT [o].[Name], o.* FROM Orders o WHERE ^");
+		Assert.Equal(["o.Name"], select.AvailableColumns.Select(c => c.Table?.Name + "." + c.Name).Distinct());
+
+		var update = ContextAt(DatabaseProvider.TSql, "UPDATE Orders SET Total = 0 WHERE ^");
+		Assert.Null(Assert.Single(update.AvailableColumns).Alias);
+	}
+
+	[Theory]
+	[InlineData("EXEC dbo.GetOrders\n  @id = 1,\n  ^", "dbo", "GetOrders", true)]
+	[InlineData("EXEC dbo.[Get Or^", "dbo", "Get Or", false)]
+	[InlineData("EXEC Sales.dbo.GetOrders ^", "dbo", "GetOrders", true)]
+	[InlineData("EXEC dbo .GetOr^", "dbo", "GetOr", false)]
+	public void TSql_exec_context_reads_procedure_name(string marked, string schema, string procedure, bool expectingParameters)
+	{
+		var exec = ContextAt(DatabaseProvider.TSql, marked).ExecuteContext!;
+		Assert.Equal(schema, exec.Schema);
+		Assert.Equal(procedure, exec.ProcedureName);
+		Assert.Equal(expectingParameters, exec.IsExpectingParameters);
+		Assert.Equal(!expectingParameters, exec.IsCursorInProcedureName);
+	}
+
+	[Fact]
+	public void TSql_function_call_context_reads_left()
+	{
+		Assert.Equal("LEFT", ContextAt(DatabaseProvider.TSql, "SELECT LEFT(Name, ^) FROM Customers").FunctionCallContext!.FunctionName);
+	}
+
+	[Fact]
 	public void SQLite_and_PostgreSQL_contexts_read_ctes_derived_tables_and_joins()
 	{
 		var sqlite = ContextAt(DatabaseProvider.SQLite, "WITH c(x) AS (SELECT 1) SELECT o.Id FROM main.Orders o JOIN c ON 1 = 1 WHERE o.^");
@@ -78,6 +108,29 @@ public class ContextTests
 		var pgCte = ContextAt(DatabaseProvider.PostgreSQL, "WITH big (k, v) AS (SELECT id, total FROM orders) UPDATE orders SET total = 0 WHERE ^id IN (SELECT k FROM big)");
 		Assert.Equal(StatementType.Update, pgCte.StatementType);
 		Assert.Contains(pgCte.AvailableTables, t => t.Name == "big" && t.ExposedColumns!.SequenceEqual(["k", "v"]));
+	}
+
+	[Theory]
+	[InlineData("SELECT * FROM Orders^", false, 0)]
+	[InlineData("SELECT * FROM (SELECT Id FROM Orders) a WHERE a.^", false, 0)]
+	[InlineData("DELETE FROM Orders WHERE Id IN (SELECT I^d FROM Customers)", true, 1)]
+	public void SQLite_subquery_flag_and_depth_follow_the_cursor(string marked, bool inSubquery, int depth)
+	{
+		var ctx = ContextAt(DatabaseProvider.SQLite, marked);
+		Assert.Equal(inSubquery, ctx.IsInSubquery);
+		Assert.Equal(depth, ctx.SubqueryDepth);
+	}
+
+	[Theory]
+	[InlineData(DatabaseProvider.PostgreSQL, "SELECT updated_at FROM t WHERE ^", SqlClause.Where)]
+	[InlineData(DatabaseProvider.PostgreSQL, "SELECT * FROM t ORDER BY a OFFSET ^", SqlClause.OrderBy)]
+	[InlineData(DatabaseProvider.SQLite, "SELECT created FROM t WHERE ^", SqlClause.Where)]
+	[InlineData(DatabaseProvider.SQLite, "SELECT * FROM t LIMIT 1 OFFSET ^", SqlClause.OrderBy)]
+	public void Keywords_inside_words_do_not_count(DatabaseProvider dialect, string marked, SqlClause clause)
+	{
+		var ctx = ContextAt(dialect, marked);
+		Assert.Equal(StatementType.Select, ctx.StatementType);
+		Assert.Equal(clause, ctx.CurrentClause);
 	}
 
 	[Theory]
