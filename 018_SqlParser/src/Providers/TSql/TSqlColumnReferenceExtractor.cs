@@ -79,14 +79,14 @@ internal static class TSqlColumnReferenceExtractor
     private static ColumnReference? ExtractColumnFromContext(ParserRuleContext context)
     {
         var text = context.GetText();
+        // Parse formats like: table.column, column, [schema].[table].[column]
+        var parts = TSqlParseTreeUtilities.ParseFullTableName(text);
         // A bare or qualified wildcard names no column, so it produces no reference.
-        if (string.IsNullOrWhiteSpace(text) || text == "*" || text.EndsWith(".*", StringComparison.Ordinal))
+        if (parts.Length == 0 || text == "*" || text.EndsWith(".*", StringComparison.Ordinal))
         {
             return null;
         }
 
-        // Parse formats like: table.column, column, [schema].[table].[column]
-        var parts = SplitQualifiedName(text);
         // Example: "dbo.Users.Id" splits into three parts, so the column is "Id" and the table is
         // the part just before it, "Users"; the schema part is dropped, and "Id" alone gives no
         // table.
@@ -167,48 +167,5 @@ internal static class TSqlColumnReferenceExtractor
         // Null when the context has no parent or no qualifying token follows it, for example "Id"
         // followed only by ",".
         return null;
-    }
-
-    /// <summary>
-    /// Splits dotted text at dots outside square brackets and removes the brackets from each part.
-    /// </summary>
-    private static string[] SplitQualifiedName(string text)
-    {
-        var parts = new List<string>();
-        var start = 0;
-        var inBrackets = false;
-        for (var i = 0; i < text.Length; i++)
-        {
-            if (text[i] == '[' && !inBrackets)
-            {
-                inBrackets = true;
-            }
-            else if (text[i] == ']' && inBrackets)
-            {
-                if (i + 1 < text.Length && text[i + 1] == ']')
-                {
-                    i++;
-                }
-                else
-                {
-                    inBrackets = false;
-                }
-            }
-            else if (text[i] == '.' && !inBrackets)
-            {
-                parts.Add(UnquoteIdentifier(text[start..i]));
-                start = i + 1;
-            }
-        }
-
-        parts.Add(UnquoteIdentifier(text[start..]));
-        return parts.ToArray();
-    }
-
-    private static string UnquoteIdentifier(string part)
-    {
-        return part.Length >= 2 && part[0] == '[' && part[^1] == ']'
-            ? part[1..^1].Replace("]]", "]")
-            : part;
     }
 }

@@ -170,7 +170,7 @@ internal static class TSqlTextPatternTableExtractor
         foreach (Match m in namePattern.Matches(fromClause))
         {
             if (!m.Success) continue;
-            if (fromClause[..m.Index].Count(ch => ch == '(') > fromClause[..m.Index].Count(ch => ch == ')')) continue;
+            if (TSqlTextAnalyzer.CalculateNestingLevel(fromClause, m.Index) > 0) continue;
 
             string tableFullName = m.Groups[1].Value.Trim();
             if (IsKeyword(tableFullName))
