@@ -259,8 +259,7 @@ namespace LINQPad.UI
             if (! File.Exists (depsFile)) return null;
             string lineWinApiShim = File.ReadLines(depsFile).FirstOrDefault(l => l.TrimStart().StartsWith("\"AvaloniaUI.Xpf.WinApiShim\""));
             if (lineWinApiShim == null) return null;
-            string version = lineWinApiShim.Split(':').Last()?.Replace("\"", "").Replace(",", "").Trim();
-            return version;
+            return lineWinApiShim.Split(':').Last()?.Replace("\"", "").Replace(",", "").Trim();
         }
     }
 

@@ -344,8 +344,7 @@ In 'Statements mode', you must explicitly call .Dump() on anything you want to o
 		foreach (var (st, offset) in markersWithPositions.OrderByDescending(t => t.Item2))
 			text = text.Insert(offset, st);
 
-		var final = text.TrimEnd();
-		return final;
+		return text.TrimEnd();
 	}
 
 	async Task<Either<ResponseError, string>> GetResponseTextAsync(Prompt prompt, bool forceThinkFaster, string logHeading)

@@ -118,10 +118,9 @@ partial class AIAgent
     {
         // A missing span, or one starting at or past the snapshot's end, gives a null position for
         // that error.
-        var formattedErrors = AIUtils.FormatErrors(snapshot,
+        return AIUtils.FormatErrors(snapshot,
             errors.Select(e => (e.lineSpan is { } r && r.StartOffset < snapshot.Length ? CodeSnapshot.OffsetToPosition(e.lineSpan.Value.StartOffset) : (TextPosition?)null, e.error)), 
             AssumedScriptKind);
-        return formattedErrors;
     }
 
     /// <summary>
@@ -205,8 +204,7 @@ partial class AIAgent
         }
 
         if (lastEnd < text.Length) sb.Append(text, lastEnd, text.Length - lastEnd); // Append remaining text after the last match
-        var result = sb.ToString();
-        return result;
+        return sb.ToString();
     }
 
     static int _count = 1;

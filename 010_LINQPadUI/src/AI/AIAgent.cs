@@ -251,9 +251,7 @@ partial class AIAgent
             });
         }
 
-        var codeProcessed = await ProcessNewCodeBSync(resultText);
-
-        return codeProcessed;
+        return await ProcessNewCodeBSync(resultText);
     }
 
     private static bool IsReplacementCode(string code)

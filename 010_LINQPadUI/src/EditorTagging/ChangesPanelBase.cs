@@ -492,9 +492,7 @@ abstract class ChangesPanelBase : Border
 
 	string HandleError(bool totalFailure, string error = "")
 	{
-		string errorMessage = (totalFailure ? "The Unified Diff could not be applied." : "The Unified Diff could not be fully applied.") + "\n\n" + error;
-
-		return errorMessage;
+		return (totalFailure ? "The Unified Diff could not be applied." : "The Unified Diff could not be fully applied.") + "\n\n" + error;
 	}
 
 	/// <summary>

@@ -287,9 +287,7 @@ namespace LINQPad.UI.RemoteGrid
 				UpdateDetailColumnWidth(availableSize.Width);
 			else MaxColumnWidth = availableSize.Width * 0.9;
 
-			var result = base.MeasureOverride(availableSize);
-
-			return result;
+			return base.MeasureOverride(availableSize);
 		}
 
 		protected override void OnExecutedCopy(ExecutedRoutedEventArgs args)

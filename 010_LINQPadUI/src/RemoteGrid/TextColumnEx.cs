@@ -103,9 +103,7 @@ namespace LINQPad.UI.RemoteGrid
 					TypeUtil.CollapseNullable(DataField.SerializableValueType) is Type valueType && TypeUtil.IsNumeric(valueType))
 					element.HorizontalAlignment = HorizontalAlignment.Right;
 
-				var wrapper = new TextWrapper (GridClient, this, element, ColumnIndex > 20, _isNumeric);
-
-				return wrapper;
+				return new TextWrapper (GridClient, this, element, ColumnIndex > 20, _isNumeric);
 			}));
 		}
 

@@ -260,9 +260,7 @@ sealed class OpenRouterWebWindow : DialogWindow
 		var base64 = Convert.ToBase64String(hashBytes);
 		
 		// Convert to a URL-safe Base64 string
-		var urlSafeCodeChallenge = base64.TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
-		return urlSafeCodeChallenge;
+		return base64.TrimEnd('=').Replace('+', '-').Replace('/', '_');
 	}
 	
 	// ReSharper disable once InconsistentNaming

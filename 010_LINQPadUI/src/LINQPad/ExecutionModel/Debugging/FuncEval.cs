@@ -459,9 +459,7 @@ internal class FuncEval : IDisposable
 
 		var eval = _debugProcess.Process.StopReason as EvalCompleteStopReason;
 
-		var isOurEval = eval != null && eval.Eval == CorEval;
-
-		return isOurEval;
+		return eval != null && eval.Eval == CorEval;
 	}
 
 	/// <summary>
