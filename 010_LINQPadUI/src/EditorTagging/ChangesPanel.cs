@@ -214,11 +214,11 @@ namespace LINQPad.UI.EditorTagging
 					// Up on a line where a deletion-only header starts moves focus into that
 					// header instead of moving the caret. Down checks the header starting on the
 					// next line.
-					var h2 = GetTags().FirstOrDefault(t => !t.HasInsertion && t.FullRange.Translate(TextSnapshot).StartLine.Index == line);
+					var header = GetTags().FirstOrDefault(t => !t.HasInsertion && t.FullRange.Translate(TextSnapshot).StartLine.Index == line);
 	
-					if (h2 != null)
+					if (header != null)
 					{
-						h2.ScrollIntoViewBSync(true).ReportErrors();
+						header.ScrollIntoViewBSync(true).ReportErrors();
 						e.Handled = true;
 						return;
 					}
@@ -227,11 +227,11 @@ namespace LINQPad.UI.EditorTagging
 				if (e.Key == Key.Down)
 				{
 					var line = this.CaretPosition.Line + 1;
-					var h2 = GetTags().FirstOrDefault(t => !t.HasInsertion && t.FullRange.Translate(TextSnapshot).StartLine.Index == line);
+					var header = GetTags().FirstOrDefault(t => !t.HasInsertion && t.FullRange.Translate(TextSnapshot).StartLine.Index == line);
 	
-					if (h2 != null)
+					if (header != null)
 					{
-						h2.ScrollIntoViewBSync(true).ReportErrors();
+						header.ScrollIntoViewBSync(true).ReportErrors();
 						e.Handled = true;
 						return;
 					}

@@ -135,9 +135,9 @@ class NumberedBookmarkIndicatorTag(int number) : BookmarkIndicatorTag
 		}, true));
 
         int originX = 4;
-        int origin14 = 2;
-    	context.FillGeometry(new Point(pt.X + originX, pt.Y + origin14), geometry, fill);
-    	context.DrawGeometry(new Point(pt.X + originX, pt.Y + origin14), geometry, darkish, LineKind.Solid, 1);
+        int originY = 2;
+    	context.FillGeometry(new Point(pt.X + originX, pt.Y + originY), geometry, fill);
+    	context.DrawGeometry(new Point(pt.X + originX, pt.Y + originY), geometry, darkish, LineKind.Solid, 1);
 	}
 }
 

@@ -33,9 +33,9 @@ static class NuGetDirectiveExtractor
 
 		var pkgLookup = new Dictionary <string, NuGetPackageRef> (StringComparer.OrdinalIgnoreCase);
 
-		foreach (var line1 in lines)
+		foreach (var rawLine in lines)
 		{
-			var line = line1.TrimEnd('\r');
+			var line = rawLine.TrimEnd('\r');
 
 			string spec = null;
 

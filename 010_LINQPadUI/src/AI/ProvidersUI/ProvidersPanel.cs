@@ -207,15 +207,15 @@ namespace LINQPad.UI.AI.ProvidersUI
 
 		void Add()
 		{
-			var w1 = new ChooseAIProviderWindow { Owner = Window.GetWindow(this) };
+			var chooser = new ChooseAIProviderWindow { Owner = Window.GetWindow(this) };
 			// This returns without change if the chooser is cancelled or nothing is picked.
-			if (!(w1.ShowDialog(true) ?? false) || w1.ChosenProvider == null)
+			if (!(chooser.ShowDialog(true) ?? false) || chooser.ChosenProvider == null)
 				return;
 
-			var p = new AIProvider(w1.ChosenProvider);
-			var w2 = ProviderUIHelper.GetProviderWindow(w1.ChosenProvider, GetProviderUIContext(p));
+			var p = new AIProvider(chooser.ChosenProvider);
+			var setupWindow = ProviderUIHelper.GetProviderWindow(chooser.ChosenProvider, GetProviderUIContext(p));
 			// If the setup window is cancelled, the new provider is dropped and never added.
-			if (!(w2.ShowDialog(true) ?? false))
+			if (!(setupWindow.ShowDialog(true) ?? false))
 				return;
 
 			var pp = new ProviderPanel(this, p);
