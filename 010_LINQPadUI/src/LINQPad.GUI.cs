@@ -224,17 +224,15 @@ namespace LINQPad.UI
 
 			for (var i = 0; i < parts.Length - 1; i += 2)
 			{
-				var first  = parts[i];
-				var second = parts[i + 1];
-				var array  = second.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+				var name       = parts[i];
+				var patterns   = parts[i + 1];
+				var extensions = patterns.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
 
-				var filter = new FileDialogFilter
+				yield return new FileDialogFilter
 				{
-					Extensions = array,
-					Name       = first
+					Extensions = extensions,
+					Name       = name
 				};
-
-				yield return filter;
 			}
 		}
 	}
