@@ -523,9 +523,9 @@ namespace QuaneniaSoftware.SyntaxEditor {
                 Seek(1);
                 continue;
               }
-              int flag1 = (!reader.IsAtStart && wordCharClass.Contains(reader.PeekReverse()) ? 1 : 0);
-              int flag2 = (!reader.IsAtEnd && wordCharClass.Contains(reader.Peek()) ? 1 : 0);
-              if (flag1 != flag2) {
+              int wordCharBefore = (!reader.IsAtStart && wordCharClass.Contains(reader.PeekReverse()) ? 1 : 0);
+              int wordCharAfter = (!reader.IsAtEnd && wordCharClass.Contains(reader.Peek()) ? 1 : 0);
+              if (wordCharBefore != wordCharAfter) {
                 Seek(1);
                 continue;
               }
@@ -534,9 +534,9 @@ namespace QuaneniaSoftware.SyntaxEditor {
 
           case 10: {
               if (!reader.IsAtStart && !reader.IsAtEnd) {
-                int flag1 = (!reader.IsAtStart && wordCharClass.Contains(reader.PeekReverse()) ? 1 : 0);
-                int flag2 = (!reader.IsAtEnd && wordCharClass.Contains(reader.Peek()) ? 1 : 0);
-                if (flag1 == flag2) {
+                int wordCharBefore = (!reader.IsAtStart && wordCharClass.Contains(reader.PeekReverse()) ? 1 : 0);
+                int wordCharAfter = (!reader.IsAtEnd && wordCharClass.Contains(reader.Peek()) ? 1 : 0);
+                if (wordCharBefore == wordCharAfter) {
                   Seek(1);
                   continue;
                 }
