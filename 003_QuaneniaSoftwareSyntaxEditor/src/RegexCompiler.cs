@@ -67,7 +67,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
     // Emits program code for a regular expression node and the specific portion of the node being visited
     private void EmitNodeForType(int nodeType, RegexNode node, int childIndex) {
       switch (nodeType) {
-        case 4:
+        case RegexNodeType.StringExpression:
           switch (node.CaseSensitivity) {
             case CaseSensitivity.Insensitive:
               EmitOp(node.NodeType | RegexCode.Insensitive, EmitString(node.StringData));
@@ -80,8 +80,8 @@ namespace QuaneniaSoftware.SyntaxEditor {
               break;
           }
           break;
-        case 1:
-        case 2:
+        case RegexNodeType.Character:
+        case RegexNodeType.AnyCharacter:
           switch (node.CaseSensitivity) {
             case CaseSensitivity.Insensitive:
               EmitOp(node.NodeType | RegexCode.Insensitive, node.StringData[0]);
@@ -94,10 +94,10 @@ namespace QuaneniaSoftware.SyntaxEditor {
               break;
           }
           break;
-        case 3:
+        case RegexNodeType.CharacterClass:
           EmitOp(node.NodeType, EmitString(node.StringData));
           break;
-        case 27 | BeforeChild:
+        case RegexNodeType.Loop | BeforeChild:
           // Bounded or minimum-above-one loops need the counting ops 18, 19 and 20; plain star and
           // plus use the cheaper 21, 22 and 17.
           if ((node.Maximum < int.MaxValue) || (node.Minimum > 1)) {
@@ -116,7 +116,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
           }
           PushInt(codePosition);
           break;
-        case 27 | AfterChild: {
+        case RegexNodeType.Loop | AfterChild: {
             int position = codePosition;
             if ((node.Maximum < int.MaxValue) || (node.Minimum > 1))
               EmitOp(20, PopInt(), (node.Maximum == int.MaxValue ? int.MaxValue : (node.Maximum - node.Minimum)));
@@ -126,7 +126,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
               codes[PopInt() + 1] = position;
             break;
           }
-        case 16 | BeforeChild:
+        case RegexNodeType.Alternation | BeforeChild:
           // Every alternative but the last gets an op 16 whose fallback is patched to the next
           // alternative's start.
           if ((childIndex < (node.Children.Count - 1))) {
@@ -134,7 +134,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
             EmitOp(16, 0);
           }
           break;
-        case 16 | AfterChild:
+        case RegexNodeType.Alternation | AfterChild:
           if ((childIndex < (node.Children.Count - 1))) {
             // Patches the previous branch point to here and records a jump to be patched to the
             // end of the whole alternation.
@@ -147,46 +147,46 @@ namespace QuaneniaSoftware.SyntaxEditor {
             for (int index = 0; index < childIndex; index++)
               codes[PopInt() + 1] = codePosition;
           break;
-        case 18 | BeforeChild:
+        case RegexNodeType.CapturingGroup | BeforeChild:
           EmitOp(22);
           // Minimum is reused to store the capture slot index for the matching AfterChild.
           node.Minimum = captureCount++;
           break;
-        case 18 | AfterChild:
+        case RegexNodeType.CapturingGroup | AfterChild:
           EmitOp(23, node.Minimum);
           break;
-        case 21 | BeforeChild:
+        case RegexNodeType.ZeroWidthPositiveLookahead | BeforeChild:
           EmitOp(25);
           EmitOp(22);
           break;
-        case 21 | AfterChild:
+        case RegexNodeType.ZeroWidthPositiveLookahead | AfterChild:
           EmitOp(24);
           EmitOp(27);
           break;
-        case 23 | BeforeChild:
+        case RegexNodeType.ZeroWidthPositiveLookbehind | BeforeChild:
           EmitOp(25);
           EmitOp(31);
           EmitOp(22);
           PushInt(rightToLeft ? 1 : 0);
           rightToLeft = true;
           break;
-        case 23 | AfterChild:
+        case RegexNodeType.ZeroWidthPositiveLookbehind | AfterChild:
           EmitOp(24);
           EmitOp(30);
           EmitOp(27);
           rightToLeft = PopInt() != 0;
           break;
-        case 22 | BeforeChild:
+        case RegexNodeType.ZeroWidthNegativeLookahead | BeforeChild:
           EmitOp(25);
           PushInt(codePosition);
           EmitOp(16, 0);
           break;
-        case 22 | AfterChild:
+        case RegexNodeType.ZeroWidthNegativeLookahead | AfterChild:
           EmitOp(26);
           codes[PopInt() + 1] = codePosition;
           EmitOp(27);
           break;
-        case 24 | BeforeChild:
+        case RegexNodeType.ZeroWidthNegativeLookbehind | BeforeChild:
           EmitOp(25);
           PushInt(codePosition);
           EmitOp(31);
@@ -194,7 +194,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
           PushInt(rightToLeft ? 1 : 0);
           rightToLeft = true;
           break;
-        case 24 | AfterChild:
+        case RegexNodeType.ZeroWidthNegativeLookbehind | AfterChild:
           EmitOp(26);
           rightToLeft = PopInt() != 0;
           // +2 skips op 31, which has no argument, to reach the fallback argument of the following
@@ -203,38 +203,38 @@ namespace QuaneniaSoftware.SyntaxEditor {
           EmitOp(30);
           EmitOp(27);
           break;
-        case 5:
-        case 6:
-        case 7:
-        case 8:
-        case 9:
-        case 10:
-        case 32:
-        case 33:
+        case RegexNodeType.ZeroWidthBeginningOfString:
+        case RegexNodeType.ZeroWidthEndOfString:
+        case RegexNodeType.ZeroWidthBeginningOfLine:
+        case RegexNodeType.ZeroWidthEndOfLine:
+        case RegexNodeType.ZeroWidthWordBoundary:
+        case RegexNodeType.ZeroWidthWordNonBoundary:
+        case RegexNodeType.InternalWordCharacterClass:
+        case RegexNodeType.InternalNonWordCharacterClass:
         case 34:
         case 35:
         case 36:
         case 37:
-        case 38:
-        case 39:
+        case RegexNodeType.InternalDecimalDigitCharacterClass:
+        case RegexNodeType.InternalNonDecimalDigitCharacterClass:
         case 40:
         case 41:
         case 42:
         case 43:
         case 44:
         case 45:
-        case 46:
-        case 47:
+        case RegexNodeType.InternalWhitespaceCharacterClass:
+        case RegexNodeType.InternalNonWhitespaceCharacterClass:
           EmitOp(node.NodeType);
           break;
         default:
           throw new InvalidRegexPatternException(string.Format(System.Globalization.CultureInfo.CurrentCulture, "The regular expression encountered an unhandled node type '{0}'.", nodeType));
         // These node types emit nothing; their children alone produce code.
-        case 20:
-        case 17 | BeforeChild:
-        case 19 | BeforeChild:
-        case 17 | AfterChild:
-        case 19 | AfterChild:
+        case RegexNodeType.Comment:
+        case RegexNodeType.Concatenation | BeforeChild:
+        case RegexNodeType.Group | BeforeChild:
+        case RegexNodeType.Concatenation | AfterChild:
+        case RegexNodeType.Group | AfterChild:
           break;
       }
     }
