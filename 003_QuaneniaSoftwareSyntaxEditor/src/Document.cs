@@ -1622,28 +1622,27 @@ namespace QuaneniaSoftware.SyntaxEditor
 					foreach (HighlightingStyle highlightingStyle in child.HighlightingStyles) {
 						string unfiltered = string.Format("{0}-{1}", child.Key, highlightingStyle.Key);
 						if (!styleNames.ContainsKey(unfiltered)) {
-							StringBuilder builder1 = new StringBuilder();
-							StringBuilder builder2 = new StringBuilder();
+							StringBuilder selectorBuilder = new StringBuilder();
+							StringBuilder classNameBuilder = new StringBuilder();
 							for (int i = 0; i < unfiltered.Length; i++) {
 								char c = unfiltered[i];
 								// Chars other than ASCII letters, digits and '-' are escaped in
-								// two forms. builder1 is a CSS escape for the selector. builder2
+								// two forms. selectorBuilder is a CSS escape for the selector. classNameBuilder
 								// is an XML char reference for the class attribute. Example: '.'
 								// becomes "\00002e" and "&#x002e;".
 								if ((((c >= 'A') && (c <= 'Z')) || ((c >= 'a') && (c <= 'z')) || ((c >= '0') && (c <= '9')) || (c == '-'))) {
-									builder1.Append(c);
-									builder2.Append(c);
+									selectorBuilder.Append(c);
+									classNameBuilder.Append(c);
 								}
 								else {
-									builder1.Append(@"\" + ((int)c).ToString("x6"));
-									builder2.Append("&#x" + ((int)c).ToString("x4") + ";");
+									selectorBuilder.Append(@"\" + ((int)c).ToString("x6"));
+									classNameBuilder.Append("&#x" + ((int)c).ToString("x4") + ";");
 								}
 							}
 
-							styleNames[unfiltered] = builder2.ToString();
+							styleNames[unfiltered] = classNameBuilder.ToString();
 
-							XmlTextWriter cssWriter = writer;
-						cssWriter.WriteString("\t\t." + builder1 + " { " + highlightingStyle.GetCssStyleSpecification(child.BackColor) + "}\r\n");
+							writer.WriteString("\t\t." + selectorBuilder + " { " + highlightingStyle.GetCssStyleSpecification(child.BackColor) + "}\r\n");
 						}
 					}
 				}
