@@ -17,7 +17,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 	/// <remarks>The <b>EditorView</b> is the main &quot;working&quot; area of an editor that actually displays source code from a <see cref="Document"/>.</remarks>
 	public partial class EditorView : QuaneniaSoftware.WinUICore.UIElement {
 		private const int DT_DRAW = 2088;
-		private const int DT_DRAW_RTL = DT_DRAW | 131072;
+		private const int DT_DRAW_RTL = DT_DRAW | NativeMethods.DT_RTLREADING;
 
 		private const int DragScrollTimerId = 4;
 		private const int PanScrollInterval = 75;

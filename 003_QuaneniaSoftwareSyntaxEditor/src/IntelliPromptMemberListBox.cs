@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
+using QuaneniaSoftware.Win32;
 
 namespace QuaneniaSoftware.SyntaxEditor {
     [ToolboxItem(false)]
@@ -518,8 +519,8 @@ namespace QuaneniaSoftware.SyntaxEditor {
             // Handle scrolling messages
             switch (m.Msg) {
                 // Both messages are forwarded as Scroll after the base has already handled them.
-                case 0x115:  // WM_VSCROLL
-                case 0x197:
+                case NativeMethods.WM_VSCROLL:
+                case NativeMethods.LB_SETTOPINDEX:
                     if (this.Scroll != null)
                         this.Scroll(this, EventArgs.Empty);
                     break;

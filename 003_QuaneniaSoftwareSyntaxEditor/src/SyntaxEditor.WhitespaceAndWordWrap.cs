@@ -1,4 +1,5 @@
 using QuaneniaSoftware.ComponentModel;
+using QuaneniaSoftware.Win32;
 using QuaneniaSoftware.WinUICore;
 using QuaneniaSoftware.WinUICore.Commands;
 using System;
@@ -320,8 +321,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
         /// </summary>
         /// <param name="m">A <see cref="Message"/>.</param>
         protected override void WndProc(ref Message m) {
-            // WM_CONTEXTMENU
-            if (m.Msg == 123) {
+            if (m.Msg == NativeMethods.WM_CONTEXTMENU) {
                 bool showContextMenu = true;
                 // The current cursor position is used rather than the coordinates carried in the
                 // message.
