@@ -31,7 +31,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				// example, length 4 needing 5 becomes 8.
 				int num = Math.Max(min, (byteArray.Length != 0 ? byteArray.Length * 2 : 4));
 				byteArray = new byte[num];
-				Array.Copy(oldItems, (Array)byteArray, size);
+				Array.Copy(oldItems, byteArray, size);
 				}
 			}
 
@@ -54,9 +54,9 @@ namespace QuaneniaSoftware.SyntaxEditor {
 		
 			// Shifts the tail right to open a gap. Appending at the end needs no shift.
 			if (index < size)
-				Array.Copy((Array)byteArray, index, (Array)byteArray, index + values.Length, size - index);
+				Array.Copy(byteArray, index, byteArray, index + values.Length, size - index);
 		
-			values.CopyTo((Array)byteArray, index);
+			values.CopyTo(byteArray, index);
 			size += values.Length;
 			}
 
@@ -68,11 +68,11 @@ namespace QuaneniaSoftware.SyntaxEditor {
 
 			size -= count;
 			if (index < size)
-				Array.Copy((Array)byteArray, index + count, (Array)byteArray, index, size - index);
+				Array.Copy(byteArray, index + count, byteArray, index, size - index);
 			
 			// Clears the vacated tail so slots past Count hold zero.
 			while (num > size)
-				byteArray[--num] = (byte)0;
+				byteArray[--num] = 0;
 			}
 
 		internal byte this[int index] {

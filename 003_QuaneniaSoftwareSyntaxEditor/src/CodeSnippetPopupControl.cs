@@ -521,7 +521,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				if (this.intelliPrompt != null) {
 					// Clearing the handler in slot 1 stops ticks from reaching this control after
 					// disposal.
-					this.intelliPrompt.SyntaxEditor.RegisterUniversalTimerHandler(1, (SyntaxEditor.UniversalTimerHandler)null);
+					this.intelliPrompt.SyntaxEditor.RegisterUniversalTimerHandler(1, null);
 				}
 				if (memberListPopup != null) {
 					memberListPopup.Hidden -= new EventHandler(this.memberListPopup_Hidden);

@@ -697,7 +697,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 				bool hasExpandedNodeStarts = (nodeParseFlags & OutliningParseFlags.ExpandedNodeStarts) == OutliningParseFlags.ExpandedNodeStarts;
 				bool hasCollapsedNodeStarts = (nodeParseFlags & OutliningParseFlags.CollapsedNodeStarts) == OutliningParseFlags.CollapsedNodeStarts;
 				if (!foundLineChange)
-					oldOutliningState = (byte)this.displayLineStates[displayLineIndex];
+					oldOutliningState = this.displayLineStates[displayLineIndex];
 
 				if (hasNodeEnds | hasExpandedNodeStarts | hasCollapsedNodeStarts)
 				{

@@ -172,7 +172,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 			if ((offset <= 0) || (max == -1)) return 0;
 
 			// If the offset is after the last character, return the count
-			if (offset >= ((CharacterLayout)this[max]).Offset) return max;
+			if (offset >= this[max].Offset) return max;
 
 			// Loop until a match is found; this is a binary search
 			while (min < max)
@@ -180,12 +180,12 @@ namespace QuaneniaSoftware.SyntaxEditor
 				// Calculate the middle
 				int mid = (max + min) / 2;
 
-				if (offset < ((CharacterLayout)this[mid]).Offset) 
+				if (offset < this[mid].Offset) 
 				{
 					max = mid - 1;
 					continue;
 				}
-				if (offset > ((CharacterLayout)this[mid]).Offset)
+				if (offset > this[mid].Offset)
 				{
 					min = mid + 1;
 					continue;
@@ -195,7 +195,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 
 			// The search can stop on an entry past the offset; stepping back one gives the entry
 			// that contains it.
-			return min - (((CharacterLayout)this[min]).Offset > offset ? 1 : 0);
+			return min - (this[min].Offset > offset ? 1 : 0);
 		}
 
 		/// <summary>
@@ -219,7 +219,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 			if ((x <= 0) || (max == -1)) return 0;
 
 			// If the x location is past the last character's middle X position, return the count
-			if (x >= (((CharacterLayout)this[max]).Left + ((CharacterLayout)this[max]).Width / 2)) return max;
+			if (x >= (this[max].Left + this[max].Width / 2)) return max;
 
 			// Loop until a match is found; this is a binary search
 			while (min < max)
@@ -227,12 +227,12 @@ namespace QuaneniaSoftware.SyntaxEditor
 				// Calculate the middle
 				int mid = (max + min) / 2;
 
-				if (x < (((CharacterLayout)this[mid]).Left + ((CharacterLayout)this[mid]).Width / 2)) 
+				if (x < (this[mid].Left + this[mid].Width / 2)) 
 				{
 					max = mid - 1;
 					continue;
 				}
-				if (x > (((CharacterLayout)this[mid]).Left + ((CharacterLayout)this[mid]).Width / 2)) 
+				if (x > (this[mid].Left + this[mid].Width / 2)) 
 				{
 					min = mid + 1;
 					continue;
@@ -240,7 +240,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 				return mid;
 			}
 
-			return min + ((((CharacterLayout)this[min]).Left + ((CharacterLayout)this[min]).Width / 2) < x ? 1 : 0);
+			return min + ((this[min].Left + this[min].Width / 2) < x ? 1 : 0);
 		}
 
 		/// <summary>
@@ -267,7 +267,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 			if ((x <= 0) || (max == -1)) return 0;
 
 			// If the x location is past the last character's Left X position, return the count
-			if ((((CharacterLayout)this[max]).Left <= x)) return max;
+			if ((this[max].Left <= x)) return max;
 
 			// Loop until a match is found; this is a binary search
 			while (min < max)
@@ -275,12 +275,12 @@ namespace QuaneniaSoftware.SyntaxEditor
 				// Calculate the middle
 				int mid = (max + min) / 2;
 
-				if (x < ((CharacterLayout)this[mid]).Left) 
+				if (x < this[mid].Left) 
 				{
 					max = mid - 1;
 					continue;
 				}
-				if (x > ((CharacterLayout)this[mid]).Left) 
+				if (x > this[mid].Left) 
 				{
 					min = mid + 1;
 					continue;
@@ -288,7 +288,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 				return mid;
 			}
 
-			return min - (((CharacterLayout)this[min]).Left > x ? 1 : 0);
+			return min - (this[min].Left > x ? 1 : 0);
 		}
 
 		internal bool IsVirtualChar(int index) => index >= Count;

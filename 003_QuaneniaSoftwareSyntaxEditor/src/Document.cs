@@ -577,7 +577,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 
 			// The deleted text is read with '\n' terminators, so that its length matches buffer
 			// offsets.
-			DocumentModification modification = new DocumentModification(this, type, offset, this.GetSubstring(offset, length, LineTerminator.Newline), text, (DocumentModificationFlags)(((options & DocumentModificationOptions.RetainSelection) == DocumentModificationOptions.RetainSelection) ? DocumentModificationFlags.RetainSelection : 0));
+			DocumentModification modification = new DocumentModification(this, type, offset, this.GetSubstring(offset, length, LineTerminator.Newline), text, (((options & DocumentModificationOptions.RetainSelection) == DocumentModificationOptions.RetainSelection) ? DocumentModificationFlags.RetainSelection : 0));
 			modification.Source = source;
 			return this.BasicModification(modification, false);
 		}

@@ -75,7 +75,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 			this.Refresh();
 
 			// Just remove all indicators
-			for (int index = this.list.Count - 1; index >= 0; index--) this.documentLine.Document.LineIndicators.Remove((LineIndicator) this[index]);
+			for (int index = this.list.Count - 1; index >= 0; index--) this.documentLine.Document.LineIndicators.Remove(this[index]);
 
 			// Clear out the collection
 			this.isDirty = true;
@@ -91,8 +91,8 @@ namespace QuaneniaSoftware.SyntaxEditor {
 
 			// Just remove all indicators
 			for (int index = this.list.Count - 1; index >= 0; index--)
-				if (((LineIndicator) this[index]).Name == name)
-					this.documentLine.Document.LineIndicators.Remove((LineIndicator) this[index]);
+				if (this[index].Name == name)
+					this.documentLine.Document.LineIndicators.Remove(this[index]);
 
 			// Clear out the collection
 			this.isDirty = true;

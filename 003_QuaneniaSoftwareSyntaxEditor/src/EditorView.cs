@@ -2905,7 +2905,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 
 			// Clicks that land on a child element, such as a scroll bar or button link, are not
 			// handled as text clicks. Clicks are also ignored while a macro is recording.
-			bool cancel = (((WinUICore.HitTestResult)((WinUICore.IUIElement)this).HitTest(new WinUICore.PointHitTestParameters(new Point(e.X, e.Y)))).Element != null);
+			bool cancel = (((WinUICore.IUIElement)this).HitTest(new WinUICore.PointHitTestParameters(new Point(e.X, e.Y))).Element != null);
 			cancel = cancel || (syntaxEditor.MacroRecording.State != MacroRecordingState.Stopped);
 
 			// Check for double-click

@@ -73,7 +73,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 		private void ChangeToIntArray() {
 			intArray = new int[shortArray.Length];
 			// Copies the full array length. The count stays the same.
-			Array.Copy((Array)shortArray, (Array)intArray, (int)shortArray.Length);
+			Array.Copy(shortArray, intArray, shortArray.Length);
 			shortArray = null;
 			}
 
@@ -86,7 +86,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				int[] oldItems = intArray;
 				int num = Math.Max(min, (intArray.Length != 0 ? intArray.Length * 2 : 4));
 				intArray = new int[num];
-				Array.Copy((Array)oldItems, (Array)intArray, size);
+				Array.Copy(oldItems, intArray, size);
 				}
 			}
 
@@ -95,7 +95,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				short[] oldItems = shortArray;
 				int num = Math.Max(min, (shortArray.Length != 0 ? shortArray.Length * 2 : 4));
 				shortArray = new short[num];
-				Array.Copy((Array)oldItems, (Array)shortArray, size);
+				Array.Copy(oldItems, shortArray, size);
 				}
 			}
 
@@ -138,7 +138,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 						EnsureShortCapacity(size + 1);
 					
 					if (index < size)
-						Array.Copy((Array)shortArray, index, (Array)shortArray, index + 1, size - index);
+						Array.Copy(shortArray, index, shortArray, index + 1, size - index);
 					
 					shortArray[index] = (short)value;
 					size++;
@@ -152,7 +152,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				EnsureIntCapacity(size + 1);
 			
 			if (index < size)
-				Array.Copy((Array)intArray, index, (Array)intArray, index + 1, size - index);
+				Array.Copy(intArray, index, intArray, index + 1, size - index);
 			
 			intArray[index] = value;
 			size++;
@@ -163,13 +163,13 @@ namespace QuaneniaSoftware.SyntaxEditor {
 	
 			if (shortArray != null) {
 				if (index < size)
-					Array.Copy((Array)shortArray, index + 1, (Array)shortArray, index, size - index);
+					Array.Copy(shortArray, index + 1, shortArray, index, size - index);
 				
-				shortArray[size] = (short)0;
+				shortArray[size] = 0;
 				}
 			else {
 				if (index < size)
-					Array.Copy((Array)intArray, index + 1, (Array)intArray, index, size - index);
+					Array.Copy(intArray, index + 1, intArray, index, size - index);
 				
 				intArray[size] = 0;
 				}
@@ -185,14 +185,14 @@ namespace QuaneniaSoftware.SyntaxEditor {
 			
 			if (shortArray != null) {
 				if (index < size)
-					Array.Copy((Array)shortArray, index + count, (Array)shortArray, index, size - index);
+					Array.Copy(shortArray, index + count, shortArray, index, size - index);
 				
 				while (num > size)
-					shortArray[--num] = (short)0;
+					shortArray[--num] = 0;
 				}
 			else {
 				if (index < size)
-					Array.Copy((Array)intArray, index + count, (Array)intArray, index, size - index);
+					Array.Copy(intArray, index + count, intArray, index, size - index);
 				
 				while (num > size)
 					intArray[--num] = 0;
@@ -225,9 +225,9 @@ namespace QuaneniaSoftware.SyntaxEditor {
 			int[] results = new int[size];
 
 			if (shortArray != null)
-				Array.Copy((Array)shortArray, (Array)results, (int)size);
+				Array.Copy(shortArray, results, size);
 			else
-				Array.Copy((Array)intArray, (Array)results, (int)size);
+				Array.Copy(intArray, results, size);
 		
 			return results;
 			}

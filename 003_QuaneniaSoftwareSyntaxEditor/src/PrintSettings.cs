@@ -82,7 +82,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 		/// <param name="sender">The sender of the event.</param>
 		/// <param name="e">A <see cref="PrintEventArgs"/> that contains the event data.</param>
 		private void printDocument_EndPrint(object sender, PrintEventArgs e) {
-			((DisposableObject)printView).Dispose();
+			printView.Dispose();
 			// Cleared so that every job builds a new view in BeginPrint.
 			printView = null;
 		}
@@ -331,7 +331,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				// Same rounding as during printing: rounded up to whole pages, with a zero
 				// lines-per-page count treated as 1.
 				int pageCount = (printView.DisplayLines.Count + ((printView.VisibleDisplayLineCount == 0) ? 1 : printView.VisibleDisplayLineCount) - 1) / ((printView.VisibleDisplayLineCount == 0) ? 1 : printView.VisibleDisplayLineCount);
-				((DisposableObject)printView).Dispose();
+				printView.Dispose();
 				return pageCount;
 			}
 		}

@@ -250,7 +250,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 				repaintEditPositionRange = EditPositionRange.Union(oldEditPositionRange, newEditPositionRange);
 			
 			// Update the local data
-			this.textRange = (TextRange)newTextRange.Clone();
+			this.textRange = newTextRange.Clone();
 			this.startOffsetVirtualLineDisplacement = newStartOffsetVirtualLineDisplacement;
 			this.startOffsetVirtualCharDisplacement = newStartOffsetVirtualCharDisplacement;
 			this.endOffsetVirtualLineDisplacement = newEndOffsetVirtualLineDisplacement;
@@ -1538,7 +1538,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 			{
 				// A clone is returned so that callers cannot change the selection without going
 				// through SelectRange.
-				return (TextRange)this.textRange.Clone();
+				return this.textRange.Clone();
 			}
 			set
 			{

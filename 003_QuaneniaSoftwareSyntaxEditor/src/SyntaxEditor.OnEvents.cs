@@ -292,7 +292,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 					dropView.IsDropSite = false;
 
 				// Get reference to drop view
-				dropView = (EditorView) ((HitTestResult) ((IUIElement) this).HitTest(new PointHitTestParameters(p))).Element;
+				dropView = (EditorView) ((IUIElement) this).HitTest(new PointHitTestParameters(p)).Element;
 
 				if (dropView != null) {
 					dropView.IsDropSite = true;
@@ -937,7 +937,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 			// Popups are hidden when the control becomes invisible, but not while it is being
 			// disposed.
 			if (!IsDisposed && (!Visible) && (intelliPrompt != null))
-				((IntelliPrompt) (intelliPrompt)).HideAllPopups();
+				intelliPrompt.HideAllPopups();
 		}
 
 

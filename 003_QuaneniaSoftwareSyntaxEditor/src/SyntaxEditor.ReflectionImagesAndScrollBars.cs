@@ -382,7 +382,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				// so the old renderer no longer raises property changes into this control.
 				// Detaching after assignment would leave the old subscription in place.
 				if (this.renderer != null)
-					((IUIRenderer)this.renderer).PropertyChanged -= new EventHandler(this.renderer_PropertyChanged);
+					this.renderer.PropertyChanged -= new EventHandler(this.renderer_PropertyChanged);
 
 				// Store renderer
 				this.renderer = value;
@@ -394,7 +394,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				// The handler is attached only after the global renderer configuration has run,
 				// and only for a non-null renderer. A null value leaves no subscription.
 				if (this.renderer != null)
-					((IUIRenderer)this.renderer).PropertyChanged += new EventHandler(this.renderer_PropertyChanged);
+					this.renderer.PropertyChanged += new EventHandler(this.renderer_PropertyChanged);
 				
 				// Refresh child renderers
 				ISyntaxEditorRenderer newRenderer = this.RendererResolved;

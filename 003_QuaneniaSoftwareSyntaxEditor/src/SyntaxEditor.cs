@@ -209,7 +209,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 			this.ResetCommandLinks();
 
 			// Initialize the editor fonts
-			((Control)this).ResetFont();
+			this.ResetFont();
 			this.ResetLineNumberMarginFont();
 			this.ResetUserMarginFont();
 

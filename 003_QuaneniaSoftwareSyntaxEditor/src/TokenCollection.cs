@@ -83,8 +83,8 @@ namespace QuaneniaSoftware.SyntaxEditor {
 					return false;
 				}
 				else {
-					if (document.DeletedTokenTrackingEnabled) deletedTokens.Add(((ArrayList)InnerList)[currentTokenIndex]);
-					((ArrayList)InnerList)[currentTokenIndex] = newToken;
+					if (document.DeletedTokenTrackingEnabled) deletedTokens.Add(InnerList[currentTokenIndex]);
+					InnerList[currentTokenIndex] = newToken;
 					return true;
 				}
 			}
@@ -92,13 +92,13 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				// A shorter new token keeps the tail of the old one as a separate token, which the
 				// lexer will visit next through currentParseIndex.
 				Split(currentTokenIndex, length);
-				((ArrayList)InnerList)[currentTokenIndex] = newToken;
+				InnerList[currentTokenIndex] = newToken;
 				return true;
 			}
 
 			// We don't have to worry about the case where the token already equals the new token, since only the offset will change
-			if (document.DeletedTokenTrackingEnabled) deletedTokens.Add(((ArrayList)InnerList)[currentTokenIndex]);
-			((ArrayList)InnerList)[currentTokenIndex] = newToken;
+			if (document.DeletedTokenTrackingEnabled) deletedTokens.Add(InnerList[currentTokenIndex]);
+			InnerList[currentTokenIndex] = newToken;
 
 			int nextTokenIndex = currentTokenIndex;
 			// If the next index occurs after a few tokens, get it quickly, otherwise, use IndexOfRelative
@@ -200,7 +200,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 			bool previousTokenSplit = false;
 			// True when the change starts inside a token rather than on its boundary; such a token
 			// is split or shortened instead of shifted.
-			bool currentTokenSplit = (((IToken)this[index]).StartOffset != e.Modification.StartOffset);
+			bool currentTokenSplit = (this[index].StartOffset != e.Modification.StartOffset);
 			bool nextTokenSplit = true;
 			int lengthDelta = e.Modification.LengthDelta;
 
@@ -220,7 +220,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				if (invalidEndIndex < count - 1) {
 					// Decided before offsets change: the token after the deleted range is split
 					// unless it starts exactly at the deletion end.
-					nextTokenSplit = ((IToken)this[invalidEndIndex + 1]).StartOffset != e.Modification.DeletionEndOffset;
+					nextTokenSplit = this[invalidEndIndex + 1].StartOffset != e.Modification.DeletionEndOffset;
 				}
 				else {
 					// When the deletion reaches the last token, the split depends on whether text
@@ -242,7 +242,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 						// This is a replace operation [delete then insert]
 						previousTokenSplit = true;
 						// Split at start of text range
-						Split(index, e.Modification.StartOffset - ((IToken)this[index]).StartOffset);
+						Split(index, e.Modification.StartOffset - this[index].StartOffset);
 					}
 					else {
 						IToken currentToken = this[index];
@@ -288,7 +288,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 			// Must be an insert operation without a delete operation
 			else if ((currentTokenSplit) && (e.Modification.HasFlag(DocumentModificationFlags.Insert))) {
 				// Split at start of text range
-				Split(index, e.Modification.StartOffset - ((IToken)this[index]).StartOffset);
+				Split(index, e.Modification.StartOffset - this[index].StartOffset);
 			}
 
 			// Set the first index [the index in the middle of the text range [never include text range's end index]]
@@ -358,7 +358,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 			IToken sourceToken = this[index];
 			// The clone takes the remainder, so the two pieces together cover the original range.
 			// E.g. splitting start 20, length 8 at 3 gives 20..23 and 23..28.
-			IToken newToken = (IToken)sourceToken.Clone(sourceToken.StartOffset + length, sourceToken.Length - length);
+			IToken newToken = sourceToken.Clone(sourceToken.StartOffset + length, sourceToken.Length - length);
 			InnerList.Insert(index + 1, newToken);
 			count = InnerList.Count;
 			sourceToken.Length = length;

@@ -216,8 +216,8 @@ namespace QuaneniaSoftware.SyntaxEditor.Addons.Dynamic {
 			// Handle brackets
 			if (lexicalPatternGroup.XmlLoadInfo.StartBracketKey != null && lexicalPatternGroup.XmlLoadInfo.EndBracketKey != null) throw new InvalidLanguageDefinitionException(string.Format("The lexical pattern group '{0}' may only specify a start or an end bracket in the language '{1}'.", lexicalPatternGroup.TokenKey, this.Key));
 			// A bracket key naming a group not in the same state is ignored rather than reported.
-			if (lexicalPatternGroup.XmlLoadInfo.StartBracketKey != null && ((DynamicLexicalState)lexicalPatternGroup.LexicalState).LexicalPatternGroups.Contains(lexicalPatternGroup.XmlLoadInfo.StartBracketKey)) lexicalPatternGroup.StartBracket = ((DynamicLexicalState)lexicalPatternGroup.LexicalState).LexicalPatternGroups[lexicalPatternGroup.XmlLoadInfo.StartBracketKey];
-			if (lexicalPatternGroup.XmlLoadInfo.EndBracketKey != null && ((DynamicLexicalState)lexicalPatternGroup.LexicalState).LexicalPatternGroups.Contains(lexicalPatternGroup.XmlLoadInfo.EndBracketKey)) lexicalPatternGroup.EndBracket = ((DynamicLexicalState)lexicalPatternGroup.LexicalState).LexicalPatternGroups[lexicalPatternGroup.XmlLoadInfo.EndBracketKey];
+			if (lexicalPatternGroup.XmlLoadInfo.StartBracketKey != null && lexicalPatternGroup.LexicalState.LexicalPatternGroups.Contains(lexicalPatternGroup.XmlLoadInfo.StartBracketKey)) lexicalPatternGroup.StartBracket = lexicalPatternGroup.LexicalState.LexicalPatternGroups[lexicalPatternGroup.XmlLoadInfo.StartBracketKey];
+			if (lexicalPatternGroup.XmlLoadInfo.EndBracketKey != null && lexicalPatternGroup.LexicalState.LexicalPatternGroups.Contains(lexicalPatternGroup.XmlLoadInfo.EndBracketKey)) lexicalPatternGroup.EndBracket = lexicalPatternGroup.LexicalState.LexicalPatternGroups[lexicalPatternGroup.XmlLoadInfo.EndBracketKey];
 			
 			// End info
 			lexicalPatternGroup.XmlLoadInfo = null;
