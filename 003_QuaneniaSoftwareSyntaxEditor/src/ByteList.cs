@@ -29,8 +29,8 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				byte[] oldItems = byteArray;
 				// Grows to double the length, or to 4 when empty, but never below min. For
 				// example, length 4 needing 5 becomes 8.
-				int num = Math.Max(min, (byteArray.Length != 0 ? byteArray.Length * 2 : 4));
-				byteArray = new byte[num];
+				int newCapacity = Math.Max(min, (byteArray.Length != 0 ? byteArray.Length * 2 : 4));
+				byteArray = new byte[newCapacity];
 				Array.Copy(oldItems, byteArray, size);
 				}
 			}
@@ -64,15 +64,15 @@ namespace QuaneniaSoftware.SyntaxEditor {
 			if (count == 0)
 				return;
 
-			int num = size;
+			int oldSize = size;
 
 			size -= count;
 			if (index < size)
 				Array.Copy(byteArray, index + count, byteArray, index, size - index);
 			
 			// Clears the vacated tail so slots past Count hold zero.
-			while (num > size)
-				byteArray[--num] = 0;
+			while (oldSize > size)
+				byteArray[--oldSize] = 0;
 			}
 
 		internal byte this[int index] {

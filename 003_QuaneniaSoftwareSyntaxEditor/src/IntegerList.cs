@@ -84,8 +84,8 @@ namespace QuaneniaSoftware.SyntaxEditor {
 		private void EnsureIntCapacity(int min) {
 			if (intArray.Length < min) {
 				int[] oldItems = intArray;
-				int num = Math.Max(min, (intArray.Length != 0 ? intArray.Length * 2 : 4));
-				intArray = new int[num];
+				int newCapacity = Math.Max(min, (intArray.Length != 0 ? intArray.Length * 2 : 4));
+				intArray = new int[newCapacity];
 				Array.Copy(oldItems, intArray, size);
 				}
 			}
@@ -93,8 +93,8 @@ namespace QuaneniaSoftware.SyntaxEditor {
 		private void EnsureShortCapacity(int min) {
 			if ((shortArray != null) && (shortArray.Length < min)) {
 				short[] oldItems = shortArray;
-				int num = Math.Max(min, (shortArray.Length != 0 ? shortArray.Length * 2 : 4));
-				shortArray = new short[num];
+				int newCapacity = Math.Max(min, (shortArray.Length != 0 ? shortArray.Length * 2 : 4));
+				shortArray = new short[newCapacity];
 				Array.Copy(oldItems, shortArray, size);
 				}
 			}
@@ -179,7 +179,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 			if (count == 0)
 				return;
 
-			int num = size;
+			int oldSize = size;
 	
 			size -= count;
 			
@@ -187,15 +187,15 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				if (index < size)
 					Array.Copy(shortArray, index + count, shortArray, index, size - index);
 				
-				while (num > size)
-					shortArray[--num] = 0;
+				while (oldSize > size)
+					shortArray[--oldSize] = 0;
 				}
 			else {
 				if (index < size)
 					Array.Copy(intArray, index + count, intArray, index, size - index);
 				
-				while (num > size)
-					intArray[--num] = 0;
+				while (oldSize > size)
+					intArray[--oldSize] = 0;
 				}
 			}
 
