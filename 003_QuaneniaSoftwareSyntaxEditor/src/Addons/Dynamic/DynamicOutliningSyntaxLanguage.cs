@@ -150,11 +150,10 @@ namespace QuaneniaSoftware.SyntaxEditor.Addons.Dynamic {
 					outlineIsTransition = false;
 				}
 
-				TokenStream tempTokenStream = tokenStream;
-				tempTokenStream.Position = tokenIndex - 1;
+				tokenStream.Position = tokenIndex - 1;
 				// The override may replace both the key and the action, including the transition
 				// defaults set above.
-				this.GetTokenOutliningAction(tempTokenStream, ref outliningKey, ref outliningAction);
+				this.GetTokenOutliningAction(tokenStream, ref outliningKey, ref outliningAction);
 
 				// For each token offset
 				for(int offset = token.StartOffset; offset < token.EndOffset; offset++) {
