@@ -496,7 +496,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 				return;
 			// Only non-control, non-zero characters are typed here. Control keys were already
 			// routed through OnKeyDown.
-			if (!char.IsControl(e.KeyChar) && ((int) e.KeyChar != 0)) {
+			if (!char.IsControl(e.KeyChar) && (e.KeyChar != 0)) {
 				switch (e.KeyChar) {
 					case '\b':
 					case '\t':
