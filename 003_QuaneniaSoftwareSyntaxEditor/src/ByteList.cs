@@ -29,9 +29,9 @@ namespace QuaneniaSoftware.SyntaxEditor {
 				byte[] oldItems = byteArray;
 				// Grows to double the length, or to 4 when empty, but never below min. For
 				// example, length 4 needing 5 becomes 8.
-				int num = Math.Max(min, (byteArray.Length != 0 ? byteArray.Length * 2 : 4));
-				byteArray = new byte[num];
-				Array.Copy(oldItems, (Array)byteArray, size);
+				int newCapacity = Math.Max(min, (byteArray.Length != 0 ? byteArray.Length * 2 : 4));
+				byteArray = new byte[newCapacity];
+				Array.Copy(oldItems, byteArray, size);
 				}
 			}
 
@@ -54,9 +54,9 @@ namespace QuaneniaSoftware.SyntaxEditor {
 		
 			// Shifts the tail right to open a gap. Appending at the end needs no shift.
 			if (index < size)
-				Array.Copy((Array)byteArray, index, (Array)byteArray, index + values.Length, size - index);
+				Array.Copy(byteArray, index, byteArray, index + values.Length, size - index);
 		
-			values.CopyTo((Array)byteArray, index);
+			values.CopyTo(byteArray, index);
 			size += values.Length;
 			}
 
@@ -64,15 +64,15 @@ namespace QuaneniaSoftware.SyntaxEditor {
 			if (count == 0)
 				return;
 
-			int num = size;
+			int oldSize = size;
 
 			size -= count;
 			if (index < size)
-				Array.Copy((Array)byteArray, index + count, (Array)byteArray, index, size - index);
+				Array.Copy(byteArray, index + count, byteArray, index, size - index);
 			
 			// Clears the vacated tail so slots past Count hold zero.
-			while (num > size)
-				byteArray[--num] = (byte)0;
+			while (oldSize > size)
+				byteArray[--oldSize] = 0;
 			}
 
 		internal byte this[int index] {

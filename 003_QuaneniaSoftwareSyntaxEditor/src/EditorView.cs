@@ -17,7 +17,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 	/// <remarks>The <b>EditorView</b> is the main &quot;working&quot; area of an editor that actually displays source code from a <see cref="Document"/>.</remarks>
 	public partial class EditorView : QuaneniaSoftware.WinUICore.UIElement {
 		private const int DT_DRAW = 2088;
-		private const int DT_DRAW_RTL = DT_DRAW | 131072;
+		private const int DT_DRAW_RTL = DT_DRAW | NativeMethods.DT_RTLREADING;
 
 		private const int DragScrollTimerId = 4;
 		private const int PanScrollInterval = 75;
@@ -2905,7 +2905,7 @@ namespace QuaneniaSoftware.SyntaxEditor {
 
 			// Clicks that land on a child element, such as a scroll bar or button link, are not
 			// handled as text clicks. Clicks are also ignored while a macro is recording.
-			bool cancel = (((WinUICore.HitTestResult)((WinUICore.IUIElement)this).HitTest(new WinUICore.PointHitTestParameters(new Point(e.X, e.Y)))).Element != null);
+			bool cancel = (((WinUICore.IUIElement)this).HitTest(new WinUICore.PointHitTestParameters(new Point(e.X, e.Y))).Element != null);
 			cancel = cancel || (syntaxEditor.MacroRecording.State != MacroRecordingState.Stopped);
 
 			// Check for double-click

@@ -292,7 +292,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 					dropView.IsDropSite = false;
 
 				// Get reference to drop view
-				dropView = (EditorView) ((HitTestResult) ((IUIElement) this).HitTest(new PointHitTestParameters(p))).Element;
+				dropView = (EditorView) ((IUIElement) this).HitTest(new PointHitTestParameters(p)).Element;
 
 				if (dropView != null) {
 					dropView.IsDropSite = true;
@@ -496,7 +496,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 				return;
 			// Only non-control, non-zero characters are typed here. Control keys were already
 			// routed through OnKeyDown.
-			if (!char.IsControl(e.KeyChar) && ((int) e.KeyChar != 0)) {
+			if (!char.IsControl(e.KeyChar) && (e.KeyChar != 0)) {
 				switch (e.KeyChar) {
 					case '\b':
 					case '\t':
@@ -937,7 +937,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 			// Popups are hidden when the control becomes invisible, but not while it is being
 			// disposed.
 			if (!IsDisposed && (!Visible) && (intelliPrompt != null))
-				((IntelliPrompt) (intelliPrompt)).HideAllPopups();
+				intelliPrompt.HideAllPopups();
 		}
 
 
