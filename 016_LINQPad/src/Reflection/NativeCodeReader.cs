@@ -25,9 +25,9 @@ namespace LINQPad.Reflection
 			if (_offset >= _length)
 				return -1;
 
-			int num = Unsafe.Read<byte> ((_startPointer + (int) _offset).ToPointer());
+			int value = Unsafe.Read<byte> ((_startPointer + (int) _offset).ToPointer());
 			_offset++;
-			return num;
+			return value;
 		}
 	}
 }
