@@ -121,7 +121,7 @@ internal class RemoteProfiler : IActivatable, IDisposable
 				// The blocked or running symbol is part of the key, so the same stack counts
 				// separately when blocked and when running.
 				var trace = $"{sym} {string.Join("\r\n\t\t", t.Stack)}";
-				var trace2 = $"{sym} Function: {t.Stack.First()}";
+				var functionTrace = $"{sym} Function: {t.Stack.First()}";
 
 
 				if (t.ThreadID == _threadID)
@@ -129,7 +129,7 @@ internal class RemoteProfiler : IActivatable, IDisposable
 					lock(_recentTraceStrings)
 					{
 						_recentTraceStrings.Enqueue(new TimedEntry<string>("\t" + trace));
-						_recentTraceStrings.Enqueue(new TimedEntry<string>("\t" + trace2));
+						_recentTraceStrings.Enqueue(new TimedEntry<string>("\t" + functionTrace));
 						// Trims the oldest entries so the queue never exceeds RecentTraceCap.
 						while (_recentTraceStrings.Count > RecentTraceCap)
 							_recentTraceStrings.Dequeue();
@@ -142,8 +142,8 @@ internal class RemoteProfiler : IActivatable, IDisposable
 						_traces.TryGetValue(trace, out var count);
 						_traces[trace] = count + 1;
 
-						_functionTraces.TryGetValue(trace2, out count);
-						_functionTraces[trace2] = count + 1;
+						_functionTraces.TryGetValue(functionTrace, out count);
+						_functionTraces[functionTrace] = count + 1;
 					}
 				}
 				else if (trace.Contains("LowLevelLifoSemaphore.WaitForSignal") ||
@@ -161,8 +161,8 @@ internal class RemoteProfiler : IActivatable, IDisposable
 						_workerTraces.TryGetValue(trace, out var count);
 						_workerTraces[trace] = count + 1;
 
-						_workerFunctionTraces.TryGetValue(trace2, out count);
-						_workerFunctionTraces[trace2] = count + 1;
+						_workerFunctionTraces.TryGetValue(functionTrace, out count);
+						_workerFunctionTraces[functionTrace] = count + 1;
 					}
 
 				}
