@@ -232,15 +232,15 @@ namespace LINQPad
 
 
 
-			var surround1 = string.Concat (lines.Skip (lineStart).Take (line - lineStart).Select (l => l.Replace ("\r", "") + "\r\n"));
+			var linesBefore = string.Concat (lines.Skip (lineStart).Take (line - lineStart).Select (l => l.Replace ("\r", "") + "\r\n"));
 
 			var thisLine = "===>" + lines[line].Replace ("\r", "") + "<===";
 
-			var surround2 = string.Concat (lines.Skip (line + 1).Take (lineEnd - line).Select (l => "\r\n" + l.Replace ("\r", "")));
+			var linesAfter = string.Concat (lines.Skip (line + 1).Take (lineEnd - line).Select (l => "\r\n" + l.Replace ("\r", "")));
 
 
 
-			return surround1 + thisLine + surround2;
+			return linesBefore + thisLine + linesAfter;
 
 		}
 
