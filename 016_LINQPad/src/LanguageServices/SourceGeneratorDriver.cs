@@ -62,7 +62,7 @@ static class SourceGeneratorDriver
 		// default options.
 		var pro = compilation.SyntaxTrees.FirstOrDefault()?.Options as CSharpParseOptions ?? CSharpParseOptions.Default;
 
-		((GeneratorDriver)_driver).WithUpdatedParseOptions (pro).RunGeneratorsAndUpdateCompilation (compilation, out var c2, out var diags);
+		_driver.WithUpdatedParseOptions (pro).RunGeneratorsAndUpdateCompilation (compilation, out var c2, out var diags);
 		
 		// The driver returned by the update-and-run chain is discarded, so _driver keeps its
 		// initial state and concurrent calls share nothing mutable. A result that isn't a
