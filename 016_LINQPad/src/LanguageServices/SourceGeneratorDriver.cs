@@ -60,14 +60,14 @@ static class SourceGeneratorDriver
 		// Generated trees are parsed with the options of the first input tree, so their language
 		// version and preprocessor symbols match. A compilation with no trees falls back to the
 		// default options.
-		var pro = compilation.SyntaxTrees.FirstOrDefault()?.Options as CSharpParseOptions ?? CSharpParseOptions.Default;
+		var parseOptions = compilation.SyntaxTrees.FirstOrDefault()?.Options as CSharpParseOptions ?? CSharpParseOptions.Default;
 
-		_driver.WithUpdatedParseOptions (pro).RunGeneratorsAndUpdateCompilation (compilation, out var c2, out var diags);
+		_driver.WithUpdatedParseOptions (parseOptions).RunGeneratorsAndUpdateCompilation (compilation, out var updated, out var diags);
 		
 		// The driver returned by the update-and-run chain is discarded, so _driver keeps its
 		// initial state and concurrent calls share nothing mutable. A result that isn't a
 		// CSharpCompilation falls back to the input.
-		return (c2 as CSharpCompilation ?? compilation, diags);
+		return (updated as CSharpCompilation ?? compilation, diags);
 	}
 
 	static void InitCore ()
