@@ -184,7 +184,7 @@ internal static class RuntimeAssemblyResolver
 				InternalAssemblyExtractor.GetInternalAssemblyVersionXPF(simpleName);
 		}
 
-		string GetEmbedVersion() => AssemblyLog.EnableLogging ? (string)$"InternalVersion={internalVersionText}; FxVersion={fxVersion}" : "";
+		string GetEmbedVersion() => AssemblyLog.EnableLogging ? $"InternalVersion={internalVersionText}; FxVersion={fxVersion}" : "";
 
 		// With transitive checks off, or for System.Reflection.Metadata, the framework file loads
 		// straight into this context without inspecting its references.

@@ -419,7 +419,7 @@ internal class FastAssemblyReader : IDisposable
 
 			// Rejects offsets that leave under 0x100 bytes after them, so the later fixed-offset
 			// reads stay inside the file.
-			if (((long)rvaExeHeader > stream.Length - 0x100))
+			if (rvaExeHeader > stream.Length - 0x100)
 				return false;
 
 			stream.Position = rvaExeHeader;

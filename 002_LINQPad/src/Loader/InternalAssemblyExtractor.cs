@@ -285,7 +285,7 @@ namespace LINQPad.Loader
 			{
 				// Strips the resource prefix and the last extension. For example,
 				// "LINQPad.assemblies_L2S.Foo-2.bin" becomes "Foo-2".
-				var outputFile = Path.ChangeExtension(resourceName[L2SAssemblyResourcePrefix.Length..], (string?) null);
+				var outputFile = Path.ChangeExtension(resourceName[L2SAssemblyResourcePrefix.Length..], null);
 				var folder     = dataFolder;
 
 				// A "-" marks a versioned copy. "Foo-2" goes to the subfolder "2" as "Foo.dll", so
