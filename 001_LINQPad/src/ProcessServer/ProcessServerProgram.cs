@@ -81,6 +81,6 @@ class ProcessServerProgram
 
 	public static bool DevMachine => _devMachine ??= File.Exists(Path.Combine(Environment.GetFolderPath(GlobalConstants.IsUnix ? Environment.SpecialFolder.UserProfile : Environment.SpecialFolder.LocalApplicationData), (GlobalConstants.IsUnix ? "." : "") + "LINQPad", "devmachine"));
 
-	internal static string LogFilePath = Path.Combine(Path.GetTempPath(), "LINQPad" + 9, "AssemblyLogRelease.txt");
+	internal static string LogFilePath = Path.Combine(Path.GetTempPath(), "LINQPad" + AppVersion.MajorVersion, "AssemblyLogRelease.txt");
 	internal static readonly bool EnableLogging = File.Exists(LogFilePath);
 }
