@@ -75,8 +75,7 @@ static class MSALBridge
 					? app.ClientApp.AcquireTokenSilent(scopes, app.Account)
 					: app.ClientApp.AcquireTokenSilent(scopes, userID);
 					
-				var result = await builder.WithForceRefresh(refreshToken).ExecuteAsync().CAF();
-				return result;
+				return await builder.WithForceRefresh(refreshToken).ExecuteAsync().CAF();
 			}
 			catch (MsalUiRequiredException)
 			{

@@ -384,13 +384,11 @@ namespace LINQPad.ExecutionModel
 			string part1	= source.Substring (0, main.Body.SpanStart + 1);
 			int part1NewLines = part1.Count (c => c == '\n');
 
-			string result =
+			return
 				part1 + lineSeparator
 				+ content + lineSeparator
 				+ $"#line {lineOffset + part1NewLines + 1} \"{fakeSourceFile}\" //LINQPad" + lineSeparator
 				+ source.Substring (main.Body.SpanStart + 1);
-
-			return result;
 		}
 
 		/// <summary>

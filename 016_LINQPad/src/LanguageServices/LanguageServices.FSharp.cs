@@ -133,9 +133,7 @@ namespace LINQPad.LanguageServices
 					Trace.Listeners.Clear();
 				}
 
-				var result = await Task.Run(() => EmitWithInternalCompiler(compilationOptions)).CAF();
-				
-				return result;
+				return await Task.Run(() => EmitWithInternalCompiler(compilationOptions)).CAF();
 			}
 			finally
 			{
@@ -163,8 +161,7 @@ namespace LINQPad.LanguageServices
 			var emit   = parseData.Checker.Compile(compilationOptions, null);
 			var result = FSharpAsync.RunSynchronously(emit, null, null);
 			
-			var errors = result.Item1.Select((d, n) => ToSourceDiagnostic(d, n == 0)).ToArray();
-			return errors;
+			return result.Item1.Select((d, n) => ToSourceDiagnostic(d, n == 0)).ToArray();
 		}
 
 		SourceDiagnostic[] EmitWithExternalCompiler(string outputPath)

@@ -130,8 +130,7 @@ namespace LINQPad.ExecutionModel.SelfContained
 				pos = e.Offset + e.Length;
 			}
 
-			string result = sb.Append(source, pos, source.Length - pos).ToString();
-			return result;
+			return sb.Append(source, pos, source.Length - pos).ToString();
 		}
 
 		/// <summary>Merges the extracted script's needs into the property values of the query.</summary>
@@ -208,8 +207,7 @@ namespace LINQPad.ExecutionModel.SelfContained
 			if (!string.IsNullOrEmpty(undoShortcut))
 				lines.Add("\r\n" + undoShortcut + " to undo.");
 
-			string result = string.Join("\r\n", lines);
-			return result;
+			return string.Join("\r\n", lines);
 		}
 
 		/// <summary>A human readable breakdown of what got pulled in from a block.</summary>
