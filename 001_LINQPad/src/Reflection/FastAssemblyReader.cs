@@ -239,17 +239,17 @@ internal class FastAssemblyReader : IDisposable
 
 	string GetStringAttributeValue(CustomAttribute attr)
 	{
-		var sigBolbHandle = attr.Constructor.Kind switch
+		var sigBlobHandle = attr.Constructor.Kind switch
 		{
 			HandleKind.MemberReference => _reader.GetMemberReference((MemberReferenceHandle)attr.Constructor).Signature,
 			HandleKind.MethodDefinition => _reader.GetMethodDefinition((MethodDefinitionHandle)attr.Constructor).Signature,
 			_ => default,
 		};
 
-		if (sigBolbHandle == default)
+		if (sigBlobHandle == default)
 			return null;
 
-		var sigReader = _reader.GetBlobReader(sigBolbHandle);
+		var sigReader = _reader.GetBlobReader(sigBlobHandle);
 		var valReader = _reader.GetBlobReader(attr.Value);
 
 		// Custom attribute blobs begin with the prolog 0x0001; any other value means the blob is
