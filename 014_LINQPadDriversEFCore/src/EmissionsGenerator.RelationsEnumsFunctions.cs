@@ -5,7 +5,7 @@ using LINQPad.Drivers.CSharpCodeBuilder;
 
 namespace LINQPad.Drivers.EFCore
 {
-	// The navigation properties of the entity classes, and the methods for database functions.
+	// The navigation properties of the entity classes, the .NET enums for database enum types, and the methods for database functions.
 
 	internal partial class EmissionsGenerator
 	{
