@@ -80,7 +80,7 @@ internal sealed class SqliteColumnMetadata
             // Handle is read by reflection, so any DbConnection can be passed; one without a
             // public Handle property, or with a null Handle, yields null.
             var handle = cx.GetType().GetProperty("Handle", BindingFlags.Public | BindingFlags.Instance)?.GetValue(cx);
-            if (handle is null) return (SqliteColumnMetadata?)Unavailable("connection exposes no SQLitePCL 'Handle'", null);
+            if (handle is null) return Unavailable("connection exposes no SQLitePCL 'Handle'", null);
 
             var asm = handle.GetType().Assembly;
             var raw        = asm.GetType("SQLitePCL.raw");
@@ -88,12 +88,12 @@ internal sealed class SqliteColumnMetadata
             var stmtType   = asm.GetType("SQLitePCL.sqlite3_stmt");
             var utf8z      = asm.GetType("SQLitePCL.utf8z");
             if (raw is null || sqlite3 is null || stmtType is null || utf8z is null)
-                return (SqliteColumnMetadata?)Unavailable("SQLitePCL types not found on " + asm.GetName().Name, null);
+                return Unavailable("SQLitePCL types not found on " + asm.GetName().Name, null);
 
             // The handle must be an instance of the exact sqlite3 Type found in its assembly, or
             // the bound methods could not accept it as their first argument.
             if (!sqlite3.IsInstanceOfType(handle))
-                return (SqliteColumnMetadata?)Unavailable("handle type identity mismatch (wrong load context?)", null);
+                return Unavailable("handle type identity mismatch (wrong load context?)", null);
 
             var reader = new SqliteColumnMetadata(handle, raw, sqlite3, stmtType, utf8z);
 

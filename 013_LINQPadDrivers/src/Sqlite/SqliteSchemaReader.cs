@@ -110,7 +110,7 @@ namespace LINQPad.Drivers.Sqlite
 						// column sequence, including any type probes, to finish before the timeout
 						// scope closes.
 						return GetViewColumns(tableName, escapedName, IsObjectEmpty(escapedName)).ToArray();
-					}, (Column[])null, 1);
+					}, null, 1);
 
 					// The timeout is checked before the null result, so an interrupted view is
 					// reported as over budget rather than as invalid.
