@@ -601,8 +601,8 @@ namespace LINQPad.Drivers.EFCore
             // One connection-string group serves both options: it is given the string-constructor
             // border or the DbContextOptions container, whichever matches the checked option.
             grpConnectionString.SetParent(rbStringConstructor.IsChecked == true
-                ? (FrameworkElement)panStringCtor
-                : (FrameworkElement)panDbContextOptionsCxStringContainer);
+                ? panStringCtor
+                : panDbContextOptionsCxStringContainer);
 
             panStringCtor.SetVisible(rbStringConstructor.IsChecked == true);
             panProvider.Visibility = panDbContextOptionsCxStringContainer.Visibility = rbDbContextOptions.IsChecked.GetValueOrDefault().VisibleOrCollapsed();

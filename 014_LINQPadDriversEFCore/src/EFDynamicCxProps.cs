@@ -557,7 +557,7 @@ namespace LINQPad.Drivers.EFCore
 			{
 				// Keys are matched in lowercase; empty values are skipped entirely and never reach
 				// the extra options.
-				var key = ((string)prop.Key).ToLowerInvariant();
+				var key = prop.Key.ToLowerInvariant();
 				var textValue = prop.Value.ToString()!;
 				
 				if (textValue.Length == 0)

@@ -303,8 +303,7 @@ class EFProvider
 	// Load all the verified providers once
 	static EFProvider[] GetAll()
 	{
-		var result = GetAllCore();
-		return result;
+		return GetAllCore();
 	}
 
 	/// <summary>

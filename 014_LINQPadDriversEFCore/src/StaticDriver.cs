@@ -307,8 +307,7 @@ public class StaticDriver : StaticDataContextDriver
 
 		// The factory comes from the concrete DbConnection that EF Core created, so it matches
 		// whichever provider the user's context configures.
-		var cnnFactory = DbProviderFactories.GetFactory(conn.DbConnection);
-		return cnnFactory;
+		return DbProviderFactories.GetFactory(conn.DbConnection);
 	}
 
 	public override IDbConnection? GetIDbConnection(IConnectionInfo cxInfo)
