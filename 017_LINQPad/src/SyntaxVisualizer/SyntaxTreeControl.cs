@@ -651,7 +651,7 @@ namespace LINQPad.SyntaxVisualizer
                         }
                     }
 
-                    var e = leftRight ? children : ((IEnumerable)children).Cast<SyntaxWrapper>().Reverse();
+                    var e = leftRight ? children : children.Cast<SyntaxWrapper>().Reverse();
                     foreach (var child in e)
                     {
                         id = PopulateGraph(child, id + 1, currentStr, depth - 1);

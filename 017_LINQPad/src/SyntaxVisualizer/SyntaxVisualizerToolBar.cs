@@ -75,7 +75,7 @@ internal class SyntaxVisualizerToolBar : Border
 	/// </summary>
 	T AddLeft<T>(T element, int rightMargin = 0) where T : FrameworkElement
 	{
-		var margin = ((FrameworkElement)element).Margin = new Thickness(0, 0, rightMargin, 0);
+		element.Margin = new Thickness(0, 0, rightMargin, 0);
 		_main.AddChildren(element.WithDock(Dock.Left));
 
 		return element;

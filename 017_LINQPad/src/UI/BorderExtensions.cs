@@ -21,7 +21,7 @@ static class BorderExtensions
 	public static T WithPadding<T> (this T element, double? left = null, double? top = null, double? right = null, double? bottom = null) where T: Border
 	{
 		if (element == null) throw new ArgumentNullException ("element");
-		((Border)element).Padding = new Thickness (left ?? element.Padding.Left,
+		element.Padding = new Thickness (left ?? element.Padding.Left,
             top ?? element.Padding.Top, right ?? element.Padding.Right, bottom ?? element.Padding.Bottom);
 		return element;
 	}

@@ -81,7 +81,7 @@ namespace LINQPad.UI
 
             if (string.IsNullOrEmpty(panelTitle)) panelTitle = "Explorer";
 
-            var panel = (OutputPanel)PanelManager.GetOutputPanels().FirstOrDefault(p =>
+            var panel = PanelManager.GetOutputPanels().FirstOrDefault(p =>
                 p.Heading == panelTitle && (p.GetControl() as ExplorerGridPanel)?.Grid.CustomDataSource == o);
 
             if (panel != null)
@@ -441,7 +441,7 @@ namespace LINQPad.UI
                 // An IAsyncEnumerable starts as an empty typed list and is filled later by
                 // SubscribeToAsyncEnumerable; anything else is shown as a single object in detail
                 // view.
-                var intf = ((Type)_customDataSource.GetType ()).GetInterface("System.Collections.Generic.IAsyncEnumerable`1");
+                var intf = _customDataSource.GetType ().GetInterface("System.Collections.Generic.IAsyncEnumerable`1");
 
                 if (intf != null)
                 {
@@ -476,7 +476,7 @@ namespace LINQPad.UI
             {
                 try
                 {
-                    _dataSourceToUse = ((IEnumerable)_dataSourceToUse).OfType<object>()
+                    _dataSourceToUse = _dataSourceToUse.OfType<object>()
                                                                       .Select(x => toDumpMethod.Invoke(x, null))
                                                                       .ToList();
                     // The projected rows can be expandos or another type, so both checks are
@@ -527,9 +527,9 @@ namespace LINQPad.UI
                     // grid.
                     if (IsDisposed) return;
 
-                    var newItems = (ArrayList)stuff.Item1;
-                    bool moreItems = (bool)stuff.Item2;
-                    Type refreshedElementType = (Type)stuff.Item3;
+                    var newItems = stuff.Item1;
+                    bool moreItems = stuff.Item2;
+                    Type refreshedElementType = stuff.Item3;
 
                     // Columns are resized only while the grid is short and the user has not
                     // resized or clicked a header, so a manual width is never overwritten.
@@ -876,7 +876,7 @@ namespace LINQPad.UI
         /// </summary>
         private object GetSortKey(string name)
         {
-            return (_alphabetizeColumns && !_isDataContextType) ? name.ToUpper() : (object)GetMemberOrderIndex(name);
+            return (_alphabetizeColumns && !_isDataContextType) ? name.ToUpper() : GetMemberOrderIndex(name);
         }
 
         /// <summary>
@@ -2226,7 +2226,7 @@ namespace LINQPad.UI
         public void AddRow()
         {
             // Move to row below list, becomes there's no built-in new-row support:
-            int firstEditableColIndex = (Columns.GetFirstColumn(DataGridViewElementStates.None, DataGridViewElementStates.ReadOnly) as DataGridViewColumn)?.Index ?? 0;
+            int firstEditableColIndex = Columns.GetFirstColumn(DataGridViewElementStates.None, DataGridViewElementStates.ReadOnly)?.Index ?? 0;
             GotoLastRow(firstEditableColIndex);
         }
 
@@ -3224,7 +3224,7 @@ namespace LINQPad.UI
 
             var select = Rows.OfType<DataGridViewRow>()
                                   .Skip(minRow).Take(maxRow - minRow + 1)
-                                  .Select((row, rowIndex) => colsToExport.Select(col => (object)
+                                  .Select((row, rowIndex) => colsToExport.Select(col =>
                                   	TabularDataSource.StripMeta (this[col.Index, rowIndex + minRow].Value)).ToArray());
 
             var dataSource = new TabularDataSource(headers, select);

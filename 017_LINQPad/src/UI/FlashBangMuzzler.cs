@@ -85,7 +85,7 @@ class FlashBangMuzzler
 			
 			if (eat)
 			{
-				m.Result = (IntPtr)(int)3; // MA_NOACTIVATE
+				m.Result = (IntPtr)3; // MA_NOACTIVATE
 			}
 			else
 			{

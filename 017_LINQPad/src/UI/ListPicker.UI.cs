@@ -307,7 +307,7 @@ namespace LINQPad.UI
 			// treated as box navigation.
 			var searchHasFocus = cboSearch != null && cboSearch.IsDropDownOpen;
 			
-			var boxHasFocus = searchBox != null && !searchHasFocus && ((UIElement)searchBox).IsKeyboardFocusWithin;
+			var boxHasFocus = searchBox != null && !searchHasFocus && searchBox.IsKeyboardFocusWithin;
 
 			// Up means a plain Up key or the configured previous-item gesture; isDown mirrors this
 			// for next.

@@ -302,7 +302,7 @@ static class MouseAlignedComboBoxHelper
                 // Saved only on the first override, so later alignments do not record
                 // already-aligned values as the originals.
                 state.OriginalPlacement = state.Popup.Placement;
-                state.OriginalPlacementTarget = (UIElement) state.Popup.PlacementTarget;
+                state.OriginalPlacementTarget = state.Popup.PlacementTarget;
                 state.OriginalHorizontalOffset = state.Popup.HorizontalOffset;
                 state.OriginalVerticalOffset = state.Popup.VerticalOffset;
                 state.PlacementOverridden = true;

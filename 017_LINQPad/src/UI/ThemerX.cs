@@ -637,8 +637,8 @@ static class ThemerX
         // it again to add the font size binding.
         UpdateResourceStyle<ToolTip>(Application.Current.Resources, setters: new[]
         {
-            new Setter(FrameworkElement.MaxWidthProperty, (double)maxWidth),
-            new Setter(FrameworkElement.MaxHeightProperty, (double)maxHeight)
+            new Setter(FrameworkElement.MaxWidthProperty, maxWidth),
+            new Setter(FrameworkElement.MaxHeightProperty, maxHeight)
         });
     }
 

@@ -107,13 +107,13 @@ namespace LINQPad.UI
         }
 
         /// <summary>
-        /// Control.Invoke returns object, so the result is cast back; on the UI thread the function
+        /// Off the UI thread the function runs through Control.Invoke; on the UI thread it
         /// runs directly.
         /// </summary>
         public static TResult Invoke<TResult>(this Control c, Func<TResult> func)
         {
             if (c.InvokeRequired)
-                return (TResult) c.Invoke(func);
+                return c.Invoke(func);
 
             return func();
         }
