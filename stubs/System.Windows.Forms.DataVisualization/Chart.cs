@@ -274,7 +274,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
 				using var pen = new Pen (color, Math.Max (1, s.BorderWidth));
 				if (IsBlock (s.ChartType))
 				{
-					int slot = slots.IndexOf (IsStacked (s.ChartType) ? (object) s.YAxisType : s);
+					int slot = slots.IndexOf (IsStacked (s.ChartType) ? s.YAxisType : s);
 					double width = 0.8 / slots.Count, c0 = 0.1 + slot * width;
 					for (int i = 0; i < count; i++)
 					{

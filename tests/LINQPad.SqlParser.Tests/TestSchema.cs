@@ -7,12 +7,12 @@ namespace LINQPad.SqlParser.Tests;
 static class TestSchema
 {
 	public static ISchemaProvider Create() => SchemaProvider.FromDelegate(
-		t => (IReadOnlyList<ColumnReference>)(t.Name.ToLowerInvariant() switch
+		t => t.Name.ToLowerInvariant() switch
 		{
 			"orders" => [Col("Id", "int", t), Col("CustomerId", "int", t), Col("Total", "money", t)],
 			"customers" => [Col("Id", "int", t), Col("Name", "nvarchar(50)", t)],
 			_ => Array.Empty<ColumnReference>()
-		}),
+		},
 		schema => new[]
 		{
 			new TabularSourceInfo { Name = "Orders", Schema = "dbo" },

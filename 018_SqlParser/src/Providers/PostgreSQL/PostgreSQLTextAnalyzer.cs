@@ -182,7 +182,7 @@ internal sealed class PostgreSQLTextAnalyzer
             .OrderByDescending(x => x.Position)
             .FirstOrDefault();
 
-        return result.Position >= 0 ? result.Clause : (SqlClause?)null;
+        return result.Position >= 0 ? result.Clause : null;
     }
 
     /// <summary>
