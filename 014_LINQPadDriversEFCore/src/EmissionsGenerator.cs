@@ -369,27 +369,27 @@ namespace LINQPad.Drivers.EFCore
 
 		MethodBuilder EmitFunctionMethod (TypeBuilder dcType, Identifier methName, SchemaObject funcInfo, string objectPrefix, string accessibility)
 		{
-			var ep_ed = new FunctionGenerator (this, dcType, funcInfo, methName, accessibility, true, objectPrefix);
-			if (ep_ed.Method == null)
+			var funcGen = new FunctionGenerator (this, dcType, funcInfo, methName, accessibility, true, objectPrefix);
+			if (funcGen.Method == null)
 				return null;
 
-			var resultType = funcInfo is TableFunction ? "CreateMethodCallQuery<" + ep_ed.ResultTypeEscaped + ">" : "ExecuteMethodCall";
+			var resultType = funcInfo is TableFunction ? "CreateMethodCallQuery<" + funcGen.ResultTypeEscaped + ">" : "ExecuteMethodCall";
 			// Table functions return a query of the result type; scalar functions unwrap
 			// ReturnValue. Arguments are passed in the declared parameter order.
-			ep_ed.Method.Body = "=> (" + ep_ed.Method.ReturnTypeName + ") " + resultType + " (this, (global::System.Reflection.MethodInfo)global::System.Reflection.MethodBase.GetCurrentMethod(), new object[] { " + String.Join (", ", funcInfo.Parameters.Select (p => (Identifier) p.ClrName)) + " })" + (funcInfo is ScalarFunction ? ".ReturnValue" : "") + ";";
-			return ep_ed.Method;
+			funcGen.Method.Body = "=> (" + funcGen.Method.ReturnTypeName + ") " + resultType + " (this, (global::System.Reflection.MethodInfo)global::System.Reflection.MethodBase.GetCurrentMethod(), new object[] { " + String.Join (", ", funcInfo.Parameters.Select (p => (Identifier) p.ClrName)) + " })" + (funcInfo is ScalarFunction ? ".ReturnValue" : "") + ";";
+			return funcGen.Method;
 		}
 
 		void EmitCanonFunctionMethod (TypeBuilder dcType, Identifier methName, MethodBuilder parentMethod, FieldBuilder dcField, SchemaObject funcInfo)
 		{
 			if (parentMethod == null)
 				return;
-			var ep_ed = new FunctionGenerator (this, dcType, funcInfo, methName, "public", false, "");
-			if (ep_ed.Method == null)
+			var funcGen = new FunctionGenerator (this, dcType, funcInfo, methName, "public", false, "");
+			if (funcGen.Method == null)
 				return;
 			// The canonical method forwards to the parent method through the data context field,
 			// using the parent's parameter names.
-			ep_ed.Method.Body = $"=> {dcField.Name}.{parentMethod.Name}(" + String.Join (", ", parentMethod.Parameters.Select (p => p.Name)) + ");";
+			funcGen.Method.Body = $"=> {dcField.Name}.{parentMethod.Name}(" + String.Join (", ", parentMethod.Parameters.Select (p => p.Name)) + ");";
 		}
 
 		string CreateKeyExpr (IList<Column> keyCols, string variableName)
