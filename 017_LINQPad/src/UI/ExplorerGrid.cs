@@ -522,14 +522,14 @@ namespace LINQPad.UI
             {
                 while (true)
                 {
-                    var stuff = await (Task<(ArrayList, bool, Type)>)GetMoreItems (rator);
+                    var batch = await (Task<(ArrayList, bool, Type)>)GetMoreItems (rator);
                     // The panel can be closed while awaiting; stop before touching a disposed
                     // grid.
                     if (IsDisposed) return;
 
-                    var newItems = stuff.Item1;
-                    bool moreItems = stuff.Item2;
-                    Type refreshedElementType = stuff.Item3;
+                    var newItems = batch.Item1;
+                    bool moreItems = batch.Item2;
+                    Type refreshedElementType = batch.Item3;
 
                     // Columns are resized only while the grid is short and the user has not
                     // resized or clicked a header, so a manual width is never overwritten.
@@ -1100,12 +1100,12 @@ namespace LINQPad.UI
                 object content = item;
                 if (content is LINQPad.ObjectGraph.ISingleMetaGraphNodeGen isn) content = isn.GetContent();
 
-                Type type2 = ReduceType(content.GetType(), false, out isEF);
-                if (type2 == baseline) return baseline;
-                if (type2 == typeof(object)) return typeof(object);
+                Type itemType = ReduceType(content.GetType(), false, out isEF);
+                if (itemType == baseline) return baseline;
+                if (itemType == typeof(object)) return typeof(object);
                 if (type == null)
-                    type = type2;
-                else if (type2 != type) return baseline;
+                    type = itemType;
+                else if (itemType != type) return baseline;
             }
             return type ?? baseline;
         }
@@ -2034,17 +2034,17 @@ namespace LINQPad.UI
 
                 var comparer = new ComparisonComparer<object>(compare);
 
-                var xyz = _dataSourceToUse as IEnumerable<object> ?? _dataSourceToUse.Cast<object>();
+                var rows = _dataSourceToUse as IEnumerable<object> ?? _dataSourceToUse.Cast<object>();
 
                 if (_lastColumnSortIndex == e.ColumnIndex && !_lastDescending)
                 {
-                    _dataSourceToUse = xyz.OrderByDescending(x => x, comparer).ToList();
+                    _dataSourceToUse = rows.OrderByDescending(x => x, comparer).ToList();
                     _lastDescending = true;
                 }
                 else
                 {
                     _lastDescending = false;
-                    _dataSourceToUse = xyz.OrderBy(x => x, comparer).ToList();
+                    _dataSourceToUse = rows.OrderBy(x => x, comparer).ToList();
                 }
 
                 ApplyUserDecoratedColors();
@@ -2608,16 +2608,16 @@ namespace LINQPad.UI
         /// </summary>
         object GetRealValue(int col, int row, bool subscribeDumpContainer = false, bool preserveDumpOptionsPresenter = false)
         {
-            var val1 = GetRawValue(col, row);
-            if (val1 is LINQPad.ObjectGraph.Highlight h &&
+            var value = GetRawValue(col, row);
+            if (value is LINQPad.ObjectGraph.Highlight h &&
                 GetColorFromHighlight(h) is Color color) this[col, row].Style.BackColor = color;
 
 
             // Exploring passes on the dump options wrapper itself, not its content.
-            if (preserveDumpOptionsPresenter && val1 is IWithDumpOptions) return val1;
-            if (!(val1 is DumpContainer || val1 is Hyperlinq) && val1 is LINQPad.ObjectGraph.ISingleMetaGraphNodeGen && this[col, row] is DataGridViewLinkCell) val1 = ((LINQPad.ObjectGraph.ISingleMetaGraphNodeGen)val1).GetContent();
+            if (preserveDumpOptionsPresenter && value is IWithDumpOptions) return value;
+            if (!(value is DumpContainer || value is Hyperlinq) && value is LINQPad.ObjectGraph.ISingleMetaGraphNodeGen && this[col, row] is DataGridViewLinkCell) value = ((LINQPad.ObjectGraph.ISingleMetaGraphNodeGen)value).GetContent();
 
-            if (val1 is DumpContainer dc)
+            if (value is DumpContainer dc)
             {
                 if (subscribeDumpContainer && !_dumpContainers.ContainsKey(dc))
                 {
@@ -2627,10 +2627,10 @@ namespace LINQPad.UI
                     dc.ContentChanged += eh;
                 }
 
-                return ((DumpContainer)val1).Content;
+                return dc.Content;
             }
 
-            return val1;
+            return value;
         }
 
         Dictionary<DumpContainer, Action> _dumpContainers = new Dictionary<DumpContainer, Action>();
@@ -3169,12 +3169,12 @@ namespace LINQPad.UI
                 var stream = (MemoryStream)val;
                 stream.Position = 0;
                 export = new StreamReader(stream).ReadToEnd();
-                string export2 = export.ToUpperInvariant();
+                string upperExport = export.ToUpperInvariant();
 
                 // HTML clipboard data starts with header lines before the markup; they are cut and
                 // a UTF-8 meta tag is added so a browser reads the characters correctly.
-                if (export2.Contains("<HTML>") && !export2.StartsWithOrdinal("<HTML>"))
-                    export = export.Substring(export2.IndexOfOrdinal("<HTML>"));	// Remove clipboard headers from HTML export
+                if (upperExport.Contains("<HTML>") && !upperExport.StartsWithOrdinal("<HTML>"))
+                    export = export.Substring(upperExport.IndexOfOrdinal("<HTML>"));	// Remove clipboard headers from HTML export
 
                 if (export.StartsWith("<HTML>", StringComparison.OrdinalIgnoreCase)) export = "<HTML><HEAD>" +
                         "<meta http-equiv='Content-Type' content='text/html;charset=utf-8' /></HEAD>" + export.Substring(6);

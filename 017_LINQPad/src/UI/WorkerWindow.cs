@@ -38,7 +38,7 @@ class WorkerWindow : DialogWindow
 			await client.DownloadToFileAsync(uri, filePath, cts.Token, progress).CAF();
 		}
 		
-		var step2 = new WorkerWindow(
+		var window = new WorkerWindow(
 			DownloadAsync(),
 			$"Downloading {userFriendlyName}...",
 			true,
@@ -46,7 +46,7 @@ class WorkerWindow : DialogWindow
 			cts,
 			progress);
 		
-		return step2.ShowDialog(true).GetValueOrDefault();
+		return window.ShowDialog(true).GetValueOrDefault();
 	}
 	
 	Button btnClose;
