@@ -93,9 +93,9 @@ namespace LINQPad.UI.ExplorerGridInternal
 			{
 				// Values over 60000 chars are cut, given a "..." suffix and made read-only, so the
 				// truncated text can never be saved back as the value.
-				if (value.Length > 60000)
+				if (value.Length > ExplorerGrid.MaxEditableLength)
 				{
-					_txt.Text = value.Substring (0, 60000) + "...";
+					_txt.Text = value.Substring (0, ExplorerGrid.MaxEditableLength) + "...";
 					_txt.ReadOnly = true;
 					UpdateForeColor();
 				}
