@@ -617,13 +617,11 @@ ByName.TryGetValue(dbTypeName, out var x) ? x : null;
 			// legacy-client error above.
 			bool shouldUseMsal () {
 				if (!db.IsAzure) return false;
-				var isModern =
-					db.AzureSecurity() switch {
+				return db.AzureSecurity() switch {
 						AzureSecurityKind.SQL => false,
 						AzureSecurityKind.Universal => true,
 						_ => !(GlobalConstants.IsUnix || ((Repository)cxInfo).UseMicrosoftDataSqlClient)
 					};
-				return isModern;
 			}
 		}
 	}
