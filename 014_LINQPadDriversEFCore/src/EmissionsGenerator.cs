@@ -45,7 +45,7 @@ namespace LINQPad.Drivers.EFCore
 			EmitEnumTypes (entitiesFile, mainSchema, efprov);
 			new EmissionsGenerator (mainSchema, modelBuilderBuilder, efprov, efprops).Generate (dcType, dotNetName => entitiesFile.DefineType ((Identifier) dotNetName, "public", "class", ""), null, null, null, null, null, mainSchema.LinkedDatabases.Length == 0);
 
-			var onModelCreating = dcType.DefineMethod ((Identifier) "OnModelCreating", "protected override", "void", null, true, modelBuilderBuilder.ToString(),
+			dcType.DefineMethod ((Identifier) "OnModelCreating", "protected override", "void", null, true, modelBuilderBuilder.ToString(),
 				new ParameterBuilder ((Identifier) "modelBuilder", "ModelBuilder", null));
 
 			sw.Stop ();
@@ -364,7 +364,7 @@ namespace LINQPad.Drivers.EFCore
 			if (!_tableTypes.TryGetValue (tableInfo.DotNetName, out var type))
 				return;
 
-			var prop = dcType.DefineProperty ((Identifier) tableInfo.PropertyName, "public virtual", $"MeFcOrE.DbSet<{type.Name}>", false, "{ get; set; }");
+			dcType.DefineProperty ((Identifier) tableInfo.PropertyName, "public virtual", $"MeFcOrE.DbSet<{type.Name}>", false, "{ get; set; }");
 		}
 
 		MethodBuilder EmitFunctionMethod (TypeBuilder dcType, Identifier methName, SchemaObject funcInfo, string objectPrefix, string accessibility)

@@ -147,7 +147,7 @@ namespace LINQPad.Drivers.EFCore
 
 			// The return value is unused; the Use call configures the builder in place, and its
 			// Options are read afterwards.
-			var dummy = generic.Invoke(null, @params);
+			generic.Invoke(null, @params);
 
 			return dbContextOptionsBuilder.Options;
 		}
