@@ -566,7 +566,6 @@ namespace LINQPad.SyntaxVisualizer
         {
             var graph = new Microsoft.Msagl.Drawing.Graph();
 
-            var c = ThemerX.Window;
             graph.Attr.BackgroundColor = BackgroundColor;
 
             if (SelectedItem != null)
