@@ -566,7 +566,6 @@ namespace LINQPad.SyntaxVisualizer
         {
             var graph = new Microsoft.Msagl.Drawing.Graph();
 
-            var c = ThemerX.Window;
             graph.Attr.BackgroundColor = BackgroundColor;
 
             if (SelectedItem != null)
@@ -651,7 +650,7 @@ namespace LINQPad.SyntaxVisualizer
                         }
                     }
 
-                    var e = leftRight ? children : ((IEnumerable)children).Cast<SyntaxWrapper>().Reverse();
+                    var e = leftRight ? children : children.Cast<SyntaxWrapper>().Reverse();
                     foreach (var child in e)
                     {
                         id = PopulateGraph(child, id + 1, currentStr, depth - 1);
