@@ -68,6 +68,13 @@ public class ContextTests
 		Assert.Null(Assert.Single(update.AvailableColumns).Alias);
 	}
 
+	[Fact]
+	public void TSql_column_aliases_are_no_columns_and_each_column_comes_once()
+	{
+		var ctx = ContextAt(DatabaseProvider.TSql, "SELECT c AS x, t.d y FROM t WHERE ^");
+		Assert.Equal(["c", "t.d"], ctx.AvailableColumns.Select(c => (c.Table != null ? c.Table.Name + "." : "") + c.Name));
+	}
+
 	[Theory]
 	[InlineData("EXEC dbo.GetOrders\n  @id = 1,\n  ^", "dbo", "GetOrders", true)]
 	[InlineData("EXEC dbo.[Get Or^", "dbo", "Get Or", false)]

@@ -1,7 +1,7 @@
 /*
  * Collects column references from an ANTLR parse tree by visiting every rule context whose
- * generated type name mentions a column or a select-list element, and turning each match's text
- * into a ColumnReference. ExtractColumnReferences is the entry point, and WalkTreeForColumns fills
+ * generated type name mentions a full column name, and turning each match's text into a
+ * ColumnReference. ExtractColumnReferences is the entry point, and WalkTreeForColumns fills
  * one shared list depth-first, left to right, so entries follow source order.
  * ExtractColumnFromContext splits the dotted text of a match into table and column.
  * ExtractColumnAliasFromContext looks at the match's later siblings in its parent for a trailing
@@ -42,18 +42,14 @@ internal static class TSqlColumnReferenceExtractor
 
     private static void WalkTreeForColumns(ParserRuleContext context, List<ColumnReference> columns)
     {
-        // Matching uses the generated context class name, case-insensitively, so any rule whose
-        // name contains "column" qualifies, Column_aliasContext as well as
-        // Full_column_nameContext.
+        // Matching uses the generated context class name. Only Full_column_nameContext names a
+        // column; a select-list element or a column alias around it would add its alias or the
+        // whole element's text as a column, and the same column once more.
         var contextName = context.GetType().Name;
 
         // Check if this is a column context
-        if (contextName.Contains("column", StringComparison.OrdinalIgnoreCase) ||
-            contextName.Contains("select_list_elem", StringComparison.OrdinalIgnoreCase) ||
-            contextName.Contains("full_column_name", StringComparison.OrdinalIgnoreCase))
+        if (contextName.Contains("full_column_name", StringComparison.OrdinalIgnoreCase))
         {
-            // A matching node is still descended into below, so a Select_list_elemContext and a
-            // Full_column_nameContext nested inside it each produce their own entry.
             var column = ExtractColumnFromContext(context);
             if (column != null)
             {
