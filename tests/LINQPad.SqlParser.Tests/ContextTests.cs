@@ -118,6 +118,12 @@ public class ContextTests
 	}
 
 	[Theory]
+	[InlineData(DatabaseProvider.PostgreSQL, "SELECT * FROM a, b WHERE ^", "a:Table, b:Table")]
+	[InlineData(DatabaseProvider.SQLite, "SELECT * FROM a, b WHERE ^", "a:Table, b:Table")]
+	public void Text_pass_adds_no_table_twice(DatabaseProvider dialect, string marked, string expected)
+		=> Assert.Equal(expected, string.Join(", ", ContextAt(dialect, marked).AvailableTables.Select(Describe)));
+
+	[Theory]
 	[InlineData("SELECT * FROM Orders^", false, 0)]
 	[InlineData("SELECT * FROM (SELECT Id FROM Orders) a WHERE a.^", false, 0)]
 	[InlineData("DELETE FROM Orders WHERE Id IN (SELECT I^d FROM Customers)", true, 1)]

@@ -619,7 +619,8 @@ internal static class PostgreSQLTableReferenceExtractor
         }
 
         string? alias = null;
-        if (words.Length >= 2)
+        // A comma right after the name ends this table, so in a, b the b is the next table.
+        if (words.Length >= 2 && !firstWord.EndsWith(','))
         {
             var second = words[1].ToUpperInvariant();
 

@@ -755,8 +755,9 @@ internal static class SQLiteTableReferenceExtractor
 
         string? alias = null;
 
-        // Check for alias: "AS alias", "alias" (but not keywords like ON, WHERE, etc.)
-        if (parts.Length >= 2)
+        // Check for alias: "AS alias", "alias" (but not keywords like ON, WHERE, etc.); a comma
+        // right after the name ends this table, so in "a, b" the b is the next table.
+        if (parts.Length >= 2 && !tableName.EndsWith(','))
         {
             // With "AS", the third word is the alias. Otherwise the second word is the alias
             // unless it is reserved or one of the listed words. Example: "orders o ON" gives o;
