@@ -120,7 +120,11 @@ public class ContextTests
 	[Theory]
 	[InlineData(DatabaseProvider.PostgreSQL, "SELECT * FROM a, b WHERE ^", "a:Table, b:Table")]
 	[InlineData(DatabaseProvider.SQLite, "SELECT * FROM a, b WHERE ^", "a:Table, b:Table")]
-	public void Text_pass_adds_no_table_twice(DatabaseProvider dialect, string marked, string expected)
+	[InlineData(DatabaseProvider.PostgreSQL, "SELECT * FROM \"s\".\"t\" WHERE ^", "s.t:Table")]
+	[InlineData(DatabaseProvider.PostgreSQL, "SELECT * FROM \"a\", b \"x\", c WHERE ^", "a:Table, b x:Table, c:Table")]
+	[InlineData(DatabaseProvider.SQLite, "SELECT * FROM \"s\".\"t\" WHERE ^", "s.t:Table")]
+	[InlineData(DatabaseProvider.SQLite, "SELECT * FROM \"a\", b \"x\", c WHERE ^", "a:Table, b x:Table, c:Table")]
+	public void Text_pass_adds_only_the_tables_named(DatabaseProvider dialect, string marked, string expected)
 		=> Assert.Equal(expected, string.Join(", ", ContextAt(dialect, marked).AvailableTables.Select(Describe)));
 
 	[Theory]

@@ -593,9 +593,10 @@ internal static class PostgreSQLTableReferenceExtractor
         }
 
         string? schema = null;
-        var tableName = GetCleanIdentifier(firstWord);
-        // Punctuation stuck to the word is cut off, so orders; and orders, both give orders.
-        tableName = tableName.TrimEnd(')', '(', ',', ';');
+        // Punctuation stuck to the word is cut off, so orders; and orders, both give orders. The
+        // quotes come off after that and, for a qualified name, part by part below.
+        var rawName = firstWord.TrimEnd(')', '(', ',', ';');
+        var tableName = GetCleanIdentifier(rawName);
 
         if (string.IsNullOrEmpty(tableName))
         {
@@ -603,9 +604,9 @@ internal static class PostgreSQLTableReferenceExtractor
         }
 
         // As in ParseQualifiedName, three or more parts keep only the last two.
-        if (tableName.Contains('.'))
+        if (rawName.Contains('.'))
         {
-            var parts = tableName.Split('.');
+            var parts = rawName.Split('.');
             if (parts.Length == 2)
             {
                 schema = GetCleanIdentifier(parts[0]);
@@ -626,15 +627,15 @@ internal static class PostgreSQLTableReferenceExtractor
 
             if (second == "AS" && words.Length >= 3)
             {
-                alias = GetCleanIdentifier(words[2]);
-                alias = alias?.TrimEnd(')', '(', ',', ';');
+                alias = words[2].TrimEnd(')', '(', ',', ';');
+                alias = GetCleanIdentifier(alias);
             }
             else if (!PostgreSQLReservedKeywords.IsReservedStatic(second) &&
                      second != "ON" && second != "WHERE" && second != "SET" &&
                      second != "USING" && second != "TABLESAMPLE")
             {
-                alias = GetCleanIdentifier(words[1]);
-                alias = alias?.TrimEnd(')', '(', ',', ';');
+                alias = words[1].TrimEnd(')', '(', ',', ';');
+                alias = GetCleanIdentifier(alias);
             }
         }
 

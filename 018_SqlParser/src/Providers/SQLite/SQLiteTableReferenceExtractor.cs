@@ -731,25 +731,25 @@ internal static class SQLiteTableReferenceExtractor
             return null;
 
         string? schemaName = null;
-        // After unquoting, trailing punctuation is trimmed, so "users;" or "users," yields users.
-        var cleanName = GetCleanIdentifier(tableName);
+        // Trailing punctuation is trimmed before unquoting, so "users"; or users, yields users.
+        var rawName = tableName.TrimEnd(')', '(', ',', ';');
         
         // Handle quoted identifiers that might include brackets or other characters
-        cleanName = cleanName.TrimEnd(')', '(', ',', ';');
+        var cleanName = GetCleanIdentifier(rawName);
         
         if (string.IsNullOrEmpty(cleanName))
             return null;
         
         // Handle qualified names like "main.users"
-        if (cleanName.Contains('.'))
+        if (rawName.Contains('.'))
         {
             // Example: main.users yields schema main and name users; a name with two dots stays
-            // whole.
-            var nameParts = cleanName.Split('.');
+            // whole. Each part is unquoted on its own, so "main"."users" gives the same.
+            var nameParts = rawName.Split('.');
             if (nameParts.Length == 2)
             {
-                schemaName = nameParts[0];
-                cleanName = nameParts[1];
+                schemaName = GetCleanIdentifier(nameParts[0]);
+                cleanName = GetCleanIdentifier(nameParts[1]);
             }
         }
 
@@ -765,15 +765,15 @@ internal static class SQLiteTableReferenceExtractor
             var secondPart = parts[1].ToUpperInvariant();
             if (secondPart == "AS" && parts.Length >= 3)
             {
-                alias = GetCleanIdentifier(parts[2]);
                 // Clean up alias (remove trailing parentheses, commas, etc.)
-                alias = alias?.TrimEnd(')', '(', ',', ';');
+                alias = parts[2].TrimEnd(')', '(', ',', ';');
+                alias = GetCleanIdentifier(alias);
             }
             else if (!SQLiteReservedKeywords.IsReservedStatic(secondPart) && secondPart != "ON" && secondPart != "WHERE" && 
                      secondPart != "SET" && secondPart != "INDEXED" && secondPart != "NOT" && secondPart != "USING")
             {
-                alias = GetCleanIdentifier(parts[1]);
-                alias = alias?.TrimEnd(')', '(', ',', ';');
+                alias = parts[1].TrimEnd(')', '(', ',', ';');
+                alias = GetCleanIdentifier(alias);
             }
         }
 
