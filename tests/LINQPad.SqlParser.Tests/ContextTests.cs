@@ -124,6 +124,7 @@ public class ContextTests
 	[InlineData(DatabaseProvider.PostgreSQL, "SELECT * FROM \"a\", b \"x\", c WHERE ^", "a:Table, b x:Table, c:Table")]
 	[InlineData(DatabaseProvider.SQLite, "SELECT * FROM \"s\".\"t\" WHERE ^", "s.t:Table")]
 	[InlineData(DatabaseProvider.SQLite, "SELECT * FROM \"a\", b \"x\", c WHERE ^", "a:Table, b x:Table, c:Table")]
+	[InlineData(DatabaseProvider.PostgreSQL, "SELECT extract(year FROM created_at), substring(upper(name) FROM 2) FROM t WHERE ^", "t:Table")]
 	public void Text_pass_adds_only_the_tables_named(DatabaseProvider dialect, string marked, string expected)
 		=> Assert.Equal(expected, string.Join(", ", ContextAt(dialect, marked).AvailableTables.Select(Describe)));
 

@@ -549,6 +549,24 @@ internal static class PostgreSQLTableReferenceExtractor
                 continue;
             }
 
+            // When the nearest unclosed parenthesis before the keyword opens a call to extract,
+            // substring, trim or overlay, as in extract(year FROM d), the FROM belongs to the call
+            // and names no table.
+            var depth = 0;
+            var open = keywordIndex - 1;
+            while (open >= 0 && (upperSql[open] != '(' || depth > 0))
+            {
+                depth += upperSql[open] == ')' ? 1 : upperSql[open] == '(' ? -1 : 0;
+                open--;
+            }
+
+            var callee = open >= 0 ? upperSql[..open].TrimEnd() : string.Empty;
+            if (new[] { "EXTRACT", "SUBSTRING", "TRIM", "OVERLAY" }.Any(f => callee.EndsWith(f, StringComparison.Ordinal)))
+            {
+                searchStart = afterKeyword;
+                continue;
+            }
+
             var remainingSql = sql.Substring(afterKeyword).TrimStart();
             var table = ParseTableReference(remainingSql);
 
