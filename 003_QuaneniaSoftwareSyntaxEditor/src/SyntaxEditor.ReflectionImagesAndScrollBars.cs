@@ -343,10 +343,14 @@ namespace QuaneniaSoftware.SyntaxEditor {
 
 				// Get the outlining node that the selection is in
 				OutliningNode node = document.Outlining.RootNode.FindNodeRecursive(view.Selection.EndOffset);
+				// The end offset is hidden by the outermost collapsed node around it, which may be
+				// an ancestor of the deepest node found
+				while ((node != null) && (node.HasCollapsedAncestors))
+					node = node.ParentNode;
 				// A collapsed node that holds the selection end would leave the caret inside
-				// hidden text, so the selection start is pulled back to the start of that node.
-				// Only the start offset is moved here, and a node that is expanded, or that does
-				// not contain the end offset, leaves the selection as it is.
+				// hidden text, so the selection is collapsed at the start of that node (setting
+				// StartOffset moves both ends there). A node that is expanded, or that does not
+				// contain the end offset, leaves the selection as it is.
 				if ((node != null) && (!node.Expanded) && (node.Contains(view.Selection.EndOffset)))
 					view.Selection.StartOffset = node.StartOffset;
 				

@@ -37,6 +37,28 @@ namespace QuaneniaSoftware.SyntaxEditor.Tests {
 			}
 		}
 
+		[Fact]
+		public void CollapsingANodeMovesTheCaretOutOfTextItHides() {
+			using (Form form = new Form()) {
+				SyntaxEditor editor = new SyntaxEditor();
+				editor.Dock = DockStyle.Fill;
+				form.Controls.Add(editor);
+				form.Show();
+				editor.Document.Text = "class A {\n\tvoid M() {\n\t\tint x;\n\t}\n}\nend";
+				editor.Document.Outlining.Mode = OutliningMode.Manual;
+				OutliningNode outer = editor.Document.Outlining.Add(new OutliningNodeParseData("Block", false), 8, 35);
+				editor.Document.Outlining.Add(new OutliningNodeParseData("Block", false), 20, 33);
+				editor.RefreshOutlining();
+				// The caret sits in the inner block, which stays expanded while the outer one collapses
+				editor.SelectedView.Selection.SelectRange(new TextRange(26, 28));
+
+				outer.ToggleExpansion();
+				Assert.Equal(8, editor.SelectedView.Selection.StartOffset);
+				Assert.Equal(8, editor.Caret.Offset);
+				form.Close();
+			}
+		}
+
 	}
 
 }
