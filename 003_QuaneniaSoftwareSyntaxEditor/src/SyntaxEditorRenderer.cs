@@ -632,11 +632,12 @@ namespace QuaneniaSoftware.SyntaxEditor
             ButtonState buttonState = ButtonState.Normal;
             UIElementDrawState drawState = button.GetDrawState();
             // The Pressed flag takes priority over hover. Hover requires both MouseOver and
-            // PrimaryMouseOver to be set, not just one of them.
+            // PrimaryMouseOver to be set, not just one of them; a classic scroll button has no
+            // hot look, so a hovered button keeps the normal state.
             if ((drawState & UIElementDrawState.Pressed) == UIElementDrawState.Pressed)
-                buttonState = ButtonState.Inactive;
-            else if ((drawState & (UIElementDrawState.MouseOver | UIElementDrawState.PrimaryMouseOver)) == (UIElementDrawState.MouseOver | UIElementDrawState.PrimaryMouseOver))
                 buttonState = ButtonState.Pushed;
+            else if ((drawState & (UIElementDrawState.MouseOver | UIElementDrawState.PrimaryMouseOver)) == (UIElementDrawState.MouseOver | UIElementDrawState.PrimaryMouseOver))
+                buttonState = ButtonState.Normal;
 
 			// Only the small decrease and increase buttons are painted. Buttons bound to any other
 			// command draw nothing.
