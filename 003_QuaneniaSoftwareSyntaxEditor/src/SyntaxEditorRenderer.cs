@@ -683,8 +683,7 @@ namespace QuaneniaSoftware.SyntaxEditor
 
         public override bool Equals(object obj)
         {
-			// Equals always returns false, even for the same instance.
-			return false;
+			return base.Equals(obj);
         }
 
         public override int GetHashCode()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Drawing;
 using System.Windows.Forms;
 using QuaneniaSoftware.SyntaxEditor;
@@ -8,7 +9,7 @@ using Xunit;
 namespace QuaneniaSoftware.SyntaxEditor.Tests {
 
 	/// <summary>
-	/// The editor's renderer: scroll bar arrow states.
+	/// The editor's renderer: scroll bar arrow states and identity.
 	/// </summary>
 	public class RendererTests {
 
@@ -52,6 +53,17 @@ namespace QuaneniaSoftware.SyntaxEditor.Tests {
 				scrollBar.Press(10, 10);
 				Assert.True(DrawsUpArrowAs(scrollBar, ButtonState.Pushed));
 			}
+		}
+
+		[Fact]
+		public void RendererEqualsItselfAndIsFoundInACollection() {
+			SyntaxEditorRenderer renderer = new VisualStudio2005SyntaxEditorRenderer();
+			ArrayList renderers = new ArrayList();
+			renderers.Add(renderer);
+
+			Assert.True(renderer.Equals(renderer));
+			Assert.False(renderer.Equals(new VisualStudio2005SyntaxEditorRenderer()));
+			Assert.True(renderers.Contains(renderer));
 		}
 
 	}
