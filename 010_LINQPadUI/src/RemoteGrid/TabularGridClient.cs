@@ -107,7 +107,7 @@ class TabularGridClient : GridClient
 			if (index > MaxColumns) return;
 
 			IDataGridColumn column =
-				field.Kind == DataFieldKind.Image ? new ComboBoxColumnEx(index, field) :
+				field.EnumValues != null ? new ComboBoxColumnEx(index, field) :
 				field.Kind is DataFieldKind.Bool or DataFieldKind.Flags ? new CheckBoxColumnEx(this, index, field) { IsThreeState = field.Kind == DataFieldKind.Flags } :
 				field.Kind is DataFieldKind.File or DataFieldKind.Color ? new LinkColumn(this, index, field) :
 				field.Kind == DataFieldKind.Flex ? new FlexColumn(this, index, field) :
