@@ -123,7 +123,7 @@ namespace LINQPad.UI
 					// Within one mark of the previous kept entry: a same-kind entry is dropped,
 					// and a warning after an error is dropped. An error after a warning replaces
 					// that warning.
-					if ((position - lastPosition) < resolution && lastDiagnosticWasWarning != null)
+					if (Math.Abs(position - lastPosition) < resolution && lastDiagnosticWasWarning != null)
 					{
 						// we've seen this position recently and the warning in this entry would be lost anyway - ignore
 						if (isWarning == lastDiagnosticWasWarning.Value)
