@@ -83,7 +83,7 @@ static partial class WpfListViewHelper
         delay = false;
       }
       // A false result from WaitAsync abandons this request.
-      if (delay && !await resizeThrottler.WaitAsync()) return;
+      if (delay && !await resizeThrottler.WaitAsync()) { autoSizingColumns = false; return; }
 
       createManualSizingArray();
       try { SmartSizeColumns(listView, gv, scrollViewer, columnSizes, manuallySizedColumns!); }
