@@ -330,9 +330,9 @@ static partial class WpfListViewHelper
 
     var scrollUnit = lv.GetValue(VirtualizingPanel.ScrollUnitProperty) as ScrollUnit?;
 
-    // In Item mode each realized container's position is checked against the viewport. Otherwise
-    // VerticalOffset and ViewportHeight are treated as item counts.
-    if (scrollUnit.Equals(ScrollUnit.Item))
+    // In Pixel mode each realized container's position is checked against the viewport. Otherwise
+    // (Item mode) VerticalOffset and ViewportHeight are item counts.
+    if (scrollUnit.Equals(ScrollUnit.Pixel))
     {
       for (var i = 0; i < lv.Items.Count; i++)
       {
