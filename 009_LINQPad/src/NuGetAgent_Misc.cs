@@ -83,9 +83,9 @@ namespace LINQPad
 
 			// Reset so we can refresh
 			if(sources.Count == 0) return;
-			// The cached agent is dropped only when the first source's URI changes, so the next
-			// Default read recreates it from the saved list.
-			if(_default != null && sources[0].Uri != _default.BaseAddress)
+			// The cached agent is dropped only when the source Default picks (the first enabled one,
+			// else the first) has another URI, so the next Default read recreates it from the saved list.
+			if(_default != null && (sources.FirstOrDefault(i => i.Enabled) ?? sources[0]).Uri != _default.BaseAddress)
 				_default = null;
 		}
 		
