@@ -53,11 +53,11 @@ class HostLoadContext : AssemblyLoadContext
 
 		if (asm != null) return asm;
 
-		// FSharp assemblies go to Default when the embedded major version is at most the
-		// runtime's, e.g. 5 on runtime 6.
+		// FSharp assemblies go to Default when the embedded FSharp.Core's major version is at most
+		// the runtime's, e.g. 5 on runtime 6.
 		if (simpleName.StartsWith("FSharp."))
 		{
-			var fsass_version = InternalAssemblyExtractor.GetInternalAssemblyVersion("System.Diagnostics.DiagnosticSource");
+			var fsass_version = InternalAssemblyExtractor.GetInternalAssemblyVersion("FSharp.Core");
 
 			// We prefer LINQPads' version unless the embedded one targets a newer runtime.
 			if (fsass_version == null || Version.Parse(fsass_version).Major <= Environment.Version.Major)
