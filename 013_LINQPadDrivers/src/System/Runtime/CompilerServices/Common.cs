@@ -593,7 +593,7 @@ ByName.TryGetValue(dbTypeName, out var x) ? x : null;
 
 				var opts = new Util.MSAL.InteractiveAuthenticationOptions (cloud.AuthenticationEndpoint + domain, cloud.AzureSqlDefaultScope) {
 					UserID = username,
-					Prompt = forceLogin ? Util.MSAL.Prompt.SelectAccount : Util.MSAL.Prompt.NoPromptUnlessNecessary,
+					Prompt = forceLogin ? Util.MSAL.Prompt.ForceLogin : Util.MSAL.Prompt.NoPromptUnlessNecessary,
 					PromptTitle = "Authentication for " + cxInfo,
 					UseExternalBrowser = cxInfo.DatabaseInfo.AuthenticateWithExternalBrowser,
 				};
