@@ -62,7 +62,7 @@ static class MSALBridge
 	public static async Task<IAuthenticationToken?> GetAccessTokenAsync (string authority, string[] scopes, string userID, string password, string clientID, Prompt prompt, bool refreshToken, string? promptTitle, string? redirectUri, bool useExternalBrowser, CancellationToken cancelToken)
 	{
 		// refreshToken also rebuilds the app, so fromCache is false and a forced refresh always
-		// goes interactive.
+		// goes interactive. A forced login skips the silent try too.
 		var app = GetClientApplication(clientID, authority, redirectUri, refreshToken, out var fromCache);
 
 		// The most common path, such as when running a query from the query window. The cached account and clientID are unchanged.
@@ -154,7 +154,7 @@ static class MSALBridge
 
 		try
 		{
-			if (fromCache)
+			if (fromCache && prompt != Prompt.ForceLogin)
 			{
 				result = await TrySilent();
 
