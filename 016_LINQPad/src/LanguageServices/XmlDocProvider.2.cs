@@ -67,9 +67,9 @@ namespace LINQPad.LanguageServices
 
 			// The first 16 bytes of the SHA1 hash of the member id form the key, matching the keys
 			// GetDict stores; the same id always gives the same Guid.
-			var guid = new Guid (_hasher.ComputeHash (System.Text.Encoding.UTF8.GetBytes (documentationMemberID)).Take (16).ToArray ());
+			var guid = new Guid (SHA1.HashData (System.Text.Encoding.UTF8.GetBytes (documentationMemberID)).Take (16).ToArray ());
 
-			// _hasher is shared, and GetDict runs under this lock too, so the SHA1 instance is
+			// _hasher is used only by GetDict, which runs under this lock, so the SHA1 instance is
 			// never used by two threads at once.
 			lock (_locker)
 			{
